@@ -1,0 +1,28 @@
+using System;
+using UnityEngine;
+
+namespace PC.Citizens
+{
+    [Serializable]
+    public class CitizenDeathData
+    {
+        /// <summary>
+        /// The field target puts the attribute on the compiler-generated backing field, since Unity
+        /// serializes fields rather than properties.
+        /// </summary>
+        [field: SerializeField]
+        public string DeathCauseId { get; }
+
+        [field: SerializeField]
+        public int DeathTimeInTicks { get; }
+
+        /// <summary>
+        /// Values are set only here.
+        /// </summary>
+        public CitizenDeathData(string deathCauseId, int deathTimeInTicks)
+        {
+            DeathCauseId = deathCauseId;
+            DeathTimeInTicks = deathTimeInTicks;
+        }
+    }
+}

@@ -1,0 +1,12 @@
+using PC.TimeManagement;
+
+namespace PC.Citizens
+{
+	public interface IWorkingPhaseHandler
+	{
+		/// <summary>
+		/// When the given work phase starts.
+		/// </summary>
+		DayPhaseStartInfo GetDayPhaseStartInfo(EWorkPhase workPhase);
+	}
+}

@@ -1,0 +1,12 @@
+namespace PC
+{
+	public enum CurrentRainStatus
+	{
+		/// <summary>
+		/// Default before any rain state is known.
+		/// </summary>
+		Undefined,
+		DuringBreak,
+		DuringRain
+	}
+}

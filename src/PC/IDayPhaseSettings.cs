@@ -1,0 +1,11 @@
+using PC.TimeManagement;
+
+namespace PC {
+    public interface IDayPhaseSettings 
+    {
+        /// <summary>
+        /// Gives the labels for day phase settings.
+        /// </summary>
+        DayPhaseSettingsLabels GetParameters();
+    }
+}

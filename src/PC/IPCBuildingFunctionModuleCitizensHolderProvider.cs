@@ -1,0 +1,10 @@
+namespace PC
+{
+	public interface IPCBuildingFunctionModuleCitizensHolderProvider
+	{
+		/// <summary>
+		/// Exposes a building's citizens holder module.
+		/// </summary>
+		PCBuildingFunctionModuleCitizensHolder CitizensHolderModule { get; }
+	}
+}

@@ -1,0 +1,10 @@
+namespace PC
+{
+	public interface IPCBuildingFunctionModuleExpeditionHandlerProvider
+	{
+		/// <summary>
+		/// Exposes the expedition handler module.
+		/// </summary>
+		PCBuildingFunctionModuleExpeditionHandler ExpeditionHandlerModule { get; }
+	}
+}

@@ -1,0 +1,7 @@
+namespace PC
+{
+	/// <summary>
+	/// Marker interface with no members.
+	/// </summary>
+	public interface IResourceStorageCalculatorProvider { }
+}

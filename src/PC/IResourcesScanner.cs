@@ -1,0 +1,17 @@
+using PC.Logistics;
+using PC.StructureGrid;
+namespace PC
+{
+	public interface IPCCitizenNeedsScanner
+	{
+		/// <summary>
+		/// Output and input queues of citizen needs.
+		/// </summary>
+		void AddCitizenNeedsToOutputQueue(PCResourceSet resourceSet);
+		PCResourceSet GetCitizenNeedsInputQueue();
+	}
+	public interface IPCConstructionRequestsProvider
+	{
+		PCResourceSet GetAdjustingRequestsSet();
+	}
+}

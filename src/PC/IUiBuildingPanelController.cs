@@ -1,0 +1,11 @@
+namespace PC
+{
+
+	public interface IUIBuildingPanelController
+	{
+		/// <summary>
+		/// True while the player is placing a building.
+		/// </summary>
+		bool IsDuringBuilding { get; }
+	}
+}

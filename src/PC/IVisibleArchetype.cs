@@ -1,0 +1,12 @@
+namespace PC
+{
+	public interface IVisibleArchetype
+	{
+		/// <summary>
+		/// Name and kind of a visible object.
+		/// </summary>
+		string GetVisibleAssetName();
+
+		EVisibleObjectType GetVisibleObjectType();
+	}
+}

@@ -1,0 +1,11 @@
+using UnityEngine;
+
+namespace PC.LevelGenerator
+{
+    /// <summary>
+    /// Scene component with no members of its own.
+    /// </summary>
+    public class PCMapSquaresController : MonoBehaviour
+    {
+    }
+}

@@ -1,0 +1,66 @@
+using System.Collections.Generic;
+using Clockmaker;
+using I2.Loc;
+using PC.Citizens;
+using PC.Conditions;
+using PC.Levels;
+using PC.Localization;
+using UnityEngine;
+using UnityEngine.Serialization;
+using IXRANEX;
+using Zenject;
+
+namespace PC.Localization
+{
+    [CreateAssetMenu(fileName = "PCLocalizationManager", menuName = "PC/Localization/PCLocalizationManager")]
+    public class PCLocalizationManager : PCManagerWithState<PCLocalizationManagerState>
+    {
+        [Inject] private LocalizationManagerState LocalizationManagerState;
+        
+        private const string AgreeingSuffix = "Agreeing";
+        private const string DisagreeingSuffix = "Disagreeing";
+        
+        public void Initialize()
+        {
+            RuntimeState.Initialize();
+        }
+
+        /// <summary>
+        /// Agreeing leaders take priority over disagreeing ones, and only the first leader's tribe
+        /// and name are passed as parameters.
+        /// </summary>
+        public string NextCommentsTranslationFromId(string id, List<PCCitizenLeader> agreeingLeaders, List<PCCitizenLeader> disagreeingLeaders, Dictionary<string, string> parameters = null)
+        {
+            string resultText = id;
+
+            if (string.IsNullOrEmpty(id))
+            {
+                return id;
+            }
+            if (agreeingLeaders.Count > 0)
+            {
+                var paramsDictionary = new Dictionary<string, string>()
+                {
+                    { "Tribe",  agreeingLeaders[0].Tribe.GetName() },
+                    { "Leader", agreeingLeaders[0].Tribe.TribeLeader.Name},
+                };
+                resultText = LocalizationManagerState.NextTranslationFromId(id, new List<string>() { AgreeingSuffix }, paramsDictionary);
+            }
+            else if(disagreeingLeaders.Count > 0)
+            {
+                var paramsDictionary = new Dictionary<string, string>()
+                {
+                    { "Tribe",  disagreeingLeaders[0].Tribe.GetName() },
+                    { "Leader", disagreeingLeaders[0].Tribe.TribeLeader.Name},
+                };
+                resultText = LocalizationManagerState.NextTranslationFromId(id, new List<string>() { DisagreeingSuffix }, paramsDictionary);
+            }
+            else
+            {
+                resultText = LocalizationManagerState.NextTranslationFromId(id); 
+            }
+
+            return resultText;
+        }
+    }
+}

@@ -1,0 +1,13 @@
+using UnityEngine;
+using QuickSheet;
+using IXRANEX;
+
+namespace PC.TechTreeLayout
+{
+    /// <summary>
+    /// Runtime instance type that pairs the layout asset with its data tuple.
+    /// </summary>
+    public class PCTechTreeLayout : VMAssetInstance<PCTechTreeLayoutAsset,PCDataTechTreeLayoutTuple,PCTechTreeLayout>
+    {
+    }
+}

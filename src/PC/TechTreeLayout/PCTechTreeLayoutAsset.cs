@@ -1,0 +1,9 @@
+using UnityEngine;
+using QuickSheet;
+using IXRANEX;
+
+namespace PC.TechTreeLayout
+{
+    [CreateAssetMenu(fileName = "PCTechTreeLayout", menuName = "PC/TechTreeLayout/PCTechTreeLayoutAsset")]
+    public class PCTechTreeLayoutAsset : VMAsset<PCDataTechTreeLayoutTuple> { }
+}

@@ -1,0 +1,13 @@
+using UnityEngine;
+using PC.Perks;
+using QuickSheet;
+using Sirenix.OdinInspector;
+using IXRANEX;
+
+namespace PC.TechTreeLayout
+{
+    [CreateAssetMenu(fileName = "PCTechTreeLayoutAssetSet", menuName = "PC/TechTreeLayout/PCTechTreeLayoutAssetSet")]
+    public class PCTechTreeLayoutAssetSet : VMAssetSet<PCTechTreeLayoutAsset, PCDataTechTreeLayoutSheet, PCDataTechTreeLayoutTuple>{
+    }
+
+}

@@ -1,0 +1,10 @@
+using UnityEngine;
+using QuickSheet;
+using IXRANEX;
+
+namespace PC.TechTreeLayout
+{
+    [CreateAssetMenu(fileName = "PCTechTreeLayoutCategory3", menuName = "PC/TechTreeLayout/PCTechTreeLayoutCategory3Asset")]
+    public class PCTechTreeLayoutCategory3Asset : VMAsset<PCDataTechTreeLayout_Category3Tuple>  {
+    }
+}

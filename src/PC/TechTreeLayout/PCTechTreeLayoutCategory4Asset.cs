@@ -1,0 +1,10 @@
+using UnityEngine;
+using QuickSheet;
+using IXRANEX;
+
+namespace PC.TechTreeLayout
+{
+    [CreateAssetMenu(fileName = "PCTechTreeLayoutCategory4", menuName = "PC/TechTreeLayout/PCTechTreeLayoutCategory4Asset")]
+    public class PCTechTreeLayoutCategory4Asset : VMAsset<PCDataTechTreeLayout_Category4Tuple>  {
+    }
+}

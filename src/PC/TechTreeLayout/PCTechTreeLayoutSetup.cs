@@ -1,0 +1,9 @@
+using UnityEngine;
+using IXRANEX;
+
+namespace PC.TechTreeLayout
+{
+    public class PCTechTreeLayoutSetup : VMAssetInstance<PCTechTreeLayoutSetupAsset,PCDataTechTreeLayout_SetupTuple,PCTechTreeLayoutSetup>
+    {
+    }
+}

@@ -1,0 +1,13 @@
+using UnityEngine;
+using PC.Perks;
+using QuickSheet;
+using Sirenix.OdinInspector;
+using IXRANEX;
+
+namespace PC.TechTreeLayout
+{
+    [CreateAssetMenu(fileName = "PCTechTreeLayoutSetupAssetSet", menuName = "PC/TechTreeLayout/PCTechTreeLayoutSetupAssetSet")]
+    public class PCTechTreeLayoutSetupAssetSet : VMAssetSet<PCTechTreeLayoutSetupAsset, PCDataTechTreeLayout_SetupSheet, PCDataTechTreeLayout_SetupTuple>{
+    }
+
+}

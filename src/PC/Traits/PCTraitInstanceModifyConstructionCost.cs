@@ -1,0 +1,50 @@
+using System;
+using System.Collections.Generic;
+using PC.Construction;
+using PC.RESOURCES;
+using UnityEngine;
+
+namespace PC.Traits
+{
+	public class PCTraitInstanceModifyConstructionCost : PCTraitInstanceModifyBuildingFeature
+	{
+		[SerializeField]
+		[HideInInspector]
+		private List<Dictionary<string, int>> Resources = new List<Dictionary<string, int>>();
+
+		/// <summary>
+		/// Parsing runs once; a list already filled, for example from serialized data, is kept as
+		/// is.
+		/// </summary>
+		protected override void OnInitialization()
+		{
+			base.OnInitialization();
+			if (!Resources.IsNullOrEmpty())
+			{
+				return;
+			}
+			for (int i = 0; i < AffectedBuildings.Count; i++)
+			{
+				// Each StringValues entry is a comma-separated resource list for the building at
+				// the same index.
+				string[] array = StringValues[i].Split(',');
+				Resources.Add(PCResourceSet.GetParsedResources(array));
+			}
+		}
+
+		protected override void TraitAction(bool activate)
+		{
+			base.TraitAction(activate);
+			int num = 0;
+			foreach (PCBuilding affectedBuilding in AffectedBuildings)
+			{
+				// Every resource in the parsed set is applied on its own to the matching building.
+				foreach (KeyValuePair<string, int> resource in Resources[num])
+				{
+					affectedBuilding.BuildingTraitsManager.TraitModifyBuildingConstructionCost(resource, activate);
+				}
+				num++;
+			}
+		}
+	}
+}

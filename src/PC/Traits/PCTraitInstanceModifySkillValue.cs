@@ -1,0 +1,68 @@
+using PC.Citizens;
+
+namespace PC.Traits
+{
+	public class PCTraitInstanceModifySkillValue : PCTraitInstanceModifyTribeFeature
+	{
+		/// <summary>
+		/// Cluster conditions are not supported here; tribe rules come from the base.
+		/// </summary>
+		protected override bool CanBeActivated()
+		{
+			if (ConditionsTargetClusters)
+			{
+				return false;
+			}
+			return base.CanBeActivated();
+		}
+
+		protected override void TraitAction(bool activate, PCCitizenTribe tribe)
+		{
+			base.TraitAction(activate, tribe);
+			ModifyTribeSkillValue(activate, tribe);
+		}
+
+		protected override void TraitAction(bool activate)
+		{
+			base.TraitAction(activate);
+			AffectedTribes.ForEach(delegate(PCCitizenTribe tribe)
+			{
+				ModifyTribeSkillValue(activate, tribe);
+			});
+		}
+
+		private void ModifyTribeSkillValue(bool activate, PCCitizenTribe tribe)
+		{
+			PCCitizenTribeSkillsManager tribeSkills = tribe.TribeSkills;
+			int num = 0;
+			string[] targetIDs = TargetIDs;
+			foreach (string text in targetIDs)
+			{
+				// Deactivation passes the negated level, reversing what activation added.
+				int levelChange = (activate ? IntValues[num] : (-IntValues[num]));
+				if (tribeSkills.HasUnlockedSkill(CitizenManager.GetState().SkillsById[text]))
+				{
+					// A skill that is already unlocked is levelled; on deactivation this also
+					// removes levels from a skill that activation itself added.
+					tribe.GetSkill(text).ChangeLevel(levelChange);
+				}
+				else if (activate && !tribeSkills.HasUnlockedSkill(CitizenManager.GetState().SkillsById[text]))
+				{
+					// A missing skill is added only on activation, starting at the configured
+					// level.
+					PCCitizenSkill skill = CitizenManager.GetState().SkillsById[text];
+					tribeSkills.AddNewSkill(skill, levelChange);
+				}
+				num++;
+			}
+		}
+
+		/// <summary>
+		/// Skill changes are tribe-wide, so the per-citizen path never runs.
+		/// </summary>
+		public override bool TryRunClusterTraitAction(PCCitizen citizen, bool activate)
+		{
+			return false;
+		}
+	}
+}

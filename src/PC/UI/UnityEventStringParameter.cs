@@ -1,0 +1,13 @@
+using UnityEngine;
+using UnityEngine.Events;
+
+namespace PC.UI
+{
+    /// <summary>
+    /// Serializable so the inspector can keep its handlers.
+    /// </summary>
+    [System.Serializable]
+    public class UnityEventStringParameter : UnityEvent<string>
+    {
+    }
+}

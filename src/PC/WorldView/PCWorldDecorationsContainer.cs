@@ -1,0 +1,13 @@
+using Sirenix.OdinInspector;
+using System.Collections.Generic;
+using UnityEngine;
+using static PCWorldDecorationsGenerator;
+
+namespace PC.WorldView
+{
+    public class PCWorldDecorationsContainer : SerializedMonoBehaviour
+    {
+        [SerializeField]
+        public Dictionary<Vector2Int, AnalyzeSectionData> AnalyzedSections = new Dictionary<Vector2Int, AnalyzeSectionData>();
+    }
+}

@@ -1,0 +1,774 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using ModsToolkit;
+using PC.Buildings;
+using UnityEngine;
+using UnityEngine.Events;
+using IXRANEX;
+
+namespace PC.WorldView
+{
+	[Serializable]
+	[ExecuteInEditMode]
+	public class PCWorldViewBuilding : MonoBehaviour
+	{
+		[Serializable]
+		private class ModeSelectionEntry
+		{
+			[HideInInspector]
+			public string			Id;
+			[HideInInspector]
+			public PCWorldViewBuilding	WorldViewBuilding;
+
+			/// <summary>
+			/// Used from the inspector's mode list to add a mode for this production mode ID to the
+			/// owning building.
+			/// </summary>
+			public void Add()
+			{
+				BuildingMode buildingMode = new BuildingMode();
+				buildingMode.modeID = Id;
+				WorldViewBuilding.modes.Add(buildingMode);
+			}
+		}
+
+		[Serializable]
+		private class BuildingSegment
+		{
+			[SerializeField]
+			private string developmentName;
+			[HideInInspector]
+			public int DevelopmentIndex;
+			[HideInInspector]
+			public bool IsActive;
+			[SerializeField]
+			[Range(0f, 100f)]
+			private float percent;
+			public GameObject[] Modules = new GameObject[0];
+			public GameObject[] ExclusiveModules = new GameObject[0];
+			public GameObject[] Scaffoldings = new GameObject[0];
+
+			private double Prog => Percent;
+
+			public float RawPercent => percent;
+
+			[HideInInspector]
+			public float Percent
+			{
+				get
+				{
+					// The first segment always starts at 0 whatever is stored, so progress 0
+					// always finds a segment.
+					if (!IsFirst)
+					{
+						return percent;
+					}
+
+					return 0f;
+				}
+				set
+				{
+					percent = value;
+				}
+			}
+
+			public bool ModulesHaveSomeNulls => Modules.Any((GameObject m) => !m);
+
+			public bool ExclusiveModulesHaveSomeNulls => ExclusiveModules.Any((GameObject m) => !m);
+
+			public bool ScaffoldingsHaveSomeNulls => Scaffoldings.Any((GameObject m) => !m);
+
+			public bool HaveSomeNulls => ModulesHaveSomeNulls || ExclusiveModulesHaveSomeNulls || ScaffoldingsHaveSomeNulls;
+
+			/// <summary>
+			/// DevelopmentIndex is 1-based and kept in sync with list position by RefreshInspector.
+			/// </summary>
+			public bool IsFirst => DevelopmentIndex == 1;
+
+			public string DevName
+			{
+				get
+				{
+					if (!string.IsNullOrEmpty(developmentName))
+					{
+						return (IsActive ? " >> " : "") + developmentName + (HaveSomeNulls ? " [Have some nulls!]" : "");
+					}
+
+					return (IsActive ? " >> " : "") + "Segment " + DevelopmentIndex + (HaveSomeNulls ? " [Have some nulls!]" : "");
+				}
+			}
+
+			public void EnableExclusiveModules(bool enable, GameObject debugSrc)
+			{
+				GameObject[] exclusiveModules = ExclusiveModules;
+				foreach (GameObject gameObject in exclusiveModules)
+				{
+					if (gameObject == null)
+					{
+						Debug.LogError("There is null exclusive module in " + debugSrc.name, debugSrc);
+						continue;
+					}
+
+					gameObject.TrySetActive(enable);
+				}
+			}
+		}
+
+		[Serializable]
+		private class BuildingMode
+		{
+			public string modeID;
+			[HideInInspector]
+			public bool IsActive;
+			public GameObject[] ObjectSets = new GameObject[0];
+			public GameObject[] ExclusiveObjectSets = new GameObject[0];
+
+			public bool ObjectSetsHaveSomeNulls => ObjectSets.Any((GameObject o) => !o);
+
+			public bool ExclusiveObjectSetsHaveSomeNulls => ExclusiveObjectSets.Any((GameObject o) => !o);
+
+			public bool HaveSomeNulls => ObjectSetsHaveSomeNulls || ExclusiveObjectSetsHaveSomeNulls;
+
+			public string DevName => (IsActive ? " >> " : "") + (string.IsNullOrEmpty(modeID) ? "Mode Unknown" : modeID) + (HaveSomeNulls ? " [Have some nulls!]" : "");
+
+			public void EnableObjectSets(bool enable, GameObject debugSrc)
+			{
+				GameObject[] objectSets = ObjectSets;
+				foreach (GameObject gameObject in objectSets)
+				{
+					if (gameObject == null)
+					{
+						Debug.LogError("There is null object sets in " + debugSrc.name, debugSrc);
+						continue;
+					}
+
+					gameObject.TrySetActive(enable);
+				}
+			}
+
+			public void EnableExclusiveObjectSets(bool enable, GameObject debugSrc)
+			{
+				GameObject[] exclusiveObjectSets = ExclusiveObjectSets;
+				foreach (GameObject gameObject in exclusiveObjectSets)
+				{
+					if (gameObject == null)
+					{
+						Debug.LogError("There is null exclusive object sets in " + debugSrc.name, debugSrc);
+						continue;
+					}
+
+					gameObject.TrySetActive(enable);
+				}
+			}
+		}
+
+		private int desiredActiveSegment = 1;
+		public float PercentLimit = 1f;
+		public Vector2 PercentLimitRandomRange = Vector2.one;
+		[SerializeField]
+		private List<BuildingSegment> segments = new List<BuildingSegment>
+		{
+			new BuildingSegment()
+		};
+		[SerializeField]
+		private List<BuildingMode> modes = new List<BuildingMode>();
+		private float Percent;
+		[SerializeField]
+		[Range(0f, 1f)]
+		private float UpgradeAnimationStartingPercent = 0.5f;
+
+		[SerializeField]
+		private bool disableAutomaticRefresh;
+		private VMScriptableObject AssetObject;
+		private int currentActiveSegment;
+		private string currentActiveMode;
+		private bool isUnderConstruction;
+		private bool lastUpdateWasByRevert;
+		private VMEditorTimer timer;
+		[SerializeField]
+		private PCBuildingAsset BuildingAsset;
+
+		public UnityEvent OnFinalizedConstructionEvent;
+
+		public bool SegmentsHaveSomeNulls => segments.Any((BuildingSegment s) => s.HaveSomeNulls);
+
+		public bool ModesHaveSomeNulls => modes.Any((BuildingMode s) => s.HaveSomeNulls);
+
+		public event Action EventInitializationFinished;
+		public event Action<float> EventPercentChanged;
+		public event Action<bool> EventUnderConstructionStateChanged;
+
+		public int SegmentsCount => segments.Count;
+
+		public int ModesCount => modes.Count;
+
+		public bool IsUnderConstruction => isUnderConstruction;
+
+		[field: SerializeField]
+		public GameObject SpecialFX { get; private set; }
+
+		[field: SerializeField]
+		public Transform SpecialFXPivot { get; private set; }
+
+		/// <summary>
+		/// Mod segments are appended after any segments already in the list, and their
+		/// DevelopmentIndex counts from 1 regardless of how many are there; RefreshInspector
+		/// renumbers them.
+		/// </summary>
+		public void InitializeFromModData(ModBuildingData modBuildingData)
+		{
+			PercentLimit = modBuildingData.PercentLimit;
+			PercentLimitRandomRange = modBuildingData.PercentLimitRandomRange;
+			for (int i = 0; i < modBuildingData.Segments.Length; i++)
+			{
+				ModBuildingSegmentData modBuildingSegmentData = modBuildingData.Segments[i];
+				BuildingSegment buildingSegment = new BuildingSegment
+				{
+					DevelopmentIndex = i + 1,
+					Modules = modBuildingSegmentData.Modules,
+					Scaffoldings = modBuildingSegmentData.Scaffoldings,
+					ExclusiveModules = modBuildingSegmentData.ExclusiveModules
+				};
+				segments.Add(buildingSegment);
+			}
+
+			OnFinalizedConstructionEvent = modBuildingData.OnFinalizedConstructionEvent;
+		}
+
+		public void SetSegment(int segmentIndex)
+		{
+			GameObject gameObject = base.gameObject;
+			int consSegments = SegmentsCount;
+			// Out-of-range requests are clamped to the first or last segment, so 0 segments gives
+			// Clamp(x, 0, -1) and the segments[segmentIndex] access below then throws.
+			segmentIndex = Mathf.Clamp(segmentIndex, 0, consSegments - 1);
+			bool flag = segmentIndex > currentActiveSegment;
+			// Only segments between the old and new index change. Moving forward from 1 to 3 turns
+			// on modules of segments 1..3; moving back from 3 to 1 turns off 2..3, because num is
+			// bumped past the one that stays visible.
+			int num = Math.Min(currentActiveSegment, segmentIndex);
+			int num2 = Math.Max(currentActiveSegment, segmentIndex);
+			if (!flag)
+			{
+				num++;
+			}
+			string segmentModulesNullIndexes = "";
+			string segmentScaffoldingsNullIndexes = "";
+			for (int i = 0; i < consSegments; i++)
+			{
+				if (i != segmentIndex)
+				{
+					segments[i].EnableExclusiveModules(enable: false, gameObject);
+				}
+			}
+			segments[segmentIndex].EnableExclusiveModules(enable: true, gameObject);
+			for (int j = num; j <= num2; j++)
+			{
+				BuildingSegment buildingSegment = segments[j];
+				bool flag2 = false;
+				GameObject[] modules = buildingSegment.Modules;
+				foreach (GameObject gameObject2 in modules)
+				{
+					// ReferenceEquals skips only true nulls; a destroyed object still reaches
+					// TrySetActive here, unlike the Unity null checks used elsewhere.
+					if (!ReferenceEquals(gameObject2, null))
+					{
+						gameObject2.gameObject.TrySetActive(flag);
+					}
+					else
+					{
+						flag2 = true;
+					}
+				}
+
+				if (flag2)
+				{
+					// Indexes are reported 1-based to match DevelopmentIndex and the segment names
+					// shown in the inspector.
+					segmentModulesNullIndexes = segmentModulesNullIndexes + (j + 1) + ",";
+				}
+
+				flag2 = false;
+				GameObject[] scaffoldings = buildingSegment.Scaffoldings;
+				foreach (GameObject gameObject3 in scaffoldings)
+				{
+					if (!ReferenceEquals(gameObject3, null))
+					{
+						// Scaffolding shows only while building forward under construction;
+						// stepping backwards always hides it for the segments left behind.
+						gameObject3.gameObject.TrySetActive(flag && isUnderConstruction);
+					}
+					else
+					{
+						flag2 = true;
+					}
+				}
+
+				if (flag2)
+				{
+					segmentScaffoldingsNullIndexes = segmentScaffoldingsNullIndexes + (j + 1) + ",";
+				}
+			}
+
+			if (segmentModulesNullIndexes.Length > 0)
+			{
+				DebugNoneInSegmens(segmentModulesNullIndexes, "Modules");
+			}
+
+			if (segmentScaffoldingsNullIndexes.Length > 0)
+			{
+				DebugNoneInSegmens(segmentScaffoldingsNullIndexes, "Scaffoldings");
+			}
+
+			currentActiveSegment = segmentIndex;
+			desiredActiveSegment = currentActiveSegment + 1;
+		}
+
+		public void SetRevertedProgress(float progress)
+		{
+			SetRevertedProgress(progress, isThisUpgradeProgress: false);
+		}
+
+		public void SetRevertedProgress(float progress, bool isThisUpgradeProgress)
+		{
+			lastUpdateWasByRevert = true;
+			// Reverted progress runs the same path in reverse: 0.25 reverted becomes 0.75.
+			SetProgress(1f - progress, isThisUpgradeProgress);
+		}
+
+		public void SetRandomPercentLimit()
+		{
+			// Vector2.one stands for "no random range" and leaves PercentLimit unchanged.
+			if (!(PercentLimitRandomRange == Vector2.one))
+			{
+				// Reseeding from the millisecond gives at most 1000 distinct seeds and also resets
+				// Unity's global random state for other callers.
+				UnityEngine.Random.InitState(DateTime.Now.Millisecond);
+				PercentLimit = UnityEngine.Random.Range(PercentLimitRandomRange.x, PercentLimitRandomRange.y);
+				OnPercentChanged();
+			}
+		}
+
+		public void SetProgress(float progress, bool isThisUpgradeProgress = false)
+		{
+			if (isThisUpgradeProgress)
+			{
+				// Upgrade progress is remapped onto [UpgradeAnimationStartingPercent, 1], so with
+				// the default 0.5 an upgrade at 0.2 shows as 0.6 and never starts from bare
+				// ground.
+				progress = progress * (1f - UpgradeAnimationStartingPercent) + UpgradeAnimationStartingPercent;
+			}
+
+			// A revert always brings scaffolding back, even at full progress; otherwise
+			// scaffolding is added when starting below 1 and removed once past 0.99 while under
+			// construction.
+			if (lastUpdateWasByRevert || (!isUnderConstruction && progress < 1f))
+			{
+				AddScaffoldings();
+			}
+			else if (isUnderConstruction && progress > 0.99f)
+			{
+				RemoveScaffoldings();
+			}
+
+			// Percent is on a 0..100 scale scaled by PercentLimit, so progress 0.5 with
+			// PercentLimit 0.8 stores 40.
+			SetPercentValue(progress * 100f * PercentLimit);
+			int num = 0;
+			// The last segment whose threshold is at or below Percent wins, which assumes segments
+			// are sorted by percent (see Reorder). The first segment always reports 0, so one is
+			// found whenever any segment exists.
+			BuildingSegment buildingSegment = segments.LastOrDefault((BuildingSegment segment) => segment != null && segment.Percent <= Percent);
+			if (buildingSegment == null)
+			{
+				Debug.LogError("Could not find any segment with percent lower or equal to " + Percent + " when setting progress for " + base.name + ".");
+			}
+			else
+			{
+				num = buildingSegment.DevelopmentIndex - 1;
+			}
+
+			SetSegment(num);
+			RefreshInspector();
+			// The finalized event fires on every call that reaches 1, not just the first.
+			if (progress >= 1f)
+			{
+				OnFinalizedConstructionEvent?.Invoke();
+			}
+
+			// Cleared here so only the one call made through SetRevertedProgress is treated as a
+			// revert.
+			lastUpdateWasByRevert = false;
+		}
+
+		public void SetMode(string modeID = "")
+		{
+			int num = 0;
+			bool flag = false;
+			for (int i = 0; i < ModesCount; i++)
+			{
+				BuildingMode buildingMode = modes[i];
+				// A null or unmatched modeID turns every mode off and leaves none on; the default
+				// empty string does the same unless some mode's ID is empty.
+				if (modeID != null && modeID.Equals(buildingMode.modeID))
+				{
+					num = i;
+					flag = true;
+					continue;
+				}
+
+				buildingMode.EnableObjectSets(enable: false, base.gameObject);
+				buildingMode.EnableExclusiveObjectSets(enable: false, base.gameObject);
+			}
+
+			if (flag)
+			{
+				BuildingMode buildingMode2 = modes[num];
+				buildingMode2.EnableObjectSets(enable: true, base.gameObject);
+				buildingMode2.EnableExclusiveObjectSets(enable: true, base.gameObject);
+				GameObject[] objectSets = buildingMode2.ObjectSets;
+				foreach (GameObject gameObject in objectSets)
+				{
+					if (gameObject != null)
+					{
+						gameObject.TrySetActive(true);
+					}
+				}
+			}
+
+			currentActiveMode = modeID;
+		}
+
+		public void SetAssetObject(VMScriptableObject assetObject)
+		{
+			AssetObject = assetObject;
+		}
+
+		/// <summary>
+		/// Resets to the start of construction: segment 1 objects shown, all later segments hidden,
+		/// scaffolding marked under construction and no mode active. Needs at least one segment.
+		/// </summary>
+		public void Init()
+		{
+			string consModulesNullIndexes = "";
+			string consScaffoldingsNullIndexes = "";
+			bool flag = false;
+			bool flag2 = false;
+			GameObject[] modules = segments[0].Modules;
+			foreach (GameObject gameObject in modules)
+			{
+				if ((bool)gameObject)
+				{
+					gameObject.gameObject.SetActive(value: true);
+				}
+				else
+				{
+					flag = true;
+				}
+			}
+
+			if (flag)
+			{
+				consModulesNullIndexes += "1,";
+			}
+
+			GameObject[] scaffoldings = segments[0].Scaffoldings;
+			foreach (GameObject gameObject2 in scaffoldings)
+			{
+				if ((bool)gameObject2)
+				{
+					gameObject2.gameObject.SetActive(value: true);
+				}
+				else
+				{
+					flag2 = true;
+				}
+			}
+
+			// flag2 is not reset per segment, so once one segment has a null scaffolding every
+			// later segment is listed too; segment 1 scaffolding nulls set it as well without
+			// adding 1.
+			for (int j = 1; j < segments.Count; j++)
+			{
+				flag = false;
+				GameObject[] modules2 = segments[j].Modules;
+				foreach (GameObject gameObject3 in modules2)
+				{
+					if ((bool)gameObject3)
+					{
+						gameObject3.gameObject.SetActive(value: false);
+					}
+					else
+					{
+						flag = true;
+					}
+				}
+
+				segments[j].EnableExclusiveModules(enable: false, base.gameObject);
+				if (flag)
+				{
+					consModulesNullIndexes = consModulesNullIndexes + (j + 1) + ",";
+				}
+
+				GameObject[] scaffoldings2 = segments[j].Scaffoldings;
+				foreach (GameObject gameObject4 in scaffoldings2)
+				{
+					if ((bool)gameObject4)
+					{
+						gameObject4.gameObject.SetActive(value: false);
+					}
+					else
+					{
+						flag2 = true;
+					}
+				}
+
+				if (flag2)
+				{
+					consScaffoldingsNullIndexes = consScaffoldingsNullIndexes + (j + 1) + ",";
+				}
+			}
+
+			segments[0].EnableExclusiveModules(enable: true, base.gameObject);
+			if (consModulesNullIndexes.Length > 0)
+			{
+				DebugNoneInSegmens(consModulesNullIndexes, "Modules");
+			}
+
+			if (consScaffoldingsNullIndexes.Length > 0)
+			{
+				DebugNoneInSegmens(consScaffoldingsNullIndexes, "Scaffoldings");
+			}
+
+			currentActiveSegment = 0;
+			desiredActiveSegment = 1;
+			SetPercentValue(0f);
+			// Set directly, so EventUnderConstructionStateChanged is not raised by Init.
+			isUnderConstruction = true;
+			SetMode();
+			RefreshInspector();
+			this.EventInitializationFinished?.Invoke();
+		}
+
+		private void DebugNoneInSegmens(string isSomeNull, string whereString)
+		{
+			Debug.LogError(string.Concat(this, " - Asset Prefab - Segments[", isSomeNull.TrimEnd(','), "].", whereString, " haven't some Object"));
+		}
+
+		/// <summary>
+		/// The scaffolding is removed after SetProgress, since SetProgress may have added it back.
+		/// </summary>
+		public void ShowBuilded()
+		{
+			SetProgress(1f, isThisUpgradeProgress: false);
+			RemoveScaffoldings();
+		}
+
+		public void ShowUnbuilded()
+		{
+			SetProgress(0f, isThisUpgradeProgress: false);
+			RemoveScaffoldings();
+		}
+
+		public void RemoveScaffoldings()
+		{
+			foreach (BuildingSegment segment in segments)
+			{
+				GameObject[] scaffoldings = segment.Scaffoldings;
+				foreach (GameObject gameObject in scaffoldings)
+				{
+					if ((bool)gameObject)
+					{
+						gameObject.gameObject.SetActive(value: false);
+					}
+				}
+			}
+
+			if (isUnderConstruction)
+			{
+				isUnderConstruction = false;
+				this.EventUnderConstructionStateChanged?.Invoke(isUnderConstruction);
+			}
+		}
+
+		public void AddScaffoldings()
+		{
+			foreach (BuildingSegment segment in segments)
+			{
+				GameObject[] scaffoldings = segment.Scaffoldings;
+				foreach (GameObject gameObject in scaffoldings)
+				{
+					if ((bool)gameObject)
+					{
+						gameObject.gameObject.SetActive(value: true);
+					}
+				}
+			}
+
+			if (!isUnderConstruction)
+			{
+				isUnderConstruction = true;
+				this.EventUnderConstructionStateChanged?.Invoke(isUnderConstruction);
+			}
+		}
+
+		public void NotifyElectricityOn()
+		{
+		}
+
+		public void NotifyElectricityOff()
+		{
+		}
+
+		public void Reorder()
+		{
+			// Sorts by the stored percent rather than Percent, because Percent reads 0 for
+			// whichever segment is currently first.
+			segments = segments.OrderBy((BuildingSegment a) => a.RawPercent).ToList();
+			RefreshInspector();
+		}
+
+		public void RedistributePercents()
+		{
+			int num = SegmentsCount;
+			// Evenly spaced thresholds: 4 segments get 0, 25, 50, 75. Divides by zero when there
+			// are no segments.
+			float num2 = 100f / (float)num;
+			for (int i = 0; i < num; i++)
+			{
+				segments[i].Percent = (float)i * num2;
+			}
+
+			RefreshInspector();
+		}
+
+		private void OnBuildingAssetChanged()
+		{
+			SetAssetObject(BuildingAsset);
+		}
+
+		private List<ModeSelectionEntry> ListModes()
+		{
+			if (!BuildingAsset)
+			{
+				return null;
+			}
+
+			List<ModeSelectionEntry> list = new List<ModeSelectionEntry>();
+			string[] productionModes = BuildingAsset.Data.ProductionModes;
+			foreach (string iD in productionModes)
+			{
+				ModeSelectionEntry modeSelectionEntry = new ModeSelectionEntry();
+				modeSelectionEntry.Id = iD;
+				modeSelectionEntry.WorldViewBuilding = this;
+				list.Add(modeSelectionEntry);
+			}
+
+			return list;
+		}
+
+		private void AddMode(PCBuildingModeAsset modeAsset)
+		{
+			BuildingMode buildingMode = new BuildingMode();
+			buildingMode.modeID = modeAsset.Data.ID;
+			modes.Add(buildingMode);
+		}
+
+		public void ConstructionTest(float duration = 2f)
+		{
+			Test(duration, delegate(float time)
+			{
+				SetProgress(time);
+			});
+		}
+
+		public void DeconstructionTest(float duration = 2f)
+		{
+			Test(duration, SetRevertedProgress);
+		}
+
+		/// <summary>
+		/// Stops any earlier run so only one timer drives the preview, and resets the building
+		/// before ticking starts.
+		/// </summary>
+		private void Test(float duration, Action<float> progressAction)
+		{
+			timer?.Stop();
+			timer = new VMEditorTimer();
+			timer.Ticked += progressAction;
+			Init();
+			timer.Start(duration);
+		}
+
+		public void Stop()
+		{
+			timer?.Stop();
+		}
+
+		/// <summary>
+		/// Init would reset the desired segment and Percent, so both are saved and put back
+		/// afterwards. The restore does not re-apply the visuals.
+		/// </summary>
+		private void OnValidate()
+		{
+			if (!disableAutomaticRefresh)
+			{
+				RefreshInspector();
+				int num = desiredActiveSegment;
+				float percent = Percent;
+				Init();
+				desiredActiveSegment = num;
+				SetPercentValue(percent);
+			}
+		}
+
+		private void OnPercentChanged()
+		{
+			// Percent already includes PercentLimit from SetProgress, so the limit is applied
+			// twice here, and the comparison is strict, unlike SetProgress.
+			BuildingSegment buildingSegment = segments.LastOrDefault((BuildingSegment a) => a.Percent < Percent * PercentLimit);
+			if (buildingSegment != null)
+			{
+				SetSegment(buildingSegment.DevelopmentIndex - 1);
+				RefreshInspector();
+			}
+		}
+
+		private void OnDesiredSegmentChanged()
+		{
+			SetSegment(desiredActiveSegment - 1);
+			SetPercentValue(segments[currentActiveSegment].Percent);
+			RefreshInspector();
+		}
+
+		/// <summary>
+		/// Listeners are told only about real changes, so setting the same value twice raises the
+		/// event once.
+		/// </summary>
+		private void SetPercentValue(float percent)
+		{
+			if (!(Percent == percent))
+			{
+				Percent = percent;
+				this.EventPercentChanged?.Invoke(Percent);
+			}
+		}
+
+		public float GetCurrentPercent()
+		{
+			return Percent;
+		}
+
+		private void RefreshInspector()
+		{
+			for (int i = 0; i < segments.Count; i++)
+			{
+				segments[i].DevelopmentIndex = i + 1;
+				// desiredActiveSegment is 1-based, so every segment up to and including it is
+				// marked active in the inspector.
+				segments[i].IsActive = desiredActiveSegment > i;
+			}
+		}
+	}
+}

@@ -1,0 +1,54 @@
+using System;
+using System.Linq;
+using UnityEngine;
+using VM.Sheets;
+using UnityQuickSheet;
+
+/// <summary>
+/// Asset for layout rows of the second category worksheet.
+/// </summary>
+[Serializable]
+public class PCDataTechTreeLayout_Category2Sheet : ScriptableObject, IBaseDataSet<PCDataTechTreeLayout_Category2Tuple>
+{
+	// Ignore these fields
+	[HideInInspector]
+	[SerializeField]
+	public string SheetName = "";
+	[HideInInspector]
+	[SerializeField]
+	public string WorksheetName = "";
+	[HideInInspector]
+	[SerializeField]
+	public string ClassPrefix = "";
+
+	public string GetWorksheetName()
+	{
+		return WorksheetName;
+	}
+
+	public PCDataTechTreeLayout_Category2Tuple[] dataArray;
+
+	public PCDataTechTreeLayout_Category2Tuple[] DataArray
+	{
+		get { return dataArray; }
+	}
+
+	/// <summary>
+	/// Keeps DataArray non-null on a newly created or freshly deserialized asset.
+	/// </summary>
+	void OnEnable() {
+        if (dataArray == null) {
+		    dataArray = new PCDataTechTreeLayout_Category2Tuple[0];
+        }
+    }
+    
+	/// <summary>
+	/// Discards the current rows and loads new ones; it always reports true.
+	/// </summary>
+	public bool TryLoad(PCDataTechTreeLayout_Category2Tuple defaultTuple = null, PCDataTechTreeLayout_Category2Tuple[] extraData = null)
+    {
+		dataArray = new VMSheetsManager().GetTupleList<PCDataTechTreeLayout_Category2Tuple>(WorksheetName, SheetName, defaultTuple, extraData).ToArray();
+		return true;
+	}
+	
+}
