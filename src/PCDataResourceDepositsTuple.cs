@@ -1,5 +1,6 @@
 using System;
 using UnityEngine;
+using UnityQuickSheet;
 
 /// <summary>
 /// One resource-deposit row. Its rate and capacity columns hold arrays of small tuples, each built

@@ -6,7 +6,7 @@ namespace PC
     /// <summary>
     /// Construction provider with events for run, finish, cancel and uncancel.
     /// </summary>
-    public interface IPCConstructionRequestsProvider : IPCLogisticPriorityProvider
+    public partial interface IPCConstructionRequestsProvider : IPCLogisticPriorityProvider
     {
         PCLogisticRequestProvider ConstructionRequestProvider { get; }
         event Action<IPCConstructionRequestsProvider> EventConstructionRunned;

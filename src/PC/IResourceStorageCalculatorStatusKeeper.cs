@@ -1,5 +1,4 @@
 using PC.Citizens;
-using UnityEngine.Assertions;
 
 namespace PC
 {

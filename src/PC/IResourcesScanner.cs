@@ -10,7 +10,7 @@ namespace PC
 		void AddCitizenNeedsToOutputQueue(PCResourceSet resourceSet);
 		PCResourceSet GetCitizenNeedsInputQueue();
 	}
-	public interface IPCConstructionRequestsProvider
+	public partial interface IPCConstructionRequestsProvider
 	{
 		PCResourceSet GetAdjustingRequestsSet();
 	}

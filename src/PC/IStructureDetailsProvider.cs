@@ -1,5 +1,4 @@
 using PC.Buildings;
-using PC.Buildings.Cranes;
 using PC.Logistics;
 
 namespace PC

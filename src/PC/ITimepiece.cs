@@ -1,4 +1,3 @@
-using PC.TimeManagement;
 
 namespace PC {
     public interface ITimepiece : IRainParameters

@@ -1,4 +1,3 @@
-using PC.Buildings.Cranes;
 
 namespace PC
 {

@@ -6,9 +6,8 @@ namespace PC
     /// <summary>
     /// Width and length give the size of the footprint.
     /// </summary>
-    public interface IVisibleArchetype
+    public partial interface IVisibleArchetype
     {
-        EVisibleObjectType GetVisibleObjectType();
         int GetWidth();
         int GetLength();
         Vector2Int GetSize();

@@ -1,6 +1,6 @@
 namespace PC
 {
-	public interface IVisibleArchetype
+	public partial interface IVisibleArchetype
 	{
 		/// <summary>
 		/// Name and kind of a visible object.

@@ -8,6 +8,7 @@ using System.Linq;
 using System.Runtime.Serialization;
 using UnityEngine;
 using Zenject;
+using IXRANEX;
 namespace PC
 {
 	/// <summary>

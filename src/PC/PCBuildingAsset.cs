@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Linq;
-using PC.InputManagement;
 using PC.Mods;
 using UnityEngine;
 using IXRANEX;

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
 using PC.Buildings;
-using PC.CitizenMemories;
 using PC.Citizens;
 using UnityEngine;
 using Zenject;

@@ -1,4 +1,3 @@
-using PC.ElectricityGrid;
 using UnityEngine;
 
 namespace PC

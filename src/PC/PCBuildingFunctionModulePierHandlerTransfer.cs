@@ -3,7 +3,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using PC.Notifications;
-using PC.Utilities;
 using Sirenix.OdinInspector;
 using Sirenix.Utilities;
 using UnityEngine;

@@ -2,8 +2,6 @@ using UnityEngine;
 using System;
 using Newtonsoft.Json;
 using PC.Citizens;
-using PC.Citizens.EventRoulette.Timed;
-using PC.Resources.CrossSystemInterfaces;
 using PC.Traits;
 using IXRANEX;
 using Zenject;

@@ -1,6 +1,5 @@
 using PC.Citizens;
 using PC.Logistics;
-using PC.Location;
 using Sirenix.OdinInspector;
 using Sirenix.Utilities;
 using System;

@@ -1,4 +1,3 @@
-using PC.Location;
 using Sirenix.OdinInspector;
 using UnityEngine;
 using Zenject;

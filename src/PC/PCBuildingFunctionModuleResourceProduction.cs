@@ -1,4 +1,3 @@
-using MVVM;
 using Newtonsoft.Json;
 using PC.Citizens;
 using PC.Notifications;

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using PC.Citizens;
-using PC.Common;
 using PC.Logistics;
 using PC.TerrainGrid;
 using UnityEngine;

@@ -1,5 +1,4 @@
 using PC.Buildings;
-using PC.Helpers;
 using UnityEngine;
 using IXRANEX;
 

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using PC.Citizens;
 using PC.Logistics;
-using PC.Tooltips;
 using UnityEngine;
 using IXRANEX;
 using System.Linq;

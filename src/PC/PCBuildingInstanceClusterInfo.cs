@@ -1,4 +1,3 @@
-using Junkhive.Utils;
 using Newtonsoft.Json;
 using System;
 using System.ComponentModel;

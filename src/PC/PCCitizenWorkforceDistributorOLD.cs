@@ -4,6 +4,7 @@ using UnityEngine;
 using Zenject;
 using static PC.PCCitizenAccommodationDistributor;
 using PC.Buildings;
+using IXRANEX;
 
 namespace PC
 {

@@ -5,6 +5,7 @@ using PC.Citizens;
 using Sirenix.Utilities;
 using UnityEngine;
 using Zenject;
+using IXRANEX;
 
 namespace PC
 {

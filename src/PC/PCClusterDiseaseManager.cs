@@ -5,7 +5,6 @@ using PC.Citizens.Needs;
 using PC.Extensions;
 using PC.Notifications;
 using PC.Traits;
-using PC.UI.Controls.StatsAndProgress.StatsAnimations;
 using Sirenix.Serialization;
 using System;
 using System.Collections.Generic;
@@ -15,7 +14,6 @@ using IXRANEX;
 using UnityEngine;
 using Zenject;
 using PC.TerrainGrid;
-using PC.UI.Controls.StatsAndProgress.ProgressBars;
 
 namespace PC
 {

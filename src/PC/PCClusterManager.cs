@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using I2.Loc;
-using PC.Cameras.CameraSystem;
 using PC.Citizens;
 using PC.Extensions;
 using PC.Logistics;

@@ -10,6 +10,7 @@ using Sirenix.OdinInspector;
 using UnityEngine;
 using Zenject;
 using PC.Citizens.Needs;
+using IXRANEX;
 
 namespace PC
 {

@@ -2,6 +2,7 @@ using System;
 using PC.TerrainGrid;
 using UnityEngine;
 using Zenject;
+using IXRANEX;
 
 namespace PC
 {

@@ -3,17 +3,12 @@ using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
 using Newtonsoft.Json;
-using QuickSheet;
 using IXRANEX;
-using VM.Interfaces;
-using VM.Managers;
 using VM.Pathfinding;
 using Zenject;
-using PC.Factories;
 using PC.TerrainGrid;
 using Sirenix.Serialization;
 using Sirenix.Utilities;
-using VM.PC;
 using VMPCClusterWall = PC.PCClusterWall;
 
 namespace PC

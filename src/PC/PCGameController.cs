@@ -6,7 +6,6 @@ using Sirenix.OdinInspector;
 using UnityEngine;
 using IXRANEX;
 using Zenject;
-using _ProductionChain.Scripts.Code.Misc;
 
 namespace PC
 {

@@ -49,7 +49,7 @@ namespace PC
         /// <summary>
         /// Builds a refresh list where every name is non-additive.
         /// </summary>
-        protected List<System.Tuple<string, bool>> GetDefaultRefreshTuple(string[] names)
+        protected List<System.Tuple<string, bool>> GetDefaultRefreshTuple(params string[] names)
         {
             List<System.Tuple<string, bool>> result = new List<System.Tuple<string, bool>>();
 

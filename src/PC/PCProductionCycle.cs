@@ -1,5 +1,4 @@
 using System;
-using PC.WorldView.Map;
 using Newtonsoft.Json;
 using UnityEngine;
 using IXRANEX;

@@ -4,14 +4,11 @@ using System.Linq;
 using PC.UI;
 using PC.Utils;
 using PC.WorldView;
-using Rewired.Utils;
 using Sirenix.OdinInspector;
-using Unity.Collections;
 using UnityEngine;
 using UnityEngine.Rendering;
 using UnityEngine.Rendering.HighDefinition;
 using UnityEngine.Serialization;
-using UnityEngine.Pool;
 using Zenject;
 
 namespace PC

@@ -4,7 +4,6 @@ namespace PC
 	using System.Collections.Generic;
 	using System;
 	using System.Runtime.Serialization;
-	using DestroyIt;
 	using ModestTree;
 	using Newtonsoft.Json;
 	using PC.Buildings;
@@ -13,7 +12,6 @@ namespace PC
 	using PC.Notifications;
 	using PC.TechTree;
 	using PC.TerrainGrid;
-	using PC.Debugging;
 	using PC.Extensions;
 	using UnityEngine;
 	using IXRANEX;

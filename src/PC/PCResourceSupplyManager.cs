@@ -1,4 +1,3 @@
-using Junkhive.MVVM;
 using Newtonsoft.Json;
 using PC.Logistics;
 using System;

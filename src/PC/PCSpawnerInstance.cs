@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Linq;
-using FloodLand.Rollback.Core;
 using Newtonsoft.Json;
 using PC.TerrainGrid;
 using Sirenix.Serialization;

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using PC.WorldView.Map;
 using Newtonsoft.Json;
 using UnityEngine;
 using IXRANEX;

@@ -3,9 +3,8 @@ using Newtonsoft.Json;
 using PC.Logistics;
 using UnityEngine;
 using Zenject;
-using static PC.PCStructureStateSetter;
 using IXRANEX;
-using static PCStructureStateData;
+using static PC.PCStructureStateData;
 
 namespace PC
 {

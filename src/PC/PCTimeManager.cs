@@ -2,12 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
-using PC.Core.Runtime;
 using Zenject;
 using PC.Citizens;
 using PC.PCInput;
 using IXRANEX;
-using UnityEngine.Assertions;
 
 namespace PC
 {

@@ -6,7 +6,6 @@ using Newtonsoft.Json;
 using PC.Citizens;
 using Sirenix.OdinInspector;
 using Sirenix.Utilities;
-using Telemetry;
 using UnityEngine;
 using IXRANEX;
 using Zenject;

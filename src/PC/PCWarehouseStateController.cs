@@ -5,7 +5,6 @@ using System;
 using UnityEngine;
 using IXRANEX;
 using Zenject;
-using static PC.PCStructureStateSetter;
 
 namespace PC
 {

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using Sirenix.OdinInspector;
-using PC.MusicManagement;
 using Sirenix.Utilities;
 using UnityEngine;
 using UnityEngine.Rendering;

@@ -1,10 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
-using FloodlandModToolkit.API.FloorProperty;
 using Newtonsoft.Json;
-using PC.BuildableStuff;
-using Junkhive.Communication.GameLog;
 using PC.TerrainGrid;
 using PC.WorldView;
 using UnityEngine;

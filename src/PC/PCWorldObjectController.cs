@@ -4,7 +4,6 @@ using Newtonsoft.Json;
 using PC.Buildings;
 using PC.Logistics;
 using PC.TerrainGrid;
-using PC.Warfogs;
 using Sirenix.OdinInspector;
 using Sirenix.Serialization;
 using Sirenix.Utilities;

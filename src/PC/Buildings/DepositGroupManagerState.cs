@@ -4,7 +4,6 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;
 using PC.Extensions;
 using PC.Notifications;
-using PC.Resources;
 using PC.TerrainGrid;
 using Sirenix.OdinInspector;
 using Sirenix.Utilities;

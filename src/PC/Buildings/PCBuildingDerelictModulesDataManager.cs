@@ -1,6 +1,4 @@
 using System.Collections.Generic;
-using Highrise.Content;
-using Highrise.Lib.Attributes;
 using UnityEngine;
 using IXRANEX;
 using Zenject;

@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.Linq;
 using PC.Citizens;
 using PC.TerrainGrid;
-using PC_Types;
 using UnityEngine;
 using IXRANEX;
 

@@ -1,4 +1,3 @@
-using PC.TimeManagement;
 
 namespace PC.Citizens
 {

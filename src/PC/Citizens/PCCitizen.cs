@@ -9,7 +9,6 @@ using PC.Positions;
 using PC.Quests;
 using PC.TerrainGrid;
 using PC.Traits;
-using QuickSheet;
 using UnityEngine;
 using IXRANEX;
 using Zenject;

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Sirenix.OdinInspector;
-using PC.AssetsManagement;
 using UnityEngine;
 using UnityEngine.Serialization;
 using IXRANEX;

@@ -1,13 +1,10 @@
 using UnityEngine;
 using System;
 using System.Linq;
-using MVVM;
-using MVVM.Entity.Voice;
 using Sirenix.OdinInspector;
 using Sirenix.Utilities;
 using System.Collections.Generic;
 using PC.Actors;
-using PC.Configuration;
 using PC.Scenarios;
 using IXRANEX;
 using Zenject;
@@ -16,7 +13,6 @@ using PC.Citizens;
 using PC.Citizens.Needs;
 using PC.ContentLock;
 using PC.Notifications;
-using PC.SceneBootstraper;
 using PC.UI;
 
 namespace PC.Citizens

@@ -1,6 +1,5 @@
 using PC.Logistics;
 using PC.Positions;
-using PC.States;
 using Zenject;
 
 namespace PC.Citizens

@@ -5,7 +5,6 @@ using IXRANEX;
 using Zenject;
 using UnityEngine;
 using PC.Notifications;
-using PC.Utilities;
 using PC.Scenarios;
 
 namespace PC.Citizens

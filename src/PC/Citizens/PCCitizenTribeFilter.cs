@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using IXRANEX;
 using UnityEngine;
-using PC.Utilities;
 
 namespace PC.Citizens
 {

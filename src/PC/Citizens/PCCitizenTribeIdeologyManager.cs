@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using IXRANEX;
 using UnityEngine;
 using System.Linq;
-using PC.Utilities;
 using Sirenix.Utilities;
 using Zenject;
 

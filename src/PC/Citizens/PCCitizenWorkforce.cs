@@ -4,8 +4,6 @@ using System.Linq;
 using System.Runtime.Serialization;
 using PC.Achievements;
 using PC.Buildings;
-using PC.Economy;
-using PC.Needs;
 using PC.Traits;
 using Sirenix.Serialization;
 using Sirenix.Utilities;

@@ -2,7 +2,6 @@ using System.Linq;
 using UnityEngine;
 using PC.Actors;
 using PC.Citizens;
-using PC.Scavengers;
 
 namespace PC.Conditions
 {

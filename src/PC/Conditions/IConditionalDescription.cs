@@ -1,5 +1,4 @@
 using Newtonsoft.Json;
-using PC.Utilities;
 using IXRANEX;
 
 namespace PC.Conditions

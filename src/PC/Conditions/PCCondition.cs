@@ -6,13 +6,10 @@ using UnityEngine;
 using Zenject;
 // Projekt
 using PC.Actors;
-using PC.Cards;
 using PC.Citizens;
 using PC.Effects;
-using PC.Globalization;
 using PC.GameEvents;
 using PC.Quests;
-using PC.Scavengers;
 using PC.Traits;
 using IXRANEX;
 

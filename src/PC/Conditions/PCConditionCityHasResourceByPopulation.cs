@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using QuickSheet;
 using Zenject;
 using UnityEngine;
 

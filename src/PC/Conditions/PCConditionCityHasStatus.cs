@@ -5,7 +5,6 @@ using PC.Citizens;
 using PC.Citizens.Needs;
 using Rewired;
 using UnityEngine.Serialization;
-using PC.Utilities;
 using Zenject;
 
 namespace PC.Conditions

@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.Linq;
 using PC.Citizens.Needs;
 using UnityEngine;
-using PC.Utilities;
 using Zenject;
 
 namespace PC.Conditions

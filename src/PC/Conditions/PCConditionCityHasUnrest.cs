@@ -2,7 +2,6 @@ using System.Linq;
 using PC.Citizens;
 using UnityEngine;
 using Zenject;
-using PC.Utilities;
 
 namespace PC.Conditions
 {

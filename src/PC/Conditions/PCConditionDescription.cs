@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using PC.Actors;
 using PC.Citizens;
-using PC.Clusters;
 using TMPro;
 using UnityEngine;
 using IXRANEX;

@@ -1,4 +1,3 @@
-using PC.Clusters;
 using PC.GameEvents;
 using UnityEngine;
 

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using PC.Citizens;
 using PC.Effects;
-using PC.Needs;
 using UnityEngine;
 
 namespace PC.Conditions {

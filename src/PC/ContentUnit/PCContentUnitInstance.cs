@@ -1,4 +1,3 @@
-using PC.Template;
 using UnityEngine;
 using IXRANEX;
 

@@ -1,6 +1,4 @@
 using PC.Conditions;
-using PC.Conditions.ClusterConditions;
-using PC.Conditions.GlobalConditions;
 using PC.GameEvents;
 using PC.Traits;
 using UnityEngine;

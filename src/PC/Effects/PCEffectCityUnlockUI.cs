@@ -1,8 +1,6 @@
 using PC.Audio;
 using PC.ContentLock;
 using PC.Conditions;
-using PC.Conditions.ClusterConditions;
-using PC.Conditions.GlobalConditions;
 using PC.GameEvents;
 using UnityEngine;
 using Zenject;

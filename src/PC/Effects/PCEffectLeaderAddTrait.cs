@@ -1,7 +1,5 @@
 using PC.Citizens;
 using PC.Conditions;
-using PC.Conditions.ClusterConditions;
-using PC.Conditions.GlobalConditions;
 using PC.GameEvents;
 using PC.Traits;
 using UnityEngine;

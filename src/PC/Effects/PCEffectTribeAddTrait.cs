@@ -2,6 +2,7 @@ using PC.Citizens;
 using PC.Conditions;
 using PC.GameEvents;
 using UnityEngine;
+using PC.Traits;
 
 namespace PC.Effects
 {

@@ -1,7 +1,6 @@
 using PC.Citizens;
 using PC.Effects;
 using PC.Laws;
-using PC.Telemetry;
 using System.Collections.Generic;
 using UnityEngine;
 using IXRANEX;

@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
 using IXRANEX;
-using PC.SaveSystem;
 using PC.Conditions;
 using PC.Effects;
 using PC.Mods;

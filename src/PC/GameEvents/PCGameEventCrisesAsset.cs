@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 
-using PC.Language;
 using PC.Mods;
 using UnityEngine;
 using IXRANEX;

@@ -3,7 +3,6 @@ using UnityEngine;
 using IXRANEX;
 
 using PC.Mods;
-using PC.SaveSystem;
 using System.Linq;
 using PC.Conditions;
 using PC.Effects;

@@ -3,7 +3,7 @@ using IXRANEX;
 using System;
 using System.Collections.Generic;
 using PC.Conditions;
-using PC.Conditions.PCCondition;
+using static PC.Conditions.PCCondition;
 using PC.Citizens;
 using PC.Comments;
 using PC.Extensions;

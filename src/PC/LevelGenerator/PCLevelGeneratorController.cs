@@ -4,7 +4,6 @@ using UnityEngine;
 using UnityEngine.SceneManagement;
 using Zenject;
 using Newtonsoft.Json;
-using QuickSheet;
 using Sirenix.OdinInspector;
 using UnityEngine.Serialization;
 

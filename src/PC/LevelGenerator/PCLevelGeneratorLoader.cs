@@ -13,7 +13,6 @@ using Object = UnityEngine.Object;
 using JsonIgnore = Newtonsoft.Json.JsonIgnoreAttribute;
 using Sirenix.Utilities;
 using ModestTree;
-using Polyperfect.Common;
 using Sirenix.OdinInspector;
 using Zenject;
 

@@ -1,13 +1,7 @@
-using Clockmaker;
-using UnityEditor;
 using PC.Citizens;
-using PC.Levels;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using Nanomesh;
-using PC.Bonuses;
-using PC.Editor;
-using PC.Pathfinding;
 using IXRANEX;
 using Object = UnityEngine.Object;
 

@@ -1,14 +1,8 @@
 using System.Linq;
-using Clockmaker;
-using UnityEditor;
 using PC.Citizens;
-using PC.Levels;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using Nanomesh;
-using PC.Bonuses;
-using PC.Editor;
-using PC.Pathfinding;
 using IXRANEX;
 using Object = UnityEngine.Object;
 

@@ -1,9 +1,7 @@
 using System.Collections.Generic;
-using Clockmaker;
 using I2.Loc;
 using PC.Citizens;
 using PC.Conditions;
-using PC.Levels;
 using PC.Localization;
 using UnityEngine;
 using UnityEngine.Serialization;

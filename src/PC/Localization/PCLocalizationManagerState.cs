@@ -3,7 +3,6 @@ using PC.Citizens;
 using PC.Conditions;
 using PC.Extensions;
 using UnityEngine;
-using UnityEngine.XboxCloudGaming.Login;
 using IXRANEX;
 using Zenject;
 

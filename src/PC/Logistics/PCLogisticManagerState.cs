@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Newtonsoft.Json;
 using PC.Buildings;
-using PC.Serialization.Models;
 using PC.TerrainGrid;
 using UnityEngine;
 using IXRANEX;

@@ -3,10 +3,10 @@ using System.Collections.Generic;
 using PC.Buildings;
 using PC.Citizens;
 using PC.Positions;
-using PC.Utilities.Helpers;
 using Sirenix.Utilities;
 using UnityEngine;
 using Zenject;
+using IXRANEX;
 
 namespace PC.Logistics
 {

@@ -1,13 +1,8 @@
-using PC.Libraries;
 using PC.TerrainGrid;
-using PC.TerrainGrid.Stats;
-using PC.Utilities;
-using PC.Workforces;
 using Sirenix.OdinInspector;
 using Sirenix.Serialization;
 using UnityEngine;
 using PC.TechTree;
-using PC.Utilities.Helpers;
 using Zenject;
 
 namespace PC.Logistics

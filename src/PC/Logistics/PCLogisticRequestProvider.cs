@@ -1,11 +1,10 @@
 using System.Collections.Generic;
 using System.Runtime.Serialization;
-using PC.Libraries;
-using PC.Utilities.Helpers;
 using Sirenix.OdinInspector;
 using Sirenix.Serialization;
 using UnityEngine;
 using Zenject;
+using IXRANEX;
 
 namespace PC.Logistics
 {

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Runtime.Serialization;
 using PC.Buildings;
 using PC.TerrainGrid;
-using PC.TilesSystem;
 using UnityEngine;
 using IXRANEX;
 using Zenject;

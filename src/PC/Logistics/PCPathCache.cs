@@ -6,7 +6,6 @@ using System.Runtime.Serialization;
 using UnityEngine;
 using IXRANEX;
 using Zenject;
-using CommandUtil;
 using Debug = UnityEngine.Debug;
 using PC.Buildings;
 

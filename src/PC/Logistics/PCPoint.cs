@@ -3,10 +3,8 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 using IXRANEX;
-using PC.Logistics.Commands;
 using DG.Tweening;
 using Debug = UnityEngine.Debug;
-using CommandUtil;
 
 namespace PC.Logistics
 {

@@ -11,7 +11,6 @@ using PC.Utils;
 using PC.WorldView;
 using I2.Loc;
 using VM.Sheets;
-using VM.Services;
 using Zenject;
 
 namespace PC.Mods

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.Serialization;
 using PC.Citizens.Needs;
-using PC.Common;
 using PC.TerrainGrid;
 using Sirenix.Utilities;
 using UnityEngine;

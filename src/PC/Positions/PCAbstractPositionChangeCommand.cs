@@ -566,7 +566,7 @@ namespace PC.Positions
 
             // After a load a running command may have lost its path data; recalculating resumes it
             // through OnPathCalculatedForPath.
-            if (!this.LogisticPath.ExistPathFindingData || this.LogisticPath.GetPathFindingData.PathState == IXRANEX.Pathfinding.EPathState.NotSimulated)
+            if (!this.LogisticPath.ExistPathFindingData || this.LogisticPath.GetPathFindingData.PathState == VM.Pathfinding.EPathState.NotSimulated)
             {
                 this.LogisticPath.FixDestination();
                 this.LogisticPath.Calculate(this.OnPathCalculatedForPath);

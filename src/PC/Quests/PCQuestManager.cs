@@ -7,7 +7,6 @@ using PC.Conditions;
 using PC.GameEvents;
 using PC.Laws;
 using PC.Onboarding;
-using PC.Pooling;
 using PC.Scenarios;
 using Sirenix.OdinInspector;
 using UnityEngine;

@@ -1,11 +1,9 @@
 using Newtonsoft.Json;
 using PC.Extensions;
-using PC.StaticData;
 using System.Collections.Generic;
 using UnityEngine;
 using IXRANEX;
 using Zenject;
-using static PC.Audio.PCDataAudioTuple.EVCA;
 
 namespace PC.SaveLoad
 {

@@ -10,7 +10,6 @@ using UnityEngine;
 using IXRANEX;
 using Zenject;
 using static UnityEngine.Rendering.HighDefinition.ScalableSettingLevelParameter;
-using static IXRANEX.VMJSONSerializer;
 
 namespace PC.SaveLoad
 {

@@ -8,7 +8,6 @@ using System.Linq;
 using TMPro;
 using UnityEngine;
 using IXRANEX;
-using VM.BuildData;
 using Zenject;
 
 namespace PC.Scenarios

@@ -9,7 +9,7 @@ using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
 using IXRANEX;
-using VM.BuildData;
+using IXRANEX.BuildData;
 using Zenject;
 
 namespace PC.Scenarios

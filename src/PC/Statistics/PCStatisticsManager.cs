@@ -1,4 +1,3 @@
-using Facepunch.Steamworks;
 using PC.Citizens;
 using PC.Citizens.Needs;
 using System;

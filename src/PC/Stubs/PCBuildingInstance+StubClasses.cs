@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using PC.Citizens;
 using PC.Traits;
 using PC.TerrainGrid;
-using PCTileMap.PositionMap;
 using Sirenix.OdinInspector;
 using UnityEngine;
 using IXRANEX;

@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.Linq;
 using PC.Buildings;
 using PC.Logistics;
-using PC.Misc;
 using PC.Traits;
 using Sirenix.OdinInspector;
 using Sirenix.Utilities;

@@ -6,7 +6,6 @@ using ModestTree;
 using Newtonsoft.Json;
 using PC.Achievements;
 using PC.Buildings;
-using PC.Misc;
 using Sirenix.OdinInspector;
 using UnityEngine;
 using Zenject;

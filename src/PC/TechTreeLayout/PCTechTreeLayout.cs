@@ -1,5 +1,4 @@
 using UnityEngine;
-using QuickSheet;
 using IXRANEX;
 
 namespace PC.TechTreeLayout

@@ -1,6 +1,4 @@
 using UnityEngine;
-using PC.Perks;
-using QuickSheet;
 using Sirenix.OdinInspector;
 using IXRANEX;
 

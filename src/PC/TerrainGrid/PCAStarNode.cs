@@ -9,7 +9,7 @@ namespace PC.TerrainGrid
     /// weights used by the A* search.
     /// </summary>
     [IXRANEX.JsonIgnoreSerialization]
-    public class PCAStarNode : IXRANEX.Pathfinding.VMAStarNode<PCAStarNode, PCPathFindingData>
+    public class PCAStarNode : VMAStarNode<PCAStarNode, PCPathFindingData>
     {
         /// <summary>
         /// Nodes are indexed by fixed tile index, so this array must already be built by

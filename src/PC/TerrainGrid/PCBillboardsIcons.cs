@@ -1,7 +1,6 @@
 using PC.Quests;
 using UnityEngine;
 using IXRANEX;
-using VM.VMSerializableScriptableObject;
 using Zenject;
 
 namespace PC.TerrainGrid

@@ -4,7 +4,7 @@ using PC.Logistics;
 using UnityEngine;
 using IXRANEX;
 using VM.Pathfinding;
-using VM.VMSerializableScriptableObject;
+using VMGenericFactory = IXRANEX.VMSerializableScriptableObject.VMGenericFactory;
 using Zenject;
 
 namespace PC.TerrainGrid

@@ -1,4 +1,3 @@
-using Plugins.EasyColorPicker.Scripts;
 using Sirenix.OdinInspector;
 using Sirenix.Utilities;
 using UnityEngine;

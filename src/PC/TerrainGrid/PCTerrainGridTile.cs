@@ -1,7 +1,6 @@
 using Newtonsoft.Json;
 using PC.Logistics;
 using PC.TechTree;
-using PC.TerrainGrid.Save;
 using Sirenix.OdinInspector;
 using Sirenix.Serialization;
 using Sirenix.Utilities;

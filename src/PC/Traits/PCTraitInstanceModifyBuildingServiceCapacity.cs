@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
 using PC.Citizens;
-using PC.Construction;
 using UnityEngine;
 
 namespace PC.Traits

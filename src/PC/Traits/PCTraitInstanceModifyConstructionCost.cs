@@ -1,7 +1,5 @@
 using System;
 using System.Collections.Generic;
-using PC.Construction;
-using PC.RESOURCES;
 using UnityEngine;
 
 namespace PC.Traits

@@ -1,4 +1,3 @@
-using PC.Construction;
 
 namespace PC.Traits
 {

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
 using PC.Citizens;
-using PC.Construction;
 
 namespace PC.Traits
 {

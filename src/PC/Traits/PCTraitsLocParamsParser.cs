@@ -8,6 +8,7 @@ using PC.Extensions;
 using PC.Laws;
 using Sirenix.Utilities;
 using UnityEngine;
+using IXRANEX;
 
 namespace PC.Traits
 {

@@ -8,6 +8,7 @@ using PC.Conditions;
 using Sirenix.Utilities;
 using UnityEngine;
 using Zenject;
+using IXRANEX;
 
 namespace PC.Traits
 {

@@ -4,7 +4,6 @@ using UnityEngine;
 using PC.Citizens;
 using PC.Citizens.Needs;
 using IXRANEX;
-using PC.Common;
 
 namespace PC.Traits 
 {

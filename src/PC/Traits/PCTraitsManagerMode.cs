@@ -6,7 +6,6 @@ using Zenject;
 using Newtonsoft.Json;
 using PC.Buildings;
 using PC.Citizens.Needs;
-using PC.Common;
 using IXRANEX;
 
 namespace PC.Traits {

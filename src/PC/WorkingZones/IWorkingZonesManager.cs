@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using PC.Citizens;
 using PC.PathFinding;
 using PC.StructureGrid;
 using PC.TerrainGrid;

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using PC.ObjectInterface.Container;
 using PC.TerrainGrid;
 using Sirenix.OdinInspector;
 using Sirenix.Utilities;

@@ -1,5 +1,4 @@
 using PC;
-using PC.VolumeExtenstions;
 using Sirenix.OdinInspector;
 using UnityEngine;
 using Zenject;

@@ -10,7 +10,7 @@ using IXRANEX;
 
 namespace PC.WorldView
 {
-    [IXRANEX.Serializable]
+    [System.Serializable]
     public class PCMeshModificatorController : SerializedMonoBehaviour
     {
         [SerializeField] private bool DrawGizmos;

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using PC.TerrainGrid;
 using Sirenix.OdinInspector;
 using Sirenix.Serialization;
-using Telemetry;
 using UnityEngine;
 using UnityEngine.Profiling;
 using UnityEngine.Rendering;

@@ -1,4 +1,3 @@
-using PC.PCSpawning;
 using UnityEngine;
 using Sirenix.OdinInspector;
 using static PC.PCSpawning.PCSpawnableObject;

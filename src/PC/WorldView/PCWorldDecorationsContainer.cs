@@ -1,7 +1,7 @@
 using Sirenix.OdinInspector;
 using System.Collections.Generic;
 using UnityEngine;
-using static PCWorldDecorationsGenerator;
+using static PC.WorldView.PCWorldDecorationsGenerator;
 
 namespace PC.WorldView
 {

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using PC.TerrainGrid;
 using Sirenix.OdinInspector;
 using UnityEngine;
-using UnityEngine.Scripting;
 using Zenject;
 
 namespace PC.WorldView

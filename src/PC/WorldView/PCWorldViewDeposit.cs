@@ -8,8 +8,6 @@ namespace PC.WorldView
     using Sirenix.Utilities;
     using UnityEngine;
     using PC.Buildings;
-    using PC.Commons;
-    using PC.Projects;
     using PC.TerrainGrid;
     using IXRANEX;
     using Zenject;

@@ -3,7 +3,6 @@ namespace PC.WorldView
     using System;
     using System.Collections.Generic;
     using System.Linq;
-    using PC.Commons;
     using PC.Buildings;
     using Sirenix.OdinInspector;
     using UnityEngine;

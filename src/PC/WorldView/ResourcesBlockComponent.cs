@@ -1,9 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Junkhive.Utils;
 using PC.TerrainGrid;
-using PC.TerrainGrid.GameState;
 using UnityEngine;
 using UnityEngine.Serialization;
 using Zenject;

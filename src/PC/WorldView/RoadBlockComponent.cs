@@ -1,4 +1,3 @@
-using MVVM;
 using PC.Logistics;
 using PC.TerrainGrid;
 using UnityEngine;

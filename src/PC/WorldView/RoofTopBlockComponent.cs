@@ -1,14 +1,12 @@
 using System;
 using System.Collections.Generic;
 using JetBrains.Annotations;
-using Runtime.Fragments;
 using Sirenix.OdinInspector;
 using Sirenix.Utilities;
 using PC.TerrainGrid;
 using UnityEngine;
 using UnityEngine.UI;
 using Sirenix.Serialization;
-using VinMap;
 using Zenject;
  
 namespace PC.WorldView

@@ -1,5 +1,4 @@
 using System;
-using PC.ObjectInterface.Container;
 using PC.TerrainGrid;
 using UnityEngine;
 using IXRANEX;

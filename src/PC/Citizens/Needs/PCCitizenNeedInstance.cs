@@ -5,9 +5,7 @@ using Zenject;
 using Newtonsoft.Json;
 using System;
 using IXRANEX;
-using PC.Database;
-using PC.Citizens.NPC;
-using static PC.Citizens.Needs.PCDataNeedsWorkplaceSheetTuple;
+using static PCDataNeedsWorkplaceSheetTuple;
 using static PC.Scenarios.DifficultyLevel;
 using PC.Scenarios;
 

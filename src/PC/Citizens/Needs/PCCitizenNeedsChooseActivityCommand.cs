@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using PC.Buildings;
-using PC.Internal;
 using PC.Logistics;
 using PC.PooledActions;
 using UnityEngine;

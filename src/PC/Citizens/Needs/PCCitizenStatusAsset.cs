@@ -1,6 +1,5 @@
 using System;
 using PC.Mods;
-using PC.Utility;
 using UnityEngine;
 using IXRANEX;
 

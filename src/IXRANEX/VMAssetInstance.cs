@@ -1,0 +1,28 @@
+using UnityEngine;
+
+namespace IXRANEX
+{
+    /// <summary>
+    /// A runtime object made from an asset. The save keeps the asset as a reference by name.
+    /// </summary>
+    public class VMAssetInstance<TAsset, TTuple, TInstance> : VMSerializableScriptableObject
+        where TAsset : VMAsset<TTuple>
+        where TTuple : class
+        where TInstance : VMAssetInstance<TAsset, TTuple, TInstance>
+    {
+        [SerializeField]
+        private TAsset _Asset;
+
+        public TAsset Asset => _Asset;
+
+        /// <summary>
+        /// The row of the asset, or null while no asset is set.
+        /// </summary>
+        public TTuple Data => _Asset != null ? _Asset.Data : null;
+
+        public virtual void Initialize(TAsset asset)
+        {
+            _Asset = asset;
+        }
+    }
+}

@@ -1,0 +1,47 @@
+using System;
+using Newtonsoft.Json;
+using UnityEngine;
+
+namespace IXRANEX
+{
+    /// <summary>
+    /// Base of the game's ScriptableObjects. Each object has a serialization id, made on first
+    /// request and kept in the save, by which the save refers to it: JSON writes every
+    /// reference to one as "$ref" with that id.
+    /// </summary>
+    [JsonObject(IsReference = true)]
+    public class VMScriptableObject : ScriptableObject
+    {
+        [SerializeField]
+        private string SerializationID;
+
+        /// <summary>
+        /// The name under which the save's asset descriptions record an asset.
+        /// </summary>
+        public string GameObjectName => name;
+
+        /// <summary>
+        /// Returns the object's id, creating it on the first call. Safe to call from several
+        /// threads at once.
+        /// </summary>
+        public string GetSerializationID()
+        {
+            lock (this)
+            {
+                if (string.IsNullOrEmpty(SerializationID))
+                {
+                    SerializationID = Guid.NewGuid().ToString("N");
+                }
+
+                return SerializationID;
+            }
+        }
+
+        /// <summary>
+        /// Called by the engine when the object is destroyed.
+        /// </summary>
+        public virtual void OnDestroy()
+        {
+        }
+    }
+}

@@ -1,0 +1,22 @@
+using UnityEngine;
+
+namespace VM.ResultDescription
+{
+    /// <summary>
+    /// One named reason for the result of a check, e.g. why a tribe cannot be made.
+    /// </summary>
+    public class VMResultDescription : ScriptableObject
+    {
+        [SerializeField]
+        private string _Key;
+
+        public string Key => _Key;
+
+        public VMResultDescription Initialize(string key)
+        {
+            _Key = key;
+            name = key;
+            return this;
+        }
+    }
+}

@@ -1,0 +1,11 @@
+using System.Collections.Generic;
+
+namespace VM.ResultDescription
+{
+    /// <summary>
+    /// The reasons gathered while checking something.
+    /// </summary>
+    public class VMResultDescriptionSet : List<VMResultDescription>
+    {
+    }
+}

@@ -1,0 +1,18 @@
+// Stand-in for DS Online's HTTPManager (DSOnline.CSharpIntegration): no connection is opened; it reports ready.
+namespace DSOnline.CSharpIntegration
+{
+    public class HTTPManager
+    {
+        private static readonly HTTPManager Instance = new HTTPManager();
+
+        public static HTTPManager GetInstance()
+        {
+            return Instance;
+        }
+
+        public bool Initialize(bool verbose)
+        {
+            return true;
+        }
+    }
+}

@@ -1,0 +1,24 @@
+// Stand-in for ModestTree's collection helpers (Zenject's utility library).
+using System.Collections.Generic;
+
+namespace ModestTree
+{
+    public static class LinqExtensions
+    {
+        public static bool IsEmpty<T>(this IEnumerable<T> enumerable)
+        {
+            using (IEnumerator<T> enumerator = enumerable.GetEnumerator())
+            {
+                return !enumerator.MoveNext();
+            }
+        }
+
+        /// <summary>
+        /// True for a null sequence or one without elements; strings count as sequences of chars.
+        /// </summary>
+        public static bool IsNullOrEmpty<T>(this IEnumerable<T> enumerable)
+        {
+            return enumerable == null || enumerable.IsEmpty();
+        }
+    }
+}

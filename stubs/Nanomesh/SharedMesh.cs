@@ -1,0 +1,22 @@
+// Stand-in for Nanomesh's SharedMesh (Nanomesh): a mesh as flat arrays of vertex positions and normals, the form it is exchanged in.
+using UnityEngine;
+
+namespace Nanomesh
+{
+    public class SharedMesh
+    {
+        public Vector3[] Positions = new Vector3[0];
+        public Vector3[] Normals = new Vector3[0];
+
+        public ConnectedMesh ToConnectedMesh()
+        {
+            ConnectedMesh connectedMesh = new ConnectedMesh();
+            for (int i = 0; i < Positions.Length; i++)
+            {
+                Vector3 normal = i < Normals.Length ? Normals[i] : Vector3.zero;
+                connectedMesh.Vertices.Add(new ConnectedMesh.Vertex(Positions[i], normal));
+            }
+            return connectedMesh;
+        }
+    }
+}

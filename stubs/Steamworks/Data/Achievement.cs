@@ -1,0 +1,36 @@
+// Stand-in for Facepunch.Steamworks' Achievement (Steamworks.Data): its state is kept in memory and Trigger and Clear report failure, as Steam is not running.
+namespace Steamworks.Data
+{
+    public struct Achievement
+    {
+        private readonly string Value;
+
+        public Achievement(string name)
+        {
+            Value = name;
+        }
+
+        public bool State
+        {
+            get { return Value != null && SteamUserStats.UnlockedAchievements.Contains(Value); }
+        }
+
+        public bool Trigger()
+        {
+            if (Value != null)
+            {
+                SteamUserStats.UnlockedAchievements.Add(Value);
+            }
+            return false;
+        }
+
+        public bool Clear()
+        {
+            if (Value != null)
+            {
+                SteamUserStats.UnlockedAchievements.Remove(Value);
+            }
+            return false;
+        }
+    }
+}
