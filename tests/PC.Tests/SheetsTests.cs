@@ -1,0 +1,56 @@
+using System;
+using System.IO;
+using IXRANEX.Sheets;
+using UnityEngine;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace PC.Tests
+{
+    public class SheetsTests
+    {
+        private static PCDataBuildingCategoriesSheet LoadCategories(string tsv)
+        {
+            string folder = Path.Combine(Path.GetTempPath(), "pc-sheets-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            File.WriteAllText(Path.Combine(folder, "BuildingCategories.tsv"), tsv);
+            VMGoogleSheetsManager.SetTSVFilePath(folder);
+
+            PCDataBuildingCategoriesSheet sheet = ScriptableObject.CreateInstance<PCDataBuildingCategoriesSheet>();
+            sheet.WorksheetName = "BuildingCategories";
+            sheet.TryLoad();
+            return sheet;
+        }
+
+        [Fact]
+        public void SheetLoadsOneTupleARowWithItsValues()
+        {
+            PCDataBuildingCategoriesSheet sheet = LoadCategories("ID\tName\tUICategoryIndex\nHousing\tHouses\t2\nFood\tFarms\t5\n");
+
+            Assert.Equal(2, sheet.DataArray.Length);
+            Assert.Equal("Housing", sheet.DataArray[0].ID);
+            Assert.Equal("Houses", sheet.DataArray[0].Name);
+            Assert.Equal(5, sheet.DataArray[1].UICategoryIndex);
+        }
+
+        [Fact]
+        public void BadCellIsReportedWithSheetRowAndColumn()
+        {
+            TextWriter error = Console.Error;
+            StringWriter captured = new StringWriter();
+            Console.SetError(captured);
+            try
+            {
+                PCDataBuildingCategoriesSheet sheet = LoadCategories("ID\tName\tUICategoryIndex\nHousing\tHouses\tmany\n");
+                Assert.Single(sheet.DataArray);
+            }
+            finally
+            {
+                Console.SetError(error);
+            }
+
+            Assert.Contains("Sheet 'BuildingCategories', row 2, column 'UICategoryIndex'", captured.ToString());
+        }
+    }
+}
