@@ -7,6 +7,10 @@ public enum EResourceChangeSourceType {
     Scavenge,       // Bezpośrednio od zasobu
     Expedition,     // Ekspedycja
     Production,     // Produkcja
+    /// <summary>
+    /// Taken from a heap that holds a production's output.
+    /// </summary>
+    ProductionSupply,
     Consumption,
     /// <summary>
     /// Delivery.

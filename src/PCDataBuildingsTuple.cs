@@ -411,6 +411,7 @@ public class PCDataBuildingsTuple : IBaseData {
 		CanCreateCluster,
 		NonClusterable,
 		CanJoinCluster,
+		Default,
 	}
 	#endregion
 

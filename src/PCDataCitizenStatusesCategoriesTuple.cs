@@ -159,7 +159,8 @@ public class PCDataCitizenStatusesCategoriesTuple : IBaseData
     public enum EType{
         Issue,
         Other,
-        HighNeed
+        HighNeed,
+        StatusCategory
     }
 
 }

@@ -189,7 +189,8 @@ public class PCDataDerelictModulesTuple : IBaseData
     {
         Empty,
         Tribe2nd,
-        AnyTravelers
+        AnyTravelers,
+        None = Empty
     }
 
     /// <summary>

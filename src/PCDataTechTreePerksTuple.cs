@@ -67,12 +67,13 @@ public class PCDataTechTreePerksTuple : IBaseData {
 	}   
 	
     /// <summary>
-    /// Only one functional type exists. Reordering or inserting members changes the integer values
+    /// Reordering or inserting members changes the integer values
     /// already serialized into assets.
     /// </summary>
     public enum EFunctionalType
     {
     	UnlockContent,
+    	UnlockNoIncrease,
     }
     [SerializeField]
     private EFunctionalType _EFunctionalType;

@@ -323,6 +323,7 @@ public class PCDataTraitsTuple : IBaseData
 		Undefined, 
 		Positive, 
 		Negative, 
+		Neutral,
 	}
 	[SerializeField] private EAffection _EAffection; 
 	public EAffection Affection { get { return _EAffection; } set { _EAffection = value; } }

@@ -1,4 +1,5 @@
 using UnityEngine;
+using UnityQuickSheet;
 
 namespace IXRANEX
 {
@@ -19,6 +20,14 @@ namespace IXRANEX
         /// The row of the asset, or null while no asset is set.
         /// </summary>
         public TTuple Data => _Asset != null ? _Asset.Data : null;
+
+        /// <summary>
+        /// The ID of the asset's row, or null while no asset is set.
+        /// </summary>
+        public string GetId()
+        {
+            return Data is IBaseData data ? data.ID : null;
+        }
 
         public virtual void Initialize(TAsset asset)
         {

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using Newtonsoft.Json;
 using UnityEngine;
 
@@ -21,6 +22,18 @@ namespace IXRANEX
         public string GameObjectName => name;
 
         /// <summary>
+        /// The objects hung under this one (a snapshot); none for an object that cannot have
+        /// children.
+        /// </summary>
+        [JsonIgnore]
+        public IReadOnlyList<VMScriptableObject> Children => GetChildren();
+
+        protected virtual IReadOnlyList<VMScriptableObject> GetChildren()
+        {
+            return Array.Empty<VMScriptableObject>();
+        }
+
+        /// <summary>
         /// Returns the object's id, creating it on the first call. Safe to call from several
         /// threads at once.
         /// </summary>
@@ -35,6 +48,14 @@ namespace IXRANEX
 
                 return SerializationID;
             }
+        }
+
+        /// <summary>
+        /// Destroys this object at once, as Object.DestroyImmediate(this) does.
+        /// </summary>
+        public void DestroyImmediate()
+        {
+            DestroyImmediate(this);
         }
 
         /// <summary>

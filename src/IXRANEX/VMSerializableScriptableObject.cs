@@ -130,6 +130,14 @@ namespace IXRANEX
             }
         }
 
+        protected override IReadOnlyList<VMScriptableObject> GetChildren()
+        {
+            lock (Children)
+            {
+                return new List<VMScriptableObject>(Children);
+            }
+        }
+
         private void RemoveChild(VMSerializableScriptableObject child)
         {
             lock (Children)

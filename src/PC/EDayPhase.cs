@@ -8,6 +8,10 @@ namespace PC
 		Night,
 		Sunrise,
 		Day,
-		Sunset
+		Sunset,
+		/// <summary>
+		/// The phase that opens the cycle, where the day wraps around.
+		/// </summary>
+		First = Night
 	}
 }

@@ -10,6 +10,8 @@ namespace PC
 		Road,
 		BuildingBuildCommand,
 		RoadBuildCommand,
-		DeconstructionCommand
+		DeconstructionCommand,
+		Decoration,
+		Empty
 	}
 }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 
 namespace PC
 {
@@ -8,12 +9,13 @@ namespace PC
     /// </summary>
     public static class EnumHelpers<T> where T : struct, Enum
     {
-        private static readonly T[] Values = (T[])Enum.GetValues(typeof(T));
+        private static readonly T[] Values = ((T[])Enum.GetValues(typeof(T))).Distinct().ToArray();
 
         private static readonly Dictionary<string, T> ValuesByName = CreateValuesByName();
 
         /// <summary>
-        /// All values in declaration order. The array is shared, so callers must not change it.
+        /// All values in value order, each once (an alias such as First = Night adds none). The
+        /// array is shared, so callers must not change it.
         /// </summary>
         public static T[] GetValues()
         {

@@ -22,7 +22,7 @@ namespace PC
         /// <summary>
         /// Clients are registered with a tick frequency, which is passed back to OnTick.
         /// </summary>
-        void RegisterClient(ITimeClient client, int frequency);
+        void RegisterClient(ITimeClient client, int frequency = 1);
         void UnregisterClient(ITimeClient client);
         /// <summary>
         /// Checks the current tick against an offset and a standard interval.

@@ -9,6 +9,7 @@ using System.Runtime.Serialization;
 using UnityEngine;
 using Zenject;
 using IXRANEX;
+using PC.Extensions;
 namespace PC
 {
 	/// <summary>
@@ -288,7 +289,7 @@ namespace PC
 			// The count is read and discarded and has no effect on the result.
 			_ = ClusterCitizenManager.Citizens.Count;
 
-			foreach (Buildings.PCBuildingFunctionModuleCitizensHolder shelter in ClusterCitizenManager.AccommodationDistributor.GetRegisteredShelters)
+			foreach (PCBuildingFunctionModuleCitizensHolder shelter in ClusterCitizenManager.AccommodationDistributor.GetRegisteredShelters)
 			{
 				slots += shelter.TotalSlots;
 			}
@@ -299,7 +300,7 @@ namespace PC
 		public int GetAvailableShelterSlotsInClusterCount(bool onlyWithElectricity = false)
 		{
 			int freeSlots = 0;
-			foreach (Buildings.PCBuildingFunctionModuleCitizensHolder shelter in ClusterCitizenManager.AccommodationDistributor.GetRegisteredShelters)
+			foreach (PCBuildingFunctionModuleCitizensHolder shelter in ClusterCitizenManager.AccommodationDistributor.GetRegisteredShelters)
 			{
 				if (onlyWithElectricity && shelter.HasElectricityProvided() == false)
 				{
@@ -323,7 +324,7 @@ namespace PC
 				{
 					continue;
 				}
-				List<Citizens.PCCitizenWorkforce> workforce = building.GetWorkforces();
+				IReadOnlyList<Citizens.PCCitizenWorkforce> workforce = building.GetWorkforces();
 
 				foreach (var work in workforce)
 				{
@@ -343,7 +344,7 @@ namespace PC
 				{
 					continue;
 				}
-				List<Citizens.PCCitizenWorkforce> workforce = building.GetWorkforces();
+				IReadOnlyList<Citizens.PCCitizenWorkforce> workforce = building.GetWorkforces();
 
 				foreach (var work in workforce)
 				{

@@ -731,7 +731,7 @@ namespace PC
 
         public int GetBaseResourceQuantityProducedByBuilding()
         {
-            return GetFunction().CountSumOfResourcesPerMilestone();
+            return GetFunction().CountSumOfResourcesPerMilestone(true);
         }
 
         public PCBuildingFunction GetFunction()
@@ -973,6 +973,7 @@ namespace PC
         #region Visual Language - IVisible
 
         public EVisibleObjectType GetVisibleObjectType() => EVisibleObjectType.Structure;
+        public string GetVisibleAssetName() => Asset.name;
 
         #endregion
 

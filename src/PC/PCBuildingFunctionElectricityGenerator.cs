@@ -6,7 +6,7 @@ namespace PC
     /// Generator whose service module uses a range. Production is fixed at one point, so efficiency
     /// depends only on phase length.
     /// </summary>
-    public class PCBuildingFunctionElectricityGenerator : PCBuildingFunctionAbstract, IRangeClient, IPCBuildingFunctionModuleElectricityServiceProvider
+    public class PCBuildingFunctionElectricityGenerator : PCBuildingFunctionAbstract, IRangeClient, IPCBuildingFunctionModuleElectricityServiceProvider, IProductionPointsProvider
     {
         [SerializeField] private PCBuildingRange Range;
         [SerializeField] private PCBuildingFunctionModuleElectricityService ServiceModule;

@@ -62,7 +62,7 @@ namespace PC
             direction.y = 0;
             var targetPos = currentEncampPos + direction;
 
-            var cabin = WorldObjectController.CreateNewStructureAtPosition(BuildingInstance.Building, targetPos, movingBuilding: movingBuilding);
+            var cabin = WorldObjectController.CreateNewStructureAtPosition(BuildingInstance.Building, targetPos, relatedMovingBuilding: movingBuilding);
             // The encampment travels to the newly created cabin structure.
             movingBuilding.Move(cabin);
         }

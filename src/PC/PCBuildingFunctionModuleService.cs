@@ -26,7 +26,7 @@ namespace PC
 
         public virtual void Initialize(PCBuildingFunctionAbstract rootFunction, PCBuildingService service,
             PCBuildingRange range, PCCitizenWorkforce workforce,
-            IProductionPointsProvider productionPointsProvider, bool createProductionCircleWithoutMaterials)
+            IProductionPointsProvider productionPointsProvider, bool createProductionCircleWithoutMaterials = false)
         {
             base.Initialize(rootFunction);
 

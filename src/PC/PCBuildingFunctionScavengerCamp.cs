@@ -217,7 +217,7 @@ namespace PC
 
             // Human resources are dropped from the carried set after the travellers are killed, so
             // only goods are stored in the ruin.
-            supplies.RemoveAllHuman(fillCivilian: false);
+            supplies.RemoveAllHuman(alsoLessThenZero: false);
 
             PCBuildingInstance derelictBuildingInstance =
                 PCTerrainGridController.Instance.WorldObjectController.CreateNewStructure(

@@ -1402,6 +1402,31 @@ namespace PC
             return Building.PrefabUseLegacyWorldScale();
         }
 
+        public EVisibleObjectType GetVisibleObjectType()
+        {
+            return EVisibleObjectType.Structure;
+        }
+
+        public string GetVisibleAssetName()
+        {
+            return Building.GetVisibleAssetName();
+        }
+
+        public Sprite GetIcon()
+        {
+            return Building.GetIcon();
+        }
+
+        public GameObject GetPrefab()
+        {
+            return StructureInstance.GetPrefab();
+        }
+
+        public Color GetPrimitiveColor()
+        {
+            return Building.GetPrimitiveColor();
+        }
+
         #endregion
 
         #region IBuildableInstance

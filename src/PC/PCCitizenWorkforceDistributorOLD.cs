@@ -2,7 +2,6 @@ using PC.Citizens;
 using PC.Logistics;
 using UnityEngine;
 using Zenject;
-using static PC.PCCitizenAccommodationDistributor;
 using PC.Buildings;
 using IXRANEX;
 

@@ -360,7 +360,7 @@ namespace PC
 
         if (unregisterFromWorkplaces && !citizen2.IsIdle())
         {
-          citizen2.UnregisterFromAllWorkplaces();
+          citizen2.UnregisterFromAllWorkplaces(true);
         }
       }
 

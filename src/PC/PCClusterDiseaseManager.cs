@@ -370,7 +370,7 @@ namespace PC
 
         public override void OnDestroy()
         {
-            if (this.CanExecuteOnDestroyMethod())
+            if (PCGameController.CanExecuteOnDestroyMethod(this))
             {
                 // Unsubscribing here keeps the citizen state from calling back into a destroyed
                 // manager.

@@ -526,6 +526,7 @@ namespace PC
         public string GetWorkforceProviderName => GetBuildableArchetype().GetName();
         PCResourceSet IConstructionProductionCycleProvider.GetConstructionMaterials => GetMaterials();
         PCResourceSet IConstructionProductionCycleProvider.GetConstructionProducts => GetProducts();
+        public PCResourceSet GetAdjustingRequestsSet() => GetMaterials();
         public IBuildableArchetype GetConstructionArchetype => GetBuildableArchetype();
         public bool IsUpgradeCommand
         {
@@ -582,7 +583,7 @@ namespace PC
             // signals that construction is running again.
             while (cycleCommand.WaitingExecutorsQueue.ExecutorsReadyToWork.Count > 0)
             {
-                WaitingExecutorsQueue.TryToAddExecutorReadyToWork(cycleCommand.WaitingExecutorsQueue.TakeReadyExecutor());
+                WaitingExecutorsQueue.TryToAddExecutorReadyToWork(cycleCommand.WaitingExecutorsQueue.TakeReadyExecutor(), 0);
             }
 
             EventConstructionUncanceled?.Invoke(this);

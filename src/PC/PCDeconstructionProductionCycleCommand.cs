@@ -282,6 +282,7 @@ namespace PC
 
 		public string GetWorkforceProviderName => GetBuildableArchetype().GetName();
 		public PCResourceSet GetConstructionMaterials => GetDeconstructionMaterials();
+		public PCResourceSet GetAdjustingRequestsSet() => GetDeconstructionMaterials();
 
 		/// <summary>
 		/// Deconstruction yields no construction products. Recovered materials are reported through

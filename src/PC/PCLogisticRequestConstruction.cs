@@ -171,7 +171,7 @@ namespace PC
                 || (provider as PCDeconstructionProductionCycleCommand)?.GetInstanceToDeconstruct() is PCConstructionProductionCycleCommand)
             {
                 // Place back in base, he will unpack construction and deconstruction process
-                (provider as IPCLogisitcRequestWaitingExecutorsQueueProvider).WaitingExecutorsQueue.TryToAddExecutorReadyToWork(Executor);
+                (provider as IPCLogisitcRequestWaitingExecutorsQueueProvider).WaitingExecutorsQueue.TryToAddExecutorReadyToWork(Executor, 0);
             }
             else
             {
@@ -257,7 +257,7 @@ namespace PC
             if (provider is PCDeconstructionProductionCycleCommand deconstruction)
             {
                 nextRequest = deconstruction.GetStructureInstance().GetHeapManager().GetProvider().Requests
-                    .FirstOrDefault(request => request.State == ERequestState.InQueue
+                    .FirstOrDefault(request => request.State == ELogisticRequestState.Waiting
                         && request.Executor == null
                         && request.RequestsConstrains == ERequestConstrain.Builder
                         && request is PCLogisticRequestResourceFromHeap);

@@ -177,7 +177,7 @@ namespace PC
 
             bool CheckHasClosestLogisticRequestReceiverWithWorkers()
             {
-                return relatedStructureStatesManager.HasClosestLogisticRequestReceiverEvenWithoutWorkers(Constrain, relatedStructureInstance);
+                return relatedStructureStatesManager.HasClosestLogisticRequestReceiverEvenWithoutWorkers(Constrain, relatedStructureInstance, true);
             }
 
             // No warning while a more specific state already explains the problem or a receiver

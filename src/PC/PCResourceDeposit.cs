@@ -108,6 +108,11 @@ public class PCResourceDeposit : IXRANEX.VMAssetInstance<PCResourceDepositAsset,
 		return EVisibleObjectType.ResourceDeposit;
 	}
 
+    public string GetVisibleAssetName()
+	{
+		return Asset.name;
+	}
+
 	public PCResourceSet GetMaterials()
 	{
 		return DepositResourcesList;

@@ -16,6 +16,7 @@ namespace PC
 	using UnityEngine;
 	using IXRANEX;
 	using Zenject;
+	using EVisibility = PC.TerrainGrid.PCTerrainGridTileVisibilityController.Visibility;
 
 	/// <summary>
 	/// Standalone deposit, not connected to Heap. It controls itself and Structure.
@@ -198,7 +199,7 @@ namespace PC
 			// The handler is detached only when the destroy hook is allowed to run. It was
 			// attached during deserialization and normally detaches itself once the game has
 			// loaded.
-			if(this.CanExecuteOnDestroyMethod())
+			if(PCGameController.CanExecuteOnDestroyMethod(this))
 			{
 				GameManager.EventGameLoaded -= OnGameLoaded;
 			}
@@ -881,7 +882,7 @@ namespace PC
 		{
 			ReservedResources.SubFromAnother(toUnreserveValueByResourceData);
 			// Entries are not removed when they drop to zero; removeZeroValues is false.
-			ReservedResources.RemoveAllEmpty(removeZeroValues:false);
+			ReservedResources.RemoveAllEmpty(alsoLessThenZero:false);
 		}
 
 		public void RemoveResourcesFromDeposit(PCResourceSet resourceSet, bool executeOnEmpty = true)
@@ -1194,9 +1195,9 @@ namespace PC
 				}
 			}
 
-			ReservedResources.RemoveAllEmpty(removeZeroValues:false);
-			ResourceDepositsCollection.RemoveAllEmpty(removeZeroValues:false);
-			moduleResources?.RemoveAllEmpty(removeZeroValues:false);
+			ReservedResources.RemoveAllEmpty(alsoLessThenZero:false);
+			ResourceDepositsCollection.RemoveAllEmpty(alsoLessThenZero:false);
+			moduleResources?.RemoveAllEmpty(alsoLessThenZero:false);
 
 			ReorderDepositCollectionWithHumanTypeResourcesOnFront();
 		}
@@ -1217,7 +1218,7 @@ namespace PC
 			currentCollection.Keys.OrderByDescending(resource => resource.IsHumanTypeResource()).ToList().ForEach(r => orderedSet.AddResource(r, currentCollection[r]));
 
 			ResourceDepositsCollection.SubFromAnother(orderedSet);
-			ResourceDepositsCollection.RemoveAllEmpty(removeZeroValues:false);
+			ResourceDepositsCollection.RemoveAllEmpty(alsoLessThenZero:false);
 			ResourceDepositsCollection.AddFromAnother(orderedSet);
 
 			DestroyImmediate(orderedSet);

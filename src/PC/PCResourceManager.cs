@@ -29,6 +29,7 @@ public class PCResourceManager : PCManagerWithState<PCResourceManagerState>, IMo
     public enum TribeTemplateRevealType {
         Uncover,
         Scavenge,
+        Instant,
     }
     #endregion
     #region Fields

@@ -127,7 +127,7 @@ namespace PC
                 {
                     if (createSupply)
                     {
-                        SupplyManager.AddSupply(entry.Key);
+                        SupplyManager.AddSupply(entry.Key, 0);
                         supply = SupplyManager.GetSupplyByResource(entry.Key);
                     }
                     else
@@ -167,7 +167,7 @@ namespace PC
         /// Counts stock in supplies plus amounts still on the way, either to supplies or carried
         /// from heaps by this building's executors.
         /// </summary>
-        public int GetResourcesTotalAmount(bool addHuman, bool addNotHuman)
+        public int GetResourcesTotalAmount(bool addHuman, bool addNotHuman = false)
         {
             int amount = 0;
             foreach (var supply in SupplyManager.Supplies)

@@ -252,7 +252,7 @@ namespace PC
 			}
 			// A New request is resized in place, so only one unstarted request exists at a time.
 			// The goal can become zero or negative once stock reaches capacity.
-			if (requestResource != null && requestResource.State == ELogisticRequestState.New)
+			if (requestResource != null && requestResource.State == ELogisticRequestState.Waiting)
 			{
 				requestResource.ChangeGoalAmount(SupplyCapacity - SupplyAmount - executingAmount);
 			}

@@ -178,7 +178,7 @@ namespace PC
 			}
 		}
 
-		public void ReduceCapacityByValue(PCResourceSupply supply, int value, float multiplier)
+		public void ReduceCapacityByValue(PCResourceSupply supply, int value, float multiplier = 1f)
 		{
 			supply.SetCapacity(Mathf.Max(0, supply.SupplyCapacity - (int)(value * multiplier)));
 			RemoveSupplyIfNotNeeded(supply);

@@ -158,7 +158,7 @@ namespace PC
                     for (var i = requests.Count - 1; i >= 0; i--)
                     {
                         var request = requests.ElementAt(i);
-                        if (!request.IsUnreserved && request.State == ELogisticRequestState.NotStarted)
+                        if (!request.IsUnreserved && request.State == ELogisticRequestState.Waiting)
                         {
                             var scavengedResource = request.ResourcesToScavenge;
                             if (scavengedResource != null && scavengedResource.ParentResourceGatheringData.Resource == resource && scavengedResource.ParentResourceGatheringData.Groups.Contains(depositGroup))
@@ -295,7 +295,7 @@ namespace PC
                         if (!provider.Requests.Any(r =>
                                 r is PCLogisticRequestScavenge scavengeRequest &&
                                 (scavengeRequest.State == ELogisticRequestState.InProgress ||
-                                 scavengeRequest.State == ELogisticRequestState.NotStarted) &&
+                                 scavengeRequest.State == ELogisticRequestState.Waiting) &&
                                 scavengeRequest.ResourcesToScavenge.ValueByResource.TryGetValue(resource, out var amount) &&
                                 amount > 0))
                         {
@@ -304,7 +304,7 @@ namespace PC
                     }
                 }
 
-                var calculatedProducts = depositInstance.CalculateProducts(onlyForResource:onlyForResource);
+                var calculatedProducts = depositInstance.CalculateProducts(null, onlyForResource:onlyForResource);
                 if (calculatedProducts is null || calculatedProducts.ValueByResource.Count == 0)
                 {
                     // When nothing could be produced and the building has no requests, no

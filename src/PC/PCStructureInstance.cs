@@ -86,7 +86,7 @@ namespace PC
         public Action EventNonSerializedBeforeCreatingView;
 
         [JsonIgnore]
-        public object WorldViewStructureHelperObject;
+        public UnityEngine.Object WorldViewStructureHelperObject;
 
         public event Action<PCStructureContent, PCStructureContent> EventNonSerializedContentChanged;
         

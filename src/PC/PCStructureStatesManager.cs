@@ -538,10 +538,10 @@ namespace PC
                         logisticPoint.Tile,
                         false,
                         ignoreWorkersCount: ignoreWorkersCount,
-                        constrain: Logistics.ERequestConstrain.Builder,
-                        ignoreReceiversOfThisSupplier: null,
-                        isOnlyPathfindingCheck: !forceCheckReachability,
-                        useWorkerCapacityLimit: true);
+                        requestConstrainFilter: Logistics.ERequestConstrain.Builder,
+                        additionalReceiverCheck: null,
+                        ignoreCheckReachability: !forceCheckReachability,
+                        allowReceiversWithDedicatedProviders: true);
                     break;
                 case Logistics.ERequestConstrain.Porter:
                     // Porters need the concrete manager type for this query. The interface does
@@ -551,31 +551,31 @@ namespace PC
                             logisticPoint.Tile,
                             true,
                             ignoreWorkersCount: ignoreWorkersCount,
-                            constrain: Logistics.ERequestConstrain.Porter,
-                            ignoreReceiversOfThisSupplier: null,
-                            isOnlyPathfindingCheck: false,
-                            useWorkerCapacityLimit: true);
+                            requestConstrainFilter: Logistics.ERequestConstrain.Porter,
+                            additionalReceiverCheck: null,
+                            ignoreCheckReachability: false,
+                            allowReceiversWithDedicatedProviders: true);
                     break;
                 case Logistics.ERequestConstrain.Scavenger:
                     foundReceivers =
                         ScavengeRequestsManager.GetOrderedByDistanceAvailableReceiversForTile(logisticPoint.Tile, false,
-                            ignoreWorkersCount: ignoreWorkersCount, constrain: Logistics.ERequestConstrain.Scavenger,
-                            ignoreReceiversOfThisSupplier: null,
-                            isOnlyPathfindingCheck: false, useWorkerCapacityLimit: true);
+                            ignoreWorkersCount: ignoreWorkersCount, requestConstrainFilter: Logistics.ERequestConstrain.Scavenger,
+                            additionalReceiverCheck: null,
+                            ignoreCheckReachability: false, allowReceiversWithDedicatedProviders: true);
                     break;
                 case Logistics.ERequestConstrain.Explorer:
                     foundReceivers =
                         ExploreRequestsManager.GetOrderedByDistanceAvailableReceiversForTile(logisticPoint.Tile, false,
-                            ignoreWorkersCount: ignoreWorkersCount, constrain: Logistics.ERequestConstrain.Explorer,
-                            ignoreReceiversOfThisSupplier: null,
-                            isOnlyPathfindingCheck: false, useWorkerCapacityLimit: true);
+                            ignoreWorkersCount: ignoreWorkersCount, requestConstrainFilter: Logistics.ERequestConstrain.Explorer,
+                            additionalReceiverCheck: null,
+                            ignoreCheckReachability: false, allowReceiversWithDedicatedProviders: true);
                     break;
                 case Logistics.ERequestConstrain.Event:
                     foundReceivers = EventRequestsManager.GetOrderedByDistanceAvailableReceiversForTile(
                         logisticPoint.Tile, false,
-                        ignoreWorkersCount: ignoreWorkersCount, constrain: Logistics.ERequestConstrain.Event,
-                        ignoreReceiversOfThisSupplier: null,
-                        isOnlyPathfindingCheck: false, useWorkerCapacityLimit: true);
+                        ignoreWorkersCount: ignoreWorkersCount, requestConstrainFilter: Logistics.ERequestConstrain.Event,
+                        additionalReceiverCheck: null,
+                        ignoreCheckReachability: false, allowReceiversWithDedicatedProviders: true);
                     break;
             }
 
@@ -596,42 +596,42 @@ namespace PC
             {
                 case Logistics.ERequestConstrain.Builder:
                     foundReceiver = ConstructionsRequestsManager.GetClosestReceiverForLogisticPoint(logisticPoint,
-                        false, ignoreWorkersCount: ignoreWorkersCount, constrain: Logistics.ERequestConstrain.Builder,
-                        ignoreReceiversOfThisSupplier: null,
-                        isOnlyPathfindingCheck: !forceCheckReachability,
-                        useWorkerCapacityLimit: true);
+                        false, ignoreWorkersCount: ignoreWorkersCount, requestConstrainFilter: Logistics.ERequestConstrain.Builder,
+                        additionalReceiverCheck: null,
+                        ignoreCheckReachability: !forceCheckReachability,
+                        allowReceiversWithDedicatedProviders: true);
                     break;
                 case Logistics.ERequestConstrain.Porter:
                     foundReceiver = ((PC.Logistics.PCResourceRequestManager)ResourceRequestManager)
                         .GetClosestReceiverForLogisticPoint(logisticPoint, true,
                             ignoreWorkersCount: ignoreWorkersCount,
-                            constrain: Logistics.ERequestConstrain.Porter, ignoreReceiversOfThisSupplier: null,
-                            isOnlyPathfindingCheck: false,
-                            useWorkerCapacityLimit: true);
+                            requestConstrainFilter: Logistics.ERequestConstrain.Porter, additionalReceiverCheck: null,
+                            ignoreCheckReachability: false,
+                            allowReceiversWithDedicatedProviders: true);
                     break;
                 case Logistics.ERequestConstrain.Scavenger:
                     foundReceiver =
                         ScavengeRequestsManager.GetClosestReceiverForLogisticPoint(logisticPoint, false,
                             ignoreWorkersCount: ignoreWorkersCount,
-                            constrain: Logistics.ERequestConstrain.Scavenger, ignoreReceiversOfThisSupplier: null,
-                            isOnlyPathfindingCheck: false,
-                            useWorkerCapacityLimit: true);
+                            requestConstrainFilter: Logistics.ERequestConstrain.Scavenger, additionalReceiverCheck: null,
+                            ignoreCheckReachability: false,
+                            allowReceiversWithDedicatedProviders: true);
                     break;
                 case Logistics.ERequestConstrain.Explorer:
                     foundReceiver =
                         ExploreRequestsManager.GetClosestReceiverForLogisticPoint(logisticPoint, false,
                             ignoreWorkersCount: ignoreWorkersCount,
-                            constrain: Logistics.ERequestConstrain.Explorer, ignoreReceiversOfThisSupplier: null,
-                            isOnlyPathfindingCheck: false,
-                            useWorkerCapacityLimit: true);
+                            requestConstrainFilter: Logistics.ERequestConstrain.Explorer, additionalReceiverCheck: null,
+                            ignoreCheckReachability: false,
+                            allowReceiversWithDedicatedProviders: true);
                     break;
                 case Logistics.ERequestConstrain.Event:
                     foundReceiver =
                         EventRequestsManager.GetClosestReceiverForLogisticPoint(logisticPoint, false,
                             ignoreWorkersCount: ignoreWorkersCount,
-                            constrain: Logistics.ERequestConstrain.Event, ignoreReceiversOfThisSupplier: null,
-                            isOnlyPathfindingCheck: false,
-                            useWorkerCapacityLimit: true);
+                            requestConstrainFilter: Logistics.ERequestConstrain.Event, additionalReceiverCheck: null,
+                            ignoreCheckReachability: false,
+                            allowReceiversWithDedicatedProviders: true);
                     break;
             }
 

@@ -5,7 +5,6 @@ using UnityEngine;
 using UnityEngine.Rendering;
 using IXRANEX;
 using Zenject;
-using ShowIfAttribute = Sirenix.OdinInspector.ShowIfAttribute;
 
 namespace PC {
 	[CreateAssetMenu(fileName = "PCWaterManager", menuName = "PC/Water Manager")]

@@ -124,6 +124,8 @@ namespace PC
         
         public virtual EVisibleObjectType GetVisibleObjectType() => EVisibleObjectType.Unknown;
 
+        public virtual string GetVisibleAssetName() => name;
+
         public static void ClearStatics()
         {
             // Clears the shared list that destroyed objects point their OccupiedTiles at.

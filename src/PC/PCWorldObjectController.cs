@@ -265,7 +265,7 @@ namespace PC
         {
             if (!buildingInstance)
                 return false;
-            if (!ignoreDeconstructionConditions && !buildingInstance.IsDeconstructable(checkProduction: false, checkFood: false))
+            if (!ignoreDeconstructionConditions && !buildingInstance.IsDeconstructable(checkOnlyAssetDataCondition: false, isDeconstructionVisibilityCheck: false))
                 return false;
             // Checked again because this path is also reached for building instances not passed
             // through DemountObject.
@@ -284,7 +284,7 @@ namespace PC
             if (PCArchTestController.Instance && PCArchTestController.Instance.InstantBuilding)
             {
                 PCDeconstructionProductionCycleCommand deconstructionCommand = 
-                    buildingInstance.DeconstructBuilding(buildingListener: null, consumeResources: true, ignoreBuildingProductionConditions: true) as PCDeconstructionProductionCycleCommand;
+                    buildingInstance.DeconstructBuilding(beforeRunAction: null, generateDeconstructionProducts: true, autorunDeconstruction: true) as PCDeconstructionProductionCycleCommand;
                 if (deconstructionCommand != null) 
                     deconstructionCommand.InstantlyFinishDeconstructing();
                 else
@@ -293,7 +293,7 @@ namespace PC
                 return true;
             }
 
-            return buildingInstance.DeconstructBuilding(buildingListener: null, consumeResources: true, ignoreBuildingProductionConditions: true);
+            return buildingInstance.DeconstructBuilding(beforeRunAction: null, generateDeconstructionProducts: true, autorunDeconstruction: true);
         }
 
         private bool CancelConstructingCommand(IConstructingCommand buildingCommand)
@@ -312,7 +312,7 @@ namespace PC
             // unless conditions are ignored.
             if (ignoreDeconstructionConditions || LogisticManager.GetState().RegionsController.CanRemoveConnector(logisticRoadInstance))
             {
-                logisticRoadInstance.DeconstructRoad(listener: null, forceImmediately: forceImmediately);
+                logisticRoadInstance.DeconstructRoad(beforeRunAction: null, forceImmediately: forceImmediately);
                 return true;
             }
 
@@ -324,7 +324,7 @@ namespace PC
         /// </summary>
         public PCStructureContent ReplaceBuildingToNewOne(PCBuildingInstance oldBuildingInstance, PCBuilding newBuilding, bool useMaterials = true)
         {
-            var newStructureContent = newBuilding.ReplaceBuilding(newBuilding, oldBuildingInstance, listener: null, useMaterials);
+            var newStructureContent = newBuilding.ReplaceBuilding(newBuilding, oldBuildingInstance, beforeRunAction: null, useMaterials);
             // Listeners get both old and new content so views can be swapped.
             StructureContentReplaced?.Invoke(oldBuildingInstance, newStructureContent);
             
@@ -387,9 +387,9 @@ namespace PC
 
         public PCStructureContent CreateNewStructureAtTile(IBuildableArchetype buildableArchetype
                                                          , PCTerrainGridTile tile
-                                                         , int              rotationIndex
-                                                         , int              scaleBonus
-                                                         , float            visualScaleBonus
+                                                         , int              rotationIndex = 0
+                                                         , int              scaleBonus = 0
+                                                         , float            visualScaleBonus = 0f
                                                          , bool             instantBuild                     = false
                                                          , Transform        parentRoot                       = null
                                                          , bool             lazyInitialize                   = false
@@ -402,7 +402,7 @@ namespace PC
             Vector3 visualPosition = tile.CenterPosition;
             // Height is recomputed for the archetype, so the tile's own centre height is not used
             // as is.
-            visualPosition.y = PCTerrainGridController.Instance.GetNewTerrainHeightForNewObject(buildableArchetype, visualPosition, tile: tile);
+            visualPosition.y = PCTerrainGridController.Instance.GetNewTerrainHeightForNewObject(buildableArchetype, visualPosition, PCTerrainGridController.ShouldSwapSlotSizeForObjectBecauseOfRotationIndex(rotationIndex), tile, scaleBonus, rotationIndex);
             
             return CreateNewStructure(buildableArchetype, visualPosition, rotationIndex, scaleBonus, visualScaleBonus, instantBuild, parentRoot, lazyInitialize, beforeCreatingViewEvent, checkRegionAvailability, autorunConstruction,
                                       useMaterials, relatedMovingBuilding);
@@ -410,9 +410,9 @@ namespace PC
 
         public PCStructureContent CreateNewStructureAtPosition(IBuildableArchetype buildableArchetype
                                                              , Vector3          visualPosition
-                                                             , int              rotationIndex
-                                                             , int              scaleBonus
-                                                             , float            visualScaleBonus
+                                                             , int              rotationIndex = 0
+                                                             , int              scaleBonus = 0
+                                                             , float            visualScaleBonus = 0f
                                                              , bool             instantBuild                     = false
                                                              , Transform        parentRoot                       = null
                                                              , bool             lazyInitialize                   = false
@@ -425,7 +425,7 @@ namespace PC
             // The tile is looked up from the raw position for the height query; CreateNewStructure
             // does its own lookup with the slot offset.
             PCTerrainGridTile tile = PCTerrainGridController.Instance.GetSafeTileAtPos(visualPosition);
-            visualPosition.y = PCTerrainGridController.Instance.GetNewTerrainHeightForNewObject(buildableArchetype, visualPosition, tile: tile);
+            visualPosition.y = PCTerrainGridController.Instance.GetNewTerrainHeightForNewObject(buildableArchetype, visualPosition, PCTerrainGridController.ShouldSwapSlotSizeForObjectBecauseOfRotationIndex(rotationIndex), tile, scaleBonus, rotationIndex);
 
             return CreateNewStructure(buildableArchetype, visualPosition, rotationIndex, scaleBonus, visualScaleBonus, instantBuild, parentRoot, lazyInitialize, beforeCreatingViewEvent, checkRegionAvailability, autorunConstruction,
                                       useMaterials, relatedMovingBuilding);
@@ -442,9 +442,9 @@ namespace PC
         /// <returns>The newly created instance.</returns>
         public PCStructureContent CreateNewStructure(IBuildableArchetype buildableArchetype
                                                    , Vector3          visualPosition
-                                                   , int              rotationIndex
-                                                   , int              scaleBonus
-                                                   , float            visualScaleBonus
+                                                   , int              rotationIndex = 0
+                                                   , int              scaleBonus = 0
+                                                   , float            visualScaleBonus = 0f
                                                    , bool             instantBuild                     = false
                                                    , Transform        parentRoot                       = null
                                                    , bool             lazyInitialize                   = false
@@ -463,7 +463,7 @@ namespace PC
             PCStructureContent structureContent = null;
             // Rotation indices that swap width and height must also swap the slot size, or
             // odd/even offsets and occupied tiles would be computed on the wrong axes.
-            Vector2Int objectSlotSize = TerrainGridController.GetSlotsSizeForObject(buildableArchetype, shouldSwap: PCTerrainGridController.ShouldSwapSlotSizeForObjectBecauseOfRotationIndex(rotationIndex), scalePower: scaleBonus);
+            Vector2Int objectSlotSize = TerrainGridController.GetSlotsSizeForObject(buildableArchetype, shouldSwapSlotSize: PCTerrainGridController.ShouldSwapSlotSizeForObjectBecauseOfRotationIndex(rotationIndex), scaleBonus: scaleBonus);
             // An even slot count has no single centre tile, so the lookup point is moved half a
             // tile to land on the tile at the upper side of the centre. Example: a 2x3 object gets
             // offset (0.5, 0, 0); a 3x3 object gets none.
@@ -477,8 +477,8 @@ namespace PC
 
             List<PCTerrainGridTile> occupiedTiles = TerrainGridController.GetTileListForNewObject(buildableArchetype
                                                                                                 , visualPosition
-                                                                                                , shouldSwap: PCTerrainGridController.ShouldSwapSlotSizeForObjectBecauseOfRotationIndex(rotationIndex)
-                                                                                                , scalePower: scaleBonus
+                                                                                                , shouldSwapSlotSize: PCTerrainGridController.ShouldSwapSlotSizeForObjectBecauseOfRotationIndex(rotationIndex)
+                                                                                                , scaleBonus: scaleBonus
                                                                                                 , rotationIndex: rotationIndex
                                                                                                 , checkGround: checkGround);
             // Tiles are reserved before anything is demolished so the demolition and checks below
@@ -514,19 +514,19 @@ namespace PC
                         }
 
                         if (tile.IsAvailableForNewContent(buildableArchetype
-                                                        , shouldSwapSlotSizeForObject: PCTerrainGridController.ShouldSwapSlotSizeForObjectBecauseOfRotationIndex(rotationIndex)
-                                                        , ignoreTileLoadState: false
-                                                        , ignoreReservedTiles: false
-                                                        , ignoreEcosystemSlots: false
-                                                        , checkObjectInstallationCondition: false
-                                                        , checkEcosystemGrowthObstruction: false
-                                                        , checkGround: false
-                                                        , visualTilesGroup: tilesGroup
-                                                        , constructionExtension: null
-                                                        , checkReservedHeights: false
-                                                        , excludeSameDeposit: false
-                                                        , ignoreDerelicts: false
-                                                        , unavailableTileReason: null))
+                                                        , shouldSwapSlotSize: PCTerrainGridController.ShouldSwapSlotSizeForObjectBecauseOfRotationIndex(rotationIndex)
+                                                        , canFixRotation: false
+                                                        , ignoreAngleToFlatGround: false
+                                                        , ignoreResourceCenterCheck: false
+                                                        , checkRegionAvailability: false
+                                                        , isCurrentSelection: false
+                                                        , checkCamps: false
+                                                        , requiredGroup: tilesGroup
+                                                        , selectionStatusCollection: null
+                                                        , ignoreStructures: false
+                                                        , isPathFindCheckingForRoad: false
+                                                        , withWarning: false
+                                                        , constructionRequestsReceiversChecker: null))
                         {
                             structureOnTile = tile.Content.GetStructure();
                             if (structureOnTile != null)
@@ -624,9 +624,9 @@ namespace PC
                 {
                     //Construction cycle - in progress
                     if (!roadArchetype)
-                        structureContent = buildingArchetype.ConstructBuilding(tileIndex, tile, occupiedTiles, visualPosition, rotationIndex, scaleBonus, visualScaleBonus, listener: null, checkRegionAvailability, autorunConstruction, useMaterials, relatedMovingBuilding);
+                        structureContent = buildingArchetype.ConstructBuilding(tileIndex, tile, occupiedTiles, visualPosition, rotationIndex, scaleBonus, visualScaleBonus, beforeRunAction: null, checkRegionAvailability, autorunConstruction, useMaterials, relatedMovingBuilding);
                     else if (roadArchetype)
-                        structureContent = roadArchetype.ConstructRoad(tileIndex, tile, occupiedTiles, visualPosition, rotationIndex, scaleBonus, visualScaleBonus, listener: null);
+                        structureContent = roadArchetype.ConstructRoad(tileIndex, tile, occupiedTiles, visualPosition, rotationIndex, scaleBonus, visualScaleBonus, beforeRunAction: null);
                     else
                         Debug.LogError("NoArchetype to build. We shouldn't be here!");
                 }

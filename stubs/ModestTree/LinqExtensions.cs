@@ -20,5 +20,13 @@ namespace ModestTree
         {
             return enumerable == null || enumerable.IsEmpty();
         }
+
+        /// <summary>
+        /// Position of the first equal item, or -1; lets arrays be searched like lists.
+        /// </summary>
+        public static int IndexOf<T>(this IList<T> list, T item)
+        {
+            return list.IndexOf(item);
+        }
     }
 }

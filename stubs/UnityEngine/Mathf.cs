@@ -56,7 +56,7 @@ namespace UnityEngine
             return value > max ? max : value;
         }
 
-        internal static float Clamp01(float value)
+        public static float Clamp01(float value)
         {
             return Clamp(value, 0f, 1f);
         }

@@ -215,6 +215,11 @@ namespace UnityEngine
             return (T)FindAll(typeof(T), false).FirstOrDefault();
         }
 
+        public static T FindObjectOfType<T>(bool includeInactive) where T : Object
+        {
+            return (T)FindAll(typeof(T), includeInactive).FirstOrDefault();
+        }
+
         public static T[] FindObjectsOfType<T>() where T : Object
         {
             return FindObjectsOfType<T>(false);

@@ -26,5 +26,10 @@ namespace Zenject
         public bool IsBuilding;
 
         public bool IsNonLazy;
+
+        /// <summary>
+        /// FromResolveGetter: read the value from another resolved object each time it is asked for.
+        /// </summary>
+        public Func<DiContainer, object> Getter;
     }
 }

@@ -63,6 +63,15 @@ namespace Zenject
             return this;
         }
 
+        /// <summary>
+        /// Hands out what the getter reads from the resolved TObj, read again on every request.
+        /// </summary>
+        public ConcreteIdBinder FromResolveGetter<TObj>(Func<TObj, object> getter)
+        {
+            Binding.Getter = container => getter(container.Resolve<TObj>());
+            return this;
+        }
+
         public ConcreteIdBinder AsSingle()
         {
             Binding.IsCached = true;

@@ -197,6 +197,11 @@ namespace Zenject
                 return binding.Instance;
             }
 
+            if (binding.Getter != null)
+            {
+                return binding.Getter(this);
+            }
+
             if (binding.IsCached && binding.HasCachedValue)
             {
                 return binding.CachedValue;

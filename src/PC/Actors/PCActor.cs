@@ -14,7 +14,7 @@ namespace PC.Actors
         /// <summary>
         /// Every sex other than Male maps to the female grammatical gender for localization.
         /// </summary>
-        public I2.Loc.Gender GetGender => Sex == PCDataActorsTuple.ESex.Male ? I2.Loc.Gender.Male : I2.Loc.Gender.Female;
+        public I2.Loc.Gender GetGender => Sex == PCDataActorsTuple.ESex.M ? I2.Loc.Gender.Male : I2.Loc.Gender.Female;
 
         public string GetAssetId() => Asset.Data.ID;
         public string[] Flags => Asset.Data.Flags;

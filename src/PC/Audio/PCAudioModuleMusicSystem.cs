@@ -495,7 +495,7 @@ namespace PC.Audio
         }
         #endregion
 
-        public void FadeOutMusic(float time, System.Action onComplete)
+        public void FadeOutMusic(float time, System.Action onComplete = null)
         {
             if (CurrentMusicEmitter == null)
             {

@@ -8,6 +8,7 @@ using PC.TechTree;
 using UnityEngine;
 using IXRANEX;
 using Zenject;
+using Visibility = PC.TerrainGrid.PCTerrainGridTileVisibilityController.Visibility;
 
 namespace PC.Buildings
 {
@@ -225,7 +226,7 @@ namespace PC.Buildings
 
 		    // An already visible structure marks the module seen at once; otherwise it waits for
 		    // the first reveal, and the handler is removed again in OnDestroy.
-		    if (RelatedStructureInstance.Visibility != Visibility.NotVisible)
+		    if (RelatedStructureInstance.Visibility != Visibility.Hidden)
 		    {
 			    CurrentState = State.Seen;
 		    }

@@ -858,7 +858,7 @@ namespace PC.Buildings
                 if (conditionDescription.Condition is PCConditionCityHasResource)
                 {
                     var condition = conditionDescription.GetResourceCost(DerelictEventInstance);
-                    derelictModule.EncounterResourceSet.AddResource(condition.id, condition.cost);
+                    derelictModule.EncounterResourceSet.AddResource(condition.Item1, condition.Item2);
                 }
             }
         }

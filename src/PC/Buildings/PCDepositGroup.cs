@@ -8,6 +8,8 @@ using UnityEngine;
 using IXRANEX;
 using Zenject;
 using Object = UnityEngine.Object;
+using Sirenix.Utilities;
+using PCWorldObjectVisibility = PC.TerrainGrid.PCTerrainGridTileVisibilityController.Visibility;
 
 namespace PC.Buildings
 {

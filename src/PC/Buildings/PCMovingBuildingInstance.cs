@@ -254,7 +254,7 @@ namespace PC.Buildings
 
             CancelMoving();
             
-            IPCInstance structureInstance = (constructionRequestsProvider as PCDeconstructionCommand)?.GetInstanceToDeconstruct();
+            IDeconstructableInstance structureInstance = (constructionRequestsProvider as PCDeconstructionCommand)?.GetInstanceToDeconstruct();
 
             if (structureInstance is PCBuildingInstance structureBuildingInstance)
             {
@@ -503,7 +503,7 @@ namespace PC.Buildings
 
         private bool HasAnyStockRequestsInExecution()
         {
-            IPCInstance structureInstance = DeconstructionCommand.GetInstanceToDeconstruct();
+            IDeconstructableInstance structureInstance = DeconstructionCommand.GetInstanceToDeconstruct();
             if (structureInstance is PCBuildingInstance structureBuildingInstance)
             {
                 if (structureBuildingInstance.ActiveFunction is IPCBuildingFunctionModuleStockProvider stockedFunction)
@@ -536,7 +536,7 @@ namespace PC.Buildings
         /// </summary>
         private bool CheckForStockProviderRequests()
         {
-            IPCInstance structureInstance = DeconstructionCommand.GetInstanceToDeconstruct();
+            IDeconstructableInstance structureInstance = DeconstructionCommand.GetInstanceToDeconstruct();
             if (structureInstance is not PCBuildingInstance structureBuildingInstance)
             {
                 // A structure that is not a building, or a building without stock, has nothing to
@@ -1113,7 +1113,7 @@ namespace PC.Buildings
 
                 if (DeconstructionCommand != null)
                 {
-                    IPCInstance structureInstance = DeconstructionCommand.GetInstanceToDeconstruct();
+                    IDeconstructableInstance structureInstance = DeconstructionCommand.GetInstanceToDeconstruct();
                     if (structureInstance is PCBuildingInstance structureBuildingInstance)
                     {
                         if (structureBuildingInstance.ActiveFunction is IPCBuildingFunctionModuleStockProvider stockedFunction)

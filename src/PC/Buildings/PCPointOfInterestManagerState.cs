@@ -223,7 +223,7 @@ namespace PC.Buildings
                 // Points flagged QueueOnly are never picked at random; they come up only through
                 // the queue.
                 if (!poi.Data.Asset.Data.QueueOnly
-                    && poi.CurrentState == PCPointOfInterestInstance.PointOfInterestState.Discoverable)
+                    && poi.CurrentState == PCPointOfInterestInstance.State.Initial)
                 {
                     // RefreshLockedStatus runs before IsLocked is read, so the lock check uses
                     // current state. A locked point stays eligible only when it has a key lock and

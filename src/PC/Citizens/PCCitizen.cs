@@ -449,7 +449,7 @@ namespace PC.Citizens
         /// residence and workplace so those callbacks see a dead citizen, and the object is
         /// destroyed last, after EventDeath. Calling it again on a dead citizen does nothing.
         /// </summary>
-        public void Kill(bool invokeEvent = true, bool ignoreLog = false, bool killedInGameEvent = false)
+        public void Kill(bool invokeEvent = true, bool ignoreLog = false, bool killedInGameEvent = false, bool isStatusManagerEffectDeath = false)
         {
             // While the manager flags citizens as immortal, every kill request, exile included, is
             // dropped without deferral.

@@ -21,5 +21,9 @@ namespace PC.Citizens
         OldWorldLiberty,
         NewWorldAutocracy,
         NewWorldLiberty,
+        /// <summary>
+        /// Two ideologies that do not pair a world ideology with a government ideology.
+        /// </summary>
+        Null,
     }
 }

@@ -172,11 +172,7 @@ namespace PC.Citizens
                 CommentAsset.ConditionDescriptionsReadOnly, 
                 CommentAsset.Data.Dependencies, 
                 this, 
-                out var conditionsResultsValues,
-                avoidCheckFor: null,
-                checkActors: true, 
-                checkClusters: true,
-                checkLeaders: true);
+                out var conditionsResultsValues);
 
             ConditionsResultsValues = conditionsResultsValues;
                 

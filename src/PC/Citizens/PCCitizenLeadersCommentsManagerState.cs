@@ -793,7 +793,7 @@ namespace PC.Citizens
                 // valid.
                 if (TimersPerTribe[tribe]) 
                 {
-                    TimersPerTribe[tribe].Unregister(ClearLastSnippet, destroy: true);
+                    TimersPerTribe[tribe].Unregister(ClearLastSnippet, disposeAfter: true);
                     TimersPerTribe[tribe].Dispose();
                     TimersPerTribe.Remove(tribe);
                 }

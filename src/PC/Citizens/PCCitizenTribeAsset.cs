@@ -31,5 +31,13 @@ namespace PC.Citizens
         public Sprite GetSecondaryEmblemIcon => PCModsManager.TryGetSprite("Secondary_" + Data.ID, out Sprite sprite) ? sprite : SecondaryEmblemIcon;
 
         public List<Sprite> BaseWorkersSprites = new List<Sprite>();
+
+        /// <summary>
+        /// Values of the sheet's Tier column, counted from 0 for the first tier.
+        /// </summary>
+        public static class Tier
+        {
+            public const int SecondTier = 1;
+        }
     }
 }

@@ -354,7 +354,7 @@ namespace PC.Citizens
             SendTribeExileLog();
             }
 
-            public void ExileCitizens(int howMany, PCCluster cluster)
+            public void ExileCitizens(int howMany, PCCluster cluster = null)
             {
                 List<PCCitizen> citizens = Citizens.ToList();
                 citizens.Shuffle();

@@ -14,6 +14,10 @@ namespace PC.Conditions
         None,
         Tribe,
         Leader,
+        /// <summary>
+        /// Another name for None: no extra context beyond the condition's own target.
+        /// </summary>
+        DoesNotExist = None,
     }
 
     /// <summary>

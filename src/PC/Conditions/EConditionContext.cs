@@ -164,5 +164,34 @@ namespace PC.Conditions
                 }
             }
         }
+
+        /// <summary>
+        /// Reads the entity that the context holds under the id for the given target kind. False
+        /// when the target kind has no entity of type T or nothing is stored under the id.
+        /// </summary>
+        public static bool TryGetContext<T>(IConditionDefaultContext context, PCCondition.ETarget target, int id, out T result)
+            where T : IXRANEX.VMSerializableScriptableObject
+        {
+            switch (target)
+            {
+                case PCCondition.ETarget.Tribe:
+                    result = context.GetTribe(id) as T;
+                    break;
+                case PCCondition.ETarget.Leader:
+                    result = context.GetLeader(id) as T;
+                    break;
+                case PCCondition.ETarget.Actor:
+                    result = context.GetActor(id) as T;
+                    break;
+                case PCCondition.ETarget.Cluster:
+                    result = context.GetCluster(id) as T;
+                    break;
+                default:
+                    result = null;
+                    break;
+            }
+
+            return result != null;
+        }
     }
 }

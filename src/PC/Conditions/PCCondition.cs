@@ -60,6 +60,7 @@ namespace PC.Conditions
 		
 		public enum ETarget
 		{
+			None,
 			City,
 			Tribe,
 			RandomTribe,

@@ -58,6 +58,18 @@ namespace PC.Conditions {
 			return false;
 		}
 
+		protected override Func<PCCitizenTribe, bool> GetConditionalEffectCheck( PCEffectConditionalDescription effectConditionalDescription, IConditionTribeContext tribeContext ) {
+			// The scalar is parsed once; each tribe is then checked against its own population.
+			if ( TryParseToFloat( effectConditionalDescription.ValuesAfterOperator[ 0 ], out float scalar ) ) {
+				return tribe => {
+					int numberForLevel = ( int )( scalar * QuestManager.SavedOrCurrentTribePopulationCount( tribeContext, tribe.GetId() ) );
+					return CompareValues( ResourceManager.GetResourceAmount( effectConditionalDescription.ValuesBeforeOperator[ 0 ] ), numberForLevel, effectConditionalDescription.Operator );
+				};
+			}
+
+			return tribe => false;
+		}
+
 		public override int GetConditionCurrentValue( PCConditionDescription conditionDescription, IConditionContext context ) {
 			// Only the global stock is read; the tribe plays no part in the current value.
 			return ResourceManager.GetResourceAmount( conditionDescription.ValuesBeforeOperator[ 0 ] );

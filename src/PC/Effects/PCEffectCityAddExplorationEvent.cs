@@ -204,7 +204,7 @@ namespace PC.Effects
                         }
 
                         if (derelictModule.DataInstance.CitizensToFound !=
-                            PCDerelictModulesDataManagerState.ECitizensToFound.None)
+                            PCDataDerelictModulesTuple.ECitizensToFound.None)
                         {
                             emptyDerelict = false;
                         }

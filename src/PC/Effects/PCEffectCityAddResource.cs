@@ -34,7 +34,7 @@ namespace PC.Effects
 
             if (ResourceManager.IsTechResource(resource, out PCTechTreePerk techTreePerk))
             {
-                techTreePerk.TryUnlock();
+                techTreePerk.TryUnlock(false);
             }
             else
             {

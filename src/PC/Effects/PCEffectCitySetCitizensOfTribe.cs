@@ -46,7 +46,7 @@ namespace PC.Effects
                 // New citizens join the first cluster. With no clusters they are not assigned to
                 // any.
                 ClusterManager.GetState().Clusters.FirstOrDefault()?.ClusterCitizenManager.AddCitizens(newCitizens,
-                    reason: "Event");
+                    sourceName: "Event");
             }
         }
 	}

@@ -4,7 +4,6 @@ using PC.GameEvents;
 using PC.Traits;
 using UnityEngine;
 using Zenject;
-using PCDataTraitsTuple = PC.Database.PCDataTraitsTuple;
 
 namespace PC.Effects
 {

@@ -46,7 +46,7 @@ namespace PC.Effects
                 if (NeedsDataManager.GetStatusInstanceByID(statusId).IsTribeWide)
                 {
                     citizensToAddCount = tribe.Citizens.Count;
-                    tribe.TribeStatusManager.AddTribeStatus(statusId, durationInTicks,contextMonoBehaviour: context as PCGameEventInstance);
+                    tribe.TribeStatusManager.AddTribeStatus(statusId, durationInTicks,sourceEvent: context as PCGameEventInstance);
                 }
                 else
                 {

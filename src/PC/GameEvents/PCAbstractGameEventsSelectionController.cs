@@ -779,7 +779,7 @@ namespace PC.GameEvents
 			{
 				t_elapsed = TelemetryManager.Telemetry_Daytime,
 				event_id_string = eventId,
-				setting_details_json = PCGameEventInstance.SettingsDetailsDescription(eventInstance.HubAsset.Data),
+				setting_details_json = PCGameEventInstance.SettingsDetailsDescription(eventInstance.HubAsset.Data, null),
 				activation_number = GameEventsManager.GetState().EventRecorder.CalculateNumberOfOccurance(eventId),
 				activation_time = TimeManager.CurrentTick
 			};

@@ -55,7 +55,7 @@ namespace PC.GameEvents
 
 		public bool IsLagOn(PCGameEventInstance eventInstance)
 		{
-			return IsLagOn(eventInstance.HubAsset.Data.Minievent ? GameEventsLagType.Minievent : GameEventsLagType.OtherEvents);
+			return IsLagOn(eventInstance.HubAsset.Data.Minievent ? GameEventsLagType.MinorEventLag : GameEventsLagType.StandardEventLag);
 		}
 
 		private void TurnOnLag(GameEventsLagType lagType, int numberOfTicks)

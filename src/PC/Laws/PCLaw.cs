@@ -655,6 +655,18 @@ namespace PC.Laws {
         }
 
         /// <summary>
+        /// Only per-tribe laws take a tribe choice. An empty choice (which suspends the law) always
+        /// passes; otherwise the number of chosen tribes must lie between MinTribesCountToSelect
+        /// and GetMaxTribesCountToSelect.
+        /// </summary>
+        public bool CanSelectTribes(IEnumerable<PCCitizenTribe> chosenTribes) {
+            if (!IsPerTribe) return false;
+            if (chosenTribes.IsNullOrEmpty()) return true;
+            int chosenTribesCount = chosenTribes.Distinct().Count();
+            return chosenTribesCount >= MinTribesCountToSelect() && chosenTribesCount <= GetMaxTribesCountToSelect();
+        }
+
+        /// <summary>
         /// Does nothing for laws that are not per tribe. A null choice becomes an empty selection.
         /// The unlocked trait's affected tribes then follow the new selection.
         /// </summary>

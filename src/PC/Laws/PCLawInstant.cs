@@ -1,3 +1,4 @@
+using PC.Extensions;
 using PC.GameEvents;
 using PC.Localization;
 using PC.Notifications;

@@ -93,7 +93,7 @@ namespace PC.Laws
                 {
                     removeLawTreeContentLock = true;
                     // Starting laws bypass the cooldown and pay no initial cost.
-                    law.TryToEstablish(ignoreCooldown: true, initialCost: false);
+                    law.TryToEstablish(ignoreBaseConditions: true, skipIntroductionCosts: true);
                 }
             }
             if (removeLawTreeContentLock)
@@ -167,7 +167,7 @@ namespace PC.Laws
             if (GetState().LawsById.TryGetValue(lawID, out PCLaw law))
             {
                 Debug.Log($"DEBUG: Law {lawID} requested!");
-                return law.TryToEstablish(ignoreCooldown: true, initialCost: false);
+                return law.TryToEstablish(ignoreBaseConditions: true, skipIntroductionCosts: true);
             }
             return false;
         }

@@ -994,7 +994,7 @@ namespace PC.LevelGenerator
                 return null;
             }
 
-            LevelGeneratorManager.SetRandomInitStateBySeed(sectionIndex, mapTypeIndex, changeMirroring:true);
+            LevelGeneratorManager.SetRandomInitStateBySeed(sectionIndex, mapTypeIndex, mapSquareChoiceSeed:true);
             PCMapSquareAsset choosedMapSquareAsset = availableMapSquareAssetsList.GetRandomElement();
             if (choosedMapSquareAsset)
             {

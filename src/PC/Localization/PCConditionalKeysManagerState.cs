@@ -126,10 +126,10 @@ namespace PC.Localization
                         // Lets set parameters only if they were not set before
                         if (parameters.IsNullOrEmpty() && context != null)
                         {
-                            Dictionary<string, string> tempParameters = context.ParametersForContext();
+                            Dictionary<string, string> tempParameters = PCLocalizationParametersHelper.ParametersForContext(context);
                             if (preSetContext != null)
                             {
-                                Dictionary<string, string> presetParameters = preSetContext.ParametersForContext();
+                                Dictionary<string, string> presetParameters = PCLocalizationParametersHelper.ParametersForContext(preSetContext);
                                 foreach (var key in presetParameters.Keys)
                                 {
                                     if (!tempParameters.ContainsKey(key))

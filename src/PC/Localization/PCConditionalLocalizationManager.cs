@@ -121,9 +121,9 @@ namespace PC.Localization
                 return new PCConditionDescription(
                     0,
                     target: conditionDescriptionTarget,
-                    parameterValue: conditionDescriptionParameter,
-                    conditionString: conditionDescriptionCondition,
-                    conditionOperator: conditionDescriptionOperator,
+                    targetId: conditionDescriptionParameter,
+                    conditionType: conditionDescriptionCondition,
+                    newOperator: conditionDescriptionOperator,
                     valuesBeforeOperator: valuesBeforeOperations.ToArray(),
                     valuesAfterOperator: valuesAfterOperations.ToArray(),
                     conditionManager: ConditionManager);

@@ -125,8 +125,8 @@ namespace PC.Logistics
                 result += "[CitizenID]" + request.Executor.Citizen.ID + "|[Type]" + request.GetType()?.ToString() + "|[Weight]" + request.Weight;
                 // For an import the goods go from the provider to the executor's base; for any
                 // other direction they go from the base to the provider, so the two ends swap.
-                var provider = request.Direction == PCLogisticRequest.EDirection.Import ? request.GetProvider().LogisticPoint : request.Executor.ExecutorBase.LogisticPoint;
-                var destination = request.Direction == PCLogisticRequest.EDirection.Import ? request.Executor.ExecutorBase.LogisticPoint : request.GetProvider().LogisticPoint;
+                var provider = request.Direction == ELogisticRequestDirection.FromProvider ? request.GetProvider().LogisticPoint : request.Executor.ExecutorBase.LogisticPoint;
+                var destination = request.Direction == ELogisticRequestDirection.FromProvider ? request.Executor.ExecutorBase.LogisticPoint : request.GetProvider().LogisticPoint;
                 PCStructureInstance sourceStrcuture = provider.StructureInstance;
                 PCStructureInstance destinStrcuture = destination.StructureInstance;
                 // Unity's bool conversion on the structure treats a destroyed one as missing, and

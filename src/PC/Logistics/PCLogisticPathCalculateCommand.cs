@@ -29,7 +29,7 @@ namespace PC.Logistics {
 				OnPathCalculatedForCalculateCommand,
 				allowedTerrain,
 				modifiers,
-				highPriority: highPriority
+				isHighPriority: highPriority
 			);
 
 			if (calculate) {

@@ -170,7 +170,7 @@ namespace PC.Logistics
         public virtual bool CanBeExecuted(PCLogisticRequestExecutor potentialExecutor = null)
         {
             // Open state and no executor are required even when no custom predicate is set.
-            return State == ELogisticRequestState.Open && Executor == null && ( CanBeExecutedFunc == null || CanBeExecutedFunc(this));
+            return State == ELogisticRequestState.Waiting && Executor == null && ( CanBeExecutedFunc == null || CanBeExecutedFunc(this));
         }
 
         protected virtual void StartRequested()

@@ -258,7 +258,7 @@ namespace PC.Logistics
 			    Citizen.PositionManager.LogisticPoint != ExecutorBase.LogisticPoint)
 			{
 				var order = GenericFactory.Create<PCCitizenPositionChangeOrder>(CitizenManager.GetState());
-				order.Initialize(Citizen, ExecutorBase.LogisticPoint, onCompleted: OnReturnedToBase);
+				order.Initialize(Citizen, ExecutorBase.LogisticPoint, null, null, onCompleted: OnReturnedToBase);
 				// Tracking the order lets OnDestroy unhook its completion callback if the executor
 				// goes first.
 				AddOrderInvokedByReturnedToBase(order);

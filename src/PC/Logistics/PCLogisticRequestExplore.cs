@@ -71,7 +71,7 @@ namespace PC.Logistics
 		private void RevealTerrain(PCTimeTickBasedEvent tickBasedEvent)
 		{
 			PCTerrainGridTileVisibilityController.RegisterVisibilityObserver(Defaults.Data.ExplorationRange,
-				ExplorationPoint.Tile.GetLogisticPosition());
+				ExplorationPoint.Tile.GetLogisticPosition(), null);
 		}
 
 

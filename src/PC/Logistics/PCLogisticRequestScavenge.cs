@@ -221,7 +221,7 @@ namespace PC.Logistics
             // The total time is the per-stack duration times the stack count; for example, 30
             // ticks and 2.5 stacks give 75.
             int dueAmount = Mathf.CeilToInt(GetScavengingDuration(out ScavengeSpeedMod) * resourcesCount);
-            PCTerrainGridTileVisibilityController.RegisterVisibilityObserver(Defaults.Data.ScavengeObjectFoWUncovered, DepositInstance.GetStructureInstance().CenterTile.GetLogisticPosition());
+            PCTerrainGridTileVisibilityController.RegisterVisibilityObserver(Defaults.Data.ScavengeObjectFoWUncovered, DepositInstance.GetStructureInstance().CenterTile.GetLogisticPosition(), null);
             
             if (ProviderDerelictModulesController)
             {
@@ -318,8 +318,8 @@ namespace PC.Logistics
                 
                 request.SourceType = Executor.ExecutorBase.RelatedWorkforce.GetWorkforceProvider() is PCBuildingInstance buildingInstance 
                                      && buildingInstance.Building.ContainsFunctionOfType(PCDataBuildingsModesTuple.EFunctionType.ResourceGathering)
-                    ? PCLogisticRequestResourceFromHeap.ESourceType.GatheringSite
-                    : PCLogisticRequestResourceFromHeap.ESourceType.Bulding;
+                    ? PCLogisticRequestResourceFromHeap.ESourceType.ScavengeProduction
+                    : PCLogisticRequestResourceFromHeap.ESourceType.Scavenge;
                 // The executor is released before its base is asked to assign the next request.
                 Executor.Release();
                 Executor.ExecutorBase.TryToAssignRequest(requestToExecute, Executor);

@@ -393,6 +393,11 @@ namespace PC.Logistics
             DestroyImmediate(instance);
         }
 
+        public string GetVisibleAssetName()
+        {
+            return Asset.name;
+        }
+
         public EVisibleObjectType GetVisibleObjectType()
         {
             return EVisibleObjectType.Structure;

@@ -246,6 +246,76 @@ namespace PC.Logistics
             base.OnDisposed();
         }
 
+        public bool IsVisibleStructure()
+        {
+            return false;
+        }
+
+        public void AddOnDisposedListener(Action<IDisposableInstance> listener)
+        {
+            EventRoadDisposed += roadInstance => listener(roadInstance);
+        }
+
+        public string GetVisibleAssetName()
+        {
+            return LogisticRoad.GetVisibleAssetName();
+        }
+
+        public EVisibleObjectType GetVisibleObjectType()
+        {
+            return LogisticRoad.GetVisibleObjectType();
+        }
+
+        public int GetWidth()
+        {
+            return LogisticRoad.GetWidth();
+        }
+
+        public int GetLength()
+        {
+            return LogisticRoad.GetLength();
+        }
+
+        public Vector2Int GetSize()
+        {
+            return LogisticRoad.GetSize();
+        }
+
+        public string GetAssetID()
+        {
+            return LogisticRoad.GetAssetID();
+        }
+
+        public string GetName()
+        {
+            return LogisticRoad.GetName();
+        }
+
+        public string GetNameKey()
+        {
+            return LogisticRoad.GetNameKey();
+        }
+
+        public string GetDescription()
+        {
+            return LogisticRoad.GetDescription();
+        }
+
+        public Sprite GetIcon()
+        {
+            return LogisticRoad.GetIcon();
+        }
+
+        public GameObject GetPrefab()
+        {
+            return LogisticRoad.GetPrefab();
+        }
+
+        public Color GetPrimitiveColor()
+        {
+            return LogisticRoad.GetPrimitiveColor();
+        }
+
         public bool PrefabUseLegacyWorldScale()
         {
             return LogisticRoad.PrefabUseLegacyWorldScale();

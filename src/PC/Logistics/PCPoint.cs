@@ -77,7 +77,7 @@ namespace PC.Logistics
             // is still received.
             BindPath(path);
             path.Initialize(self.LogisticPoint, logisticPoint.LogisticPoint, PCDataTilesTuple.EType.ShallowWater
-                | PCDataTilesTuple.EType.AvailableGround, null, allowPathFromStart: false, allowPathFromEnd: false);
+                | PCDataTilesTuple.EType.AvailableGround, null, calculate);
             AddOrUpdatePath_Point(path, logisticPoint.LogisticPoint);
             return path;
         }

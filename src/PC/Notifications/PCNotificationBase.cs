@@ -1,6 +1,7 @@
 using Newtonsoft.Json;
 using PC.Citizens;
 using PC.Citizens.Needs;
+using PC.Extensions;
 using PC.TerrainGrid;
 using System;
 using System.Collections.Generic;

@@ -4,6 +4,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using PC.Citizens.Needs;
 using UnityEngine;
+using IXRANEX;
 
 namespace PC.Notifications {
     /// <summary>

@@ -1,5 +1,6 @@
 using Newtonsoft.Json;
 using PC.Audio;
+using PC.Extensions;
 using PC.Quests;
 using System;
 using System.Collections.Generic;
@@ -9,7 +10,6 @@ using System.Runtime.Serialization;
 using UnityEngine;
 using IXRANEX;
 using Zenject;
-using static UnityEngine.Rendering.HighDefinition.ScalableSettingLevelParameter;
 
 namespace PC.SaveLoad
 {

@@ -12,7 +12,6 @@ using System.Linq;
 using UnityEngine;
 using IXRANEX;
 using Zenject;
-using static QuickSheet.Helpers;
 
 namespace PC.TechTree
 {

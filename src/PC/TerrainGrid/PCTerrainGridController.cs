@@ -2530,8 +2530,8 @@ namespace PC.TerrainGrid
             return g.ContainsAnyTileOfType(PCDataTilesTuple.EType.DeepWater);
         }
 
-        public bool IsAvailableAreaForNewObject(IVisibleArchetype objectArchetype, Vector3 pos, bool shouldSwapSlotSize, bool canFixRotation, 
-                                                int scaleBonus, int rotationIndex, 
+        public bool IsAvailableAreaForNewObject(IVisibleArchetype objectArchetype, Vector3 pos, bool shouldSwapSlotSize = false, bool canFixRotation = false, 
+                                                int scaleBonus = 0, int rotationIndex = 0, 
                                                 bool updateInteractionTexture = false, bool haveMaterials = false, 
                                                 bool checkRegionAvailability = false, bool isCurrentSelection = false, PCTerrainGridSelectionStatusCollection selectionStatusCollection = null)
         {

@@ -821,7 +821,7 @@ namespace PC.TerrainGrid
 		/// it, checkIsGood accepts only finished roads or completed construction, and otherwise
 		/// anything but a deconstruction counts.
 		/// </summary>
-		public bool IsPlatformTile(bool checkForBuildingPhase, bool checkIsGood)
+		public bool IsPlatformTile(bool checkForBuildingPhase = false, bool checkIsGood = false)
 		{
 			if (checkForBuildingPhase) {
 				if (Content.IsSomePlatformStructure()) {
@@ -2210,7 +2210,7 @@ namespace PC.TerrainGrid
 
 				float powWarehouseRange = PowWarehouseRange;
 
-				List<PCLogisticRequestReceiver> receivers = requestsManager.Receivers;
+				IReadOnlyList<PCLogisticRequestReceiver> receivers = requestsManager.Receivers;
 				
 				for (int i = 0, size = receivers.Count; i < size; i++) {
 					PCStructureInstance receiverStructure = receivers[i].LogisticPoint.StructureInstance;
@@ -2272,7 +2272,7 @@ namespace PC.TerrainGrid
 				return false;
 			}
 
-			public static bool CheckTile(PCTerrainGridTile tileToCheck, List<PCLogisticRequestReceiver> receivers)
+			public static bool CheckTile(PCTerrainGridTile tileToCheck, IReadOnlyList<PCLogisticRequestReceiver> receivers)
 			{
 				Vector2Int tilePosition = tileToCheck.GetLogisticPosition();
 

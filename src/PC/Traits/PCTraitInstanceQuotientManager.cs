@@ -21,7 +21,7 @@ namespace PC.Traits
 			CityQuotient = (1f, 1f);
 		}
 
-		public float GetQuotient(ITraitConditionTarget target)
+		public float GetQuotient(ITraitConditionTarget target = null)
 		{
 			return GetQuotient(target, previous: false);
 		}

@@ -40,7 +40,7 @@ namespace PC.Traits
 				// are ignored when establishing.
 				if (LawManager.TryGetLawById(item, out var lawInstance) && (bool)lawInstance && !lawInstance.Established)
 				{
-					lawInstance.TryToEstablish(null, ignoreConditions: true, updateDecisionsOnSuccess: true);
+					lawInstance.TryToEstablish(null, ignoreBaseConditions: true);
 				}
 			}
 		}

@@ -338,7 +338,7 @@ namespace PC.Traits
                 return GetBuildingTypeParams(trait, res);
             }
 
-            if (trait.Data.FunctionalType == PCDataTraitsTuple.EFunctionalType.Unlock)
+            if (trait.Data.FunctionalType == PCDataTraitsTuple.EFunctionalType.UnlockContent)
             {
                 return GetUnlockContentTypeParams(trait, res);
             }

@@ -1,6 +1,5 @@
 using UnityEngine;
 using Sirenix.OdinInspector;
-using static PC.PCSpawning.PCSpawnableObject;
 using PC.TerrainGrid;
 
 namespace PC.WorldView

@@ -284,7 +284,7 @@ namespace PC.WorldView
             {
                 RelatedStructureInstance.EventVisibilityFirstRevealed -= RefreshPilesVisibility;
             
-                bool pilesEnabled = RelatedStructureInstance.Visibility != PCTileVisibility.Invisible;
+                bool pilesEnabled = RelatedStructureInstance.Visibility != PCTerrainGridTileVisibilityController.Visibility.Hidden;
                 foreach (ResourcePile pile in spawnedResourcePiles)
                 {
                     pile.gameObject.SetActive(pilesEnabled);

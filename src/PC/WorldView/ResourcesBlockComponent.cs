@@ -181,7 +181,7 @@ namespace PC.WorldView
                         }
 
                         RelatedStructureInstance.ApplyVisualTransformation(VisualObjectPosition, VisualObjectRotation,
-                            VisualObjectScale, VisualData?.VisualObjectTransform, this);
+                            VisualObjectScale, VisualData?.VisualObjectTransform, RelatedStructureInstance);
 
                         // LazyInitialize destroys this block once the deposit exists, so it must
                         // be subscribed before LazyInitialization is forced below.
@@ -278,7 +278,7 @@ namespace PC.WorldView
             {
                 RelatedStructureInstance.EventVisibilityFirstRevealed -= RefreshVisibility;
                 bool visible = RelatedStructureInstance.Visibility !=
-                               VisibilityUtils.EVisibilityMask.Invisible;
+                               PCTerrainGridTileVisibilityController.Visibility.Hidden;
                 gameObject.TrySetActive(visible);
                 if (!visible)
                 {

@@ -477,8 +477,8 @@ namespace PC.WorldView
                     // Structure blocks turn by neighbor checks along the segment length; the
                     // rotation is applied only when the index was changed.
                     if (StructureBlockComponent.TryFixRotationIndexByNeighborsExistences(
-                            bFixForward: true,
-                            bFixBackward: true,
+                            ignoreCenter: true,
+                            ignoreDiagonal: true,
                             SegmentLength))
                     {
                         StructureBlockComponent.UpdateRotation();
@@ -491,9 +491,9 @@ namespace PC.WorldView
                 if (PrefabModificatorComponent)
                 {
                     PrefabModificatorComponent.TryFixRotationByNeighborsExistences(
-                        currentPosition: spawnedObject.transform.position,
-                        bFixForward: true,
-                        bFixBackward: true,
+                        snappedPosition: spawnedObject.transform.position,
+                        ignoreCenter: true,
+                        ignoreDiagonal: true,
                         SegmentLength);
                     continue;
                 }

@@ -2,6 +2,7 @@ using PC.TerrainGrid;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Sirenix.Utilities;
 using UnityEngine;
 using IXRANEX;
 using Random = UnityEngine.Random;
@@ -1329,7 +1330,7 @@ namespace PC.WorldView
         /// position is returned unchanged.
         /// </summary>
         public Vector3 CountVisibleObjectBoxPosition(Vector3 boxPosition, IVisibleArchetype objectArchetype, bool shouldSwapSlotSize
-            , int scaleBonus, int rotationIndex)
+            , int scaleBonus = 0, int rotationIndex = 0)
         {
             if(RoadPathSegmentAsProvider)
             {

@@ -12,6 +12,11 @@ namespace VM.ResultDescription
 
         public string Key => _Key;
 
+        /// <summary>
+        /// The localization key of the reason.
+        /// </summary>
+        public string DescripitonKey => _Key;
+
         public VMResultDescription Initialize(string key)
         {
             _Key = key;

@@ -7,5 +7,9 @@ namespace VM.ResultDescription
     /// </summary>
     public class VMResultDescriptionSet : List<VMResultDescription>
     {
+        /// <summary>
+        /// The gathered reasons.
+        /// </summary>
+        public List<VMResultDescription> Set => this;
     }
 }

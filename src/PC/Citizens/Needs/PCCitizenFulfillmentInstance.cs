@@ -324,7 +324,7 @@ namespace PC.Citizens.Needs
         /// </summary>
         private bool HasAccessToGlobalStorage(PCBuildingInstance buildingInstance) => buildingInstance.HasAccessToGlobalStorage || (buildingInstance.ActiveFunction is IPCBuildingFunctionModuleShelterCitizensHolderProvider && buildingInstance.ActiveFunction is not IPCBuildingFunctionModuleStockProvider);
 
-        public void ReserveResources(PCStructureInstance structureInstance, bool reserve)
+        public void ReserveResources(PCStructureInstance structureInstance, bool reserve = true)
         {
             if (this.ResourcesRequirement.ValueByResource.Count == 0) //has no costs!
                 return;
@@ -354,7 +354,7 @@ namespace PC.Citizens.Needs
             }
         }
 
-        public void ExecuteNeedsChanges(PCCitizen target, int buildingBonus)
+        public void ExecuteNeedsChanges(PCCitizen target, int buildingBonus = 0)
         {
             foreach (PCDataActivitiesFulfillmentsTuple.NeedsChangeTuple item in this.Data.NeedsChange)
             {

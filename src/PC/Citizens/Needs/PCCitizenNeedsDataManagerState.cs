@@ -334,7 +334,7 @@ namespace PC.Citizens.Needs
             // by position, so each trait needs at least as many values as targets or the index
             // throws.
             foreach (PCTraitInstanceModifyFulfillment traitModifyingFulfillment in TraitsManager
-                         .GetActivatedTraitsByType(PCDataTraitsTuple.EFunctionalType.ModifyFulfillment, onlyTribeWide: false)
+                         .GetActivatedTraitsByType(PCDataTraitsTuple.EFunctionalType.ModifyFulfillment, exceptHidden: false)
                          .Where(
                              t => t.Trait.Asset.Data.Scale == PCDataTraitsTuple.EScale.Community
                          )
@@ -355,7 +355,7 @@ namespace PC.Citizens.Needs
                     {
                         float modificator = _NonSerializedFulfillmentModificators[targetID];
                         PCTraitsManager.AccumulateFloatModifier(ref modificator, fulfillmentModificator,
-                            valueToUse: 1f);
+                            true, baseValue: 1f);
                         _NonSerializedFulfillmentModificators[targetID] = modificator;
                     }
 

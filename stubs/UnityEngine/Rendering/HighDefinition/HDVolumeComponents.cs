@@ -1,4 +1,4 @@
-// Stand-in for the HD render pipeline's volume components DepthOfField, HDRISky and HDShadowSettings (UnityEngine.Rendering.HighDefinition).
+// Stand-in for the HD render pipeline's volume components DepthOfField, HDRISky, HDShadowSettings, ContactShadows and Fog (UnityEngine.Rendering.HighDefinition).
 using System;
 
 namespace UnityEngine.Rendering.HighDefinition
@@ -54,5 +54,37 @@ namespace UnityEngine.Rendering.HighDefinition
     public class HDShadowSettings : VolumeComponent
     {
         public MinFloatParameter maxShadowDistance = new MinFloatParameter(500f, 0f);
+    }
+
+    /// <summary>
+    /// Screen-space contact shadows, drawn between minDistance and maxDistance from the camera
+    /// and faded in and out over the two fade distances (world units).
+    /// </summary>
+    [Serializable]
+    public class ContactShadows : VolumeComponent
+    {
+        public MinFloatParameter minDistance = new MinFloatParameter(0f, 0f);
+
+        public MinFloatParameter maxDistance = new MinFloatParameter(50f, 0f);
+
+        public MinFloatParameter fadeInDistance = new MinFloatParameter(0f, 0f);
+
+        public MinFloatParameter fadeDistance = new MinFloatParameter(5f, 0f);
+    }
+
+    /// <summary>
+    /// Volumetric fog: its density (mean free path), its height band and how far it reaches
+    /// (world units).
+    /// </summary>
+    [Serializable]
+    public class Fog : VolumeComponent
+    {
+        public MinFloatParameter meanFreePath = new MinFloatParameter(400f, 1f);
+
+        public FloatParameter baseHeight = new FloatParameter(0f);
+
+        public FloatParameter maximumHeight = new FloatParameter(50f);
+
+        public MinFloatParameter maxFogDistance = new MinFloatParameter(5000f, 0f);
     }
 }
