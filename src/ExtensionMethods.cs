@@ -172,4 +172,35 @@ public static class ExtensionMethods
 
         return default;
     }
+
+    public static bool IsNotZero(this UnityEngine.Vector2 value)
+    {
+        return !value.IsZero();
+    }
+
+    public static bool IsNotZero(this UnityEngine.Vector3 value)
+    {
+        return !value.IsZero();
+    }
+
+    /// <summary>
+    /// Shuffles the list in place with UnityEngine.Random (Fisher-Yates), so Random.InitState makes
+    /// the order repeatable. Being on IList, it is chosen over .NET 10's Enumerable.Shuffle, which
+    /// returns a new sequence and would leave `list.Shuffle();` callers unshuffled.
+    /// </summary>
+    public static void Shuffle<T>(this IList<T> list)
+    {
+        for (int i = list.Count - 1; i > 0; i--)
+        {
+            int j = UnityEngine.Random.Range(0, i + 1);
+            T swap = list[i];
+            list[i] = list[j];
+            list[j] = swap;
+        }
+    }
+
+    public static void SetParent(this UnityEngine.GameObject gameObject, UnityEngine.Transform parent)
+    {
+        gameObject.transform.SetParent(parent);
+    }
 }

@@ -331,6 +331,7 @@ public class PCDataTraitsTuple : IBaseData
 	{
 		Tribe, 
 		Community, 
+		Individual,
 	}
 	[SerializeField] private EScale _EScale; 
 	public EScale Scale { get { return _EScale; } set { _EScale = value; } }

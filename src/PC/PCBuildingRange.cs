@@ -52,7 +52,8 @@ namespace PC
         public enum RangeType
         {
             Active,
-            Full
+            Full,
+            Service
         }
 
         public int GetFullRadius()

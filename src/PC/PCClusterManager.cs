@@ -13,7 +13,7 @@ using Sirenix.Serialization;
 using Sirenix.Utilities;
 using UnityEngine;
 using IXRANEX;
-using VM.Algorithm;
+using IXRANEX.Algorithm;
 using Zenject;
 
 namespace PC

@@ -157,7 +157,7 @@ namespace PC
 			targetLocalPosition.z = -rtsCamera.minZoom;
 			rtsCamera.transform.localPosition = targetLocalPosition;
 
-			rtsCamera.SetTargetZoomPosition();
+			rtsCamera.SetTargetZoomPosition(0.7f);
 		}
 
 		private void OnDestroy()

@@ -52,5 +52,24 @@ namespace PC.Tests
 
             Assert.Contains("Sheet 'BuildingCategories', row 2, column 'UICategoryIndex'", captured.ToString());
         }
+
+        [Fact]
+        public void AssetSetHoldsOneAssetARowFoundById()
+        {
+            string folder = Path.Combine(Path.GetTempPath(), "pc-sheets-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            File.WriteAllText(Path.Combine(folder, "Buildings.tsv"), "ID\tName\nWarehouse\tStore\nSawmill\tMill\n");
+            VMGoogleSheetsManager.SetTSVFilePath(folder);
+            PCDataBuildingsSheet sheet = ScriptableObject.CreateInstance<PCDataBuildingsSheet>();
+            sheet.WorksheetName = "Buildings";
+            PCBuildingsAssetSet assetSet = ScriptableObject.CreateInstance<PCBuildingsAssetSet>();
+            assetSet.Data = sheet;
+
+            Assert.True(assetSet.RefreshDataSetWithAssets());
+
+            Assert.Equal(2, assetSet.GetAssets().Count);
+            Assert.Equal("Mill", assetSet.GetCategory("Sawmill").Data.Name);
+            Assert.Null(assetSet.GetCategory("Tower"));
+        }
     }
 }

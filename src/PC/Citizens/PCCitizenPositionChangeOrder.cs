@@ -13,8 +13,8 @@ namespace PC.Citizens
         [field: SerializeField] public PCCitizen Citizen { get; private set; }
         [field: SerializeField] public Action AdditionalActionOnCompleted { get; private set; }
 
-        public void Initialize(PCCitizen citizen, PCLogisticPoint logisticPointDestination, Action onStarted,
-            Action<int, int> onProgress, Action<PCAbstractPositionChangeOrder> onCompleted, Action onPathCalculationStarted = null,
+        public void Initialize(PCCitizen citizen, PCLogisticPoint logisticPointDestination, Action onStarted = null,
+            Action<int, int> onProgress = null, Action<PCAbstractPositionChangeOrder> onCompleted = null, Action onPathCalculationStarted = null,
             Func<bool> canStartNowFunc = null, Action additionalActionOnCompleted = null)
         {
             Citizen = citizen;

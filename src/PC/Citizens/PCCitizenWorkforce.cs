@@ -732,7 +732,7 @@ namespace PC.Citizens
         {
             return GetProductionPoints(false);
         }
-        public int GetProductionPoints(bool getIncoming)
+        public int GetProductionPoints(bool getIncoming = false)
         {
             if (getIncoming)
             {
@@ -764,7 +764,7 @@ namespace PC.Citizens
                 this.ProductionPointsWithIncomingWorkersCached += skillSlots.CalculateProductionPoints(true);
             }
         }
-        public int CalculateUnskilledWorkersProductionPoints(bool calculateIncoming)
+        public int CalculateUnskilledWorkersProductionPoints(bool calculateIncoming = false)
         {
             int productionPoints = 0;
 
@@ -776,7 +776,7 @@ namespace PC.Citizens
 
             return productionPoints;
         }
-        public int CalculateSkilledWorkersProductionPoints(bool calculateIncoming)
+        public int CalculateSkilledWorkersProductionPoints(bool calculateIncoming = false)
         {
             int productionPoints = 0;
 

@@ -167,7 +167,7 @@ namespace PC.TerrainGrid
             ParentTile.ParentSection.TrySetTerrainAsRevealedByTile(ParentTile);
         }
 
-        public static IReadOnlyList<PCTerrainGridTile> RegisterVisibilityObserver(int range, Vector2Int centerGridCoordsPos, VMScriptableObject observer, IReadOnlyList<PCTerrainGridTile> revealedTilesToUnregister = null)
+        public static IReadOnlyList<PCTerrainGridTile> RegisterVisibilityObserver(int range, Vector2Int centerGridCoordsPos, VMScriptableObject observer = null, IReadOnlyList<PCTerrainGridTile> revealedTilesToUnregister = null)
         {
             // Reuses a shared temp coords object, so the value passed in is overwritten on every
             // call.
@@ -176,7 +176,7 @@ namespace PC.TerrainGrid
             return RegisterVisibilityObserver(range, gridCoords, observer, revealedTilesToUnregister);
         }
         
-        public static IReadOnlyList<PCTerrainGridTile> RegisterVisibilityObserver(int range, PCWorldObjectGridCoords gridCoords, VMScriptableObject observer, IReadOnlyList<PCTerrainGridTile> revealedTilesToUnregister = null)
+        public static IReadOnlyList<PCTerrainGridTile> RegisterVisibilityObserver(int range, PCWorldObjectGridCoords gridCoords, VMScriptableObject observer = null, IReadOnlyList<PCTerrainGridTile> revealedTilesToUnregister = null)
         {
             // The returned list is the checker's shared temp list, so the next range query
             // overwrites it. Copy it before storing it, for example as revealedTilesToUnregister

@@ -298,7 +298,7 @@ namespace PC.TerrainGrid
          /// </summary>
          private bool FillClosedArea(Vector2Int startPosition)
          {
-             var isOpened =VM.Algorithm.VMFloodFill.ScanLineFloodFill(TerrainGridController.GetMinTileIndexX, TerrainGridController.GetMinTileIndexY, TerrainGridController.GetMaxTileIndexX, TerrainGridController.GetMaxTileIndexY, startPosition,
+             var isOpened =IXRANEX.Algorithm.VMFloodFill.ScanLineFloodFill(TerrainGridController.GetMinTileIndexX, TerrainGridController.GetMinTileIndexY, TerrainGridController.GetMaxTileIndexX, TerrainGridController.GetMaxTileIndexY, startPosition,
                  IsInClosedTerrain,
                  SetClosedRegionID);
             
@@ -344,7 +344,7 @@ namespace PC.TerrainGrid
          /// </summary>
          private bool FillRegionIfNotAssigned(Vector2Int startPosition)
          {
-             var isFilled=VM.Algorithm.VMFloodFill.ScanLineFloodFill(TerrainGridController.GetMinTileIndexX, TerrainGridController.GetMinTileIndexY, TerrainGridController.GetMaxTileIndexX, TerrainGridController.GetMaxTileIndexY, startPosition,
+             var isFilled=IXRANEX.Algorithm.VMFloodFill.ScanLineFloodFill(TerrainGridController.GetMinTileIndexX, TerrainGridController.GetMinTileIndexY, TerrainGridController.GetMaxTileIndexX, TerrainGridController.GetMaxTileIndexY, startPosition,
                  IsTileNotAssignedToAnyRegion,
                  SetAvailabilityRegionID);
 
@@ -504,7 +504,7 @@ namespace PC.TerrainGrid
 
         private bool FillHighRegionIfNotAssigned(Vector2Int startPosition)
         {
-            var isFilled = VM.Algorithm.VMFloodFill.FloodFill(TerrainGridController.GetMinTileIndexX,
+            var isFilled = IXRANEX.Algorithm.VMFloodFill.FloodFill(TerrainGridController.GetMinTileIndexX,
                 TerrainGridController.GetMinTileIndexY, TerrainGridController.GetMaxTileIndexX,
                 TerrainGridController.GetMaxTileIndexY, startPosition,
                 IsTileHeightAvailable,

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 
-namespace VM.Algorithm
+namespace IXRANEX.Algorithm
 {
     /// <summary>
     /// Flood fills over a grid of positions within [min, max] (both inclusive), moving up, down,
