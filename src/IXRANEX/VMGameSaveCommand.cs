@@ -686,9 +686,9 @@ namespace IXRANEX
                 System.IO.Directory.CreateDirectory(filesDirectory);
             }
 
-            // The path is built with a backslash separator, not Path.Combine.
-            var filePath = filesDirectory + "\\" + saveFileName + extension;
-            var tmpSaveFilePath = filesDirectory + "\\" + saveFileName + "@tmp" + extension;
+            // The same separator as the reader (GetSerializedDataFromFile), valid on every platform.
+            var filePath = filesDirectory + "/" + saveFileName + extension;
+            var tmpSaveFilePath = filesDirectory + "/" + saveFileName + "@tmp" + extension;
 
             // Everything is written to the "@tmp" file first, so the existing save is replaced
             // only after the new one is complete.

@@ -73,7 +73,9 @@ namespace IXRANEX
 				return Path.Combine(homeDir, settings.SaveDirectoryName);
 			}
 			
-			homeDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), settings.SaveDirectoryName);
+			// Without a documents folder (a bare Linux account) the saves stay in the game's own data folder.
+			string documents = Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments);
+			homeDir = Path.Combine(string.IsNullOrEmpty(documents) ? Application.persistentDataPath : documents, settings.SaveDirectoryName);
 			// With Steam running, each Steam user gets a folder named by their SteamId; without
 			// it, all players share DefaultSaveSubfolderName.
 			if (SteamClient.IsValid)

@@ -119,6 +119,7 @@ namespace PC
             typeof(PCEventRequestsManager),
             typeof(PCScavengeRequestsManager),
             typeof(PCElectricityGridsManager),
+            typeof(PCDepositDefaultsAsset),
         };
 
         /// <summary>
@@ -133,6 +134,9 @@ namespace PC
             typeof(PCStructureInstanceLazyInitializationController),
             typeof(PCAchievementsManager),
             typeof(PCLevelGeneratorController),
+            typeof(PCInputManager),
+            typeof(PCTerrainGridFogOfWarController),
+            typeof(PCTerrainRegionAvailabilityController),
         };
 
         private static readonly string[] CoreEventIds =
@@ -272,6 +276,8 @@ namespace PC
             Container.Bind<IClusterManager>().FromInstance(assets[typeof(PCClusterManager)]);
             Container.Bind<ITraitsManager>().FromInstance(assets[typeof(PCTraitsManager)]);
             Container.Bind<IWaterManager>().FromInstance(assets[typeof(PCWaterManager)]);
+            Container.Bind<LocalizationManagerState>().AsSingle();
+            Container.Bind<GenericMonoFactory>().AsSingle();
         }
 
         /// <summary>
@@ -290,11 +296,7 @@ namespace PC
                 Container.Bind(type).FromInstance(component);
             }
 
-            PCInputManager inputManager = GetComponentInChildren<PCInputManager>(true);
-            if (inputManager)
-            {
-                Container.Bind<IInputManager>().FromInstance(inputManager);
-            }
+            Container.Bind<IInputManager>().FromInstance(FindSceneComponent(typeof(PCInputManager)));
 
             Type sceneInitializatorType = typeof(PCGameInstaller).Assembly.GetTypes()
                 .FirstOrDefault(type => typeof(ISceneInitializator).IsAssignableFrom(type) && !type.IsAbstract && !type.IsInterface
@@ -315,6 +317,11 @@ namespace PC
 
         private Component AddChildComponent(Type type)
         {
+            // The path finding sits beside the terrain grid, which looks it up on its own object.
+            if (type == typeof(PCPathFinding) && FindSceneComponent(typeof(PCTerrainGridController)) is Component grid)
+            {
+                return grid.gameObject.AddComponent(type);
+            }
             GameObject holder = new GameObject(type.Name);
             holder.transform.SetParent(transform);
             return holder.AddComponent(type);
@@ -352,15 +359,31 @@ namespace PC
             }
         }
 
+        private bool RunningGame()
+        {
+            return Container.Resolve<IGameManager>().IsGameStarted();
+        }
+
         /// <summary>
         /// Parts of the managers' runtime states that the game injects: read from the running
         /// game on every request, so a load hands out the loaded ones.
         /// </summary>
         private void BindRuntimeParts()
         {
-            Container.Bind<PCCitizenScheduleManager>().FromResolveGetter<PCCitizenManager>(manager => manager.ScheduleManager);
-            Container.Bind<PCCitizenInfluenceManager>().FromResolveGetter<PCCitizenManager>(manager => manager.InfluenceManager);
-            Container.Bind<PCCitizenTribeRelationManager>().FromResolveGetter<PCCitizenManager>(manager => manager.TribeRelationManager);
+            // The citizens' state of a new game takes the scene's own ones; once a game runs, the
+            // ones its state holds (a loaded game's are read from the save).
+            PCCitizenScheduleManager schedule = null;
+            PCCitizenInfluenceManager influence = null;
+            PCCitizenTribeRelationManager tribeRelation = null;
+            Container.Bind<PCCitizenScheduleManager>().FromResolveGetter<PCCitizenManager>(manager =>
+                RunningGame() && manager.ScheduleManager ? manager.ScheduleManager
+                    : schedule = schedule ? schedule : Container.Instantiate<PCCitizenScheduleManager>());
+            Container.Bind<PCCitizenInfluenceManager>().FromResolveGetter<PCCitizenManager>(manager =>
+                RunningGame() && manager.InfluenceManager ? manager.InfluenceManager
+                    : influence = influence ? influence : Container.Instantiate<PCCitizenInfluenceManager>());
+            Container.Bind<PCCitizenTribeRelationManager>().FromResolveGetter<PCCitizenManager>(manager =>
+                RunningGame() && manager.TribeRelationManager ? manager.TribeRelationManager
+                    : tribeRelation = tribeRelation ? tribeRelation : Container.Instantiate<PCCitizenTribeRelationManager>());
             Container.Bind<PCGameEventsFlagsController>().FromResolveGetter<IGameManager>(gameManager => gameManager.FlagsController());
         }
     }

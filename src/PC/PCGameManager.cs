@@ -134,6 +134,9 @@ namespace PC
         private bool LoadingScreenActive;
         private bool LoadingErrorHandled;
 
+        private bool NewGamePending;
+        private string LoadPendingSaveName;
+
         private volatile bool SaveInProgress;
         private readonly HashSet<object> SaveBlockingElements = new HashSet<object>();
 
@@ -141,9 +144,26 @@ namespace PC
 
         #region Scene lifecycle
 
+        /// <summary>
+        /// The game scene is loaded (its map squares placed and its objects awake): the game that
+        /// StartNewGame or Load prepared starts in it.
+        /// </summary>
         public void OnMainSceneInitialized()
         {
             MainSceneInitialized = true;
+            if (NewGamePending)
+            {
+                NewGamePending = false;
+                InitializeManagers();
+                FinishStart(false);
+            }
+            else if (LoadPendingSaveName != null)
+            {
+                string saveName = LoadPendingSaveName;
+                LoadPendingSaveName = null;
+                VMGameLoadCommand loadCommand = GenericFactory.Create<VMGameLoadCommand>(null, "LoadCommand");
+                loadCommand.Run(saveName, OnSaveLoaded);
+            }
         }
 
         public void OnMainSceneDestroyed()
@@ -300,9 +320,11 @@ namespace PC
         #region New game
 
         /// <summary>
-        /// Starts a new game on a map that the level generator makes from the ruleset and the
-        /// seed. A null or empty scenario id runs the first scenario of the scenario set; a null
-        /// starting tribe leaves the choice to the scenario.
+        /// Prepares a new game on a map that the level generator makes from the ruleset and the
+        /// seed; the game starts when the game scene is loaded next (OnMainSceneInitialized),
+        /// after the scene's preinstall placed the map squares. A null or empty scenario id runs
+        /// the first scenario of the scenario set; a null starting tribe leaves the choice to the
+        /// scenario.
         /// </summary>
         public void StartNewGame(PCMapRulesetAsset mapRulesetAsset, int seed, string scenarioId = null, PCCitizenTribeAsset startingTribe = null)
         {
@@ -333,21 +355,20 @@ namespace PC
 
             PreInitializeManagers();
             GenerateMap();
-            InitializeManagers();
-
-            FinishStart(false);
+            NewGamePending = true;
         }
 
+        /// <summary>
+        /// Lays out the map squares; the game scene's preinstall creates them.
+        /// </summary>
         private void GenerateMap()
         {
             LevelGeneratorManager.CurrentMapRulesetAsset = MapRulesetAsset;
             LevelGeneratorManager.CurrentBaseSeed = Seed;
 
-            PCLevelGeneratorController levelGeneratorController = PCLevelGeneratorController.Instance;
-            LevelGeneratorManager.LevelGeneratorLoader.GenerateTerrainSections(levelGeneratorController);
+            LevelGeneratorManager.LevelGeneratorLoader.GenerateTerrainSections(PCLevelGeneratorController.Instance);
             // The generator may have raised the seed until every required square was placed.
             Seed = LevelGeneratorManager.CurrentBaseSeed;
-            LevelGeneratorManager.LevelGeneratorLoader.FinalizeGenerateTerrainSections(levelGeneratorController);
         }
 
         #endregion
@@ -358,9 +379,16 @@ namespace PC
         {
             GameDisposing = false;
             GameOver = false;
-            TimeManager.Reset();
+            if (TimeManager.GetState() != null)
+            {
+                TimeManager.Reset();
+            }
 
             GameRoot = GenericFactory.Create<VMRoot>(null, "GameRoot");
+            // The game's own objects first: the managers' states take them when they are made.
+            _FlagsController = GenericFactory.Create<PCGameEventsFlagsController>(GameRoot, "Flags");
+            _StatisticsManager = GenericFactory.Create<PCStatisticsManager>(GameRoot, "Statistics");
+            _DailyLogsManager = GenericFactory.Create<PCDailyLogsManager>(GameRoot, "DailyLogs");
 
             ModsManager.PreInitialize();
             FormulaManager.PreInitialize();
@@ -401,9 +429,6 @@ namespace PC
             NotificationManager.PreInitialize();
             SaveSlotsManager.PreInitialize();
 
-            _StatisticsManager = GenericFactory.Create<PCStatisticsManager>(GameRoot, "Statistics");
-            _DailyLogsManager = GenericFactory.Create<PCDailyLogsManager>(GameRoot, "DailyLogs");
-            _FlagsController = GenericFactory.Create<PCGameEventsFlagsController>(GameRoot, "Flags");
         }
 
         /// <summary>
@@ -427,8 +452,8 @@ namespace PC
             BuildingModesManager.Initialize(GameRoot);
             BuildingDerelictModulesDataManager.Initialize(GameRoot);
             ResourceDepositSpawnersManager.Initialize(GameRoot);
-            CitizenNeedsDataManager.Initialize(GameRoot);
             TraitsManager.Initialize();
+            CitizenNeedsDataManager.Initialize(GameRoot);
             TechTreeManager.Initialize();
             BuildingManager.Initialize();
             LogisticManager.Initialize(GameRoot);
@@ -531,7 +556,10 @@ namespace PC
 
             GameDisposing = true;
             PCGameController.SetIsDuringGame(false);
-            TimeManager.Reset();
+            if (TimeManager.GetState() != null)
+            {
+                TimeManager.Reset();
+            }
 
             GameInitialized = false;
             GameLateInitialized = false;
@@ -643,8 +671,9 @@ namespace PC
         }
 
         /// <summary>
-        /// Replaces the running game with the saved one. The states are read over the next
-        /// frames; the game is ready to play when EventGameReadyToPlay is raised.
+        /// Prepares the saved game: its mods and map squares. The states are read once the game
+        /// scene is loaded next (OnMainSceneInitialized), over the following frames; the game is
+        /// ready to play when EventGameReadyToPlay is raised.
         /// </summary>
         public void Load(string saveName)
         {
@@ -688,13 +717,9 @@ namespace PC
             LevelGeneratorManager.CurrentBaseSeed = Seed;
             if (meta.TryGetValue(SaveLoadSettings.MetaKeyLevelGeneratorMapSquares, out string mapSquares) && !string.IsNullOrEmpty(mapSquares))
             {
-                PCLevelGeneratorLoader loader = LevelGeneratorManager.LevelGeneratorLoader;
-                loader.PrepareTerrainSectionsFromLoad(LevelGeneratorManager.GetMapSquaresFromSaveData(mapSquares));
-                loader.FinalizeGenerateTerrainSections(PCLevelGeneratorController.Instance);
+                LevelGeneratorManager.LevelGeneratorLoader.PrepareTerrainSectionsFromLoad(LevelGeneratorManager.GetMapSquaresFromSaveData(mapSquares));
             }
-
-            VMGameLoadCommand loadCommand = GenericFactory.Create<VMGameLoadCommand>(null, "LoadCommand");
-            loadCommand.Run(saveName, OnSaveLoaded);
+            LoadPendingSaveName = saveName;
         }
 
         /// <summary>

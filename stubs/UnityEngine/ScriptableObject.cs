@@ -16,6 +16,7 @@ namespace UnityEngine
         {
             ScriptableObject instance = (ScriptableObject)Activator.CreateInstance(type, true);
             instance.name = string.Empty;
+            SerializedDefaults.Fill(instance);
             Lifecycle.AwakeScriptableObject(instance);
             return instance;
         }

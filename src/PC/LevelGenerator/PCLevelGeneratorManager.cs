@@ -73,7 +73,7 @@ namespace PC.LevelGenerator
         /// </summary>
         public List<PCLevelGeneratorLoader.SectionData> GetMapSquaresFromSaveData(string mapSquaresString)
         {
-            var mapSquaresData = JsonConvert.DeserializeObject<List<PCLevelGeneratorLoader.SectionData>>(mapSquaresString);
+            var mapSquaresData = JsonConvert.DeserializeObject<List<PCLevelGeneratorLoader.SectionData>>(mapSquaresString, new VMSerializationVector2IntConverter());
 
             foreach (var mapSquareData in mapSquaresData)
             {

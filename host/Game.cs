@@ -1,0 +1,208 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using IXRANEX;
+using UnityEngine;
+using Zenject;
+using PC;
+using PC.Citizens;
+using PC.LevelGenerator;
+
+namespace Host
+{
+    /// <summary>
+    /// Unity's part of running the game: loads the content assets once, and for each game loads
+    /// the game scene fresh (its installer, its objects, the level generator's preinstall that
+    /// places the map squares), then advances frames. Program and the tests start the game
+    /// through it.
+    /// </summary>
+    public class Game
+    {
+        public const float FrameTime = 1f / 60f;
+        private const int MaxWaitFrames = 100000;
+
+        private readonly List<ScriptableObject> Assets;
+        private GameObject Scene;
+        private bool SceneUsed;
+
+        public DiContainer Container { get; private set; }
+
+        public PCGameManager GameManager => Container.Resolve<PCGameManager>();
+
+        private Game(List<ScriptableObject> assets)
+        {
+            Assets = assets;
+        }
+
+        /// <summary>
+        /// Loads the content from the data folder (one TSV per worksheet) into the scene's assets,
+        /// and loads the game scene, not started yet.
+        /// </summary>
+        public static Game Boot(string dataPath = null)
+        {
+            PlayerLoopRunner.RunInitializers();
+            dataPath = dataPath ?? Path.Combine(AppContext.BaseDirectory, "data");
+
+            GameObject holder = new GameObject("Assets");
+            holder.SetActive(false);
+            PCGameInstaller installer = holder.AddComponent<PCGameInstaller>();
+            List<ScriptableObject> assets = installer.CreateMissingAssets().ToList();
+            UnityEngine.Object.DestroyImmediate(holder);
+
+            SceneAssets.Fill(assets);
+            SceneAssets.Set(assets.OfType<PCDefaults>().First(), "DefaultsId", "Default");
+            SceneAssets.LoadContent(assets, dataPath);
+            SceneAssets.ApplyAssetReferences(assets, Path.Combine(dataPath, "AssetReferences.tsv"));
+            SceneAssets.SetDefaultMapSquareTerrain(assets.OfType<PCLevelGeneratorManager>().First());
+
+            Game game = new Game(assets);
+            game.LoadScene();
+            return game;
+        }
+
+        /// <summary>
+        /// Builds the game scene: an installer holding the content assets binds everything, the
+        /// scene's objects are injected; the scene stays inactive until StartScene.
+        /// </summary>
+        private void LoadScene()
+        {
+            if (Scene)
+            {
+                UnityEngine.Object.DestroyImmediate(Scene);
+            }
+            Scene = new GameObject("LevelGenerator");
+            Scene.SetActive(false);
+            SceneUsed = false;
+            PCGameInstaller installer = Scene.AddComponent<PCGameInstaller>();
+            foreach (ScriptableObject asset in Assets)
+            {
+                installer.AddAsset(asset);
+            }
+
+            Container = new DiContainer();
+            Container.Inject(installer);
+            installer.InstallBindings();
+            GameObject controller = new GameObject("GameController");
+            controller.transform.SetParent(Scene.transform);
+            controller.AddComponent<PCGameController>();
+            controller.AddComponent<PCSceneInitializator>();
+            GameObject camera = new GameObject("Main Camera");
+            camera.transform.SetParent(Scene.transform);
+            camera.AddComponent<Camera>();
+            PC.WorldView.RTS_Camera rtsCamera = camera.AddComponent<PC.WorldView.RTS_Camera>();
+            GameObject cameraTarget = new GameObject("CameraTarget");
+            cameraTarget.transform.SetParent(Scene.transform);
+            rtsCamera.CameraTarget = cameraTarget.transform;
+            SceneAssets.FillScene(Scene, Assets);
+            Container.ResolveRoots();
+        }
+
+        /// <summary>
+        /// The scene's preinstall places the map squares, then its objects wake up and the game
+        /// manager starts the game it prepared.
+        /// </summary>
+        private void StartScene()
+        {
+            SceneUsed = true;
+            PCLevelGeneratorController levelGenerator = Scene.GetComponentInChildren<PCLevelGeneratorController>(true);
+            Container.Inject(levelGenerator);
+            levelGenerator.OnScenePreinstall();
+            Container.InjectGameObject(Scene);
+            Scene.SetActive(true);
+            RunFrames(1);
+        }
+
+        private void EnsureFreshScene()
+        {
+            if (SceneUsed)
+            {
+                LoadScene();
+            }
+        }
+
+        public PCMapRulesetAsset FindRuleset(string id)
+        {
+            return Container.Resolve<PCLevelGeneratorManager>().MapRulesetSet.GetCategory(id);
+        }
+
+        public IEnumerable<string> RulesetIds()
+        {
+            return Container.Resolve<PCLevelGeneratorManager>().MapRulesetSet.GetAssets().Select(asset => asset.Data.ID);
+        }
+
+        public void NewGame(PCMapRulesetAsset ruleset, int seed, string scenarioId = null)
+        {
+            EnsureFreshScene();
+            GameManager.StartNewGame(ruleset, seed, scenarioId);
+            StartScene();
+        }
+
+        /// <summary>
+        /// Loads the save and runs frames until the game is ready to play or the load failed.
+        /// </summary>
+        public bool LoadGame(string saveName)
+        {
+            EnsureFreshScene();
+            GameManager.Load(saveName);
+            StartScene();
+            WaitFor(() => GameManager.IsGameReadyToPlay() || !GameManager.IsGameLoadingFromSave());
+            return GameManager.IsGameReadyToPlay();
+        }
+
+        /// <summary>
+        /// Saves and waits until the file is written.
+        /// </summary>
+        public void SaveGame(string saveName)
+        {
+            GameManager.Save(saveName);
+            for (int i = 0; i < MaxWaitFrames && GameManager.IsSaving(); i++)
+            {
+                System.Threading.Thread.Sleep(1);
+            }
+        }
+
+        public void RunFrames(int frames)
+        {
+            for (int i = 0; i < frames; i++)
+            {
+                PlayerLoopRunner.RunFrame(FrameTime);
+            }
+        }
+
+        private void WaitFor(Func<bool> done)
+        {
+            for (int i = 0; i < MaxWaitFrames && !done(); i++)
+            {
+                PlayerLoopRunner.RunFrame(FrameTime);
+            }
+        }
+
+        public IReadOnlyList<PCLevelGeneratorLoader.SectionData> MapSquares()
+        {
+            return Container.Resolve<PCLevelGeneratorManager>().LevelGeneratorLoader.TerrainSections;
+        }
+
+        /// <summary>
+        /// The game's state as the managers report it: time, resources, buildings, citizens.
+        /// </summary>
+        public string Status()
+        {
+            PCTimeManager time = Container.Resolve<PCTimeManager>();
+            PCResourceManager resources = Container.Resolve<PCResourceManager>();
+            PCBuildingManager buildings = Container.Resolve<PCBuildingManager>();
+            PCCitizenManager citizens = Container.Resolve<PCCitizenManager>();
+            return $"time: tick {time.CurrentTick}, day {time.GetCurrentDay()}, {time.GetDebugTimeString(time.CurrentTick)}\n"
+                + "resources: " + string.Join(", ", resources.ResourceAssetSet.GetAssets()
+                    .Select(asset => $"{asset.Data.ID}={resources.GetResourceAmount(asset.Data.ID)}")) + "\n"
+                + "buildings: " + string.Join(", ", buildings.GetState().CreatedStructures.Structures
+                    .GroupBy(structure => structure.name).Select(group => $"{group.Key}x{group.Count()}")) + "\n"
+                + $"citizens: {citizens.GetState().Citizens.Count}";
+        }
+
+        public void Quit()
+        {
+            PlayerLoopRunner.Quit();
+        }
+    }
+}
