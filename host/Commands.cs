@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using PC.LevelGenerator;
@@ -8,16 +9,32 @@ namespace Host
     /// <summary>
     /// The typed commands, each passed to the call that the game's screens make.
     /// </summary>
-    public class Commands
+    public partial class Commands
     {
         private const string Usage = "new <ruleset> <seed> [scenario], tick <frames>, status, save <name>, load <name>, quit";
 
         private readonly Game Game;
 
+        /// <summary>
+        /// The commands of each job, by name; each job's file adds its own.
+        /// </summary>
+        private readonly Dictionary<string, Action<string[]>> JobCommands = new Dictionary<string, Action<string[]>>();
+
         public Commands(Game game)
         {
             Game = game;
+            AddBuildingCommands();
+            AddLogisticsCommands();
+            AddCitizenCommands();
+            AddProgressionCommands();
+            AddServiceCommands();
         }
+
+        partial void AddBuildingCommands();
+        partial void AddLogisticsCommands();
+        partial void AddCitizenCommands();
+        partial void AddProgressionCommands();
+        partial void AddServiceCommands();
 
         /// <summary>
         /// Runs one command line; false ends the program. A wrong command prints why.
@@ -52,7 +69,12 @@ namespace Host
                     case "quit":
                         return false;
                     default:
-                        Console.WriteLine($"unknown command '{words[0]}' ({Usage})");
+                        if (JobCommands.TryGetValue(words[0], out Action<string[]> jobCommand))
+                        {
+                            jobCommand(words);
+                            break;
+                        }
+                        Console.WriteLine($"unknown command '{words[0]}' ({Usage}, {string.Join(", ", JobCommands.Keys)})");
                         break;
                 }
             }
