@@ -8,9 +8,12 @@ namespace IXRANEX
     /// <summary>
     /// Base of the game's ScriptableObjects. Each object has a serialization id, made on first
     /// request and kept in the save, by which the save refers to it: JSON writes every
-    /// reference to one as "$ref" with that id.
+    /// reference to one as "$ref" with that id. The save writes an object's fields, as Unity
+    /// does: public ones and those marked [SerializeField] (for an auto-property, on its backing
+    /// field, which the naming strategy writes under the property's name); a field marked
+    /// [NonSerialized] or [JsonIgnore] is left out, and properties are not written.
     /// </summary>
-    [JsonObject(IsReference = true)]
+    [JsonObject(MemberSerialization.Fields, IsReference = true)]
     public class VMScriptableObject : ScriptableObject
     {
         [SerializeField]

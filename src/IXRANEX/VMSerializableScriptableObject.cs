@@ -24,8 +24,10 @@ namespace IXRANEX
         private bool _InternalDestroy;
 
         /// <summary>
-        /// The object this one belongs to; written to the save as a reference.
+        /// The object this one belongs to; written to the save (through its backing field) as a
+        /// reference.
         /// </summary>
+        [field: UnityEngine.SerializeField]
         public VMScriptableObject Parent { get; private set; }
 
         /// <summary>

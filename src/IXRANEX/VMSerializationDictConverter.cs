@@ -11,7 +11,8 @@ namespace IXRANEX
     /// Writes a dictionary as an array of [key, value] pairs, so keys that are objects go
     /// through the serializer (and are written as references) like values. Entries with a null
     /// key are left out, and so are entries with a null value unless the dictionary is an
-    /// IDictionaryWithNullValueAllowed. Reading fills the existing dictionary after clearing it.
+    /// IDictionaryWithNullValueAllowed, and entries whose key or value is a MonoBehaviour.
+    /// Reading fills the existing dictionary after clearing it.
     /// </summary>
     public class VMSerializationDictConverter : JsonConverter
     {
@@ -32,6 +33,14 @@ namespace IXRANEX
                 object key = entryType.GetProperty("Key").GetValue(entry);
                 object entryValue = entryType.GetProperty("Value").GetValue(entry);
                 if (IsNull(key) || (IsNull(entryValue) && !nullValuesAllowed))
+                {
+                    continue;
+                }
+
+                // Scene components are not saved (the save writes them as empty objects that
+                // cannot be read back), so entries holding one are left out, as the save does
+                // with members of a MonoBehaviour type.
+                if (key is UnityEngine.MonoBehaviour || entryValue is UnityEngine.MonoBehaviour)
                 {
                     continue;
                 }

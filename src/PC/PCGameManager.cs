@@ -80,6 +80,7 @@ namespace PC
         [Inject] private PCActorsManager ActorsManager;
         [Inject] private PCCitizenTribePresetDetailsManager CitizenTribePresetDetailsManager;
         [Inject] private PCCitizenLeadersCommentsManager CitizenLeadersCommentsManager;
+        [Inject] private PCResultDescriptionManager ResultDescriptionManager;
         [Inject] private PCCitizenManager CitizenManager;
         [Inject] private PCClusterManager ClusterManager;
         [Inject] private PCTimeManager TimeManager;
@@ -91,6 +92,7 @@ namespace PC
         [Inject] private PCOnboardingSequenceManager OnboardingSequenceManager;
         [Inject] private PCNotificationManager NotificationManager;
         [Inject] private PCUpdateController UpdateController;
+        [Inject] private PC.Achievements.PCAchievementsManager AchievementsManager;
         [Inject(Id = "CoreEventStoryComplete")] private VMEventVoid CoreEventStoryComplete;
 
         #endregion
@@ -468,6 +470,7 @@ namespace PC
             ActorsManager.Initialize();
             CitizenTribePresetDetailsManager.Initialize();
             CitizenLeadersCommentsManager.Initialize();
+            ResultDescriptionManager.Initialize();
             CitizenManager.Initialize();
             ClusterManager.Initialize();
             TimeManager.InitializeAndStart();
@@ -501,8 +504,14 @@ namespace PC
             BuildingManager.LateInitialize();
             CitizenManager.LateInitialize();
             ClusterManager.LateInitialize();
-            LawManager.LateInitialize();
+            // Laws late-initialize only in a new game: what it builds (links, traits, backing
+            // effects, the starting laws) is in the save, and adding it again would duplicate it.
+            if (!GameLoadingFromSave)
+            {
+                LawManager.LateInitialize();
+            }
             QuestManager.LateInitialize();
+            GameEventsManager.GetState().LagsController.LateInitialize();
             _FlagsController.LateInitialize();
 
             InvokeListeners(OnGameLateInitializedListeners);
@@ -515,7 +524,12 @@ namespace PC
         /// </summary>
         private void FinishStart(bool fromSave)
         {
+            // Achievements count from here on, for a new game and a loaded one alike.
+            AchievementsManager.SetActive(true);
             GameInitialized = true;
+            // The walkable regions are flood-filled once the grid and the saved structures exist;
+            // warehouses and encampments standing then mark their regions available.
+            PCTerrainGridController.Instance.TerrainRegionAvailabilityController.SetRegions(fromSave);
             InvokeListeners(OnGameInitializedListeners);
             GameLateInitialize();
 
@@ -652,7 +666,7 @@ namespace PC
                 (SaveLoadSettings.MetaKeyGameID, SaveSlotsManager.GetState().CurrentGameID.ToString()),
                 (SaveLoadSettings.MetaKeyAutosave, isAutoSave.ToString()),
                 (SaveLoadSettings.MetaKeyQuicksave, isQuickSave.ToString()),
-                (SaveLoadSettings.MetaKeyCreationDate, DateTime.Now.ToString("o")),
+                (SaveLoadSettings.MetaKeyCreationDate, DateTime.Now.Ticks.ToString()),
                 (SaveLoadSettings.MetaKeyTerrainScene, TerrainScene ?? string.Empty),
                 (SaveLoadSettings.MetaKeyLevelGeneratorRulesetID, MapRulesetAsset != null ? MapRulesetAsset.Data.ID : string.Empty),
                 (SaveLoadSettings.MetaKeyLevelGeneratorSeed, Seed.ToString()),

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using Host;
 using PC;
 using Xunit;
@@ -28,8 +29,19 @@ namespace PC.Tests
                 game.RunFrames(600);
                 Assert.True(time.CurrentTick > tickBefore);
 
+                PCResourceManager resources = game.Container.Resolve<PCResourceManager>();
+                var resourcesBefore = resources.ResourceAssetSet.GetAssets()
+                    .Select(asset => (asset.Data.ID, resources.GetResourceAmount(asset.Data.ID))).ToList();
+                int tickSaved = time.CurrentTick;
                 game.SaveGame("start-test");
                 Assert.True(game.GameManager.IsSaveExist("start-test"));
+
+                Assert.True(game.LoadGame("start-test"));
+                time = game.Container.Resolve<PCTimeManager>();
+                resources = game.Container.Resolve<PCResourceManager>();
+                Assert.Equal(tickSaved, time.CurrentTick);
+                Assert.Equal(resourcesBefore, resources.ResourceAssetSet.GetAssets()
+                    .Select(asset => (asset.Data.ID, resources.GetResourceAmount(asset.Data.ID))).ToList());
                 game.Quit();
             }
             finally
