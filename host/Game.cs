@@ -22,6 +22,8 @@ namespace Host
         public const float FrameTime = 1f / 60f;
         private const int MaxWaitFrames = 100000;
 
+        private static Game Current;
+
         private readonly List<ScriptableObject> Assets;
         private GameObject Scene;
         private bool SceneUsed;
@@ -41,6 +43,12 @@ namespace Host
         /// </summary>
         public static Game Boot(string dataPath = null)
         {
+            // The content is loaded once a process, as the engine loads its assets once.
+            if (Current != null)
+            {
+                Time.timeScale = 1f;
+                return Current;
+            }
             PlayerLoopRunner.RunInitializers();
             dataPath = dataPath ?? Path.Combine(AppContext.BaseDirectory, "data");
 
@@ -54,10 +62,16 @@ namespace Host
             SceneAssets.Set(assets.OfType<PCDefaults>().First(), "DefaultsId", "Default");
             SceneAssets.LoadContent(assets, dataPath);
             SceneAssets.ApplyAssetReferences(assets, Path.Combine(dataPath, "AssetReferences.tsv"));
+            RuleTypes.Load(assets, Path.Combine(dataPath, "RuleTypes.tsv"));
             SceneAssets.SetDefaultMapSquareTerrain(assets.OfType<PCLevelGeneratorManager>().First());
+            SceneAssets.LoadLocalization(Path.Combine(dataPath, "Localization.tsv"));
+            SceneAssets.LoadAudioMixerGroups(assets.OfType<PC.Audio.PCAudioManager>().First(), Path.Combine(dataPath, "AudioMixerGroups.tsv"));
+            // The mods folder that the game would find under the player's documents is the one in the data folder.
+            SceneAssets.Set(assets.OfType<PC.Mods.PCModsManager>().First(), "FolderPath", Path.Combine(dataPath, "Mods"));
 
             Game game = new Game(assets);
             game.LoadScene();
+            Current = game;
             return game;
         }
 
@@ -193,11 +207,39 @@ namespace Host
             PCBuildingManager buildings = Container.Resolve<PCBuildingManager>();
             PCCitizenManager citizens = Container.Resolve<PCCitizenManager>();
             return $"time: tick {time.CurrentTick}, day {time.GetCurrentDay()}, {time.GetDebugTimeString(time.CurrentTick)}\n"
+                + DayPhaseStatus() + "\n"
                 + "resources: " + string.Join(", ", resources.ResourceAssetSet.GetAssets()
                     .Select(asset => $"{asset.Data.ID}={resources.GetResourceAmount(asset.Data.ID)}")) + "\n"
+                + "storage limits: " + string.Join(", ", resources.GetState().ResourceById.Values
+                    .Select(resource => $"{resource.Asset.Data.ID}={resource.ResourceLimit}")) + "\n"
                 + "buildings: " + string.Join(", ", buildings.GetState().CreatedStructures.Structures
-                    .GroupBy(structure => structure.name).Select(group => $"{group.Key}x{group.Count()}")) + "\n"
-                + $"citizens: {citizens.GetState().Citizens.Count}";
+                    .GroupBy(structure => structure.GetStructureType() == EStructureType.Building ? structure.GetAssetID() : $"{structure.GetAssetID()}({structure.GetStructureType()})")
+                    .Select(group => $"{group.Key}x{group.Count()}")) + "\n"
+                + $"citizens: {citizens.GetState().Citizens.Count}\n"
+                + RoadsStatus() + "\n"
+                + Commands.ProgressionStatus(this);
+        }
+
+        /// <summary>
+        /// Roads built, by road, and road blueprints waiting for builders.
+        /// </summary>
+        public string RoadsStatus()
+        {
+            PC.Logistics.PCLogisticManager logistics = Container.Resolve<PC.Logistics.PCLogisticManager>();
+            return "roads: " + string.Join(", ", logistics.GetAllRoads().Values.Select(road => $"{road.GetAssetID()}={road.RoadInstances.Count}"))
+                + $", blueprints {Container.Resolve<PCBuildingManager>().GetState().CreatedStructures.Structures.Count(structure => structure.StructureType == EStructureType.RoadBuildCommand)}";
+        }
+
+        /// <summary>
+        /// The day phase as the day phase settings compute it, with the rain decided for it.
+        /// </summary>
+        public string DayPhaseStatus()
+        {
+            PCDayPhaseSettingsManager phases = Container.Resolve<PCDayPhaseSettingsManager>();
+            PCTimeManager time = Container.Resolve<PCTimeManager>();
+            EDayPhase phase = phases.GetCurrentPhase();
+            return $"day phase: {phase} ({(phases.CurrentPhasePercentage() * 100):0}% through), rain: {(phases.RainDuringDayPhase.TryGetValue(phase, out bool rain) && rain ? "yes" : "no")}, "
+                + $"time {(time.GetTimePaused ? "paused" : "running")} x{time.TimeScale}";
         }
 
         public void Quit()

@@ -730,7 +730,7 @@ namespace IXRANEX
             
             if (!OldSaveToRemoveAfterSaveNewOne.IsNullOrEmpty())
             {
-                DeleteFile(filesDirectory + "\\" + OldSaveToRemoveAfterSaveNewOne + extension);
+                DeleteFile(filesDirectory + Path.DirectorySeparatorChar + OldSaveToRemoveAfterSaveNewOne + extension);
                 OldSaveToRemoveAfterSaveNewOne = null;
             }
 

@@ -311,7 +311,7 @@ namespace IXRANEX
 		/// </summary>
 		public void RenameSave(string oldSaveName, string newSaveName)
 		{
-			string path = GetSaveDirectory(Settings) + "\\";
+			string path = GetSaveDirectory(Settings) + Path.DirectorySeparatorChar;
 			var oldName = path + oldSaveName + Settings.SaveFileExtension;
 			var newName = path + newSaveName + Settings.SaveFileExtension;
 			RenameFile(oldName, newName);
@@ -320,7 +320,7 @@ namespace IXRANEX
 	    public void RemoveSave(string saveName)
 		{
 			Settings.LoadFile = saveName;
-			string path = GetSaveDirectory(Settings) + "\\";
+			string path = GetSaveDirectory(Settings) + Path.DirectorySeparatorChar;
 			DeleteFile(path + Settings.LoadFile + Settings.SaveFileExtension);
         }
 

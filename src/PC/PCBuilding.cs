@@ -342,7 +342,8 @@ namespace PC
         }
 
         public bool CanJoinCluster() => Asset.Data.Clusterability == PCDataBuildingsTuple.EClusterability.Default ||
-                                        Asset.Data.Clusterability == PCDataBuildingsTuple.EClusterability.CanJoinCluster;
+                                        Asset.Data.Clusterability == PCDataBuildingsTuple.EClusterability.CanJoinCluster ||
+                                        Asset.Data.Clusterability == PCDataBuildingsTuple.EClusterability.CanCreateCluster;
 
         public bool CanCreateCluster() => Asset.Data.Clusterability == PCDataBuildingsTuple.EClusterability.CanCreateCluster;
 

@@ -351,7 +351,7 @@ namespace PC
             }
             else if (NeedDeconstructionAfterCancel == false)
             {
-                StructureInstance.SetStructureContent(EStructureType.Unknown, null);
+                StructureInstance.SetStructureContent(EStructureType.Empty, null);
                 StructureInstance.RefreshGridArea();
             }
 

@@ -12,6 +12,7 @@ using PC.Buildings;
 using PC.Citizens;
 using PC.Citizens.Needs;
 using PC.Conditions;
+using PC.Effects;
 using PC.ContentLock;
 using PC.ContentUnit;
 using PC.GameEvents;
@@ -109,6 +110,7 @@ namespace PC
             typeof(PCCoroutineManager),
             typeof(PCHyperlinkManager),
             typeof(PCConditionManager),
+            typeof(PCEffectManager),
             typeof(PCResultDescriptionManager),
             typeof(PCPositionChangeCommandManager),
             typeof(PCUsageSlotsManager),
@@ -261,6 +263,13 @@ namespace PC
                         assetDatabase.AddAssetSet(assetSet);
                     }
                 }
+            }
+
+            // The condition and effect classes that the rules' registries hold are injected with the scene.
+            foreach (ScriptableObject rule in ((PCConditionManager)assets[typeof(PCConditionManager)]).ReadOnlyConditions.Values.SelectMany(byType => byType.Values)
+                .Concat<ScriptableObject>(((PCEffectManager)assets[typeof(PCEffectManager)]).ReadOnlyEffects.Values.SelectMany(byType => byType.Values)))
+            {
+                Container.QueueForInject(rule);
             }
             return assets;
         }

@@ -453,7 +453,6 @@ namespace PC
             PointOfInterestManager.Initialize(GameRoot);
             BuildingModesManager.Initialize(GameRoot);
             BuildingDerelictModulesDataManager.Initialize(GameRoot);
-            ResourceDepositSpawnersManager.Initialize(GameRoot);
             TraitsManager.Initialize();
             CitizenNeedsDataManager.Initialize(GameRoot);
             TechTreeManager.Initialize();
@@ -466,6 +465,8 @@ namespace PC
             ScavengeRequestsManager.Initialize(GameRoot);
             _ElectricityGridsManager.Initialize(GameRoot);
             ResourceDepositManager.Initialize();
+            // The spawners look up the deposits they spawn, so they come after the deposits.
+            ResourceDepositSpawnersManager.Initialize(GameRoot);
             DepositGroupManager.Initialize();
             ActorsManager.Initialize();
             CitizenTribePresetDetailsManager.Initialize();
@@ -476,8 +477,9 @@ namespace PC
             TimeManager.InitializeAndStart();
             DayPhaseSettingsManager.Initialize();
             LawManager.Initialize();
-            QuestManager.Initialize();
+            // A quest looks up its starting event when it is initialized, so the events come first.
             GameEventsManager.Initialize();
+            QuestManager.Initialize();
             StoryChaptersManager.Initialize();
             OnboardingSequenceManager.Initialize();
             NotificationManager.Initialize();

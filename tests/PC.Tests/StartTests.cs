@@ -42,7 +42,6 @@ namespace PC.Tests
                 Assert.Equal(tickSaved, time.CurrentTick);
                 Assert.Equal(resourcesBefore, resources.ResourceAssetSet.GetAssets()
                     .Select(asset => (asset.Data.ID, resources.GetResourceAmount(asset.Data.ID))).ToList());
-                game.Quit();
             }
             finally
             {

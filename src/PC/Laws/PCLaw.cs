@@ -766,7 +766,7 @@ namespace PC.Laws {
 
         public bool TryRetrieve(IEnumerable<PCCitizenTribe> chosenTribes = null) {
             if (!CanRetrieve(out List<string> reasons)) {
-                Debug.LogWarning($"TryRetrieve:law [{GetId()}] cannot be retrieved because {reasons.First()}");
+                Debug.LogWarning($"TryRetrieve:law [{GetId()}] cannot be retrieved because {reasons.FirstOrDefault()}");
                 return false;
             }
             

@@ -12,7 +12,7 @@ using Newtonsoft.Json;
 using PC.Utils;
 
 namespace PC.Quests {
-    public class PCQuestInstance : VMSerializableScriptableObject, ITimeClient, IConditionQuestContext, IConditionContext {
+    public class PCQuestInstance : VMSerializableScriptableObject, ITimeClient, IConditionQuestContext, IConditionContext, IConditionTribeContext, IConditionLeaderContext, IConditionActorContext, IConditionClusterContext {
         [SerializeField]
         private List<PCQuestConditionInstance> _SuccessConditions              = new List<PCQuestConditionInstance>();
         [SerializeField]

@@ -1,0 +1,401 @@
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
+using PC;
+using PC.Citizens;
+using PC.Conditions;
+using PC.Effects;
+using PC.GameEvents;
+using PC.Laws;
+using PC.Quests;
+using PC.StoryChapters;
+using PC.TechTree;
+using PC.Traits;
+
+namespace Host
+{
+    /// <summary>
+    /// Progression: rule strings, formulas, the tech tree, laws, events and their choices, crises,
+    /// traits, quests and chapters, daily logs.
+    /// </summary>
+    public partial class Commands
+    {
+        partial void AddProgressionCommands()
+        {
+            JobCommands["rule"] = Rule;
+            JobCommands["formula"] = Formula;
+            JobCommands["research"] = Research;
+            JobCommands["law"] = Law;
+            JobCommands["event"] = Event;
+            JobCommands["choose"] = Choose;
+            JobCommands["crisis"] = Crisis;
+            JobCommands["trait"] = Trait;
+            JobCommands["quest"] = Quest;
+            JobCommands["logs"] = Logs;
+            JobCommands["text"] = Text;
+        }
+
+        /// <summary>
+        /// The progression line of status: chapter, laws in force, perks unlocked, content locks
+        /// active, crisis, quests succeeded and city flags.
+        /// </summary>
+        public static string ProgressionStatus(Game game)
+        {
+            PCStoryChapterInstance chapter = game.Container.Resolve<PCStoryChaptersManager>().GetState().CurrentChapter;
+            PC.ContentLock.PCContentLockManager locks = game.Container.Resolve<PC.ContentLock.PCContentLockManager>();
+            return $"progression: chapter {chapter?.ID ?? "none"}"
+                + "; laws in force: " + string.Join(" ", game.Container.Resolve<PCLawManager>().GetState().LawsById.Values.Where(law => law.IsLawInForce).Select(law => law.GetId()))
+                + "; perks: " + string.Join(" ", game.Container.Resolve<PCTechTreeManager>().GetState().PerksById.Values.Where(perk => !perk.IsLocked()).Select(perk => perk.GetId()))
+                + "; content locks: " + string.Join(" ", Enum.GetValues(typeof(PC.ContentLock.PCContentLockManagerState.EContentLockType))
+                    .Cast<PC.ContentLock.PCContentLockManagerState.EContentLockType>().Where(locks.IsLockTypeActive))
+                + $"; crisis: {(game.Container.Resolve<PCGameEventsManager>().GetState().AnyCrisisActive() ? "yes" : "no")}"
+                + "; quests succeeded: " + string.Join(" ", game.Container.Resolve<PCQuestManager>().GetState().QuestsSucceed)
+                + "; city flags: " + string.Join(" ", game.GameManager.FlagsController().GetCityFlags);
+        }
+
+        private T Get<T>()
+        {
+            if (!Game.GameManager.IsGameReadyToPlay())
+            {
+                throw new ArgumentException("no game is running");
+            }
+            return Game.Container.Resolve<T>();
+        }
+
+        private static string Rest(string[] words, int from)
+        {
+            return string.Join(" ", words.Skip(from)).Replace("\"", "");
+        }
+
+        /// <summary>
+        /// rule check &lt;condition&gt;[; &lt;condition&gt;...] [| &lt;dependencies&gt;]: the conditions C1..Cn
+        /// checked as the game checks them; rule run &lt;effect&gt;: the effect executed.
+        /// </summary>
+        private void Rule(string[] words)
+        {
+            if (words.Length < 3 || (words[1] != "check" && words[1] != "run"))
+            {
+                throw new ArgumentException("usage: rule check <condition>[; <condition>...] [| <dependencies>] | rule run <effect>");
+            }
+            PCConditionManager conditionManager = Get<PCConditionManager>();
+            PCEffectManager effectManager = Game.Container.Resolve<PCEffectManager>();
+            PCConditionDefaultContext context = IXRANEX.VMScriptableObjectsPoolingManager.Instance.Create<PCConditionDefaultContext>(conditionManager);
+            Game.Container.Inject(context);
+            if (words[1] == "run")
+            {
+                PCEffectDescription effect;
+                string raw = Rest(words, 2);
+                try
+                {
+                    effect = raw.StartsWith("where") ? new PCEffectConditionalDescription(raw) : new PCEffectDescription(raw);
+                }
+                catch (Exception e) when (e is ArgumentOutOfRangeException || e is IndexOutOfRangeException)
+                {
+                    throw new ArgumentException($"'{raw}' is not an effect (Target.type values)");
+                }
+                RuleTypes.Bind(conditionManager, effectManager, effect);
+                if (effect.Effect == null)
+                {
+                    throw new ArgumentException($"no effect {effect.Target}.{effect.EffectType}");
+                }
+                effect.Execute(context);
+                Console.WriteLine($"ran {effect.Target}.{effect.EffectType} {string.Join(" ", effect.Values)}; city flags: "
+                    + string.Join(" ", Game.GameManager.FlagsController().GetCityFlags));
+                return;
+            }
+
+            string[] parts = Rest(words, 2).Split('|');
+            List<PCConditionDescription> conditions = parts[0].Split(';').Select(text => text.Trim()).Where(text => text.Length > 0)
+                .Select((text, i) => new PCConditionDescription(text, i)).ToList();
+            foreach (PCConditionDescription condition in conditions)
+            {
+                RuleTypes.Bind(conditionManager, effectManager, condition);
+                if (condition.Condition == null)
+                {
+                    throw new ArgumentException($"no condition {condition.Target}.{condition.ConditionType}");
+                }
+            }
+            string dependencies = parts.Length > 1 ? parts[1].Trim() : null;
+            bool result;
+            try
+            {
+                PCConditionManager.CheckIfDependenciesIsCorrect(dependencies, conditions.Count, "rule check");
+                result = dependencies == null
+                    ? conditionManager.CheckConditions(conditions, null, context)
+                    : conditionManager.CheckConditionsAndSetContext(conditions, dependencies, context, out _);
+            }
+            catch (Exception e) when (!(e is ArgumentException))
+            {
+                throw new ArgumentException($"dependencies '{dependencies}' are not a formula over C1..C{conditions.Count}: {e.Message}");
+            }
+            Console.WriteLine(string.Join(", ", conditions.Select(c => $"{c.Id}={c.CheckCondition(context)}"))
+                + (dependencies == null ? "" : $", {dependencies}") + $" -> {result}");
+        }
+
+        /// <summary>
+        /// formula &lt;id&gt; [name=value...]: the formula as the formula manager expands it, and its value.
+        /// </summary>
+        private void Formula(string[] words)
+        {
+            if (words.Length < 2)
+            {
+                throw new ArgumentException("usage: formula <id> [name=value...]");
+            }
+            PCFormulaManager formulas = Get<PCFormulaManager>();
+            if (!formulas.Formulas.dataArray.Any(row => row.ID == words[1]))
+            {
+                throw new ArgumentException(formulas.TryGetFormula(words[1]) + $" (known: {string.Join(", ", formulas.Formulas.dataArray.Select(row => row.ID))})");
+            }
+            string formula = formulas.TryGetFormula(words[1]);
+            Dictionary<string, object> variables = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
+            foreach (string pair in words.Skip(2))
+            {
+                string[] nameValue = pair.Split('=');
+                if (nameValue.Length != 2 || !double.TryParse(nameValue[1], NumberStyles.Float, CultureInfo.InvariantCulture, out double value))
+                {
+                    throw new ArgumentException($"'{pair}' is not name=number");
+                }
+                variables[nameValue[0]] = value;
+            }
+            object result;
+            try
+            {
+                result = Get<PCConditionManager>().EvaluateDefaultCalcEngine(variables, formula);
+            }
+            catch (Exception e) when (!(e is ArgumentException))
+            {
+                throw new ArgumentException($"formula {words[1]} = {formula} cannot be evaluated: {e.Message}");
+            }
+            Console.WriteLine($"formula {words[1]} = {formula} = {Convert.ToString(result, CultureInfo.InvariantCulture)}");
+        }
+
+        /// <summary>
+        /// research &lt;perk&gt;: the perk bought as the tech tree screen buys it.
+        /// </summary>
+        private void Research(string[] words)
+        {
+            if (words.Length != 2)
+            {
+                throw new ArgumentException("usage: research <perk>");
+            }
+            PCTechTreeManager techTree = Get<PCTechTreeManager>();
+            PCTechTreePerk perk = techTree.GetPerkById(words[1]) ?? throw new ArgumentException($"no perk '{words[1]}'");
+            PCResource currency = techTree.GetTechTreeCurrencyResource();
+            if (!perk.TryUnlock(isPurchase: true))
+            {
+                string why = !perk.IsLocked() ? "it is unlocked already"
+                    : !perk.IsPurchasable ? "it cannot be bought"
+                    : !perk.ParentPerksConditionFulfilled() ? "its parent perks are locked: " + string.Join(" ", perk.GetParentPerksIDs())
+                    : !perk.CostConditionFulfilled() ? $"it costs {perk.GetCost()} and there is {currency.GetResourceValue()}"
+                    : "its skills are missing";
+                throw new ArgumentException($"cannot research {words[1]}: {why}");
+            }
+            Console.WriteLine($"researched {words[1]} for {perk.GetCost()}: unlocked {techTree.IsPerkUnlocked(words[1])}, {currency.GetId()} left {currency.GetResourceValue()}");
+        }
+
+        /// <summary>
+        /// law pass|suspend|restore &lt;law&gt; [tribe...]: a law passed (city-wide, or for the tribes
+        /// named), suspended or restored as the law screen does it.
+        /// </summary>
+        private void Law(string[] words)
+        {
+            if (words.Length < 3 || !new[] { "pass", "suspend", "restore" }.Contains(words[1]))
+            {
+                throw new ArgumentException("usage: law pass|suspend|restore <law> [tribe...]");
+            }
+            PCLawManager laws = Get<PCLawManager>();
+            if (!laws.TryGetLawById(words[2], out PCLaw law))
+            {
+                throw new ArgumentException($"no law '{words[2]}'");
+            }
+            PCCitizenManager citizens = Game.Container.Resolve<PCCitizenManager>();
+            List<PCCitizenTribe> tribes = words.Skip(3).Select(id => citizens.TryGetTribeById(id, out PCCitizenTribe tribe)
+                ? tribe : throw new ArgumentException($"no tribe '{id}'")).ToList();
+            string reason = null;
+            bool done;
+            switch (words[1])
+            {
+                case "pass":
+                    done = tribes.Count > 0 ? law.TrySetLawForSelectedTribes(tribes, out _) : law.TryToEstablish();
+                    if (!done && tribes.Count > 0 && !law.CanSelectTribes(tribes))
+                    {
+                        reason = law.IsPerTribe ? $"choose {law.MinTribesCountToSelect()} to {law.GetMaxTribesCountToSelect()} tribes" : "it is a city-wide law";
+                    }
+                    else if (!done)
+                    {
+                        law.CanBeEstablished(out reason, tribes.Count > 0 ? tribes : null);
+                    }
+                    break;
+                case "suspend":
+                    done = law.TrySuspend(tribes.Count > 0 ? tribes : null);
+                    if (!done)
+                    {
+                        law.CanSuspend(out reason);
+                    }
+                    break;
+                default:
+                    done = law.TryRetrieve(tribes.Count > 0 ? tribes : null);
+                    if (!done && !law.CanRetrieve(out List<string> reasons))
+                    {
+                        reason = law.RetrieveCooldownOn ? "its cooldown is on" : !law.IsSuspended ? "it is not suspended" : reasons.Count > 0 ? string.Join("; ", reasons) : "an excluding law is in force";
+                    }
+                    break;
+            }
+            if (!done)
+            {
+                throw new ArgumentException($"cannot {words[1]} {words[2]}: {reason ?? "the law screen refuses it"}");
+            }
+            Console.WriteLine($"law {words[2]}: in force {law.IsLawInForce}, suspended {law.IsSuspended}, cooldown {laws.GetState().Cooldown}"
+                + $", influence {citizens.InfluenceManager.Influence}");
+        }
+
+        /// <summary>
+        /// event &lt;hub&gt;: the event fired now, with its choices.
+        /// </summary>
+        private void Event(string[] words)
+        {
+            if (words.Length != 2)
+            {
+                throw new ArgumentException("usage: event <hub>");
+            }
+            PCGameEventsManagerState events = Get<PCGameEventsManager>().GetState();
+            PCGameEventInstance instance = events.GetEventByID(words[1]) ?? throw new ArgumentException($"no event '{words[1]}'");
+            if (!instance.ForceRequestEventActivation())
+            {
+                throw new ArgumentException($"event {words[1]} cannot start now (its conditions fail or another event runs)");
+            }
+            Game.RunFrames(1);
+            PCGameEventInstance current = events.GameEventsSelectionController.CurrentEvent;
+            Console.WriteLine(current == instance
+                ? $"event {words[1]} is on; choices: " + string.Join(", ", instance.ChoicesAvailability.Select(c => $"{c.Key.Data.ID}{(c.Value ? "" : " (unavailable)")}"))
+                : $"event {words[1]} is queued");
+        }
+
+        /// <summary>
+        /// choose &lt;choice&gt;: the choice answered on the current event.
+        /// </summary>
+        private void Choose(string[] words)
+        {
+            if (words.Length != 2)
+            {
+                throw new ArgumentException("usage: choose <choice>");
+            }
+            PCGameEventsManagerState events = Get<PCGameEventsManager>().GetState();
+            PCGameEventInstance current = events.GameEventsSelectionController.CurrentEvent ?? throw new ArgumentException("no event is on");
+            PCGameEventChoiceAsset choice = current.ChoicesAvailability.Keys.FirstOrDefault(c => c.Data.ID == words[1])
+                ?? throw new ArgumentException($"event {current.HubAsset.Data.ID} has no choice '{words[1]}'");
+            if (!current.ChoicesAvailability[choice])
+            {
+                throw new ArgumentException($"choice {words[1]} is unavailable (its conditions fail)");
+            }
+            current.SelectChoice(choice);
+            PCStoryChapterInstance chapter = Game.Container.Resolve<PCStoryChaptersManager>().GetState().CurrentChapter;
+            Console.WriteLine($"chose {words[1]}: event on {events.GameEventsSelectionController.CurrentEvent?.HubAsset.Data.ID ?? "none"}"
+                + $", chapter {chapter?.ID ?? "none"}, city flags: {string.Join(" ", Game.GameManager.FlagsController().GetCityFlags)}");
+        }
+
+        /// <summary>
+        /// crisis start|stop &lt;crisis&gt; | crisis countdown &lt;crisis&gt; &lt;ticks&gt;.
+        /// </summary>
+        private void Crisis(string[] words)
+        {
+            if (words.Length < 3 || !(words[1] == "start" || words[1] == "stop" || words[1] == "countdown" && words.Length == 4))
+            {
+                throw new ArgumentException("usage: crisis start|stop <crisis> | crisis countdown <crisis> <ticks>");
+            }
+            PCGameEventsManagerState events = Get<PCGameEventsManager>().GetState();
+            if (!Get<PCGameEventsManager>().CrisesAssetSet.GetAssets().Any(crisis => crisis.Data.ID == words[2]))
+            {
+                throw new ArgumentException($"no crisis '{words[2]}'");
+            }
+            PCGameEventsFlagsController flags = Game.GameManager.FlagsController();
+            if (words[1] == "start")
+            {
+                flags.AddCityFlag(words[2]);
+            }
+            else if (words[1] == "stop")
+            {
+                flags.RemoveCityFlag(words[2]);
+            }
+            else
+            {
+                events.CountdownToCrisis(words[2], ParseCount(words[3]));
+            }
+            Console.WriteLine($"crisis {words[2]}: active {events.AnyCrisisActive()}, city flags: {string.Join(" ", flags.GetCityFlags)}");
+        }
+
+        /// <summary>
+        /// trait add|remove &lt;trait&gt;: an event's trait gained or lost by the city.
+        /// </summary>
+        private void Trait(string[] words)
+        {
+            if (words.Length != 3 || (words[1] != "add" && words[1] != "remove"))
+            {
+                throw new ArgumentException("usage: trait add|remove <trait>");
+            }
+            PCTraitsManager traits = Get<PCTraitsManager>();
+            if (!traits.TryGetTraitById(words[2], out PCTrait trait))
+            {
+                throw new ArgumentException($"no trait '{words[2]}'");
+            }
+            PCTraitInstance instance = words[1] == "add"
+                ? traits.TraitsHolder.AddEventTrait(words[2], "host")
+                : traits.TraitsHolder.RemoveEventTrait(words[2]);
+            if (instance == null)
+            {
+                throw new ArgumentException(words[1] == "add" ? $"trait {words[2]} is on already" : $"trait {words[2]} is not on");
+            }
+            Console.WriteLine($"trait {words[2]}: on {traits.TraitsHolder.HasEventTrait(words[2])}, active {instance.IsActivated}; active traits: "
+                + string.Join(", ", traits.GetActivatedTraits().Where(pair => pair.Value.Count > 0).Select(pair => $"{pair.Key}x{pair.Value.Count}")));
+        }
+
+        /// <summary>
+        /// quest &lt;quest&gt;: the quest started (its starting event comes on), or its state.
+        /// </summary>
+        private void Quest(string[] words)
+        {
+            if (words.Length != 2)
+            {
+                throw new ArgumentException("usage: quest <quest>");
+            }
+            PCQuestManagerState quests = Get<PCQuestManager>().GetState();
+            PCQuest quest = quests.Quests.FirstOrDefault(q => q.Asset.Data.ID == words[1]) ?? throw new ArgumentException($"no quest '{words[1]}'");
+            if (quest.State == PCQuest.EQuestState.Available && !quest.TryStartQuest())
+            {
+                throw new ArgumentException($"quest {words[1]} cannot start (its starting conditions fail)");
+            }
+            Game.RunFrames(1);
+            Console.WriteLine($"quest {words[1]}: {quest.State}, running {quests.ActiveQuestInstances.Count(q => q.Quest == quest)}"
+                + $", succeeded {quests.QuestsSucceed.Contains(words[1])}, failed {quests.QuestsFailed.Contains(words[1])}"
+                + $", event on {Get<PCGameEventsManager>().GetState().GameEventsSelectionController.CurrentEvent?.HubAsset.Data.ID ?? "none"}");
+        }
+
+        /// <summary>
+        /// text &lt;sequence&gt;: the content units of a sequence whose conditions hold, as the event
+        /// screens show them.
+        /// </summary>
+        private void Text(string[] words)
+        {
+            if (words.Length != 2)
+            {
+                throw new ArgumentException("usage: text <sequence>");
+            }
+            string text = Get<PC.ContentUnit.PCContentUnitManager>().GetState().ContentForId(words[1]);
+            Console.WriteLine(text.Length > 0 ? $"text {words[1]}: {text}" : $"no content for sequence '{words[1]}'");
+        }
+
+        /// <summary>
+        /// logs &lt;key...&gt;: the daily logs' rows (one a cycle) for the keys; logs help lists them.
+        /// </summary>
+        private void Logs(string[] words)
+        {
+            if (words.Length < 2)
+            {
+                throw new ArgumentException("usage: logs <key...> | logs help");
+            }
+            Get<PCGameManager>();
+            Console.WriteLine(Game.GameManager.DailyLogsManager().GetLogs(words.Skip(1).ToList()));
+        }
+    }
+}

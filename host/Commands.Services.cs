@@ -1,0 +1,470 @@
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
+using I2.Loc;
+using IXRANEX;
+using PC;
+using PC.Achievements;
+using PC.Extensions;
+using PC.Localization;
+using PC.Notifications;
+using PC.Onboarding;
+using PC.PCInput;
+using PC.SaveLoad;
+using PC.Settings;
+using UnityEngine;
+
+namespace Host
+{
+    /// <summary>
+    /// The services around play (localization, settings, time, input, notifications, onboarding,
+    /// achievements, save slots), each command passed to the call the game's screens make.
+    /// </summary>
+    public partial class Commands
+    {
+        private PCInputManager HookedInputManager;
+
+        partial void AddServiceCommands()
+        {
+            JobCommands["loc"] = words => Console.WriteLine(Localize(words));
+            JobCommands["language"] = words => Console.WriteLine(Language(words));
+            JobCommands["set"] = words => Console.WriteLine(SetSetting(words));
+            JobCommands["pause"] = words => Console.WriteLine(TimeControl(time => time.Pause()));
+            JobCommands["play"] = words => Console.WriteLine(TimeControl(time => time.Play()));
+            JobCommands["speed"] = words => Console.WriteLine(TimeControl(time => time.SetFastForward(SpeedIndex(time, words))));
+            JobCommands["key"] = words => Console.WriteLine(PressKey(words));
+            JobCommands["notifications"] = words => Console.WriteLine(Notifications());
+            JobCommands["onboarding"] = words => Console.WriteLine(Onboarding(words));
+            JobCommands["achievements"] = words => Console.WriteLine(Achievements());
+            JobCommands["saves"] = words => Console.WriteLine(Saves());
+            JobCommands["quicksave"] = words => Console.WriteLine(QuickSave());
+            JobCommands["quickload"] = words => Console.WriteLine(QuickLoad());
+            JobCommands["meta"] = words => Console.WriteLine(Meta(words));
+            JobCommands["mods"] = words => Console.WriteLine(Mods());
+            JobCommands["mod"] = words => Console.WriteLine(ActivateMod(words));
+            JobCommands["autosave"] = words => Console.WriteLine(AutoSave());
+            JobCommands["volume"] = words => Console.WriteLine(Volume(words));
+            JobCommands["resolution"] = words => Console.WriteLine(ScreenResolution(words));
+        }
+
+        private T Resolve<T>()
+        {
+            return Game.Container.Resolve<T>();
+        }
+
+        private void RequireGame()
+        {
+            if (!Game.GameManager.IsGameReadyToPlay())
+            {
+                throw new ArgumentException("no game is running");
+            }
+        }
+
+        /// <summary>
+        /// loc &lt;key&gt; [name=value ...]: a conditional key rotates through its variants, any other
+        /// term is translated with its parameters.
+        /// </summary>
+        private string Localize(string[] words)
+        {
+            if (words.Length < 2)
+            {
+                throw new ArgumentException("usage: loc <key> [name=value ...]");
+            }
+            Dictionary<string, string> parameters = new Dictionary<string, string>();
+            foreach (string pair in words.Skip(2))
+            {
+                int cut = pair.IndexOf('=');
+                if (cut <= 0)
+                {
+                    throw new ArgumentException($"'{pair}' is not name=value");
+                }
+                parameters[pair.Substring(0, cut)] = pair.Substring(cut + 1);
+            }
+            string key = words[1];
+            PCConditionalKeysManager conditionalKeys = Resolve<PCConditionalKeysManager>();
+            if (Game.GameManager.IsGameReadyToPlay() && conditionalKeys.GetState() != null && conditionalKeys.GetState().BaseKeyExists(key))
+            {
+                string text = conditionalKeys.NextTranslationFromId(key, out PCConditionalKey selected, null, null, parameters.Count > 0 ? parameters : null);
+                return $"{key} [{LocalizationManager.CurrentLanguageCode}] ({selected?.Key ?? "base"}): {text}";
+            }
+            string translation = key.GetTranslationFromId(parameters.Count > 0 ? parameters : null);
+            if (translation == null)
+            {
+                throw new ArgumentException($"no term '{key}'");
+            }
+            return $"{key} [{LocalizationManager.CurrentLanguageCode}]: {translation}";
+        }
+
+        /// <summary>
+        /// language [code]: the settings screen's language option, chosen by the language's code.
+        /// </summary>
+        private string Language(string[] words)
+        {
+            PCSettingsManager settings = Resolve<PCSettingsManager>();
+            List<string> codes = settings.GetOptions(PCSettingsManager.SettingsType.LanguageCodes);
+            if (words.Length == 2)
+            {
+                int index = codes.IndexOf(words[1]);
+                if (!settings.SetOptionIndex(index, PCSettingsManager.SettingsType.Language))
+                {
+                    throw new ArgumentException($"no language '{words[1]}' (known: {string.Join(", ", codes)})");
+                }
+            }
+            return $"language: {LocalizationManager.CurrentLanguage} [{LocalizationManager.CurrentLanguageCode}] (known: {string.Join(", ", codes)})";
+        }
+
+        /// <summary>
+        /// set &lt;setting&gt; &lt;value&gt;: a value in 0..1 (CameraSpeed, ZoomSpeed) or an option index
+        /// (UserSex, ButtonColor); prints the value the settings read back.
+        /// </summary>
+        private string SetSetting(string[] words)
+        {
+            PCSettingsManager settings = Resolve<PCSettingsManager>();
+            if (words.Length < 2 || words.Length > 3 || !Enum.TryParse(words[1], out PCSettingsManager.SettingsType type))
+            {
+                throw new ArgumentException("usage: set <CameraSpeed|ZoomSpeed|UserSex|ButtonColor> [value]");
+            }
+            if (words.Length == 2)
+            {
+                return type == PCSettingsManager.SettingsType.CameraSpeed || type == PCSettingsManager.SettingsType.ZoomSpeed
+                    ? $"{type} = {settings.GetCurrentValue(type).ToString(CultureInfo.InvariantCulture)}"
+                    : $"{type} = {settings.GetCurrentOptionIndex(type)}";
+            }
+            switch (type)
+            {
+                case PCSettingsManager.SettingsType.CameraSpeed:
+                case PCSettingsManager.SettingsType.ZoomSpeed:
+                    if (!float.TryParse(words[2], NumberStyles.Float, CultureInfo.InvariantCulture, out float value))
+                    {
+                        throw new ArgumentException($"'{words[2]}' is not a number");
+                    }
+                    settings.SetValue(value, type);
+                    return $"{type} = {settings.GetCurrentValue(type).ToString(CultureInfo.InvariantCulture)}";
+                case PCSettingsManager.SettingsType.UserSex:
+                case PCSettingsManager.SettingsType.ButtonColor:
+                    if (!int.TryParse(words[2], NumberStyles.Integer, CultureInfo.InvariantCulture, out int index)
+                        || !settings.SetOptionIndex(index, type))
+                    {
+                        throw new ArgumentException($"'{words[2]}' is not an option index");
+                    }
+                    if (type == PCSettingsManager.SettingsType.UserSex)
+                    {
+                        LocalizationExtensionMethods.ResetUserGenderHash();
+                    }
+                    return $"{type} = {settings.GetCurrentOptionIndex(type)}";
+                default:
+                    throw new ArgumentException($"{type} is set with 'language <code>'");
+            }
+        }
+
+        private string TimeControl(Action<PCTimeManager> control)
+        {
+            RequireGame();
+            PCTimeManager time = Resolve<PCTimeManager>();
+            control(time);
+            return TimeLine(time);
+        }
+
+        private static string TimeLine(PCTimeManager time)
+        {
+            return $"time: {(time.GetTimePaused ? "paused" : "running")}, speed x{time.TimeScale}, timeScale {Time.timeScale.ToString(CultureInfo.InvariantCulture)}, tick {time.CurrentTick}";
+        }
+
+        private static int SpeedIndex(PCTimeManager time, string[] words)
+        {
+            if (words.Length != 2 || !int.TryParse(words[1], NumberStyles.Integer, CultureInfo.InvariantCulture, out int index)
+                || index < 0 || index >= time.FastForwardTimeScales.Count)
+            {
+                throw new ArgumentException($"usage: speed <0..{time.FastForwardTimeScales.Count - 1}> (time scales {string.Join(", ", time.FastForwardTimeScales)})");
+            }
+            return index;
+        }
+
+        /// <summary>
+        /// key &lt;action&gt;: the action is pressed on the input stand-in for one frame; the input
+        /// manager raises its event, the time manager and the screens' handlers (pause toggle,
+        /// quick save, quick load) act on it.
+        /// </summary>
+        private string PressKey(string[] words)
+        {
+            RequireGame();
+            PCInputManager input = Resolve<PCInputManager>();
+            if (words.Length != 2)
+            {
+                throw new ArgumentException("usage: key <TogglePauseUnpauseTimeActionName|FastForwardTime|SlowDownTime|QuickSave|QuickLoad|...>");
+            }
+            HookScreenInputHandlers(input);
+            input.GetPlayer.PressButton(words[1]);
+            Game.RunFrames(2);
+            return $"pressed {words[1]}; {TimeLine(Resolve<PCTimeManager>())}";
+        }
+
+        /// <summary>
+        /// The screens' part of the input events that no game class handles: the pause button
+        /// toggles time, the quick save and quick load keys reach the save slots.
+        /// </summary>
+        private void HookScreenInputHandlers(PCInputManager input)
+        {
+            if (HookedInputManager == input)
+            {
+                return;
+            }
+            HookedInputManager = input;
+            input.TogglePauseUnpauseTime += () =>
+            {
+                PCTimeManager time = Resolve<PCTimeManager>();
+                if (time.GetTimePaused)
+                {
+                    time.SetBeforePauseTime();
+                }
+                else
+                {
+                    time.Pause();
+                }
+            };
+            input.EventQuickSave += () => Console.WriteLine(QuickSave());
+            input.EventQuickLoad += () => Console.WriteLine(QuickLoad());
+        }
+
+        private string Notifications()
+        {
+            RequireGame();
+            PCNotificationManagerState state = Resolve<PCNotificationManager>().GetState();
+            List<string> lines = new List<string>();
+            foreach ((string level, IReadOnlyList<PCNotificationLog> logs) in new[] { ("low", state.LowLogs), ("alarming", state.AlarmingLogs), ("critical", state.CriticalLogs), ("stackable", state.StackableLogs) })
+            {
+                lines.AddRange(logs.Select(log => $"log {level} {log.NotificationType}: {log.Text}"));
+            }
+            lines.AddRange(state.GetCurrentTasks().Select(task => $"task {task.NotificationType}: {task.Text}"));
+            return lines.Count == 0 ? "notifications: none" : "notifications:\n" + string.Join("\n", lines);
+        }
+
+        /// <summary>
+        /// onboarding [id|next|skip]: triggers a starting sequence, closes the current step (the
+        /// chain goes on by NextSequenceId) or skips the chain; prints the current step.
+        /// </summary>
+        private string Onboarding(string[] words)
+        {
+            RequireGame();
+            PCOnboardingSequenceManagerState state = Resolve<PCOnboardingSequenceManager>().GetState();
+            if (words.Length == 2)
+            {
+                switch (words[1])
+                {
+                    case "next":
+                        state.CloseCurrent();
+                        break;
+                    case "skip":
+                        state.SkipFullSequence();
+                        break;
+                    default:
+                        if (!Enum.TryParse(words[1], out PCDataOnboardingSequenceTuple.EStartingIDKey id) || id == PCDataOnboardingSequenceTuple.EStartingIDKey.None)
+                        {
+                            throw new ArgumentException($"no onboarding sequence '{words[1]}' (known: {string.Join(", ", Enum.GetNames(typeof(PCDataOnboardingSequenceTuple.EStartingIDKey)).Skip(1))})");
+                        }
+                        state.TryTriggerSequenceById(id);
+                        break;
+                }
+            }
+            PCOnboardingSequenceInstance current = state.CurrentSequence;
+            return current == null
+                ? "onboarding: no sequence shown"
+                : $"onboarding: {current.ID} (next {current.NextSequence?.ID ?? "none"}): {current.OnboardingSequence.Asset.Data.TitleKey.GetTranslationFromId()}";
+        }
+
+        private string Achievements()
+        {
+            PCAchievementsManager achievements = Resolve<PCAchievementsManager>();
+            List<string> unlocked = typeof(AchievementIds).GetFields()
+                .Where(field => field.IsLiteral && field.FieldType == typeof(string))
+                .Select(field => (string)field.GetRawConstantValue())
+                .Where(id => id.StartsWith("ach_") && achievements.IsAchievementUnlocked(id))
+                .Distinct().ToList();
+            return "achievements unlocked: " + (unlocked.Count == 0 ? "none" : string.Join(", ", unlocked));
+        }
+
+        private string Saves()
+        {
+            PCSaveSlotsManager saveSlots = Resolve<PCSaveSlotsManager>();
+            VMReadMetaCommand command = Resolve<VMSerializableScriptableObject.VMGenericFactory>().Create<VMReadMetaCommand>(saveSlots);
+            List<string> lines = new List<string>();
+            foreach (string save in command.ListSaves() ?? Enumerable.Empty<string>())
+            {
+                VMSerializationSaveDataMeta meta = command.Run(save);
+                string kind = meta?.Meta == null ? "unreadable"
+                    : IsTrue(meta.Meta, command.Settings.MetaKeyQuicksave) ? "quicksave"
+                    : IsTrue(meta.Meta, command.Settings.MetaKeyAutosave) ? "autosave" : "save";
+                string created = meta?.Meta != null && meta.Meta.TryGetValue(command.Settings.MetaKeyCreationDate, out string ticks) && long.TryParse(ticks, out long value)
+                    ? new DateTime(value).ToString("HH:mm:ss.fff", CultureInfo.InvariantCulture) : "?";
+                lines.Add($"{save} ({kind}, {created})");
+            }
+            UnityEngine.Object.DestroyImmediate(command);
+            return $"saves in {VMSaveLoadCommandAbstract.GetSaveDirectory(Resolve<VMSaveLoadSettings>())}: "
+                + (lines.Count == 0 ? "none" : string.Join(", ", lines));
+        }
+
+        private static bool IsTrue(Dictionary<string, string> meta, string key)
+        {
+            return meta.TryGetValue(key, out string value) && bool.TryParse(value, out bool result) && result;
+        }
+
+        private string QuickSave()
+        {
+            RequireGame();
+            if (!Game.GameManager.CanSave())
+            {
+                throw new ArgumentException("cannot save now (a save is being written)");
+            }
+            PCSaveSlotsManager saveSlots = Resolve<PCSaveSlotsManager>();
+            saveSlots.SaveQuickSave();
+            for (int i = 0; i < 100000 && Game.GameManager.IsSaving(); i++)
+            {
+                System.Threading.Thread.Sleep(1);
+            }
+            return $"quick saved {saveSlots.GetQuickSaveID()}";
+        }
+
+        /// <summary>
+        /// The save slots' quick load: the last quick save, loaded as the game loads a save.
+        /// </summary>
+        private string QuickLoad()
+        {
+            string quickSave = Resolve<PCSaveSlotsManager>().GetQuickSaveID();
+            if (quickSave == null)
+            {
+                throw new ArgumentException("no quick save yet");
+            }
+            return Game.LoadGame(quickSave) ? $"quick loaded {quickSave}" : $"could not load {quickSave}";
+        }
+
+        private string Meta(string[] words)
+        {
+            if (words.Length < 2)
+            {
+                throw new ArgumentException("usage: meta <save name>");
+            }
+            string name = string.Join(" ", words.Skip(1));
+            if (!Game.GameManager.IsSaveExist(name))
+            {
+                throw new ArgumentException($"no save '{name}'");
+            }
+            VMReadMetaCommand command = Resolve<VMSerializableScriptableObject.VMGenericFactory>().Create<VMReadMetaCommand>(Resolve<PCSaveSlotsManager>());
+            VMSerializationSaveDataMeta meta = command.Run(name);
+            UnityEngine.Object.DestroyImmediate(command);
+            if (meta?.Meta == null)
+            {
+                throw new ArgumentException($"save '{name}' has no readable meta");
+            }
+            return $"meta {name}:\n" + string.Join("\n", meta.Meta.Select(pair => $"  {pair.Key} = {pair.Value}"));
+        }
+    
+        private string Mods()
+        {
+            PC.Mods.PCModsManager mods = Resolve<PC.Mods.PCModsManager>();
+            List<string> listed = mods.ListMods().Select(mod => mod.Name + (string.IsNullOrEmpty(mod.Description) ? "" : $" ({mod.Description.Trim()})")).ToList();
+            return $"mods in {mods.FullPath}: {(listed.Count == 0 ? "none" : string.Join(", ", listed))}\n"
+                + "active: " + (mods.ActiveMods.Count == 0 ? "none" : string.Join(", ", mods.ActiveMods.Select(mod => $"{mod.Key} {mod.Value.Item1}")));
+        }
+
+        /// <summary>
+        /// mod &lt;name&gt; [version]: the mods screen's choice, queued and activated; its data sheets
+        /// and texts join the game's content (a new game's buildings include them).
+        /// </summary>
+        private string ActivateMod(string[] words)
+        {
+            if (words.Length < 2 || words.Length > 3)
+            {
+                throw new ArgumentException("usage: mod <name> [version]");
+            }
+            PC.Mods.PCModsManager mods = Resolve<PC.Mods.PCModsManager>();
+            if (mods.IsModSetToActivate(words[1]))
+            {
+                throw new ArgumentException($"mod {words[1]} is already loaded");
+            }
+            if (!mods.ListMods().Any(mod => mod.Name == words[1]))
+            {
+                throw new ArgumentException($"no mod '{words[1]}' in {mods.FullPath}");
+            }
+            mods.SetModToActivate(words[1], "", words.Length == 3 ? words[2] : "");
+            if (!mods.IsModSetToActivate(words[1]))
+            {
+                throw new ArgumentException($"mod {words[1]} cannot be activated (version '{(words.Length == 3 ? words[2] : "")}')");
+            }
+            mods.ActivateMods();
+            PCBuildingManager buildings = Resolve<PCBuildingManager>();
+            return Mods() + "\nbuilding sheet: " + string.Join(", ", buildings.GetAssetSets().SelectMany(set => set.GetUntypedAssets())
+                .OfType<PCBuildingAsset>().Select(asset => asset.Data.ID));
+        }
+
+        /// <summary>
+        /// The save slots' autosave as its timer calls it; prints the autosaves kept.
+        /// </summary>
+        private string AutoSave()
+        {
+            RequireGame();
+            Resolve<PCSaveSlotsManager>().AutoSave();
+            for (int i = 0; i < 100000 && Game.GameManager.IsSaving(); i++)
+            {
+                System.Threading.Thread.Sleep(1);
+            }
+            return Saves();
+        }
+    
+        /// <summary>
+        /// volume &lt;group&gt; [0..1|mute]: the audio settings' slider or mute button for a mixer
+        /// group, kept in the preferences; prints the volume the mixer holds.
+        /// </summary>
+        private string Volume(string[] words)
+        {
+            PC.Audio.PCAudioManager audio = Resolve<PC.Audio.PCAudioManager>();
+            if (words.Length < 2 || words.Length > 3 || !Enum.TryParse(words[1], out Junkhive.Audio.JHSoundCue.SoundCategory category))
+            {
+                throw new ArgumentException("usage: volume <" + string.Join("|", audio.AllMixerGroups().Select(group => group.Category)) + "> [0..1|mute]");
+            }
+            if (!audio.GetMixerGroupForCategory(category, out PC.Audio.PCAudioMixerGroupData group))
+            {
+                throw new ArgumentException($"no mixer group for {category}");
+            }
+            if (words.Length == 3)
+            {
+                if (words[2] == "mute")
+                {
+                    audio.ToggleMute(category);
+                }
+                else if (!float.TryParse(words[2], NumberStyles.Float, CultureInfo.InvariantCulture, out float value) || value < 0 || value > 1)
+                {
+                    throw new ArgumentException($"'{words[2]}' is not a volume in 0..1");
+                }
+                else
+                {
+                    audio.SetVolumeForCategoryInNormalisedValue(value, category);
+                }
+                audio.SaveGroupVolumeToUserPrefs(category);
+            }
+            audio.GetVolumeForCategoryInNormalisedValue(category, out float volume);
+            return $"volume {category}: {volume.ToString("0.##", CultureInfo.InvariantCulture)}{(audio.GetMuteState(category) ? " (muted)" : "")}";
+        }
+
+        /// <summary>
+        /// resolution [&lt;w&gt;x&lt;h&gt;]: the video settings' choice among the screen's resolutions,
+        /// applied and kept in the preferences.
+        /// </summary>
+        private static string ScreenResolution(string[] words)
+        {
+            List<Resolution> supported = PC.Video.PCVideoManager.GetSupportedResolutions();
+            if (words.Length == 2)
+            {
+                Resolution chosen = supported.FirstOrDefault(r => $"{r.width}x{r.height}" == words[1]);
+                if (chosen.width == 0)
+                {
+                    throw new ArgumentException($"no resolution {words[1]} (supported: {string.Join(", ", supported.Select(r => $"{r.width}x{r.height}"))})");
+                }
+                PC.Video.PCVideoManager.TrySetResolution(chosen);
+                PC.Video.PCVideoManager.SaveResolutionToUserPrefs(chosen);
+            }
+            Resolution current = PC.Video.PCVideoManager.GetCurrentResolution();
+            return $"resolution: {current.width}x{current.height}, screen {Screen.width}x{Screen.height}, {PC.Video.PCVideoManager.GetCurrentWindowMode()}";
+        }
+    }
+}

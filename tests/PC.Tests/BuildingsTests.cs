@@ -1,0 +1,184 @@
+using System;
+using System.IO;
+using Host;
+using PC;
+using PC.TerrainGrid;
+using Xunit;
+
+namespace PC.Tests
+{
+    /// <summary>
+    /// One new game on a generated map, as the host runs it, with a warehouse spawned at the start
+    /// (it creates the district) and a sawmill spawned beside it; the building commands drive it.
+    /// </summary>
+    public class BuildingsGame : IDisposable
+    {
+        private readonly string StandInData;
+
+        public Game Game { get; }
+
+        public Commands Commands { get; }
+
+        public string StartOutput { get; }
+
+        public BuildingsGame()
+        {
+            StandInData = Path.Combine(Path.GetTempPath(), "pc-buildings-tests-" + Guid.NewGuid().ToString("N"));
+            Environment.SetEnvironmentVariable("UNITY_STANDIN_DATA", StandInData);
+            Game = Game.Boot();
+            Commands = new Commands(Game);
+            Game.NewGame(Game.FindRuleset("Default"), 1234);
+            WarehouseLimitBefore = Resources.GetState().ResourceById["Wood"].ResourceLimit;
+            StartOutput = Run("spawn Warehouse 10 10") + Run("spawn Sawmill 16 16");
+        }
+
+        public int WarehouseLimitBefore { get; }
+
+        public PCResourceManager Resources => Game.Container.Resolve<PCResourceManager>();
+
+        public PCStructureInstance Structure(int x, int y) => PCTerrainGridController.Instance.GetTile(x, y).Content.GetStructure();
+
+        public PCBuildingInstance Building(int x, int y) => Structure(x, y)?.GetStructureContent() as PCBuildingInstance;
+
+        public string Run(string line)
+        {
+            TextWriter console = Console.Out;
+            StringWriter output = new StringWriter();
+            Console.SetOut(output);
+            try
+            {
+                Assert.True(Commands.Run(line));
+            }
+            finally
+            {
+                Console.SetOut(console);
+            }
+            return output.ToString();
+        }
+
+        public void Dispose()
+        {
+            Environment.SetEnvironmentVariable("UNITY_STANDIN_DATA", null);
+            if (Directory.Exists(StandInData))
+            {
+                Directory.Delete(StandInData, true);
+            }
+        }
+    }
+
+    public class BuildingsTests : IClassFixture<BuildingsGame>
+    {
+        /// <summary>
+        /// A day is 24 ticks of half a second: 720 frames; builders work in the day's work phase.
+        /// </summary>
+        private const int FramesPerDay = 720;
+
+        private readonly BuildingsGame Fixture;
+
+        public BuildingsTests(BuildingsGame fixture)
+        {
+            Fixture = fixture;
+        }
+
+        [Fact]
+        public void SpawnedWarehouseCreatesDistrictAndRaisesStorageLimits()
+        {
+            PCBuildingInstance warehouse = Fixture.Building(10, 10);
+            Assert.NotNull(warehouse);
+            Assert.True(warehouse.IsInCluster());
+            Assert.Equal(Fixture.WarehouseLimitBefore + 100, Fixture.Resources.GetState().ResourceById["Wood"].ResourceLimit);
+            Assert.True(Fixture.Building(16, 16).IsInCluster());
+        }
+
+        [Fact]
+        public void BuildersCarryMaterialsAndFinishTheConstruction()
+        {
+            int wood = Fixture.Resources.GetResourceAmount("Wood");
+            int stone = Fixture.Resources.GetResourceAmount("Stone");
+            Assert.Contains("BuildingBuildCommand", Fixture.Run("build Sawmill 20 10"));
+            Assert.Equal(EStructureType.BuildingBuildCommand, Fixture.Structure(20, 10).GetStructureType());
+
+            for (int frames = 0; frames < 4 * FramesPerDay && Fixture.Structure(20, 10).GetStructureType() != EStructureType.Building; frames += 60)
+            {
+                Fixture.Game.RunFrames(60);
+            }
+
+            Assert.Equal(EStructureType.Building, Fixture.Structure(20, 10).GetStructureType());
+            Assert.True(Fixture.Building(20, 10).IsInCluster());
+            Assert.True(Fixture.Resources.GetResourceAmount("Wood") <= wood - 20);
+            Assert.Equal(stone - 10, Fixture.Resources.GetResourceAmount("Stone"));
+        }
+
+        [Fact]
+        public void PlacingOnTakenTilesIsRefusedAndTheGameGoesOn()
+        {
+            Assert.Contains("cannot be placed", Fixture.Run("build Tent 16 16"));
+            Assert.Contains("no building 'Castle'", Fixture.Run("build Castle 4 4"));
+            Assert.Equal("Sawmill", Fixture.Structure(16, 16).GetAssetID());
+        }
+
+        [Fact]
+        public void PrioritizedThenCancelledConstructionSiteIsGone()
+        {
+            Assert.Contains("BuildingBuildCommand", Fixture.Run("build Tent 6 18"));
+            PCStructureInstance site = Fixture.Structure(6, 18);
+            Assert.Contains("top priority", Fixture.Run("prio 6 18 top"));
+            Assert.Contains("not a finished building", Fixture.Run("demolish 6 18"));
+            Assert.Contains("gone", Fixture.Run("cancel 6 18"));
+            Assert.True(site.WasDisposed());
+            Assert.Null(Fixture.Structure(6, 18));
+        }
+
+        [Fact]
+        public void DemolitionCanBeUndoneAndTheLastWarehouseStays()
+        {
+            Assert.Contains("Building", Fixture.Run("spawn Tent 18 4"));
+            Assert.Contains("DeconstructionCommand", Fixture.Run("demolish 18 4"));
+            Assert.Equal(EStructureType.DeconstructionCommand, Fixture.Structure(18, 4).GetStructureType());
+            Fixture.Run("undemolish 18 4");
+            Assert.Equal(EStructureType.Building, Fixture.Structure(18, 4).GetStructureType());
+
+            Assert.Contains("cannot be demolished", Fixture.Run("demolish 10 10"));
+            Assert.Equal(EStructureType.Building, Fixture.Structure(10, 10).GetStructureType());
+        }
+
+        [Fact]
+        public void UpgradeStartsOnlyWhenAffordable()
+        {
+            Assert.Contains("Building", Fixture.Run("spawn Sawmill 4 8"));
+            Assert.Contains("has no higher level", Fixture.Run("upgrade 10 10"));
+            int planks = Fixture.Resources.GetResourceAmount("Planks");
+            Fixture.Resources.AddResource("Planks", -planks, null);
+            Assert.Contains("not enough resources", Fixture.Run("upgrade 4 8"));
+            Fixture.Resources.AddResource("Planks", planks, null);
+
+            Assert.Contains("Sawmill2", Fixture.Run("upgrade 4 8"));
+            Assert.Equal(EStructureType.BuildingBuildCommand, Fixture.Structure(4, 8).GetStructureType());
+        }
+
+        [Fact]
+        public void ModeSwitchPauseAndWorkersChangeTheBuilding()
+        {
+            PCBuildingInstance sawmill = Fixture.Building(16, 16);
+            Fixture.Run("mode 16 16 1");
+            Assert.Equal("Mode_Firewood", sawmill.ActiveFunction.Function.ID);
+            Fixture.Run("mode 16 16 0");
+            Assert.Equal("Mode_Planks", sawmill.ActiveFunction.Function.ID);
+            Assert.Contains("has no mode 5", Fixture.Run("mode 16 16 5"));
+
+            PCBuildingFunctionModuleProductionSubmodule production = ((IPCBuildingFunctionModuleProductionProvider)sawmill.ActiveFunction).GetProductionSubmodule();
+            Assert.Contains("paused", Fixture.Run("prodpause 16 16"));
+            Assert.True(production.IsManuallyPaused);
+            Fixture.Run("prodresume 16 16");
+            Assert.False(production.IsManuallyPaused);
+
+            int workers = sawmill.GetPrimaryWorkforce().GetTotalWorkforceCount();
+            Assert.True(workers > 0);
+            Fixture.Run("workers 16 16 -1");
+            Assert.Equal(workers - 1, sawmill.GetPrimaryWorkforce().GetTotalWorkforceCount());
+            Fixture.Run("workers 16 16 +1");
+            Assert.Equal(workers, sawmill.GetPrimaryWorkforce().GetTotalWorkforceCount());
+            Assert.Contains("does not produce", Fixture.Run("prodpause 10 10"));
+        }
+    }
+}

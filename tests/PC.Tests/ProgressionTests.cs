@@ -1,0 +1,308 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Host;
+using PC.Conditions;
+using PC.Effects;
+using PC.GameEvents;
+using PC.Laws;
+using PC.Quests;
+using PC.StoryChapters;
+using PC.TechTree;
+using PC.Traits;
+using Xunit;
+
+namespace PC.Tests
+{
+    /// <summary>
+    /// One new game as the host starts it; the progression commands drive it.
+    /// </summary>
+    public class ProgressionGame : IDisposable
+    {
+        private readonly string StandInData;
+
+        public Game Game { get; }
+
+        public Commands Commands { get; }
+
+        public ProgressionGame()
+        {
+            StandInData = Path.Combine(Path.GetTempPath(), "pc-progression-tests-" + Guid.NewGuid().ToString("N"));
+            Environment.SetEnvironmentVariable("UNITY_STANDIN_DATA", StandInData);
+            Game = Game.Boot();
+            Commands = new Commands(Game);
+            Game.NewGame(Game.FindRuleset("Default"), 1234);
+        }
+
+        public T Get<T>() => Game.Container.Resolve<T>();
+
+        public string Run(string line)
+        {
+            TextWriter console = Console.Out;
+            StringWriter output = new StringWriter();
+            Console.SetOut(output);
+            try
+            {
+                Commands.Run(line);
+            }
+            finally
+            {
+                Console.SetOut(console);
+            }
+            return output.ToString();
+        }
+
+        /// <summary>
+        /// The conditions parsed and bound as the game's content is, checked by the condition manager.
+        /// </summary>
+        public bool Check(string dependencies, params string[] conditions)
+        {
+            List<PCConditionDescription> descriptions = conditions.Select((text, i) => new PCConditionDescription(text, i)).ToList();
+            descriptions.ForEach(description => RuleTypes.Bind(Get<PCConditionManager>(), Get<PCEffectManager>(), description));
+            return Get<PCConditionManager>().CheckConditions(descriptions, dependencies, null);
+        }
+
+        public bool HasFlag(string flag) => Game.GameManager.FlagsController().HasCityFlag(flag);
+
+        public int Amount(string resource) => Get<PCResourceManager>().GetResourceAmount(resource);
+
+        public void Dispose()
+        {
+            Environment.SetEnvironmentVariable("UNITY_STANDIN_DATA", null);
+            if (Directory.Exists(StandInData))
+            {
+                Directory.Delete(StandInData, true);
+            }
+        }
+    }
+
+    public class ProgressionTests : IClassFixture<ProgressionGame>
+    {
+        private readonly ProgressionGame Fixture;
+
+        public ProgressionTests(ProgressionGame fixture)
+        {
+            Fixture = fixture;
+        }
+
+        [Fact]
+        public void RegistriesBindTheRuleStringsOfTheContent()
+        {
+            IReadOnlyDictionary<PCCondition.ETarget, Dictionary<string, PCCondition>> conditions = Fixture.Get<PCConditionManager>().ReadOnlyConditions;
+            Assert.IsType<PCConditionCityHasFlag>(conditions[PCCondition.ETarget.City]["has_flag"]);
+            Assert.IsType<PCEffectQuestAccept>(Fixture.Get<PCEffectManager>().ReadOnlyEffects[PCCondition.ETarget.Quest]["accept"]);
+
+            PCGameEventsManagerState events = Fixture.Get<PCGameEventsManager>().GetState();
+            PCGameEventInstance stranger = events.GetEventByID("Hub_Stranger");
+            Assert.All(stranger.HubAsset.ConditionDescriptionsReadOnly, condition => Assert.NotNull(condition.Condition));
+            PCQuest signal = Fixture.Get<PCQuestManager>().GetState().Quests.First(quest => quest.Asset.Data.ID == "Quest_Signal");
+            Assert.Equal(2, signal.Asset.SuccessConditionDescriptions.Count);
+            Assert.All(signal.Asset.SuccessConditionDescriptions, condition => Assert.NotNull(condition.Condition));
+        }
+
+        [Fact]
+        public void RuleCheckAndRunGoThroughTheRegisteredClasses()
+        {
+            Assert.Contains("C1=False -> False", Fixture.Run("rule check City.has_flag Ruled = true"));
+            Assert.Contains("city flags:", Fixture.Run("rule run City.add_flag Ruled"));
+            Assert.True(Fixture.HasFlag("Ruled"));
+            Assert.Contains("C1=True, C2=False, OR(C1,C2) -> True", Fixture.Run("rule check \"City.has_flag Ruled = true; City.has_flag Nope = true | OR(C1,C2)\""));
+            Assert.Contains("no effect City.nope", Fixture.Run("rule run City.nope x"));
+            Assert.Contains("is not an effect", Fixture.Run("rule run Cityadd_flag x"));
+        }
+
+        [Theory]
+        [InlineData(">=", 0, true)]
+        [InlineData(">", 0, false)]
+        [InlineData("=", 0, true)]
+        [InlineData("==", 0, true)]
+        [InlineData("!=", 0, false)]
+        [InlineData("<", 1, true)]
+        [InlineData("<=", -1, false)]
+        public void ConditionOperatorsCompareAsWritten(string op, int offset, bool expected)
+        {
+            int stone = Fixture.Amount("Stone");
+            Assert.Equal(expected, Fixture.Check(null, $"City.has_resource Stone {op} {stone + offset}"));
+        }
+
+        [Theory]
+        [InlineData("AND(C1,C2)", false)]
+        [InlineData("OR(C1,C2)", true)]
+        [InlineData("AND(C1,NOT(C2))", true)]
+        [InlineData("C2", false)]
+        public void DependencyFormulasCombineTheConditions(string dependencies, bool expected)
+        {
+            Assert.Equal(expected, Fixture.Check(dependencies, "City.has_resource Stone >= 0", "City.has_resource Stone < 0"));
+        }
+
+        [Fact]
+        public void ASingleConditionIgnoresItsFormulaAndABrokenFormulaIsRefused()
+        {
+            Assert.True(Fixture.Check("NOT(C1)", "City.has_resource Stone >= 0"));
+            Assert.ThrowsAny<Exception>(() => PCConditionManager.CheckIfDependenciesIsCorrect("AND(C1,", 2, "test"));
+            Assert.Contains("are not a formula", Fixture.Run("rule check City.has_resource Stone >= 0; City.has_resource Stone >= 0 | AND(C1,C3"));
+        }
+
+        [Fact]
+        public void WrongValueCountsFailTheConditionAndSkipTheEffect()
+        {
+            Fixture.Run("rule run City.add_flag Counted");
+            Assert.True(Fixture.Check(null, "City.has_flag Counted = true"));
+            Assert.False(Fixture.Check(null, "City.has_flag Counted Twice = true"));
+            Assert.False(Fixture.Check(null, "City.has_flag Counted"));
+
+            int flags = Fixture.Game.GameManager.FlagsController().GetCityFlags.Count;
+            Fixture.Run("rule run City.add_flag One Two");
+            Assert.Equal(flags, Fixture.Game.GameManager.FlagsController().GetCityFlags.Count);
+            Assert.False(Fixture.HasFlag("One"));
+        }
+
+        [Fact]
+        public void FormulaIsExpandedAndEvaluated()
+        {
+            Assert.Contains("= [workers] * 10 = 30", Fixture.Run("formula ProductionPerWorker workers=3"));
+            Assert.Contains("not found", Fixture.Run("formula Nope"));
+        }
+
+        [Fact]
+        public void ResearchSpendsTheCurrencyAndUnlocksThePerk()
+        {
+            PCTechTreeManager techTree = Fixture.Get<PCTechTreeManager>();
+            Fixture.Run($"rule run City.add_resource Knowledge {5 - Fixture.Amount("Knowledge")}");
+            Assert.Contains("it costs 10 and there is 5", Fixture.Run("research Perk_Tools"));
+            Assert.False(techTree.IsPerkUnlocked("Perk_Tools"));
+            Assert.Contains("parent perks are locked", Fixture.Run("research Perk_Radio"));
+
+            Fixture.Run("rule run City.add_resource Knowledge 10");
+            Fixture.Run("research Perk_Tools");
+            Assert.True(techTree.IsPerkUnlocked("Perk_Tools"));
+            Assert.Equal(5, Fixture.Amount("Knowledge"));
+            Assert.Contains("it costs 20 and there is 5", Fixture.Run("research Perk_Radio"));
+            Assert.Contains("cannot be bought", Fixture.Run("research Perk_ScavengerCampWater"));
+        }
+
+        [Fact]
+        public void LawIsPassedSuspendedAndKeptByItsCooldowns()
+        {
+            PCLawManager laws = Fixture.Get<PCLawManager>();
+            laws.TryGetLawById("Law_Curfew", out PCLaw curfew);
+            Fixture.Run("law pass Law_Curfew Settlers_0");
+            Assert.True(curfew.IsLawInForce);
+            Assert.Contains("cooldown", Fixture.Run("law pass Law_Rations"));
+            laws.TryGetLawById("Law_Rations", out PCLaw rations);
+            Assert.False(rations.IsLawInForce);
+
+            Fixture.Run("law suspend Law_Curfew");
+            Assert.False(curfew.IsLawInForce);
+            Assert.True(curfew.IsSuspended);
+            Assert.Contains("its cooldown is on", Fixture.Run("law restore Law_Curfew"));
+            Assert.Contains("not suspendable", Fixture.Run("law suspend Law_Community"));
+        }
+
+        [Fact]
+        public void EventChoiceQuestAndChapterFollowOneAnother()
+        {
+            PCGameEventsManagerState events = Fixture.Get<PCGameEventsManager>().GetState();
+            Assert.Contains("no event", Fixture.Run("event Hub_Nope"));
+            int knowledge = Fixture.Amount("Knowledge");
+            Fixture.Run("event Hub_Radio");
+            Assert.Equal("Hub_Radio", events.GameEventsSelectionController.CurrentEvent?.HubAsset.Data.ID);
+            Assert.True(Fixture.HasFlag("RadioHeard"));
+            Assert.Contains("unavailable", Fixture.Run("choose Choice_Radio_Ignore"));
+            Fixture.Run("choose Choice_Radio_Answer");
+            Assert.Null(events.GameEventsSelectionController.CurrentEvent);
+            Assert.True(Fixture.HasFlag("Answered"));
+            Assert.Equal(knowledge + 20, Fixture.Amount("Knowledge"));
+
+            Fixture.Run("event Hub_Stranger");
+            Fixture.Run("choose Choice_Stranger_Welcome");
+            Assert.True(Fixture.Get<PCTraitsManager>().TraitsHolder.HasEventTrait("Trait_Hardworking"));
+            Assert.Equal("Chapter2", Fixture.Get<PCStoryChaptersManager>().GetState().CurrentChapter.ID);
+            Assert.Contains("cannot start", Fixture.Run("event Hub_Stranger"));
+
+            // The answer to the radio opens the quest: accepted, it succeeds once its flag is set.
+            PCQuestManagerState quests = Fixture.Get<PCQuestManager>().GetState();
+            Assert.Contains("no quest", Fixture.Run("quest Quest_Nope"));
+            Fixture.Run("quest Quest_Signal");
+            Fixture.Run("choose Choice_Signal_Accept");
+            Assert.Contains(quests.ActiveQuestInstances, instance => instance.Quest.Asset.Data.ID == "Quest_Signal");
+            Fixture.Game.RunFrames(120);
+            Assert.DoesNotContain("Quest_Signal", quests.QuestsSucceed);
+            Fixture.Run("rule run City.add_flag SignalFound");
+            Fixture.Game.RunFrames(120);
+            Assert.Contains("Quest_Signal", quests.QuestsSucceed);
+            Assert.True(Fixture.HasFlag("SignalQuestDone"));
+            Assert.Equal("Hub_SignalFound", events.GameEventsSelectionController.CurrentEvent?.HubAsset.Data.ID);
+            Fixture.Run("choose Choice_SignalFound_Close");
+        }
+
+        [Fact]
+        public void CrisisStartsOnItsFlagAndCountsDown()
+        {
+            PCGameEventsManagerState events = Fixture.Get<PCGameEventsManager>().GetState();
+            Fixture.Run("crisis countdown Crisis_Cold 100");
+            Assert.True(Fixture.HasFlag("CountdownToCrisis_Crisis_Cold"));
+            Fixture.Run("crisis start Crisis_Cold");
+            Assert.True(events.AnyCrisisActive());
+            Fixture.Run("crisis stop Crisis_Cold");
+            Assert.False(events.AnyCrisisActive());
+            Assert.Contains("no crisis", Fixture.Run("crisis start Crisis_Nope"));
+        }
+
+        [Fact]
+        public void TraitIsGainedAndLost()
+        {
+            PCTraitsHolder holder = Fixture.Get<PCTraitsManager>().TraitsHolder;
+            Fixture.Run("trait add Trait_ColdSnap");
+            Assert.True(holder.HasEventTrait("Trait_ColdSnap"));
+            Assert.Contains("on already", Fixture.Run("trait add Trait_ColdSnap"));
+            Fixture.Run("trait remove Trait_ColdSnap");
+            Assert.False(holder.HasEventTrait("Trait_ColdSnap"));
+            Assert.Contains("no trait", Fixture.Run("trait add Trait_Nope"));
+        }
+
+        [Fact]
+        public void ScenarioSetsTheStartAndAContentLockIsLifted()
+        {
+            try
+            {
+                Fixture.Run("new Default 1234 Outpost");
+                Assert.Equal("Outpost", Fixture.Get<PC.Scenarios.PCScenarioManager>().ScenarioToRun.GetId());
+                Fixture.Get<PCLawManager>().TryGetLawById("Law_Rations", out PCLaw rations);
+                Assert.True(rations.IsLawInForce);
+                Assert.True(Fixture.Get<PCTechTreeManager>().IsPerkUnlocked("Perk_Tools"));
+                Assert.Equal(30, Fixture.Amount("Knowledge"));
+                Assert.True(Fixture.HasFlag("OutpostFounded"));
+                Assert.Contains("content locks: DistrictView;", Fixture.Run("status"));
+
+                PC.ContentLock.PCContentLockManager locks = Fixture.Get<PC.ContentLock.PCContentLockManager>();
+                Fixture.Run("rule run City.unlock_ui DistrictView");
+                Assert.False(locks.IsLockTypeActive(PC.ContentLock.PCContentLockManagerState.EContentLockType.DistrictView));
+            }
+            finally
+            {
+                Fixture.Run("new Default 1234");
+            }
+        }
+
+        [Fact]
+        public void ContentUnitsShowTheTextWhoseConditionsHold()
+        {
+            Fixture.Run("rule run City.remove_flag RadioHeard");
+            Assert.Contains("The radio is silent. Static hums", Fixture.Run("text Seq_Radio"));
+            Fixture.Run("rule run City.add_flag RadioHeard");
+            Assert.Contains("A voice calls from the radio. Static hums", Fixture.Run("text Seq_Radio"));
+            Assert.Contains("no content", Fixture.Run("text Seq_Nope"));
+        }
+
+        [Fact]
+        public void DailyLogsGainARowACycle()
+        {
+            Fixture.Game.RunFrames(3000);
+            string logs = Fixture.Run("logs CitizensCount");
+            Assert.StartsWith("CitizensCount", logs);
+            Assert.True(logs.Trim().Split('\n').Length > 1);
+        }
+    }
+}

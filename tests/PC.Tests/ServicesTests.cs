@@ -1,0 +1,305 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Host;
+using I2.Loc;
+using PC.Extensions;
+using PC.Mods;
+using PC.Onboarding;
+using PC.SaveLoad;
+using PC.Settings;
+using Xunit;
+
+namespace PC.Tests
+{
+    /// <summary>
+    /// One new game on a generated map, as the host runs it, with the Steam stand-in signed in;
+    /// the services' commands drive it.
+    /// </summary>
+    public class ServicesGame : IDisposable
+    {
+        private readonly string StandInData;
+
+        public Game Game { get; }
+
+        public Commands Commands { get; }
+
+        public ServicesGame()
+        {
+            StandInData = Path.Combine(Path.GetTempPath(), "pc-services-tests-" + Guid.NewGuid().ToString("N"));
+            Environment.SetEnvironmentVariable("UNITY_STANDIN_DATA", StandInData);
+            Environment.SetEnvironmentVariable("STEAM_STANDIN_USER", "76561197960287930");
+            Environment.SetEnvironmentVariable("STEAM_STANDIN_WORKSHOP", Path.Combine(StandInData, "steamapps"));
+            Game = Game.Boot();
+            Commands = new Commands(Game);
+            Game.NewGame(Game.FindRuleset("Default"), 1234);
+        }
+
+        public T Resolve<T>() => Game.Container.Resolve<T>();
+
+        public string Run(string line)
+        {
+            TextWriter console = Console.Out;
+            StringWriter output = new StringWriter();
+            Console.SetOut(output);
+            try
+            {
+                Commands.Run(line);
+            }
+            finally
+            {
+                Console.SetOut(console);
+            }
+            return output.ToString();
+        }
+
+        public void Dispose()
+        {
+            LocalizationManager.CurrentLanguage = "English";
+            LocalizationExtensionMethods.ResetUserGenderHash();
+            // Not Game.Quit: the engine stand-in's quit is final for the process, and later test
+            // classes start games of their own. Steam is signed out instead.
+            Steamworks.SteamClient.Shutdown();
+            UnityEngine.Time.timeScale = 1;
+            Environment.SetEnvironmentVariable("UNITY_STANDIN_DATA", null);
+            Environment.SetEnvironmentVariable("STEAM_STANDIN_USER", null);
+            Environment.SetEnvironmentVariable("STEAM_STANDIN_WORKSHOP", null);
+            if (Directory.Exists(StandInData))
+            {
+                Directory.Delete(StandInData, true);
+            }
+        }
+    }
+
+    public class ServicesTests : IClassFixture<ServicesGame>
+    {
+        private readonly ServicesGame Fixture;
+
+        public ServicesTests(ServicesGame fixture)
+        {
+            Fixture = fixture;
+        }
+
+        [Fact]
+        public void TermIsTranslatedInBothLanguagesWithItsParameterAndTheReadersGender()
+        {
+            try
+            {
+                Assert.Contains("Welcome, settler! The city of Haven awaits you.", Fixture.Run("loc Services/Welcome City=Haven"));
+                Assert.Contains("Polski [pl]", Fixture.Run("language pl"));
+                Assert.Contains("Witaj, osadniku! Miasto Haven czeka na ciebie.", Fixture.Run("loc Services/Welcome City=Haven"));
+                Assert.Contains("UserSex = 1", Fixture.Run("set UserSex 1"));
+                Assert.Contains("Witaj, osadniczko!", Fixture.Run("loc Services/Welcome City=Haven"));
+                Assert.Contains("no language 'xx'", Fixture.Run("language xx"));
+                Assert.Contains("no term 'Services/Nothing'", Fixture.Run("loc Services/Nothing"));
+            }
+            finally
+            {
+                Fixture.Run("set UserSex 0");
+                Fixture.Run("language en");
+            }
+        }
+
+        [Fact]
+        public void ConditionalKeyShowsEachVariantOnceBeforeRepeating()
+        {
+            List<string> shown = Enumerable.Range(0, 3).Select(_ => Fixture.Run("loc ConditionalKeys/Greeting")).ToList();
+            Assert.Equal(3, shown.Distinct().Count());
+            Assert.All(shown, line => Assert.Contains("ConditionalKeys/Greeting_VARIANT", line));
+        }
+
+        [Fact]
+        public void TimeIsPausedByTheKeyResumedAndSpedUp()
+        {
+            PCTimeManager time = Fixture.Resolve<PCTimeManager>();
+            try
+            {
+                Assert.Contains("time: paused", Fixture.Run("key TogglePauseUnpauseTimeActionName"));
+                int tick = time.CurrentTick;
+                Fixture.Run("tick 120");
+                Assert.Equal(tick, time.CurrentTick);
+
+                Assert.Contains("time: running", Fixture.Run("key TogglePauseUnpauseTimeActionName"));
+                Assert.Contains("timeScale 3", Fixture.Run("speed 1"));
+                Assert.Contains("timeScale 5", Fixture.Run("key FastForwardTime"));
+                Assert.Contains("usage: speed <0..3>", Fixture.Run("speed 9"));
+                Assert.Contains("time: paused", Fixture.Run("pause"));
+            }
+            finally
+            {
+                Fixture.Run("play");
+            }
+            Assert.False(time.GetTimePaused);
+        }
+
+        [Fact]
+        public void DayPhaseChangesOverTheTicks()
+        {
+            PCDayPhaseSettingsManager phases = Fixture.Resolve<PCDayPhaseSettingsManager>();
+            HashSet<EDayPhase> seen = new HashSet<EDayPhase>();
+            for (int i = 0; i < 24; i++)
+            {
+                Fixture.Game.RunFrames(30);
+                seen.Add(phases.GetCurrentPhase());
+            }
+            Assert.Equal(4, seen.Count);
+            Assert.Contains($"day phase: {phases.GetCurrentPhase()}", Fixture.Run("status"));
+        }
+
+        [Fact]
+        public void IntroOnboardingStartsAfterItsDelayAndChainsByNextSequenceId()
+        {
+            Fixture.Run("new Default 4321");
+            PCOnboardingSequenceManagerState onboarding = Fixture.Resolve<PCOnboardingSequenceManager>().GetState();
+            Assert.Null(onboarding.CurrentSequence);
+            Fixture.Game.RunFrames(400);
+            Assert.Contains("onboarding: Seq_Camera_Movement (next Seq_Camera_Movement_2): Move the camera", Fixture.Run("onboarding"));
+            Assert.Contains("onboarding: Seq_Camera_Movement_2", Fixture.Run("onboarding next"));
+            Assert.Contains("onboarding: no sequence shown", Fixture.Run("onboarding next"));
+
+            Assert.Contains("onboarding: Seq_TechTree_Button (next none): The tech tree", Fixture.Run("onboarding Seq_TechTree_Button"));
+            Assert.Contains("no onboarding sequence 'Bogus'", Fixture.Run("onboarding Bogus"));
+            Fixture.Run("onboarding next");
+        }
+
+        [Fact]
+        public void VolumeAndResolutionAreAppliedAndKeptInThePreferences()
+        {
+            Assert.Contains("volume Music: 0.5", Fixture.Run("volume Music 0.5"));
+            Assert.Contains("volume Music: 0.5 (muted)", Fixture.Run("volume Music mute"));
+            Assert.Contains("'2' is not a volume in 0..1", Fixture.Run("volume Music 2"));
+            Assert.Equal(0.5f, IXRANEX.VMUserPrefsManager.GetValue(IXRANEX.PCUserPrefsKeys.AudioGrouplMusicKey), 3);
+            Assert.True(IXRANEX.VMUserPrefsManager.GetValue(IXRANEX.PCUserPrefsKeys.AudioGroupMusicMuteKey));
+            Fixture.Run("volume Music mute");
+
+            try
+            {
+                Assert.Contains("resolution: 1280x720, screen 1280x720", Fixture.Run("resolution 1280x720"));
+                Assert.Contains("no resolution 1x1", Fixture.Run("resolution 1x1"));
+            }
+            finally
+            {
+                Fixture.Run("resolution 1920x1080");
+            }
+        }
+
+        [Fact]
+        public void LawOfCommunityUnlocksItsAchievement()
+        {
+            Assert.Contains("ach_the_rule_of_law", Fixture.Run("achievements"));
+        }
+
+        [Fact]
+        public void QuickSaveLoadsBackIntoEqualStateAndKeepsOneSlot()
+        {
+            Fixture.Game.RunFrames(90);
+            PCTimeManager time = Fixture.Resolve<PCTimeManager>();
+            PCResourceManager resources = Fixture.Resolve<PCResourceManager>();
+            int tickSaved = time.CurrentTick;
+            var resourcesSaved = resources.ResourceAssetSet.GetAssets().Select(asset => (asset.Data.ID, resources.GetResourceAmount(asset.Data.ID))).ToList();
+            Assert.Contains("quick saved", Fixture.Run("quicksave"));
+            Fixture.Run("quicksave");
+            string quickSave = Fixture.Resolve<PCSaveSlotsManager>().GetQuickSaveID();
+            Assert.Single(Fixture.Run("saves").Split(", "), entry => entry.Contains("(quicksave"));
+            Assert.Contains("QuickSave = True", Fixture.Run("meta " + quickSave));
+            Assert.Contains("no save 'nothing'", Fixture.Run("meta nothing"));
+
+            Fixture.Game.RunFrames(120);
+            Assert.Contains("quick loaded " + quickSave, Fixture.Run("quickload"));
+            time = Fixture.Resolve<PCTimeManager>();
+            resources = Fixture.Resolve<PCResourceManager>();
+            Assert.Equal(tickSaved, time.CurrentTick);
+            Assert.Equal(resourcesSaved, resources.ResourceAssetSet.GetAssets().Select(asset => (asset.Data.ID, resources.GetResourceAmount(asset.Data.ID))).ToList());
+        }
+
+        [Fact]
+        public void AutosavesRotateThroughTheirSlots()
+        {
+            int slots = Fixture.Resolve<PCDefaults>().Data.AutoSaveSlots;
+            List<string> full = null;
+            for (int i = 0; i < slots; i++)
+            {
+                Fixture.Game.RunFrames(61 * 10);
+                full = AutosaveEntries(Fixture.Run("autosave"));
+            }
+            Assert.Equal(slots, full.Count);
+
+            Fixture.Game.RunFrames(61 * 10);
+            List<string> rotated = AutosaveEntries(Fixture.Run("autosave"));
+            Assert.Equal(slots, rotated.Count);
+            string oldest = full.OrderBy(entry => entry.Substring(entry.LastIndexOf(", ", StringComparison.Ordinal))).First();
+            Assert.Equal(new[] { oldest }, full.Except(rotated));
+        }
+
+        private static List<string> AutosaveEntries(string saves)
+        {
+            return System.Text.RegularExpressions.Regex.Matches(saves, @"(?<=: |, )[^,]+? \(autosave, [^)]+\)")
+                .Select(match => match.Value).ToList();
+        }
+
+        [Fact]
+        public void ModBuildingIsAvailableAfterActivationAndAfterLoad()
+        {
+            Assert.Contains("Shipwrights", Fixture.Run("mods"));
+            Assert.Contains(", Hut", Fixture.Run("mod Shipwrights"));
+            Assert.Contains("mod Shipwrights is already loaded", Fixture.Run("mod Shipwrights"));
+            Assert.Contains("no mod 'Nothing'", Fixture.Run("mod Nothing"));
+
+            Fixture.Run("new Default 77");
+            Assert.Contains("Hut", Fixture.Resolve<PCBuildingManager>().GetAllBuildings().Keys);
+            Fixture.Run("save modded");
+            Assert.Contains("Mods = Shipwrights:1.0", Fixture.Run("meta modded"));
+            Assert.Contains("loaded modded", Fixture.Run("load modded"));
+            Assert.Contains("Shipwrights", Fixture.Resolve<PCModsManager>().ActiveMods.Keys);
+            Assert.Contains("Hut", Fixture.Resolve<PCBuildingManager>().GetAllBuildings().Keys);
+        }
+    }
+
+    /// <summary>
+    /// A setting chosen in one start of the host is read back in the next one.
+    /// </summary>
+    public class ServicesSettingsTests
+    {
+        [Fact]
+        public void SettingIsClampedAndKeptAcrossTwoStarts()
+        {
+            string standInData = Path.Combine(Path.GetTempPath(), "pc-settings-tests-" + Guid.NewGuid().ToString("N"));
+            try
+            {
+                string first = RunHost(standInData, "set CameraSpeed 1.7\nset CameraSpeed 0.7\nset UserSex -1\nquit\n");
+                Assert.Contains("CameraSpeed = 1\n", first.Replace("\r", ""));
+                Assert.Contains("CameraSpeed = 0.7", first);
+                Assert.Contains("'-1' is not an option index", first);
+                Assert.Contains("CameraSpeed = 0.7", RunHost(standInData, "set CameraSpeed\nquit\n"));
+            }
+            finally
+            {
+                if (Directory.Exists(standInData))
+                {
+                    Directory.Delete(standInData, true);
+                }
+            }
+        }
+
+        private static string RunHost(string standInData, string input)
+        {
+            System.Diagnostics.ProcessStartInfo start = new System.Diagnostics.ProcessStartInfo("dotnet", typeof(Game).Assembly.Location)
+            {
+                RedirectStandardInput = true,
+                RedirectStandardOutput = true,
+                RedirectStandardError = true,
+                UseShellExecute = false,
+            };
+            start.Environment["UNITY_STANDIN_DATA"] = standInData;
+            using System.Diagnostics.Process host = System.Diagnostics.Process.Start(start);
+            host.StandardInput.Write(input);
+            host.StandardInput.Close();
+            System.Threading.Tasks.Task<string> errors = host.StandardError.ReadToEndAsync();
+            string output = host.StandardOutput.ReadToEnd();
+            host.WaitForExit();
+            errors.Wait();
+            return output;
+        }
+    }
+}
