@@ -25,6 +25,7 @@ namespace Host
             JobCommands["lock"] = words => LockSlots(words, true);
             JobCommands["unlock"] = words => LockSlots(words, false);
             JobCommands["allow"] = AllowTribe;
+            JobCommands["radio"] = Radio;
         }
 
         private PCCitizenManager CitizenManager => Game.Container.Resolve<PCCitizenManager>();
@@ -267,7 +268,7 @@ namespace Host
         }
     
         /// <summary>
-        /// wall &lt;x1&gt; &lt;y1&gt; &lt;x2&gt; &lt;y2&gt; [...]: a wall through the points splits the district
+        /// wall &lt;x1&gt; &lt;y1&gt; &lt;x2&gt; &lt;y2&gt; [...]: a wall through the points splits the district where it closes off an area
         /// (PCClustersDivider.TryAddDividingPoint, RecalculateTilesForWallGroups, ApplyWallSegments, as the wall tool calls them).
         /// </summary>
         private void Wall(string[] words)
@@ -300,7 +301,8 @@ namespace Host
                 PC.TerrainGrid.PCTerrainGridController grid = PC.TerrainGrid.PCTerrainGridController.Instance;
                 int after = ClusterManager.GetClusters().Count();
                 Console.WriteLine($"wall of {divider.WallSegments.Count} segments; districts {before} -> {after}"
-                    + (after == before ? $" (a wall splits a district only from edge to edge: tiles x {grid.GetMinTileIndexX}..{grid.GetMaxTileIndexX}, y {grid.GetMinTileIndexY}..{grid.GetMaxTileIndexY})" : ""));
+                    + (after == before ? $" (a wall splits a district only where it closes off an area with buildings; walls run along the tiles' top right corners,"
+                    + $" so they reach the map's top edge y {grid.GetMaxTileIndexY} and right edge x {grid.GetMaxTileIndexX}, but not the bottom or left edge)" : ""));
             }
             finally
             {
@@ -365,6 +367,56 @@ namespace Host
             holder.CitizenTribeFilter.ToggleTribeAllow(tribe);
             Console.WriteLine($"{tribe.GetId()} {(holder.CitizenTribeFilter.IsTribeAllowed(tribe) ? "allowed" : "not allowed")}; "
                 + $"residents {string.Join(" ", holder.AccommodatedCitizens.GroupBy(c => c.Tribe.GetId()).Select(group => $"{group.Key}={group.Count()}"))}");
+        }
+
+        /// <summary>
+        /// radio &lt;x&gt; &lt;y&gt; [accept|decline|skip]: the immigration handler of the building at x y (a gate); accept or decline
+        /// the pending march or entry request (PCBuildingFunctionModuleImmigrationHandler.Accept/DeclineMarchRequest,
+        /// Accept/DeclineEntryRequest, as the radio panel calls them), or skip the search or march time (CONSOLE_SkipSearchTime,
+        /// CONSOLE_SkipMarchTime). Without an answer it shows the state.
+        /// </summary>
+        private void Radio(string[] words)
+        {
+            const string usage = "usage: radio <x> <y> [accept|decline|skip]";
+            if (words.Length < 3 || words.Length > 4 || words.Length == 4 && words[3] != "accept" && words[3] != "decline" && words[3] != "skip")
+            {
+                throw new ArgumentException(usage);
+            }
+            PC.TerrainGrid.PCTerrainGridTile tile = PC.TerrainGrid.PCTerrainGridController.Instance.GetTile(ParseNumber(words[1]), ParseNumber(words[2]))
+                ?? throw new ArgumentException($"no tile {words[1]},{words[2]} on the map");
+            PCBuildingInstance building = tile.Content.GetStructure()?.GetStructureContent() as PCBuildingInstance
+                ?? throw new ArgumentException($"no finished building at {words[1]},{words[2]}");
+            PCBuildingFunctionModuleImmigrationHandler radio = (building.ActiveFunction as IPCBuildingFunctionModuleImmigrationHandlerProvider)?.GetImmigrationHandlerModule()
+                ?? throw new ArgumentException($"{building.Building.GetAssetID()} at {words[1]},{words[2]} receives no immigrants");
+            PCBuildingFunctionModuleImmigrationHandler.ImmigrantsStatus status = radio.CurrentStatus;
+            if (words.Length == 4 && words[3] == "skip")
+            {
+                // The debug console's skips: the search or the march ends at once.
+                if (status == PCBuildingFunctionModuleImmigrationHandler.ImmigrantsStatus.Searching) radio.CONSOLE_SkipSearchTime();
+                else if (status == PCBuildingFunctionModuleImmigrationHandler.ImmigrantsStatus.Marching) radio.CONSOLE_SkipMarchTime();
+                else throw new ArgumentException($"nothing to skip: the radio is {status}");
+            }
+            else if (words.Length == 4)
+            {
+                bool accept = words[3] == "accept";
+                int citizens = CitizenManager.GetTotalCitizenCount();
+                switch (status)
+                {
+                    case PCBuildingFunctionModuleImmigrationHandler.ImmigrantsStatus.MarchRequestPending:
+                        if (accept) radio.AcceptMarchRequest(); else radio.DeclineMarchRequest();
+                        break;
+                    case PCBuildingFunctionModuleImmigrationHandler.ImmigrantsStatus.EntryRequestPending:
+                        if (accept) radio.AcceptEntryRequest(); else radio.DeclineEntryRequest();
+                        break;
+                    default:
+                        throw new ArgumentException($"nothing to answer: the radio is {status}");
+                }
+                Console.WriteLine($"{(accept ? "accepted" : "declined")} {status}; citizens {citizens} -> {CitizenManager.GetTotalCitizenCount()}");
+            }
+            PCBuildingFunctionModuleImmigrationHandlerIncomingImmigrantsData group = radio.IncomingGroup;
+            Console.WriteLine($"radio {radio.CurrentStatus}"
+                + (group != null ? $": {group.CitizensCount} {group.Tribe?.GetId()} ({group.GroupSize})" : "")
+                + $", {radio.GetProductionSubmodule().ProductionCycle.GetCurrentProductionPoints():0} of {radio.GetProductionSubmodule().GetProductionCyclePoints()} points");
         }
     }
 }

@@ -11,6 +11,7 @@ using PC.Laws;
 using PC.Quests;
 using PC.StoryChapters;
 using PC.TechTree;
+using PC.Tokens;
 using PC.Traits;
 
 namespace Host
@@ -34,6 +35,9 @@ namespace Host
             JobCommands["quest"] = Quest;
             JobCommands["logs"] = Logs;
             JobCommands["text"] = Text;
+            JobCommands["tokens"] = Tokens;
+            JobCommands["stats"] = Stats;
+            JobCommands["advice"] = Advice;
         }
 
         /// <summary>
@@ -383,6 +387,79 @@ namespace Host
             }
             string text = Get<PC.ContentUnit.PCContentUnitManager>().GetState().ContentForId(words[1]);
             Console.WriteLine(text.Length > 0 ? $"text {words[1]}: {text}" : $"no content for sequence '{words[1]}'");
+        }
+
+        /// <summary>
+        /// tokens &lt;x&gt; &lt;y&gt; &lt;token...&gt;: the first citizen collects the tokens while scavenging
+        /// the derelict at x,y and resolves them on return, as the scavenging run does.
+        /// </summary>
+        private void Tokens(string[] words)
+        {
+            const string usage = "tokens <x> <y> <token...>";
+            if (words.Length < 4)
+            {
+                throw new ArgumentException("usage: " + usage);
+            }
+            PCTokensManager tokensManager = Get<PCTokensManager>();
+            PCBuildingInstance derelict = BuildingAt(words, 1, usage);
+            if (derelict.DerelictModulesController == null)
+            {
+                throw new ArgumentException($"{derelict.GetAssetID()} at {words[1]},{words[2]} is not a derelict");
+            }
+            List<PCToken> tokens = words.Skip(3).Select(id => tokensManager.GetState().TokenByID.TryGetValue(id, out PCToken token)
+                ? token : throw new ArgumentException($"no token '{id}' (known: {string.Join(", ", tokensManager.GetState().TokenByID.Keys)})")).ToList();
+            PCCitizen citizen = Game.Container.Resolve<PCCitizenManager>().GetState().Citizens.FirstOrDefault()
+                ?? throw new ArgumentException("no citizen to scavenge");
+            citizen.TokensController.AddTokens(tokens, derelict.DerelictModulesController);
+            string collected = string.Join(" ", citizen.TokensController.GetTokens().Select(token => token.GetId()));
+            citizen.TokensController.ExecuteTokens(derelict.GetStructureInstance(), new List<PCCitizen> { citizen });
+            Console.WriteLine($"citizen {citizen.ID} collected {collected}; resolved: "
+                + string.Join(", ", citizen.TokensController.TokenExecutionState.Select(pair => $"{pair.Key.GetId()}={(pair.Value ? "executed" : "skipped")}"))
+                + "; city flags: " + string.Join(" ", Game.GameManager.FlagsController().GetCityFlags));
+            citizen.TokensController.ClearTokenExecutionState();
+        }
+
+        /// <summary>
+        /// stats: each statistic's average over the game so far (time-weighted) and its value now.
+        /// </summary>
+        private void Stats(string[] words)
+        {
+            PC.Statistics.PCStatisticsManager statistics = Get<PCGameManager>().StatisticsManager();
+            float unrestNow = Game.Container.Resolve<PCCitizenManager>().GetCurrentAverageUnrest();
+            Console.WriteLine(string.Join(", ", Enum.GetValues(typeof(PC.Statistics.PCStatisticsManager.StatusticValueType))
+                .Cast<PC.Statistics.PCStatisticsManager.StatusticValueType>()
+                .Select(type => $"{type}: average {statistics.GetAvarageValue(type).ToString("0.##", CultureInfo.InvariantCulture)}"
+                    + (type == PC.Statistics.PCStatisticsManager.StatusticValueType.Unrest ? $", now {unrestNow.ToString("0.##", CultureInfo.InvariantCulture)}" : "")))
+                + $" (tick {Game.Container.Resolve<PC.ITimeManager>().CurrentTick})");
+        }
+
+        /// <summary>
+        /// advice event &lt;hub&gt; | advice law &lt;law&gt;: what the tribe leaders advise on it, as the
+        /// event and law screens show it.
+        /// </summary>
+        private void Advice(string[] words)
+        {
+            if (words.Length != 3 || (words[1] != "event" && words[1] != "law"))
+            {
+                throw new ArgumentException("usage: advice event <hub> | advice law <law>");
+            }
+            List<(PCCitizenLeader, PCCitizenLeader.Advice)> advices;
+            if (words[1] == "event")
+            {
+                PCGameEventInstance instance = Get<PCGameEventsManager>().GetState().GetEventByID(words[2]) ?? throw new ArgumentException($"no event '{words[2]}'");
+                advices = instance.GetBestAdvicesByTribeLeader();
+            }
+            else
+            {
+                if (!Get<PCLawManager>().TryGetLawById(words[2], out PCLaw law))
+                {
+                    throw new ArgumentException($"no law '{words[2]}'");
+                }
+                advices = Game.Container.Resolve<PCCitizenManager>().GetActiveTribes().Select(tribe => tribe.TribeLeader)
+                    .SelectMany(leader => leader.GiveAdvicesAboutLaw(law), (leader, advice) => (leader, advice)).ToList();
+            }
+            Console.WriteLine(advices.Count == 0 ? $"no leader advises on {words[2]}"
+                : string.Join("\n", advices.Select(pair => $"{pair.Item1.GetId()} ({pair.Item2.Level}): {pair.Item2.Text}")));
         }
 
         /// <summary>

@@ -46,6 +46,7 @@ namespace Host
             JobCommands["autosave"] = words => Console.WriteLine(AutoSave());
             JobCommands["volume"] = words => Console.WriteLine(Volume(words));
             JobCommands["resolution"] = words => Console.WriteLine(ScreenResolution(words));
+            JobCommands["view"] = words => Console.WriteLine(View());
         }
 
         private T Resolve<T>()
@@ -465,6 +466,95 @@ namespace Host
             }
             Resolution current = PC.Video.PCVideoManager.GetCurrentResolution();
             return $"resolution: {current.width}x{current.height}, screen {Screen.width}x{Screen.height}, {PC.Video.PCVideoManager.GetCurrentWindowMode()}";
+        }
+
+        /// <summary>
+        /// The building views the visual objects' part of the scene holds: one a structure, made
+        /// from the building's prefab when the structure appears, gone with it.
+        /// </summary>
+        private readonly Dictionary<PCStructureInstance, PC.WorldView.PCWorldViewBuilding> BuildingViews = new Dictionary<PCStructureInstance, PC.WorldView.PCWorldViewBuilding>();
+
+        private const int ViewSegments = 3;
+
+        /// <summary>
+        /// view: what the world view shows as computed from the game's state: each building's
+        /// view (construction segments, scaffolding, position) following its construction
+        /// progress, and the rain's wetness and puddles following the phase's rain.
+        /// </summary>
+        private string View()
+        {
+            RequireGame();
+            List<string> lines = new List<string>();
+            List<PCStructureInstance> structures = Resolve<PCBuildingManager>().GetState().CreatedStructures.Structures
+                .Where(structure => !structure.WasDisposed()
+                    && (structure.GetStructureType() == EStructureType.Building || structure.GetStructureType() == EStructureType.BuildingBuildCommand))
+                .ToList();
+            foreach (PCStructureInstance gone in BuildingViews.Keys.Except(structures).ToList())
+            {
+                if (BuildingViews[gone])
+                {
+                    UnityEngine.Object.DestroyImmediate(BuildingViews[gone].gameObject);
+                }
+                BuildingViews.Remove(gone);
+            }
+            foreach (PCStructureInstance structure in structures)
+            {
+                PC.WorldView.PCWorldViewBuilding view = BuildingView(structure);
+                if (structure.GetStructureContent() is PCConstructionProductionCycleCommand construction)
+                {
+                    view.SetProgress(construction.GetProductionProgress(), construction.IsUpgrade());
+                }
+                else if (view.IsUnderConstruction || view.GetCurrentPercent() < 100f * view.PercentLimit)
+                {
+                    view.ShowBuilded();
+                }
+                Vector3 position = view.transform.position;
+                List<Transform> parts = view.transform.Cast<Transform>().ToList();
+                lines.Add($"building {structure.GetAssetID()} at ({position.x:0.#}, {position.y:0.#}, {position.z:0.#}): "
+                    + $"{view.GetCurrentPercent():0}%{(view.IsUnderConstruction ? ", under construction" : ", built")}, shown: "
+                    + string.Join(" ", parts.Where(part => part.gameObject.activeSelf).Select(part => part.name)));
+            }
+            PC.WorldView.PCRainWetnessAndPuddles wetness = UnityEngine.Object.FindObjectOfType<PC.WorldView.PCRainWetnessAndPuddles>();
+            if (wetness)
+            {
+                lines.Add($"rain: wetness {(wetness.DuringRainDecalProjector.enabled ? "on" : "off")} {wetness.DuringRainDecalProjector.fadeFactor:0.##}, "
+                    + $"puddles {(wetness.PuddlesDecalProjector.enabled ? "on" : "off")} {wetness.PuddlesDecalProjector.fadeFactor:0.##}");
+            }
+            return lines.Count == 0 ? "view: nothing shown" : "view:\n" + string.Join("\n", lines);
+        }
+
+        /// <summary>
+        /// The building's view as its prefab holds it: construction stages, each a module and its
+        /// scaffolding (the segments a modded building's data gives), placed at the structure's
+        /// visual position and started unbuilt.
+        /// </summary>
+        private PC.WorldView.PCWorldViewBuilding BuildingView(PCStructureInstance structure)
+        {
+            if (BuildingViews.TryGetValue(structure, out PC.WorldView.PCWorldViewBuilding existing) && existing)
+            {
+                return existing;
+            }
+            GameObject holder = new GameObject($"View_{structure.GetAssetID()}");
+            holder.SetActive(false);
+            ModsToolkit.ModBuildingData data = holder.AddComponent<ModsToolkit.ModBuildingData>();
+            data.Segments = new ModsToolkit.ModBuildingSegmentData[ViewSegments];
+            for (int i = 0; i < ViewSegments; i++)
+            {
+                GameObject module = new GameObject($"Stage{i + 1}");
+                module.transform.SetParent(holder.transform);
+                GameObject scaffolding = new GameObject($"Scaffolding{i + 1}");
+                scaffolding.transform.SetParent(holder.transform);
+                data.Segments[i] = new ModsToolkit.ModBuildingSegmentData { Modules = new[] { module }, Scaffoldings = new[] { scaffolding } };
+            }
+            PC.WorldView.PCWorldViewBuilding view = holder.AddComponent<PC.WorldView.PCWorldViewBuilding>();
+            view.InitializeFromModData(data);
+            UnityEngine.Object.DestroyImmediate(data);
+            view.RedistributePercents();
+            holder.transform.position = structure.VisualPosition;
+            holder.SetActive(true);
+            view.Init();
+            BuildingViews[structure] = view;
+            return view;
         }
     }
 }

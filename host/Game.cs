@@ -108,8 +108,28 @@ namespace Host
             GameObject cameraTarget = new GameObject("CameraTarget");
             cameraTarget.transform.SetParent(Scene.transform);
             rtsCamera.CameraTarget = cameraTarget.transform;
+            AddRain();
             SceneAssets.FillScene(Scene, Assets);
             Container.ResolveRoots();
+        }
+
+        /// <summary>
+        /// The scene's rain: its controller plans rain a phase ahead, its wetness fades the two
+        /// decal projectors (during rain, puddles).
+        /// </summary>
+        private void AddRain()
+        {
+            GameObject rain = new GameObject("Rain");
+            rain.transform.SetParent(Scene.transform);
+            PC.WorldView.PCRainWetnessAndPuddles wetness = rain.AddComponent<PC.WorldView.PCRainWetnessAndPuddles>();
+            GameObject duringRain = new GameObject("DuringRainDecal");
+            duringRain.transform.SetParent(rain.transform);
+            wetness.DuringRainDecalProjector = duringRain.AddComponent<UnityEngine.Rendering.HighDefinition.DecalProjector>();
+            GameObject puddles = new GameObject("PuddlesDecal");
+            puddles.transform.SetParent(rain.transform);
+            wetness.PuddlesDecalProjector = puddles.AddComponent<UnityEngine.Rendering.HighDefinition.DecalProjector>();
+            SceneAssets.Set(wetness, "TransitionCurve", new AnimationCurve(new Keyframe(0f, 0f), new Keyframe(1f, 1f)));
+            rain.AddComponent<PCRainController>();
         }
 
         /// <summary>
@@ -123,8 +143,29 @@ namespace Host
             Container.Inject(levelGenerator);
             levelGenerator.OnScenePreinstall();
             Container.InjectGameObject(Scene);
+            GameManager.EventGameReadyToPlay -= LaunchAudio;
+            GameManager.EventGameReadyToPlay += LaunchAudio;
             Scene.SetActive(true);
             RunFrames(1);
+        }
+
+        /// <summary>
+        /// The game scene's audio starts once the game is ready: volumes from the preferences,
+        /// then the music and the phase's ambients.
+        /// </summary>
+        private void LaunchAudio()
+        {
+            GameManager.EventGameReadyToPlay -= LaunchAudio;
+            // The audio manager's modules (its sub-assets) get the running game's managers.
+            PC.Audio.PCAudioManager audio = Container.Resolve<PC.Audio.PCAudioManager>();
+            foreach (ScriptableObject module in new ScriptableObject[] { audio.AudioModuleOneShotSounds, audio.AudioModulePhaseAmbients, audio.AudioModuleMusicSystem, audio.AudioModuleWeatherSounds })
+            {
+                if (module)
+                {
+                    Container.Inject(module);
+                }
+            }
+            audio.LaunchAudio();
         }
 
         private void EnsureFreshScene()
@@ -239,6 +280,7 @@ namespace Host
             PCTimeManager time = Container.Resolve<PCTimeManager>();
             EDayPhase phase = phases.GetCurrentPhase();
             return $"day phase: {phase} ({(phases.CurrentPhasePercentage() * 100):0}% through), rain: {(phases.RainDuringDayPhase.TryGetValue(phase, out bool rain) && rain ? "yes" : "no")}, "
+                + $"next {PCDayPhaseSettingsManager.GetPhaseAfterTarget(phase)} rain: {(phases.RainDuringDayPhase.TryGetValue(PCDayPhaseSettingsManager.GetPhaseAfterTarget(phase), out bool next) && next ? "yes" : "no")}, "
                 + $"time {(time.GetTimePaused ? "paused" : "running")} x{time.TimeScale}";
         }
 

@@ -7,14 +7,17 @@ namespace PC
     /// <summary>
     /// Immigration has no logic of its own; production comes from the transmission handler.
     /// </summary>
-    public class PCBuildingFunctionCitizenImmigration : PCBuildingFunctionAbstract, IPCBuildingFunctionModuleTransmissionHandlerProvider, IPCBuildingFunctionModuleProductionProvider, IPCBuildingFunctionModuleExpeditionHandlerProvider
+    public class PCBuildingFunctionCitizenImmigration : PCBuildingFunctionWithWorkforces, IPCBuildingFunctionModuleTransmissionHandlerProvider, IPCBuildingFunctionModuleProductionProvider, IPCBuildingFunctionModuleExpeditionHandlerProvider, IPCBuildingFunctionModuleImmigrationHandlerProvider
     {
         [SerializeField] private PCBuildingFunctionModuleTransmissionHandler TransmissionHandler;
         [SerializeField] private PCBuildingFunctionModuleExpeditionHandler ExpeditionHandler;
+        [SerializeField] private PCBuildingFunctionModuleImmigrationHandler ImmigrationHandler;
 
         public PCBuildingFunctionModuleTransmissionHandler TransmissionHandlerModule => TransmissionHandler;
 
         public PCBuildingFunctionModuleExpeditionHandler ExpeditionHandlerModule => ExpeditionHandler;
+
+        public PCBuildingFunctionModuleImmigrationHandler GetImmigrationHandlerModule() => ImmigrationHandler;
 
         public PCBuildingFunctionModuleProductionSubmodule GetProductionSubmodule()
         {
@@ -30,6 +33,10 @@ namespace PC
 
             ExpeditionHandler = GenericFactory.Create<PCBuildingFunctionModuleExpeditionHandler>(this);
             ExpeditionHandler.Initialize(this);
+
+            InitializeWorkforces(1);
+            ImmigrationHandler = GenericFactory.Create<PCBuildingFunctionModuleImmigrationHandler>(this);
+            ImmigrationHandler.Initialize(this, Workforces[0]);
         }
     }
 }

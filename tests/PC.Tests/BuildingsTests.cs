@@ -181,4 +181,37 @@ namespace PC.Tests
             Assert.Contains("does not produce", Fixture.Run("prodpause 10 10"));
         }
     }
+
+    /// <summary>
+    /// A game of its own: the staffed sawmill makes planks that porters carry to the warehouse
+    /// while it runs, and none while it is paused.
+    /// </summary>
+    public class BuildingsProductionTests : IClassFixture<BuildingsGame>
+    {
+        private readonly BuildingsGame Fixture;
+
+        public BuildingsProductionTests(BuildingsGame fixture)
+        {
+            Fixture = fixture;
+        }
+
+        [Fact]
+        public void StaffedSawmillRaisesPlanksUntilPaused()
+        {
+            int planks = Fixture.Resources.GetResourceAmount("Planks");
+            for (int frames = 0; frames < 3 * 720 && Fixture.Resources.GetResourceAmount("Planks") <= planks; frames += 60)
+            {
+                Fixture.Game.RunFrames(60);
+            }
+            Assert.True(Fixture.Resources.GetResourceAmount("Planks") > planks);
+
+            Assert.Contains("paused", Fixture.Run("prodpause 16 16"));
+            Fixture.Game.RunFrames(120);
+            int paused = Fixture.Resources.GetResourceAmount("Planks");
+            Fixture.Game.RunFrames(600);
+            Assert.Equal(paused, Fixture.Resources.GetResourceAmount("Planks"));
+
+            Assert.DoesNotContain("paused", Fixture.Run("prodresume 16 16"));
+        }
+    }
 }

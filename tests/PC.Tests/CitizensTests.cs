@@ -97,16 +97,26 @@ namespace PC.Tests
             PCCitizenTribe settlers = Fixture.Tribe("Settlers");
             string output = Fixture.Run("citizens");
             Assert.Contains($"tribe {settlers.GetId()}: {settlers.Citizens.Count} citizens", output);
-            Assert.Contains("needs Food=", output);
+            Assert.Contains("needs FoodNeed=", output);
         }
 
         [Fact]
         public void NeedsFallOverTicks()
         {
             PCCitizen citizen = Fixture.Tribe("Settlers").Citizens.First();
-            int food = citizen.GetNeedValue("Food");
+            int food = citizen.GetNeedValue("FoodNeed");
             Fixture.Run("tick 300");
-            Assert.True(citizen.GetNeedValue("Food") < food);
+            Assert.True(citizen.GetNeedValue("FoodNeed") < food);
+        }
+
+        [Fact]
+        public void TryToFixUnlockFindsTheFoodAndDrinkingNeedsByTheirIds()
+        {
+            // The need IDs in data/NeedsWorkplaceSheet.tsv are the ones PCCitizen.TryToFixUnlock names.
+            PCCitizen citizen = Fixture.Tribe("Settlers").Citizens.Last();
+            citizen.TryToFixUnlock();
+            Assert.Equal(0, citizen.GetNeedValue("FoodNeed"));
+            Assert.Equal(0, citizen.GetNeedValue("DrinkingNeed"));
         }
 
         [Fact]
@@ -252,6 +262,70 @@ namespace PC.Tests
         {
             Assert.Contains("needs the district autonomy law", Fixture.Run("autoassign 1 on"));
             Assert.False(Fixture.District.ClusterCitizenManager.WorkforceDistributor.WorkforceAutoAssigner.Enabled);
+        }
+    }
+
+    public class WallTests : IClassFixture<DistrictGame>
+    {
+        private readonly DistrictGame Fixture;
+
+        public WallTests(DistrictGame fixture)
+        {
+            Fixture = fixture;
+        }
+
+        [Fact]
+        public void AWallSplitsTheDistrictAndCitizensMoveBetweenThem()
+        {
+            // A warehouse in the map's top right corner; the wall closes that corner off.
+            Fixture.Run("spawn Warehouse 70 70");
+            Fixture.Run("tick 60");
+            Assert.Contains("no district '2'", Fixture.Run("move-citizens 1 2 Settlers 1"));
+            Assert.Contains("districts 1 -> 2", Fixture.Run("wall 60 79 60 60 79 60"));
+            List<PCCluster> districts = Fixture.Game.Container.Resolve<PCClusterManager>().GetClusters().ToList();
+            Assert.Equal(2, districts.Count);
+            Assert.True(districts[1].IsInRange(PCTerrainGridController.Instance.GetTile(70, 70)));
+
+            int first = districts[0].ClusterCitizenManager.Citizens.Count;
+            int second = districts[1].ClusterCitizenManager.Citizens.Count;
+            Fixture.Run("move-citizens 1 2 Settlers 3");
+            Assert.Equal(first - 3, districts[0].ClusterCitizenManager.Citizens.Count);
+            Assert.Equal(second + 3, districts[1].ClusterCitizenManager.Citizens.Count);
+            Assert.Contains("in that district already", Fixture.Run("move-citizens 2 2 Settlers 1"));
+        }
+    }
+
+    public class ImmigrationTests : IClassFixture<DistrictGame>
+    {
+        private readonly DistrictGame Fixture;
+
+        public ImmigrationTests(DistrictGame fixture)
+        {
+            Fixture = fixture;
+        }
+
+        [Fact]
+        public void ImmigrantsAnsweredByRadioJoinTheTribe()
+        {
+            Fixture.Run("spawn Gate 12 14");
+            Assert.Contains("radio Searching", Fixture.Run("radio 12 14"));
+            Assert.Contains("nothing to answer: the radio is Searching", Fixture.Run("radio 12 14 accept"));
+            Assert.Contains("receives no immigrants", Fixture.Run("radio 10 10"));
+
+            // The first defined wave (data/Immigration.tsv) is declined, the next group accepted twice.
+            Assert.Contains("MarchRequestPending: 4 Wanderers", Fixture.Run("radio 12 14 skip"));
+            Assert.Contains("radio Searching", Fixture.Run("radio 12 14 decline"));
+            Fixture.Run("radio 12 14 skip");
+            PCBuildingFunctionModuleImmigrationHandler radio = ((IPCBuildingFunctionModuleImmigrationHandlerProvider)((PCBuildingInstance)PCTerrainGridController.Instance
+                .GetTile(12, 14).Content.GetStructure().GetStructureContent()).ActiveFunction).GetImmigrationHandlerModule();
+            PCCitizenTribe tribe = radio.IncomingGroup.Tribe;
+            int count = radio.IncomingGroup.CitizensCount;
+            int before = tribe.Citizens.Count;
+            Assert.Contains("radio Marching", Fixture.Run("radio 12 14 accept"));
+            Assert.Contains("radio EntryRequestPending", Fixture.Run("radio 12 14 skip"));
+            Fixture.Run("radio 12 14 accept");
+            Assert.Equal(before + count, tribe.Citizens.Count);
+            Assert.Equal(PCBuildingFunctionModuleImmigrationHandler.ImmigrantsStatus.Searching, radio.CurrentStatus);
         }
     }
 }

@@ -176,20 +176,6 @@ namespace PC.Tests
         }
 
         [Fact]
-        public void HeapGetsAHaulingRequest()
-        {
-            PCResourceHeapManager heaps = Fixture.Tile(LogisticsGame.WarehouseX, LogisticsGame.WarehouseY).Content.GetStructure()
-                .GetStructureResourceManager().HeapManager;
-            Assert.StartsWith("heaps at 10,10: Stone=25", Run("heap 10 10 Stone 25"));
-            PCResourceHeap heap = heaps.GetHeapById("Stone");
-            Assert.Equal(25, heap.HeapAmount);
-            Assert.NotEmpty(heap.Requests);
-
-            Assert.StartsWith("no resource 'Gold'", Run("heap 10 10 Gold 5"));
-            Assert.StartsWith("no structure at 30,30", Run("heap 30 30 Stone 5"));
-        }
-
-        [Fact]
         public void SpawnerPlacesDepositsOverTime()
         {
             Assert.StartsWith("spawner TreeSpawner at 30,10: 0 TreeDeposit in range", Run("spawner TreeSpawner 30 10"));
@@ -198,6 +184,57 @@ namespace PC.Tests
 
             Assert.StartsWith("no spawner 'Geyser'", Run("spawner Geyser 30 10"));
             Assert.StartsWith("no spawner at 31,10", Run("spawner 31 10"));
+        }
+    }
+
+    /// <summary>
+    /// Hauling in a game of its own: the warehouse's porters empty a heap into stock early in the game,
+    /// before other jobs keep them busy.
+    /// </summary>
+    public class HaulingTests : IClassFixture<LogisticsGame>
+    {
+        private readonly LogisticsGame Fixture;
+
+        public HaulingTests(LogisticsGame fixture)
+        {
+            Fixture = fixture;
+        }
+
+        private string Run(string line)
+        {
+            TextWriter console = Console.Out;
+            StringWriter output = new StringWriter();
+            Console.SetOut(output);
+            try
+            {
+                Fixture.Commands.Run(line);
+            }
+            finally
+            {
+                Console.SetOut(console);
+            }
+            return output.ToString();
+        }
+
+        [Fact]
+        public void HeapIsHauledIntoStock()
+        {
+            PCResourceHeapManager heaps = Fixture.Tile(LogisticsGame.WarehouseX, LogisticsGame.WarehouseY).Content.GetStructure()
+                .GetStructureResourceManager().HeapManager;
+            int planks = Fixture.Resources.GetResourceAmount("Planks");
+            Assert.StartsWith("heaps at 10,10: Planks=8", Run("heap 10 10 Planks 8"));
+            PCResourceHeap heap = heaps.GetHeapById("Planks");
+            Assert.NotEmpty(heap.Requests);
+            // The warehouse's porters take it in the work phase of a day.
+            for (int i = 0; i < 3000 && Fixture.Resources.GetResourceAmount("Planks") < planks + 8; i++)
+            {
+                Fixture.Game.RunFrames(1);
+            }
+            Assert.Equal(planks + 8, Fixture.Resources.GetResourceAmount("Planks"));
+            Assert.Equal(0, heap.HeapAmount);
+
+            Assert.StartsWith("no resource 'Gold'", Run("heap 10 10 Gold 5"));
+            Assert.StartsWith("no structure at 30,30", Run("heap 30 30 Stone 5"));
         }
     }
 }

@@ -304,5 +304,61 @@ namespace PC.Tests
             Assert.StartsWith("CitizensCount", logs);
             Assert.True(logs.Trim().Split('\n').Length > 1);
         }
+
+        [Fact]
+        public void ScavengedTokensResolveOnReturnByPriority()
+        {
+            Fixture.Run("spawn Ruin 20 20");
+            int knowledge = Fixture.Amount("Knowledge");
+            int wood = Fixture.Amount("Wood");
+            string both = Fixture.Run("tokens 20 20 Token_Scrap Token_RadioParts");
+            Assert.Contains("resolved: Token_RadioParts=executed, Token_Scrap=skipped", both);
+            Assert.True(Fixture.HasFlag("RadioPartsFound"));
+            Assert.Equal(knowledge + 5, Fixture.Amount("Knowledge"));
+            Assert.Equal(wood, Fixture.Amount("Wood"));
+            Assert.Contains("Token_Scrap=executed", Fixture.Run("tokens 20 20 Token_Scrap"));
+            Assert.Equal(wood + 5, Fixture.Amount("Wood"));
+            Assert.Contains("no token 'Nope'", Fixture.Run("tokens 20 20 Nope"));
+        }
+
+        [Fact]
+        public void AverageUnrestWeighsEachValueByTheTicksItHeld()
+        {
+            PC.Statistics.PCStatisticsManager statistics = Fixture.Game.GameManager.StatisticsManager();
+            PC.ITimeManager time = Fixture.Get<PC.ITimeManager>();
+            Fixture.Run("tribe Settlers_0 unrest 40");
+            int start = time.CurrentTick;
+            float before = statistics.GetAvarageValue(PC.Statistics.PCStatisticsManager.StatusticValueType.Unrest);
+            Fixture.Game.RunFrames(300);
+            int end = time.CurrentTick;
+            Assert.True(end > start, $"time stands at tick {start}");
+            float raised = statistics.GetAvarageValue(PC.Statistics.PCStatisticsManager.StatusticValueType.Unrest);
+            Assert.Equal((before * start + 40f * (end - start)) / end, raised, 3);
+            Assert.Contains("now 40", Fixture.Run("stats"));
+            Fixture.Run("tribe Settlers_0 unrest 0");
+            Fixture.Game.RunFrames(300);
+            Assert.Equal(raised * end / time.CurrentTick, statistics.GetAvarageValue(PC.Statistics.PCStatisticsManager.StatusticValueType.Unrest), 3);
+        }
+
+        [Fact]
+        public void LeadersAdviseOnAnEventAndALaw()
+        {
+            Assert.Contains("Leader_Settlers (Ideology): We should think this through together.", Fixture.Run("advice event Hub_Radio"));
+            Assert.Contains("Leader_Settlers (None): This law serves my people well.", Fixture.Run("advice law Law_Community"));
+            Assert.Contains("no law 'Nope'", Fixture.Run("advice law Nope"));
+        }
+
+        [Fact]
+        public void LeadersKnowTheirActorsAndThePromiseQuestCheckNamesThem()
+        {
+            foreach (PC.Citizens.PCCitizenLeader leader in Fixture.Get<PC.Citizens.PCCitizenManager>().GetState().LeadersById.Values)
+            {
+                Assert.Equal(leader.ActorID, leader.Actor.GetAssetId());
+                Assert.Same(leader, leader.Actor.Leader);
+            }
+            Fixture.Game.RunFrames(3000);
+            PC.Citizens.PCCitizenLeader tribeLeader = Fixture.Get<PC.Citizens.PCCitizenManager>().GetActiveTribes().First().TribeLeader;
+            Assert.Contains($"{tribeLeader.Asset.Data.ID}|{tribeLeader.Actor.GetLocalizedName()}:", Fixture.Get<PCQuestManager>().GetState().PromiseQuestsLog);
+        }
     }
 }

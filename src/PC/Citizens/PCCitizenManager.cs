@@ -199,6 +199,7 @@ namespace PC.Citizens
                 // same asset share one counter.
                 RuntimeState.LeadersUsageById.Add(leader.GetAssetId(), 0);
             }
+            RefreshLeadersVsActorsReferences();
 
             foreach (var tribeAsset in CitizenTribeAssetSet.GetAssets())
             {

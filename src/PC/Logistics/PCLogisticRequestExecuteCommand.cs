@@ -369,6 +369,7 @@ namespace PC.Logistics
             }
             else
             {
+                StartRequest();
                 FinalizeCommand();
             }
         }

@@ -97,7 +97,8 @@ namespace PC.Logistics
             {
                 PCLogisticRequestProvider provider = this.GetProvider();
                 List<IGrouping<PCResource, PCLogisticRequest>> list = provider.Requests.Where((PCLogisticRequest r) => r.Direction == ELogisticRequestDirection.ToProvider && r is PCLogisticRequestResource).GroupBy((PCLogisticRequest r) => (r as PCLogisticRequestResource).Resource).Where((IGrouping<PCResource, PCLogisticRequest> g) => !g.Any((PCLogisticRequest gr) => gr.State == ELogisticRequestState.InProgress)).ToList();
-                if (provider.Requests.Count((PCLogisticRequest r) => r.Direction == ELogisticRequestDirection.ToProvider && r.State == ELogisticRequestState.InProgress) >= list.Count)
+                // A building with no incoming jobs at all (0 >= 0) would never be emptied.
+                if (list.Count > 0 && provider.Requests.Count((PCLogisticRequest r) => r.Direction == ELogisticRequestDirection.ToProvider && r.State == ELogisticRequestState.InProgress) >= list.Count)
                     return false;
             }
 

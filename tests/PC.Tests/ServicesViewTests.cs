@@ -1,0 +1,178 @@
+using System;
+using System.IO;
+using Host;
+using PC.TerrainGrid;
+using Xunit;
+
+namespace PC.Tests
+{
+    /// <summary>
+    /// One new game on a generated map, as the host runs it, with a warehouse for a district;
+    /// the view and status commands show it.
+    /// </summary>
+    public class ServicesViewGame : IDisposable
+    {
+        private readonly string StandInData;
+
+        public Game Game { get; }
+
+        public Commands Commands { get; }
+
+        public ServicesViewGame()
+        {
+            StandInData = Path.Combine(Path.GetTempPath(), "pc-view-tests-" + Guid.NewGuid().ToString("N"));
+            Environment.SetEnvironmentVariable("UNITY_STANDIN_DATA", StandInData);
+            Game = Game.Boot();
+            Commands = new Commands(Game);
+            Game.NewGame(Game.FindRuleset("Default"), 1234);
+            Run("spawn Warehouse 10 10");
+        }
+
+        public string Run(string line)
+        {
+            TextWriter console = Console.Out;
+            StringWriter output = new StringWriter();
+            Console.SetOut(output);
+            try
+            {
+                Assert.True(Commands.Run(line));
+            }
+            finally
+            {
+                Console.SetOut(console);
+            }
+            return output.ToString();
+        }
+
+        public void Dispose()
+        {
+            Environment.SetEnvironmentVariable("UNITY_STANDIN_DATA", null);
+            if (Directory.Exists(StandInData))
+            {
+                Directory.Delete(StandInData, true);
+            }
+        }
+    }
+
+    public class ServicesViewTests : IClassFixture<ServicesViewGame>
+    {
+        /// <summary>
+        /// A tick is half a second: 30 frames.
+        /// </summary>
+        private const int FramesPerTick = 30;
+
+        private readonly ServicesViewGame Fixture;
+
+        public ServicesViewTests(ServicesViewGame fixture)
+        {
+            Fixture = fixture;
+        }
+
+        private static string Line(string output, string start)
+        {
+            foreach (string line in output.Split('\n'))
+            {
+                if (line.StartsWith(start))
+                {
+                    return line.Trim();
+                }
+            }
+            return null;
+        }
+
+        [Fact]
+        public void RainIsDecidedAPhaseAheadAndWetsTheView()
+        {
+            PCDayPhaseSettingsManager phases = Fixture.Game.Container.Resolve<PCDayPhaseSettingsManager>();
+            EDayPhase phase = phases.GetCurrentPhase();
+            bool nextDecided = phases.RainDuringDayPhase[PCDayPhaseSettingsManager.GetPhaseAfterTarget(phase)];
+            int rainyPhases = 0;
+            bool wetSeen = false;
+            for (int tick = 0; tick < 400 && (rainyPhases < 1 || !wetSeen); tick++)
+            {
+                Fixture.Game.RunFrames(FramesPerTick);
+                if (phases.GetCurrentPhase() != phase)
+                {
+                    phase = phases.GetCurrentPhase();
+                    // The new phase rains exactly as decided during the phase before.
+                    Assert.Equal(nextDecided, phases.RainDuringDayPhase[phase]);
+                    Assert.Contains($"rain: {(nextDecided ? "yes" : "no")}", Fixture.Game.DayPhaseStatus());
+                    rainyPhases += nextDecided ? 1 : 0;
+                }
+                nextDecided = phases.RainDuringDayPhase[PCDayPhaseSettingsManager.GetPhaseAfterTarget(phase)];
+                if (phases.RainDuringDayPhase[phase] && Line(Fixture.Run("view"), "rain:").StartsWith("rain: wetness on"))
+                {
+                    wetSeen = true;
+                }
+            }
+            Assert.True(rainyPhases > 0);
+            Assert.True(wetSeen);
+        }
+
+        [Fact]
+        public void BuildingViewFollowsTheConstruction()
+        {
+            Assert.Contains("BuildingBuildCommand", Fixture.Run("build Sawmill 20 10"));
+            Assert.Equal("building Sawmill at (102.5, 0, 52.5): 0%, under construction, shown:", Line(Fixture.Run("view"), "building Sawmill"));
+            PCConstructionProductionCycleCommand construction = (PCConstructionProductionCycleCommand)PCTerrainGridController.Instance.GetTile(20, 10).Content.GetStructure().GetStructureContent();
+            PCProductionCycle cycle = construction.GetProductionCycle();
+
+            // Once the builders work, the construction is set half done, as a cancelled
+            // demolition hands its progress back: the view shows the stages up to half with
+            // their scaffolding.
+            bool half = false;
+            for (int frames = 0; frames < 3000 && !half; frames += 5)
+            {
+                Fixture.Game.RunFrames(5);
+                half = cycle.SetCurrentProductionPoints(cycle.ProductionCyclePoints / 2f);
+            }
+            Assert.True(half);
+            Assert.Equal("building Sawmill at (102.5, 0, 52.5): 50%, under construction, shown: Stage1 Scaffolding1 Stage2 Scaffolding2",
+                Line(Fixture.Run("view"), "building Sawmill"));
+
+            string last = "";
+            for (int frames = 0; frames < 3000 && !last.Contains("built,"); frames += 30)
+            {
+                Fixture.Game.RunFrames(30);
+                last = Line(Fixture.Run("view"), "building Sawmill");
+            }
+            Assert.Equal("building Sawmill at (102.5, 0, 52.5): 100%, built, shown: Stage1 Stage2 Stage3", last);
+            Assert.Contains("Sawmill at 20,10: Building", Fixture.Run("building 20 10"));
+        }
+    }
+
+    /// <summary>
+    /// The audio as the game scene launches it when the game is ready to play.
+    /// </summary>
+    public class ServicesAudioTests
+    {
+        [Fact]
+        public void VolumesFromThePreferencesAreAppliedAtStart()
+        {
+            string standInData = Path.Combine(Path.GetTempPath(), "pc-audio-tests-" + Guid.NewGuid().ToString("N"));
+            Environment.SetEnvironmentVariable("UNITY_STANDIN_DATA", standInData);
+            try
+            {
+                Game game = Game.Boot();
+                Commands commands = new Commands(game);
+                PC.Audio.PCAudioManager audio = game.Container.Resolve<PC.Audio.PCAudioManager>();
+                Assert.True(commands.Run("volume Music 0.4"));
+                // The slider moved again but not kept: the next start applies the kept 0.4.
+                audio.SetVolumeForCategoryInNormalisedValue(0.9f, Junkhive.Audio.JHSoundCue.SoundCategory.Music);
+
+                game.NewGame(game.FindRuleset("Default"), 1234);
+
+                audio.GetVolumeForCategoryInNormalisedValue(Junkhive.Audio.JHSoundCue.SoundCategory.Music, out float volume);
+                Assert.Equal(0.4f, volume, 2);
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("UNITY_STANDIN_DATA", null);
+                if (Directory.Exists(standInData))
+                {
+                    Directory.Delete(standInData, true);
+                }
+            }
+        }
+    }
+}
