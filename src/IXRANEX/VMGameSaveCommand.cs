@@ -426,7 +426,7 @@ namespace IXRANEX
             // The loop runs until nothing is queued and every taken object has been counted.
             // Worker threads increment the counter even for skipped or failed objects, so the loop
             // can finish.
-            while (!IsSerializationFinished())
+            while (ToSerialize.Count > 0 || Serialized.Count != SerializationCounter)
             {
                 // A new batch is dispatched only once the queue is large enough, or once all
                 // workers are idle with something left. This lets small discoveries accumulate
@@ -479,7 +479,7 @@ namespace IXRANEX
 
                         if (objectsList.Count == 0)
                         {
-                            if (IsSerializationFinished())
+                            if (Serialized.Count == SerializationCounter)
                             {
                                 break;
                             }
@@ -637,27 +637,6 @@ namespace IXRANEX
             lock (UsedThreadsLockObject)
             {
                 UsedThreads--;
-            }
-        }
-
-        /// <summary>
-        /// The counter is read before the queue: a worker queues the references it meets before it
-        /// counts its object, so once every taken object is counted, the queue read afterwards holds
-        /// all they found. Read the other way round, a reference queued between the two reads was
-        /// left out of the save.
-        /// </summary>
-        private bool IsSerializationFinished()
-        {
-            lock (SerializationCounterLockObject)
-            {
-                if (Serialized.Count != SerializationCounter)
-                {
-                    return false;
-                }
-            }
-            lock (ToSerialize)
-            {
-                return ToSerialize.Count == 0;
             }
         }
 

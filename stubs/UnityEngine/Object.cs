@@ -175,11 +175,6 @@ namespace UnityEngine
 
         #region Find
 
-        internal static IEnumerable<Object> AllLiveObjects()
-        {
-            return LiveObjects.Where(o => !o.IsDestroyed).ToList();
-        }
-
         private static bool IsFindable(Object obj, bool includeInactive)
         {
             if (includeInactive)

@@ -33,28 +33,6 @@ namespace Zenject
             return new ConcreteIdBinder(this, AddBinding(contractTypes));
         }
 
-        public ConcreteIdBinder BindInstance<TContract>(TContract instance)
-        {
-            return Bind<TContract>().FromInstance(instance);
-        }
-
-        /// <summary>
-        /// Binds every interface of TConcrete to one TConcrete.
-        /// </summary>
-        public ConcreteIdBinder BindInterfacesTo<TConcrete>()
-        {
-            return Bind(typeof(TConcrete).GetInterfaces()).To<TConcrete>();
-        }
-
-        /// <summary>
-        /// Binds TConcrete and every interface of it to one TConcrete.
-        /// </summary>
-        public ConcreteIdBinder BindInterfacesAndSelfTo<TConcrete>()
-        {
-            Type[] contracts = new[] { typeof(TConcrete) }.Concat(typeof(TConcrete).GetInterfaces()).ToArray();
-            return Bind(contracts).To<TConcrete>();
-        }
-
         /// <summary>
         /// Binds the factory once; its Create builds TValue through this container.
         /// </summary>
@@ -134,18 +112,6 @@ namespace Zenject
         public TContract ResolveId<TContract>(object id)
         {
             return (TContract)Resolve(typeof(TContract), id, false);
-        }
-
-        public TContract TryResolve<TContract>()
-            where TContract : class
-        {
-            return (TContract)Resolve(typeof(TContract), null, true);
-        }
-
-        public TContract TryResolveId<TContract>(object id)
-            where TContract : class
-        {
-            return (TContract)Resolve(typeof(TContract), id, true);
         }
 
         public object Resolve(Type contractType)
