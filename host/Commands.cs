@@ -28,6 +28,8 @@ namespace Host
             AddCitizenCommands();
             AddProgressionCommands();
             AddServiceCommands();
+            AddExplorationCommands();
+            AddExpeditionCommands();
         }
 
         partial void AddBuildingCommands();
@@ -35,6 +37,8 @@ namespace Host
         partial void AddCitizenCommands();
         partial void AddProgressionCommands();
         partial void AddServiceCommands();
+        partial void AddExplorationCommands();
+        partial void AddExpeditionCommands();
 
         /// <summary>
         /// Runs one command line; false ends the program. A wrong command prints why.
