@@ -69,12 +69,17 @@ namespace Host
                     : $"{structure.GetAssetID()} at {words[1]},{words[2]} is not a finished building (cancel takes back construction sites)");
             }
             string id = structure.GetAssetID();
-            if (!Game.Container.Resolve<PCWorldObjectController>().DemountObject(structure))
+            PCStructureContent content = structure.GetStructureContent();
+            // A cancelled site whose heaps still hold delivered materials stays (empty) until
+            // porters have hauled them away; DemountObject then answers false.
+            if (!Game.Container.Resolve<PCWorldObjectController>().DemountObject(structure) && (!cancel || structure.GetStructureContent() == content))
             {
                 throw new ArgumentException($"{structure.GetAssetID()} at {words[1]},{words[2]} cannot be {(cancel ? "cancelled" : "demolished")} now"
                     + (cancel ? "" : " (not demolishable, the district's last warehouse, or in use)"));
             }
-            Console.WriteLine(structure.WasDisposed() ? $"{id} at {words[1]},{words[2]}: gone" : Describe(structure));
+            Console.WriteLine(structure.WasDisposed() ? $"{id} at {words[1]},{words[2]}: gone"
+                : cancel ? $"{id} at {words[1]},{words[2]}: cancelled, heaps {HeapsReport(structure.GetHeapManager())} (carried back by porters)"
+                : Describe(structure));
         }
 
         private void Undemolish(string[] words)
@@ -108,7 +113,7 @@ namespace Host
                 if (!building.CanStartUpgrade())
                 {
                     throw new ArgumentException($"not enough resources to upgrade {building.GetAssetID()} to {target.GetAssetID()} (needs "
-                        + string.Join(" ", building.Building.GetResourcesNeedForUpgrade(target).ValueByResource.Select(pair => $"{pair.Key.GetId()}*{pair.Value}")) + ")");
+                        + string.Join(" ", building.Building.GetResourcesNeedForUpgrade(target).ValueByResource.Where(pair => pair.Value > 0).Select(pair => $"{pair.Key.GetId()}*{pair.Value}")) + ")");
                 }
                 content = world.UpgradeBuildingToHigherLevel(building, target);
             }
@@ -320,11 +325,17 @@ namespace Host
                     text += $", {(construction.IsUpgrade() ? "upgrade" : "construction")} {construction.GetProductionProgress():P0}"
                         + $", builders {construction.GetPrimaryWorkforce().GetTotalWorkforceCount()}/{construction.GetPrimaryWorkforce().GetWorkforceSlots()}"
                         + $", materials {string.Join(" ", construction.GetMaterials().ValueByResource.Select(pair => $"{pair.Key.GetId()}*{pair.Value}"))}"
+                        + $", delivered {string.Join(" ", construction.GetMaterials().ValueByResource.Select(pair => $"{pair.Key.GetId()}*{structure.GetSupplyManager().GetSupplyByResource(pair.Key)?.SupplyAmount ?? 0}"))}"
                         + $", priority {construction.LogisticPriority.GetPriority()}";
                     break;
                 case PCDeconstructionCommand deconstruction:
-                    text += $", demolition {structure.GetDeconstructionProgress():P0}";
+                    text += $", demolition {structure.GetDeconstructionProgress():P0}"
+                        + $", refund {string.Join(" ", deconstruction.GetDeconstructionMaterials().ValueByResource.Select(pair => $"{pair.Key.GetId()}*{pair.Value}"))}";
                     break;
+            }
+            if (!structure.GetHeapManager().IsEmpty())
+            {
+                text += ", heaps " + HeapsReport(structure.GetHeapManager());
             }
             return text;
         }

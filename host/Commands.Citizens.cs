@@ -26,6 +26,7 @@ namespace Host
             JobCommands["unlock"] = words => LockSlots(words, false);
             JobCommands["allow"] = AllowTribe;
             JobCommands["radio"] = Radio;
+            JobCommands["services"] = Services;
         }
 
         private PCCitizenManager CitizenManager => Game.Container.Resolve<PCCitizenManager>();
@@ -40,7 +41,8 @@ namespace Host
             List<string> lines = new List<string>();
             PCCitizenManagerState state = CitizenManager.GetState();
             lines.Add($"citizens: {CitizenManager.GetTotalCitizenCount()}, idle {CitizenManager.GetIdleCitizenCount()}, "
-                + $"homeless {state.Citizens.Count(c => c.IsHomeless())}, deaths {state.CitizenDeathsOverTime.Count}, killed {state.CumulativeKilledCitizenCount}");
+                + $"homeless {state.Citizens.Count(c => c.IsHomeless())}, deaths {state.CitizenDeathsOverTime.Count}, killed {state.CumulativeKilledCitizenCount}, "
+                + $"schedule {Game.Container.Resolve<PC.Citizens.PCCitizenScheduleManager>().Phase}");
             foreach (PCCitizenTribe tribe in CitizenManager.GetTribes().Where(tribe => tribe.Citizens.Count > 0 || tribe.IsActive()))
             {
                 lines.Add($"tribe {tribe.GetId()}{(tribe.IsActive() ? "" : " (inactive)")}: " + CitizenCounts(tribe.Citizens) + ", needs " + NeedsReport(tribe.Citizens));
@@ -417,6 +419,58 @@ namespace Host
             Console.WriteLine($"radio {radio.CurrentStatus}"
                 + (group != null ? $": {group.CitizensCount} {group.Tribe?.GetId()} ({group.GroupSize})" : "")
                 + $", {radio.GetProductionSubmodule().ProductionCycle.GetCurrentProductionPoints():0} of {radio.GetProductionSubmodule().GetProductionCyclePoints()} points");
+        }
+
+        /// <summary>
+        /// services &lt;x&gt; &lt;y&gt;: the services whose range covers the building at x y, as its influence cache holds them
+        /// (PCBuildingServicesInfluenceCache.IsInRangeOfService); whether its needed service is provided; and its electricity grid:
+        /// a consumer powered by the grid's DistributeEnergy, or a generator with the grid's energy and the buildings it powers.
+        /// </summary>
+        private void Services(string[] words)
+        {
+            const string usage = "services <x> <y>";
+            if (words.Length != 3)
+            {
+                throw new ArgumentException("usage: " + usage);
+            }
+            PCStructureInstance structure = StructureAt(words, 1, usage);
+            PCBuildingInstance building = structure.GetStructureContent() as PCBuildingInstance
+                ?? throw new ArgumentException($"no finished building at {words[1]},{words[2]}");
+            PCBuildingServicesInfluenceCache cache = structure.FunctionsInfluencesCache;
+            List<string> lines = new List<string>();
+            PCBuildingManagerState buildings = Game.Container.Resolve<PCBuildingManager>().GetState();
+            foreach (PCBuildingService service in buildings.BuildingServiceById.Values)
+            {
+                if (cache.IsInRangeOfService(service))
+                {
+                    lines.Add($"served {service.GetId()} by " + string.Join(" ", cache.GetInfluencingFunctions(service).Select(module => BuildingName(module.RootFunction.BuildingInstance))));
+                }
+            }
+            if (building.ActiveFunction.NeededService != null)
+            {
+                lines.Add($"needs {building.ActiveFunction.NeededService.GetId()}: {(building.ActiveFunction.IsNeededServiceProvided ? "provided" : "not provided")}");
+            }
+            List<PCElectricityGrid> grids = Game.Container.Resolve<PCElectricityGridsManager>().ElectricityGrids.ToList();
+            PCElectricityGrid consumerGrid = grids.FirstOrDefault(grid => grid.EnergyDistribution.Contains(building));
+            if (building.ActiveFunction.NeededService == buildings.ElectricityService)
+            {
+                lines.Add($"uses {Math.Abs(building.ActiveFunction.Function.RelatedBuildingMode.Asset.Data.Energy)} energy: "
+                    + (consumerGrid != null ? $"powered by grid {grids.IndexOf(consumerGrid) + 1}" : "not powered"));
+            }
+            if (building.ActiveFunction is IPCBuildingFunctionModuleElectricityServiceProvider generator)
+            {
+                PCElectricityGrid grid = generator.ElectricityService.ElectricityGrid;
+                lines.Add($"generator: provides {generator.ElectricityService.ProvidedEnergy} energy, "
+                    + (grid != null ? $"grid {grids.IndexOf(grid) + 1} of {grid.Generators.Count} generators, {grid.CalculateTotalEnergy} energy, powers "
+                        + string.Join(" ", grid.EnergyDistribution.Select(BuildingName)) : "no grid"));
+            }
+            Console.WriteLine($"{BuildingName(building)}: " + (lines.Count == 0 ? "no services in range" : string.Join("; ", lines)));
+        }
+
+        private static string BuildingName(PCBuildingInstance building)
+        {
+            PC.TerrainGrid.PCTerrainGridTile tile = building.GetStructureInstance().CenterTile;
+            return $"{building.Building.GetAssetID()}@{tile.GlobalIndex_X},{tile.GlobalIndex_Y}";
         }
     }
 }

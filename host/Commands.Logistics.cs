@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using PC;
+using PC.Buildings;
 using PC.Citizens;
 using PC.Logistics;
 using PC.TerrainGrid;
@@ -11,8 +12,8 @@ using UnityEngine;
 namespace Host
 {
     /// <summary>
-    /// The logistics commands: stock, walking paths, roads, heaps, exploring and deposit spawners,
-    /// each passed to the call that the game's screens make.
+    /// The logistics commands: stock, walking paths, roads, heaps, exploring, deposit spawners,
+    /// gathering and derelicts, each passed to the call that the game's screens make.
     /// </summary>
     public partial class Commands
     {
@@ -25,8 +26,12 @@ namespace Host
             JobCommands["road"] = Road;
             JobCommands["unroad"] = Unroad;
             JobCommands["heap"] = Heap;
-            JobCommands["explore"] = Explore;
             JobCommands["spawner"] = Spawner;
+            JobCommands["gather"] = Gather;
+            JobCommands["gather-off"] = GatherOff;
+            JobCommands["derelict"] = Derelict;
+            JobCommands["scavenge"] = Scavenge;
+            JobCommands["approach"] = Approach;
         }
 
         private PCResourceManager ResourceManager => Game.Container.Resolve<PCResourceManager>();
@@ -222,29 +227,6 @@ namespace Host
         }
 
         /// <summary>
-        /// explore &lt;x&gt; &lt;y&gt;: a flag point (PCLogisticExplorationPoint, registered with
-        /// PCExploreRequestsManager); an explorer walks there and reveals the hidden tiles around it.
-        /// Refused when the logistic actions are all in use, as the flag tool is.
-        /// </summary>
-        private void Explore(string[] words)
-        {
-            if (words.Length != 3)
-            {
-                throw new ArgumentException("usage: explore <x> <y>");
-            }
-            PCTerrainGridTile tile = LogisticsTile(words[1], words[2]);
-            PCLogisticManagerState state = LogisticManager.GetState();
-            if (!state.CanStartNewLogisticAction)
-            {
-                throw new ArgumentException($"all {state.MaxLogisticActions} logistic actions are in use");
-            }
-            PCLogisticExplorationPoint point = Factory.Create<PCLogisticExplorationPoint>(state);
-            point.Initialize(new Vector2Int(tile.GlobalIndex_X, tile.GlobalIndex_Y));
-            Console.WriteLine($"exploration point at {words[1]},{words[2]} (tile {tile.VisibilityController.CurrentVisibility}), "
-                + $"requests {point.RequestProvider.Requests.Count}, logistic actions {state.CurrentLogisticActions}/{state.MaxLogisticActions}");
-        }
-
-        /// <summary>
         /// spawner &lt;id&gt; &lt;x&gt; &lt;y&gt;: PCResourceDepositSpawnersManagerState.CreateSpawner, whose timer places
         /// the deposit's building on free tiles in its range up to its limit. spawner &lt;x&gt; &lt;y&gt; prints
         /// the spawners there and the deposits in their range.
@@ -281,6 +263,205 @@ namespace Host
                 Console.WriteLine($"spawner {spawner.ProvideData.Id} at {words[1]},{words[2]}: {deposits.Count} {spawned?.GetAssetID()} in range"
                     + string.Concat(deposits.Select(structure => $" {structure.CenterTile.GlobalIndex_X},{structure.CenterTile.GlobalIndex_Y}({structure.StructureType})")));
             }
+        }
+
+        /// <summary>
+        /// gather &lt;x1&gt; &lt;y1&gt; &lt;x2&gt; &lt;y2&gt;: a gathering area (PCDepositGroup.Initialize, as the area tool
+        /// marks it; it may merge into a group that already covers it); scavengers of the warehouses
+        /// collect its deposits. Refused when the area holds no deposit or the logistic actions are
+        /// all in use. gather alone lists every deposit group, gatherers' buildings' ones too.
+        /// </summary>
+        private void Gather(string[] words)
+        {
+            if (words.Length == 5)
+            {
+                PCTerrainGridTile first = LogisticsTile(words[1], words[2]);
+                PCTerrainGridTile second = LogisticsTile(words[3], words[4]);
+                PCDepositGroup.GetSelectedData(first, second, 0, Grid, out List<PCBuildingInstance> selected, out _, false);
+                if (selected.Count == 0)
+                {
+                    throw new ArgumentException($"no deposit to gather between {words[1]},{words[2]} and {words[3]},{words[4]}");
+                }
+                PCLogisticManagerState state = LogisticManager.GetState();
+                if (!state.CanStartNewLogisticAction)
+                {
+                    throw new ArgumentException($"all {state.MaxLogisticActions} logistic actions are in use");
+                }
+                Factory.Create<PCDepositGroup>().Initialize(first, second, 0);
+            }
+            else if (words.Length != 1)
+            {
+                throw new ArgumentException("usage: gather [<x1> <y1> <x2> <y2>]");
+            }
+            Console.WriteLine(GroupsReport());
+        }
+
+        /// <summary>
+        /// gather-off &lt;group&gt; &lt;resource&gt;: PCDepositGroup.SetResourceGathering(resource, false) on a
+        /// group that gather lists; a group left with nothing to gather is disposed.
+        /// </summary>
+        private void GatherOff(string[] words)
+        {
+            if (words.Length != 3)
+            {
+                throw new ArgumentException("usage: gather-off <group> <resource>");
+            }
+            List<IDepositGroup> groups = Game.Container.Resolve<PCDepositGroupManager>().Groups.ToList();
+            if (!int.TryParse(words[1], NumberStyles.Integer, CultureInfo.InvariantCulture, out int index)
+                || index < 0 || index >= groups.Count || !(groups[index] is PCDepositGroup group))
+            {
+                throw new ArgumentException($"no deposit group {words[1]} ({groups.Count} groups)");
+            }
+            PCDepositGroup.ResourceData data = group.Resources.FirstOrDefault(r => r.Resource.GetId() == words[2]);
+            if (data == null)
+            {
+                throw new ArgumentException($"group {index} holds no {words[2]} (it holds {string.Join(", ", group.Resources.Select(r => r.Resource.GetId()))})");
+            }
+            group.SetResourceGathering(data.Resource, false);
+            Console.WriteLine(group.WasDisposed() ? $"group {index}: nothing left to gather, group removed; " + GroupsReport() : GroupsReport());
+        }
+
+        /// <summary>
+        /// derelict &lt;building&gt; &lt;x&gt; &lt;y&gt;: places a derelict as the map's resources block does
+        /// (CreateNewStructure with lazy initialization, then LazyInitialization), so its deposit
+        /// takes its modules' resources. derelict &lt;x&gt; &lt;y&gt; prints the derelict there.
+        /// </summary>
+        private void Derelict(string[] words)
+        {
+            if (words.Length == 4)
+            {
+                PCBuildingManager buildings = Game.Container.Resolve<PCBuildingManager>();
+                if (!buildings.TryGetBuilding(words[1], out PCBuilding building) || !building.IsDerelict)
+                {
+                    throw new ArgumentException($"no derelict building '{words[1]}' (known: {string.Join(", ", buildings.GetAllBuildings().Values.Where(b => b.IsDerelict).Select(b => b.GetAssetID()))})");
+                }
+                PCTerrainGridTile tile = LogisticsTile(words[2], words[3]);
+                if (!Grid.IsAvailableAreaForNewObject(building, tile.CenterPosition))
+                {
+                    throw new ArgumentException($"{words[1]} cannot be placed at {words[2]},{words[3]}");
+                }
+                Grid.WorldObjectController.CreateNewStructureAtTile(building, tile, instantBuild: true, lazyInitialize: true)
+                    .GetStructureInstance().LazyInitialization();
+                words = new[] { words[0], words[2], words[3] };
+            }
+            if (words.Length != 3)
+            {
+                throw new ArgumentException("usage: derelict [<building>] <x> <y>");
+            }
+            Console.WriteLine(DerelictReport(DerelictAt(words[1], words[2]), words[1], words[2]));
+        }
+
+        /// <summary>
+        /// scavenge &lt;x&gt; &lt;y&gt; [cancel]: PCBuildingDerelictModulesController.RequestScavenge on the derelict
+        /// there (or CancelScavenge); its scavengers empty the derelict's deposit and its modules
+        /// become Scavenged.
+        /// </summary>
+        private void Scavenge(string[] words)
+        {
+            if (words.Length != 3 && !(words.Length == 4 && words[3] == "cancel"))
+            {
+                throw new ArgumentException("usage: scavenge <x> <y> [cancel]");
+            }
+            PCBuildingDerelictModulesController derelict = DerelictAt(words[1], words[2]);
+            if (words.Length == 4)
+            {
+                if (!derelict.CanCancelScavenge)
+                {
+                    throw new ArgumentException($"no scavenging to cancel at {words[1]},{words[2]}");
+                }
+                derelict.CancelScavenge();
+            }
+            else if (!derelict.CanBeScavenged())
+            {
+                throw new ArgumentException($"the derelict at {words[1]},{words[2]} cannot be scavenged: {DerelictRefusal(derelict)}; " + DerelictReport(derelict, words[1], words[2]));
+            }
+            else
+            {
+                derelict.RequestScavenge();
+            }
+            Console.WriteLine(DerelictReport(derelict, words[1], words[2]));
+        }
+
+        /// <summary>
+        /// approach &lt;x&gt; &lt;y&gt;: PCBuildingDerelictModulesController.ApproachForEvent; an explorer walks
+        /// there and the module's event starts.
+        /// </summary>
+        private void Approach(string[] words)
+        {
+            if (words.Length != 3)
+            {
+                throw new ArgumentException("usage: approach <x> <y>");
+            }
+            PCBuildingDerelictModulesController derelict = DerelictAt(words[1], words[2]);
+            if (derelict.ApproachingEvent || !derelict.CanApproachForEvent())
+            {
+                string why = derelict.ApproachingEvent ? "it is being approached"
+                    : !derelict.IsStateReachedByAnyModule(PCBuildingDerelictModule.State.Transmission) ? "no module has sent a transmission"
+                    : derelict.IsAnyModuleDuringScavenging() ? "it is being scavenged"
+                    : derelict.CanBeScavenged() ? "it still has something to scavenge"
+                    : DerelictRefusal(derelict);
+                throw new ArgumentException($"the derelict at {words[1]},{words[2]} cannot be approached: {why}");
+            }
+            derelict.ApproachForEvent();
+            Console.WriteLine(DerelictReport(derelict, words[1], words[2]));
+        }
+
+        private PCBuildingDerelictModulesController DerelictAt(string x, string y)
+        {
+            PCStructureInstance structure = LogisticsTile(x, y).Content.GetStructure();
+            PCBuildingDerelictModulesController derelict = (structure?.GetStructureContent() as PCBuildingInstance)?.DerelictModulesController;
+            if (derelict == null)
+            {
+                throw new ArgumentException($"no derelict at {x},{y}");
+            }
+            return derelict;
+        }
+
+        private string DerelictRefusal(PCBuildingDerelictModulesController derelict)
+        {
+            PCLogisticManagerState state = LogisticManager.GetState();
+            PCResourceDepositInstance deposit = derelict.RelatedBuildingInstance.GetStructureInstance().GetResourceDepositInstance();
+            return !state.CanStartNewLogisticAction ? $"all {state.MaxLogisticActions} logistic actions are in use"
+                : derelict.IsAnyModuleDuringScavenging() ? "it is being scavenged"
+                : deposit == null || deposit.IsEmpty() ? "nothing left in it"
+                : derelict.IsScavengeBlockedByEventOrRequest() ? "a module's event comes first (approach it)"
+                : !derelict.IsReachable() ? "no scavenger can reach it"
+                : "its modules are locked or busy";
+        }
+
+        private string DerelictReport(PCBuildingDerelictModulesController derelict, string x, string y)
+        {
+            PCResourceDepositInstance deposit = derelict.RelatedBuildingInstance.GetStructureInstance().GetResourceDepositInstance();
+            PCLogisticManagerState state = LogisticManager.GetState();
+            return $"derelict at {x},{y} ({derelict.RelatedBuildingInstance.GetStructureInstance().Visibility}): modules {string.Join(" ", derelict.DerelictModules.Select(m => $"{m.DataInstance.Asset.Data.ID}={m.CurrentState}"))}, "
+                + $"left {ResourcesReport(deposit?.ResourceDepositsCollection)}, scavenging {(derelict.IsAnyModuleDuringScavenging() ? "yes" : "no")}, "
+                + $"approaching {(derelict.ApproachingEvent ? "yes" : "no")}, logistic actions {state.CurrentLogisticActions}/{state.MaxLogisticActions}";
+        }
+
+        private string GroupsReport()
+        {
+            List<IDepositGroup> groups = Game.Container.Resolve<PCDepositGroupManager>().Groups.ToList();
+            if (groups.Count == 0)
+            {
+                return "deposit groups: none";
+            }
+            return "deposit groups:" + string.Concat(groups.Select((group, index) => $"\n  {index}: {(group.IsSelectable ? "area" : group.IsDerelictsAllowed ? "derelict" : "gatherers")}, "
+                + $"{group.DepositInstances.Count} deposits"
+                + string.Concat(group.DepositInstances.Select(d => $" {d.GetStructureInstance().CenterTile.GlobalIndex_X},{d.GetStructureInstance().CenterTile.GlobalIndex_Y}({ResourcesReport(d.ResourceDepositsCollection)}{RequestsReport(d)})"))
+                + $"; gathering {string.Join(" ", group.Resources.Select(r => $"{r.Resource.GetId()}={(r.Active ? "on" : "off")}"))}"));
+        }
+
+        private static string RequestsReport(PCResourceDepositInstance deposit)
+        {
+            List<PCLogisticRequest> requests = ((deposit.GetStructureInstance().GetStructureContent() as PCBuildingInstance)?.ActiveFunction as PCBuildingFunctionScavenge)?.RequestProvider.Requests.ToList();
+            return requests == null || requests.Count == 0 ? ""
+                : ", requests " + string.Join(" ", requests.GroupBy(r => r.State).Select(g => $"{g.Key}={g.Count()}"));
+        }
+
+        private static string ResourcesReport(PCResourceSet resources)
+        {
+            return resources == null || resources.ValueByResource.Count == 0 ? "nothing"
+                : string.Join(" ", resources.ValueByResource.Select(pair => $"{pair.Key.GetId()}={pair.Value}"));
         }
 
         private static string HeapsReport(PCResourceHeapManager heaps)

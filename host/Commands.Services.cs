@@ -233,11 +233,12 @@ namespace Host
             RequireGame();
             PCNotificationManagerState state = Resolve<PCNotificationManager>().GetState();
             List<string> lines = new List<string>();
-            foreach ((string level, IReadOnlyList<PCNotificationLog> logs) in new[] { ("low", state.LowLogs), ("alarming", state.AlarmingLogs), ("critical", state.CriticalLogs), ("stackable", state.StackableLogs) })
+            // A stacked log sits in its priority's list and in the stackable one: listed once.
+            foreach ((string level, IReadOnlyList<PCNotificationLog> logs) in new[] { ("low", state.LowLogs), ("alarming", state.AlarmingLogs), ("critical", state.CriticalLogs) })
             {
-                lines.AddRange(logs.Select(log => $"log {level} {log.NotificationType}: {log.Text}"));
+                lines.AddRange(logs.Select(log => $"log {level} {log.NotificationType}: {log.Text}{(log.IsStackable ? $" (stacked {log.StackedEntitiesCount})" : "")}"));
             }
-            lines.AddRange(state.GetCurrentTasks().Select(task => $"task {task.NotificationType}: {task.Text}"));
+            lines.AddRange(state.GetCurrentTasks().Select(task => $"task {task.NotificationType}: {task.Text}{(task.IsStackable ? $" (stacked {task.StackedEntitiesCount})" : "")}"));
             return lines.Count == 0 ? "notifications: none" : "notifications:\n" + string.Join("\n", lines);
         }
 
@@ -479,7 +480,8 @@ namespace Host
         /// <summary>
         /// view: what the world view shows as computed from the game's state: each building's
         /// view (construction segments, scaffolding, position) following its construction
-        /// progress, and the rain's wetness and puddles following the phase's rain.
+        /// progress, the rain's wetness and puddles following the phase's rain, the sun and moon (on or
+        /// off, intensity, elevation) and the water planes' shallow visibility following the day phase.
         /// </summary>
         private string View()
         {
@@ -520,7 +522,29 @@ namespace Host
                 lines.Add($"rain: wetness {(wetness.DuringRainDecalProjector.enabled ? "on" : "off")} {wetness.DuringRainDecalProjector.fadeFactor:0.##}, "
                     + $"puddles {(wetness.PuddlesDecalProjector.enabled ? "on" : "off")} {wetness.PuddlesDecalProjector.fadeFactor:0.##}");
             }
+            PC.WorldView.PCSunLight sky = UnityEngine.Object.FindObjectOfType<PC.WorldView.PCSunLight>();
+            if (sky)
+            {
+                lines.Add($"sun: {SkyLightLine(sky.SunLight)}; moon: {SkyLightLine(sky.MoonLight)}; lit by {(sky.GetActiveLight() == sky.SunLight.UnityLight ? "sun" : "moon")}");
+            }
+            Material water = PC.WorldView.PCWaterController.AllRuntimeWaterMaterials.FirstOrDefault();
+            if (water && UnityEngine.Object.FindObjectOfType<PC.WorldView.PCWaterController>())
+            {
+                List<MeshRenderer> planes = UnityEngine.Object.FindObjectsOfType<MeshRenderer>().Where(plane => plane.sharedMaterial == water).ToList();
+                lines.Add($"water: {planes.Count} planes at height {(planes.Count > 0 ? planes[0].transform.position.y : float.NaN):0.##}, "
+                    + $"shallow visibility {water.GetFloat(ShaderPropertyIDs.ShallowVisibilityGainUp):0.##}");
+            }
             return lines.Count == 0 ? "view: nothing shown" : "view:\n" + string.Join("\n", lines);
+        }
+
+        /// <summary>
+        /// A light of the sky as the sun light set it: on or off, its intensity and its elevation
+        /// above the horizon (from the direction it shines in).
+        /// </summary>
+        private static string SkyLightLine(PC.WorldView.PCSunLight.LightData light)
+        {
+            double elevation = Math.Asin(Math.Clamp(Vector3.Dot(light.UnityLight.transform.forward, Vector3.down), -1f, 1f)) * 180 / Math.PI;
+            return $"{(light.UnityLight.enabled ? "on" : "off")} intensity {light.UnityLight.intensity:0.###} elevation {elevation:0.#}, shadows {light.UnityLight.shadows}";
         }
 
         /// <summary>

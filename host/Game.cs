@@ -64,8 +64,12 @@ namespace Host
             SceneAssets.ApplyAssetReferences(assets, Path.Combine(dataPath, "AssetReferences.tsv"));
             RuleTypes.Load(assets, Path.Combine(dataPath, "RuleTypes.tsv"));
             SceneAssets.SetDefaultMapSquareTerrain(assets.OfType<PCLevelGeneratorManager>().First());
+            SceneAssets.LoadDayPhaseSettings(assets.OfType<PCDayPhaseSettingsManager>().First(), Path.Combine(dataPath, "DayPhaseSettings.tsv"));
+            SetWaterPlanePrefab(assets.OfType<PCWaterManager>().First());
             SceneAssets.LoadLocalization(Path.Combine(dataPath, "Localization.tsv"));
             SceneAssets.LoadAudioMixerGroups(assets.OfType<PC.Audio.PCAudioManager>().First(), Path.Combine(dataPath, "AudioMixerGroups.tsv"));
+            // The one-shot sounds' event bindings, which the editor fills: none are bound here.
+            SceneAssets.Set(assets.OfType<PC.Audio.PCAudioManager>().First().AudioModuleOneShotSounds, "_Bindings", new Dictionary<VMEventVoid, Junkhive.Audio.JHSoundCue>());
             // The mods folder that the game would find under the player's documents is the one in the data folder.
             SceneAssets.Set(assets.OfType<PC.Mods.PCModsManager>().First(), "FolderPath", Path.Combine(dataPath, "Mods"));
 
@@ -109,6 +113,8 @@ namespace Host
             cameraTarget.transform.SetParent(Scene.transform);
             rtsCamera.CameraTarget = cameraTarget.transform;
             AddRain();
+            AddSky();
+            AddWater();
             SceneAssets.FillScene(Scene, Assets);
             Container.ResolveRoots();
         }
@@ -130,6 +136,61 @@ namespace Host
             wetness.PuddlesDecalProjector = puddles.AddComponent<UnityEngine.Rendering.HighDefinition.DecalProjector>();
             SceneAssets.Set(wetness, "TransitionCurve", new AnimationCurve(new Keyframe(0f, 0f), new Keyframe(1f, 1f)));
             rain.AddComponent<PCRainController>();
+        }
+
+        /// <summary>
+        /// The scene's sun and moon: each a light (with the pipeline's light data) under a root
+        /// that the sun light turns by the day phase, and a disk drawn beside the camera.
+        /// </summary>
+        private void AddSky()
+        {
+            GameObject sky = new GameObject("Sky");
+            sky.transform.SetParent(Scene.transform);
+            PC.WorldView.PCSunLight sunLight = sky.AddComponent<PC.WorldView.PCSunLight>();
+            sunLight.SunLight = SkyLight(sky.transform, "Sun");
+            sunLight.MoonLight = SkyLight(sky.transform, "Moon");
+        }
+
+        private static PC.WorldView.PCSunLight.LightData SkyLight(Transform sky, string name)
+        {
+            GameObject root = new GameObject(name);
+            root.transform.SetParent(sky);
+            GameObject light = new GameObject(name + "Light");
+            light.transform.SetParent(root.transform);
+            light.AddComponent<UnityEngine.Rendering.HighDefinition.HDAdditionalLightData>();
+            GameObject disk = new GameObject(name + "Disk");
+            disk.transform.SetParent(root.transform);
+            disk.transform.localPosition = new Vector3(0f, 0f, -1000f);
+            return new PC.WorldView.PCSunLight.LightData { UnityLight = light.AddComponent<Light>(), RootTransform = root.transform, DiskTransform = disk.transform };
+        }
+
+        /// <summary>
+        /// The scene's water: its controller lays the water planes around the land and fades their
+        /// material by the day phase; its own plane and reflection probe.
+        /// </summary>
+        private void AddWater()
+        {
+            GameObject water = new GameObject("Water");
+            water.transform.SetParent(Scene.transform);
+            PC.WorldView.PCWaterController controller = water.AddComponent<PC.WorldView.PCWaterController>();
+            controller.MeshRenderer = water.AddComponent<MeshRenderer>();
+            controller.MyPlanarReflectionProbe = water.AddComponent<UnityEngine.Rendering.HighDefinition.PlanarReflectionProbe>();
+        }
+
+        /// <summary>
+        /// The water manager's plane prefab, as the editor links it: a plane with its renderer,
+        /// kept under an inactive holder as prefab assets stay out of the scene.
+        /// </summary>
+        private static void SetWaterPlanePrefab(PCWaterManager waterManager)
+        {
+            GameObject holder = new GameObject("Prefabs");
+            holder.SetActive(false);
+            GameObject plane = new GameObject("WaterUnderTerrain");
+            plane.transform.SetParent(holder.transform);
+            GameObject surface = new GameObject("Surface");
+            surface.transform.SetParent(plane.transform);
+            surface.AddComponent<MeshRenderer>();
+            waterManager.WaterUnderTerrainPrefab = plane;
         }
 
         /// <summary>

@@ -8,7 +8,7 @@ namespace IXRANEX
     /// <summary>
     /// Base of every object that the save writes. Objects form a tree through Parent: destroying
     /// an object destroys its children too (unless CanHaveChildren is false), and those children
-    /// see InternalDestroy set.
+    /// clean up after themselves as on a destroy of their own.
     /// </summary>
     public partial class VMSerializableScriptableObject : VMScriptableObject
     {
@@ -31,7 +31,8 @@ namespace IXRANEX
         public VMScriptableObject Parent { get; private set; }
 
         /// <summary>
-        /// True while the object is destroyed together with its parent rather than on its own.
+        /// True for a destroy that tears the whole game down, when objects skip their own clean-up;
+        /// the program ends a game without destroying it, so this stays false.
         /// </summary>
         public bool IsInternalDestroy => _InternalDestroy;
 
@@ -74,7 +75,7 @@ namespace IXRANEX
         }
 
         /// <summary>
-        /// Destroys the children with InternalDestroy set, then leaves the parent.
+        /// Destroys the children, then leaves the parent.
         /// </summary>
         public override void OnDestroy()
         {
@@ -94,7 +95,6 @@ namespace IXRANEX
                     continue;
                 }
 
-                child._InternalDestroy = true;
                 child.Parent = null;
                 DestroyImmediate(child);
             }

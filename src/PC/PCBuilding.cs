@@ -1089,7 +1089,7 @@ namespace PC
             var dismantleFactor = Defaults.DeconstructionMaterialsToProductsFactor;
             if (BuildingTraitsManager)
             {
-                dismantleFactor += BuildingTraitsManager.GetFloatModifier(EBuildingModifiers.DismantleFactor);
+                dismantleFactor += BuildingTraitsManager.GetFloatModifier(EBuildingModifiers.DismantleFactor, 0f);
 
             }
             // Trait modifiers add to the default factor, and the sum is clamped to 0..1. For

@@ -90,7 +90,7 @@ namespace PC
                 // with no resources and no citizens requested, makes the float division yield NaN
                 // or infinity.
                 return
-                    (InitialData.CollectedResources.TotalAmount + Workforce.GetUsageSlots().ActiveUsers.Count * Defaults.Data.ExpeditionWorkerPreparationWeight)/
+                    (float)(InitialData.CollectedResources.TotalAmount + Workforce.GetUsageSlots().ActiveUsers.Count * Defaults.Data.ExpeditionWorkerPreparationWeight)/
                     (InitialData.RequestedResources.TotalAmount +
                      InitialData.RequestedCitizens.Sum(t => t.Value) * Defaults.Data.ExpeditionWorkerPreparationWeight);
             }
@@ -389,7 +389,7 @@ namespace PC
             
             // Citizens leave the cluster's manager here, once the whole crew is in the workforce;
             // CancelExpedition adds them back with AddCitizens.
-            ExpeditionHandler.RootFunction.BuildingInstance.ClusterInfo.Cluster.ClusterCitizenManager.TransferCitizens(null, Workforce.WorkingCitizens);
+            ExpeditionHandler.RootFunction.BuildingInstance.ClusterInfo.Cluster.ClusterCitizenManager.TransferCitizens(null, Workforce.WorkingCitizens, false);
             
             // Locking happens after the transfer, so each worker's current activity is frozen once
             // it belongs to the expedition.
@@ -450,6 +450,8 @@ namespace PC
             // Always drop the pending citizen retry, even when there is nothing else to cancel, so
             // a stale handler cannot reassign citizens later.
             CitizenManager.GetState().EventFreeCitizenCountChanged -= TryToAssignCitizens;
+            // Likewise the wait for the crew: handing the crew back must not start LockWorkers' own cancel.
+            Workforce.EventWorkforceValueChanged -= LockWorkers;
             
             if(!CanCancelExpedition)
                 return;
@@ -739,6 +741,7 @@ namespace PC
         public void ClearSlot()
         {
             RelatedExpeditionBuilding = null;
+            ReturnRequested = false;
             EventScavengeCampStateChanged?.Invoke();
 
             // Workers and tokens are cleared before the new moving instance replaces the old

@@ -95,10 +95,11 @@ namespace PC
 
         private void OnCitizenAddedAsActiveToUsageSlots(PCStructureContentUsageSlots usageSlots, PCCitizen citizen)
         {
-            // Skips citizens that already have an executor, so replaying the current active users
-            // during Initialize never creates a duplicate.
+            // A citizen that already has an executor (back at work, or replayed during Initialize)
+            // gets no duplicate; the queued requests are offered to it again instead.
             if (LogisticRequestReceiver.GetExecutors().Any(e => e.Citizen == citizen))
             {
+                OnCitizenReassignedAsActiveToUsageSlots(usageSlots, citizen);
                 return;
             }
 

@@ -255,7 +255,8 @@ namespace PC
             // A moving instance wrapping this building carries out the return trip.
             PCMovingBuildingInstance pcMovingBuildingInstance = GenericFactory.Create<PCMovingBuildingInstance>();
             pcMovingBuildingInstance.Initialize(BuildingInstance, false);
-            pcMovingBuildingInstance.RequestReturnToExpedition();
+            // The slot has raised its return already; the moving instance only has to set out.
+            pcMovingBuildingInstance.RequestReturnToExpedition(false);
         }
 
         protected override void OnUnpaused()

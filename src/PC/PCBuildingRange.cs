@@ -52,8 +52,7 @@ namespace PC
         public enum RangeType
         {
             Active,
-            Full,
-            Service
+            Full
         }
 
         public int GetFullRadius()

@@ -129,8 +129,9 @@ namespace PC
 
         public bool IsAvailableForRange(PCStructureInstance structureInstance, PCBuildingRange.RangeType rangeType)
         {
-            // Only service ranges are limited; every other range type is always allowed.
-            if (rangeType != PCBuildingRange.RangeType.Service)
+            // Only the active range (the buildings served) is limited to the powered buildings; the
+            // full range, where the energy users are found, is not.
+            if (rangeType != PCBuildingRange.RangeType.Active)
                 return true;
             
             return structureInstance.BuildingInstance && EnergyDistribution.Contains(structureInstance.BuildingInstance);

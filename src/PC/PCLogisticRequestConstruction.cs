@@ -55,8 +55,9 @@ namespace PC
             RequestReceiverWorkforce = Executor.Citizen.Workplace;
 
             // Any failure here cancels before callbacks are bound, so the unbind in the callbacks
-            // never runs against null providers.
-            if (ConstructionProvider == null || ConstructionWorkforce == null || !ConstructionWorkforce.TryToAddWorker(Executor.Citizen))
+            // never runs against null providers. The start runs again when the executor reaches
+            // the first stop of its path; the citizen has joined by then.
+            if (ConstructionProvider == null || ConstructionWorkforce == null || !ConstructionWorkforce.WorkingCitizens.Contains(Executor.Citizen) && !ConstructionWorkforce.TryToAddWorker(Executor.Citizen))
             {
                 Cancel();
                 return;

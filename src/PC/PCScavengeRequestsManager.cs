@@ -304,7 +304,7 @@ namespace PC
                     }
                 }
 
-                var calculatedProducts = depositInstance.CalculateProducts(null, onlyForResource:onlyForResource);
+                var calculatedProducts = depositInstance.CalculateProducts(null, false, onlyForResource:onlyForResource);
                 if (calculatedProducts is null || calculatedProducts.ValueByResource.Count == 0)
                 {
                     // When nothing could be produced and the building has no requests, no

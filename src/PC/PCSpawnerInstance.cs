@@ -94,7 +94,9 @@ namespace PC
                         PCStructureContent structureContent = controller.WorldObjectController.CreateNewStructureAtTile(
                             BuildableArchetype,
                             tile);
-                        if (structureContent)
+                        // A deposit with nothing to build finishes at once and its command is
+                        // already destroyed; the structure it placed stands.
+                        if (structureContent?.GetStructureInstance())
                         {
                             structureContent.GetStructureInstance().LazyInitialization();
                             CreatedInstances.Add(structureContent.GetStructureInstance());

@@ -20,8 +20,13 @@ namespace UnityEngine
 
         public Object()
         {
-            InstanceId = NextInstanceId++;
-            RegistryNode = LiveObjects.AddLast(this);
+            // The registry is locked: the game's load fills objects on pool threads, which look
+            // assets up among the live objects while the main thread creates more.
+            lock (LiveObjects)
+            {
+                InstanceId = NextInstanceId++;
+                RegistryNode = LiveObjects.AddLast(this);
+            }
         }
 
         public string name
@@ -114,9 +119,12 @@ namespace UnityEngine
         internal void Unregister()
         {
             IsDestroyed = true;
-            if (RegistryNode.List != null)
+            lock (LiveObjects)
             {
-                LiveObjects.Remove(RegistryNode);
+                if (RegistryNode.List != null)
+                {
+                    LiveObjects.Remove(RegistryNode);
+                }
             }
         }
 
@@ -195,11 +203,14 @@ namespace UnityEngine
         internal static List<Object> FindAll(Type type, bool includeInactive)
         {
             List<Object> result = new List<Object>();
-            foreach (Object obj in LiveObjects)
+            lock (LiveObjects)
             {
-                if (!obj.IsDestroyed && type.IsInstanceOfType(obj) && IsFindable(obj, includeInactive))
+                foreach (Object obj in LiveObjects)
                 {
-                    result.Add(obj);
+                    if (!obj.IsDestroyed && type.IsInstanceOfType(obj) && IsFindable(obj, includeInactive))
+                    {
+                        result.Add(obj);
+                    }
                 }
             }
             return result;

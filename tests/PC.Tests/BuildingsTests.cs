@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using Host;
 using PC;
 using PC.TerrainGrid;
@@ -39,6 +41,19 @@ namespace PC.Tests
         public PCStructureInstance Structure(int x, int y) => PCTerrainGridController.Instance.GetTile(x, y).Content.GetStructure();
 
         public PCBuildingInstance Building(int x, int y) => Structure(x, y)?.GetStructureContent() as PCBuildingInstance;
+
+        /// <summary>
+        /// Runs the game a minute of frames at a time until done holds, for at most four days
+        /// (citizens without food starve after that).
+        /// </summary>
+        public void RunUntil(Func<bool> done)
+        {
+            for (int frames = 0; frames < 4 * 720 && !done(); frames += 60)
+            {
+                Game.RunFrames(60);
+            }
+            Assert.True(done());
+        }
 
         public string Run(string line)
         {
@@ -183,6 +198,97 @@ namespace PC.Tests
     }
 
     /// <summary>
+    /// A game of its own, where nothing else uses stone: the materials delivered to a cancelled
+    /// construction site go onto heaps there, and porters carry them back to the stock.
+    /// </summary>
+    public class BuildingsCancelTests : IClassFixture<BuildingsGame>
+    {
+        private readonly BuildingsGame Fixture;
+
+        public BuildingsCancelTests(BuildingsGame fixture)
+        {
+            Fixture = fixture;
+        }
+
+        [Fact]
+        public void CancelledSiteGivesDeliveredMaterialsBack()
+        {
+            int stone = Fixture.Resources.GetResourceAmount("Stone");
+            Fixture.Run("build Sawmill 20 10");
+            PCStructureInstance site = Fixture.Structure(20, 10);
+            PCResourceSupplyManager supplies = site.GetSupplyManager();
+            Fixture.RunUntil(() => supplies.Supplies.Any(supply => supply.SupplyAmount > 0));
+            Assert.Equal(EStructureType.BuildingBuildCommand, site.GetStructureType());
+            Dictionary<string, int> delivered = supplies.Supplies.Where(supply => supply.SupplyAmount > 0)
+                .ToDictionary(supply => supply.Resource.GetId(), supply => supply.SupplyAmount);
+
+            Assert.Contains("cancelled", Fixture.Run("cancel 20 10"));
+            foreach (KeyValuePair<string, int> pair in delivered)
+            {
+                Assert.Equal(pair.Value, site.GetHeapManager().Heaps.Single(heap => heap.Resource.GetId() == pair.Key).HeapAmount);
+            }
+
+            Fixture.RunUntil(() => site.WasDisposed());
+            Assert.Null(Fixture.Structure(20, 10));
+            Assert.Equal(stone, Fixture.Resources.GetResourceAmount("Stone"));
+        }
+    }
+
+    /// <summary>
+    /// A game of its own: a finished demolition leaves the building's cost times DismantleFactor
+    /// (0.5) on heaps, which porters carry to the stock.
+    /// </summary>
+    public class BuildingsDemolitionTests : IClassFixture<BuildingsGame>
+    {
+        private readonly BuildingsGame Fixture;
+
+        public BuildingsDemolitionTests(BuildingsGame fixture)
+        {
+            Fixture = fixture;
+        }
+
+        [Fact]
+        public void FinishedDemolitionRefundsByDismantleFactor()
+        {
+            Fixture.Run("spawn Sawmill 4 8");
+            PCStructureInstance structure = Fixture.Structure(4, 8);
+            int stone = Fixture.Resources.GetResourceAmount("Stone");
+
+            Assert.Contains("refund Wood*10 Stone*5", Fixture.Run("demolish 4 8"));
+            Fixture.RunUntil(() => structure.WasDisposed());
+            Assert.Null(Fixture.Structure(4, 8));
+            Assert.Equal(stone + 5, Fixture.Resources.GetResourceAmount("Stone"));
+        }
+    }
+
+    /// <summary>
+    /// A game of its own: builders carry the upgrade's materials (the higher level's cost less
+    /// what the old level gives back) and the building is rebuilt as its higher level in place.
+    /// </summary>
+    public class BuildingsUpgradeTests : IClassFixture<BuildingsGame>
+    {
+        private readonly BuildingsGame Fixture;
+
+        public BuildingsUpgradeTests(BuildingsGame fixture)
+        {
+            Fixture = fixture;
+        }
+
+        [Fact]
+        public void FinishedUpgradeLeavesTheHigherLevel()
+        {
+            Fixture.Run("spawn Sawmill 4 8");
+            int stone = Fixture.Resources.GetResourceAmount("Stone");
+            Assert.Contains("materials Planks*20 Stone*5", Fixture.Run("upgrade 4 8"));
+
+            Fixture.RunUntil(() => Fixture.Structure(4, 8).GetStructureType() == EStructureType.Building);
+            Assert.Equal("Sawmill2", Fixture.Building(4, 8).Building.GetAssetID());
+            Assert.Equal("Mode_Planks2", Fixture.Building(4, 8).ActiveFunction.Function.ID);
+            Assert.Equal(stone - 5, Fixture.Resources.GetResourceAmount("Stone"));
+        }
+    }
+
+    /// <summary>
     /// A game of its own: the staffed sawmill makes planks that porters carry to the warehouse
     /// while it runs, and none while it is paused.
     /// </summary>
@@ -206,7 +312,9 @@ namespace PC.Tests
             Assert.True(Fixture.Resources.GetResourceAmount("Planks") > planks);
 
             Assert.Contains("paused", Fixture.Run("prodpause 16 16"));
-            Fixture.Game.RunFrames(120);
+            // Planks made before the pause still lie on the sawmill's heap until porters carry them.
+            Fixture.RunUntil(() => Fixture.Structure(16, 16).GetHeapManager().IsEmpty());
+            Fixture.Game.RunFrames(240);
             int paused = Fixture.Resources.GetResourceAmount("Planks");
             Fixture.Game.RunFrames(600);
             Assert.Equal(paused, Fixture.Resources.GetResourceAmount("Planks"));

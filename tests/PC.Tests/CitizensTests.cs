@@ -33,12 +33,13 @@ namespace PC.Tests
             Game.NewGame(Game.FindRuleset("Default"), 1234);
             if (withDistrict)
             {
-                // A warehouse starts the district; three tents shelter 12, a campfire offers leisure.
+                // A warehouse starts the district; three tents shelter 12, a campfire offers leisure, a canteen meals.
                 Place("Warehouse", 10, 10);
                 Place("Tent", 14, 10);
                 Place("Tent", 14, 12);
                 Place("Tent", 14, 14);
                 Place("Campfire", 16, 10);
+                Place("Canteen", 16, 12);
             }
         }
 
@@ -326,6 +327,95 @@ namespace PC.Tests
             Fixture.Run("radio 12 14 accept");
             Assert.Equal(before + count, tribe.Citizens.Count);
             Assert.Equal(PCBuildingFunctionModuleImmigrationHandler.ImmigrantsStatus.Searching, radio.CurrentStatus);
+        }
+    }
+
+    public class MealsTests : IClassFixture<DistrictGame>
+    {
+        private readonly DistrictGame Fixture;
+
+        public MealsTests(DistrictGame fixture)
+        {
+            Fixture = fixture;
+        }
+
+        [Fact]
+        public void CitizensEatAtTheCanteenAndOutliveTheirHunger()
+        {
+            // The canteen's Food supply is filled from the warehouse; hunger falls by the hour and a meal raises it.
+            PCResourceManager resources = Fixture.Game.Container.Resolve<PCResourceManager>();
+            int food = resources.GetResourceAmount("Food");
+            List<PCCitizen> citizens = Fixture.Citizens.GetState().Citizens.ToList();
+            Dictionary<PCCitizen, int> lowest = citizens.ToDictionary(citizen => citizen, citizen => citizen.GetNeedValue("FoodNeed"));
+            bool recovered = false;
+            // Six days: without meals the citizens starve by the fourth or fifth.
+            while (Fixture.Game.Container.Resolve<PCTimeManager>().GetCurrentDay() < 7)
+            {
+                Fixture.Game.RunFrames(30);
+                foreach (PCCitizen citizen in citizens)
+                {
+                    int hunger = citizen.GetNeedValue("FoodNeed");
+                    recovered |= hunger > lowest[citizen];
+                    lowest[citizen] = Math.Min(lowest[citizen], hunger);
+                }
+            }
+            Assert.True(recovered, "no citizen ever ate");
+            Assert.True(resources.GetResourceAmount("Food") < food, "no food was spent");
+            Assert.All(citizens, citizen => Assert.True(citizen.IsAlive()));
+            Assert.Empty(Fixture.Citizens.GetState().CitizenDeathsOverTime);
+        }
+    }
+
+    public class RangeAndPowerTests : IClassFixture<DistrictGame>
+    {
+        private readonly DistrictGame Fixture;
+
+        public RangeAndPowerTests(DistrictGame fixture)
+        {
+            Fixture = fixture;
+        }
+
+        private PCBuildingInstance BuildingAt(int x, int y)
+            => (PCBuildingInstance)PCTerrainGridController.Instance.GetTile(x, y).Content.GetStructure().GetStructureContent();
+
+        [Fact]
+        public void TheCampfireWarmsTheTentsInItsRange()
+        {
+            // The campfire serves while its worker is at work and firewood is in its supply.
+            Fixture.Run("res Firewood +50");
+            Fixture.Run("workers 16 10 1");
+            PCBuildingService warmth = Fixture.Game.Container.Resolve<PCBuildingManager>().GetState().BuildingServiceById["Warmth"];
+            PCBuildingServicesInfluenceCache tent = BuildingAt(14, 10).GetStructureInstance().FunctionsInfluencesCache;
+            for (int i = 0; i < 100 && !tent.IsInRangeOfService(warmth); i++)
+            {
+                Fixture.Game.RunFrames(30);
+            }
+            Assert.True(tent.IsInRangeOfService(warmth), "the campfire never warmed the tent");
+            Assert.Contains("served Warmth by Campfire@16,10", Fixture.Run("services 14 10"));
+            Assert.Contains("nothing is built at 30,30", Fixture.Run("services 30 30"));
+        }
+
+        [Fact]
+        public void TheGeneratorPowersTheWorkshopsItsEnergyCovers()
+        {
+            // 10 energy for workshops using 4 each: the grid powers the two nearest, not the third.
+            Fixture.Run("res Firewood +50");
+            Fixture.Run("spawn Generator 20 16");
+            Fixture.Run("spawn Workshop 21 16");
+            Fixture.Run("spawn Workshop 20 17");
+            Fixture.Run("spawn Workshop 24 16");
+            PCBuildingFunctionModuleElectricityService generator = ((IPCBuildingFunctionModuleElectricityServiceProvider)BuildingAt(20, 16).ActiveFunction).ElectricityService;
+            for (int i = 0; i < 100 && (generator.ElectricityGrid == null || generator.ElectricityGrid.CountOfBuildingsWithDistributedEnergy == 0); i++)
+            {
+                Fixture.Game.RunFrames(30);
+            }
+            PCElectricityGrid grid = generator.ElectricityGrid;
+            Assert.NotNull(grid);
+            Assert.Equal(new[] { BuildingAt(21, 16), BuildingAt(20, 17) }.ToHashSet(), grid.EnergyDistribution);
+            Assert.True(BuildingAt(21, 16).ActiveFunction.IsNeededServiceProvided);
+            Assert.False(BuildingAt(24, 16).ActiveFunction.IsNeededServiceProvided);
+            Assert.Contains("needs Electricity: provided; uses 4 energy: powered by grid 1", Fixture.Run("services 21 16"));
+            Assert.Contains("needs Electricity: not provided; uses 4 energy: not powered", Fixture.Run("services 24 16"));
         }
     }
 }

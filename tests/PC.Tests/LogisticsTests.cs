@@ -180,7 +180,14 @@ namespace PC.Tests
         {
             Assert.StartsWith("spawner TreeSpawner at 30,10: 0 TreeDeposit in range", Run("spawner TreeSpawner 30 10"));
             Fixture.Game.RunFrames(10000);
-            Assert.Matches("spawner TreeSpawner at 30,10: [1-9][0-9]* TreeDeposit in range", Run("spawner 30 10"));
+            string spawned = Run("spawner 30 10");
+            // One a spawn event (a day apart), up to the spawner's limit, each a deposit building
+            // that gatherers can collect.
+            int count = int.Parse(System.Text.RegularExpressions.Regex.Match(spawned, @"30,10: (\d+) TreeDeposit").Groups[1].Value);
+            PCSpawnerInstance spawner = Fixture.Game.Container.Resolve<PCResourceDepositSpawnersManager>().GetState().Spawners.Single(s => s.PositionTile == Fixture.Tile(30, 10));
+            int limit = spawner.ProvideData.ObjectLimit(Fixture.Game.Container.Resolve<PCDefaults>().CurrentDifficultyLevel);
+            Assert.InRange(count, 2, limit);
+            Assert.Equal(count, System.Text.RegularExpressions.Regex.Matches(spawned, @"\(Building\)").Count);
 
             Assert.StartsWith("no spawner 'Geyser'", Run("spawner Geyser 30 10"));
             Assert.StartsWith("no spawner at 31,10", Run("spawner 31 10"));
@@ -235,6 +242,161 @@ namespace PC.Tests
 
             Assert.StartsWith("no resource 'Gold'", Run("heap 10 10 Gold 5"));
             Assert.StartsWith("no structure at 30,30", Run("heap 30 30 Stone 5"));
+        }
+    }
+
+    /// <summary>
+    /// Gathering in a game of its own: a gatherers' building and a marked area empty deposits, by
+    /// the warehouse's scavengers in the work phase.
+    /// </summary>
+    public class GatheringTests : IClassFixture<LogisticsGame>
+    {
+        private readonly LogisticsGame Fixture;
+
+        public GatheringTests(LogisticsGame fixture)
+        {
+            Fixture = fixture;
+        }
+
+        private string Run(string line)
+        {
+            TextWriter console = Console.Out;
+            StringWriter output = new StringWriter();
+            Console.SetOut(output);
+            try
+            {
+                Fixture.Commands.Run(line);
+            }
+            finally
+            {
+                Console.SetOut(console);
+            }
+            return output.ToString();
+        }
+
+        private int DepositAmount(int x, int y, string resource)
+        {
+            return Fixture.Tile(x, y).Content.GetStructure().GetResourceDepositInstance().ResourceDepositsCollection.TryGetResourceValueById(resource);
+        }
+
+        private void RunUntil(Func<bool> done)
+        {
+            for (int i = 0; i < 4000 && !done(); i++)
+            {
+                Fixture.Game.RunFrames(1);
+            }
+        }
+
+        [Fact]
+        public void GatherersBuildingAndMarkedAreaEmptyDepositsIntoStock()
+        {
+            Run("spawn TreeDeposit 14 14");
+            Run("spawn StoneDeposit 16 14");
+            Assert.Contains("Lumberjack at 13,12", Run("spawn Lumberjack 13 12"));
+            Assert.Contains("gatherers, 1 deposits 14,14(Wood=", Run("gather"));
+            PCLogisticManagerState state = Fixture.Logistics.GetState();
+            int actions = state.CurrentLogisticActions;
+            Assert.Matches(@"\d+: area, 1 deposits 16,14\(Stone=50, requests Waiting=1\); gathering Stone=on", Run("gather 16 13 16 15"));
+            Assert.Equal(actions + 1, state.CurrentLogisticActions);
+
+            int wood = DepositAmount(14, 14, "Wood");
+            int stone = Fixture.Resources.GetResourceAmount("Stone");
+            // A scavenger takes one load (10) from the deposit; porters carry it into stock.
+            RunUntil(() => Fixture.Resources.GetResourceAmount("Stone") > stone);
+            Assert.Equal(stone + 10, Fixture.Resources.GetResourceAmount("Stone"));
+            Assert.Equal(40, DepositAmount(16, 14, "Stone"));
+            RunUntil(() => DepositAmount(14, 14, "Wood") < wood);
+            Assert.True(DepositAmount(14, 14, "Wood") < wood);
+
+            Assert.StartsWith("no deposit to gather between 1,1 and 2,2", Run("gather 1 1 2 2"));
+            Assert.StartsWith("no deposit group 9", Run("gather-off 9 Wood"));
+        }
+
+        [Fact]
+        public void SwitchingOffTheOnlyResourceRemovesTheArea()
+        {
+            Run("spawn StoneDeposit 20 12");
+            Run("gather 20 12 20 12");
+            PCLogisticManagerState state = Fixture.Logistics.GetState();
+            int actions = state.CurrentLogisticActions;
+            int group = Fixture.Game.Container.Resolve<PC.Buildings.PCDepositGroupManager>().Groups.Count - 1;
+            Assert.StartsWith($"group {group} holds no Wood (it holds Stone)", Run($"gather-off {group} Wood"));
+            Assert.StartsWith($"group {group}: nothing left to gather, group removed", Run($"gather-off {group} Stone"));
+            Assert.Equal(actions - 1, state.CurrentLogisticActions);
+        }
+    }
+
+    /// <summary>
+    /// Derelicts in a game of their own, early, while the citizens are fed: one scavenged, one
+    /// approached for its event and then scavenged.
+    /// </summary>
+    public class DerelictTests : IClassFixture<LogisticsGame>
+    {
+        private readonly LogisticsGame Fixture;
+
+        public DerelictTests(LogisticsGame fixture)
+        {
+            Fixture = fixture;
+        }
+
+        private string Run(string line)
+        {
+            TextWriter console = Console.Out;
+            StringWriter output = new StringWriter();
+            Console.SetOut(output);
+            try
+            {
+                Fixture.Commands.Run(line);
+            }
+            finally
+            {
+                Console.SetOut(console);
+            }
+            return output.ToString();
+        }
+
+        private void RunUntil(Func<bool> done)
+        {
+            for (int i = 0; i < 4000 && !done(); i++)
+            {
+                Fixture.Game.RunFrames(1);
+            }
+        }
+
+        [Fact]
+        public void DerelictIsScavengedIntoStock()
+        {
+            Assert.Contains("modules OldShelter=Seen OldCrate=Seen, left Planks=10 Wood=10 Stone=5", Run("derelict Ruin 8 13"));
+            Assert.StartsWith("no scavenging to cancel at 8,13", Run("scavenge 8 13 cancel"));
+            int planks = Fixture.Resources.GetResourceAmount("Planks");
+            Assert.Contains("scavenging yes", Run("scavenge 8 13"));
+            RunUntil(() => Fixture.Resources.GetResourceAmount("Planks") >= planks + 10 && Run("derelict 8 13").Contains("scavenging no"));
+            Assert.Equal(planks + 10, Fixture.Resources.GetResourceAmount("Planks"));
+            Assert.Contains("modules OldShelter=Scavenged OldCrate=Scavenged, left nothing, scavenging no", Run("derelict 8 13"));
+
+            Assert.StartsWith("the derelict at 8,13 cannot be scavenged: nothing left in it", Run("scavenge 8 13"));
+            Assert.StartsWith("the derelict at 8,13 cannot be approached", Run("approach 8 13"));
+            Assert.StartsWith("no derelict at 30,30", Run("scavenge 30 30"));
+        }
+
+        [Fact]
+        public void ApproachedDerelictPlaysItsEventAndIsThenScavenged()
+        {
+            Assert.Contains("modules OldRadio=Seen, left Wood=5", Run("derelict Wreck 13 8"));
+            Assert.StartsWith("the derelict at 13,8 cannot be scavenged: a module's event comes first", Run("scavenge 13 8"));
+            Assert.Contains("approaching yes", Run("approach 13 8"));
+            Assert.StartsWith("the derelict at 13,8 cannot be approached: it is being approached", Run("approach 13 8"));
+            PC.GameEvents.PCGameEventsManagerState events = Fixture.Game.Container.Resolve<PC.GameEvents.PCGameEventsManager>().GetState();
+            // An explorer walks there; the module's event starts on arrival.
+            RunUntil(() => events.GameEventsSelectionController.CurrentEvent?.HubAsset.Data.ID == "Hub_Wreck");
+            Assert.Equal("Hub_Wreck", events.GameEventsSelectionController.CurrentEvent?.HubAsset.Data.ID);
+
+            int wood = Fixture.Resources.GetResourceAmount("Wood");
+            Assert.StartsWith("chose Choice_Wreck_Salvage", Run("choose Choice_Wreck_Salvage"));
+            // The event's end lets the scavengers in at once.
+            Assert.Contains("scavenging yes, approaching no", Run("derelict 13 8"));
+            RunUntil(() => Run("derelict 13 8").Contains("scavenging no"));
+            Assert.Contains("modules OldRadio=Scavenged, left nothing", Run("derelict 13 8"));
         }
     }
 }

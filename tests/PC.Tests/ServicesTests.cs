@@ -38,11 +38,16 @@ namespace PC.Tests
 
         public T Resolve<T>() => Game.Container.Resolve<T>();
 
+        /// <summary>
+        /// Runs a command; returns what it printed, the engine's warnings and errors included.
+        /// </summary>
         public string Run(string line)
         {
             TextWriter console = Console.Out;
+            TextWriter errors = Console.Error;
             StringWriter output = new StringWriter();
             Console.SetOut(output);
+            Console.SetError(output);
             try
             {
                 Commands.Run(line);
@@ -50,6 +55,7 @@ namespace PC.Tests
             finally
             {
                 Console.SetOut(console);
+                Console.SetError(errors);
             }
             return output.ToString();
         }
@@ -206,7 +212,11 @@ namespace PC.Tests
             Assert.Contains("no save 'nothing'", Fixture.Run("meta nothing"));
 
             Fixture.Game.RunFrames(120);
-            Assert.Contains("quick loaded " + quickSave, Fixture.Run("quickload"));
+            string loaded = Fixture.Run("quickload");
+            Assert.Contains("quick loaded " + quickSave, loaded);
+            // The pool threads that fill the loaded objects look assets up while the main thread
+            // creates objects: no lookup may fail (five failures of one object fail the load).
+            Assert.DoesNotContain("PopulateObject failed", loaded);
             time = Fixture.Resolve<PCTimeManager>();
             resources = Fixture.Resolve<PCResourceManager>();
             Assert.Equal(tickSaved, time.CurrentTick);

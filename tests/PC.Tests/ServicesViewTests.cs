@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using Host;
 using PC.TerrainGrid;
 using Xunit;
@@ -110,6 +112,27 @@ namespace PC.Tests
         }
 
         [Fact]
+        public void SunMoonAndWaterFollowTheDayPhase()
+        {
+            PCDayPhaseSettingsManager phases = Fixture.Game.Container.Resolve<PCDayPhaseSettingsManager>();
+            Dictionary<EDayPhase, (string Sun, float Shallow)> firstSeen = new Dictionary<EDayPhase, (string, float)>();
+            for (int tick = 0; tick < 30 && firstSeen.Count < 4; tick++)
+            {
+                Fixture.Game.RunFrames(FramesPerTick);
+                string view = Fixture.Run("view");
+                Assert.StartsWith("water: 204 planes at height -1, shallow visibility ", Line(view, "water:"));
+                float shallow = float.Parse(Line(view, "water:").Split(' ').Last(), System.Globalization.CultureInfo.InvariantCulture);
+                firstSeen.TryAdd(phases.GetCurrentPhase(), (Line(view, "sun:"), shallow));
+            }
+            Assert.StartsWith("sun: off", firstSeen[EDayPhase.Night].Sun);
+            Assert.EndsWith("lit by moon", firstSeen[EDayPhase.Night].Sun);
+            Assert.StartsWith("sun: on", firstSeen[EDayPhase.Day].Sun);
+            Assert.EndsWith("lit by sun", firstSeen[EDayPhase.Day].Sun);
+            // The water is clearest by day (3) and darkest by night (0.5).
+            Assert.True(firstSeen[EDayPhase.Night].Shallow < 1.5f && firstSeen[EDayPhase.Day].Shallow > 1.5f);
+        }
+
+        [Fact]
         public void BuildingViewFollowsTheConstruction()
         {
             Assert.Contains("BuildingBuildCommand", Fixture.Run("build Sawmill 20 10"));
@@ -138,6 +161,40 @@ namespace PC.Tests
             }
             Assert.Equal("building Sawmill at (102.5, 0, 52.5): 100%, built, shown: Stage1 Stage2 Stage3", last);
             Assert.Contains("Sawmill at 20,10: Building", Fixture.Run("building 20 10"));
+        }
+    }
+
+    /// <summary>
+    /// The game's own events send logs: a warehouse finished by the builders is logged, listed
+    /// with its text, and gone once its display time ends.
+    /// </summary>
+    public class ServicesNotificationsTests : IClassFixture<ServicesViewGame>
+    {
+        private readonly ServicesViewGame Fixture;
+
+        public ServicesNotificationsTests(ServicesViewGame fixture)
+        {
+            Fixture = fixture;
+        }
+
+        [Fact]
+        public void FinishedWarehouseIsLoggedUntilItsDisplayTimeEnds()
+        {
+            Fixture.Game.RunFrames(400);
+            Assert.Equal("notifications: none", Fixture.Run("notifications").Trim());
+            Fixture.Run("build Warehouse 10 16");
+            string listed = "";
+            for (int frames = 0; frames < 6000 && !listed.Contains("BuildingConstructed"); frames += 30)
+            {
+                Fixture.Game.RunFrames(30);
+                listed = Fixture.Run("notifications");
+            }
+            Assert.Contains("log low BuildingConstructed: Warehouse built (1): 2 workers (stacked 1)", listed);
+            Assert.Contains("Warehouse at 10,16: Building", Fixture.Run("building 10 16"));
+
+            // Logs are shown for Defaults' NotificationDisplayTime (5 s).
+            Fixture.Game.RunFrames(310);
+            Assert.DoesNotContain("BuildingConstructed", Fixture.Run("notifications"));
         }
     }
 

@@ -233,7 +233,8 @@ namespace PC.Buildings
             // subscription is added when a stop finishes (OnConstructionFinished).
             startingBuilding.EventPaused -= Dispose;
 
-            DeconstructionCommand = startingBuilding.DeconstructBuilding(null, false) as PCDeconstructionProductionCycleCommand;
+            // Not run here: StartDeconstruction runs it once the whole crew waits at the building.
+            DeconstructionCommand = startingBuilding.DeconstructBuilding(null, false, false) as PCDeconstructionProductionCycleCommand;
             // Marks the deconstruction as packing for relocation rather than ordinary demolition.
             DeconstructionCommand.IsPackingProcess = true;
 

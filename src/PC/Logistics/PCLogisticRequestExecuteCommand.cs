@@ -176,6 +176,9 @@ namespace PC.Logistics
             PCLogisticPoint source = Request.Direction == ELogisticRequestDirection.ToProvider ? 
                 Request.LogisticPath.GetDestination() : 
                 Request.LogisticPath.GetSource();
+            // A point with no structure (an exploration flag) has no departures to stagger.
+            if (!source.StructureInstance)
+                return;
 
             // Random.Range with float arguments, so the offset is a float in the range 3 to 4, not
             // an integer.

@@ -50,10 +50,11 @@ namespace PC.Logistics
 
 			amount = amount > availableCapacity ? availableCapacity : amount;
 
-			this.SetExecutingAmount(amount);
-
+			// StartRequest runs again when the executor reaches the source; the load taken from
+			// stock on the first run stays the executing amount.
 			if (this.hasSupplies is false)
 			{
+				this.SetExecutingAmount(amount);
 				PCStructureInstance instance = this.StructureInstance;
 
 				this.hasSupplies = true;

@@ -103,8 +103,9 @@ namespace PC.Logistics
             IWorkforceProvider workforceProvider = DepositInstance.GetStructureInstance()
                                                                   .GetStructureContent() as IWorkforceProvider;
             // The request cancels if the deposit has no workforce, nothing is left after trimming,
-            // or the executor's citizen cannot join the deposit's primary workforce.
-            if (workforceProvider == null || ResourcesToScavenge.IsEmpty() || !workforceProvider.GetPrimaryWorkforce().TryToAddWorker(Executor.Citizen))
+            // or the executor's citizen cannot join the deposit's primary workforce. The start
+            // runs again when the executor reaches the deposit; the citizen has joined by then.
+            if (workforceProvider == null || ResourcesToScavenge.IsEmpty() || !workforceProvider.GetPrimaryWorkforce().WorkingCitizens.Contains(Executor.Citizen) && !workforceProvider.GetPrimaryWorkforce().TryToAddWorker(Executor.Citizen))
                 Cancel();
         }
 
@@ -299,7 +300,7 @@ namespace PC.Logistics
             {
                 manager.ClusterCrimeManager.StealResources(totalResource);
             }
-            heapManager.AddResourcesToHeaps(totalResource);
+            heapManager.AddResourcesToHeaps(totalResource, ignoreHeapCapacity: true);
 
             IWorkforceProvider provider = DepositInstance.GetStructureInstance().GetStructureContent() as IWorkforceProvider;
             if(provider != null && provider.GetPrimaryWorkforce() != null)
