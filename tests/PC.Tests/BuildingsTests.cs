@@ -1,10 +1,7 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
-using Host;
 using PC;
-using PC.TerrainGrid;
 using Xunit;
 
 namespace PC.Tests
@@ -13,32 +10,19 @@ namespace PC.Tests
     /// One new game on a generated map, as the host runs it, with a warehouse spawned at the start
     /// (it creates the district) and a sawmill spawned beside it; the building commands drive it.
     /// </summary>
-    public class BuildingsGame : IDisposable
+    public class BuildingsGame : TestGame
     {
-        private readonly string StandInData;
-
-        public Game Game { get; }
-
-        public Commands Commands { get; }
-
         public string StartOutput { get; }
 
         public BuildingsGame()
         {
-            StandInData = Path.Combine(Path.GetTempPath(), "pc-buildings-tests-" + Guid.NewGuid().ToString("N"));
-            Environment.SetEnvironmentVariable("UNITY_STANDIN_DATA", StandInData);
-            Game = Game.Boot();
-            Commands = new Commands(Game);
-            Game.NewGame(Game.FindRuleset("Default"), 1234);
             WarehouseLimitBefore = Resources.GetState().ResourceById["Wood"].ResourceLimit;
             StartOutput = Run("spawn Warehouse 10 10") + Run("spawn Sawmill 16 16");
         }
 
         public int WarehouseLimitBefore { get; }
 
-        public PCResourceManager Resources => Game.Container.Resolve<PCResourceManager>();
-
-        public PCStructureInstance Structure(int x, int y) => PCTerrainGridController.Instance.GetTile(x, y).Content.GetStructure();
+        public PCStructureInstance Structure(int x, int y) => Tile(x, y).Content.GetStructure();
 
         public PCBuildingInstance Building(int x, int y) => Structure(x, y)?.GetStructureContent() as PCBuildingInstance;
 
@@ -53,31 +37,6 @@ namespace PC.Tests
                 Game.RunFrames(60);
             }
             Assert.True(done());
-        }
-
-        public string Run(string line)
-        {
-            TextWriter console = Console.Out;
-            StringWriter output = new StringWriter();
-            Console.SetOut(output);
-            try
-            {
-                Assert.True(Commands.Run(line));
-            }
-            finally
-            {
-                Console.SetOut(console);
-            }
-            return output.ToString();
-        }
-
-        public void Dispose()
-        {
-            Environment.SetEnvironmentVariable("UNITY_STANDIN_DATA", null);
-            if (Directory.Exists(StandInData))
-            {
-                Directory.Delete(StandInData, true);
-            }
         }
     }
 

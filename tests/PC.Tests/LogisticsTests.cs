@@ -1,11 +1,7 @@
 using System;
-using System.IO;
 using System.Linq;
-using Host;
 using PC;
-using PC.Buildings;
 using PC.Logistics;
-using PC.TerrainGrid;
 using Xunit;
 
 namespace PC.Tests
@@ -14,43 +10,27 @@ namespace PC.Tests
     /// One new game on a generated map with a warehouse placed at the start, as the host runs it;
     /// the logistics commands drive it.
     /// </summary>
-    public class LogisticsGame : IDisposable
+    public class LogisticsGame : TestGame
     {
         public const int WarehouseX = 10;
         public const int WarehouseY = 10;
 
-        private readonly string StandInData;
-
-        public Game Game { get; }
-
-        public Commands Commands { get; }
-
         public LogisticsGame()
         {
-            StandInData = Path.Combine(Path.GetTempPath(), "pc-logistics-tests-" + Guid.NewGuid().ToString("N"));
-            Environment.SetEnvironmentVariable("UNITY_STANDIN_DATA", StandInData);
-            Game = Game.Boot();
-            Commands = new Commands(Game);
-            Game.NewGame(Game.FindRuleset("Default"), 1234);
-            Game.Container.Resolve<PCBuildingManager>().TryGetBuilding("Warehouse", out PCBuilding warehouse);
-            PCTerrainGridController.Instance.WorldObjectController.CreateNewStructureAtTile(warehouse,
-                PCTerrainGridController.Instance.GetTile(WarehouseX, WarehouseY), instantBuild: true, checkRegionAvailability: false);
+            Place("Warehouse", WarehouseX, WarehouseY);
             Game.RunFrames(10);
         }
 
-        public PCResourceManager Resources => Game.Container.Resolve<PCResourceManager>();
+        public PCLogisticManager Logistics => Resolve<PCLogisticManager>();
 
-        public PCLogisticManager Logistics => Game.Container.Resolve<PCLogisticManager>();
-
-        public PCTerrainGridTile Tile(int x, int y) => PCTerrainGridController.Instance.GetTile(x, y);
-
-        public void Dispose()
+        /// <summary>
+        /// Runs the game a frame at a time until done holds, for at most 4000 frames.
+        /// </summary>
+        public void RunUntil(Func<bool> done)
         {
-            // No Game.Quit(): the engine's quit message is once a process, and later games in this test run would stall.
-            Environment.SetEnvironmentVariable("UNITY_STANDIN_DATA", null);
-            if (Directory.Exists(StandInData))
+            for (int i = 0; i < 4000 && !done(); i++)
             {
-                Directory.Delete(StandInData, true);
+                Game.RunFrames(1);
             }
         }
     }
@@ -64,32 +44,16 @@ namespace PC.Tests
             Fixture = fixture;
         }
 
-        private string Run(string line)
-        {
-            TextWriter console = Console.Out;
-            StringWriter output = new StringWriter();
-            Console.SetOut(output);
-            try
-            {
-                Fixture.Commands.Run(line);
-            }
-            finally
-            {
-                Console.SetOut(console);
-            }
-            return output.ToString();
-        }
-
         [Fact]
         public void StockIsReadAddedAndSpent()
         {
             int wood = Fixture.Resources.GetResourceAmount("Wood");
-            Assert.StartsWith($"Wood={wood + 20} ", Run("res Wood +20"));
-            Assert.StartsWith($"Wood={wood + 5} ", Run("res Wood -15"));
+            Assert.StartsWith($"Wood={wood + 20} ", Fixture.Run("res Wood +20"));
+            Assert.StartsWith($"Wood={wood + 5} ", Fixture.Run("res Wood -15"));
             Assert.Equal(wood + 5, Fixture.Resources.GetResourceAmount("Wood"));
 
-            Assert.StartsWith("no resource 'Gold'", Run("res Gold"));
-            Assert.StartsWith($"only {wood + 5} Wood", Run($"res Wood -{wood + 6}"));
+            Assert.StartsWith("no resource 'Gold'", Fixture.Run("res Gold"));
+            Assert.StartsWith($"only {wood + 5} Wood", Fixture.Run($"res Wood -{wood + 6}"));
             Assert.Equal(wood + 5, Fixture.Resources.GetResourceAmount("Wood"));
         }
 
@@ -109,28 +73,28 @@ namespace PC.Tests
         [Fact]
         public void WalkingPathIsFoundInTheWarehouseRegion()
         {
-            string output = Run("path 12 12 20 16");
+            string output = Fixture.Run("path 12 12 20 16");
             Assert.StartsWith("path: ", output);
             string[] tiles = output.Trim().Split(": ")[2].Split(' ');
             Assert.Equal("12,12", tiles.First());
             Assert.Equal("20,16", tiles.Last());
 
-            Assert.StartsWith("no tile 500,0", Run("path 12 12 500 0"));
+            Assert.StartsWith("no tile 500,0", Fixture.Run("path 12 12 500 0"));
         }
 
         [Fact]
         public void RoadLineGetsBlueprintsAndRefusesTakenTiles()
         {
-            string output = Run("road DirtRoad 12 20 16 20");
+            string output = Fixture.Run("road DirtRoad 12 20 16 20");
             Assert.StartsWith("DirtRoad blueprints at 12,20 13,20 14,20 15,20 16,20", output);
             for (int x = 12; x <= 16; x++)
             {
                 Assert.Equal(EStructureType.RoadBuildCommand, Fixture.Tile(x, 20).Content.GetStructure().StructureType);
             }
 
-            Assert.StartsWith("no road 'Highway'", Run("road Highway 12 22"));
-            Assert.StartsWith("no DirtRoad placed; refused: 10,10", Run($"road DirtRoad {LogisticsGame.WarehouseX} {LogisticsGame.WarehouseY}"));
-            Assert.StartsWith("no road or road blueprint at 30,30", Run("unroad 30 30"));
+            Assert.StartsWith("no road 'Highway'", Fixture.Run("road Highway 12 22"));
+            Assert.StartsWith("no DirtRoad placed; refused: 10,10", Fixture.Run($"road DirtRoad {LogisticsGame.WarehouseX} {LogisticsGame.WarehouseY}"));
+            Assert.StartsWith("no road or road blueprint at 30,30", Fixture.Run("unroad 30 30"));
         }
 
         [Fact]
@@ -139,7 +103,7 @@ namespace PC.Tests
             PCLogisticRoad road = Fixture.Logistics.GetAllRoads()["DirtRoad"];
             int built = road.RoadInstances.Count;
             int stone = Fixture.Resources.GetResourceAmount("Stone");
-            Assert.StartsWith("DirtRoad blueprints at 8,12", Run("road DirtRoad 8 12"));
+            Assert.StartsWith("DirtRoad blueprints at 8,12", Fixture.Run("road DirtRoad 8 12"));
             for (int i = 0; i < 3000 && Fixture.Tile(8, 12).Content.GetStructure().StructureType != EStructureType.Road; i++)
             {
                 Fixture.Game.RunFrames(1);
@@ -148,17 +112,17 @@ namespace PC.Tests
             Assert.True(road.RoadInstances.Count > built);
             Assert.True(Fixture.Resources.GetResourceAmount("Stone") < stone);
 
-            Assert.StartsWith("DirtRoad at 8,12: deconstructing", Run("unroad 8 12"));
+            Assert.StartsWith("DirtRoad at 8,12: deconstructing", Fixture.Run("unroad 8 12"));
             Assert.Equal(EStructureType.DeconstructionCommand, Fixture.Tile(8, 12).Content.GetStructure().StructureType);
         }
 
         [Fact]
         public void RoadBlueprintIsCancelledAndItsTileFreed()
         {
-            Assert.StartsWith("DirtRoad blueprints at 14,8", Run("road DirtRoad 14 8"));
-            Assert.StartsWith("DirtRoad at 14,8: blueprint cancelled", Run("unroad 14 8"));
+            Assert.StartsWith("DirtRoad blueprints at 14,8", Fixture.Run("road DirtRoad 14 8"));
+            Assert.StartsWith("DirtRoad at 14,8: blueprint cancelled", Fixture.Run("unroad 14 8"));
             Assert.Null(Fixture.Tile(14, 8).Content.GetStructure());
-            Assert.StartsWith("DirtRoad blueprints at 14,8", Run("road DirtRoad 14 8"));
+            Assert.StartsWith("DirtRoad blueprints at 14,8", Fixture.Run("road DirtRoad 14 8"));
         }
 
         [Fact]
@@ -166,31 +130,31 @@ namespace PC.Tests
         {
             PCLogisticManagerState state = Fixture.Logistics.GetState();
             int actions = state.CurrentLogisticActions;
-            Assert.Contains("(tile Hidden), requests 1", Run("explore 30 30"));
+            Assert.Contains("(tile Hidden), requests 1", Fixture.Run("explore 30 30"));
             Assert.Equal(actions + 1, state.CurrentLogisticActions);
             while (state.CanStartNewLogisticAction)
             {
-                Run("explore 31 31");
+                Fixture.Run("explore 31 31");
             }
-            Assert.StartsWith($"all {state.MaxLogisticActions} logistic actions are in use", Run("explore 32 32"));
+            Assert.StartsWith($"all {state.MaxLogisticActions} logistic actions are in use", Fixture.Run("explore 32 32"));
         }
 
         [Fact]
         public void SpawnerPlacesDepositsOverTime()
         {
-            Assert.StartsWith("spawner TreeSpawner at 30,10: 0 TreeDeposit in range", Run("spawner TreeSpawner 30 10"));
+            Assert.StartsWith("spawner TreeSpawner at 30,10: 0 TreeDeposit in range", Fixture.Run("spawner TreeSpawner 30 10"));
             Fixture.Game.RunFrames(10000);
-            string spawned = Run("spawner 30 10");
+            string spawned = Fixture.Run("spawner 30 10");
             // One a spawn event (a day apart), up to the spawner's limit, each a deposit building
             // that gatherers can collect.
             int count = int.Parse(System.Text.RegularExpressions.Regex.Match(spawned, @"30,10: (\d+) TreeDeposit").Groups[1].Value);
-            PCSpawnerInstance spawner = Fixture.Game.Container.Resolve<PCResourceDepositSpawnersManager>().GetState().Spawners.Single(s => s.PositionTile == Fixture.Tile(30, 10));
-            int limit = spawner.ProvideData.ObjectLimit(Fixture.Game.Container.Resolve<PCDefaults>().CurrentDifficultyLevel);
+            PCSpawnerInstance spawner = Fixture.Resolve<PCResourceDepositSpawnersManager>().GetState().Spawners.Single(s => s.PositionTile == Fixture.Tile(30, 10));
+            int limit = spawner.ProvideData.ObjectLimit(Fixture.Resolve<PCDefaults>().CurrentDifficultyLevel);
             Assert.InRange(count, 2, limit);
             Assert.Equal(count, System.Text.RegularExpressions.Regex.Matches(spawned, @"\(Building\)").Count);
 
-            Assert.StartsWith("no spawner 'Geyser'", Run("spawner Geyser 30 10"));
-            Assert.StartsWith("no spawner at 31,10", Run("spawner 31 10"));
+            Assert.StartsWith("no spawner 'Geyser'", Fixture.Run("spawner Geyser 30 10"));
+            Assert.StartsWith("no spawner at 31,10", Fixture.Run("spawner 31 10"));
         }
     }
 
@@ -207,29 +171,13 @@ namespace PC.Tests
             Fixture = fixture;
         }
 
-        private string Run(string line)
-        {
-            TextWriter console = Console.Out;
-            StringWriter output = new StringWriter();
-            Console.SetOut(output);
-            try
-            {
-                Fixture.Commands.Run(line);
-            }
-            finally
-            {
-                Console.SetOut(console);
-            }
-            return output.ToString();
-        }
-
         [Fact]
         public void HeapIsHauledIntoStock()
         {
             PCResourceHeapManager heaps = Fixture.Tile(LogisticsGame.WarehouseX, LogisticsGame.WarehouseY).Content.GetStructure()
                 .GetStructureResourceManager().HeapManager;
             int planks = Fixture.Resources.GetResourceAmount("Planks");
-            Assert.StartsWith("heaps at 10,10: Planks=8", Run("heap 10 10 Planks 8"));
+            Assert.StartsWith("heaps at 10,10: Planks=8", Fixture.Run("heap 10 10 Planks 8"));
             PCResourceHeap heap = heaps.GetHeapById("Planks");
             Assert.NotEmpty(heap.Requests);
             // The warehouse's porters take it in the work phase of a day.
@@ -240,8 +188,8 @@ namespace PC.Tests
             Assert.Equal(planks + 8, Fixture.Resources.GetResourceAmount("Planks"));
             Assert.Equal(0, heap.HeapAmount);
 
-            Assert.StartsWith("no resource 'Gold'", Run("heap 10 10 Gold 5"));
-            Assert.StartsWith("no structure at 30,30", Run("heap 30 30 Stone 5"));
+            Assert.StartsWith("no resource 'Gold'", Fixture.Run("heap 10 10 Gold 5"));
+            Assert.StartsWith("no structure at 30,30", Fixture.Run("heap 30 30 Stone 5"));
         }
     }
 
@@ -258,70 +206,46 @@ namespace PC.Tests
             Fixture = fixture;
         }
 
-        private string Run(string line)
-        {
-            TextWriter console = Console.Out;
-            StringWriter output = new StringWriter();
-            Console.SetOut(output);
-            try
-            {
-                Fixture.Commands.Run(line);
-            }
-            finally
-            {
-                Console.SetOut(console);
-            }
-            return output.ToString();
-        }
-
         private int DepositAmount(int x, int y, string resource)
         {
             return Fixture.Tile(x, y).Content.GetStructure().GetResourceDepositInstance().ResourceDepositsCollection.TryGetResourceValueById(resource);
         }
 
-        private void RunUntil(Func<bool> done)
-        {
-            for (int i = 0; i < 4000 && !done(); i++)
-            {
-                Fixture.Game.RunFrames(1);
-            }
-        }
-
         [Fact]
         public void GatherersBuildingAndMarkedAreaEmptyDepositsIntoStock()
         {
-            Run("spawn TreeDeposit 14 14");
-            Run("spawn StoneDeposit 16 14");
-            Assert.Contains("Lumberjack at 13,12", Run("spawn Lumberjack 13 12"));
-            Assert.Contains("gatherers, 1 deposits 14,14(Wood=", Run("gather"));
+            Fixture.Run("spawn TreeDeposit 14 14");
+            Fixture.Run("spawn StoneDeposit 16 14");
+            Assert.Contains("Lumberjack at 13,12", Fixture.Run("spawn Lumberjack 13 12"));
+            Assert.Contains("gatherers, 1 deposits 14,14(Wood=", Fixture.Run("gather"));
             PCLogisticManagerState state = Fixture.Logistics.GetState();
             int actions = state.CurrentLogisticActions;
-            Assert.Matches(@"\d+: area, 1 deposits 16,14\(Stone=50, requests Waiting=1\); gathering Stone=on", Run("gather 16 13 16 15"));
+            Assert.Matches(@"\d+: area, 1 deposits 16,14\(Stone=50, requests Waiting=1\); gathering Stone=on", Fixture.Run("gather 16 13 16 15"));
             Assert.Equal(actions + 1, state.CurrentLogisticActions);
 
             int wood = DepositAmount(14, 14, "Wood");
             int stone = Fixture.Resources.GetResourceAmount("Stone");
             // A scavenger takes one load (10) from the deposit; porters carry it into stock.
-            RunUntil(() => Fixture.Resources.GetResourceAmount("Stone") > stone);
+            Fixture.RunUntil(() => Fixture.Resources.GetResourceAmount("Stone") > stone);
             Assert.Equal(stone + 10, Fixture.Resources.GetResourceAmount("Stone"));
             Assert.Equal(40, DepositAmount(16, 14, "Stone"));
-            RunUntil(() => DepositAmount(14, 14, "Wood") < wood);
+            Fixture.RunUntil(() => DepositAmount(14, 14, "Wood") < wood);
             Assert.True(DepositAmount(14, 14, "Wood") < wood);
 
-            Assert.StartsWith("no deposit to gather between 1,1 and 2,2", Run("gather 1 1 2 2"));
-            Assert.StartsWith("no deposit group 9", Run("gather-off 9 Wood"));
+            Assert.StartsWith("no deposit to gather between 1,1 and 2,2", Fixture.Run("gather 1 1 2 2"));
+            Assert.StartsWith("no deposit group 9", Fixture.Run("gather-off 9 Wood"));
         }
 
         [Fact]
         public void SwitchingOffTheOnlyResourceRemovesTheArea()
         {
-            Run("spawn StoneDeposit 20 12");
-            Run("gather 20 12 20 12");
+            Fixture.Run("spawn StoneDeposit 20 12");
+            Fixture.Run("gather 20 12 20 12");
             PCLogisticManagerState state = Fixture.Logistics.GetState();
             int actions = state.CurrentLogisticActions;
-            int group = Fixture.Game.Container.Resolve<PC.Buildings.PCDepositGroupManager>().Groups.Count - 1;
-            Assert.StartsWith($"group {group} holds no Wood (it holds Stone)", Run($"gather-off {group} Wood"));
-            Assert.StartsWith($"group {group}: nothing left to gather, group removed", Run($"gather-off {group} Stone"));
+            int group = Fixture.Resolve<PC.Buildings.PCDepositGroupManager>().Groups.Count - 1;
+            Assert.StartsWith($"group {group} holds no Wood (it holds Stone)", Fixture.Run($"gather-off {group} Wood"));
+            Assert.StartsWith($"group {group}: nothing left to gather, group removed", Fixture.Run($"gather-off {group} Stone"));
             Assert.Equal(actions - 1, state.CurrentLogisticActions);
         }
     }
@@ -339,64 +263,40 @@ namespace PC.Tests
             Fixture = fixture;
         }
 
-        private string Run(string line)
-        {
-            TextWriter console = Console.Out;
-            StringWriter output = new StringWriter();
-            Console.SetOut(output);
-            try
-            {
-                Fixture.Commands.Run(line);
-            }
-            finally
-            {
-                Console.SetOut(console);
-            }
-            return output.ToString();
-        }
-
-        private void RunUntil(Func<bool> done)
-        {
-            for (int i = 0; i < 4000 && !done(); i++)
-            {
-                Fixture.Game.RunFrames(1);
-            }
-        }
-
         [Fact]
         public void DerelictIsScavengedIntoStock()
         {
-            Assert.Contains("modules OldShelter=Seen OldCrate=Seen, left Planks=10 Wood=10 Stone=5", Run("derelict Ruin 8 13"));
-            Assert.StartsWith("no scavenging to cancel at 8,13", Run("scavenge 8 13 cancel"));
+            Assert.Contains("modules OldShelter=Seen OldCrate=Seen, left Planks=10 Wood=10 Stone=5", Fixture.Run("derelict Ruin 8 13"));
+            Assert.StartsWith("no scavenging to cancel at 8,13", Fixture.Run("scavenge 8 13 cancel"));
             int planks = Fixture.Resources.GetResourceAmount("Planks");
-            Assert.Contains("scavenging yes", Run("scavenge 8 13"));
-            RunUntil(() => Fixture.Resources.GetResourceAmount("Planks") >= planks + 10 && Run("derelict 8 13").Contains("scavenging no"));
+            Assert.Contains("scavenging yes", Fixture.Run("scavenge 8 13"));
+            Fixture.RunUntil(() => Fixture.Resources.GetResourceAmount("Planks") >= planks + 10 && Fixture.Run("derelict 8 13").Contains("scavenging no"));
             Assert.Equal(planks + 10, Fixture.Resources.GetResourceAmount("Planks"));
-            Assert.Contains("modules OldShelter=Scavenged OldCrate=Scavenged, left nothing, scavenging no", Run("derelict 8 13"));
+            Assert.Contains("modules OldShelter=Scavenged OldCrate=Scavenged, left nothing, scavenging no", Fixture.Run("derelict 8 13"));
 
-            Assert.StartsWith("the derelict at 8,13 cannot be scavenged: nothing left in it", Run("scavenge 8 13"));
-            Assert.StartsWith("the derelict at 8,13 cannot be approached", Run("approach 8 13"));
-            Assert.StartsWith("no derelict at 30,30", Run("scavenge 30 30"));
+            Assert.StartsWith("the derelict at 8,13 cannot be scavenged: nothing left in it", Fixture.Run("scavenge 8 13"));
+            Assert.StartsWith("the derelict at 8,13 cannot be approached", Fixture.Run("approach 8 13"));
+            Assert.StartsWith("no derelict at 30,30", Fixture.Run("scavenge 30 30"));
         }
 
         [Fact]
         public void ApproachedDerelictPlaysItsEventAndIsThenScavenged()
         {
-            Assert.Contains("modules OldRadio=Seen, left Wood=5", Run("derelict Wreck 13 8"));
-            Assert.StartsWith("the derelict at 13,8 cannot be scavenged: a module's event comes first", Run("scavenge 13 8"));
-            Assert.Contains("approaching yes", Run("approach 13 8"));
-            Assert.StartsWith("the derelict at 13,8 cannot be approached: it is being approached", Run("approach 13 8"));
-            PC.GameEvents.PCGameEventsManagerState events = Fixture.Game.Container.Resolve<PC.GameEvents.PCGameEventsManager>().GetState();
+            Assert.Contains("modules OldRadio=Seen, left Wood=5", Fixture.Run("derelict Wreck 13 8"));
+            Assert.StartsWith("the derelict at 13,8 cannot be scavenged: a module's event comes first", Fixture.Run("scavenge 13 8"));
+            Assert.Contains("approaching yes", Fixture.Run("approach 13 8"));
+            Assert.StartsWith("the derelict at 13,8 cannot be approached: it is being approached", Fixture.Run("approach 13 8"));
+            PC.GameEvents.PCGameEventsManagerState events = Fixture.Resolve<PC.GameEvents.PCGameEventsManager>().GetState();
             // An explorer walks there; the module's event starts on arrival.
-            RunUntil(() => events.GameEventsSelectionController.CurrentEvent?.HubAsset.Data.ID == "Hub_Wreck");
+            Fixture.RunUntil(() => events.GameEventsSelectionController.CurrentEvent?.HubAsset.Data.ID == "Hub_Wreck");
             Assert.Equal("Hub_Wreck", events.GameEventsSelectionController.CurrentEvent?.HubAsset.Data.ID);
 
             int wood = Fixture.Resources.GetResourceAmount("Wood");
-            Assert.StartsWith("chose Choice_Wreck_Salvage", Run("choose Choice_Wreck_Salvage"));
+            Assert.StartsWith("chose Choice_Wreck_Salvage", Fixture.Run("choose Choice_Wreck_Salvage"));
             // The event's end lets the scavengers in at once.
-            Assert.Contains("scavenging yes, approaching no", Run("derelict 13 8"));
-            RunUntil(() => Run("derelict 13 8").Contains("scavenging no"));
-            Assert.Contains("modules OldRadio=Scavenged, left nothing", Run("derelict 13 8"));
+            Assert.Contains("scavenging yes, approaching no", Fixture.Run("derelict 13 8"));
+            Fixture.RunUntil(() => Fixture.Run("derelict 13 8").Contains("scavenging no"));
+            Assert.Contains("modules OldRadio=Scavenged, left nothing", Fixture.Run("derelict 13 8"));
         }
     }
 }

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using Host;
 using PC.Conditions;
@@ -18,63 +17,21 @@ namespace PC.Tests
     /// <summary>
     /// One new game as the host starts it; the progression commands drive it.
     /// </summary>
-    public class ProgressionGame : IDisposable
+    public class ProgressionGame : TestGame
     {
-        private readonly string StandInData;
-
-        public Game Game { get; }
-
-        public Commands Commands { get; }
-
-        public ProgressionGame()
-        {
-            StandInData = Path.Combine(Path.GetTempPath(), "pc-progression-tests-" + Guid.NewGuid().ToString("N"));
-            Environment.SetEnvironmentVariable("UNITY_STANDIN_DATA", StandInData);
-            Game = Game.Boot();
-            Commands = new Commands(Game);
-            Game.NewGame(Game.FindRuleset("Default"), 1234);
-        }
-
-        public T Get<T>() => Game.Container.Resolve<T>();
-
-        public string Run(string line)
-        {
-            TextWriter console = Console.Out;
-            StringWriter output = new StringWriter();
-            Console.SetOut(output);
-            try
-            {
-                Commands.Run(line);
-            }
-            finally
-            {
-                Console.SetOut(console);
-            }
-            return output.ToString();
-        }
-
         /// <summary>
         /// The conditions parsed and bound as the game's content is, checked by the condition manager.
         /// </summary>
         public bool Check(string dependencies, params string[] conditions)
         {
             List<PCConditionDescription> descriptions = conditions.Select((text, i) => new PCConditionDescription(text, i)).ToList();
-            descriptions.ForEach(description => RuleTypes.Bind(Get<PCConditionManager>(), Get<PCEffectManager>(), description));
-            return Get<PCConditionManager>().CheckConditions(descriptions, dependencies, null);
+            descriptions.ForEach(description => RuleTypes.Bind(Resolve<PCConditionManager>(), Resolve<PCEffectManager>(), description));
+            return Resolve<PCConditionManager>().CheckConditions(descriptions, dependencies, null);
         }
 
         public bool HasFlag(string flag) => Game.GameManager.FlagsController().HasCityFlag(flag);
 
-        public int Amount(string resource) => Get<PCResourceManager>().GetResourceAmount(resource);
-
-        public void Dispose()
-        {
-            Environment.SetEnvironmentVariable("UNITY_STANDIN_DATA", null);
-            if (Directory.Exists(StandInData))
-            {
-                Directory.Delete(StandInData, true);
-            }
-        }
+        public int Amount(string resource) => Resources.GetResourceAmount(resource);
     }
 
     public class ProgressionTests : IClassFixture<ProgressionGame>
@@ -89,14 +46,14 @@ namespace PC.Tests
         [Fact]
         public void RegistriesBindTheRuleStringsOfTheContent()
         {
-            IReadOnlyDictionary<PCCondition.ETarget, Dictionary<string, PCCondition>> conditions = Fixture.Get<PCConditionManager>().ReadOnlyConditions;
+            IReadOnlyDictionary<PCCondition.ETarget, Dictionary<string, PCCondition>> conditions = Fixture.Resolve<PCConditionManager>().ReadOnlyConditions;
             Assert.IsType<PCConditionCityHasFlag>(conditions[PCCondition.ETarget.City]["has_flag"]);
-            Assert.IsType<PCEffectQuestAccept>(Fixture.Get<PCEffectManager>().ReadOnlyEffects[PCCondition.ETarget.Quest]["accept"]);
+            Assert.IsType<PCEffectQuestAccept>(Fixture.Resolve<PCEffectManager>().ReadOnlyEffects[PCCondition.ETarget.Quest]["accept"]);
 
-            PCGameEventsManagerState events = Fixture.Get<PCGameEventsManager>().GetState();
+            PCGameEventsManagerState events = Fixture.Resolve<PCGameEventsManager>().GetState();
             PCGameEventInstance stranger = events.GetEventByID("Hub_Stranger");
             Assert.All(stranger.HubAsset.ConditionDescriptionsReadOnly, condition => Assert.NotNull(condition.Condition));
-            PCQuest signal = Fixture.Get<PCQuestManager>().GetState().Quests.First(quest => quest.Asset.Data.ID == "Quest_Signal");
+            PCQuest signal = Fixture.Resolve<PCQuestManager>().GetState().Quests.First(quest => quest.Asset.Data.ID == "Quest_Signal");
             Assert.Equal(2, signal.Asset.SuccessConditionDescriptions.Count);
             Assert.All(signal.Asset.SuccessConditionDescriptions, condition => Assert.NotNull(condition.Condition));
         }
@@ -168,7 +125,7 @@ namespace PC.Tests
         [Fact]
         public void ResearchSpendsTheCurrencyAndUnlocksThePerk()
         {
-            PCTechTreeManager techTree = Fixture.Get<PCTechTreeManager>();
+            PCTechTreeManager techTree = Fixture.Resolve<PCTechTreeManager>();
             Fixture.Run($"rule run City.add_resource Knowledge {5 - Fixture.Amount("Knowledge")}");
             Assert.Contains("it costs 10 and there is 5", Fixture.Run("research Perk_Tools"));
             Assert.False(techTree.IsPerkUnlocked("Perk_Tools"));
@@ -185,7 +142,7 @@ namespace PC.Tests
         [Fact]
         public void LawIsPassedSuspendedAndKeptByItsCooldowns()
         {
-            PCLawManager laws = Fixture.Get<PCLawManager>();
+            PCLawManager laws = Fixture.Resolve<PCLawManager>();
             laws.TryGetLawById("Law_Curfew", out PCLaw curfew);
             Fixture.Run("law pass Law_Curfew Settlers_0");
             Assert.True(curfew.IsLawInForce);
@@ -203,7 +160,7 @@ namespace PC.Tests
         [Fact]
         public void EventChoiceQuestAndChapterFollowOneAnother()
         {
-            PCGameEventsManagerState events = Fixture.Get<PCGameEventsManager>().GetState();
+            PCGameEventsManagerState events = Fixture.Resolve<PCGameEventsManager>().GetState();
             Assert.Contains("no event", Fixture.Run("event Hub_Nope"));
             int knowledge = Fixture.Amount("Knowledge");
             Fixture.Run("event Hub_Radio");
@@ -217,12 +174,12 @@ namespace PC.Tests
 
             Fixture.Run("event Hub_Stranger");
             Fixture.Run("choose Choice_Stranger_Welcome");
-            Assert.True(Fixture.Get<PCTraitsManager>().TraitsHolder.HasEventTrait("Trait_Hardworking"));
-            Assert.Equal("Chapter2", Fixture.Get<PCStoryChaptersManager>().GetState().CurrentChapter.ID);
+            Assert.True(Fixture.Resolve<PCTraitsManager>().TraitsHolder.HasEventTrait("Trait_Hardworking"));
+            Assert.Equal("Chapter2", Fixture.Resolve<PCStoryChaptersManager>().GetState().CurrentChapter.ID);
             Assert.Contains("cannot start", Fixture.Run("event Hub_Stranger"));
 
             // The answer to the radio opens the quest: accepted, it succeeds once its flag is set.
-            PCQuestManagerState quests = Fixture.Get<PCQuestManager>().GetState();
+            PCQuestManagerState quests = Fixture.Resolve<PCQuestManager>().GetState();
             Assert.Contains("no quest", Fixture.Run("quest Quest_Nope"));
             Fixture.Run("quest Quest_Signal");
             Fixture.Run("choose Choice_Signal_Accept");
@@ -240,7 +197,7 @@ namespace PC.Tests
         [Fact]
         public void CrisisStartsOnItsFlagAndCountsDown()
         {
-            PCGameEventsManagerState events = Fixture.Get<PCGameEventsManager>().GetState();
+            PCGameEventsManagerState events = Fixture.Resolve<PCGameEventsManager>().GetState();
             Fixture.Run("crisis countdown Crisis_Cold 100");
             Assert.True(Fixture.HasFlag("CountdownToCrisis_Crisis_Cold"));
             Fixture.Run("crisis start Crisis_Cold");
@@ -253,7 +210,7 @@ namespace PC.Tests
         [Fact]
         public void TraitIsGainedAndLost()
         {
-            PCTraitsHolder holder = Fixture.Get<PCTraitsManager>().TraitsHolder;
+            PCTraitsHolder holder = Fixture.Resolve<PCTraitsManager>().TraitsHolder;
             Fixture.Run("trait add Trait_ColdSnap");
             Assert.True(holder.HasEventTrait("Trait_ColdSnap"));
             Assert.Contains("on already", Fixture.Run("trait add Trait_ColdSnap"));
@@ -268,15 +225,15 @@ namespace PC.Tests
             try
             {
                 Fixture.Run("new Default 1234 Outpost");
-                Assert.Equal("Outpost", Fixture.Get<PC.Scenarios.PCScenarioManager>().ScenarioToRun.GetId());
-                Fixture.Get<PCLawManager>().TryGetLawById("Law_Rations", out PCLaw rations);
+                Assert.Equal("Outpost", Fixture.Resolve<PC.Scenarios.PCScenarioManager>().ScenarioToRun.GetId());
+                Fixture.Resolve<PCLawManager>().TryGetLawById("Law_Rations", out PCLaw rations);
                 Assert.True(rations.IsLawInForce);
-                Assert.True(Fixture.Get<PCTechTreeManager>().IsPerkUnlocked("Perk_Tools"));
+                Assert.True(Fixture.Resolve<PCTechTreeManager>().IsPerkUnlocked("Perk_Tools"));
                 Assert.Equal(30, Fixture.Amount("Knowledge"));
                 Assert.True(Fixture.HasFlag("OutpostFounded"));
                 Assert.Contains("content locks: DistrictView;", Fixture.Run("status"));
 
-                PC.ContentLock.PCContentLockManager locks = Fixture.Get<PC.ContentLock.PCContentLockManager>();
+                PC.ContentLock.PCContentLockManager locks = Fixture.Resolve<PC.ContentLock.PCContentLockManager>();
                 Fixture.Run("rule run City.unlock_ui DistrictView");
                 Assert.False(locks.IsLockTypeActive(PC.ContentLock.PCContentLockManagerState.EContentLockType.DistrictView));
             }
@@ -325,7 +282,7 @@ namespace PC.Tests
         public void AverageUnrestWeighsEachValueByTheTicksItHeld()
         {
             PC.Statistics.PCStatisticsManager statistics = Fixture.Game.GameManager.StatisticsManager();
-            PC.ITimeManager time = Fixture.Get<PC.ITimeManager>();
+            PC.ITimeManager time = Fixture.Resolve<PC.ITimeManager>();
             Fixture.Run("tribe Settlers_0 unrest 40");
             int start = time.CurrentTick;
             float before = statistics.GetAvarageValue(PC.Statistics.PCStatisticsManager.StatusticValueType.Unrest);
@@ -351,14 +308,14 @@ namespace PC.Tests
         [Fact]
         public void LeadersKnowTheirActorsAndThePromiseQuestCheckNamesThem()
         {
-            foreach (PC.Citizens.PCCitizenLeader leader in Fixture.Get<PC.Citizens.PCCitizenManager>().GetState().LeadersById.Values)
+            foreach (PC.Citizens.PCCitizenLeader leader in Fixture.Resolve<PC.Citizens.PCCitizenManager>().GetState().LeadersById.Values)
             {
                 Assert.Equal(leader.ActorID, leader.Actor.GetAssetId());
                 Assert.Same(leader, leader.Actor.Leader);
             }
             Fixture.Game.RunFrames(3000);
-            PC.Citizens.PCCitizenLeader tribeLeader = Fixture.Get<PC.Citizens.PCCitizenManager>().GetActiveTribes().First().TribeLeader;
-            Assert.Contains($"{tribeLeader.Asset.Data.ID}|{tribeLeader.Actor.GetLocalizedName()}:", Fixture.Get<PCQuestManager>().GetState().PromiseQuestsLog);
+            PC.Citizens.PCCitizenLeader tribeLeader = Fixture.Resolve<PC.Citizens.PCCitizenManager>().GetActiveTribes().First().TribeLeader;
+            Assert.Contains($"{tribeLeader.Asset.Data.ID}|{tribeLeader.Actor.GetLocalizedName()}:", Fixture.Resolve<PCQuestManager>().GetState().PromiseQuestsLog);
         }
     }
 }

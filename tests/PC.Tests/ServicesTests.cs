@@ -17,64 +17,27 @@ namespace PC.Tests
     /// One new game on a generated map, as the host runs it, with the Steam stand-in signed in;
     /// the services' commands drive it.
     /// </summary>
-    public class ServicesGame : IDisposable
+    public class ServicesGame : TestGame
     {
-        private readonly string StandInData;
-
-        public Game Game { get; }
-
-        public Commands Commands { get; }
-
-        public ServicesGame()
+        public ServicesGame() : base(standInData =>
         {
-            StandInData = Path.Combine(Path.GetTempPath(), "pc-services-tests-" + Guid.NewGuid().ToString("N"));
-            Environment.SetEnvironmentVariable("UNITY_STANDIN_DATA", StandInData);
             Environment.SetEnvironmentVariable("STEAM_STANDIN_USER", "76561197960287930");
-            Environment.SetEnvironmentVariable("STEAM_STANDIN_WORKSHOP", Path.Combine(StandInData, "steamapps"));
-            Game = Game.Boot();
-            Commands = new Commands(Game);
-            Game.NewGame(Game.FindRuleset("Default"), 1234);
-        }
-
-        public T Resolve<T>() => Game.Container.Resolve<T>();
-
-        /// <summary>
-        /// Runs a command; returns what it printed, the engine's warnings and errors included.
-        /// </summary>
-        public string Run(string line)
+            Environment.SetEnvironmentVariable("STEAM_STANDIN_WORKSHOP", Path.Combine(standInData, "steamapps"));
+        })
         {
-            TextWriter console = Console.Out;
-            TextWriter errors = Console.Error;
-            StringWriter output = new StringWriter();
-            Console.SetOut(output);
-            Console.SetError(output);
-            try
-            {
-                Commands.Run(line);
-            }
-            finally
-            {
-                Console.SetOut(console);
-                Console.SetError(errors);
-            }
-            return output.ToString();
+            RunShowsErrors = true;
         }
 
-        public void Dispose()
+        public override void Dispose()
         {
             LocalizationManager.CurrentLanguage = "English";
             LocalizationExtensionMethods.ResetUserGenderHash();
-            // Not Game.Quit: the engine stand-in's quit is final for the process, and later test
-            // classes start games of their own. Steam is signed out instead.
+            // Steam is signed out instead of Game.Quit, for later test classes' games.
             Steamworks.SteamClient.Shutdown();
             UnityEngine.Time.timeScale = 1;
-            Environment.SetEnvironmentVariable("UNITY_STANDIN_DATA", null);
             Environment.SetEnvironmentVariable("STEAM_STANDIN_USER", null);
             Environment.SetEnvironmentVariable("STEAM_STANDIN_WORKSHOP", null);
-            if (Directory.Exists(StandInData))
-            {
-                Directory.Delete(StandInData, true);
-            }
+            base.Dispose();
         }
     }
 

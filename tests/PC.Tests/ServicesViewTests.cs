@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Host;
-using PC.TerrainGrid;
 using Xunit;
 
 namespace PC.Tests
@@ -12,47 +11,11 @@ namespace PC.Tests
     /// One new game on a generated map, as the host runs it, with a warehouse for a district;
     /// the view and status commands show it.
     /// </summary>
-    public class ServicesViewGame : IDisposable
+    public class ServicesViewGame : TestGame
     {
-        private readonly string StandInData;
-
-        public Game Game { get; }
-
-        public Commands Commands { get; }
-
         public ServicesViewGame()
         {
-            StandInData = Path.Combine(Path.GetTempPath(), "pc-view-tests-" + Guid.NewGuid().ToString("N"));
-            Environment.SetEnvironmentVariable("UNITY_STANDIN_DATA", StandInData);
-            Game = Game.Boot();
-            Commands = new Commands(Game);
-            Game.NewGame(Game.FindRuleset("Default"), 1234);
             Run("spawn Warehouse 10 10");
-        }
-
-        public string Run(string line)
-        {
-            TextWriter console = Console.Out;
-            StringWriter output = new StringWriter();
-            Console.SetOut(output);
-            try
-            {
-                Assert.True(Commands.Run(line));
-            }
-            finally
-            {
-                Console.SetOut(console);
-            }
-            return output.ToString();
-        }
-
-        public void Dispose()
-        {
-            Environment.SetEnvironmentVariable("UNITY_STANDIN_DATA", null);
-            if (Directory.Exists(StandInData))
-            {
-                Directory.Delete(StandInData, true);
-            }
         }
     }
 
@@ -85,7 +48,7 @@ namespace PC.Tests
         [Fact]
         public void RainIsDecidedAPhaseAheadAndWetsTheView()
         {
-            PCDayPhaseSettingsManager phases = Fixture.Game.Container.Resolve<PCDayPhaseSettingsManager>();
+            PCDayPhaseSettingsManager phases = Fixture.Resolve<PCDayPhaseSettingsManager>();
             EDayPhase phase = phases.GetCurrentPhase();
             bool nextDecided = phases.RainDuringDayPhase[PCDayPhaseSettingsManager.GetPhaseAfterTarget(phase)];
             int rainyPhases = 0;
@@ -114,7 +77,7 @@ namespace PC.Tests
         [Fact]
         public void SunMoonAndWaterFollowTheDayPhase()
         {
-            PCDayPhaseSettingsManager phases = Fixture.Game.Container.Resolve<PCDayPhaseSettingsManager>();
+            PCDayPhaseSettingsManager phases = Fixture.Resolve<PCDayPhaseSettingsManager>();
             Dictionary<EDayPhase, (string Sun, float Shallow)> firstSeen = new Dictionary<EDayPhase, (string, float)>();
             for (int tick = 0; tick < 30 && firstSeen.Count < 4; tick++)
             {
@@ -137,7 +100,7 @@ namespace PC.Tests
         {
             Assert.Contains("BuildingBuildCommand", Fixture.Run("build Sawmill 20 10"));
             Assert.Equal("building Sawmill at (102.5, 0, 52.5): 0%, under construction, shown:", Line(Fixture.Run("view"), "building Sawmill"));
-            PCConstructionProductionCycleCommand construction = (PCConstructionProductionCycleCommand)PCTerrainGridController.Instance.GetTile(20, 10).Content.GetStructure().GetStructureContent();
+            PCConstructionProductionCycleCommand construction = (PCConstructionProductionCycleCommand)Fixture.Tile(20, 10).Content.GetStructure().GetStructureContent();
             PCProductionCycle cycle = construction.GetProductionCycle();
 
             // Once the builders work, the construction is set half done, as a cancelled
