@@ -493,19 +493,6 @@ namespace Host
                 + string.Join(" ", tiles.Select(tile => $"{tile.GlobalIndex_X},{tile.GlobalIndex_Y}"));
         }
 
-        private static PCTerrainGridTile LogisticsTile(string x, string y)
-        {
-            if (!int.TryParse(x, NumberStyles.AllowLeadingSign, CultureInfo.InvariantCulture, out int tileX)
-                || !int.TryParse(y, NumberStyles.AllowLeadingSign, CultureInfo.InvariantCulture, out int tileY))
-            {
-                throw new ArgumentException($"'{x} {y}' is not a tile");
-            }
-            PCTerrainGridTile tile = Grid.GetTile(tileX, tileY);
-            if (tile == null)
-            {
-                throw new ArgumentException($"no tile {tileX},{tileY} (the map spans {Grid.GetMinTileIndexX}..{Grid.GetMaxTileIndexX}, {Grid.GetMinTileIndexY}..{Grid.GetMaxTileIndexY})");
-            }
-            return tile;
-        }
+        private PCTerrainGridTile LogisticsTile(string x, string y) => TileAt(new[] { x, y }, 0, "<x> <y>");
     }
 }
