@@ -71,6 +71,7 @@ namespace Host
                     + (cluster.ClusterDiseaseManager.IsContaminated ? $", epidemic ({cluster.ClusterDiseaseManager.FinalDiseaseSpreadingChance:0}% spreading chance)" : "")
                     + $", crime {citizens.ClusterCrimeManager.CurrentCrimeValue}");
             }
+            lines.AddRange(Game.Container.Resolve<PCBuildingManager>().GetState().CreatedStructures.Piers.SelectMany(PierTransfers));
             return string.Join("\n", lines);
         }
 
@@ -229,6 +230,8 @@ namespace Host
 
         /// <summary>
         /// move-citizens &lt;from&gt; &lt;to&gt; &lt;tribe&gt; &lt;n&gt;: PCClusterCitizenManager.TransferCitizens, as the district panel calls it.
+        /// Where the target district cannot be reached over land, the game sends them by pier (GetBestFittingPier, CreateTransfer):
+        /// they walk to the source district's pier and sail once all are there; ticks and citizens show them arrive.
         /// </summary>
         private void MoveCitizens(string[] words)
         {
@@ -243,10 +246,30 @@ namespace Host
                 throw new ArgumentException("the citizens are in that district already");
             }
             PCCitizenTribe tribe = ParseTribe(words[3]);
+            PC.Buildings.PCCreatedStructures structures = Game.Container.Resolve<PCBuildingManager>().GetState().CreatedStructures;
+            bool byPier = !to.CenterTile.IsOnAvailableRegion(from.CenterTile);
+            // The piers the game would pick (TransferCitizens, then the transfer's Initialize); without one the district panel offers no move.
+            PCBuildingFunctionModulePierHandler pier = byPier ? structures.GetBestFittingPier(from, to.CenterTile) : null;
+            if (byPier && (pier == null || structures.GetBestFittingPier(to, pier.RootFunction.BuildingInstance.LogisticPoint.Tile) == null))
+            {
+                throw new ArgumentException($"{to.GetClusterName()} cannot be reached over land from {from.GetClusterName()}, and "
+                    + (pier == null ? $"{from.GetClusterName()} has no pier" : $"{to.GetClusterName()} has no pier to land at"));
+            }
             int fromBefore = from.ClusterCitizenManager.Citizens.Count;
             from.ClusterCitizenManager.TransferCitizens(to, new List<Tuple<PCCitizenTribe, int>> { Tuple.Create(tribe, ParseNumber(words[4])) });
             Console.WriteLine($"moved {fromBefore - from.ClusterCitizenManager.Citizens.Count}: {from.GetClusterName()} has {from.ClusterCitizenManager.Citizens.Count}, "
-                + $"{to.GetClusterName()} has {to.ClusterCitizenManager.Citizens.Count}");
+                + $"{to.GetClusterName()} has {to.ClusterCitizenManager.Citizens.Count}" + (byPier ? "; " + string.Join("; ", PierTransfers(pier)) : ""));
+        }
+
+        /// <summary>
+        /// The pier's transfers under way: from and to which pier, how many citizens still walk to it and how many are on board.
+        /// </summary>
+        private static IEnumerable<string> PierTransfers(PCBuildingFunctionModulePierHandler pier)
+        {
+            return pier.ActiveTransfersDeparturesList.Select(transfer => $"by pier {BuildingName(pier.RootFunction.BuildingInstance)} to pier "
+                + $"{BuildingName(transfer.TargetPier.RootFunction.BuildingInstance)} ({transfer.ProvideTargetCluster.GetClusterName()}): "
+                + $"{transfer.ProvideIncomingCitizens.Count} walking to the pier, {transfer.ProvideCitizensReadyToTransport.Count} "
+                + (transfer.TransportInstance ? "sailing" : "waiting on the pier"));
         }
 
         /// <summary>

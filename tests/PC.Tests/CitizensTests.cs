@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
-using Host;
 using PC.Citizens;
 using PC.TerrainGrid;
 using Xunit;
@@ -12,25 +10,14 @@ namespace PC.Tests
     /// <summary>
     /// One new game on a generated map, as the host runs it; the citizens' commands drive it.
     /// </summary>
-    public class CitizensGame : IDisposable
+    public class CitizensGame : TestGame
     {
-        private readonly string StandInData;
-
-        public Game Game { get; }
-
-        public Commands Commands { get; }
-
         public CitizensGame() : this(false)
         {
         }
 
         protected CitizensGame(bool withDistrict)
         {
-            StandInData = Path.Combine(Path.GetTempPath(), "pc-citizens-tests-" + Guid.NewGuid().ToString("N"));
-            Environment.SetEnvironmentVariable("UNITY_STANDIN_DATA", StandInData);
-            Game = Game.Boot();
-            Commands = new Commands(Game);
-            Game.NewGame(Game.FindRuleset("Default"), 1234);
             if (withDistrict)
             {
                 // A warehouse starts the district; three tents shelter 12, a campfire offers leisure, a canteen meals.
@@ -43,44 +30,11 @@ namespace PC.Tests
             }
         }
 
-        private void Place(string buildingId, int x, int y)
-        {
-            Game.Container.Resolve<PCBuildingManager>().TryGetBuilding(buildingId, out PCBuilding building);
-            PCTerrainGridController.Instance.WorldObjectController.CreateNewStructureAtTile(building,
-                PCTerrainGridController.Instance.GetTile(x, y), instantBuild: true, checkRegionAvailability: false);
-        }
-
         public PCCluster District => Game.Container.Resolve<PCClusterManager>().GetClusters().First();
 
         public PCCitizenManager Citizens => Game.Container.Resolve<PCCitizenManager>();
 
         public PCCitizenTribe Tribe(string assetId) => Citizens.GetTribesByAssetIds(assetId).First();
-
-        public string Run(string line)
-        {
-            TextWriter console = Console.Out;
-            StringWriter output = new StringWriter();
-            Console.SetOut(output);
-            try
-            {
-                Commands.Run(line);
-            }
-            finally
-            {
-                Console.SetOut(console);
-            }
-            return output.ToString();
-        }
-
-        public void Dispose()
-        {
-            // No Game.Quit(): the engine's quit message is once a process, and later games in this test run would stall.
-            Environment.SetEnvironmentVariable("UNITY_STANDIN_DATA", null);
-            if (Directory.Exists(StandInData))
-            {
-                Directory.Delete(StandInData, true);
-            }
-        }
     }
 
     public class CitizensTests : IClassFixture<CitizensGame>
@@ -283,7 +237,7 @@ namespace PC.Tests
             Fixture.Run("tick 60");
             Assert.Contains("no district '2'", Fixture.Run("move-citizens 1 2 Settlers 1"));
             Assert.Contains("districts 1 -> 2", Fixture.Run("wall 60 79 60 60 79 60"));
-            List<PCCluster> districts = Fixture.Game.Container.Resolve<PCClusterManager>().GetClusters().ToList();
+            List<PCCluster> districts = Fixture.Resolve<PCClusterManager>().GetClusters().ToList();
             Assert.Equal(2, districts.Count);
             Assert.True(districts[1].IsInRange(PCTerrainGridController.Instance.GetTile(70, 70)));
 
@@ -293,6 +247,61 @@ namespace PC.Tests
             Assert.Equal(first - 3, districts[0].ClusterCitizenManager.Citizens.Count);
             Assert.Equal(second + 3, districts[1].ClusterCitizenManager.Citizens.Count);
             Assert.Contains("in that district already", Fixture.Run("move-citizens 2 2 Settlers 1"));
+        }
+    }
+
+    /// <summary>
+    /// The district game on a map whose squares' terrain, as a map square scene would give it, dips under the water level in a
+    /// channel: the generator makes deep water at x 20-22 (shallows at 18-19 and 23), so land east of it is a region of its own.
+    /// </summary>
+    public class WaterGame : DistrictGame
+    {
+        protected override void PrepareMap()
+        {
+            UnityEngine.TerrainData terrain = Game.Container.Resolve<PC.LevelGenerator.PCLevelGeneratorManager>().DefaultMapSquareTerrain.terrainData;
+            int size = terrain.heightmapResolution;
+            float[,] heights = new float[size, size];
+            for (int y = 0; y < size; y++)
+            {
+                for (int x = 0; x < size; x++)
+                {
+                    heights[y, x] = (x >= 16 && x <= 18 ? 1.8f : 3.2f) / terrain.size.y;
+                }
+            }
+            terrain.SetHeights(0, 0, heights);
+            Game.Container.Resolve<PCWaterManager>().SetNewWaterLevel(3f, 2f, 1f);
+        }
+    }
+
+    public class PierTests : IClassFixture<WaterGame>
+    {
+        private readonly WaterGame Fixture;
+
+        public PierTests(WaterGame fixture)
+        {
+            Fixture = fixture;
+        }
+
+        [Fact]
+        public void CitizensCrossTheWaterByPier()
+        {
+            Fixture.Run("spawn Warehouse 30 10");
+            Fixture.Run("spawn Tent 34 10");
+            Assert.Contains("District 1 has no pier", Fixture.Run("move-citizens 1 2 Settlers 3"));
+            Fixture.Run("spawn Pier 18 10 3");
+            Assert.Contains("District 2 has no pier to land at", Fixture.Run("move-citizens 1 2 Settlers 3"));
+            Fixture.Run("spawn Pier 23 10 1");
+
+            PCCluster second = Fixture.Resolve<PCClusterManager>().GetClusters().Last();
+            Assert.Contains("by pier Pier@18,10 to pier Pier@23,10 (District 2): 3 walking to the pier", Fixture.Run("move-citizens 1 2 Settlers 3"));
+            Assert.Equal(7, Fixture.District.ClusterCitizenManager.Citizens.Count);
+            Assert.Empty(second.ClusterCitizenManager.Citizens);
+            for (int i = 0; i < 60 && second.ClusterCitizenManager.Citizens.Count == 0; i++)
+            {
+                Fixture.Game.RunFrames(60);
+            }
+            Assert.Equal(3, second.ClusterCitizenManager.Citizens.Count);
+            Assert.Empty(Fixture.Resolve<PCBuildingManager>().GetState().CreatedStructures.PiersTransfers);
         }
     }
 
@@ -343,13 +352,13 @@ namespace PC.Tests
         public void CitizensEatAtTheCanteenAndOutliveTheirHunger()
         {
             // The canteen's Food supply is filled from the warehouse; hunger falls by the hour and a meal raises it.
-            PCResourceManager resources = Fixture.Game.Container.Resolve<PCResourceManager>();
+            PCResourceManager resources = Fixture.Resolve<PCResourceManager>();
             int food = resources.GetResourceAmount("Food");
             List<PCCitizen> citizens = Fixture.Citizens.GetState().Citizens.ToList();
             Dictionary<PCCitizen, int> lowest = citizens.ToDictionary(citizen => citizen, citizen => citizen.GetNeedValue("FoodNeed"));
             bool recovered = false;
             // Six days: without meals the citizens starve by the fourth or fifth.
-            while (Fixture.Game.Container.Resolve<PCTimeManager>().GetCurrentDay() < 7)
+            while (Fixture.Resolve<PCTimeManager>().GetCurrentDay() < 7)
             {
                 Fixture.Game.RunFrames(30);
                 foreach (PCCitizen citizen in citizens)
@@ -384,7 +393,7 @@ namespace PC.Tests
             // The campfire serves while its worker is at work and firewood is in its supply.
             Fixture.Run("res Firewood +50");
             Fixture.Run("workers 16 10 1");
-            PCBuildingService warmth = Fixture.Game.Container.Resolve<PCBuildingManager>().GetState().BuildingServiceById["Warmth"];
+            PCBuildingService warmth = Fixture.Resolve<PCBuildingManager>().GetState().BuildingServiceById["Warmth"];
             PCBuildingServicesInfluenceCache tent = BuildingAt(14, 10).GetStructureInstance().FunctionsInfluencesCache;
             for (int i = 0; i < 100 && !tent.IsInRangeOfService(warmth); i++)
             {

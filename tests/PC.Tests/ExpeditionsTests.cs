@@ -20,7 +20,7 @@ namespace PC.Tests
             ((IPCBuildingFunctionModuleExpeditionHandlerProvider)((PCBuildingInstance)PCTerrainGridController.Instance.GetTile(14, 10)
                 .Content.GetStructure().GetStructureContent()).ActiveFunction).ExpeditionHandlerModule.ExpeditionSlots.Single();
 
-        public int Food => Game.Container.Resolve<PCResourceManager>().GetResourceAmount("Food");
+        public int Food => Resolve<PCResourceManager>().GetResourceAmount("Food");
 
         public int InDistrict => District.ClusterCitizenManager.Citizens.Count;
     }

@@ -32,7 +32,15 @@ namespace PC.Tests
             beforeBoot?.Invoke(StandInData);
             Game = Game.Boot();
             Commands = new Commands(Game);
+            PrepareMap();
             Game.NewGame(Game.FindRuleset("Default"), 1234);
+        }
+
+        /// <summary>
+        /// Before the map is generated: a fixture may give the map squares' terrain its shape (its own process only).
+        /// </summary>
+        protected virtual void PrepareMap()
+        {
         }
 
         /// <summary>
