@@ -98,15 +98,6 @@ namespace Host
             return tribe;
         }
 
-        private static int ParseNumber(string text)
-        {
-            if (!int.TryParse(text, NumberStyles.Integer, CultureInfo.InvariantCulture, out int value) || value < 0)
-            {
-                throw new ArgumentException($"'{text}' is not a number");
-            }
-            return value;
-        }
-
         /// <summary>
         /// kill &lt;tribe&gt; &lt;n&gt;: PCCitizenManager.KillCitizens, as the city-kill effects call it.
         /// </summary>
@@ -118,7 +109,7 @@ namespace Host
             }
             PCCitizenTribe tribe = ParseTribe(words[1]);
             int before = CitizenManager.GetTotalCitizenCount();
-            int attempted = CitizenManager.KillCitizens(ParseNumber(words[2]), tribe, true);
+            int attempted = CitizenManager.KillCitizens(ParseCount(words[2]), tribe, true);
             Console.WriteLine($"killed {before - CitizenManager.GetTotalCitizenCount()} of {attempted} ({tribe.GetId()} has {tribe.Citizens.Count} left)");
         }
     
@@ -136,7 +127,7 @@ namespace Host
                 PCCitizenTribe newTribe;
                 bool generated = words[1] == "emerge"
                     ? state.EmergeTribe(out newTribe)
-                    : state.ArriveTribe(ParseNumber(words[2]), out newTribe);
+                    : state.ArriveTribe(ParseCount(words[2]), out newTribe);
                 if (!generated)
                 {
                     state.CanGenerateTribeForArriveOrEmerge(out _, out VM.ResultDescription.VMResultDescriptionSet reasons);
@@ -153,7 +144,7 @@ namespace Host
             switch (words[2])
             {
                 case "xp":
-                    tribe.TribeExperience.AddExperience(ParseNumber(words[3]));
+                    tribe.TribeExperience.AddExperience(ParseCount(words[3]));
                     Console.WriteLine($"{tribe.GetId()}: xp {tribe.TribeExperience.ExperienceValue}" + (tribe.TribeExperience.CanLevelUp ? ", ready to upgrade" : ""));
                     break;
                 case "upgrade":
@@ -176,7 +167,7 @@ namespace Host
                     Console.WriteLine($"{tribe.GetId()}: leader {tribe.TribeLeader.GetAssetId()}");
                     break;
                 case "unrest":
-                    tribe.TribeUnrest.CONSOLE_SetUnrestTo(ParseNumber(words[3]), true);
+                    tribe.TribeUnrest.CONSOLE_SetUnrestTo(ParseCount(words[3]), true);
                     Console.WriteLine($"{tribe.GetId()}: unrest {tribe.TribeUnrest.UnrestValue}");
                     break;
                 default:
@@ -208,7 +199,7 @@ namespace Host
             }
             PCCluster cluster = ParseDistrict(words[1]);
             int before = cluster.ClusterCitizenManager.GetTotalSickCitizens();
-            cluster.ClusterDiseaseManager.MakeCitizensSick(ParseNumber(words[2]), "Host", "", EDiseaseSource.Debug);
+            cluster.ClusterDiseaseManager.MakeCitizensSick(ParseCount(words[2]), "Host", "", EDiseaseSource.Debug);
             Console.WriteLine($"district {cluster.GetClusterName()}: {cluster.ClusterCitizenManager.GetTotalSickCitizens() - before} fell sick, "
                 + $"{cluster.ClusterCitizenManager.GetTotalSickCitizens()} sick, epidemic {(cluster.ClusterDiseaseManager.IsContaminated ? "spreading" : "none")}");
         }
@@ -256,7 +247,7 @@ namespace Host
                     + (pier == null ? $"{from.GetClusterName()} has no pier" : $"{to.GetClusterName()} has no pier to land at"));
             }
             int fromBefore = from.ClusterCitizenManager.Citizens.Count;
-            from.ClusterCitizenManager.TransferCitizens(to, new List<Tuple<PCCitizenTribe, int>> { Tuple.Create(tribe, ParseNumber(words[4])) });
+            from.ClusterCitizenManager.TransferCitizens(to, new List<Tuple<PCCitizenTribe, int>> { Tuple.Create(tribe, ParseCount(words[4])) });
             Console.WriteLine($"moved {fromBefore - from.ClusterCitizenManager.Citizens.Count}: {from.GetClusterName()} has {from.ClusterCitizenManager.Citizens.Count}, "
                 + $"{to.GetClusterName()} has {to.ClusterCitizenManager.Citizens.Count}" + (byPier ? "; " + string.Join("; ", PierTransfers(pier)) : ""));
         }
@@ -308,13 +299,10 @@ namespace Host
             {
                 for (int i = 1; i < words.Length; i += 2)
                 {
-                    int x = ParseNumber(words[i]);
-                    int y = ParseNumber(words[i + 1]);
-                    PC.TerrainGrid.PCTerrainGridTile tile = PC.TerrainGrid.PCTerrainGridController.Instance.GetTile(x, y)
-                        ?? throw new ArgumentException($"no tile {x},{y} on the map");
+                    PC.TerrainGrid.PCTerrainGridTile tile = TileAt(words, i, "wall <x1> <y1> <x2> <y2> [<x> <y> ...]");
                     if (!divider.TryAddDividingPoint(tile))
                     {
-                        throw new ArgumentException($"{x},{y} is on the wall already");
+                        throw new ArgumentException($"{words[i]},{words[i + 1]} is on the wall already");
                     }
                 }
                 divider.RecalculateTilesForWallGroups();
@@ -344,14 +332,7 @@ namespace Host
         /// </summary>
         private PCBuildingFunctionModuleCitizensHolder HolderAt(string[] words, string usage)
         {
-            if (words.Length < 3)
-            {
-                throw new ArgumentException("usage: " + usage);
-            }
-            PC.TerrainGrid.PCTerrainGridTile tile = PC.TerrainGrid.PCTerrainGridController.Instance.GetTile(ParseNumber(words[1]), ParseNumber(words[2]))
-                ?? throw new ArgumentException($"no tile {words[1]},{words[2]} on the map");
-            PCBuildingInstance building = tile.Content.GetStructure()?.GetStructureContent() as PCBuildingInstance
-                ?? throw new ArgumentException($"no finished building at {words[1]},{words[2]}");
+            PCBuildingInstance building = BuildingAt(words, 1, usage);
             return (building.ActiveFunction as IPCBuildingFunctionModuleCitizensHolderProvider)?.CitizensHolderModule
                 ?? throw new ArgumentException($"{building.Building.GetAssetID()} at {words[1]},{words[2]} houses no citizens");
         }
@@ -363,7 +344,7 @@ namespace Host
         {
             string usage = $"{words[0]} <x> <y> [n]";
             PCBuildingFunctionModuleCitizensHolder holder = HolderAt(words, usage);
-            int count = words.Length == 4 ? ParseNumber(words[3]) : words.Length == 3 ? 1 : throw new ArgumentException("usage: " + usage);
+            int count = words.Length == 4 ? ParseCount(words[3]) : words.Length == 3 ? 1 : throw new ArgumentException("usage: " + usage);
             for (int i = 0; i < count; i++)
             {
                 if (lockSlots)
@@ -402,15 +383,12 @@ namespace Host
         /// </summary>
         private void Radio(string[] words)
         {
-            const string usage = "usage: radio <x> <y> [accept|decline|skip]";
+            const string usage = "radio <x> <y> [accept|decline|skip]";
             if (words.Length < 3 || words.Length > 4 || words.Length == 4 && words[3] != "accept" && words[3] != "decline" && words[3] != "skip")
             {
-                throw new ArgumentException(usage);
+                throw new ArgumentException("usage: " + usage);
             }
-            PC.TerrainGrid.PCTerrainGridTile tile = PC.TerrainGrid.PCTerrainGridController.Instance.GetTile(ParseNumber(words[1]), ParseNumber(words[2]))
-                ?? throw new ArgumentException($"no tile {words[1]},{words[2]} on the map");
-            PCBuildingInstance building = tile.Content.GetStructure()?.GetStructureContent() as PCBuildingInstance
-                ?? throw new ArgumentException($"no finished building at {words[1]},{words[2]}");
+            PCBuildingInstance building = BuildingAt(words, 1, usage);
             PCBuildingFunctionModuleImmigrationHandler radio = (building.ActiveFunction as IPCBuildingFunctionModuleImmigrationHandlerProvider)?.GetImmigrationHandlerModule()
                 ?? throw new ArgumentException($"{building.Building.GetAssetID()} at {words[1]},{words[2]} receives no immigrants");
             PCBuildingFunctionModuleImmigrationHandler.ImmigrantsStatus status = radio.CurrentStatus;

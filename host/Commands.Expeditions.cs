@@ -47,7 +47,7 @@ namespace Host
                     throw new ArgumentException(usage);
                 }
                 PCBuildingFunctionModuleExpeditionHandlerExpeditionSlot slot = words.Length == 5
-                    ? slots.ElementAtOrDefault(ParseNumber(words[4]) - 1) ?? throw new ArgumentException($"no slot {words[4]} (the radio has {slots.Count})")
+                    ? slots.ElementAtOrDefault(ParseCount(words[4]) - 1) ?? throw new ArgumentException($"no slot {words[4]} (the radio has {slots.Count})")
                     : slots.FirstOrDefault(s => cancel ? s.CanCancelExpedition && s.IsInUse : s.CanReturn);
                 if (cancel)
                 {
@@ -78,9 +78,9 @@ namespace Host
                         throw new ArgumentException(usage);
                     }
                     PCCitizenTribe tribe = ParseTribe(pair[0]);
-                    crew[tribe] = (crew.TryGetValue(tribe, out int count) ? count : 0) + ParseNumber(pair[1]);
+                    crew[tribe] = (crew.TryGetValue(tribe, out int count) ? count : 0) + ParseCount(pair[1]);
                 }
-                int days = ParseNumber(words[6]);
+                int days = ParseCount(words[6]);
                 PCBuildingFunctionModuleExpeditionHandlerExpeditionSlot slot = handler.CreateExpeditionInFreeSlot()
                     ?? throw new ArgumentException($"no free expedition slot (the radio has {slots.Count})");
                 MoveTo(slot.SetExpeditionDestination, target);

@@ -93,7 +93,7 @@ namespace Host
         {
             if (!int.TryParse(text, NumberStyles.Integer, CultureInfo.InvariantCulture, out int value) || value < 0)
             {
-                throw new ArgumentException($"'{text}' is not a number of frames");
+                throw new ArgumentException($"'{text}' is not a count");
             }
             return value;
         }
