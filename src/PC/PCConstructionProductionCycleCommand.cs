@@ -53,7 +53,7 @@ namespace PC
             _ConstructionRequestProvider = GenericFactory.Create<PCLogisticRequestProvider>(this);
 
             Workforce = GenericFactory.Create<PCCitizenWorkforce>(this);
-            Workforce.Initialize(this, ConstructionRequestProvider, GetBuildableArchetype().GetConstructionSlotsBySkills());
+            Workforce.Initialize(this, ConstructionRequestProvider, GetBuildableArchetype().GetConstructionSlotsBySkills(), false);
 
             WaitingExecutorsQueue = GenericFactory.Create<PCLogisitcRequestWaitingExecutorsQueue>(this).Initialize(this);
 

@@ -90,7 +90,7 @@ namespace PC
 		public override void Run()
 		{
 			CreateStatesControllers();
-			Workforce.Initialize(this, ConstructionRequestProvider, GetBuildableArchetype().GetConstructionSlotsBySkills());
+			Workforce.Initialize(this, ConstructionRequestProvider, GetBuildableArchetype().GetConstructionSlotsBySkills(), false);
 
 			ProductionCycle.Initialize(Workforce, this);
 			AfterProductionCycleCreatedEventListeners?.Invoke(this);

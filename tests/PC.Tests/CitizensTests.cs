@@ -56,12 +56,12 @@ namespace PC.Tests
         }
 
         [Fact]
-        public void NeedsFallOverTicks()
+        public void HungerGrowsOverTicks()
         {
             PCCitizen citizen = Fixture.Tribe("Settlers").Citizens.First();
             int food = citizen.GetNeedValue("FoodNeed");
             Fixture.Run("tick 300");
-            Assert.True(citizen.GetNeedValue("FoodNeed") < food);
+            Assert.True(citizen.GetNeedValue("FoodNeed") > food);
         }
 
         [Fact]
@@ -351,11 +351,11 @@ namespace PC.Tests
         [Fact]
         public void CitizensEatAtTheCanteenAndOutliveTheirHunger()
         {
-            // The canteen's Food supply is filled from the warehouse; hunger falls by the hour and a meal raises it.
+            // The canteen's Food supply is filled from the warehouse; hunger grows by the hour and a meal lowers it.
             PCResourceManager resources = Fixture.Resolve<PCResourceManager>();
             int food = resources.GetResourceAmount("Food");
             List<PCCitizen> citizens = Fixture.Citizens.GetState().Citizens.ToList();
-            Dictionary<PCCitizen, int> lowest = citizens.ToDictionary(citizen => citizen, citizen => citizen.GetNeedValue("FoodNeed"));
+            Dictionary<PCCitizen, int> highest = citizens.ToDictionary(citizen => citizen, citizen => citizen.GetNeedValue("FoodNeed"));
             bool recovered = false;
             // Six days: without meals the citizens starve by the fourth or fifth.
             while (Fixture.Resolve<PCTimeManager>().GetCurrentDay() < 7)
@@ -364,8 +364,8 @@ namespace PC.Tests
                 foreach (PCCitizen citizen in citizens)
                 {
                     int hunger = citizen.GetNeedValue("FoodNeed");
-                    recovered |= hunger > lowest[citizen];
-                    lowest[citizen] = Math.Min(lowest[citizen], hunger);
+                    recovered |= hunger < highest[citizen];
+                    highest[citizen] = Math.Max(highest[citizen], hunger);
                 }
             }
             Assert.True(recovered, "no citizen ever ate");
