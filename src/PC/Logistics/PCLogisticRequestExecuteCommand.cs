@@ -130,8 +130,7 @@ namespace PC.Logistics
                 PCLogisticPoint destinationPoint = GetAvailableLogisticPoint(request.GetProvider().LogisticPoint);
 
                 // Source and destination are swapped by direction, so the path's source is always
-                // the pickup side. The first leg therefore targets GetSource for ToProvider and
-                // GetDestination otherwise.
+                // the pickup side, which the first leg targets.
                 if (Request.Direction == ELogisticRequestDirection.ToProvider)
                 {
                     path.Initialize(sourcePoint, destinationPoint, 
@@ -146,7 +145,7 @@ namespace PC.Logistics
                 request.SetPath(path);
             }
 
-            PCLogisticPoint target = Request.Direction == ELogisticRequestDirection.ToProvider ? Request.LogisticPath.GetSource() : Request.LogisticPath.GetDestination();
+            PCLogisticPoint target = Request.LogisticPath.GetSource();
 
             // Must run after the path exists, since SetDelay reads the departure structure from
             // it.
