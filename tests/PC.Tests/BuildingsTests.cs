@@ -30,14 +30,7 @@ namespace PC.Tests
         /// Runs the game a minute of frames at a time until done holds, for at most four days
         /// (citizens without food starve after that).
         /// </summary>
-        public void RunUntil(Func<bool> done)
-        {
-            for (int frames = 0; frames < 4 * 720 && !done(); frames += 60)
-            {
-                Game.RunFrames(60);
-            }
-            Assert.True(done());
-        }
+        public void RunUntil(Func<bool> done) => Assert.True(RunUntil(done, 4 * 720));
     }
 
     public class BuildingsTests : IClassFixture<BuildingsGame>

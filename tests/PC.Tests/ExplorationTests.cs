@@ -18,17 +18,6 @@ namespace PC.Tests
             Place("Warehouse", 10, 10);
             Game.RunFrames(10);
         }
-
-        /// <summary>
-        /// Runs the game a second at a time until the condition holds or the frames run out.
-        /// </summary>
-        public void RunUntil(Func<bool> condition, int maxFrames)
-        {
-            for (int frames = 0; frames < maxFrames && !condition(); frames += 60)
-            {
-                Game.RunFrames(60);
-            }
-        }
     }
 
     public class ExplorationTests : IClassFixture<ExplorationGame>

@@ -26,13 +26,7 @@ namespace PC.Tests
         /// <summary>
         /// Runs the game a frame at a time until done holds, for at most 4000 frames.
         /// </summary>
-        public void RunUntil(Func<bool> done)
-        {
-            for (int i = 0; i < 4000 && !done(); i++)
-            {
-                Game.RunFrames(1);
-            }
-        }
+        public void RunUntil(Func<bool> done) => RunUntil(done, 4000, 1);
     }
 
     public class LogisticsTests : IClassFixture<LogisticsGame>

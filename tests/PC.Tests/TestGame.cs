@@ -65,6 +65,18 @@ namespace PC.Tests
         }
 
         /// <summary>
+        /// Runs the game step frames at a time until done holds or maxFrames have run; returns whether it holds.
+        /// </summary>
+        public bool RunUntil(Func<bool> done, int maxFrames, int step = 60)
+        {
+            for (int frames = 0; frames < maxFrames && !done(); frames += step)
+            {
+                Game.RunFrames(step);
+            }
+            return done();
+        }
+
+        /// <summary>
         /// Runs a command; returns what it printed.
         /// </summary>
         public string Run(string line)
