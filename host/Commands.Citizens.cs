@@ -158,8 +158,8 @@ namespace Host
                     Console.WriteLine($"{tribe.GetId()}: level {tribe.TribeExperience.ExperienceLevel}, {skill.GetId()} {tribe.GetSkill(skill.GetId())?.GetLevel()}");
                     break;
                 case "leader":
-                    PCCitizenLeader leader = tribe.TribeLeaderManager.AddLeaderToPoolByAssetId(words[3])
-                        ?? throw new ArgumentException($"no leader '{words[3]}' for {tribe.GetId()}");
+                    PCCitizenLeader leader = CitizenManager.GetLeaderByAssetIds(words[3]).FirstOrDefault()
+                        ?? throw new ArgumentException($"no leader '{words[3]}'");
                     if (!tribe.TribeLeaderManager.TryChangeTribeLeader(leader))
                     {
                         throw new ArgumentException($"{words[3]} already leads {leader.Tribe?.GetId()}");

@@ -108,7 +108,9 @@ namespace PC.Tests
             PCCitizenTribe settlers = Fixture.Tribe("Settlers");
             Fixture.Run("tribe Settlers leader Leader_Elder");
             Assert.Equal("Leader_Elder", settlers.TribeLeader.GetAssetId());
-            Assert.Contains("already leads", Fixture.Run("tribe Settlers leader Leader_Elder"));
+            Assert.Contains($"already leads {settlers.GetId()}", Fixture.Run("tribe Wanderers leader Leader_Elder"));
+            Assert.NotEqual("Leader_Elder", Fixture.Tribe("Wanderers").TribeLeader?.GetAssetId());
+            Assert.Equal("Leader_Elder", settlers.TribeLeader.GetAssetId());
         }
 
         [Fact]
