@@ -34,7 +34,8 @@ namespace Host
         private PCClusterManager ClusterManager => Game.Container.Resolve<PCClusterManager>();
 
         /// <summary>
-        /// Per tribe and per district: count, idle, workers, homeless, sick; per tribe the average of each need.
+        /// Per tribe and per district: count, idle, workers, homeless, sick; per tribe the average of each need, its
+        /// relations to the other active tribes (value and level).
         /// </summary>
         private string CitizensReport()
         {
@@ -50,6 +51,7 @@ namespace Host
                     + $"xp {tribe.TribeExperience.ExperienceValue} level {tribe.TribeExperience.ExperienceLevel}"
                     + (tribe.TribeExperience.CanLevelUp ? " (ready to upgrade)" : "") + ", skills "
                     + string.Join(" ", tribe.GetSkills().Select(skill => $"{skill.GetSkillID()}={skill.GetLevel()}")) + $", unrest {tribe.TribeUnrest.UnrestValue}"
+                    + ", relations " + string.Join(" ", tribe.GetRelations().Where(pair => pair.Key.IsActive()).Select(pair => $"{pair.Key.GetId()}={pair.Value.GetValue():0.#} (level {pair.Value.CurrentRelationLevel})"))
                     + ", statuses " + string.Join(" ", tribe.Citizens.SelectMany(c => c.ActiveStatuses).GroupBy(status => status.GetId()).Select(group => $"{group.Key}={group.Count()}"))
                     + ", activities " + string.Join(" ", tribe.Citizens.Where(c => c.NeedManager.CurrentExecutionCommand != null)
                         .GroupBy(c => c.NeedManager.CurrentExecutionCommand.ActivityInstance.Asset.Data.ID).Select(group => $"{group.Key}={group.Count()}")));

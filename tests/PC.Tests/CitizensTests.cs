@@ -222,6 +222,30 @@ namespace PC.Tests
         }
     }
 
+    public class RelationsTests : IClassFixture<DistrictGame>
+    {
+        private readonly DistrictGame Fixture;
+
+        public RelationsTests(DistrictGame fixture)
+        {
+            Fixture = fixture;
+        }
+
+        [Fact]
+        public void RelationsChangeByTheTicksAndALevelGivesItsStatus()
+        {
+            // Whichever tribe arrives, its ideology differs from the settlers' (by 2, 4 or 6), and the relation moves off neutral.
+            Fixture.Run("tribe arrive 4");
+            PCCitizenTribe settlers = Fixture.Tribe("Settlers");
+            PCCitizenTribeRelation relation = settlers.GetRelations().Single(pair => pair.Key.IsActive()).Value;
+            Assert.Equal(PCCitizenTribeRelation.NeutralRelationLevel, relation.CurrentRelationLevel);
+            Assert.True(Fixture.RunUntil(() => relation.CurrentRelationLevel != PCCitizenTribeRelation.NeutralRelationLevel, 10 * 720), "the relation never changed level");
+            string status = relation.CurrentRelationLevel > PCCitizenTribeRelation.NeutralRelationLevel ? "RelationFriendly" : "RelationUnfriendly";
+            Assert.Equal(status, relation.RelationStatus);
+            Assert.All(relation.Tribe1.Citizens.Concat(relation.Tribe2.Citizens), citizen => Assert.True(citizen.HasStatus(status), $"{citizen} lacks {status}"));
+        }
+    }
+
     public class WallTests : IClassFixture<DistrictGame>
     {
         private readonly DistrictGame Fixture;

@@ -14,9 +14,9 @@ namespace IXRANEX.Sheets
     /// one tuple. A column fills the tuple's serialized field "_Column" (or "Column", or
     /// "_EColumn" for an enum). Cell formats: numbers in invariant culture; bools TRUE/FALSE, 1/0
     /// or yes/no; enums by member name; vectors "x,y"; arrays with elements separated by '|' (or
-    /// line breaks); nested tuples with parts separated by ':'. An empty cell keeps the value of
-    /// the default tuple. A bad cell is logged with its worksheet, row and column and keeps that
-    /// value too.
+    /// line breaks), where an empty element stays ("a||b" gives "a", "", "b"); nested tuples with
+    /// parts separated by ':'. An empty cell keeps the value of the default tuple. A bad cell is
+    /// logged with its worksheet, row and column and keeps that value too.
     /// </summary>
     public class VMSheetsManager
     {
@@ -206,7 +206,7 @@ namespace IXRANEX.Sheets
                 {
                     Type elementType = type.GetElementType();
                     string[] parts = text.Split(new[] { ArraySeparator, '\n' });
-                    List<string> elements = parts.Select(part => part.Trim()).Where(part => part.Length > 0).ToList();
+                    List<string> elements = parts.Select(part => part.Trim()).ToList();
                     Array array = Array.CreateInstance(elementType, elements.Count);
                     for (int i = 0; i < elements.Count; i++)
                     {
