@@ -35,7 +35,8 @@ namespace Host
 
         /// <summary>
         /// Per tribe and per district: count, idle, workers, homeless, sick; per tribe the average of each need, its
-        /// relations to the other active tribes (value and level).
+        /// relations to the other active tribes (value and level) and its leader's comment on show (PCCitizenTribe.ActiveSnippet),
+        /// which is then hidden, as its bubble is once read.
         /// </summary>
         private string CitizensReport()
         {
@@ -54,8 +55,11 @@ namespace Host
                     + ", relations " + string.Join(" ", tribe.GetRelations().Where(pair => pair.Key.IsActive()).Select(pair => $"{pair.Key.GetId()}={pair.Value.GetValue():0.#} (level {pair.Value.CurrentRelationLevel})"))
                     + ", statuses " + string.Join(" ", tribe.Citizens.SelectMany(c => c.ActiveStatuses).GroupBy(status => status.GetId()).Select(group => $"{group.Key}={group.Count()}"))
                     + ", activities " + string.Join(" ", tribe.Citizens.Where(c => c.NeedManager.CurrentExecutionCommand != null)
-                        .GroupBy(c => c.NeedManager.CurrentExecutionCommand.ActivityInstance.Asset.Data.ID).Select(group => $"{group.Key}={group.Count()}")));
+                        .GroupBy(c => c.NeedManager.CurrentExecutionCommand.ActivityInstance.Asset.Data.ID).Select(group => $"{group.Key}={group.Count()}"))
+                    + (tribe.ActiveSnippet ? $", says \"{tribe.ActiveSnippet.Text}\"" : ""));
             }
+            // The comment bubble hides once read, and the next comment can come.
+            Game.Container.Resolve<PCCitizenLeadersCommentsManager>().GetState().ClearActiveSnippet();
             int index = 0;
             foreach (PCCluster cluster in ClusterManager.GetClusters())
             {
