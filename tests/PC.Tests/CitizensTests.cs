@@ -185,19 +185,6 @@ namespace PC.Tests
         }
 
         [Fact]
-        public void SickStartsAnEpidemicInTheDistrict()
-        {
-            PCCluster district = Fixture.District;
-            string output = Fixture.Run("sick 1 3");
-            Assert.Contains("3 fell sick", output);
-            Assert.Equal(3, district.ClusterCitizenManager.GetTotalSickCitizens());
-            Assert.True(district.ClusterDiseaseManager.IsContaminated);
-            Assert.Contains("no district '9'", Fixture.Run("sick 9 1"));
-            Fixture.Run("cure 1");
-            Assert.Equal(0, district.ClusterCitizenManager.GetTotalSickCitizens());
-        }
-
-        [Fact]
         public void LockedSlotsAndTheTribeFilterEvictResidents()
         {
             Fixture.Run("tick 60");
@@ -219,6 +206,42 @@ namespace PC.Tests
         {
             Assert.Contains("needs the district autonomy law", Fixture.Run("autoassign 1 on"));
             Assert.False(Fixture.District.ClusterCitizenManager.WorkforceDistributor.WorkforceAutoAssigner.Enabled);
+        }
+    }
+
+    public class EpidemicTests : IClassFixture<DistrictGame>
+    {
+        private readonly DistrictGame Fixture;
+
+        public EpidemicTests(DistrictGame fixture)
+        {
+            Fixture = fixture;
+        }
+
+        [Fact]
+        public void ADiseaseSpreadsHealsAndTheEpidemicEnds()
+        {
+            PCCluster district = Fixture.District;
+            Assert.Contains("2 fell sick", Fixture.Run("sick 1 2"));
+            HashSet<PCCitizen> everSick = district.ClusterCitizenManager.Citizens.Where(citizen => citizen.CitizenDiseaseManager.IsSick()).ToHashSet();
+            bool healed = false;
+            // The disease's timeout (data/Defaults.tsv) is 10 days; the sick heal or worsen by the tick.
+            bool ended = Fixture.RunUntil(() =>
+            {
+                foreach (PCCitizen citizen in district.ClusterCitizenManager.Citizens)
+                {
+                    healed |= district.ClusterDiseaseManager.IsContaminated && everSick.Contains(citizen) && !citizen.CitizenDiseaseManager.IsSick();
+                    if (citizen.CitizenDiseaseManager.IsSick())
+                    {
+                        everSick.Add(citizen);
+                    }
+                }
+                return !district.ClusterDiseaseManager.IsContaminated;
+            }, 20 * 720, 30);
+            Assert.True(ended, "the epidemic never ended");
+            Assert.True(everSick.Count > 2, "the disease never spread");
+            Assert.True(healed, "nobody healed");
+            Assert.Equal(0, district.ClusterCitizenManager.GetTotalSickCitizens());
         }
     }
 
