@@ -227,7 +227,9 @@ namespace PC.Citizens.Needs
 
 			// A command that finished while locked had its completion ignored; the search restarts
 			// here instead.
-			if (CurrentExecutionCommand.IsCompleted)
+			// A citizen marked to be killed dies when the unlock interrupts its command, which
+			// leaves none.
+			if (CurrentExecutionCommand is { IsCompleted: true })
 				FindNewActivityToExecute();
 		}
 
