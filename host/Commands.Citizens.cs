@@ -227,8 +227,8 @@ namespace Host
 
         /// <summary>
         /// move-citizens &lt;from&gt; &lt;to&gt; &lt;tribe&gt; &lt;n&gt;: PCClusterCitizenManager.TransferCitizens, as the district panel calls it.
-        /// Where the target district cannot be reached over land, the game sends them by pier (GetBestFittingPier, CreateTransfer):
-        /// they walk to the source district's pier and sail once all are there; ticks and citizens show them arrive.
+        /// Where the target district cannot be reached over land, the game sends them by pier: they walk to a pier of the source
+        /// district and sail once all are there; ticks and citizens show them arrive.
         /// </summary>
         private void MoveCitizens(string[] words)
         {
@@ -243,19 +243,18 @@ namespace Host
                 throw new ArgumentException("the citizens are in that district already");
             }
             PCCitizenTribe tribe = ParseTribe(words[3]);
-            PC.Buildings.PCCreatedStructures structures = Game.Container.Resolve<PCBuildingManager>().GetState().CreatedStructures;
-            bool byPier = !to.CenterTile.IsOnAvailableRegion(from.CenterTile);
-            // The piers the game would pick (TransferCitizens, then the transfer's Initialize); without one the district panel offers no move.
-            PCBuildingFunctionModulePierHandler pier = byPier ? structures.GetBestFittingPier(from, to.CenterTile) : null;
-            if (byPier && (pier == null || structures.GetBestFittingPier(to, pier.RootFunction.BuildingInstance.LogisticPoint.Tile) == null))
+            List<PCBuildingFunctionModulePierHandler> piers = Game.Container.Resolve<PCBuildingManager>().GetState().CreatedStructures.Piers.ToList();
+            // Across water the district panel offers the move only between districts with a pier each.
+            PCCluster withoutPier = new[] { from, to }.FirstOrDefault(district => !piers.Any(pier => pier.RootFunction.BuildingInstance.ClusterInfo.Cluster == district));
+            if (withoutPier != null && !to.CenterTile.IsOnAvailableRegion(from.CenterTile))
             {
-                throw new ArgumentException($"{to.GetClusterName()} cannot be reached over land from {from.GetClusterName()}, and "
-                    + (pier == null ? $"{from.GetClusterName()} has no pier" : $"{to.GetClusterName()} has no pier to land at"));
+                throw new ArgumentException($"{to.GetClusterName()} cannot be reached over land from {from.GetClusterName()}, and {withoutPier.GetClusterName()} has no pier");
             }
             int fromBefore = from.ClusterCitizenManager.Citizens.Count;
             from.ClusterCitizenManager.TransferCitizens(to, new List<Tuple<PCCitizenTribe, int>> { Tuple.Create(tribe, ParseCount(words[4])) });
             Console.WriteLine($"moved {fromBefore - from.ClusterCitizenManager.Citizens.Count}: {from.GetClusterName()} has {from.ClusterCitizenManager.Citizens.Count}, "
-                + $"{to.GetClusterName()} has {to.ClusterCitizenManager.Citizens.Count}" + (byPier ? "; " + string.Join("; ", PierTransfers(pier)) : ""));
+                + $"{to.GetClusterName()} has {to.ClusterCitizenManager.Citizens.Count}");
+            piers.SelectMany(PierTransfers).ToList().ForEach(Console.WriteLine);
         }
 
         /// <summary>

@@ -338,7 +338,7 @@ namespace PC.Tests
             Fixture.Run("spawn Tent 34 10");
             Assert.Contains("District 1 has no pier", Fixture.Run("move-citizens 1 2 Settlers 3"));
             Fixture.Run("spawn Pier 18 10 3");
-            Assert.Contains("District 2 has no pier to land at", Fixture.Run("move-citizens 1 2 Settlers 3"));
+            Assert.Contains("District 2 has no pier", Fixture.Run("move-citizens 1 2 Settlers 3"));
             Fixture.Run("spawn Pier 23 10 1");
 
             PCCluster second = Fixture.Resolve<PCClusterManager>().GetClusters().Last();
