@@ -5,7 +5,8 @@ using IXRANEX;
 namespace PC 
 {
     /// <summary>
-    /// Immigration has no logic of its own; production comes from the transmission handler.
+    /// Immigration holds the transmission, expedition and immigration handlers and the immigration
+    /// handler's workforce; production comes from the transmission handler.
     /// </summary>
     public class PCBuildingFunctionCitizenImmigration : PCBuildingFunctionWithWorkforces, IPCBuildingFunctionModuleTransmissionHandlerProvider, IPCBuildingFunctionModuleProductionProvider, IPCBuildingFunctionModuleExpeditionHandlerProvider, IPCBuildingFunctionModuleImmigrationHandlerProvider
     {
