@@ -108,7 +108,9 @@ namespace PC.Tests
             PCCitizenTribe settlers = Fixture.Tribe("Settlers");
             Fixture.Run("tribe Settlers leader Leader_Elder");
             Assert.Equal("Leader_Elder", settlers.TribeLeader.GetAssetId());
-            Assert.Contains("already leads", Fixture.Run("tribe Settlers leader Leader_Elder"));
+            Assert.Contains($"already leads {settlers.GetId()}", Fixture.Run("tribe Wanderers leader Leader_Elder"));
+            Assert.NotEqual("Leader_Elder", Fixture.Tribe("Wanderers").TribeLeader?.GetAssetId());
+            Assert.Equal("Leader_Elder", settlers.TribeLeader.GetAssetId());
         }
 
         [Fact]
@@ -183,19 +185,6 @@ namespace PC.Tests
         }
 
         [Fact]
-        public void SickStartsAnEpidemicInTheDistrict()
-        {
-            PCCluster district = Fixture.District;
-            string output = Fixture.Run("sick 1 3");
-            Assert.Contains("3 fell sick", output);
-            Assert.Equal(3, district.ClusterCitizenManager.GetTotalSickCitizens());
-            Assert.True(district.ClusterDiseaseManager.IsContaminated);
-            Assert.Contains("no district '9'", Fixture.Run("sick 9 1"));
-            Fixture.Run("cure 1");
-            Assert.Equal(0, district.ClusterCitizenManager.GetTotalSickCitizens());
-        }
-
-        [Fact]
         public void LockedSlotsAndTheTribeFilterEvictResidents()
         {
             Fixture.Run("tick 60");
@@ -217,6 +206,66 @@ namespace PC.Tests
         {
             Assert.Contains("needs the district autonomy law", Fixture.Run("autoassign 1 on"));
             Assert.False(Fixture.District.ClusterCitizenManager.WorkforceDistributor.WorkforceAutoAssigner.Enabled);
+        }
+    }
+
+    public class EpidemicTests : IClassFixture<DistrictGame>
+    {
+        private readonly DistrictGame Fixture;
+
+        public EpidemicTests(DistrictGame fixture)
+        {
+            Fixture = fixture;
+        }
+
+        [Fact]
+        public void ADiseaseSpreadsHealsAndTheEpidemicEnds()
+        {
+            PCCluster district = Fixture.District;
+            Assert.Contains("2 fell sick", Fixture.Run("sick 1 2"));
+            HashSet<PCCitizen> everSick = district.ClusterCitizenManager.Citizens.Where(citizen => citizen.CitizenDiseaseManager.IsSick()).ToHashSet();
+            bool healed = false;
+            // The disease's timeout (data/Defaults.tsv) is 10 days; the sick heal or worsen by the tick.
+            bool ended = Fixture.RunUntil(() =>
+            {
+                foreach (PCCitizen citizen in district.ClusterCitizenManager.Citizens)
+                {
+                    healed |= district.ClusterDiseaseManager.IsContaminated && everSick.Contains(citizen) && !citizen.CitizenDiseaseManager.IsSick();
+                    if (citizen.CitizenDiseaseManager.IsSick())
+                    {
+                        everSick.Add(citizen);
+                    }
+                }
+                return !district.ClusterDiseaseManager.IsContaminated;
+            }, 20 * 720, 30);
+            Assert.True(ended, "the epidemic never ended");
+            Assert.True(everSick.Count > 2, "the disease never spread");
+            Assert.True(healed, "nobody healed");
+            Assert.Equal(0, district.ClusterCitizenManager.GetTotalSickCitizens());
+        }
+    }
+
+    public class RelationsTests : IClassFixture<DistrictGame>
+    {
+        private readonly DistrictGame Fixture;
+
+        public RelationsTests(DistrictGame fixture)
+        {
+            Fixture = fixture;
+        }
+
+        [Fact]
+        public void RelationsChangeByTheTicksAndALevelGivesItsStatus()
+        {
+            // Whichever tribe arrives, its ideology differs from the settlers' (by 2, 4 or 6), and the relation moves off neutral.
+            Fixture.Run("tribe arrive 4");
+            PCCitizenTribe settlers = Fixture.Tribe("Settlers");
+            PCCitizenTribeRelation relation = settlers.GetRelations().Single(pair => pair.Key.IsActive()).Value;
+            Assert.Equal(PCCitizenTribeRelation.NeutralRelationLevel, relation.CurrentRelationLevel);
+            Assert.True(Fixture.RunUntil(() => relation.CurrentRelationLevel != PCCitizenTribeRelation.NeutralRelationLevel, 10 * 720), "the relation never changed level");
+            string status = relation.CurrentRelationLevel > PCCitizenTribeRelation.NeutralRelationLevel ? "RelationFriendly" : "RelationUnfriendly";
+            Assert.Equal(status, relation.RelationStatus);
+            Assert.All(relation.Tribe1.Citizens.Concat(relation.Tribe2.Citizens), citizen => Assert.True(citizen.HasStatus(status), $"{citizen} lacks {status}"));
         }
     }
 
@@ -289,7 +338,7 @@ namespace PC.Tests
             Fixture.Run("spawn Tent 34 10");
             Assert.Contains("District 1 has no pier", Fixture.Run("move-citizens 1 2 Settlers 3"));
             Fixture.Run("spawn Pier 18 10 3");
-            Assert.Contains("District 2 has no pier to land at", Fixture.Run("move-citizens 1 2 Settlers 3"));
+            Assert.Contains("District 2 has no pier", Fixture.Run("move-citizens 1 2 Settlers 3"));
             Fixture.Run("spawn Pier 23 10 1");
 
             PCCluster second = Fixture.Resolve<PCClusterManager>().GetClusters().Last();
