@@ -105,6 +105,7 @@ namespace PC
             typeof(PCWaterManager),
             typeof(PCSettingsManager),
             typeof(PCAudioManager),
+            typeof(PCAudioDefaults), // not injected: the one asset that the audio manager and its modules link
             typeof(JHSoundManager),
             typeof(PCTelemetryManager),
             typeof(PCCoroutineManager),
@@ -342,8 +343,9 @@ namespace PC
             {
                 Container.Bind<VMEventVoid>().WithId(id).FromInstance(CreateEvent<VMEventVoid>(id));
             }
+            // The phase event is the asset that the audio defaults link, as the scene's events are the project's assets.
             Container.Bind<PCCoreEventStringParameter>().WithId("CoreEventNewPhase")
-                .FromInstance(CreateEvent<PCCoreEventStringParameter>("CoreEventNewPhase"));
+                .FromInstance(Assets.OfType<PCAudioDefaults>().First().CoreEventNewPhase);
             Container.Bind<PCCoreEventStringListParameter>().WithId("CoreEventCityFlagsChanged")
                 .FromInstance(CreateEvent<PCCoreEventStringListParameter>("CoreEventCityFlagsChanged"));
             Container.Bind<PCCoreEventPointOfInterestInstanceParameter>().WithId("CoreEventPointOfInterestFoundInRadio")
