@@ -415,7 +415,8 @@ namespace Host
     
         /// <summary>
         /// volume &lt;group&gt; [0..1|mute]: the audio settings' slider or mute button for a mixer
-        /// group, kept in the preferences; prints the volume the mixer holds.
+        /// group, kept in the preferences; prints the volume the mixer holds, and the music and
+        /// the day phase's ambient that the audio modules play.
         /// </summary>
         private string Volume(string[] words)
         {
@@ -445,7 +446,9 @@ namespace Host
                 audio.SaveGroupVolumeToUserPrefs(category);
             }
             audio.GetVolumeForCategoryInNormalisedValue(category, out float volume);
-            return $"volume {category}: {volume.ToString("0.##", CultureInfo.InvariantCulture)}{(audio.GetMuteState(category) ? " (muted)" : "")}";
+            PC.Audio.PCAudioModuleMusicSystem music = audio.AudioModuleMusicSystem;
+            return $"volume {category}: {volume.ToString("0.##", CultureInfo.InvariantCulture)}{(audio.GetMuteState(category) ? " (muted)" : "")}\n"
+                + $"playing: music {(music.CurrentSong ? music.CurrentSong.name : "none")} (mood {music.CurrentMusicMood}), ambient {audio.AudioModulePhaseAmbients.CurrentAmbientEmitter?.Cue?.name ?? "none"}";
         }
 
         /// <summary>

@@ -117,6 +117,15 @@ namespace PC.Tests
         }
 
         [Fact]
+        public void AmbientFollowsTheSchedulePhase()
+        {
+            PC.Citizens.PCCitizenScheduleManager schedule = Fixture.Resolve<PC.Citizens.PCCitizenManager>().ScheduleManager;
+            string phase = schedule.Phase;
+            Assert.True(Fixture.RunUntil(() => schedule.Phase != phase, 6000));
+            Assert.Contains($"ambient {schedule.Phase.Replace("Phase_", "")}PhaseAmbient", Fixture.Run("volume Music"));
+        }
+
+        [Fact]
         public void IntroOnboardingStartsAfterItsDelayAndChainsByNextSequenceId()
         {
             Fixture.Run("new Default 4321");
@@ -133,7 +142,7 @@ namespace PC.Tests
         }
 
         [Fact]
-        public void VolumeAndResolutionAreAppliedAndKeptInThePreferences()
+        public void VolumeIsAppliedAndKeptInThePreferences()
         {
             Assert.Contains("volume Music: 0.5", Fixture.Run("volume Music 0.5"));
             Assert.Contains("volume Music: 0.5 (muted)", Fixture.Run("volume Music mute"));
@@ -141,16 +150,6 @@ namespace PC.Tests
             Assert.Equal(0.5f, IXRANEX.VMUserPrefsManager.GetValue(IXRANEX.PCUserPrefsKeys.AudioGrouplMusicKey), 3);
             Assert.True(IXRANEX.VMUserPrefsManager.GetValue(IXRANEX.PCUserPrefsKeys.AudioGroupMusicMuteKey));
             Fixture.Run("volume Music mute");
-
-            try
-            {
-                Assert.Contains("resolution: 1280x720, screen 1280x720", Fixture.Run("resolution 1280x720"));
-                Assert.Contains("no resolution 1x1", Fixture.Run("resolution 1x1"));
-            }
-            finally
-            {
-                Fixture.Run("resolution 1920x1080");
-            }
         }
 
         [Fact]

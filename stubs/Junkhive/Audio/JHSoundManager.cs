@@ -87,7 +87,8 @@ namespace Junkhive.Audio
             Emitters.RemoveAll(e => !e.Source);
             foreach (AudioEmitter emitter in Emitters)
             {
-                if (emitter.IsPoolable && !emitter.IsAllocated && !emitter.IsPlaying)
+                // A looping cue never ends, so its emitter stays with its owner until released.
+                if (emitter.IsPoolable && !emitter.IsAllocated && !emitter.IsPlaying && !(emitter.Cue != null && emitter.Cue.Loop))
                 {
                     emitter.Cue = null;
                     return emitter;
