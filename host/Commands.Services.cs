@@ -238,7 +238,8 @@ namespace Host
             {
                 lines.AddRange(logs.Select(log => $"log {level} {log.NotificationType}: {log.Text}{(log.IsStackable ? $" (stacked {log.StackedEntitiesCount})" : "")}"));
             }
-            lines.AddRange(state.GetCurrentTasks().Select(task => $"task {task.NotificationType}: {task.Text}{(task.IsStackable ? $" (stacked {task.StackedEntitiesCount})" : "")}"));
+            // A solved stackable task leaves its slot empty (null).
+            lines.AddRange(state.GetCurrentTasks().Where(task => task).Select(task => $"task {task.NotificationType}: {task.Text}{(task.IsStackable ? $" (stacked {task.StackedEntitiesCount})" : "")}"));
             return lines.Count == 0 ? "notifications: none" : "notifications:\n" + string.Join("\n", lines);
         }
 

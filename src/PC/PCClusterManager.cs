@@ -215,6 +215,7 @@ namespace PC
 			PCCitizenWorkforce workforce = buildingInstance.GetPrimaryWorkforce();
 			int workerCount = workforce
 				? workforce.WorkingCitizens.Count() + workforce.GetIncomingWorkforceCount() : 0;
+			int buildingWorkerCount = workerCount;
 
 			// A building whose first previous level is derelict is logged as reclaimed instead of
 			// constructed.
@@ -247,7 +248,7 @@ namespace PC
 			// Notification:
 			if (stackLog)
 			{
-				stackLog.Stack(out PCNotificationStackableEntity stackEntity, notificationEntry, args).SetSource(structureInstance, stackEntity).SetIntValue(workerCount, stackEntity);
+				stackLog.Stack(out PCNotificationStackableEntity stackEntity, notificationEntry, args).SetSource(structureInstance, stackEntity).SetIntValue(buildingWorkerCount, stackEntity);
 			}
 			else
 			{

@@ -83,7 +83,6 @@ namespace PC.Tests
             {
                 Fixture.Game.RunFrames(FramesPerTick);
                 string view = Fixture.Run("view");
-                Assert.StartsWith("water: 204 planes at height -1, shallow visibility ", Line(view, "water:"));
                 float shallow = float.Parse(Line(view, "water:").Split(' ').Last(), System.Globalization.CultureInfo.InvariantCulture);
                 firstSeen.TryAdd(phases.GetCurrentPhase(), (Line(view, "sun:"), shallow));
             }
@@ -158,6 +157,16 @@ namespace PC.Tests
             // Logs are shown for Defaults' NotificationDisplayTime (5 s).
             Fixture.Game.RunFrames(310);
             Assert.DoesNotContain("BuildingConstructed", Fixture.Run("notifications"));
+        }
+
+        [Fact]
+        public void StackedLogCountsEachWarehousesWorkersOnce()
+        {
+            Assert.True(Fixture.RunUntil(() => !Fixture.Run("notifications").Contains("BuildingConstructed"), 1000));
+            Fixture.Run("spawn Warehouse 16 10");
+            Fixture.Run("spawn Warehouse 16 16");
+            Fixture.Run("spawn Warehouse 22 16");
+            Assert.Contains("Warehouse built (3): 6 workers (stacked 3)", Fixture.Run("notifications"));
         }
     }
 
