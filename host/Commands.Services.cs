@@ -453,21 +453,29 @@ namespace Host
         }
 
         /// <summary>
-        /// resolution [&lt;w&gt;x&lt;h&gt;]: the video settings' choice among the screen's resolutions,
-        /// applied and kept in the preferences.
+        /// resolution [&lt;w&gt;x&lt;h&gt; [mode]]: the video settings' choice among the screen's
+        /// resolutions and window modes, applied and both kept in the preferences.
         /// </summary>
         private static string ScreenResolution(string[] words)
         {
             List<Resolution> supported = PC.Video.PCVideoManager.GetSupportedResolutions();
-            if (words.Length == 2)
+            List<FullScreenMode> modes = PC.Video.PCVideoManager.GetWindowModesPC();
+            if (words.Length == 2 || words.Length == 3)
             {
                 Resolution chosen = supported.FirstOrDefault(r => $"{r.width}x{r.height}" == words[1]);
                 if (chosen.width == 0)
                 {
                     throw new ArgumentException($"no resolution {words[1]} (supported: {string.Join(", ", supported.Select(r => $"{r.width}x{r.height}"))})");
                 }
+                FullScreenMode mode = Screen.fullScreenMode;
+                if (words.Length == 3 && (!Enum.TryParse(words[2], out mode) || !modes.Contains(mode)))
+                {
+                    throw new ArgumentException($"no window mode {words[2]} (modes: {string.Join(", ", modes)})");
+                }
+                PC.Video.PCVideoManager.SetWindowMode(mode);
                 PC.Video.PCVideoManager.TrySetResolution(chosen);
                 PC.Video.PCVideoManager.SaveResolutionToUserPrefs(chosen);
+                PC.Video.PCVideoManager.SaveWindowModeToUserPrefs(Screen.fullScreenMode);
             }
             Resolution current = PC.Video.PCVideoManager.GetCurrentResolution();
             return $"resolution: {current.width}x{current.height}, screen {Screen.width}x{Screen.height}, {PC.Video.PCVideoManager.GetCurrentWindowMode()}";
