@@ -47,6 +47,28 @@ namespace Host
             JobCommands["volume"] = words => Console.WriteLine(Volume(words));
             JobCommands["resolution"] = words => Console.WriteLine(ScreenResolution(words));
             JobCommands["view"] = words => Console.WriteLine(View());
+            JobCommands["telemetry"] = words => Console.WriteLine($"telemetry: {(Resolve<PCTelemetryManager>().HostIsInitialized ? "connected" : "not connected")}");
+            LoadInputMaps(System.IO.Path.Combine(AppContext.BaseDirectory, "data", "InputMaps.tsv"));
+        }
+
+        /// <summary>
+        /// Rewired's setup gives the player its maps (data/InputMaps.tsv: Category, Action): one map
+        /// a category, on the custom controller that the typed key presses stand for.
+        /// </summary>
+        private static void LoadInputMaps(string path)
+        {
+            Rewired.Player.MapHelper maps = Rewired.ReInput.players.Players[0].controllers.maps;
+            if (maps.GetAllMaps().Any())
+            {
+                return;
+            }
+            foreach (IGrouping<string, string[]> category in System.IO.File.ReadAllLines(path).Skip(1).Where(line => line.Length > 0)
+                .Select(line => line.Split('\t')).GroupBy(cells => cells[0]))
+            {
+                Rewired.ControllerMap map = new Rewired.ControllerMap(Rewired.ControllerType.Custom, category.Key);
+                map.ButtonMaps.AddRange(category.Select(cells => new Rewired.ActionElementMap(cells[1], KeyCode.None)));
+                maps.AddMap(map);
+            }
         }
 
         private T Resolve<T>()
@@ -183,22 +205,41 @@ namespace Host
         }
 
         /// <summary>
-        /// key &lt;action&gt;: the action is pressed on the input stand-in for one frame; the input
-        /// manager raises its event, the time manager and the screens' handlers (pause toggle,
-        /// quick save, quick load) act on it.
+        /// key &lt;action&gt; [context]: the action is pressed on the input stand-in for one frame,
+        /// with a screen of that input context open if one is named; the input manager raises
+        /// its event, the time manager and the screens' handlers (pause toggle, quick save, quick
+        /// load) act on it.
         /// </summary>
         private string PressKey(string[] words)
         {
             RequireGame();
             PCInputManager input = Resolve<PCInputManager>();
-            if (words.Length != 2)
+            EInputContext context = EInputContext.Standard;
+            if (words.Length < 2 || words.Length > 3 || (words.Length == 3 && !Enum.TryParse(words[2], out context)))
             {
-                throw new ArgumentException("usage: key <TogglePauseUnpauseTimeActionName|FastForwardTime|SlowDownTime|QuickSave|QuickLoad|...>");
+                throw new ArgumentException("usage: key <TogglePauseUnpauseTimeActionName|FastForwardTime|SlowDownTime|QuickSave|QuickLoad|...> ["
+                    + string.Join("|", Enum.GetNames(typeof(EInputContext))) + "]");
             }
             HookScreenInputHandlers(input);
-            input.GetPlayer.PressButton(words[1]);
-            Game.RunFrames(2);
-            return $"pressed {words[1]}; {TimeLine(Resolve<PCTimeManager>())}";
+            GameObject screen = new GameObject($"{context}Screen");
+            try
+            {
+                if (words.Length == 3)
+                {
+                    input.EnableInputContext(context, screen);
+                }
+                bool pressed = input.GetPlayer.PressButton(words[1]);
+                Game.RunFrames(2);
+                return $"{(pressed ? $"pressed {words[1]}" : $"{words[1]} not pressed, its input map disabled")}{(words.Length == 3 ? $" with a {context} screen open" : "")}; {TimeLine(Resolve<PCTimeManager>())}";
+            }
+            finally
+            {
+                if (input.ContextStack.Any(entry => entry.Value == screen))
+                {
+                    input.DisableInputContext(screen);
+                }
+                UnityEngine.Object.DestroyImmediate(screen);
+            }
         }
 
         /// <summary>

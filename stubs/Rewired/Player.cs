@@ -1,4 +1,4 @@
-// Stand-in for Rewired's Player (Rewired): reads actions by name from what a host fed it (PressButton, SetAxis), since no device is attached.
+// Stand-in for Rewired's Player (Rewired): no device is attached; a host presses the actions that the player's maps hold, and a press counts only while a map holding its action is enabled.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -12,16 +12,20 @@ namespace Rewired
         private const float DoublePressSpeed = 0.3f;
 
         private readonly Dictionary<string, ButtonState> Buttons = new Dictionary<string, ButtonState>();
-        private readonly Dictionary<string, AxisState> Axes = new Dictionary<string, AxisState>();
 
         public ControllerHelper controllers { get; } = new ControllerHelper();
 
         /// <summary>
         /// For a host: the action is pressed during the next frame the player loop runs and
-        /// released in the frame after it.
+        /// released in the frame after it; false when every map holding it is disabled. An action
+        /// that no map holds is refused.
         /// </summary>
-        public void PressButton(string actionName)
+        public bool PressButton(string actionName)
         {
+            if (!controllers.maps.GetAllMaps().Any(map => map.ButtonMaps.Any(button => button.actionName == actionName)))
+            {
+                throw new ArgumentException($"no input action '{actionName}'");
+            }
             if (!Buttons.TryGetValue(actionName, out ButtonState state))
             {
                 state = new ButtonState();
@@ -30,26 +34,17 @@ namespace Rewired
             state.PreviousPressTime = state.PressTime;
             state.PressTime = Time.unscaledTime;
             state.PressedFrame = Time.frameCount + 1;
+            return IsEnabled(actionName);
         }
 
-        /// <summary>For a host: the axis keeps this value until it is set again.</summary>
-        public void SetAxis(string actionName, float value)
+        private bool IsEnabled(string actionName)
         {
-            if (!Axes.TryGetValue(actionName, out AxisState state))
-            {
-                state = new AxisState();
-                Axes[actionName] = state;
-            }
-            if (state.Value == 0f && value != 0f)
-            {
-                state.ActiveSince = Time.unscaledTime;
-            }
-            state.Value = value;
+            return controllers.maps.GetAllMaps().Any(map => map.enabled && map.ButtonMaps.Any(button => button.actionName == actionName));
         }
 
         public bool GetButton(string actionName)
         {
-            return Buttons.TryGetValue(actionName, out ButtonState state) && state.IsDown;
+            return Buttons.TryGetValue(actionName, out ButtonState state) && state.IsDown && IsEnabled(actionName);
         }
 
         public bool GetButtonDown(string actionName)
@@ -59,15 +54,14 @@ namespace Rewired
 
         public bool GetButtonUp(string actionName)
         {
-            return Buttons.TryGetValue(actionName, out ButtonState state) && state.IsUp;
+            return Buttons.TryGetValue(actionName, out ButtonState state) && state.IsUp && IsEnabled(actionName);
         }
 
         public bool GetButtonDoublePressDown(string actionName)
         {
-            return Buttons.TryGetValue(actionName, out ButtonState state)
-                && state.IsDown
-                && state.PreviousPressTime >= 0f
-                && state.PressTime - state.PreviousPressTime <= DoublePressSpeed;
+            return GetButton(actionName)
+                && Buttons[actionName].PreviousPressTime >= 0f
+                && Buttons[actionName].PressTime - Buttons[actionName].PreviousPressTime <= DoublePressSpeed;
         }
 
         /// <summary>A press lasts one frame, so it never becomes a long press.</summary>
@@ -84,7 +78,7 @@ namespace Rewired
 
         public bool GetAnyButton()
         {
-            return Buttons.Values.Any(b => b.IsDown);
+            return Buttons.Any(button => button.Value.IsDown && IsEnabled(button.Key));
         }
 
         public bool GetAnyButtonDown()
@@ -94,26 +88,23 @@ namespace Rewired
 
         public bool GetAnyButtonUp()
         {
-            return Buttons.Values.Any(b => b.IsUp);
+            return Buttons.Any(button => button.Value.IsUp && IsEnabled(button.Key));
         }
 
+        /// <summary>No device is attached, so every axis rests at 0.</summary>
         public float GetAxis(string actionName)
         {
-            return GetAxisRaw(actionName);
+            return 0f;
         }
 
         public float GetAxisRaw(string actionName)
         {
-            return Axes.TryGetValue(actionName, out AxisState state) ? state.Value : 0f;
+            return 0f;
         }
 
         public double GetAxisTimeActive(string actionName)
         {
-            if (!Axes.TryGetValue(actionName, out AxisState state) || state.Value == 0f)
-            {
-                return 0d;
-            }
-            return Math.Max(0f, Time.unscaledTime - state.ActiveSince);
+            return 0d;
         }
 
         private class ButtonState
@@ -131,12 +122,6 @@ namespace Rewired
             {
                 get { return PressedFrame >= 0 && PressedFrame == Time.frameCount - 1; }
             }
-        }
-
-        private class AxisState
-        {
-            public float Value;
-            public float ActiveSince;
         }
 
         public class ControllerHelper

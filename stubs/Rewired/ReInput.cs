@@ -25,24 +25,9 @@ namespace Rewired
 
         public class ControllerHelper
         {
-            private readonly List<Action<Controller>> LastActiveControllerChangedDelegates = new List<Action<Controller>>();
-
+            /// <summary>No device is attached, so no controller ever becomes the last active one.</summary>
             public void AddLastActiveControllerChangedDelegate(Action<Controller> callback)
             {
-                if (callback != null && !LastActiveControllerChangedDelegates.Contains(callback))
-                {
-                    LastActiveControllerChangedDelegates.Add(callback);
-                }
-            }
-
-            /// <summary>For a host: tells the listeners that the player switched to a controller of the given type.</summary>
-            public void SetLastActiveController(ControllerType type)
-            {
-                Controller controller = new Controller(type);
-                foreach (Action<Controller> callback in LastActiveControllerChangedDelegates.ToArray())
-                {
-                    callback(controller);
-                }
             }
         }
     }
