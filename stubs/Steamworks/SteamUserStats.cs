@@ -1,4 +1,4 @@
-// Stand-in for Facepunch.Steamworks' SteamUserStats (Steamworks): stats and achievements are kept in memory, and every call that would reach Steam reports failure, as Steam is not running.
+// Stand-in for Facepunch.Steamworks' SteamUserStats (Steamworks): the signed-in user's stats and achievements are kept in memory, where setting and resetting them succeeds; storing, requesting and the progress popup would reach Steam and report failure.
 using System.Collections.Generic;
 
 namespace Steamworks
@@ -17,13 +17,13 @@ namespace Steamworks
         public static bool SetStat(string name, int value)
         {
             Stats[name] = value;
-            return false;
+            return true;
         }
 
         public static bool AddStat(string name, int amount)
         {
             Stats[name] = GetStatInt(name) + amount;
-            return false;
+            return true;
         }
 
         public static bool IndicateAchievementProgress(string achName, int curProg, int maxProg)
@@ -38,7 +38,7 @@ namespace Steamworks
             {
                 UnlockedAchievements.Clear();
             }
-            return false;
+            return true;
         }
 
         public static bool StoreStats()

@@ -1,4 +1,4 @@
-// Stand-in for DS Online's HTTPManager (DSOnline.CSharpIntegration): no connection is opened; it reports ready.
+// Stand-in for DS Online's HTTPManager (DSOnline.CSharpIntegration): no connection is opened, so it reports not connected.
 namespace DSOnline.CSharpIntegration
 {
     public class HTTPManager
@@ -12,7 +12,7 @@ namespace DSOnline.CSharpIntegration
 
         public bool Initialize(bool verbose)
         {
-            return true;
+            return false;
         }
     }
 }

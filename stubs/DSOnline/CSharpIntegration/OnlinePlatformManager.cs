@@ -1,4 +1,4 @@
-// Stand-in for DS Online's OnlinePlatformManager (DSOnline.CSharpIntegration): no online platform is contacted; it reports ready.
+// Stand-in for DS Online's OnlinePlatformManager (DSOnline.CSharpIntegration): no online platform is contacted, so it reports not connected.
 namespace DSOnline.CSharpIntegration
 {
     public class OnlinePlatformManager
@@ -12,7 +12,7 @@ namespace DSOnline.CSharpIntegration
 
         public bool Initialize(bool verbose)
         {
-            return true;
+            return false;
         }
     }
 }

@@ -1,4 +1,4 @@
-// Stand-in for Facepunch.Steamworks' Achievement (Steamworks.Data): its state is kept in memory and Trigger and Clear report failure, as Steam is not running.
+// Stand-in for Facepunch.Steamworks' Achievement (Steamworks.Data): its state is kept in memory for the signed-in user; Trigger and Clear set it and succeed.
 namespace Steamworks.Data
 {
     public struct Achievement
@@ -21,7 +21,7 @@ namespace Steamworks.Data
             {
                 SteamUserStats.UnlockedAchievements.Add(Value);
             }
-            return false;
+            return true;
         }
 
         public bool Clear()
@@ -30,7 +30,7 @@ namespace Steamworks.Data
             {
                 SteamUserStats.UnlockedAchievements.Remove(Value);
             }
-            return false;
+            return true;
         }
     }
 }
