@@ -49,6 +49,12 @@ namespace Host
             JobCommands["view"] = words => Console.WriteLine(View());
             JobCommands["telemetry"] = words => Console.WriteLine($"telemetry: {(Resolve<PCTelemetryManager>().HostIsInitialized ? "connected" : "not connected")}");
             LoadInputMaps(System.IO.Path.Combine(AppContext.BaseDirectory, "data", "InputMaps.tsv"));
+            Game.GameManager.EventGameStarting += () =>
+            {
+                PCWorldObjectController world = Resolve<PCWorldObjectController>();
+                world.StructureCreated += FollowBuildingView;
+                world.StructureContentReplaced += (old, content) => FollowBuildingView(content?.GetStructureInstance());
+            };
         }
 
         /// <summary>
@@ -524,16 +530,38 @@ namespace Host
 
         /// <summary>
         /// The building views the visual objects' part of the scene holds: one a structure, made
-        /// from the building's prefab when the structure appears, gone with it.
+        /// from the building's prefab when the world reports the structure, gone with it.
         /// </summary>
         private readonly Dictionary<PCStructureInstance, PC.WorldView.PCWorldViewBuilding> BuildingViews = new Dictionary<PCStructureInstance, PC.WorldView.PCWorldViewBuilding>();
 
         private const int ViewSegments = 3;
 
         /// <summary>
+        /// The visual objects' part of the scene: a building's view follows its construction as
+        /// the construction reports its progress, and shows the building built when it finishes.
+        /// </summary>
+        private void FollowBuildingView(PCStructureInstance structure)
+        {
+            if (structure == null || (structure.GetStructureType() != EStructureType.Building && structure.GetStructureType() != EStructureType.BuildingBuildCommand))
+            {
+                return;
+            }
+            PC.WorldView.PCWorldViewBuilding view = BuildingView(structure);
+            if (structure.GetStructureContent() is PCConstructionProductionCycleCommand construction)
+            {
+                construction.ConstructionProgressUpdatedListeners += progress => view.SetProgress(progress, construction.IsUpgrade());
+                construction.ConstructionFinishedListeners += finished => view.ShowBuilded();
+            }
+            else
+            {
+                view.ShowBuilded();
+            }
+        }
+
+        /// <summary>
         /// view: what the world view shows as computed from the game's state: each building's
-        /// view (construction segments, scaffolding, position) following its construction
-        /// progress, the rain's wetness and puddles following the phase's rain, the sun and moon (on or
+        /// view (construction segments, scaffolding, position) as it followed its construction,
+        /// the rain's wetness and puddles following the phase's rain, the sun and moon (on or
         /// off, intensity, elevation) and the water planes' shallow visibility following the day phase.
         /// </summary>
         private string View()
@@ -552,17 +580,9 @@ namespace Host
                 }
                 BuildingViews.Remove(gone);
             }
-            foreach (PCStructureInstance structure in structures)
+            foreach (PCStructureInstance structure in structures.Where(BuildingViews.ContainsKey))
             {
-                PC.WorldView.PCWorldViewBuilding view = BuildingView(structure);
-                if (structure.GetStructureContent() is PCConstructionProductionCycleCommand construction)
-                {
-                    view.SetProgress(construction.GetProductionProgress(), construction.IsUpgrade());
-                }
-                else if (view.IsUnderConstruction || view.GetCurrentPercent() < 100f * view.PercentLimit)
-                {
-                    view.ShowBuilded();
-                }
+                PC.WorldView.PCWorldViewBuilding view = BuildingViews[structure];
                 Vector3 position = view.transform.position;
                 List<Transform> parts = view.transform.Cast<Transform>().ToList();
                 lines.Add($"building {structure.GetAssetID()} at ({position.x:0.#}, {position.y:0.#}, {position.z:0.#}): "

@@ -100,28 +100,15 @@ namespace PC.Tests
             Assert.Contains("BuildingBuildCommand", Fixture.Run("build Sawmill 20 10"));
             Assert.Equal("building Sawmill at (102.5, 0, 52.5): 0%, under construction, shown:", Line(Fixture.Run("view"), "building Sawmill"));
             PCConstructionProductionCycleCommand construction = (PCConstructionProductionCycleCommand)Fixture.Tile(20, 10).Content.GetStructure().GetStructureContent();
-            PCProductionCycle cycle = construction.GetProductionCycle();
 
-            // Once the builders work, the construction is set half done, as a cancelled
-            // demolition hands its progress back: the view shows the stages up to half with
-            // their scaffolding.
-            bool half = false;
-            for (int frames = 0; frames < 3000 && !half; frames += 5)
-            {
-                Fixture.Game.RunFrames(5);
-                half = cycle.SetCurrentProductionPoints(cycle.ProductionCyclePoints / 2f);
-            }
-            Assert.True(half);
+            // The construction reports half its progress, as its cycle does on a production tick:
+            // the view shows the stages up to half with their scaffolding.
+            construction.OnProductionCycleUpdated(0.5f);
             Assert.Equal("building Sawmill at (102.5, 0, 52.5): 50%, under construction, shown: Stage1 Scaffolding1 Stage2 Scaffolding2",
                 Line(Fixture.Run("view"), "building Sawmill"));
 
-            string last = "";
-            for (int frames = 0; frames < 3000 && !last.Contains("built,"); frames += 30)
-            {
-                Fixture.Game.RunFrames(30);
-                last = Line(Fixture.Run("view"), "building Sawmill");
-            }
-            Assert.Equal("building Sawmill at (102.5, 0, 52.5): 100%, built, shown: Stage1 Stage2 Stage3", last);
+            Assert.True(Fixture.RunUntil(() => Fixture.Tile(20, 10).Content.GetStructure().GetStructureType() == EStructureType.Building, 3000, 30));
+            Assert.Equal("building Sawmill at (102.5, 0, 52.5): 100%, built, shown: Stage1 Stage2 Stage3", Line(Fixture.Run("view"), "building Sawmill"));
             Assert.Contains("Sawmill at 20,10: Building", Fixture.Run("building 20 10"));
         }
     }
