@@ -255,12 +255,13 @@ namespace Host
         }
 
         /// <summary>
-        /// Loads the save and runs frames until the game is ready to play or the load failed.
+        /// Loads the save (by the given call of the game's, if any) and runs frames until the
+        /// game is ready to play or the load failed.
         /// </summary>
-        public bool LoadGame(string saveName)
+        public bool LoadGame(string saveName, Action load = null)
         {
             EnsureFreshScene();
-            GameManager.Load(saveName);
+            (load ?? (() => GameManager.Load(saveName)))();
             StartScene();
             WaitFor(() => GameManager.IsGameReadyToPlay() || !GameManager.IsGameLoadingFromSave());
             return GameManager.IsGameReadyToPlay();
