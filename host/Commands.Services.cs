@@ -376,7 +376,8 @@ namespace Host
         }
 
         /// <summary>
-        /// The save slots' quick load: the last quick save, loaded as the game loads a save.
+        /// The save slots' quick load (PCSaveSlotsManager.LoadQuickSave): the last quick save,
+        /// when the game can load now.
         /// </summary>
         private string QuickLoad()
         {
@@ -385,7 +386,11 @@ namespace Host
             {
                 throw new ArgumentException("no quick save yet");
             }
-            return Game.LoadGame(quickSave) ? $"quick loaded {quickSave}" : $"could not load {quickSave}";
+            if (!Game.GameManager.CanLoad())
+            {
+                throw new ArgumentException("cannot load now (a save is being written or a game is loading)");
+            }
+            return Game.LoadGame(quickSave, () => Resolve<PCSaveSlotsManager>().LoadQuickSave()) ? $"quick loaded {quickSave}" : $"could not load {quickSave}";
         }
 
         private string Meta(string[] words)
