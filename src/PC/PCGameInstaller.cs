@@ -343,7 +343,7 @@ namespace PC
             {
                 Container.Bind<VMEventVoid>().WithId(id).FromInstance(CreateEvent<VMEventVoid>(id));
             }
-            // The phase event is the asset that the audio defaults link, as the scene's events are the project's assets.
+            // The phase event is one event asset, which the audio defaults link too.
             Container.Bind<PCCoreEventStringParameter>().WithId("CoreEventNewPhase")
                 .FromInstance(Assets.OfType<PCAudioDefaults>().First().CoreEventNewPhase);
             Container.Bind<PCCoreEventStringListParameter>().WithId("CoreEventCityFlagsChanged")
