@@ -754,6 +754,8 @@ namespace PC
             BuildingManager.OnGameLoaded();
             CitizenManager.OnGameLoaded();
             _ElectricityGridsManager.OnGameLoaded();
+            // The phase tables and the rain plan are not saved: they are computed from the loaded tick.
+            DayPhaseSettingsManager.Initialize();
 
             FinishStart(true);
         }
