@@ -286,7 +286,8 @@ namespace IXRANEX
 				files = Directory.GetFiles( path, searchPattern, SearchOption.AllDirectories );
 			}
 
-			return files.Select(p =>
+			// A save still being written ("<name>@tmp") is no save yet.
+			return files.Where(p => !Path.GetFileNameWithoutExtension(p).EndsWith("@tmp")).Select(p =>
 			{
 				// Strips the search root so each name is relative: "root\\a\\x.sav" becomes
 				// "a\\x".
