@@ -72,6 +72,9 @@ namespace Host
             SceneAssets.Set(assets.OfType<PC.Audio.PCAudioManager>().First().AudioModuleOneShotSounds, "_Bindings", new Dictionary<VMEventVoid, Junkhive.Audio.JHSoundCue>());
             // The mods folder that the game would find under the player's documents is the one in the data folder.
             SceneAssets.Set(assets.OfType<PC.Mods.PCModsManager>().First(), "FolderPath", Path.Combine(dataPath, "Mods"));
+            // The save settings' folder name, which the editor sets on the asset: the default one.
+            VMSaveLoadSettings saveLoadSettings = assets.OfType<VMSaveLoadSettings>().First();
+            saveLoadSettings.SaveDirectoryName = saveLoadSettings.DefaultSaveDirectoryName;
 
             Game game = new Game(assets);
             game.LoadScene();
