@@ -115,13 +115,22 @@ namespace PC
             typeof(PCPositionChangeCommandManager),
             typeof(PCUsageSlotsManager),
             typeof(PCExecutorsManager),
+            typeof(PCDepositDefaultsAsset),
+        };
+
+        /// <summary>
+        /// The game's runtime singletons that the game injects by their own type: roots of the save
+        /// (written whole, not by name), made anew with each game scene, so a game holds and saves
+        /// only its own objects.
+        /// </summary>
+        private static readonly Type[] RuntimeRootTypes =
+        {
             typeof(PCResourceRequestManager),
             typeof(PCConstructionsRequestsManager),
             typeof(PCExploreRequestsManager),
             typeof(PCEventRequestsManager),
             typeof(PCScavengeRequestsManager),
             typeof(PCElectricityGridsManager),
-            typeof(PCDepositDefaultsAsset),
         };
 
         /// <summary>
@@ -241,18 +250,20 @@ namespace PC
                 assets[type] = asset;
                 Container.Bind(type).FromInstance(asset);
             }
+            foreach (Type type in RuntimeRootTypes)
+            {
+                ScriptableObject root = ScriptableObject.CreateInstance(type);
+                root.name = type.Name;
+                assets[type] = root;
+                Container.Bind(type).FromInstance(root);
+            }
 
             // Managers are content: a save refers to them by name. The roots of the save
             // (states and runtime singletons) are written instead.
             VMSerializationAssetDatabase assetDatabase = (VMSerializationAssetDatabase)assets[typeof(VMSerializationAssetDatabase)];
-            HashSet<Type> runtimeRoots = new HashSet<Type>
-            {
-                typeof(PCResourceRequestManager), typeof(PCConstructionsRequestsManager), typeof(PCExploreRequestsManager),
-                typeof(PCEventRequestsManager), typeof(PCScavengeRequestsManager), typeof(PCElectricityGridsManager),
-            };
             foreach (ScriptableObject asset in Assets)
             {
-                if (asset is VMScriptableObject vmAsset && !runtimeRoots.Contains(asset.GetType()))
+                if (asset is VMScriptableObject vmAsset)
                 {
                     assetDatabase.AddAsset(vmAsset);
                 }
