@@ -203,6 +203,8 @@ namespace Host
         private void StartScene()
         {
             SceneUsed = true;
+            // Starting or loading a game activated its mods, whose sheets parsed their rules anew.
+            BindRules();
             PCLevelGeneratorController levelGenerator = Scene.GetComponentInChildren<PCLevelGeneratorController>(true);
             Container.Inject(levelGenerator);
             levelGenerator.OnScenePreinstall();
@@ -230,6 +232,14 @@ namespace Host
                 }
             }
             audio.LaunchAudio();
+        }
+
+        /// <summary>
+        /// The editor's part after mods are activated: the rules that their sheets parsed are bound.
+        /// </summary>
+        public void BindRules()
+        {
+            RuleTypes.Bind(Assets);
         }
 
         private void EnsureFreshScene()
