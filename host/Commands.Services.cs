@@ -394,6 +394,7 @@ namespace Host
                 throw new ArgumentException($"mod {words[1]} cannot be activated (version '{(words.Length == 3 ? words[2] : "")}')");
             }
             mods.ActivateMods();
+            Game.BindRules();
             PCBuildingManager buildings = Resolve<PCBuildingManager>();
             return Mods() + "\nbuilding sheet: " + string.Join(", ", buildings.GetAssetSets().SelectMany(set => set.GetUntypedAssets())
                 .OfType<PCBuildingAsset>().Select(asset => asset.Data.ID));
