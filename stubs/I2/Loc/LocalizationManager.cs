@@ -23,12 +23,14 @@ namespace I2.Loc
         private static readonly Regex NumberedGenderRegex = new Regex(@"\{(\d+)#([^{}|]*)(?:\|([^{}]*))?\}");
         private static readonly Dictionary<string, string> PendingParameters = new Dictionary<string, string>();
         private static string CurrentLanguageName;
+        private const string LanguagePrefsKey = "I2 Language";
 
         /// <summary>The loaded sources; a term is looked up in them in this order.</summary>
         public static List<LanguageSourceData> Sources { get; } = new List<LanguageSourceData>();
 
         /// <summary>
-        /// Name of the language texts are given in; until one is set, the first language of the
+        /// Name of the language texts are given in; until one is set, the one chosen in an earlier run
+        /// (kept in the preferences, as the library keeps it), else the first language of the
         /// sources. Setting a language that no source has is ignored.
         /// </summary>
         public static string CurrentLanguage
@@ -38,7 +40,8 @@ namespace I2.Loc
                 if (CurrentLanguageName == null)
                 {
                     List<string> languages = GetAllLanguages();
-                    return languages.Count > 0 ? languages[0] : "";
+                    string chosen = PlayerPrefs.GetString(LanguagePrefsKey);
+                    return languages.Contains(chosen) ? chosen : languages.Count > 0 ? languages[0] : "";
                 }
                 return CurrentLanguageName;
             }
@@ -47,6 +50,8 @@ namespace I2.Loc
                 if (GetAllLanguages().Contains(value))
                 {
                     CurrentLanguageName = value;
+                    PlayerPrefs.SetString(LanguagePrefsKey, value);
+                    PlayerPrefs.Save();
                 }
             }
         }
