@@ -201,14 +201,6 @@ namespace PC
             }
         }
 
-        /// <summary>
-        /// The asset of the given type placed on the installer, or null.
-        /// </summary>
-        public T GetAsset<T>() where T : ScriptableObject
-        {
-            return Assets.OfType<T>().FirstOrDefault();
-        }
-
         public override void InstallBindings()
         {
             Container.Bind<VMSerializableScriptableObject.VMGenericFactory>()

@@ -256,16 +256,12 @@ namespace PC
 
         public bool IsGameReadyToPlay() => GameReadyToPlay;
 
-        public bool IsGameOver() => GameOver;
-
         public void SetTerrainScene(string terrainScene)
         {
             TerrainScene = terrainScene;
         }
 
         public int GetSeed() => Seed;
-
-        public PCMapRulesetAsset GetMapRulesetAsset() => MapRulesetAsset;
 
         public PCGameEventsFlagsController FlagsController() => _FlagsController;
 

@@ -12,8 +12,6 @@ namespace PC
     {
         private readonly List<ISceneInitializable> Queue = new List<ISceneInitializable>();
 
-        public int QueuedCount => Queue.Count;
-
         public void RegisterToInitialize(ISceneInitializable initializable)
         {
             if (initializable != null && !Queue.Contains(initializable))
