@@ -1,8 +1,11 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using Host;
+using IXRANEX;
 using PC;
+using PC.Logistics;
 using Xunit;
 
 namespace PC.Tests
@@ -51,6 +54,84 @@ namespace PC.Tests
                     Directory.Delete(standInData, true);
                 }
             }
+        }
+
+        /// <summary>
+        /// After a restart of the program, load is the first command and the loaded game is in the saved day phase.
+        /// </summary>
+        [Fact]
+        public void SaveLoadsAfterARestartInItsDayPhase()
+        {
+            using TestGame test = new TestGame();
+            test.Game.RunFrames(1500);
+            string phase = test.Game.DayPhaseStatus();
+            phase = phase.Substring(0, phase.IndexOf(", rain"));
+            test.Run("save restart");
+
+            // The host in a process of its own, with this game's stand-in data folder.
+            ProcessStartInfo start = new ProcessStartInfo("dotnet", typeof(Game).Assembly.Location)
+            {
+                RedirectStandardInput = true,
+                RedirectStandardOutput = true,
+                RedirectStandardError = true,
+            };
+            using Process host = Process.Start(start);
+            host.StandardInput.Write("load restart\nstatus\nquit\n");
+            host.StandardInput.Close();
+            System.Threading.Tasks.Task<string> errors = host.StandardError.ReadToEndAsync();
+            string output = host.StandardOutput.ReadToEnd();
+            host.WaitForExit();
+            errors.Wait();
+            Assert.Contains("loaded restart", output);
+            Assert.Contains(phase, output);
+        }
+
+        /// <summary>
+        /// A second new game in one process holds none of the first game's objects, which its save would carry.
+        /// </summary>
+        [Fact]
+        public void SecondNewGameHoldsOnlyItsOwnReceivers()
+        {
+            using TestGame test = new TestGame();
+            test.Run("spawn Warehouse 20 20");
+            Assert.NotEmpty(test.Resolve<PCResourceRequestManager>().Receivers);
+            test.Run("new Default 1234");
+            Assert.Empty(test.Resolve<PCResourceRequestManager>().Receivers);
+        }
+
+        /// <summary>
+        /// The list of saves holds saves only, not one still being written.
+        /// </summary>
+        [Fact]
+        public void SavesListLeavesOutASaveBeingWritten()
+        {
+            using TestGame test = new TestGame();
+            test.Run("save whole");
+            File.WriteAllText(Path.Combine(VMSaveLoadCommandAbstract.GetSaveDirectory(test.Resolve<VMSaveLoadSettings>()), "whole@tmp.sav"), "META");
+            string saves = test.Run("saves");
+            Assert.Contains("whole (save", saves);
+            Assert.DoesNotContain("@tmp", saves);
+        }
+
+        /// <summary>
+        /// A mod's choice runs its effect, once the mod is activated and in a game loaded with it.
+        /// </summary>
+        [Fact]
+        public void ModChoiceRunsItsEffect()
+        {
+            using TestGame test = new TestGame();
+            void ChoiceAddsWood()
+            {
+                int wood = test.Resources.GetResourceAmount("Wood");
+                test.Run("event Hub_Radio");
+                test.Run("choose Choice_Radio_Shipwrights");
+                Assert.Equal(wood + 10, test.Resources.GetResourceAmount("Wood"));
+            }
+            test.Run("mod Shipwrights");
+            test.Run("save modded");
+            ChoiceAddsWood();
+            test.Run("load modded");
+            ChoiceAddsWood();
         }
     }
 }
