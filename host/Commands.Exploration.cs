@@ -24,7 +24,7 @@ namespace Host
         /// explore &lt;x&gt; &lt;y&gt;: a flag point (PCLogisticExplorationPoint, registered with
         /// PCExploreRequestsManager.RegisterProvider); an explorer takes its request in the work phase, walks
         /// there and reveals the hidden tiles in ExplorationRange. Refused when the logistic actions are all in
-        /// use, as the flag tool is. explore prints the flags and their requests, and the hidden tiles left.
+        /// use, as the flag tool is. explore prints the flags and their requests, and the tiles revealed so far.
         /// </summary>
         private void ExploreFlag(string[] words)
         {
@@ -43,8 +43,7 @@ namespace Host
                 PCLogisticExplorationPoint point = Factory.Create<PCLogisticExplorationPoint>(state);
                 point.Initialize(new Vector2Int(tile.GlobalIndex_X, tile.GlobalIndex_Y));
                 Console.WriteLine($"exploration point at {words[1]},{words[2]} (tile {tile.VisibilityController.CurrentVisibility}), "
-                    + $"requests {point.RequestProvider.Requests.Count}, logistic actions {state.CurrentLogisticActions}/{state.MaxLogisticActions}, "
-                    + $"hidden tiles in range {HiddenTiles(tile.GlobalIndex_X, tile.GlobalIndex_Y, Game.Container.Resolve<PCDefaults>().Data.ExplorationRange)}");
+                    + $"requests {point.RequestProvider.Requests.Count}, logistic actions {state.CurrentLogisticActions}/{state.MaxLogisticActions}");
                 return;
             }
             PCExploreRequestsManager explore = Game.Container.Resolve<PCExploreRequestsManager>();
@@ -53,30 +52,8 @@ namespace Host
                     + (point.RequestProvider.Requests.Count == 0 ? "explorer at the flag" : string.Join(", ", point.RequestProvider.Requests
                         .Select(request => $"request {request.State}" + (request.Executor ? ", explorer on the way"
                             : explore.GetClosestReceiver(request) is PCLogisticRequestReceiver receiver ? $", base {receiver.name}" : ", no base within reach"))))))
-                + $"\nlogistic actions {state.CurrentLogisticActions}/{state.MaxLogisticActions}, hidden tiles {HiddenTiles(0, 0, int.MaxValue)}, "
+                + $"\nlogistic actions {state.CurrentLogisticActions}/{state.MaxLogisticActions}, revealed tiles {PCTerrainGridTile.TerrainGridManager.GetState().RevealedTiles.Values.Sum(ys => ys.Count)}, "
                 + $"day phase {Game.Container.Resolve<PC.Citizens.PCCitizenScheduleManager>().Phase}");
-        }
-
-        /// <summary>
-        /// The tiles still Hidden closer than range to x y, as the reveal counts them (the whole map for int.MaxValue).
-        /// </summary>
-        private static int HiddenTiles(int x, int y, int range)
-        {
-            PCTerrainGridController grid = PCTerrainGridController.Instance;
-            int hidden = 0;
-            for (int tileX = grid.GetMinTileIndexX; tileX <= grid.GetMaxTileIndexX; tileX++)
-            {
-                for (int tileY = grid.GetMinTileIndexY; tileY <= grid.GetMaxTileIndexY; tileY++)
-                {
-                    PCTerrainGridTile tile = grid.GetTile(tileX, tileY);
-                    if (tile != null && tile.VisibilityController.CurrentVisibility == PCTerrainGridTileVisibilityController.Visibility.Hidden
-                        && (range == int.MaxValue || Vector2Int.Distance(new Vector2Int(tileX, tileY), new Vector2Int(x, y)) < range))
-                    {
-                        hidden++;
-                    }
-                }
-            }
-            return hidden;
         }
 
         /// <summary>
