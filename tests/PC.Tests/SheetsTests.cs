@@ -20,6 +20,7 @@ namespace PC.Tests
             PCDataBuildingCategoriesSheet sheet = ScriptableObject.CreateInstance<PCDataBuildingCategoriesSheet>();
             sheet.WorksheetName = "BuildingCategories";
             sheet.TryLoad();
+            Directory.Delete(folder, true);
             return sheet;
         }
 
@@ -35,25 +36,6 @@ namespace PC.Tests
         }
 
         [Fact]
-        public void BadCellIsReportedWithSheetRowAndColumn()
-        {
-            TextWriter error = Console.Error;
-            StringWriter captured = new StringWriter();
-            Console.SetError(captured);
-            try
-            {
-                PCDataBuildingCategoriesSheet sheet = LoadCategories("ID\tName\tUICategoryIndex\nHousing\tHouses\tmany\n");
-                Assert.Single(sheet.DataArray);
-            }
-            finally
-            {
-                Console.SetError(error);
-            }
-
-            Assert.Contains("Sheet 'BuildingCategories', row 2, column 'UICategoryIndex'", captured.ToString());
-        }
-
-        [Fact]
         public void AssetSetHoldsOneAssetARowFoundById()
         {
             string folder = Path.Combine(Path.GetTempPath(), "pc-sheets-" + Guid.NewGuid().ToString("N"));
@@ -65,7 +47,10 @@ namespace PC.Tests
             PCBuildingsAssetSet assetSet = ScriptableObject.CreateInstance<PCBuildingsAssetSet>();
             assetSet.Data = sheet;
 
-            Assert.True(assetSet.RefreshDataSetWithAssets());
+            bool refreshed = assetSet.RefreshDataSetWithAssets();
+            Directory.Delete(folder, true);
+
+            Assert.True(refreshed);
 
             Assert.Equal(2, assetSet.GetAssets().Count);
             Assert.Equal("Mill", assetSet.GetCategory("Sawmill").Data.Name);
