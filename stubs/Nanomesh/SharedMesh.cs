@@ -10,13 +10,7 @@ namespace Nanomesh
 
         public ConnectedMesh ToConnectedMesh()
         {
-            ConnectedMesh connectedMesh = new ConnectedMesh();
-            for (int i = 0; i < Positions.Length; i++)
-            {
-                Vector3 normal = i < Normals.Length ? Normals[i] : Vector3.zero;
-                connectedMesh.Vertices.Add(new ConnectedMesh.Vertex(Positions[i], normal));
-            }
-            return connectedMesh;
+            return new ConnectedMesh { Source = this };
         }
     }
 }

@@ -1,5 +1,6 @@
 // Stand-in for the Unity engine's textures: Texture, Texture2D, Texture2DArray, Cubemap, RenderTexture and their enums (UnityEngine).
 using System;
+using System.Buffers.Binary;
 using System.Collections.Generic;
 
 namespace UnityEngine
@@ -85,36 +86,6 @@ namespace UnityEngine
             Height = newHeight;
             Pixels = new Color[Math.Max(0, newWidth * newHeight * layers)];
         }
-
-        /// <summary>
-        /// Copies a block of pixels between two textures (layer 0), clipped to both.
-        /// </summary>
-        internal static void CopyBlock(Texture src, int srcX, int srcY, int blockWidth, int blockHeight, Texture dst, int dstX, int dstY)
-        {
-            if (src.Pixels == null || dst.Pixels == null)
-            {
-                return;
-            }
-            for (int y = 0; y < blockHeight; y++)
-            {
-                int sy = srcY + y;
-                int dy = dstY + y;
-                if (sy < 0 || sy >= src.Height || dy < 0 || dy >= dst.Height)
-                {
-                    continue;
-                }
-                for (int x = 0; x < blockWidth; x++)
-                {
-                    int sx = srcX + x;
-                    int dx = dstX + x;
-                    if (sx < 0 || sx >= src.Width || dx < 0 || dx >= dst.Width)
-                    {
-                        continue;
-                    }
-                    dst.Pixels[dy * dst.Width + dx] = src.Pixels[sy * src.Width + sx];
-                }
-            }
-        }
     }
 
     /// <summary>
@@ -123,6 +94,8 @@ namespace UnityEngine
     /// </summary>
     public class Texture2D : Texture
     {
+        private byte[] Png;
+
         private Texture2D()
         {
         }
@@ -181,42 +154,36 @@ namespace UnityEngine
         }
 
         /// <summary>
-        /// Copies a block of the active render texture into this texture at (destX, destY).
+        /// Reads nothing: cameras and blits draw nothing into render textures.
         /// </summary>
         public void ReadPixels(Rect source, int destX, int destY)
         {
-            ReadPixels(source, destX, destY, true);
         }
 
         public void ReadPixels(Rect source, int destX, int destY, bool recalculateMipMaps)
         {
-            RenderTexture active = RenderTexture.active;
-            if (active == null)
-            {
-                return;
-            }
-            CopyBlock(active, (int)source.xMin, (int)source.yMin, (int)source.width, (int)source.height, this, destX, destY);
         }
 
         /// <summary>
-        /// Encodes the pixels as an 8-bit RGBA PNG image.
+        /// The PNG bytes the texture was loaded from; null for a texture not loaded from an image.
         /// </summary>
         public byte[] EncodeToPNG()
         {
-            return PngCodec.Encode(width, height, Pixels);
+            return Png;
         }
 
         /// <summary>
-        /// Replaces size and pixels with those of a PNG image; false if the data is not one.
+        /// Keeps the PNG bytes and takes the size from their header; the pixels are not decoded.
+        /// False if the data is not a PNG image.
         /// </summary>
         public bool LoadImage(byte[] data)
         {
-            if (!PngCodec.TryDecode(data, out int newWidth, out int newHeight, out Color[] colors))
+            if (data == null || data.Length < 24 || data[1] != 'P' || data[2] != 'N' || data[3] != 'G')
             {
                 return false;
             }
-            Allocate(newWidth, newHeight, 1);
-            Array.Copy(colors, Pixels, colors.Length);
+            Allocate(BinaryPrimitives.ReadInt32BigEndian(data.AsSpan(16)), BinaryPrimitives.ReadInt32BigEndian(data.AsSpan(20)), 1);
+            Png = data;
             return true;
         }
     }
@@ -237,7 +204,7 @@ namespace UnityEngine
 
     /// <summary>
     /// A texture that cameras and blits render into. Its pixels live in memory like a
-    /// Texture2D's; cameras draw nothing into them.
+    /// Texture2D's; cameras and blits draw nothing into them.
     /// </summary>
     public class RenderTexture : Texture
     {

@@ -10,14 +10,10 @@ namespace UnityEngine
             get { return Environment.ProcessorCount; }
         }
 
-        /// <summary>Textures live in memory in the stand-in, so every kind of copy is supported.</summary>
+        /// <summary>Copies to render textures are taken (and, like all drawing in the stand-in, draw nothing).</summary>
         public static CopyTextureSupport copyTextureSupport
         {
-            get
-            {
-                return CopyTextureSupport.Basic | CopyTextureSupport.Copy3D | CopyTextureSupport.DifferentTypes
-                    | CopyTextureSupport.TextureToRT | CopyTextureSupport.RTToTexture;
-            }
+            get { return CopyTextureSupport.TextureToRT; }
         }
     }
 }
