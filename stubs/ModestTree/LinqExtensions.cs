@@ -14,14 +14,6 @@ namespace ModestTree
         }
 
         /// <summary>
-        /// True for a null sequence or one without elements; strings count as sequences of chars.
-        /// </summary>
-        public static bool IsNullOrEmpty<T>(this IEnumerable<T> enumerable)
-        {
-            return enumerable == null || enumerable.IsEmpty();
-        }
-
-        /// <summary>
         /// Position of the first equal item, or -1; lets arrays be searched like lists.
         /// </summary>
         public static int IndexOf<T>(this IList<T> list, T item)

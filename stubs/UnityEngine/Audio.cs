@@ -6,16 +6,12 @@ namespace UnityEngine
     public enum AudioRolloffMode
     {
         Logarithmic = 0,
-        Linear = 1,
         Custom = 2
     }
 
     public enum AudioSourceCurveType
     {
-        CustomRolloff = 0,
-        SpatialBlend = 1,
-        ReverbZoneMix = 2,
-        Spread = 3
+        CustomRolloff = 0
     }
 
     /// <summary>

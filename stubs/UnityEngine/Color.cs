@@ -55,16 +55,6 @@ namespace UnityEngine
             return new Color(a.r + b.r, a.g + b.g, a.b + b.b, a.a + b.a);
         }
 
-        public static Color operator -(Color a, Color b)
-        {
-            return new Color(a.r - b.r, a.g - b.g, a.b - b.b, a.a - b.a);
-        }
-
-        public static Color operator *(Color a, float d)
-        {
-            return new Color(a.r * d, a.g * d, a.b * d, a.a * d);
-        }
-
         public static bool operator ==(Color a, Color b)
         {
             Vector4 difference = new Vector4(a.r - b.r, a.g - b.g, a.b - b.b, a.a - b.a);
@@ -74,11 +64,6 @@ namespace UnityEngine
         public static bool operator !=(Color a, Color b)
         {
             return !(a == b);
-        }
-
-        public static implicit operator Vector4(Color c)
-        {
-            return new Vector4(c.r, c.g, c.b, c.a);
         }
 
         public bool Equals(Color other)

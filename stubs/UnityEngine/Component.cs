@@ -36,11 +36,6 @@ namespace UnityEngine
             return OwnerObject.GetComponentInChildren<T>();
         }
 
-        public T GetComponentInChildren<T>(bool includeInactive)
-        {
-            return OwnerObject.GetComponentInChildren<T>(includeInactive);
-        }
-
         public T[] GetComponentsInChildren<T>()
         {
             return OwnerObject.GetComponentsInChildren<T>();
@@ -54,21 +49,6 @@ namespace UnityEngine
         public T GetComponentInParent<T>()
         {
             return OwnerObject.GetComponentInParent<T>();
-        }
-
-        public T GetComponentInParent<T>(bool includeInactive)
-        {
-            return OwnerObject.GetComponentInParent<T>(includeInactive);
-        }
-
-        public T[] GetComponentsInParent<T>()
-        {
-            return OwnerObject.GetComponentsInParent<T>();
-        }
-
-        public T[] GetComponentsInParent<T>(bool includeInactive)
-        {
-            return OwnerObject.GetComponentsInParent<T>(includeInactive);
         }
 
         internal override void DestroyNow()

@@ -23,11 +23,6 @@ namespace UnityEngine
             Write(Console.Out, null, message);
         }
 
-        public static void Log(object message, Object context)
-        {
-            Write(Console.Out, null, message);
-        }
-
         public static void LogFormat(string format, params object[] args)
         {
             Write(Console.Out, null, string.Format(format, args));

@@ -194,11 +194,6 @@ namespace UnityEngine
             return GetComponentsInParent<T>(includeInactive).FirstOrDefault();
         }
 
-        public T[] GetComponentsInParent<T>()
-        {
-            return GetComponentsInParent<T>(false);
-        }
-
         public T[] GetComponentsInParent<T>(bool includeInactive)
         {
             List<T> results = new List<T>();

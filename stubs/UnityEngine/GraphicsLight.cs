@@ -4,8 +4,7 @@ namespace UnityEngine
     public enum LightShadows
     {
         None = 0,
-        Hard = 1,
-        Soft = 2
+        Hard = 1
     }
 
     /// <summary>

@@ -70,15 +70,6 @@ namespace UnityEngine
             MaterialShader = shader;
         }
 
-        public Material(Material source)
-        {
-            MaterialShader = source.MaterialShader;
-            Properties = new List<Property>(source.Properties);
-            Keywords = new List<string>(source.Keywords);
-            RenderQueue = source.RenderQueue;
-            name = source.name;
-        }
-
         public Shader shader
         {
             get { return MaterialShader; }

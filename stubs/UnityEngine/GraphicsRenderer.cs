@@ -154,8 +154,7 @@ namespace UnityEngine
     public enum LODFadeMode
     {
         None = 0,
-        CrossFade = 1,
-        SpeedTree = 2
+        CrossFade = 1
     }
 
     /// <summary>

@@ -23,16 +23,6 @@ namespace UnityEngine
         {
         }
 
-        public float width
-        {
-            get { return WidthValue; }
-        }
-
-        public float height
-        {
-            get { return HeightValue; }
-        }
-
         /// <summary>Setting a minimum keeps the opposite edge where it is.</summary>
         public float xMin
         {

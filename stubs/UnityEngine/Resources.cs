@@ -1,17 +1,10 @@
-// Stand-in for the Unity engine's Resources (UnityEngine): lookups over the objects in memory and loads from the Resources folder of the stand-in's data root.
-using System.IO;
+// Stand-in for the Unity engine's Resources (UnityEngine): lookups over the objects in memory; loads find nothing.
 using System.Linq;
 
 namespace UnityEngine
 {
     public static class Resources
     {
-        /// <summary>The folder Load reads from: UNITY_STANDIN_DATA/Resources.</summary>
-        internal static string RootFolder
-        {
-            get { return Path.Combine(Application.DataRoot, "Resources"); }
-        }
-
         /// <summary>All live objects of a type, inactive ones included.</summary>
         public static T[] FindObjectsOfTypeAll<T>() where T : Object
         {

@@ -5,7 +5,6 @@ namespace UnityEngine
     {
         Low = 0,
         BelowNormal = 1,
-        Normal = 2,
         High = 4
     }
 }

@@ -71,17 +71,7 @@ namespace UnityEngine
             return new Vector2Int(a.x - b.x, a.y - b.y);
         }
 
-        public static Vector2Int operator -(Vector2Int a)
-        {
-            return new Vector2Int(-a.x, -a.y);
-        }
-
         public static Vector2Int operator *(Vector2Int a, int d)
-        {
-            return new Vector2Int(a.x * d, a.y * d);
-        }
-
-        public static Vector2Int operator *(int d, Vector2Int a)
         {
             return new Vector2Int(a.x * d, a.y * d);
         }

@@ -18,14 +18,12 @@ namespace Zenject
         public object Instance;
 
         /// <summary>
-        /// AsSingle/AsCached: build once and hand out the same object; otherwise a new one each time.
+        /// AsSingle: build once and hand out the same object; otherwise a new one each time.
         /// </summary>
         public bool IsCached;
         public bool HasCachedValue;
         public object CachedValue;
         public bool IsBuilding;
-
-        public bool IsNonLazy;
 
         /// <summary>
         /// FromResolveGetter: read the value from another resolved object each time it is asked for.

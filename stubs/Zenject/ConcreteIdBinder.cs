@@ -20,11 +20,6 @@ namespace Zenject
             return this;
         }
 
-        public ConcreteIdBinder To<TConcrete>()
-        {
-            return To(typeof(TConcrete));
-        }
-
         public ConcreteIdBinder To(Type concreteType)
         {
             foreach (Type contractType in Binding.ContractTypes)
@@ -78,24 +73,9 @@ namespace Zenject
             return this;
         }
 
-        public ConcreteIdBinder AsCached()
-        {
-            Binding.IsCached = true;
-            return this;
-        }
-
         public ConcreteIdBinder AsTransient()
         {
             Binding.IsCached = false;
-            return this;
-        }
-
-        /// <summary>
-        /// Builds the object when the container's roots are resolved instead of on first use.
-        /// </summary>
-        public ConcreteIdBinder NonLazy()
-        {
-            Binding.IsNonLazy = true;
             return this;
         }
     }

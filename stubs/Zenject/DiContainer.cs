@@ -10,7 +10,6 @@ namespace Zenject
     public class DiContainer
     {
         private readonly Dictionary<Type, List<BindingInfo>> Bindings = new Dictionary<Type, List<BindingInfo>>();
-        private readonly List<BindingInfo> AllBindings = new List<BindingInfo>();
         private readonly List<object> InjectQueue = new List<object>();
         private readonly HashSet<object> PendingInjection = new HashSet<object>(ReferenceEqualityComparer.Instance);
 
@@ -39,13 +38,7 @@ namespace Zenject
         public ConcreteIdBinder BindFactory<TValue, TFactory>()
             where TFactory : PlaceholderFactory<TValue>
         {
-            return Bind<TFactory>().AsCached();
-        }
-
-        public ConcreteIdBinder BindFactory<TParam1, TValue, TFactory>()
-            where TFactory : PlaceholderFactory<TParam1, TValue>
-        {
-            return Bind<TFactory>().AsCached();
+            return Bind<TFactory>().AsSingle();
         }
 
         private BindingInfo AddBinding(Type[] contractTypes)
@@ -68,7 +61,6 @@ namespace Zenject
                 list.Add(binding);
             }
 
-            AllBindings.Add(binding);
             return binding;
         }
 
@@ -84,7 +76,7 @@ namespace Zenject
         }
 
         /// <summary>
-        /// Injects every queued instance (bound instances) and builds the NonLazy bindings.
+        /// Injects every queued instance (bound instances).
         /// </summary>
         public void ResolveRoots()
         {
@@ -94,10 +86,6 @@ namespace Zenject
             }
 
             InjectQueue.Clear();
-            foreach (BindingInfo binding in AllBindings.Where(b => b.IsNonLazy).ToList())
-            {
-                GetInstance(binding, binding.ContractTypes[0]);
-            }
         }
 
         #endregion
@@ -112,11 +100,6 @@ namespace Zenject
         public TContract ResolveId<TContract>(object id)
         {
             return (TContract)Resolve(typeof(TContract), id, false);
-        }
-
-        public object Resolve(Type contractType)
-        {
-            return Resolve(contractType, null, false);
         }
 
         /// <summary>
@@ -241,16 +224,6 @@ namespace Zenject
             return (T)InstantiateExplicit(typeof(T), new List<TypeValuePair>());
         }
 
-        public T Instantiate<T>(IEnumerable<object> extraArgs)
-        {
-            return (T)Instantiate(typeof(T), extraArgs);
-        }
-
-        public object Instantiate(Type concreteType, IEnumerable<object> extraArgs)
-        {
-            return InstantiateExplicit(concreteType, ToTypeValuePairs(extraArgs));
-        }
-
         /// <summary>
         /// Builds concreteType (a ScriptableObject through ScriptableObject.CreateInstance, a plain
         /// class through its constructor) and injects it.
@@ -267,7 +240,7 @@ namespace Zenject
             if (typeof(Component).IsAssignableFrom(concreteType))
             {
                 throw new ZenjectException("Cannot instantiate component '" + PrettyName(concreteType)
-                    + "' without a GameObject; use InstantiateComponent.");
+                    + "' without a GameObject.");
             }
 
             object instance;
@@ -371,19 +344,6 @@ namespace Zenject
         #endregion
 
         #region Unity objects
-
-        public T InstantiateComponent<T>(GameObject gameObject)
-            where T : Component
-        {
-            T component = gameObject.AddComponent<T>();
-            Inject(component);
-            return component;
-        }
-
-        public GameObject InstantiatePrefab(UnityEngine.Object prefab)
-        {
-            return InstantiatePrefab(prefab, null);
-        }
 
         /// <summary>
         /// Clones the prefab (a GameObject or a component on one) under parent and injects every

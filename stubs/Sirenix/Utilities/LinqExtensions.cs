@@ -22,11 +22,6 @@ namespace Sirenix.Utilities
             }
         }
 
-        public static bool IsNullOrEmpty<T>(this IList<T> list)
-        {
-            return list == null || list.Count == 0;
-        }
-
         /// <summary>
         /// Called as a plain static method by the game, so it is not an extension: that keeps it
         /// apart from System.Linq's ToHashSet.

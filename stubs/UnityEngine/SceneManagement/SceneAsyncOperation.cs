@@ -6,9 +6,5 @@ namespace UnityEngine
     /// </summary>
     public class AsyncOperation
     {
-        public bool isDone
-        {
-            get { return true; }
-        }
     }
 }

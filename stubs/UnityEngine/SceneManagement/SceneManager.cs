@@ -78,16 +78,6 @@ namespace UnityEngine.SceneManagement
         {
             return Handle;
         }
-
-        public static bool operator ==(Scene a, Scene b)
-        {
-            return a.Handle == b.Handle;
-        }
-
-        public static bool operator !=(Scene a, Scene b)
-        {
-            return a.Handle != b.Handle;
-        }
     }
 
     /// <summary>

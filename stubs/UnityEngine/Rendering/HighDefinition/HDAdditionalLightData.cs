@@ -4,7 +4,6 @@ namespace UnityEngine.Rendering.HighDefinition
     public enum ShadowUpdateMode
     {
         EveryFrame = 0,
-        OnEnable = 1,
         OnDemand = 2
     }
 

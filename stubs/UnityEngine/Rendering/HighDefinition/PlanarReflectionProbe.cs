@@ -6,7 +6,6 @@ namespace UnityEngine.Rendering.HighDefinition
         public enum RealtimeMode
         {
             EveryFrame,
-            OnEnable,
             OnDemand
         }
     }
