@@ -455,9 +455,10 @@ namespace PC
             BuildingDerelictModulesDataManager.Initialize(GameRoot);
             TraitsManager.Initialize();
             CitizenNeedsDataManager.Initialize(GameRoot);
-            TechTreeManager.Initialize();
             BuildingManager.Initialize();
             LogisticManager.Initialize(GameRoot);
+            // A perk looks up the buildings and roads it unlocks, so they come first.
+            TechTreeManager.Initialize();
             ResourceRequestManager.Initialize(GameRoot);
             ConstructionsRequestsManager.Initialize(GameRoot);
             ExploreRequestsManager.Initialize(GameRoot);
