@@ -233,6 +233,10 @@ namespace Host
                 throw new ArgumentException($"no building '{words[1]}' (known: {string.Join(", ", buildings.GetAllBuildings().Keys)})");
             }
             PCTerrainGridTile tile = TileAt(words, 2, usage);
+            if (!instant && building.IsPerkLocked())
+            {
+                throw new ArgumentException($"{building.GetAssetID()} is locked until its research: {building.GetHyperlinkData().Value}");
+            }
             int rotation = words.Length == 5 ? ParseNumber(words[4], usage) : 0;
             if (rotation > 3)
             {
