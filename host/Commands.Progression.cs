@@ -351,7 +351,8 @@ namespace Host
                 throw new ArgumentException(words[1] == "add" ? $"trait {words[2]} is on already" : $"trait {words[2]} is not on");
             }
             Console.WriteLine($"trait {words[2]}: on {traits.TraitsHolder.HasEventTrait(words[2])}, active {instance.IsActivated}; active traits: "
-                + string.Join(", ", traits.GetActivatedTraits().Where(pair => pair.Value.Count > 0).Select(pair => $"{pair.Key}x{pair.Value.Count}")));
+                + string.Join(", ", traits.GetActivatedTraits().Where(pair => pair.Value.Count > 0).Select(pair => $"{pair.Key}x{pair.Value.Count}"))
+                + (instance is PCTraitInstanceModifyModeFeature modeTrait ? "; production points: " + string.Join(" ", modeTrait.GetAffectedModes().Select(mode => $"{mode.Asset.Data.ID}={mode.GetProductionPoints()}")) : ""));
         }
 
         /// <summary>
