@@ -391,33 +391,15 @@ namespace Host
         }
 
         /// <summary>
-        /// tokens &lt;x&gt; &lt;y&gt; &lt;token...&gt;: the first citizen collects the tokens while scavenging
-        /// the derelict at x,y and resolves them on return, as the scavenging run does.
+        /// tokens: the tokens each citizen collected while scavenging and how they were resolved on
+        /// return, as the game keeps them.
         /// </summary>
         private void Tokens(string[] words)
         {
-            const string usage = "tokens <x> <y> <token...>";
-            if (words.Length < 4)
-            {
-                throw new ArgumentException("usage: " + usage);
-            }
-            PCTokensManager tokensManager = Get<PCTokensManager>();
-            PCBuildingInstance derelict = BuildingAt(words, 1, usage);
-            if (derelict.DerelictModulesController == null)
-            {
-                throw new ArgumentException($"{derelict.GetAssetID()} at {words[1]},{words[2]} is not a derelict");
-            }
-            List<PCToken> tokens = words.Skip(3).Select(id => tokensManager.GetState().TokenByID.TryGetValue(id, out PCToken token)
-                ? token : throw new ArgumentException($"no token '{id}' (known: {string.Join(", ", tokensManager.GetState().TokenByID.Keys)})")).ToList();
-            PCCitizen citizen = Game.Container.Resolve<PCCitizenManager>().GetState().Citizens.FirstOrDefault()
-                ?? throw new ArgumentException("no citizen to scavenge");
-            citizen.TokensController.AddTokens(tokens, derelict.DerelictModulesController);
-            string collected = string.Join(" ", citizen.TokensController.GetTokens().Select(token => token.GetId()));
-            citizen.TokensController.ExecuteTokens(derelict.GetStructureInstance(), new List<PCCitizen> { citizen });
-            Console.WriteLine($"citizen {citizen.ID} collected {collected}; resolved: "
-                + string.Join(", ", citizen.TokensController.TokenExecutionState.Select(pair => $"{pair.Key.GetId()}={(pair.Value ? "executed" : "skipped")}"))
-                + "; city flags: " + string.Join(" ", Game.GameManager.FlagsController().GetCityFlags));
-            citizen.TokensController.ClearTokenExecutionState();
+            List<string> lines = Get<PCCitizenManager>().GetState().Citizens.Where(citizen => citizen.TokensController.GetTokens().Count > 0)
+                .Select(citizen => $"citizen {citizen.ID} collected {string.Join(" ", citizen.TokensController.GetTokens().Select(token => token.GetId()))}; resolved: "
+                    + string.Join(", ", citizen.TokensController.TokenExecutionState.Select(pair => $"{pair.Key.GetId()}={(pair.Value ? "executed" : "skipped")}"))).ToList();
+            Console.WriteLine(lines.Count > 0 ? string.Join("\n", lines) : "no citizen has collected a token");
         }
 
         /// <summary>
