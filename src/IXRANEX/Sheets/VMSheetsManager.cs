@@ -119,6 +119,11 @@ namespace IXRANEX.Sheets
                     string cell = cells[column].Trim();
                     if (field == null || cell.Length == 0)
                     {
+                        // Unity deserializes an empty text as "", never null.
+                        if (field != null && field.FieldType == typeof(string) && field.GetValue(tuple) == null)
+                        {
+                            field.SetValue(tuple, "");
+                        }
                         continue;
                     }
 
