@@ -188,11 +188,11 @@ namespace Host
             PCResource currency = techTree.GetTechTreeCurrencyResource();
             if (!perk.TryUnlock(isPurchase: true))
             {
-                string why = !perk.IsLocked() ? "it is unlocked already"
-                    : !perk.IsPurchasable ? "it cannot be bought"
+                string why = !perk.IsPurchasable ? "it cannot be bought"
+                    : !perk.IsLocked() ? "it is unlocked already"
                     : !perk.ParentPerksConditionFulfilled() ? "its parent perks are locked: " + string.Join(" ", perk.GetParentPerksIDs())
-                    : !perk.CostConditionFulfilled() ? $"it costs {perk.GetCost()} and there is {currency.GetResourceValue()}"
-                    : "its skills are missing";
+                    : !perk.SkillsConditionFulfilled() ? "its skills are missing"
+                    : $"it costs {perk.GetCost()} and there is {currency.GetResourceValue()}";
                 throw new ArgumentException($"cannot research {words[1]}: {why}");
             }
             Console.WriteLine($"researched {words[1]} for {perk.GetCost()}: unlocked {techTree.IsPerkUnlocked(words[1])}, {currency.GetId()} left {currency.GetResourceValue()}");
@@ -242,7 +242,7 @@ namespace Host
                     done = law.TryRetrieve(tribes.Count > 0 ? tribes : null);
                     if (!done && !law.CanRetrieve(out List<string> reasons))
                     {
-                        reason = law.RetrieveCooldownOn ? "its cooldown is on" : !law.IsSuspended ? "it is not suspended" : reasons.Count > 0 ? string.Join("; ", reasons) : "an excluding law is in force";
+                        reason = reasons.Count > 0 ? string.Join("; ", reasons) : !law.IsSuspended ? "it is not suspended" : "an excluding law is in force";
                     }
                     break;
             }
@@ -265,9 +265,9 @@ namespace Host
             }
             PCGameEventsManagerState events = Get<PCGameEventsManager>().GetState();
             PCGameEventInstance instance = events.GetEventByID(words[1]) ?? throw new ArgumentException($"no event '{words[1]}'");
-            if (!instance.ForceRequestEventActivation())
+            if (!events.TryForceEventActivation(instance, out IReadOnlyDictionary<string, object> results))
             {
-                throw new ArgumentException($"event {words[1]} cannot start now (its conditions fail or another event runs)");
+                throw new ArgumentException($"event {words[1]} cannot start now: " + string.Join(", ", (results ?? new Dictionary<string, object>()).Select(pair => $"{pair.Key} {pair.Value}")));
             }
             Game.RunFrames(1);
             PCGameEventInstance current = events.GameEventsSelectionController.CurrentEvent;
