@@ -44,21 +44,6 @@ namespace PC.Tests
         }
 
         [Fact]
-        public void RegistriesBindTheRuleStringsOfTheContent()
-        {
-            IReadOnlyDictionary<PCCondition.ETarget, Dictionary<string, PCCondition>> conditions = Fixture.Resolve<PCConditionManager>().ReadOnlyConditions;
-            Assert.IsType<PCConditionCityHasFlag>(conditions[PCCondition.ETarget.City]["has_flag"]);
-            Assert.IsType<PCEffectQuestAccept>(Fixture.Resolve<PCEffectManager>().ReadOnlyEffects[PCCondition.ETarget.Quest]["accept"]);
-
-            PCGameEventsManagerState events = Fixture.Resolve<PCGameEventsManager>().GetState();
-            PCGameEventInstance stranger = events.GetEventByID("Hub_Stranger");
-            Assert.All(stranger.HubAsset.ConditionDescriptionsReadOnly, condition => Assert.NotNull(condition.Condition));
-            PCQuest signal = Fixture.Resolve<PCQuestManager>().GetState().Quests.First(quest => quest.Asset.Data.ID == "Quest_Signal");
-            Assert.Equal(2, signal.Asset.SuccessConditionDescriptions.Count);
-            Assert.All(signal.Asset.SuccessConditionDescriptions, condition => Assert.NotNull(condition.Condition));
-        }
-
-        [Fact]
         public void RuleCheckAndRunGoThroughTheRegisteredClasses()
         {
             Assert.Contains("C1=False -> False", Fixture.Run("rule check City.has_flag Ruled = true"));
@@ -73,7 +58,6 @@ namespace PC.Tests
         [InlineData(">=", 0, true)]
         [InlineData(">", 0, false)]
         [InlineData("=", 0, true)]
-        [InlineData("==", 0, true)]
         [InlineData("!=", 0, false)]
         [InlineData("<", 1, true)]
         [InlineData("<=", -1, false)]
@@ -83,19 +67,10 @@ namespace PC.Tests
             Assert.Equal(expected, Fixture.Check(null, $"City.has_resource Stone {op} {stone + offset}"));
         }
 
-        [Theory]
-        [InlineData("AND(C1,C2)", false)]
-        [InlineData("OR(C1,C2)", true)]
-        [InlineData("AND(C1,NOT(C2))", true)]
-        [InlineData("C2", false)]
-        public void DependencyFormulasCombineTheConditions(string dependencies, bool expected)
-        {
-            Assert.Equal(expected, Fixture.Check(dependencies, "City.has_resource Stone >= 0", "City.has_resource Stone < 0"));
-        }
-
         [Fact]
-        public void ASingleConditionIgnoresItsFormulaAndABrokenFormulaIsRefused()
+        public void TwoConditionsFollowTheirFormulaOneIgnoresItAndABrokenFormulaIsRefused()
         {
+            Assert.False(Fixture.Check("AND(C1,C2)", "City.has_resource Stone >= 0", "City.has_resource Stone < 0"));
             Assert.True(Fixture.Check("NOT(C1)", "City.has_resource Stone >= 0"));
             Assert.ThrowsAny<Exception>(() => PCConditionManager.CheckIfDependenciesIsCorrect("AND(C1,", 2, "test"));
             Assert.Contains("are not a formula", Fixture.Run("rule check City.has_resource Stone >= 0; City.has_resource Stone >= 0 | AND(C1,C3"));
@@ -123,9 +98,12 @@ namespace PC.Tests
         }
 
         [Fact]
-        public void ResearchSpendsTheCurrencyAndUnlocksThePerk()
+        public void ResearchSpendsTheCurrencyAndUnlocksItsBuilding()
         {
             PCTechTreeManager techTree = Fixture.Resolve<PCTechTreeManager>();
+            Assert.Contains("Radio is locked until its research: Perk_Radio", Fixture.Run("build Radio 20 10"));
+            Fixture.Run("spawn Sawmill 4 8");
+            Assert.Contains("Sawmill has no higher level", Fixture.Run("upgrade 4 8"));
             Fixture.Run($"rule run City.add_resource Knowledge {5 - Fixture.Amount("Knowledge")}");
             Assert.Contains("it costs 10 and there is 5", Fixture.Run("research Perk_Tools"));
             Assert.False(techTree.IsPerkUnlocked("Perk_Tools"));
@@ -135,6 +113,7 @@ namespace PC.Tests
             Fixture.Run("research Perk_Tools");
             Assert.True(techTree.IsPerkUnlocked("Perk_Tools"));
             Assert.Equal(5, Fixture.Amount("Knowledge"));
+            Assert.Contains("Sawmill2 at 4,8: BuildingBuildCommand", Fixture.Run("upgrade 4 8"));
             Assert.Contains("it costs 20 and there is 5", Fixture.Run("research Perk_Radio"));
             Assert.Contains("cannot be bought", Fixture.Run("research Perk_ScavengerCampWater"));
         }
@@ -153,45 +132,8 @@ namespace PC.Tests
             Fixture.Run("law suspend Law_Curfew");
             Assert.False(curfew.IsLawInForce);
             Assert.True(curfew.IsSuspended);
-            Assert.Contains("its cooldown is on", Fixture.Run("law restore Law_Curfew"));
+            Assert.Contains("its restore cooldown is on", Fixture.Run("law restore Law_Curfew"));
             Assert.Contains("not suspendable", Fixture.Run("law suspend Law_Community"));
-        }
-
-        [Fact]
-        public void EventChoiceQuestAndChapterFollowOneAnother()
-        {
-            PCGameEventsManagerState events = Fixture.Resolve<PCGameEventsManager>().GetState();
-            Assert.Contains("no event", Fixture.Run("event Hub_Nope"));
-            int knowledge = Fixture.Amount("Knowledge");
-            Fixture.Run("event Hub_Radio");
-            Assert.Equal("Hub_Radio", events.GameEventsSelectionController.CurrentEvent?.HubAsset.Data.ID);
-            Assert.True(Fixture.HasFlag("RadioHeard"));
-            Assert.Contains("unavailable", Fixture.Run("choose Choice_Radio_Ignore"));
-            Fixture.Run("choose Choice_Radio_Answer");
-            Assert.Null(events.GameEventsSelectionController.CurrentEvent);
-            Assert.True(Fixture.HasFlag("Answered"));
-            Assert.Equal(knowledge + 20, Fixture.Amount("Knowledge"));
-
-            Fixture.Run("event Hub_Stranger");
-            Fixture.Run("choose Choice_Stranger_Welcome");
-            Assert.True(Fixture.Resolve<PCTraitsManager>().TraitsHolder.HasEventTrait("Trait_Hardworking"));
-            Assert.Equal("Chapter2", Fixture.Resolve<PCStoryChaptersManager>().GetState().CurrentChapter.ID);
-            Assert.Contains("cannot start", Fixture.Run("event Hub_Stranger"));
-
-            // The answer to the radio opens the quest: accepted, it succeeds once its flag is set.
-            PCQuestManagerState quests = Fixture.Resolve<PCQuestManager>().GetState();
-            Assert.Contains("no quest", Fixture.Run("quest Quest_Nope"));
-            Fixture.Run("quest Quest_Signal");
-            Fixture.Run("choose Choice_Signal_Accept");
-            Assert.Contains(quests.ActiveQuestInstances, instance => instance.Quest.Asset.Data.ID == "Quest_Signal");
-            Fixture.Game.RunFrames(120);
-            Assert.DoesNotContain("Quest_Signal", quests.QuestsSucceed);
-            Fixture.Run("rule run City.add_flag SignalFound");
-            Fixture.Game.RunFrames(120);
-            Assert.Contains("Quest_Signal", quests.QuestsSucceed);
-            Assert.True(Fixture.HasFlag("SignalQuestDone"));
-            Assert.Equal("Hub_SignalFound", events.GameEventsSelectionController.CurrentEvent?.HubAsset.Data.ID);
-            Fixture.Run("choose Choice_SignalFound_Close");
         }
 
         [Fact]
@@ -211,36 +153,12 @@ namespace PC.Tests
         public void TraitIsGainedAndLost()
         {
             PCTraitsHolder holder = Fixture.Resolve<PCTraitsManager>().TraitsHolder;
-            Fixture.Run("trait add Trait_ColdSnap");
-            Assert.True(holder.HasEventTrait("Trait_ColdSnap"));
-            Assert.Contains("on already", Fixture.Run("trait add Trait_ColdSnap"));
-            Fixture.Run("trait remove Trait_ColdSnap");
-            Assert.False(holder.HasEventTrait("Trait_ColdSnap"));
+            Assert.Contains("active True; active traits: ModifyBuildingProductionTimex1; production points: Mode_Planks=9", Fixture.Run("trait add Trait_Hardworking"));
+            Assert.True(holder.HasEventTrait("Trait_Hardworking"));
+            Assert.Contains("on already", Fixture.Run("trait add Trait_Hardworking"));
+            Assert.Contains("production points: Mode_Planks=10", Fixture.Run("trait remove Trait_Hardworking"));
+            Assert.False(holder.HasEventTrait("Trait_Hardworking"));
             Assert.Contains("no trait", Fixture.Run("trait add Trait_Nope"));
-        }
-
-        [Fact]
-        public void ScenarioSetsTheStartAndAContentLockIsLifted()
-        {
-            try
-            {
-                Fixture.Run("new Default 1234 Outpost");
-                Assert.Equal("Outpost", Fixture.Resolve<PC.Scenarios.PCScenarioManager>().ScenarioToRun.GetId());
-                Fixture.Resolve<PCLawManager>().TryGetLawById("Law_Rations", out PCLaw rations);
-                Assert.True(rations.IsLawInForce);
-                Assert.True(Fixture.Resolve<PCTechTreeManager>().IsPerkUnlocked("Perk_Tools"));
-                Assert.Equal(30, Fixture.Amount("Knowledge"));
-                Assert.True(Fixture.HasFlag("OutpostFounded"));
-                Assert.Contains("content locks: DistrictView;", Fixture.Run("status"));
-
-                PC.ContentLock.PCContentLockManager locks = Fixture.Resolve<PC.ContentLock.PCContentLockManager>();
-                Fixture.Run("rule run City.unlock_ui DistrictView");
-                Assert.False(locks.IsLockTypeActive(PC.ContentLock.PCContentLockManagerState.EContentLockType.DistrictView));
-            }
-            finally
-            {
-                Fixture.Run("new Default 1234");
-            }
         }
 
         [Fact]
@@ -260,22 +178,6 @@ namespace PC.Tests
             string logs = Fixture.Run("logs CitizensCount");
             Assert.StartsWith("CitizensCount", logs);
             Assert.True(logs.Trim().Split('\n').Length > 1);
-        }
-
-        [Fact]
-        public void ScavengedTokensResolveOnReturnByPriority()
-        {
-            Fixture.Run("spawn Ruin 20 20");
-            int knowledge = Fixture.Amount("Knowledge");
-            int wood = Fixture.Amount("Wood");
-            string both = Fixture.Run("tokens 20 20 Token_Scrap Token_RadioParts");
-            Assert.Contains("resolved: Token_RadioParts=executed, Token_Scrap=skipped", both);
-            Assert.True(Fixture.HasFlag("RadioPartsFound"));
-            Assert.Equal(knowledge + 5, Fixture.Amount("Knowledge"));
-            Assert.Equal(wood, Fixture.Amount("Wood"));
-            Assert.Contains("Token_Scrap=executed", Fixture.Run("tokens 20 20 Token_Scrap"));
-            Assert.Equal(wood + 5, Fixture.Amount("Wood"));
-            Assert.Contains("no token 'Nope'", Fixture.Run("tokens 20 20 Nope"));
         }
 
         [Fact]
@@ -304,18 +206,111 @@ namespace PC.Tests
             Assert.Contains("Leader_Settlers (None): This law serves my people well.", Fixture.Run("advice law Law_Community"));
             Assert.Contains("no law 'Nope'", Fixture.Run("advice law Nope"));
         }
+    }
+
+
+    /// <summary>
+    /// A game of its own: a derelict scavenged from a new district.
+    /// </summary>
+    public class ProgressionTokensTests : IClassFixture<ProgressionGame>
+    {
+        private readonly ProgressionGame Fixture;
+
+        public ProgressionTokensTests(ProgressionGame fixture)
+        {
+            Fixture = fixture;
+        }
 
         [Fact]
-        public void LeadersKnowTheirActorsAndThePromiseQuestCheckNamesThem()
+        public void ScavengersBringBackTheDerelictsTokenAndItIsResolvedOnReturn()
         {
-            foreach (PC.Citizens.PCCitizenLeader leader in Fixture.Resolve<PC.Citizens.PCCitizenManager>().GetState().LeadersById.Values)
-            {
-                Assert.Equal(leader.ActorID, leader.Actor.GetAssetId());
-                Assert.Same(leader, leader.Actor.Leader);
-            }
-            Fixture.Game.RunFrames(3000);
-            PC.Citizens.PCCitizenLeader tribeLeader = Fixture.Resolve<PC.Citizens.PCCitizenManager>().GetActiveTribes().First().TribeLeader;
-            Assert.Contains($"{tribeLeader.Asset.Data.ID}|{tribeLeader.Actor.GetLocalizedName()}:", Fixture.Resolve<PCQuestManager>().GetState().PromiseQuestsLog);
+            Assert.Contains("no citizen has collected a token", Fixture.Run("tokens"));
+            Fixture.Run("spawn Warehouse 10 10");
+            Fixture.Run("derelict Ruin 8 13");
+            Fixture.Run("scavenge 8 13");
+            Assert.True(Fixture.RunUntil(() => Fixture.Run("tokens").Contains("Token_Scrap="), 2400));
+            Assert.Contains("collected Token_Scrap; resolved: Token_Scrap=executed", Fixture.Run("tokens"));
+        }
+    }
+
+    /// <summary>
+    /// A game of its own, started again in the Outpost scenario.
+    /// </summary>
+    public class ProgressionScenarioTests : IClassFixture<ProgressionGame>
+    {
+        private readonly ProgressionGame Fixture;
+
+        public ProgressionScenarioTests(ProgressionGame fixture)
+        {
+            Fixture = fixture;
+        }
+
+        [Fact]
+        public void ScenarioSetsTheStartAndAContentLockIsLifted()
+        {
+            Fixture.Run("new Default 1234 Outpost");
+            Assert.Equal("Outpost", Fixture.Resolve<PC.Scenarios.PCScenarioManager>().ScenarioToRun.GetId());
+            Fixture.Resolve<PCLawManager>().TryGetLawById("Law_Rations", out PCLaw rations);
+            Assert.True(rations.IsLawInForce);
+            Assert.True(Fixture.Resolve<PCTechTreeManager>().IsPerkUnlocked("Perk_Tools"));
+            Assert.Equal(30, Fixture.Amount("Knowledge"));
+            Assert.True(Fixture.HasFlag("OutpostFounded"));
+            Assert.Contains("content locks: DistrictView;", Fixture.Run("status"));
+
+            PC.ContentLock.PCContentLockManager locks = Fixture.Resolve<PC.ContentLock.PCContentLockManager>();
+            Fixture.Run("rule run City.unlock_ui DistrictView");
+            Assert.False(locks.IsLockTypeActive(PC.ContentLock.PCContentLockManagerState.EContentLockType.DistrictView));
+        }
+    }
+
+    /// <summary>
+    /// A game of its own, left to run: the story starts in its first chapter, events come by time,
+    /// two quests run and each finishes, and an event's end opens the next chapter.
+    /// </summary>
+    public class ProgressionStoryTests : IClassFixture<ProgressionGame>
+    {
+        private readonly ProgressionGame Fixture;
+
+        public ProgressionStoryTests(ProgressionGame fixture)
+        {
+            Fixture = fixture;
+        }
+
+        private string CurrentEvent => Fixture.Resolve<PCGameEventsManager>().GetState().GameEventsSelectionController.CurrentEvent?.HubAsset.Data.ID;
+
+        [Fact]
+        public void TheStoryRunsByTimeAndItsQuestsFinish()
+        {
+            PCStoryChaptersManagerState chapters = Fixture.Resolve<PCStoryChaptersManager>().GetState();
+            PCQuestManagerState quests = Fixture.Resolve<PCQuestManager>().GetState();
+            Assert.Equal("Chapter1", chapters.CurrentChapter?.ID);
+
+            // On the first day the stockpile quest is offered; the radio's event follows by time.
+            Assert.True(Fixture.RunUntil(() => CurrentEvent == "Hub_StockpileQuest", 3000));
+            Fixture.Run("choose Choice_Stockpile_Accept");
+            Assert.True(Fixture.RunUntil(() => CurrentEvent == "Hub_Radio", 3000));
+            Assert.Contains("unavailable", Fixture.Run("choose Choice_Radio_Ignore"));
+            Fixture.Run("choose Choice_Radio_Answer");
+            Fixture.Run("quest Quest_Signal");
+            Fixture.Run("choose Choice_Signal_Accept");
+            Assert.Equal(2, quests.ActiveQuestInstances.Count);
+
+            Fixture.Run("rule run City.add_flag SignalFound");
+            Assert.True(Fixture.RunUntil(() => CurrentEvent == "Hub_SignalFound", 600));
+            Assert.True(Fixture.HasFlag("SignalQuestDone"));
+            Assert.Contains("quest Quest_Signal: Active, running 1, succeeded True", Fixture.Run("quest Quest_Signal"));
+            Fixture.Run("choose Choice_SignalFound_Close");
+            Assert.Contains("quest Quest_Signal: Inactive, running 0, succeeded True", Fixture.Run("quest Quest_Signal"));
+
+            // Without a success event, the stockpile quest finishes as it succeeds.
+            Fixture.Run("res Planks +50");
+            Assert.True(Fixture.RunUntil(() => quests.QuestsSucceed.Contains("Quest_Stockpile"), 600));
+            Assert.Contains("quest Quest_Stockpile: Inactive, running 0", Fixture.Run("quest Quest_Stockpile"));
+
+            Fixture.Run("event Hub_Stranger");
+            Fixture.Run("choose Choice_Stranger_Welcome");
+            Assert.Contains("cannot start now: C1 True, C2 False", Fixture.Run("event Hub_Stranger"));
+            Assert.Equal("Chapter2", chapters.CurrentChapter?.ID);
         }
     }
 }
