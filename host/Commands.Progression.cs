@@ -11,7 +11,6 @@ using PC.Laws;
 using PC.Quests;
 using PC.StoryChapters;
 using PC.TechTree;
-using PC.Tokens;
 using PC.Traits;
 
 namespace Host
