@@ -11,7 +11,6 @@ using PC.Laws;
 using PC.Quests;
 using PC.StoryChapters;
 using PC.TechTree;
-using PC.Tokens;
 using PC.Traits;
 
 namespace Host
@@ -188,11 +187,11 @@ namespace Host
             PCResource currency = techTree.GetTechTreeCurrencyResource();
             if (!perk.TryUnlock(isPurchase: true))
             {
-                string why = !perk.IsLocked() ? "it is unlocked already"
-                    : !perk.IsPurchasable ? "it cannot be bought"
+                string why = !perk.IsPurchasable ? "it cannot be bought"
+                    : !perk.IsLocked() ? "it is unlocked already"
                     : !perk.ParentPerksConditionFulfilled() ? "its parent perks are locked: " + string.Join(" ", perk.GetParentPerksIDs())
-                    : !perk.CostConditionFulfilled() ? $"it costs {perk.GetCost()} and there is {currency.GetResourceValue()}"
-                    : "its skills are missing";
+                    : !perk.SkillsConditionFulfilled() ? "its skills are missing"
+                    : $"it costs {perk.GetCost()} and there is {currency.GetResourceValue()}";
                 throw new ArgumentException($"cannot research {words[1]}: {why}");
             }
             Console.WriteLine($"researched {words[1]} for {perk.GetCost()}: unlocked {techTree.IsPerkUnlocked(words[1])}, {currency.GetId()} left {currency.GetResourceValue()}");
@@ -242,7 +241,7 @@ namespace Host
                     done = law.TryRetrieve(tribes.Count > 0 ? tribes : null);
                     if (!done && !law.CanRetrieve(out List<string> reasons))
                     {
-                        reason = law.RetrieveCooldownOn ? "its cooldown is on" : !law.IsSuspended ? "it is not suspended" : reasons.Count > 0 ? string.Join("; ", reasons) : "an excluding law is in force";
+                        reason = reasons.Count > 0 ? string.Join("; ", reasons) : !law.IsSuspended ? "it is not suspended" : "an excluding law is in force";
                     }
                     break;
             }
@@ -265,9 +264,9 @@ namespace Host
             }
             PCGameEventsManagerState events = Get<PCGameEventsManager>().GetState();
             PCGameEventInstance instance = events.GetEventByID(words[1]) ?? throw new ArgumentException($"no event '{words[1]}'");
-            if (!instance.ForceRequestEventActivation())
+            if (!events.TryForceEventActivation(instance, out IReadOnlyDictionary<string, object> results))
             {
-                throw new ArgumentException($"event {words[1]} cannot start now (its conditions fail or another event runs)");
+                throw new ArgumentException($"event {words[1]} cannot start now: " + string.Join(", ", (results ?? new Dictionary<string, object>()).Select(pair => $"{pair.Key} {pair.Value}")));
             }
             Game.RunFrames(1);
             PCGameEventInstance current = events.GameEventsSelectionController.CurrentEvent;
@@ -351,7 +350,8 @@ namespace Host
                 throw new ArgumentException(words[1] == "add" ? $"trait {words[2]} is on already" : $"trait {words[2]} is not on");
             }
             Console.WriteLine($"trait {words[2]}: on {traits.TraitsHolder.HasEventTrait(words[2])}, active {instance.IsActivated}; active traits: "
-                + string.Join(", ", traits.GetActivatedTraits().Where(pair => pair.Value.Count > 0).Select(pair => $"{pair.Key}x{pair.Value.Count}")));
+                + string.Join(", ", traits.GetActivatedTraits().Where(pair => pair.Value.Count > 0).Select(pair => $"{pair.Key}x{pair.Value.Count}"))
+                + (instance is PCTraitInstanceModifyModeFeature modeTrait ? "; production points: " + string.Join(" ", modeTrait.GetAffectedModes().Select(mode => $"{mode.Asset.Data.ID}={mode.GetProductionPoints()}")) : ""));
         }
 
         /// <summary>
@@ -390,33 +390,15 @@ namespace Host
         }
 
         /// <summary>
-        /// tokens &lt;x&gt; &lt;y&gt; &lt;token...&gt;: the first citizen collects the tokens while scavenging
-        /// the derelict at x,y and resolves them on return, as the scavenging run does.
+        /// tokens: the tokens each citizen collected while scavenging and how they were resolved on
+        /// return, as the game keeps them.
         /// </summary>
         private void Tokens(string[] words)
         {
-            const string usage = "tokens <x> <y> <token...>";
-            if (words.Length < 4)
-            {
-                throw new ArgumentException("usage: " + usage);
-            }
-            PCTokensManager tokensManager = Get<PCTokensManager>();
-            PCBuildingInstance derelict = BuildingAt(words, 1, usage);
-            if (derelict.DerelictModulesController == null)
-            {
-                throw new ArgumentException($"{derelict.GetAssetID()} at {words[1]},{words[2]} is not a derelict");
-            }
-            List<PCToken> tokens = words.Skip(3).Select(id => tokensManager.GetState().TokenByID.TryGetValue(id, out PCToken token)
-                ? token : throw new ArgumentException($"no token '{id}' (known: {string.Join(", ", tokensManager.GetState().TokenByID.Keys)})")).ToList();
-            PCCitizen citizen = Game.Container.Resolve<PCCitizenManager>().GetState().Citizens.FirstOrDefault()
-                ?? throw new ArgumentException("no citizen to scavenge");
-            citizen.TokensController.AddTokens(tokens, derelict.DerelictModulesController);
-            string collected = string.Join(" ", citizen.TokensController.GetTokens().Select(token => token.GetId()));
-            citizen.TokensController.ExecuteTokens(derelict.GetStructureInstance(), new List<PCCitizen> { citizen });
-            Console.WriteLine($"citizen {citizen.ID} collected {collected}; resolved: "
-                + string.Join(", ", citizen.TokensController.TokenExecutionState.Select(pair => $"{pair.Key.GetId()}={(pair.Value ? "executed" : "skipped")}"))
-                + "; city flags: " + string.Join(" ", Game.GameManager.FlagsController().GetCityFlags));
-            citizen.TokensController.ClearTokenExecutionState();
+            List<string> lines = Get<PCCitizenManager>().GetState().Citizens.Where(citizen => citizen.TokensController.GetTokens().Count > 0)
+                .Select(citizen => $"citizen {citizen.ID} collected {string.Join(" ", citizen.TokensController.GetTokens().Select(token => token.GetId()))}; resolved: "
+                    + string.Join(", ", citizen.TokensController.TokenExecutionState.Select(pair => $"{pair.Key.GetId()}={(pair.Value ? "executed" : "skipped")}"))).ToList();
+            Console.WriteLine(lines.Count > 0 ? string.Join("\n", lines) : "no citizen has collected a token");
         }
 
         /// <summary>
