@@ -345,7 +345,7 @@ namespace PC
             // means nothing happens. This keeps the repeated event triggers harmless.
             if (!Disposed && !DeconstructionCommand && !IsRunning())
             {
-                if (InstantResourceSupply || StructureInstance.GetSupplyManager().TryUseSupplies(GetMaterials()))
+                if (InstantResourceSupply || StructureInstance.GetSupplyManager().TryUseSupplies(GetMaterials(), true))
                 {
                     if (AdditionalRunCondition == null || AdditionalRunCondition())
                     {
