@@ -556,7 +556,7 @@ namespace PC
 
             ERequestConstrain savedConstrain = this.StructureInstance.GetStructureResourceManager().HeapManager.GetProvider().RequestsConstrains;
             this.StructureInstance.GetStructureResourceManager().HeapManager.GetProvider().SetRequestsConstrains(ERequestConstrain.Builder);
-            StructureInstance.GetStructureResourceManager().HeapManager.AddResourcesToHeaps(Products);
+            StructureInstance.GetStructureResourceManager().HeapManager.AddResourcesToHeaps(Products, false, true, true);
             this.StructureInstance.GetStructureResourceManager().HeapManager.GetProvider().SetRequestsConstrains(savedConstrain);
 
             this.ConstructionFinishedListeners?.Invoke(this);
