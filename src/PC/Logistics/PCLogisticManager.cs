@@ -57,9 +57,6 @@ namespace PC.Logistics
 
         public bool IsRoadDeconstructionModeEnabled => _IsRoadDeconstructionModeEnabled;
 
-        /// <summary>
-        /// Raised with the new value only when the mode actually changes.
-        /// </summary>
         public event Action<bool> EventRoadDeconstructionModeChanged;
         #endregion
 
@@ -116,34 +113,6 @@ namespace PC.Logistics
             return RuntimeState.RoadById.TryGetValue(id, out road);
         }
 
-        /// <summary>
-        /// Passing null leaves road construction mode; anything else switches to the given road and
-        /// raises the on event.
-        /// </summary>
-        public void ChooseLogisticRoadToBuild(PCLogisticRoad road)
-        {
-            if (road != null)
-            {
-                ChosenLogisticRoadToBuild = road;
-                RuntimeState.InvokeEventConstructionModeOn(road);
-            }
-            else
-            {
-                ChosenLogisticRoadToBuild = null;
-                RuntimeState.InvokeEventConstructionModeOff();
-            }
-        }
-
-        public void SetRoadDeconstructionMode(bool enabled)
-        {
-            if (_IsRoadDeconstructionModeEnabled == enabled)
-            {
-                return;
-            }
-
-            _IsRoadDeconstructionModeEnabled = enabled;
-            EventRoadDeconstructionModeChanged?.Invoke(enabled);
-        }
         #endregion
 
         #region Paths
