@@ -881,7 +881,7 @@ namespace PC
 		public void UnreserveResources(ValueByResourceData toUnreserveValueByResourceData)
 		{
 			ReservedResources.SubFromAnother(toUnreserveValueByResourceData);
-			// Entries are not removed when they drop to zero; removeZeroValues is false.
+			// Entries that drop to zero are removed; negative ones stay (alsoLessThenZero is false).
 			ReservedResources.RemoveAllEmpty(alsoLessThenZero:false);
 		}
 

@@ -250,7 +250,7 @@ namespace PC
 			{
 				return;
 			}
-			// A New request is resized in place, so only one unstarted request exists at a time.
+			// A Waiting request is resized in place, so only one unstarted request exists at a time.
 			// The goal can become zero or negative once stock reaches capacity.
 			if (requestResource != null && requestResource.State == ELogisticRequestState.Waiting)
 			{

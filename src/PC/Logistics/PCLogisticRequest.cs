@@ -169,7 +169,7 @@ namespace PC.Logistics
 
         public virtual bool CanBeExecuted(PCLogisticRequestExecutor potentialExecutor = null)
         {
-            // Open state and no executor are required even when no custom predicate is set.
+            // Waiting state and no executor are required even when no custom predicate is set.
             return State == ELogisticRequestState.Waiting && Executor == null && ( CanBeExecutedFunc == null || CanBeExecutedFunc(this));
         }
 

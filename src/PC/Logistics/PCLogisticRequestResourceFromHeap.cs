@@ -91,13 +91,12 @@ namespace PC.Logistics
             if (this.SourceType == PCLogisticRequestResourceFromHeap.ESourceType.Production && this.Provider.LogisticPoint.StructureInstance.GetStructureContent() is PCDeconstructionProductionCycleCommand == false && !this.ResourceManager.CanGatherMoreResource(this.Resource, out var resourceBalanceCapacity))
                 return false;
 
-            // On a building, the job is refused when in-progress incoming jobs already match or
-            // exceed the number of resources that have incoming jobs but none running.
+            // On a building with resources that have incoming jobs but none running, the job is
+            // refused when in-progress incoming jobs already match or exceed their number.
             if (this.Provider.LogisticPoint.StructureInstance.GetStructureContent() is PCBuildingInstance)
             {
                 PCLogisticRequestProvider provider = this.GetProvider();
                 List<IGrouping<PCResource, PCLogisticRequest>> list = provider.Requests.Where((PCLogisticRequest r) => r.Direction == ELogisticRequestDirection.ToProvider && r is PCLogisticRequestResource).GroupBy((PCLogisticRequest r) => (r as PCLogisticRequestResource).Resource).Where((IGrouping<PCResource, PCLogisticRequest> g) => !g.Any((PCLogisticRequest gr) => gr.State == ELogisticRequestState.InProgress)).ToList();
-                // A building with no incoming jobs at all (0 >= 0) would never be emptied.
                 if (list.Count > 0 && provider.Requests.Count((PCLogisticRequest r) => r.Direction == ELogisticRequestDirection.ToProvider && r.State == ELogisticRequestState.InProgress) >= list.Count)
                     return false;
             }
