@@ -47,6 +47,34 @@ namespace Host
             JobCommands["volume"] = words => Console.WriteLine(Volume(words));
             JobCommands["resolution"] = words => Console.WriteLine(ScreenResolution(words));
             JobCommands["view"] = words => Console.WriteLine(View());
+            JobCommands["telemetry"] = words => Console.WriteLine($"telemetry: {(Resolve<PCTelemetryManager>().HostIsInitialized ? "connected" : "not connected")}");
+            LoadInputMaps(System.IO.Path.Combine(AppContext.BaseDirectory, "data", "InputMaps.tsv"));
+            Game.GameManager.EventGameStarting += () =>
+            {
+                PCWorldObjectController world = Resolve<PCWorldObjectController>();
+                world.StructureCreated += FollowBuildingView;
+                world.StructureContentReplaced += (old, content) => FollowBuildingView(content?.GetStructureInstance());
+            };
+        }
+
+        /// <summary>
+        /// Rewired's setup gives the player its maps (data/InputMaps.tsv: Category, Action): one map
+        /// a category, on the custom controller that the typed key presses stand for.
+        /// </summary>
+        private static void LoadInputMaps(string path)
+        {
+            Rewired.Player.MapHelper maps = Rewired.ReInput.players.Players[0].controllers.maps;
+            if (maps.GetAllMaps().Any())
+            {
+                return;
+            }
+            foreach (IGrouping<string, string[]> category in System.IO.File.ReadAllLines(path).Skip(1).Where(line => line.Length > 0)
+                .Select(line => line.Split('\t')).GroupBy(cells => cells[0]))
+            {
+                Rewired.ControllerMap map = new Rewired.ControllerMap(Rewired.ControllerType.Custom, category.Key);
+                map.ButtonMaps.AddRange(category.Select(cells => new Rewired.ActionElementMap(cells[1], KeyCode.None)));
+                maps.AddMap(map);
+            }
         }
 
         private T Resolve<T>()
@@ -183,22 +211,41 @@ namespace Host
         }
 
         /// <summary>
-        /// key &lt;action&gt;: the action is pressed on the input stand-in for one frame; the input
-        /// manager raises its event, the time manager and the screens' handlers (pause toggle,
-        /// quick save, quick load) act on it.
+        /// key &lt;action&gt; [context]: the action is pressed on the input stand-in for one frame,
+        /// with a screen of that input context open if one is named; the input manager raises
+        /// its event, the time manager and the screens' handlers (pause toggle, quick save, quick
+        /// load) act on it.
         /// </summary>
         private string PressKey(string[] words)
         {
             RequireGame();
             PCInputManager input = Resolve<PCInputManager>();
-            if (words.Length != 2)
+            EInputContext context = EInputContext.Standard;
+            if (words.Length < 2 || words.Length > 3 || (words.Length == 3 && !Enum.TryParse(words[2], out context)))
             {
-                throw new ArgumentException("usage: key <TogglePauseUnpauseTimeActionName|FastForwardTime|SlowDownTime|QuickSave|QuickLoad|...>");
+                throw new ArgumentException("usage: key <TogglePauseUnpauseTimeActionName|FastForwardTime|SlowDownTime|QuickSave|QuickLoad|...> ["
+                    + string.Join("|", Enum.GetNames(typeof(EInputContext))) + "]");
             }
             HookScreenInputHandlers(input);
-            input.GetPlayer.PressButton(words[1]);
-            Game.RunFrames(2);
-            return $"pressed {words[1]}; {TimeLine(Resolve<PCTimeManager>())}";
+            GameObject screen = new GameObject($"{context}Screen");
+            try
+            {
+                if (words.Length == 3)
+                {
+                    input.EnableInputContext(context, screen);
+                }
+                bool pressed = input.GetPlayer.PressButton(words[1]);
+                Game.RunFrames(2);
+                return $"{(pressed ? $"pressed {words[1]}" : $"{words[1]} not pressed, its input map disabled")}{(words.Length == 3 ? $" with a {context} screen open" : "")}; {TimeLine(Resolve<PCTimeManager>())}";
+            }
+            finally
+            {
+                if (input.ContextStack.Any(entry => entry.Value == screen))
+                {
+                    input.DisableInputContext(screen);
+                }
+                UnityEngine.Object.DestroyImmediate(screen);
+            }
         }
 
         /// <summary>
@@ -238,7 +285,8 @@ namespace Host
             {
                 lines.AddRange(logs.Select(log => $"log {level} {log.NotificationType}: {log.Text}{(log.IsStackable ? $" (stacked {log.StackedEntitiesCount})" : "")}"));
             }
-            lines.AddRange(state.GetCurrentTasks().Select(task => $"task {task.NotificationType}: {task.Text}{(task.IsStackable ? $" (stacked {task.StackedEntitiesCount})" : "")}"));
+            // A solved stackable task leaves its slot empty (null).
+            lines.AddRange(state.GetCurrentTasks().Where(task => task).Select(task => $"task {task.NotificationType}: {task.Text}{(task.IsStackable ? $" (stacked {task.StackedEntitiesCount})" : "")}"));
             return lines.Count == 0 ? "notifications: none" : "notifications:\n" + string.Join("\n", lines);
         }
 
@@ -328,7 +376,8 @@ namespace Host
         }
 
         /// <summary>
-        /// The save slots' quick load: the last quick save, loaded as the game loads a save.
+        /// The save slots' quick load (PCSaveSlotsManager.LoadQuickSave): the last quick save,
+        /// when the game can load now.
         /// </summary>
         private string QuickLoad()
         {
@@ -337,7 +386,11 @@ namespace Host
             {
                 throw new ArgumentException("no quick save yet");
             }
-            return Game.LoadGame(quickSave) ? $"quick loaded {quickSave}" : $"could not load {quickSave}";
+            if (!Game.GameManager.CanLoad())
+            {
+                throw new ArgumentException("cannot load now (a save is being written or a game is loading)");
+            }
+            return Game.LoadGame(quickSave, () => Resolve<PCSaveSlotsManager>().LoadQuickSave()) ? $"quick loaded {quickSave}" : $"could not load {quickSave}";
         }
 
         private string Meta(string[] words)
@@ -394,6 +447,7 @@ namespace Host
                 throw new ArgumentException($"mod {words[1]} cannot be activated (version '{(words.Length == 3 ? words[2] : "")}')");
             }
             mods.ActivateMods();
+            Game.BindRules();
             PCBuildingManager buildings = Resolve<PCBuildingManager>();
             return Mods() + "\nbuilding sheet: " + string.Join(", ", buildings.GetAssetSets().SelectMany(set => set.GetUntypedAssets())
                 .OfType<PCBuildingAsset>().Select(asset => asset.Data.ID));
@@ -415,7 +469,8 @@ namespace Host
     
         /// <summary>
         /// volume &lt;group&gt; [0..1|mute]: the audio settings' slider or mute button for a mixer
-        /// group, kept in the preferences; prints the volume the mixer holds.
+        /// group, kept in the preferences; prints the volume the mixer holds, and the music and
+        /// the day phase's ambient that the audio modules play.
         /// </summary>
         private string Volume(string[] words)
         {
@@ -445,25 +500,35 @@ namespace Host
                 audio.SaveGroupVolumeToUserPrefs(category);
             }
             audio.GetVolumeForCategoryInNormalisedValue(category, out float volume);
-            return $"volume {category}: {volume.ToString("0.##", CultureInfo.InvariantCulture)}{(audio.GetMuteState(category) ? " (muted)" : "")}";
+            PC.Audio.PCAudioModuleMusicSystem music = audio.AudioModuleMusicSystem;
+            return $"volume {category}: {volume.ToString("0.##", CultureInfo.InvariantCulture)}{(audio.GetMuteState(category) ? " (muted)" : "")}\n"
+                + $"playing: music {(music.CurrentSong ? music.CurrentSong.name : "none")} (mood {music.CurrentMusicMood}), ambient {audio.AudioModulePhaseAmbients.CurrentAmbientEmitter?.Cue?.name ?? "none"}";
         }
 
         /// <summary>
-        /// resolution [&lt;w&gt;x&lt;h&gt;]: the video settings' choice among the screen's resolutions,
-        /// applied and kept in the preferences.
+        /// resolution [&lt;w&gt;x&lt;h&gt; [mode]]: the video settings' choice among the screen's
+        /// resolutions and window modes, applied and both kept in the preferences.
         /// </summary>
         private static string ScreenResolution(string[] words)
         {
             List<Resolution> supported = PC.Video.PCVideoManager.GetSupportedResolutions();
-            if (words.Length == 2)
+            List<FullScreenMode> modes = PC.Video.PCVideoManager.GetWindowModesPC();
+            if (words.Length == 2 || words.Length == 3)
             {
                 Resolution chosen = supported.FirstOrDefault(r => $"{r.width}x{r.height}" == words[1]);
                 if (chosen.width == 0)
                 {
                     throw new ArgumentException($"no resolution {words[1]} (supported: {string.Join(", ", supported.Select(r => $"{r.width}x{r.height}"))})");
                 }
+                FullScreenMode mode = Screen.fullScreenMode;
+                if (words.Length == 3 && (!Enum.TryParse(words[2], out mode) || !modes.Contains(mode)))
+                {
+                    throw new ArgumentException($"no window mode {words[2]} (modes: {string.Join(", ", modes)})");
+                }
+                PC.Video.PCVideoManager.SetWindowMode(mode);
                 PC.Video.PCVideoManager.TrySetResolution(chosen);
                 PC.Video.PCVideoManager.SaveResolutionToUserPrefs(chosen);
+                PC.Video.PCVideoManager.SaveWindowModeToUserPrefs(Screen.fullScreenMode);
             }
             Resolution current = PC.Video.PCVideoManager.GetCurrentResolution();
             return $"resolution: {current.width}x{current.height}, screen {Screen.width}x{Screen.height}, {PC.Video.PCVideoManager.GetCurrentWindowMode()}";
@@ -471,16 +536,38 @@ namespace Host
 
         /// <summary>
         /// The building views the visual objects' part of the scene holds: one a structure, made
-        /// from the building's prefab when the structure appears, gone with it.
+        /// from the building's prefab when the world reports the structure, gone with it.
         /// </summary>
         private readonly Dictionary<PCStructureInstance, PC.WorldView.PCWorldViewBuilding> BuildingViews = new Dictionary<PCStructureInstance, PC.WorldView.PCWorldViewBuilding>();
 
         private const int ViewSegments = 3;
 
         /// <summary>
+        /// The visual objects' part of the scene: a building's view follows its construction as
+        /// the construction reports its progress, and shows the building built when it finishes.
+        /// </summary>
+        private void FollowBuildingView(PCStructureInstance structure)
+        {
+            if (structure == null || (structure.GetStructureType() != EStructureType.Building && structure.GetStructureType() != EStructureType.BuildingBuildCommand))
+            {
+                return;
+            }
+            PC.WorldView.PCWorldViewBuilding view = BuildingView(structure);
+            if (structure.GetStructureContent() is PCConstructionProductionCycleCommand construction)
+            {
+                construction.ConstructionProgressUpdatedListeners += progress => view.SetProgress(progress, construction.IsUpgrade());
+                construction.ConstructionFinishedListeners += finished => view.ShowBuilded();
+            }
+            else
+            {
+                view.ShowBuilded();
+            }
+        }
+
+        /// <summary>
         /// view: what the world view shows as computed from the game's state: each building's
-        /// view (construction segments, scaffolding, position) following its construction
-        /// progress, the rain's wetness and puddles following the phase's rain, the sun and moon (on or
+        /// view (construction segments, scaffolding, position) as it followed its construction,
+        /// the rain's wetness and puddles following the phase's rain, the sun and moon (on or
         /// off, intensity, elevation) and the water planes' shallow visibility following the day phase.
         /// </summary>
         private string View()
@@ -499,17 +586,9 @@ namespace Host
                 }
                 BuildingViews.Remove(gone);
             }
-            foreach (PCStructureInstance structure in structures)
+            foreach (PCStructureInstance structure in structures.Where(BuildingViews.ContainsKey))
             {
-                PC.WorldView.PCWorldViewBuilding view = BuildingView(structure);
-                if (structure.GetStructureContent() is PCConstructionProductionCycleCommand construction)
-                {
-                    view.SetProgress(construction.GetProductionProgress(), construction.IsUpgrade());
-                }
-                else if (view.IsUnderConstruction || view.GetCurrentPercent() < 100f * view.PercentLimit)
-                {
-                    view.ShowBuilded();
-                }
+                PC.WorldView.PCWorldViewBuilding view = BuildingViews[structure];
                 Vector3 position = view.transform.position;
                 List<Transform> parts = view.transform.Cast<Transform>().ToList();
                 lines.Add($"building {structure.GetAssetID()} at ({position.x:0.#}, {position.y:0.#}, {position.z:0.#}): "

@@ -72,6 +72,9 @@ namespace Host
             SceneAssets.Set(assets.OfType<PC.Audio.PCAudioManager>().First().AudioModuleOneShotSounds, "_Bindings", new Dictionary<VMEventVoid, Junkhive.Audio.JHSoundCue>());
             // The mods folder that the game would find under the player's documents is the one in the data folder.
             SceneAssets.Set(assets.OfType<PC.Mods.PCModsManager>().First(), "FolderPath", Path.Combine(dataPath, "Mods"));
+            // The save settings' folder name, which the editor sets on the asset: the default one.
+            VMSaveLoadSettings saveLoadSettings = assets.OfType<VMSaveLoadSettings>().First();
+            saveLoadSettings.SaveDirectoryName = saveLoadSettings.DefaultSaveDirectoryName;
 
             Game game = new Game(assets);
             game.LoadScene();
@@ -200,6 +203,8 @@ namespace Host
         private void StartScene()
         {
             SceneUsed = true;
+            // Starting or loading a game activated its mods, whose sheets parsed their rules anew.
+            BindRules();
             PCLevelGeneratorController levelGenerator = Scene.GetComponentInChildren<PCLevelGeneratorController>(true);
             Container.Inject(levelGenerator);
             levelGenerator.OnScenePreinstall();
@@ -229,6 +234,14 @@ namespace Host
             audio.LaunchAudio();
         }
 
+        /// <summary>
+        /// The editor's part after mods are activated: the rules that their sheets parsed are bound.
+        /// </summary>
+        public void BindRules()
+        {
+            RuleTypes.Bind(Assets);
+        }
+
         private void EnsureFreshScene()
         {
             if (SceneUsed)
@@ -255,12 +268,13 @@ namespace Host
         }
 
         /// <summary>
-        /// Loads the save and runs frames until the game is ready to play or the load failed.
+        /// Loads the save (by the given call of the game's, if any) and runs frames until the
+        /// game is ready to play or the load failed.
         /// </summary>
-        public bool LoadGame(string saveName)
+        public bool LoadGame(string saveName, Action load = null)
         {
             EnsureFreshScene();
-            GameManager.Load(saveName);
+            (load ?? (() => GameManager.Load(saveName)))();
             StartScene();
             WaitFor(() => GameManager.IsGameReadyToPlay() || !GameManager.IsGameLoadingFromSave());
             return GameManager.IsGameReadyToPlay();

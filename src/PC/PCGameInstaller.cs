@@ -105,6 +105,7 @@ namespace PC
             typeof(PCWaterManager),
             typeof(PCSettingsManager),
             typeof(PCAudioManager),
+            typeof(PCAudioDefaults), // not injected: the one asset that the audio manager and its modules link
             typeof(JHSoundManager),
             typeof(PCTelemetryManager),
             typeof(PCCoroutineManager),
@@ -115,13 +116,22 @@ namespace PC
             typeof(PCPositionChangeCommandManager),
             typeof(PCUsageSlotsManager),
             typeof(PCExecutorsManager),
+            typeof(PCDepositDefaultsAsset),
+        };
+
+        /// <summary>
+        /// The game's runtime singletons that the game injects by their own type: roots of the save
+        /// (written whole, not by name), made anew with each game scene, so a game holds and saves
+        /// only its own objects.
+        /// </summary>
+        private static readonly Type[] RuntimeRootTypes =
+        {
             typeof(PCResourceRequestManager),
             typeof(PCConstructionsRequestsManager),
             typeof(PCExploreRequestsManager),
             typeof(PCEventRequestsManager),
             typeof(PCScavengeRequestsManager),
             typeof(PCElectricityGridsManager),
-            typeof(PCDepositDefaultsAsset),
         };
 
         /// <summary>
@@ -192,14 +202,6 @@ namespace PC
             }
         }
 
-        /// <summary>
-        /// The asset of the given type placed on the installer, or null.
-        /// </summary>
-        public T GetAsset<T>() where T : ScriptableObject
-        {
-            return Assets.OfType<T>().FirstOrDefault();
-        }
-
         public override void InstallBindings()
         {
             Container.Bind<VMSerializableScriptableObject.VMGenericFactory>()
@@ -241,18 +243,20 @@ namespace PC
                 assets[type] = asset;
                 Container.Bind(type).FromInstance(asset);
             }
+            foreach (Type type in RuntimeRootTypes)
+            {
+                ScriptableObject root = ScriptableObject.CreateInstance(type);
+                root.name = type.Name;
+                assets[type] = root;
+                Container.Bind(type).FromInstance(root);
+            }
 
             // Managers are content: a save refers to them by name. The roots of the save
             // (states and runtime singletons) are written instead.
             VMSerializationAssetDatabase assetDatabase = (VMSerializationAssetDatabase)assets[typeof(VMSerializationAssetDatabase)];
-            HashSet<Type> runtimeRoots = new HashSet<Type>
-            {
-                typeof(PCResourceRequestManager), typeof(PCConstructionsRequestsManager), typeof(PCExploreRequestsManager),
-                typeof(PCEventRequestsManager), typeof(PCScavengeRequestsManager), typeof(PCElectricityGridsManager),
-            };
             foreach (ScriptableObject asset in Assets)
             {
-                if (asset is VMScriptableObject vmAsset && !runtimeRoots.Contains(asset.GetType()))
+                if (asset is VMScriptableObject vmAsset)
                 {
                     assetDatabase.AddAsset(vmAsset);
                 }
@@ -342,8 +346,9 @@ namespace PC
             {
                 Container.Bind<VMEventVoid>().WithId(id).FromInstance(CreateEvent<VMEventVoid>(id));
             }
+            // The phase event is one event asset, which the audio defaults link too.
             Container.Bind<PCCoreEventStringParameter>().WithId("CoreEventNewPhase")
-                .FromInstance(CreateEvent<PCCoreEventStringParameter>("CoreEventNewPhase"));
+                .FromInstance(Assets.OfType<PCAudioDefaults>().First().CoreEventNewPhase);
             Container.Bind<PCCoreEventStringListParameter>().WithId("CoreEventCityFlagsChanged")
                 .FromInstance(CreateEvent<PCCoreEventStringListParameter>("CoreEventCityFlagsChanged"));
             Container.Bind<PCCoreEventPointOfInterestInstanceParameter>().WithId("CoreEventPointOfInterestFoundInRadio")

@@ -256,16 +256,12 @@ namespace PC
 
         public bool IsGameReadyToPlay() => GameReadyToPlay;
 
-        public bool IsGameOver() => GameOver;
-
         public void SetTerrainScene(string terrainScene)
         {
             TerrainScene = terrainScene;
         }
 
         public int GetSeed() => Seed;
-
-        public PCMapRulesetAsset GetMapRulesetAsset() => MapRulesetAsset;
 
         public PCGameEventsFlagsController FlagsController() => _FlagsController;
 
@@ -754,6 +750,8 @@ namespace PC
             BuildingManager.OnGameLoaded();
             CitizenManager.OnGameLoaded();
             _ElectricityGridsManager.OnGameLoaded();
+            // The phase tables and the rain plan are not saved: they are computed from the loaded tick.
+            DayPhaseSettingsManager.Initialize();
 
             FinishStart(true);
         }
