@@ -130,7 +130,8 @@ namespace PC.Logistics
                 PCLogisticPoint destinationPoint = GetAvailableLogisticPoint(request.GetProvider().LogisticPoint);
 
                 // Source and destination are swapped by direction, so the path's source is always
-                // the pickup side, which the first leg targets.
+                // the pickup side. The first leg therefore targets GetSource for ToProvider and
+                // GetDestination otherwise.
                 if (Request.Direction == ELogisticRequestDirection.ToProvider)
                 {
                     path.Initialize(sourcePoint, destinationPoint, 
@@ -145,7 +146,7 @@ namespace PC.Logistics
                 request.SetPath(path);
             }
 
-            PCLogisticPoint target = Request.LogisticPath.GetSource();
+            PCLogisticPoint target = Request.Direction == ELogisticRequestDirection.ToProvider ? Request.LogisticPath.GetSource() : Request.LogisticPath.GetDestination();
 
             // Must run after the path exists, since SetDelay reads the departure structure from
             // it.
