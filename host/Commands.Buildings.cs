@@ -309,7 +309,7 @@ namespace Host
             {
                 case PCBuildingInstance building:
                     text += $", mode {building.ActiveFunction?.Function.ID}"
-                        + $", district {(building.IsInCluster() ? building.ClusterInfo.Cluster.ClusterName : "none")}";
+                        + $", district {(building.IsInCluster() ? building.ClusterInfo.Cluster.GetClusterName() : "none")}";
                     PCCitizenWorkforce workforce = building.GetPrimaryWorkforce();
                     if (workforce != null)
                     {
@@ -318,7 +318,7 @@ namespace Host
                     PCBuildingFunctionModuleProductionSubmodule production = (building.ActiveFunction as IPCBuildingFunctionModuleProductionProvider)?.GetProductionSubmodule();
                     if (production != null)
                     {
-                        text += production.IsManuallyPaused ? ", paused" : production.IsProductionPaused() ? ", waiting" : ", producing";
+                        text += production.IsManuallyPaused ? ", paused" : production.IsProductionPaused() ? ", waiting" : production.ProductionCycle.IsRunning() ? ", producing" : ", idle";
                     }
                     break;
                 case PCConstructionProductionCycleCommand construction:
