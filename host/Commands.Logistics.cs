@@ -43,7 +43,7 @@ namespace Host
         private static PCTerrainGridController Grid => PCTerrainGridController.Instance;
 
         /// <summary>
-        /// res &lt;resource&gt; [+n|-n]: GetResourceAmount; AddResourcesForDebugPurpose; TakeResources.
+        /// res &lt;resource&gt; [+n|-n]: GetResourceAmount; AddResources within the storage limit; TakeResources.
         /// </summary>
         private void Res(string[] words)
         {
@@ -56,6 +56,7 @@ namespace Host
             {
                 throw new ArgumentException($"no resource '{id}' (known: {string.Join(", ", ResourceManager.GetState().ResourceById.Keys)})");
             }
+            int over = 0;
             if (words.Length == 3)
             {
                 if (!int.TryParse(words[2], NumberStyles.AllowLeadingSign, CultureInfo.InvariantCulture, out int change)
@@ -65,7 +66,12 @@ namespace Host
                 }
                 if (change >= 0)
                 {
-                    ResourceManager.AddResourcesForDebugPurpose(id, change);
+                    PCResourceSet added = Game.Container.Resolve<PCResourceSet.Factory>().Create();
+                    added.AddResource(id, change);
+                    int before = ResourceManager.GetResourceAmount(id);
+                    ResourceManager.AddResources(added, useLimit: true);
+                    IXRANEX.VMScriptableObject.DestroyImmediate(added);
+                    over = change - (ResourceManager.GetResourceAmount(id) - before);
                 }
                 else
                 {
@@ -78,7 +84,7 @@ namespace Host
                 }
             }
             PCResource resource = ResourceManager.GetResource(id);
-            Console.WriteLine($"{id}={ResourceManager.GetResourceAmount(id)} (limit {resource.ResourceLimit})");
+            Console.WriteLine($"{id}={ResourceManager.GetResourceAmount(id)} (limit {resource.ResourceLimit})" + (over > 0 ? $"; {over} not added: the storage is full" : ""));
         }
 
         /// <summary>
@@ -102,7 +108,7 @@ namespace Host
             PCLogisticPath path = Factory.Create<PCLogisticPath>(state);
             path.Initialize(new Vector2Int(start.GlobalIndex_X, start.GlobalIndex_Y), destination,
                 PCCitizen.AllowedTerrain, modifiers);
-            for (int i = 0; i < LogisticsMaxWaitFrames && !path.IsCalculated(); i++)
+            for (int i = 0; i < LogisticsMaxWaitFrames && !path.IsCalculated() && path.GetPathFindingData?.GetState() != VM.Pathfinding.EPathState.NotValid; i++)
             {
                 Game.RunFrames(1);
             }
@@ -221,7 +227,7 @@ namespace Host
                 {
                     throw new ArgumentException($"'{words[4]}' is not an amount");
                 }
-                heaps.AddResourcesToHeap(resource, amount, extendIfNotExist: true);
+                heaps.AddResourcesToHeap(resource, amount, ignoreHeapCapacity: true);
             }
             Console.WriteLine($"heaps at {words[1]},{words[2]}: {HeapsReport(heaps)}");
         }
@@ -373,7 +379,7 @@ namespace Host
             }
             else if (!derelict.CanBeScavenged())
             {
-                throw new ArgumentException($"the derelict at {words[1]},{words[2]} cannot be scavenged: {DerelictRefusal(derelict)}; " + DerelictReport(derelict, words[1], words[2]));
+                throw new ArgumentException($"the derelict at {words[1]},{words[2]} cannot be scavenged; " + DerelictReport(derelict, words[1], words[2]));
             }
             else
             {
@@ -395,12 +401,7 @@ namespace Host
             PCBuildingDerelictModulesController derelict = DerelictAt(words[1], words[2]);
             if (derelict.ApproachingEvent || !derelict.CanApproachForEvent())
             {
-                string why = derelict.ApproachingEvent ? "it is being approached"
-                    : !derelict.IsStateReachedByAnyModule(PCBuildingDerelictModule.State.Transmission) ? "no module has sent a transmission"
-                    : derelict.IsAnyModuleDuringScavenging() ? "it is being scavenged"
-                    : derelict.CanBeScavenged() ? "it still has something to scavenge"
-                    : DerelictRefusal(derelict);
-                throw new ArgumentException($"the derelict at {words[1]},{words[2]} cannot be approached: {why}");
+                throw new ArgumentException($"the derelict at {words[1]},{words[2]} cannot be approached; " + DerelictReport(derelict, words[1], words[2]));
             }
             derelict.ApproachForEvent();
             Console.WriteLine(DerelictReport(derelict, words[1], words[2]));
@@ -415,18 +416,6 @@ namespace Host
                 throw new ArgumentException($"no derelict at {x},{y}");
             }
             return derelict;
-        }
-
-        private string DerelictRefusal(PCBuildingDerelictModulesController derelict)
-        {
-            PCLogisticManagerState state = LogisticManager.GetState();
-            PCResourceDepositInstance deposit = derelict.RelatedBuildingInstance.GetStructureInstance().GetResourceDepositInstance();
-            return !state.CanStartNewLogisticAction ? $"all {state.MaxLogisticActions} logistic actions are in use"
-                : derelict.IsAnyModuleDuringScavenging() ? "it is being scavenged"
-                : deposit == null || deposit.IsEmpty() ? "nothing left in it"
-                : derelict.IsScavengeBlockedByEventOrRequest() ? "a module's event comes first (approach it)"
-                : !derelict.IsReachable() ? "no scavenger can reach it"
-                : "its modules are locked or busy";
         }
 
         private string DerelictReport(PCBuildingDerelictModulesController derelict, string x, string y)
@@ -487,7 +476,7 @@ namespace Host
             List<PCTerrainGridTile> tiles = path.IsCalculated() ? path.GetPathGridTiles() : null;
             if (tiles == null || tiles.Count == 0)
             {
-                return "no path";
+                return $"no path: the search is {path.GetPathFindingData?.GetState()}";
             }
             return $"path: {tiles.Count} tiles, cost {path.GetLogisticValue()}: "
                 + string.Join(" ", tiles.Select(tile => $"{tile.GlobalIndex_X},{tile.GlobalIndex_Y}"));
