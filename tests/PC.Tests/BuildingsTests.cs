@@ -74,6 +74,9 @@ namespace PC.Tests
             Assert.True(Fixture.Building(20, 10).IsInCluster());
             Assert.True(Fixture.Resources.GetResourceAmount("Wood") <= wood - 20);
             Assert.Equal(stone - 10, Fixture.Resources.GetResourceAmount("Stone"));
+            // A day later too: the finished building asks for no second load of its materials.
+            Fixture.Game.RunFrames(FramesPerDay);
+            Assert.Equal(stone - 10, Fixture.Resources.GetResourceAmount("Stone"));
         }
 
         [Fact]
@@ -215,7 +218,8 @@ namespace PC.Tests
 
     /// <summary>
     /// A game of its own: builders carry the upgrade's materials (the higher level's cost less
-    /// what the old level gives back) and the building is rebuilt as its higher level in place.
+    /// what the old level gives back) and the building is rebuilt as its higher level in place;
+    /// what the old level gives back beyond that cost goes onto heaps.
     /// </summary>
     public class BuildingsUpgradeTests : IClassFixture<BuildingsGame>
     {
@@ -233,10 +237,16 @@ namespace PC.Tests
             int stone = Fixture.Resources.GetResourceAmount("Stone");
             Assert.Contains("materials Planks*20 Stone*5", Fixture.Run("upgrade 4 8"));
 
-            Fixture.RunUntil(() => Fixture.Structure(4, 8).GetStructureType() == EStructureType.Building);
+            Assert.True(Fixture.RunUntil(() => Fixture.Structure(4, 8).GetStructureType() == EStructureType.Building, 4 * 720, 1));
             Assert.Equal("Sawmill2", Fixture.Building(4, 8).Building.GetAssetID());
             Assert.Equal("Mode_Planks2", Fixture.Building(4, 8).ActiveFunction.Function.ID);
             Assert.Equal(stone - 5, Fixture.Resources.GetResourceAmount("Stone"));
+            // The old level gives back Wood*10, which Sawmill2 does not cost: it lies on a heap
+            // there, less what Sawmill2's own Wood supply takes from it, until porters carry it in.
+            PCResourceHeapManager heaps = Fixture.Structure(4, 8).GetHeapManager();
+            PCResourceSupply supply = Fixture.Structure(4, 8).GetSupplyManager().GetSupplyByResource(Fixture.Resources.GetResource("Wood"));
+            Assert.Equal(10, heaps.GetHeapById("Wood").HeapAmount + (supply?.SupplyAmount ?? 0));
+            Fixture.RunUntil(() => (heaps.GetHeapById("Wood")?.HeapAmount ?? 0) == 0);
         }
     }
 

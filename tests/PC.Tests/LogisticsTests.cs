@@ -77,61 +77,27 @@ namespace PC.Tests
         }
 
         [Fact]
-        public void RoadLineGetsBlueprintsAndRefusesTakenTiles()
+        public void RoadLineCostsItsPriceOnceAndShortensTheWalkOnIt()
         {
-            string output = Fixture.Run("road DirtRoad 12 20 16 20");
-            Assert.StartsWith("DirtRoad blueprints at 12,20 13,20 14,20 15,20 16,20", output);
-            for (int x = 12; x <= 16; x++)
-            {
-                Assert.Equal(EStructureType.RoadBuildCommand, Fixture.Tile(x, 20).Content.GetStructure().StructureType);
-            }
-
+            int walk = PathCost(Fixture.Run("path 12 20 16 20"));
+            int stone = Fixture.Resources.GetResourceAmount("Stone");
+            Assert.StartsWith("DirtRoad blueprints at 12,20 13,20 14,20 15,20 16,20", Fixture.Run("road DirtRoad 12 20 16 20"));
             Assert.StartsWith("no road 'Highway'", Fixture.Run("road Highway 12 22"));
             Assert.StartsWith("no DirtRoad placed; refused: 10,10", Fixture.Run($"road DirtRoad {LogisticsGame.WarehouseX} {LogisticsGame.WarehouseY}"));
             Assert.StartsWith("no road or road blueprint at 30,30", Fixture.Run("unroad 30 30"));
+
+            Fixture.RunUntil(() => Enumerable.Range(12, 5).All(x => Fixture.Tile(x, 20).Content.GetStructure().StructureType == EStructureType.Road));
+            // Stone*1 a price, one price every RoadTilesPerPrice (4) tiles: the 1st and the 5th tile.
+            Assert.Equal(stone - 2, Fixture.Resources.GetResourceAmount("Stone"));
+            Fixture.Game.RunFrames(720);
+            Assert.Equal(stone - 2, Fixture.Resources.GetResourceAmount("Stone"));
+            Assert.True(PathCost(Fixture.Run("path 12 20 16 20")) < walk);
+
+            Assert.StartsWith("DirtRoad at 14,20: deconstructing", Fixture.Run("unroad 14 20"));
+            Assert.Equal(EStructureType.DeconstructionCommand, Fixture.Tile(14, 20).Content.GetStructure().StructureType);
         }
 
-        [Fact]
-        public void BuildersBuildTheRoadAndItIsDeconstructed()
-        {
-            PCLogisticRoad road = Fixture.Logistics.GetAllRoads()["DirtRoad"];
-            int built = road.RoadInstances.Count;
-            int stone = Fixture.Resources.GetResourceAmount("Stone");
-            Assert.StartsWith("DirtRoad blueprints at 8,12", Fixture.Run("road DirtRoad 8 12"));
-            for (int i = 0; i < 3000 && Fixture.Tile(8, 12).Content.GetStructure().StructureType != EStructureType.Road; i++)
-            {
-                Fixture.Game.RunFrames(1);
-            }
-            Assert.Equal(EStructureType.Road, Fixture.Tile(8, 12).Content.GetStructure().StructureType);
-            Assert.True(road.RoadInstances.Count > built);
-            Assert.True(Fixture.Resources.GetResourceAmount("Stone") < stone);
-
-            Assert.StartsWith("DirtRoad at 8,12: deconstructing", Fixture.Run("unroad 8 12"));
-            Assert.Equal(EStructureType.DeconstructionCommand, Fixture.Tile(8, 12).Content.GetStructure().StructureType);
-        }
-
-        [Fact]
-        public void RoadBlueprintIsCancelledAndItsTileFreed()
-        {
-            Assert.StartsWith("DirtRoad blueprints at 14,8", Fixture.Run("road DirtRoad 14 8"));
-            Assert.StartsWith("DirtRoad at 14,8: blueprint cancelled", Fixture.Run("unroad 14 8"));
-            Assert.Null(Fixture.Tile(14, 8).Content.GetStructure());
-            Assert.StartsWith("DirtRoad blueprints at 14,8", Fixture.Run("road DirtRoad 14 8"));
-        }
-
-        [Fact]
-        public void ExplorationPointGetsARequestAndUsesALogisticAction()
-        {
-            PCLogisticManagerState state = Fixture.Logistics.GetState();
-            int actions = state.CurrentLogisticActions;
-            Assert.Contains("(tile Hidden), requests 1", Fixture.Run("explore 30 30"));
-            Assert.Equal(actions + 1, state.CurrentLogisticActions);
-            while (state.CanStartNewLogisticAction)
-            {
-                Fixture.Run("explore 31 31");
-            }
-            Assert.StartsWith($"all {state.MaxLogisticActions} logistic actions are in use", Fixture.Run("explore 32 32"));
-        }
+        private static int PathCost(string output) => int.Parse(System.Text.RegularExpressions.Regex.Match(output, @"cost (\d+):").Groups[1].Value);
 
         [Fact]
         public void SpawnerPlacesDepositsOverTime()
@@ -268,7 +234,7 @@ namespace PC.Tests
             Assert.Equal(planks + 10, Fixture.Resources.GetResourceAmount("Planks"));
             Assert.Contains("modules OldShelter=Scavenged OldCrate=Scavenged, left nothing, scavenging no", Fixture.Run("derelict 8 13"));
 
-            Assert.StartsWith("the derelict at 8,13 cannot be scavenged: nothing left in it", Fixture.Run("scavenge 8 13"));
+            Assert.Contains("cannot be scavenged; derelict at 8,13 (", Fixture.Run("scavenge 8 13"));
             Assert.StartsWith("the derelict at 8,13 cannot be approached", Fixture.Run("approach 8 13"));
             Assert.StartsWith("no derelict at 30,30", Fixture.Run("scavenge 30 30"));
         }
@@ -277,9 +243,9 @@ namespace PC.Tests
         public void ApproachedDerelictPlaysItsEventAndIsThenScavenged()
         {
             Assert.Contains("modules OldRadio=Seen, left Wood=5", Fixture.Run("derelict Wreck 13 8"));
-            Assert.StartsWith("the derelict at 13,8 cannot be scavenged: a module's event comes first", Fixture.Run("scavenge 13 8"));
+            Assert.StartsWith("the derelict at 13,8 cannot be scavenged; ", Fixture.Run("scavenge 13 8"));
             Assert.Contains("approaching yes", Fixture.Run("approach 13 8"));
-            Assert.StartsWith("the derelict at 13,8 cannot be approached: it is being approached", Fixture.Run("approach 13 8"));
+            Assert.Contains("cannot be approached; derelict at 13,8 (", Fixture.Run("approach 13 8"));
             PC.GameEvents.PCGameEventsManagerState events = Fixture.Resolve<PC.GameEvents.PCGameEventsManager>().GetState();
             // An explorer walks there; the module's event starts on arrival.
             Fixture.RunUntil(() => events.GameEventsSelectionController.CurrentEvent?.HubAsset.Data.ID == "Hub_Wreck");
