@@ -19,7 +19,7 @@ namespace PC.Tests
             WarehouseLimitBefore = Resources.GetState().ResourceById["Wood"].ResourceLimit;
             StartOutput = Run("spawn Warehouse 10 10") + Run("spawn Sawmill 16 16");
             // The sawmill's higher level is locked until its research.
-            Run("res Knowledge +10");
+            Run("rule run City.add_resource Knowledge 10");
             Run("research Perk_Tools");
         }
 
