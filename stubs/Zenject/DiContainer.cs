@@ -362,18 +362,6 @@ namespace Zenject
             return clone;
         }
 
-        public T InstantiatePrefabForComponent<T>(UnityEngine.Object prefab, Transform parent)
-        {
-            GameObject clone = InstantiatePrefab(prefab, parent);
-            T component = clone.GetComponentInChildren<T>(true);
-            if (component == null)
-            {
-                throw new ZenjectException("Prefab '" + clone.name + "' has no component '" + PrettyName(typeof(T)) + "'.");
-            }
-
-            return component;
-        }
-
         public void InjectGameObject(GameObject gameObject)
         {
             foreach (MonoBehaviour behaviour in gameObject.GetComponentsInChildren<MonoBehaviour>(true))

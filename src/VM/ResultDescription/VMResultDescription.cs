@@ -10,8 +10,6 @@ namespace VM.ResultDescription
         [SerializeField]
         private string _Key;
 
-        public string Key => _Key;
-
         /// <summary>
         /// The localization key of the reason.
         /// </summary>
