@@ -336,6 +336,7 @@ namespace Host
 
         private string Saves()
         {
+            Game.WaitWhileSaving();
             PCSaveSlotsManager saveSlots = Resolve<PCSaveSlotsManager>();
             VMReadMetaCommand command = Resolve<VMSerializableScriptableObject.VMGenericFactory>().Create<VMReadMetaCommand>(saveSlots);
             List<string> lines = new List<string>();
@@ -368,10 +369,7 @@ namespace Host
             }
             PCSaveSlotsManager saveSlots = Resolve<PCSaveSlotsManager>();
             saveSlots.SaveQuickSave();
-            for (int i = 0; i < 100000 && Game.GameManager.IsSaving(); i++)
-            {
-                System.Threading.Thread.Sleep(1);
-            }
+            Game.WaitWhileSaving();
             return $"quick saved {saveSlots.GetQuickSaveID()}";
         }
 
@@ -381,6 +379,7 @@ namespace Host
         /// </summary>
         private string QuickLoad()
         {
+            Game.WaitWhileSaving();
             string quickSave = Resolve<PCSaveSlotsManager>().GetQuickSaveID();
             if (quickSave == null)
             {
@@ -400,6 +399,7 @@ namespace Host
                 throw new ArgumentException("usage: meta <save name>");
             }
             string name = string.Join(" ", words.Skip(1));
+            Game.WaitWhileSaving();
             if (!Game.GameManager.IsSaveExist(name))
             {
                 throw new ArgumentException($"no save '{name}'");
@@ -460,10 +460,6 @@ namespace Host
         {
             RequireGame();
             Resolve<PCSaveSlotsManager>().AutoSave();
-            for (int i = 0; i < 100000 && Game.GameManager.IsSaving(); i++)
-            {
-                System.Threading.Thread.Sleep(1);
-            }
             return Saves();
         }
     

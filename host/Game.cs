@@ -286,6 +286,15 @@ namespace Host
         public void SaveGame(string saveName)
         {
             GameManager.Save(saveName);
+            WaitWhileSaving();
+        }
+
+        /// <summary>
+        /// Waits until no save is being written (its file is written on a worker thread), as the
+        /// screens that list, read or load saves cannot be opened during a save.
+        /// </summary>
+        public void WaitWhileSaving()
+        {
             for (int i = 0; i < MaxWaitFrames && GameManager.IsSaving(); i++)
             {
                 System.Threading.Thread.Sleep(1);

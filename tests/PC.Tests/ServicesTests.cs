@@ -204,9 +204,26 @@ namespace PC.Tests
             Assert.Equal(new[] { oldest }, full.Except(rotated));
         }
 
+        /// <summary>
+        /// The timer's autosave, written while the saves are listed and read, keeps its own name.
+        /// </summary>
+        [Fact]
+        public void AutosaveDuringTheSavesListKeepsItsName()
+        {
+            Fixture.Run("save keepA");
+            Fixture.Run("save keepB");
+            Assert.True(Fixture.RunUntil(() => Fixture.Game.GameManager.IsSaving(), 2 * 61 * 60, 1));
+            Fixture.Run("saves");
+            Fixture.Run("meta keepA");
+            Fixture.Game.WaitWhileSaving();
+            Assert.Contains("Autosave = False", Fixture.Run("meta keepA"));
+            Assert.Contains("Autosave = False", Fixture.Run("meta keepB"));
+        }
+
         private static List<string> AutosaveEntries(string saves)
         {
-            return System.Text.RegularExpressions.Regex.Matches(saves, @"(?<=: |, )[^,]+? \(autosave, [^)]+\)")
+            // Only the list: the save's own log lines come before it.
+            return System.Text.RegularExpressions.Regex.Matches(saves.Substring(saves.LastIndexOf("saves in ", StringComparison.Ordinal)), @"(?<=: |, )[^,]+? \(autosave, [^)]+\)")
                 .Select(match => match.Value).ToList();
         }
 
