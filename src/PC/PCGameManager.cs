@@ -502,7 +502,17 @@ namespace PC
             TechTreeManager.LateInitialize();
             BuildingManager.LateInitialize();
             CitizenManager.LateInitialize();
-            ClusterManager.LateInitialize();
+            // Districts late-initialize only in a new game: the districts it makes of the regions,
+            // their names and the first one's citizens are in the save, and a load would add an
+            // empty district each time; a load binds again only the events, which are not saved.
+            if (GameLoadingFromSave)
+            {
+                ClusterManager.RebindEvents();
+            }
+            else
+            {
+                ClusterManager.LateInitialize();
+            }
             // Laws late-initialize only in a new game: what it builds (links, traits, backing
             // effects, the starting laws) is in the save, and adding it again would duplicate it.
             if (!GameLoadingFromSave)

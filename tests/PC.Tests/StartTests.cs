@@ -133,5 +133,19 @@ namespace PC.Tests
             test.Run("load modded");
             ChoiceAddsWood();
         }
+
+        /// <summary>
+        /// A loaded game holds the districts that were saved, none more.
+        /// </summary>
+        [Fact]
+        public void LoadHoldsTheSavedDistricts()
+        {
+            using TestGame test = new TestGame();
+            test.Run("spawn Warehouse 20 20");
+            int saved = test.Resolve<PCClusterManager>().GetClusters().Count();
+            test.Run("save districts");
+            test.Run("load districts");
+            Assert.Equal(saved, test.Resolve<PCClusterManager>().GetClusters().Count());
+        }
     }
 }
