@@ -441,6 +441,11 @@ namespace Host
             {
                 throw new ArgumentException($"no mod '{words[1]}' in {mods.FullPath}");
             }
+            // The mods screen offers only the versions on disk; the game checks a named one as it checks a save's mods.
+            if (words.Length == 3 && !mods.IsModAvailable(words[1], new Tuple<string, string>(words[2], "")))
+            {
+                throw new ArgumentException($"no version '{words[2]}' of mod {words[1]} in {mods.FullPath}");
+            }
             mods.SetModToActivate(words[1], "", words.Length == 3 ? words[2] : "");
             if (!mods.IsModSetToActivate(words[1]))
             {
