@@ -848,10 +848,18 @@ namespace PC.Mods
                 cachedSet.Key.SetAssetSet(cachedSet.Value);
             }
 
+            // As after a mod's load, the managers build again what they build from these sheets,
+            // also on assets that were not cached (a hub's choices), now from the game's own sheets.
+            var restoredSheets = CachedAssetSets.Keys.Select(set => new Tuple<string, bool>(set.GetWorksheetName(), false)).ToList();
             CachedAssetSets.Clear();
+            IXRANEX.Sheets.VMGoogleSheetsManager.GetDataFromTSVFile = false;
 
             foreach (var manager in GameManager.GetModableManagers())
             {
+                if (restoredSheets.Count > 0)
+                {
+                    manager.RefreshAssetSet(restoredSheets);
+                }
                 var defaultManager = manager as PCDefaults;
                 if (defaultManager == null)
                     continue;
