@@ -59,7 +59,7 @@ namespace PC.Localization
                 if(refreshDataSetWithAssets)
                     Debug.Log("Refresh successful!!!");
             }
-            else
+            else if (!ConditionalKeysAssetSet)
             {
                 Debug.LogError("AssetSet is null");
             }
