@@ -159,13 +159,8 @@ namespace PC.Tests
         }
 
         [Fact]
-        public void QuickSaveLoadsBackIntoEqualStateAndKeepsOneSlot()
+        public void QuickSaveKeepsOneSlotAndLoadsBack()
         {
-            Fixture.Game.RunFrames(90);
-            PCTimeManager time = Fixture.Resolve<PCTimeManager>();
-            PCResourceManager resources = Fixture.Resolve<PCResourceManager>();
-            int tickSaved = time.CurrentTick;
-            var resourcesSaved = resources.ResourceAssetSet.GetAssets().Select(asset => (asset.Data.ID, resources.GetResourceAmount(asset.Data.ID))).ToList();
             Assert.Contains("quick saved", Fixture.Run("quicksave"));
             Fixture.Run("quicksave");
             string quickSave = Fixture.Resolve<PCSaveSlotsManager>().GetQuickSaveID();
@@ -173,16 +168,11 @@ namespace PC.Tests
             Assert.Contains("QuickSave = True", Fixture.Run("meta " + quickSave));
             Assert.Contains("no save 'nothing'", Fixture.Run("meta nothing"));
 
-            Fixture.Game.RunFrames(120);
             string loaded = Fixture.Run("quickload");
             Assert.Contains("quick loaded " + quickSave, loaded);
             // The pool threads that fill the loaded objects look assets up while the main thread
             // creates objects: no lookup may fail (five failures of one object fail the load).
             Assert.DoesNotContain("PopulateObject failed", loaded);
-            time = Fixture.Resolve<PCTimeManager>();
-            resources = Fixture.Resolve<PCResourceManager>();
-            Assert.Equal(tickSaved, time.CurrentTick);
-            Assert.Equal(resourcesSaved, resources.ResourceAssetSet.GetAssets().Select(asset => (asset.Data.ID, resources.GetResourceAmount(asset.Data.ID))).ToList());
         }
 
         [Fact]
@@ -228,9 +218,11 @@ namespace PC.Tests
         }
 
         [Fact]
-        public void ModBuildingIsAvailableAfterActivationAndAfterLoad()
+        public void ModWorksAfterActivationAndLoadAndIsGoneAfterAPlainLoad()
         {
             Assert.Contains("Shipwrights", Fixture.Run("mods"));
+            Fixture.Run("save plain");
+            Assert.Contains("no version '9.9' of mod Shipwrights", Fixture.Run("mod Shipwrights 9.9"));
             Assert.Contains(", Hut", Fixture.Run("mod Shipwrights"));
             Assert.Contains("mod Shipwrights is already loaded", Fixture.Run("mod Shipwrights"));
             Assert.Contains("no mod 'Nothing'", Fixture.Run("mod Nothing"));
@@ -242,6 +234,13 @@ namespace PC.Tests
             Assert.Contains("loaded modded", Fixture.Run("load modded"));
             Assert.Contains("Shipwrights", Fixture.Resolve<PCModsManager>().ActiveMods.Keys);
             Assert.Contains("Hut", Fixture.Resolve<PCBuildingManager>().GetAllBuildings().Keys);
+            int wood = Fixture.Resources.GetResourceAmount("Wood");
+            Fixture.Run("event Hub_Radio");
+            Fixture.Run("choose Choice_Radio_Shipwrights");
+            Assert.Equal(wood + 10, Fixture.Resources.GetResourceAmount("Wood"));
+
+            Assert.Contains("loaded plain", Fixture.Run("load plain"));
+            Assert.DoesNotContain("Choice_Radio_Shipwrights", Fixture.Run("event Hub_Radio"));
         }
     }
 

@@ -114,27 +114,6 @@ namespace PC.Tests
         }
 
         /// <summary>
-        /// A mod's choice runs its effect, once the mod is activated and in a game loaded with it.
-        /// </summary>
-        [Fact]
-        public void ModChoiceRunsItsEffect()
-        {
-            using TestGame test = new TestGame();
-            void ChoiceAddsWood()
-            {
-                int wood = test.Resources.GetResourceAmount("Wood");
-                test.Run("event Hub_Radio");
-                test.Run("choose Choice_Radio_Shipwrights");
-                Assert.Equal(wood + 10, test.Resources.GetResourceAmount("Wood"));
-            }
-            test.Run("mod Shipwrights");
-            test.Run("save modded");
-            ChoiceAddsWood();
-            test.Run("load modded");
-            ChoiceAddsWood();
-        }
-
-        /// <summary>
         /// A loaded game holds the districts that were saved, none more.
         /// </summary>
         [Fact]
