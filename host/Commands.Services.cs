@@ -48,33 +48,12 @@ namespace Host
             JobCommands["resolution"] = words => Console.WriteLine(ScreenResolution(words));
             JobCommands["view"] = words => Console.WriteLine(View());
             JobCommands["telemetry"] = words => Console.WriteLine($"telemetry: {(Resolve<PCTelemetryManager>().HostIsInitialized ? "connected" : "not connected")}");
-            LoadInputMaps(System.IO.Path.Combine(AppContext.BaseDirectory, "data", "InputMaps.tsv"));
             Game.GameManager.EventGameStarting += () =>
             {
                 PCWorldObjectController world = Resolve<PCWorldObjectController>();
                 world.StructureCreated += FollowBuildingView;
                 world.StructureContentReplaced += (old, content) => FollowBuildingView(content?.GetStructureInstance());
             };
-        }
-
-        /// <summary>
-        /// Rewired's setup gives the player its maps (data/InputMaps.tsv: Category, Action): one map
-        /// a category, on the custom controller that the typed key presses stand for.
-        /// </summary>
-        private static void LoadInputMaps(string path)
-        {
-            Rewired.Player.MapHelper maps = Rewired.ReInput.players.Players[0].controllers.maps;
-            if (maps.GetAllMaps().Any())
-            {
-                return;
-            }
-            foreach (IGrouping<string, string[]> category in System.IO.File.ReadAllLines(path).Skip(1).Where(line => line.Length > 0)
-                .Select(line => line.Split('\t')).GroupBy(cells => cells[0]))
-            {
-                Rewired.ControllerMap map = new Rewired.ControllerMap(Rewired.ControllerType.Custom, category.Key);
-                map.ButtonMaps.AddRange(category.Select(cells => new Rewired.ActionElementMap(cells[1], KeyCode.None)));
-                maps.AddMap(map);
-            }
         }
 
         private T Resolve<T>()

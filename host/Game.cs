@@ -49,8 +49,10 @@ namespace Host
                 Time.timeScale = 1f;
                 return Current;
             }
-            PlayerLoopRunner.RunInitializers();
             dataPath = dataPath ?? Path.Combine(AppContext.BaseDirectory, "data");
+            // Rewired's setup is in place before the game boots, as its editor data is.
+            SceneAssets.LoadInputMaps(Path.Combine(dataPath, "InputMaps.tsv"));
+            PlayerLoopRunner.RunInitializers();
 
             GameObject holder = new GameObject("Assets");
             holder.SetActive(false);
