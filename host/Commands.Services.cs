@@ -449,7 +449,7 @@ namespace Host
         /// <summary>
         /// volume &lt;group&gt; [0..1|mute]: the audio settings' slider or mute button for a mixer
         /// group, kept in the preferences; prints the volume the mixer holds, and the music and
-        /// the day phase's ambient that the audio modules play.
+        /// the day phase's ambient that the audio modules play, with the ambient's pitch.
         /// </summary>
         private string Volume(string[] words)
         {
@@ -480,8 +480,14 @@ namespace Host
             }
             audio.GetVolumeForCategoryInNormalisedValue(category, out float volume);
             PC.Audio.PCAudioModuleMusicSystem music = audio.AudioModuleMusicSystem;
+            // The ambient's pitch by game speed, as the game sets it on the mixer that the editor links to the audio manager.
+            UnityEngine.Audio.AudioMixer mixer = (UnityEngine.Audio.AudioMixer)typeof(PC.Audio.PCAudioManager)
+                .GetField("Mixer", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(audio);
+            audio.GetMixerGroupForCategory(Junkhive.Audio.JHSoundCue.SoundCategory.AmbientAudio, out PC.Audio.PCAudioMixerGroupData ambient);
+            string Exposed(string key) => mixer.GetFloat(key, out float value) ? value.ToString("0.##", CultureInfo.InvariantCulture) : "unset";
             return $"volume {category}: {volume.ToString("0.##", CultureInfo.InvariantCulture)}{(audio.GetMuteState(category) ? " (muted)" : "")}\n"
-                + $"playing: music {(music.CurrentSong ? music.CurrentSong.name : "none")} (mood {music.CurrentMusicMood}), ambient {audio.AudioModulePhaseAmbients.CurrentAmbientEmitter?.Cue?.name ?? "none"}";
+                + $"playing: music {(music.CurrentSong ? music.CurrentSong.name : "none")} (mood {music.CurrentMusicMood}), ambient {audio.AudioModulePhaseAmbients.CurrentAmbientEmitter?.Cue?.name ?? "none"}"
+                + $" (pitch {Exposed(ambient.ExposedParameterPitchKey)}, pitch bend {Exposed(ambient.ExposedParameterPitchBendKey)})";
         }
 
         /// <summary>
