@@ -101,9 +101,9 @@ namespace PC.Tests
             Assert.Equal("building Sawmill at (102.5, 0, 52.5): 0%, under construction, shown:", Line(Fixture.Run("view"), "building Sawmill"));
             PCConstructionProductionCycleCommand construction = (PCConstructionProductionCycleCommand)Fixture.Tile(20, 10).Content.GetStructure().GetStructureContent();
 
-            // The construction reports half its progress, as its cycle does on a production tick:
-            // the view shows the stages up to half with their scaffolding.
-            construction.OnProductionCycleUpdated(0.5f);
+            // The builders build; a production tick reports the construction's progress, half of
+            // it here: the view shows the stages up to half with their scaffolding.
+            Assert.True(Fixture.RunUntil(() => construction.GetProductionProgress() > 0, 3000, 1));
             Assert.Equal("building Sawmill at (102.5, 0, 52.5): 50%, under construction, shown: Stage1 Scaffolding1 Stage2 Scaffolding2",
                 Line(Fixture.Run("view"), "building Sawmill"));
 
