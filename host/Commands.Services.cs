@@ -48,33 +48,12 @@ namespace Host
             JobCommands["resolution"] = words => Console.WriteLine(ScreenResolution(words));
             JobCommands["view"] = words => Console.WriteLine(View());
             JobCommands["telemetry"] = words => Console.WriteLine($"telemetry: {(Resolve<PCTelemetryManager>().HostIsInitialized ? "connected" : "not connected")}");
-            LoadInputMaps(System.IO.Path.Combine(AppContext.BaseDirectory, "data", "InputMaps.tsv"));
             Game.GameManager.EventGameStarting += () =>
             {
                 PCWorldObjectController world = Resolve<PCWorldObjectController>();
                 world.StructureCreated += FollowBuildingView;
                 world.StructureContentReplaced += (old, content) => FollowBuildingView(content?.GetStructureInstance());
             };
-        }
-
-        /// <summary>
-        /// Rewired's setup gives the player its maps (data/InputMaps.tsv: Category, Action): one map
-        /// a category, on the custom controller that the typed key presses stand for.
-        /// </summary>
-        private static void LoadInputMaps(string path)
-        {
-            Rewired.Player.MapHelper maps = Rewired.ReInput.players.Players[0].controllers.maps;
-            if (maps.GetAllMaps().Any())
-            {
-                return;
-            }
-            foreach (IGrouping<string, string[]> category in System.IO.File.ReadAllLines(path).Skip(1).Where(line => line.Length > 0)
-                .Select(line => line.Split('\t')).GroupBy(cells => cells[0]))
-            {
-                Rewired.ControllerMap map = new Rewired.ControllerMap(Rewired.ControllerType.Custom, category.Key);
-                map.ButtonMaps.AddRange(category.Select(cells => new Rewired.ActionElementMap(cells[1], KeyCode.None)));
-                maps.AddMap(map);
-            }
         }
 
         private T Resolve<T>()
@@ -471,7 +450,7 @@ namespace Host
         /// <summary>
         /// volume &lt;group&gt; [0..1|mute]: the audio settings' slider or mute button for a mixer
         /// group, kept in the preferences; prints the volume the mixer holds, and the music and
-        /// the day phase's ambient that the audio modules play.
+        /// the day phase's ambient that the audio modules play, with the ambient's pitch.
         /// </summary>
         private string Volume(string[] words)
         {
@@ -502,8 +481,14 @@ namespace Host
             }
             audio.GetVolumeForCategoryInNormalisedValue(category, out float volume);
             PC.Audio.PCAudioModuleMusicSystem music = audio.AudioModuleMusicSystem;
+            // The ambient's pitch by game speed, as the game sets it on the mixer that the editor links to the audio manager.
+            UnityEngine.Audio.AudioMixer mixer = (UnityEngine.Audio.AudioMixer)typeof(PC.Audio.PCAudioManager)
+                .GetField("Mixer", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(audio);
+            audio.GetMixerGroupForCategory(Junkhive.Audio.JHSoundCue.SoundCategory.AmbientAudio, out PC.Audio.PCAudioMixerGroupData ambient);
+            string Exposed(string key) => mixer.GetFloat(key, out float value) ? value.ToString("0.##", CultureInfo.InvariantCulture) : "unset";
             return $"volume {category}: {volume.ToString("0.##", CultureInfo.InvariantCulture)}{(audio.GetMuteState(category) ? " (muted)" : "")}\n"
-                + $"playing: music {(music.CurrentSong ? music.CurrentSong.name : "none")} (mood {music.CurrentMusicMood}), ambient {audio.AudioModulePhaseAmbients.CurrentAmbientEmitter?.Cue?.name ?? "none"}";
+                + $"playing: music {(music.CurrentSong ? music.CurrentSong.name : "none")} (mood {music.CurrentMusicMood}), ambient {audio.AudioModulePhaseAmbients.CurrentAmbientEmitter?.Cue?.name ?? "none"}"
+                + $" (pitch {Exposed(ambient.ExposedParameterPitchKey)}, pitch bend {Exposed(ambient.ExposedParameterPitchBendKey)})";
         }
 
         /// <summary>
