@@ -92,6 +92,9 @@ namespace PC.Tests
                 Assert.Contains("time: running", Fixture.Run("key TogglePauseUnpauseTimeActionName"));
                 Assert.Contains("timeScale 3", Fixture.Run("speed 1"));
                 Assert.Contains("timeScale 5", Fixture.Run("key FastForwardTime"));
+                Assert.Contains("timeScale 1", Fixture.Run("key TimeSpeed1"));
+                Assert.Contains("TimeSpeed3 not pressed", Fixture.Run("key TimeSpeed3 UIStandard"));
+                Assert.Contains("timeScale 5", Fixture.Run("key TimeSpeed3 UIGameplay"));
                 Assert.Contains("usage: speed <0..3>", Fixture.Run("speed 9"));
                 Assert.Contains("time: paused", Fixture.Run("pause"));
             }
