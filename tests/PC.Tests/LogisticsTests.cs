@@ -77,24 +77,32 @@ namespace PC.Tests
         }
 
         [Fact]
-        public void RoadLineCostsItsPriceOnceAndShortensTheWalkOnIt()
+        public void RoadLineCostsItsTilesAndPriceAndItsTakeDownGivesNoMoreBack()
         {
-            int walk = PathCost(Fixture.Run("path 12 20 16 20"));
+            int walk = PathCost(Fixture.Run("path 12 20 15 20"));
             int stone = Fixture.Resources.GetResourceAmount("Stone");
-            Assert.StartsWith("DirtRoad blueprints at 12,20 13,20 14,20 15,20 16,20", Fixture.Run("road DirtRoad 12 20 16 20"));
+            Assert.StartsWith("DirtRoad blueprints at 12,20 13,20 14,20 15,20", Fixture.Run("road DirtRoad 12 20 15 20"));
             Assert.StartsWith("no road 'Highway'", Fixture.Run("road Highway 12 22"));
             Assert.StartsWith("no DirtRoad placed; refused: 10,10", Fixture.Run($"road DirtRoad {LogisticsGame.WarehouseX} {LogisticsGame.WarehouseY}"));
             Assert.StartsWith("no road or road blueprint at 30,30", Fixture.Run("unroad 30 30"));
 
-            Fixture.RunUntil(() => Enumerable.Range(12, 5).All(x => Fixture.Tile(x, 20).Content.GetStructure().StructureType == EStructureType.Road));
-            // Stone*1 a price, one price every RoadTilesPerPrice (4) tiles: the 1st and the 5th tile.
-            Assert.Equal(stone - 2, Fixture.Resources.GetResourceAmount("Stone"));
-            Fixture.Game.RunFrames(720);
-            Assert.Equal(stone - 2, Fixture.Resources.GetResourceAmount("Stone"));
-            Assert.True(PathCost(Fixture.Run("path 12 20 16 20")) < walk);
+            Fixture.RunUntil(() => Enumerable.Range(12, 4).All(x => Fixture.Tile(x, 20).Content.GetStructure().StructureType == EStructureType.Road));
+            // Each tile's Stone*1, brought by porters, and the price, Stone*1 from stock once every
+            // RoadTilesPerPrice (4) tiles.
+            Assert.Equal(stone - 5, Fixture.Resources.GetResourceAmount("Stone"));
+            Assert.True(PathCost(Fixture.Run("path 12 20 15 20")) < walk);
 
             Assert.StartsWith("DirtRoad at 14,20: deconstructing", Fixture.Run("unroad 14 20"));
             Assert.Equal(EStructureType.DeconstructionCommand, Fixture.Tile(14, 20).Content.GetStructure().StructureType);
+            foreach (int x in new[] { 12, 13, 15 })
+            {
+                Fixture.Run($"unroad {x} 20");
+            }
+            // Each tile gives back its Stone*1 × DemountFactor (rounded up) on a heap, and the price
+            // counter its price: the line's cost, no more.
+            Fixture.RunUntil(() => Enumerable.Range(12, 4).All(x => Fixture.Tile(x, 20).Content.GetStructure() == null));
+            Fixture.Game.RunFrames(600);
+            Assert.Equal(stone, Fixture.Resources.GetResourceAmount("Stone"));
         }
 
         private static int PathCost(string output) => int.Parse(System.Text.RegularExpressions.Regex.Match(output, @"cost (\d+):").Groups[1].Value);

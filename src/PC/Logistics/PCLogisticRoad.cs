@@ -261,7 +261,7 @@ namespace PC.Logistics
             // The job can run only if the materials can be taken. When resources are short,
             // UseConstructionMaterials returns false and nothing is consumed.
             command.AdditionalRunCondition = UseConstructionMaterials;
-            command.Initialize(structureInstance, this, useMaterials: false);
+            command.Initialize(structureInstance, this);
             
             command.AfterProductionCycleCreatedEventListeners += structureInstance.OnAfterConstructionProductionCycleCreated;
 			if(beforeRunAction != null)
