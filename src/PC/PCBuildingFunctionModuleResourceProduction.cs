@@ -357,7 +357,7 @@ namespace PC
             }
             else if (!ResourceDepositUnderBuilding && Production.ProductionCycle.IsRunning())
             {
-                BuildingInstance.GetStructureInstance().GetHeapManager().AddResourcesToHeaps(Production.GetMaterials);
+                BuildingInstance.GetStructureInstance().GetHeapManager().AddResourcesToHeaps(Production.GetMaterials, ignoreHeapCapacity: true);
             }
         }
 

@@ -194,7 +194,8 @@ namespace PC.Tests
 
     /// <summary>
     /// A game of its own: a finished demolition leaves the building's cost times DismantleFactor
-    /// (0.5) on heaps, which porters carry to the stock.
+    /// (0.5) on heaps, which porters carry to the stock; a production cycle it stops gives back
+    /// its materials.
     /// </summary>
     public class BuildingsDemolitionTests : IClassFixture<BuildingsGame>
     {
@@ -210,12 +211,21 @@ namespace PC.Tests
         {
             Fixture.Run("spawn Sawmill 4 8");
             PCStructureInstance structure = Fixture.Structure(4, 8);
+            PCStructureInstance running = Fixture.Structure(16, 16);
             int stone = Fixture.Resources.GetResourceAmount("Stone");
+            // The sawmills make a plank of Wood*2: Wood + 2 × Planks stays, but for the refunds.
+            int wood = Fixture.Resources.GetResourceAmount("Wood") + 2 * Fixture.Resources.GetResourceAmount("Planks");
+            PCProductionCycle cycle = ((IPCBuildingFunctionModuleProductionProvider)Fixture.Building(16, 16).ActiveFunction).GetProductionSubmodule().ProductionCycle;
+            Assert.True(Fixture.RunUntil(() => cycle.IsRunning(), 4 * 720, 1));
 
             Assert.Contains("refund Wood*10 Stone*5", Fixture.Run("demolish 4 8"));
-            Fixture.RunUntil(() => structure.WasDisposed());
+            // Demolished mid-cycle: the cycle's Wood*2 goes back onto the heaps too.
+            Fixture.Run("demolish 16 16");
+            Fixture.RunUntil(() => structure.WasDisposed() && running.WasDisposed());
             Assert.Null(Fixture.Structure(4, 8));
-            Assert.Equal(stone + 5, Fixture.Resources.GetResourceAmount("Stone"));
+            Fixture.Game.RunFrames(600);
+            Assert.Equal(stone + 10, Fixture.Resources.GetResourceAmount("Stone"));
+            Assert.Equal(wood + 20, Fixture.Resources.GetResourceAmount("Wood") + 2 * Fixture.Resources.GetResourceAmount("Planks"));
         }
     }
 
