@@ -43,7 +43,7 @@ namespace Host
         private static PCTerrainGridController Grid => PCTerrainGridController.Instance;
 
         /// <summary>
-        /// res &lt;resource&gt; [+n|-n]: GetResourceAmount; AddResources within the storage limit; TakeResources.
+        /// res &lt;resource&gt; [+n|-n]: GetResourceAmount; AddResources within the room CanGatherMoreResource gives; TakeResources.
         /// </summary>
         private void Res(string[] words)
         {
@@ -66,12 +66,12 @@ namespace Host
                 }
                 if (change >= 0)
                 {
+                    ResourceManager.CanGatherMoreResource(ResourceManager.GetResource(id), out int room);
                     PCResourceSet added = Game.Container.Resolve<PCResourceSet.Factory>().Create();
-                    added.AddResource(id, change);
-                    int before = ResourceManager.GetResourceAmount(id);
-                    ResourceManager.AddResources(added, useLimit: true);
+                    added.AddResource(id, Math.Min(change, room));
+                    ResourceManager.AddResources(added);
                     IXRANEX.VMScriptableObject.DestroyImmediate(added);
-                    over = change - (ResourceManager.GetResourceAmount(id) - before);
+                    over = Math.Max(0, change - room);
                 }
                 else
                 {
