@@ -83,12 +83,6 @@ namespace PC
 		
 		private void UnregisterConstructionProvider(IPCConstructionRequestsProvider provider)
 		{
-			// A provider that never got a request list was never subscribed to anything here, so
-			// there is nothing to detach or cancel.
-			if(!ConstructionsRequests.ContainsKey(provider))
-			{
-				return;
-			}
 			provider.EventConstructionRunned -= OnConstructionRunned;
 			provider.EventConstructionFinished -= UnregisterConstructionProvider;
 			provider.EventConstructionCanceled -= UnregisterConstructionProvider;

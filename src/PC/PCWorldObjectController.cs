@@ -629,6 +629,10 @@ namespace PC
                         structureContent = roadArchetype.ConstructRoad(tileIndex, tile, occupiedTiles, visualPosition, rotationIndex, scaleBonus, visualScaleBonus, beforeRunAction: null);
                     else
                         Debug.LogError("NoArchetype to build. We shouldn't be here!");
+
+                    // A construction with no production points ends inside Run and hands the
+                    // structure on to the built content, which is what the callers get.
+                    structureContent = structureContent.GetStructureInstance().GetStructureContent();
                 }
 
                 // Releases the reservation made above so the tiles are now governed by the new
