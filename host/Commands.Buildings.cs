@@ -97,10 +97,15 @@ namespace Host
         {
             const string usage = "upgrade <x> <y> [building]";
             PCBuildingInstance building = BuildingAt(words, 1, usage);
-            PCBuilding target = building.GetUpgradeBuilding();
-            if (words.Length == 4 && !Game.Container.Resolve<PCBuildingManager>().TryGetBuilding(words[3], out target))
+            PCBuildingManager buildings = Game.Container.Resolve<PCBuildingManager>();
+            PCBuilding target = building.GetUpgradeBuilding() ?? buildings.GetAllBuildings().Values.FirstOrDefault(building.Building.IsNextLevelBuilding);
+            if (words.Length == 4 && !buildings.TryGetBuilding(words[3], out target))
             {
                 throw new ArgumentException($"no building '{words[3]}'");
+            }
+            if (target != null && target.IsPerkLocked())
+            {
+                throw new ArgumentException($"{target.GetAssetID()} is locked until its research: {target.GetHyperlinkData().Value}");
             }
             PCWorldObjectController world = Game.Container.Resolve<PCWorldObjectController>();
             PCStructureContent content;
