@@ -97,6 +97,13 @@ namespace PC.TerrainGrid
 
         protected override bool IsNeighborAvailableForNode(PCAStarNode node, PCAStarNode neighbor, PCPathFindingData outputData)
         {
+            // A search still running when the game quits or reloads stops here, before the tiles
+            // that the teardown disposes are read.
+            if (PCGameController.gameReloadingOrQuitting)
+            {
+                return false;
+            }
+
             var tile = neighbor.Tile;
             var ifNeighborIsStructureOrPlatform = tile.Content.IsStructureOrPlatform;
 
