@@ -103,7 +103,7 @@ namespace PC.Tests
             PCTechTreeManager techTree = Fixture.Resolve<PCTechTreeManager>();
             Assert.Contains("Radio is locked until its research: Perk_Radio", Fixture.Run("build Radio 20 10"));
             Fixture.Run("spawn Sawmill 4 8");
-            Assert.Contains("Sawmill has no higher level", Fixture.Run("upgrade 4 8"));
+            Assert.Contains("Sawmill2 is locked until its research: Perk_Tools", Fixture.Run("upgrade 4 8"));
             Fixture.Run($"rule run City.add_resource Knowledge {5 - Fixture.Amount("Knowledge")}");
             Assert.Contains("it costs 10 and there is 5", Fixture.Run("research Perk_Tools"));
             Assert.False(techTree.IsPerkUnlocked("Perk_Tools"));
