@@ -91,8 +91,8 @@ namespace PC.Logistics
             if (this.SourceType == PCLogisticRequestResourceFromHeap.ESourceType.Production && this.Provider.LogisticPoint.StructureInstance.GetStructureContent() is PCDeconstructionProductionCycleCommand == false && !this.ResourceManager.CanGatherMoreResource(this.Resource, out var resourceBalanceCapacity))
                 return false;
 
-            // On a building with resources that have incoming jobs but none running, the job is
-            // refused when in-progress incoming jobs already match or exceed their number.
+            // On a building, the job is refused when in-progress incoming jobs already match or
+            // exceed the number, above zero, of resources that have incoming jobs but none running.
             if (this.Provider.LogisticPoint.StructureInstance.GetStructureContent() is PCBuildingInstance)
             {
                 PCLogisticRequestProvider provider = this.GetProvider();
