@@ -300,6 +300,7 @@ namespace PC.Logistics
             {
                 manager.ClusterCrimeManager.StealResources(totalResource);
             }
+            // A deposit has no heaps; only with the capacity ignored are they made for the loot.
             heapManager.AddResourcesToHeaps(totalResource, ignoreHeapCapacity: true);
 
             IWorkforceProvider provider = DepositInstance.GetStructureInstance().GetStructureContent() as IWorkforceProvider;
