@@ -129,8 +129,9 @@ namespace PC
 
         public bool IsAvailableForRange(PCStructureInstance structureInstance, PCBuildingRange.RangeType rangeType)
         {
-            // Only the active range (the buildings served) is limited to the powered buildings; the
-            // full range, where the energy users are found, is not.
+            // Only service ranges are limited; every other range type is always allowed.
+            // RangeType has no Service: Active is the range a service serves, while the grid finds
+            // its energy users in the Full range, so limiting Full would power nothing.
             if (rangeType != PCBuildingRange.RangeType.Active)
                 return true;
             
