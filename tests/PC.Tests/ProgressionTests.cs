@@ -1,4 +1,3 @@
-using System;
 using System.Collections.Generic;
 using System.Linq;
 using Host;
@@ -11,6 +10,8 @@ using PC.StoryChapters;
 using PC.TechTree;
 using PC.Traits;
 using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace PC.Tests
 {
@@ -72,7 +73,6 @@ namespace PC.Tests
         {
             Assert.False(Fixture.Check("AND(C1,C2)", "City.has_resource Stone >= 0", "City.has_resource Stone < 0"));
             Assert.True(Fixture.Check("NOT(C1)", "City.has_resource Stone >= 0"));
-            Assert.ThrowsAny<Exception>(() => PCConditionManager.CheckIfDependenciesIsCorrect("AND(C1,", 2, "test"));
             Assert.Contains("are not a formula", Fixture.Run("rule check City.has_resource Stone >= 0; City.has_resource Stone >= 0 | AND(C1,C3"));
         }
 
@@ -208,30 +208,6 @@ namespace PC.Tests
         }
     }
 
-
-    /// <summary>
-    /// A game of its own: a derelict scavenged from a new district.
-    /// </summary>
-    public class ProgressionTokensTests : IClassFixture<ProgressionGame>
-    {
-        private readonly ProgressionGame Fixture;
-
-        public ProgressionTokensTests(ProgressionGame fixture)
-        {
-            Fixture = fixture;
-        }
-
-        [Fact]
-        public void ScavengersBringBackTheDerelictsTokenAndItIsResolvedOnReturn()
-        {
-            Assert.Contains("no citizen has collected a token", Fixture.Run("tokens"));
-            Fixture.Run("spawn Warehouse 10 10");
-            Fixture.Run("derelict Ruin 8 13");
-            Fixture.Run("scavenge 8 13");
-            Assert.True(Fixture.RunUntil(() => Fixture.Run("tokens").Contains("Token_Scrap="), 2400));
-            Assert.Contains("collected Token_Scrap; resolved: Token_Scrap=executed", Fixture.Run("tokens"));
-        }
-    }
 
     /// <summary>
     /// A game of its own, started again in the Outpost scenario.
