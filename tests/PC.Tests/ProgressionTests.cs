@@ -11,8 +11,6 @@ using PC.TechTree;
 using PC.Traits;
 using Xunit;
 
-[assembly: CollectionBehavior(DisableTestParallelization = true)]
-
 namespace PC.Tests
 {
     /// <summary>

@@ -4,6 +4,8 @@ using Host;
 using PC.TerrainGrid;
 using Xunit;
 
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace PC.Tests
 {
     /// <summary>
