@@ -266,6 +266,12 @@ namespace PC.Tests
             string status = relation.CurrentRelationLevel > PCCitizenTribeRelation.NeutralRelationLevel ? "RelationFriendly" : "RelationUnfriendly";
             Assert.Equal(status, relation.RelationStatus);
             Assert.All(relation.Tribe1.Citizens.Concat(relation.Tribe2.Citizens), citizen => Assert.True(citizen.HasStatus(status), $"{citizen} lacks {status}"));
+
+            // Two of the four killed, ten against two: the contact falls to separation, and the relation returns toward neutral.
+            Fixture.Run($"kill {(relation.Tribe1 == settlers ? relation.Tribe2 : relation.Tribe1).GetId()} 2");
+            float distance = Math.Abs(relation.GetValue() - 50);
+            Assert.True(Fixture.RunUntil(() => Math.Abs(relation.GetValue() - 50) < distance, 2 * 720), "the separated relation never returned toward neutral");
+            Assert.True(relation.IsSeparation(relation.LastContact));
         }
     }
 
