@@ -131,6 +131,29 @@ namespace PC.Tests
         }
     }
 
+    public class CommentsTests : IClassFixture<DistrictGame>
+    {
+        private readonly DistrictGame Fixture;
+
+        public CommentsTests(DistrictGame fixture)
+        {
+            Fixture = fixture;
+        }
+
+        [Fact]
+        public void ALeaderSpeaksOnlyWhileTheCommentsConditionHolds()
+        {
+            // Comment_Stock (data/CitizenLeadersComments.tsv) comes once the stock holds fewer than 20 Firewood; citizens shows
+            // the comment on show and hides it.
+            bool warned = false;
+            Func<bool> warns = () => warned |= Fixture.Run("citizens").Contains("Keep the stores full");
+            Fixture.Run("res Firewood +50");
+            Assert.False(Fixture.RunUntil(warns, 600, 30), "the comment came with 50 Firewood");
+            Fixture.Run("res Firewood -40");
+            Assert.True(Fixture.RunUntil(warns, 600, 30), "no leader warned of 10 Firewood");
+        }
+    }
+
     /// <summary>
     /// A game with a district: warehouse, tents and a campfire placed at the start.
     /// </summary>

@@ -39,6 +39,10 @@ namespace PC.Citizens
             {
                 if (LeadersCommentsAssetSet.RefreshDataSetWithAssets(isAdditive: isAdditive))
                 {
+                    foreach (PCCitizenLeaderCommentAsset comment in LeadersCommentsAssetSet.GetAssets())
+                    {
+                        comment.ParseConditions();
+                    }
                     Debug.Log("Refresh successful!!!");
                 }
             }
