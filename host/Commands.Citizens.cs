@@ -227,8 +227,8 @@ namespace Host
 
         /// <summary>
         /// move-citizens &lt;from&gt; &lt;to&gt; &lt;tribe&gt; &lt;n&gt;: PCClusterCitizenManager.TransferCitizens, as the district panel calls it.
-        /// Where the target district cannot be reached over land, the game sends them by pier: they walk to a pier of the source
-        /// district and sail once all are there; ticks and citizens show them arrive.
+        /// Where the target district cannot be reached over land, the game sends them by pier: they walk to the pier it picks for the
+        /// source district and sail once all are there; ticks and citizens show them arrive.
         /// </summary>
         private void MoveCitizens(string[] words)
         {
@@ -243,12 +243,19 @@ namespace Host
                 throw new ArgumentException("the citizens are in that district already");
             }
             PCCitizenTribe tribe = ParseTribe(words[3]);
-            List<PCBuildingFunctionModulePierHandler> piers = Game.Container.Resolve<PCBuildingManager>().GetState().CreatedStructures.Piers.ToList();
-            // Across water the district panel offers the move only between districts with a pier each.
-            PCCluster withoutPier = new[] { from, to }.FirstOrDefault(district => !piers.Any(pier => pier.RootFunction.BuildingInstance.ClusterInfo.Cluster == district));
-            if (withoutPier != null && !to.CenterTile.IsOnAvailableRegion(from.CenterTile))
+            PC.Buildings.PCCreatedStructures structures = Game.Container.Resolve<PCBuildingManager>().GetState().CreatedStructures;
+            List<PCBuildingFunctionModulePierHandler> piers = structures.Piers.ToList();
+            // Across water TransferCitizens sends them from the pier that GetBestFittingPier picks for the source district to
+            // the one it picks for the target, and fails after taking them out where either pick is missing.
+            if (!to.CenterTile.IsOnAvailableRegion(from.CenterTile))
             {
-                throw new ArgumentException($"{to.GetClusterName()} cannot be reached over land from {from.GetClusterName()}, and {withoutPier.GetClusterName()} has no pier");
+                PCBuildingFunctionModulePierHandler fromPier = structures.GetBestFittingPier(from, to.CenterTile);
+                PCCluster withoutPier = fromPier == null ? from
+                    : structures.GetBestFittingPier(to, fromPier.RootFunction.BuildingInstance.LogisticPoint.Tile) == null ? to : null;
+                if (withoutPier != null)
+                {
+                    throw new ArgumentException($"{to.GetClusterName()} cannot be reached over land from {from.GetClusterName()}, and {withoutPier.GetClusterName()} has no pier");
+                }
             }
             int fromBefore = from.ClusterCitizenManager.Citizens.Count;
             from.ClusterCitizenManager.TransferCitizens(to, new List<Tuple<PCCitizenTribe, int>> { Tuple.Create(tribe, ParseCount(words[4])) });
