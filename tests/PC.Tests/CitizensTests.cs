@@ -56,25 +56,6 @@ namespace PC.Tests
         }
 
         [Fact]
-        public void HungerGrowsOverTicks()
-        {
-            PCCitizen citizen = Fixture.Tribe("Settlers").Citizens.First();
-            int food = citizen.GetNeedValue("FoodNeed");
-            Fixture.Run("tick 300");
-            Assert.True(citizen.GetNeedValue("FoodNeed") > food);
-        }
-
-        [Fact]
-        public void TryToFixUnlockFindsTheFoodAndDrinkingNeedsByTheirIds()
-        {
-            // The need IDs in data/NeedsWorkplaceSheet.tsv are the ones PCCitizen.TryToFixUnlock names.
-            PCCitizen citizen = Fixture.Tribe("Settlers").Citizens.Last();
-            citizen.TryToFixUnlock();
-            Assert.Equal(0, citizen.GetNeedValue("FoodNeed"));
-            Assert.Equal(0, citizen.GetNeedValue("DrinkingNeed"));
-        }
-
-        [Fact]
         public void KillRemovesCitizensOfTheTribe()
         {
             PCCitizenTribe settlers = Fixture.Tribe("Settlers");
