@@ -95,10 +95,11 @@ namespace PC
 
         private void OnCitizenAddedAsActiveToUsageSlots(PCStructureContentUsageSlots usageSlots, PCCitizen citizen)
         {
-            // A citizen that already has an executor (back at work, or replayed during Initialize)
-            // gets no duplicate; the queued requests are offered to it again instead.
+            // Skips citizens that already have an executor, so replaying the current active users
+            // during Initialize never creates a duplicate.
             if (LogisticRequestReceiver.GetExecutors().Any(e => e.Citizen == citizen))
             {
+                // One back at work: the requests queued while it was away are offered again.
                 OnCitizenReassignedAsActiveToUsageSlots(usageSlots, citizen);
                 return;
             }
