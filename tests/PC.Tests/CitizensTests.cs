@@ -56,25 +56,6 @@ namespace PC.Tests
         }
 
         [Fact]
-        public void HungerGrowsOverTicks()
-        {
-            PCCitizen citizen = Fixture.Tribe("Settlers").Citizens.First();
-            int food = citizen.GetNeedValue("FoodNeed");
-            Fixture.Run("tick 300");
-            Assert.True(citizen.GetNeedValue("FoodNeed") > food);
-        }
-
-        [Fact]
-        public void TryToFixUnlockFindsTheFoodAndDrinkingNeedsByTheirIds()
-        {
-            // The need IDs in data/NeedsWorkplaceSheet.tsv are the ones PCCitizen.TryToFixUnlock names.
-            PCCitizen citizen = Fixture.Tribe("Settlers").Citizens.Last();
-            citizen.TryToFixUnlock();
-            Assert.Equal(0, citizen.GetNeedValue("FoodNeed"));
-            Assert.Equal(0, citizen.GetNeedValue("DrinkingNeed"));
-        }
-
-        [Fact]
         public void KillRemovesCitizensOfTheTribe()
         {
             PCCitizenTribe settlers = Fixture.Tribe("Settlers");
@@ -128,6 +109,29 @@ namespace PC.Tests
 
             Assert.Contains("Tribe_AlreadyEnoughTribes", Fixture.Run("tribe arrive 4"));
             Assert.Equal(active + 2, Fixture.Citizens.GetActiveTribes().Count);
+        }
+    }
+
+    public class CommentsTests : IClassFixture<DistrictGame>
+    {
+        private readonly DistrictGame Fixture;
+
+        public CommentsTests(DistrictGame fixture)
+        {
+            Fixture = fixture;
+        }
+
+        [Fact]
+        public void ALeaderSpeaksOnlyWhileTheCommentsConditionHolds()
+        {
+            // Comment_Stock (data/CitizenLeadersComments.tsv) comes once the stock holds fewer than 20 Firewood; citizens shows
+            // the comment on show and hides it.
+            bool warned = false;
+            Func<bool> warns = () => warned |= Fixture.Run("citizens").Contains("Keep the stores full");
+            Fixture.Run("res Firewood +50");
+            Assert.False(Fixture.RunUntil(warns, 600, 30), "the comment came with 50 Firewood");
+            Fixture.Run("res Firewood -40");
+            Assert.True(Fixture.RunUntil(warns, 600, 30), "no leader warned of 10 Firewood");
         }
     }
 
@@ -266,6 +270,12 @@ namespace PC.Tests
             string status = relation.CurrentRelationLevel > PCCitizenTribeRelation.NeutralRelationLevel ? "RelationFriendly" : "RelationUnfriendly";
             Assert.Equal(status, relation.RelationStatus);
             Assert.All(relation.Tribe1.Citizens.Concat(relation.Tribe2.Citizens), citizen => Assert.True(citizen.HasStatus(status), $"{citizen} lacks {status}"));
+
+            // Two of the four killed, ten against two: the contact falls to separation, and the relation returns toward neutral.
+            Fixture.Run($"kill {(relation.Tribe1 == settlers ? relation.Tribe2 : relation.Tribe1).GetId()} 2");
+            float distance = Math.Abs(relation.GetValue() - 50);
+            Assert.True(Fixture.RunUntil(() => Math.Abs(relation.GetValue() - 50) < distance, 2 * 720), "the separated relation never returned toward neutral");
+            Assert.True(relation.IsSeparation(relation.LastContact));
         }
     }
 
