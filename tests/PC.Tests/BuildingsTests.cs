@@ -38,11 +38,6 @@ namespace PC.Tests
 
     public class BuildingsTests : IClassFixture<BuildingsGame>
     {
-        /// <summary>
-        /// A day is 24 ticks of half a second: 720 frames; builders work in the day's work phase.
-        /// </summary>
-        private const int FramesPerDay = 720;
-
         private readonly BuildingsGame Fixture;
 
         public BuildingsTests(BuildingsGame fixture)
@@ -58,28 +53,6 @@ namespace PC.Tests
             Assert.True(warehouse.IsInCluster());
             Assert.Equal(Fixture.WarehouseLimitBefore + 100, Fixture.Resources.GetState().ResourceById["Wood"].ResourceLimit);
             Assert.True(Fixture.Building(16, 16).IsInCluster());
-        }
-
-        [Fact]
-        public void BuildersCarryMaterialsAndFinishTheConstruction()
-        {
-            int wood = Fixture.Resources.GetResourceAmount("Wood");
-            int stone = Fixture.Resources.GetResourceAmount("Stone");
-            Assert.Contains("BuildingBuildCommand", Fixture.Run("build Sawmill 20 10"));
-            Assert.Equal(EStructureType.BuildingBuildCommand, Fixture.Structure(20, 10).GetStructureType());
-
-            for (int frames = 0; frames < 4 * FramesPerDay && Fixture.Structure(20, 10).GetStructureType() != EStructureType.Building; frames += 60)
-            {
-                Fixture.Game.RunFrames(60);
-            }
-
-            Assert.Equal(EStructureType.Building, Fixture.Structure(20, 10).GetStructureType());
-            Assert.True(Fixture.Building(20, 10).IsInCluster());
-            Assert.True(Fixture.Resources.GetResourceAmount("Wood") <= wood - 20);
-            Assert.Equal(stone - 10, Fixture.Resources.GetResourceAmount("Stone"));
-            // A day later too: the finished building asks for no second load of its materials.
-            Fixture.Game.RunFrames(FramesPerDay);
-            Assert.Equal(stone - 10, Fixture.Resources.GetResourceAmount("Stone"));
         }
 
         [Fact]
@@ -152,6 +125,46 @@ namespace PC.Tests
             Fixture.Run("workers 16 16 +1");
             Assert.Equal(workers, sawmill.GetPrimaryWorkforce().GetTotalWorkforceCount());
             Assert.Contains("does not produce", Fixture.Run("prodpause 10 10"));
+        }
+    }
+
+    /// <summary>
+    /// A game of its own: the construction takes days, in which the other tests' citizens, who have no food, would starve.
+    /// </summary>
+    public class BuildingsConstructionTests : IClassFixture<BuildingsGame>
+    {
+        /// <summary>
+        /// A day is 24 ticks of half a second: 720 frames; builders work in the day's work phase.
+        /// </summary>
+        private const int FramesPerDay = 720;
+
+        private readonly BuildingsGame Fixture;
+
+        public BuildingsConstructionTests(BuildingsGame fixture)
+        {
+            Fixture = fixture;
+        }
+
+        [Fact]
+        public void BuildersCarryMaterialsAndFinishTheConstruction()
+        {
+            int wood = Fixture.Resources.GetResourceAmount("Wood");
+            int stone = Fixture.Resources.GetResourceAmount("Stone");
+            Assert.Contains("BuildingBuildCommand", Fixture.Run("build Sawmill 20 10"));
+            Assert.Equal(EStructureType.BuildingBuildCommand, Fixture.Structure(20, 10).GetStructureType());
+
+            for (int frames = 0; frames < 4 * FramesPerDay && Fixture.Structure(20, 10).GetStructureType() != EStructureType.Building; frames += 60)
+            {
+                Fixture.Game.RunFrames(60);
+            }
+
+            Assert.Equal(EStructureType.Building, Fixture.Structure(20, 10).GetStructureType());
+            Assert.True(Fixture.Building(20, 10).IsInCluster());
+            Assert.True(Fixture.Resources.GetResourceAmount("Wood") <= wood - 20);
+            Assert.Equal(stone - 10, Fixture.Resources.GetResourceAmount("Stone"));
+            // A day later too: the finished building asks for no second load of its materials.
+            Fixture.Game.RunFrames(FramesPerDay);
+            Assert.Equal(stone - 10, Fixture.Resources.GetResourceAmount("Stone"));
         }
     }
 

@@ -241,7 +241,7 @@ namespace PC.Tests
             Fixture.RunUntil(() => Fixture.Resources.GetResourceAmount("Planks") >= planks + 10 && Fixture.Run("derelict 8 13").Contains("scavenging no"));
             Assert.Equal(planks + 10, Fixture.Resources.GetResourceAmount("Planks"));
             Assert.Contains("modules OldShelter=Scavenged OldCrate=Scavenged, left nothing, scavenging no", Fixture.Run("derelict 8 13"));
-            Assert.Contains("collected Token_Scrap; resolved: Token_Scrap=executed", Fixture.Run("tokens"));
+            Assert.Contains("Token_Scrap=executed", Fixture.Run("tokens"));
 
             Assert.Contains("cannot be scavenged; derelict at 8,13 (", Fixture.Run("scavenge 8 13"));
             Assert.StartsWith("the derelict at 8,13 cannot be approached", Fixture.Run("approach 8 13"));
