@@ -486,4 +486,36 @@ namespace PC.Tests
             Assert.Contains("needs Electricity: not provided; uses 4 energy: not powered", Fixture.Run("services 24 16"));
         }
     }
+
+    public class PorterDeathTests : IClassFixture<DistrictGame>
+    {
+        private readonly DistrictGame Fixture;
+
+        public PorterDeathTests(DistrictGame fixture)
+        {
+            Fixture = fixture;
+        }
+
+        private PCBuildingInstance BuildingAt(int x, int y)
+            => (PCBuildingInstance)PCTerrainGridController.Instance.GetTile(x, y).Content.GetStructure().GetStructureContent();
+
+        [Fact]
+        public void PortersWhoDiedAwayFromTheWarehouseDoNotStopTheGeneratorsFuel()
+        {
+            // A porter away from the warehouse keeps his executor until he is back, so one who dies there stays free in
+            // its queue, ahead of the porters who take over; they must still carry the generator its firewood.
+            var warehouse = ((PCBuildingFunctionResourceWarehouse)BuildingAt(10, 10).ActiveFunction).RequestHandler.GetLogisticRequestReceiver();
+            Assert.True(Fixture.RunUntil(() => warehouse.GetExecutors().Count(e => e.IsInBase && warehouse.IsExecutorFree(e)) == 2, 3000));
+            foreach (PCCitizen porter in warehouse.GetExecutors().Select(e => e.Citizen).ToList())
+            {
+                porter.PositionManager.SetNewTilePosition(new UnityEngine.Vector2Int(14, 11));
+                porter.Kill();
+            }
+            Fixture.Run("workers 10 10 +2");
+            Fixture.Run("res Firewood +50");
+            Fixture.Run("spawn Generator 20 16");
+            PCBuildingFunctionModuleElectricityService generator = ((IPCBuildingFunctionModuleElectricityServiceProvider)BuildingAt(20, 16).ActiveFunction).ElectricityService;
+            Assert.True(Fixture.RunUntil(() => generator.ProvidedEnergy > 0, 1500));
+        }
+    }
 }

@@ -343,7 +343,7 @@ namespace PC.Logistics
 
             // An executor passed in skips the free and alive check. Otherwise, only a free
             // executor with a live citizen gets the request.
-            if (executor is not null || (Executors.TryGetFree(out executor) && executor.Citizen && executor.Citizen.IsAlive()))
+            if (executor is not null || Executors.TryGetFree(out executor, freeExecutor => freeExecutor.Citizen && freeExecutor.Citizen.IsAlive()))
             {
                 if (!executor.Citizen.IsAlive())
                     Debug.LogError("Request on dead citizen " + executor.Citizen);
