@@ -77,37 +77,6 @@ namespace PC.Tests
         }
 
         [Fact]
-        public void RoadLineCostsItsTilesAndPriceAndItsTakeDownGivesNoMoreBack()
-        {
-            int walk = PathCost(Fixture.Run("path 12 20 15 20"));
-            int stone = Fixture.Resources.GetResourceAmount("Stone");
-            Assert.StartsWith("DirtRoad blueprints at 12,20 13,20 14,20 15,20", Fixture.Run("road DirtRoad 12 20 15 20"));
-            Assert.StartsWith("no road 'Highway'", Fixture.Run("road Highway 12 22"));
-            Assert.StartsWith("no DirtRoad placed; refused: 10,10", Fixture.Run($"road DirtRoad {LogisticsGame.WarehouseX} {LogisticsGame.WarehouseY}"));
-            Assert.StartsWith("no road or road blueprint at 30,30", Fixture.Run("unroad 30 30"));
-
-            Fixture.RunUntil(() => Enumerable.Range(12, 4).All(x => Fixture.Tile(x, 20).Content.GetStructure().StructureType == EStructureType.Road));
-            // Each tile's Stone*1, brought by porters, and the price, Stone*1 from stock once every
-            // RoadTilesPerPrice (4) tiles.
-            Assert.Equal(stone - 5, Fixture.Resources.GetResourceAmount("Stone"));
-            Assert.True(PathCost(Fixture.Run("path 12 20 15 20")) < walk);
-
-            Assert.StartsWith("DirtRoad at 14,20: deconstructing", Fixture.Run("unroad 14 20"));
-            Assert.Equal(EStructureType.DeconstructionCommand, Fixture.Tile(14, 20).Content.GetStructure().StructureType);
-            foreach (int x in new[] { 12, 13, 15 })
-            {
-                Fixture.Run($"unroad {x} 20");
-            }
-            // Each tile gives back its Stone*1 × DemountFactor (rounded up) on a heap, and the price
-            // counter its price: the line's cost, no more.
-            Fixture.RunUntil(() => Enumerable.Range(12, 4).All(x => Fixture.Tile(x, 20).Content.GetStructure() == null));
-            Fixture.Game.RunFrames(600);
-            Assert.Equal(stone, Fixture.Resources.GetResourceAmount("Stone"));
-        }
-
-        private static int PathCost(string output) => int.Parse(System.Text.RegularExpressions.Regex.Match(output, @"cost (\d+):").Groups[1].Value);
-
-        [Fact]
         public void SpawnerPlacesDepositsOverTime()
         {
             Assert.StartsWith("spawner TreeSpawner at 30,10: 0 TreeDeposit in range", Fixture.Run("spawner TreeSpawner 30 10"));
@@ -124,6 +93,51 @@ namespace PC.Tests
             Assert.StartsWith("no spawner 'Geyser'", Fixture.Run("spawner Geyser 30 10"));
             Assert.StartsWith("no spawner at 31,10", Fixture.Run("spawner 31 10"));
         }
+    }
+
+    /// <summary>
+    /// A road built and taken down over days, in a district whose citizens eat, so that they outlive it.
+    /// </summary>
+    public class RoadTests : IClassFixture<DistrictGame>
+    {
+        private readonly DistrictGame Fixture;
+
+        public RoadTests(DistrictGame fixture)
+        {
+            Fixture = fixture;
+        }
+
+        [Fact]
+        public void RoadLineCostsItsTilesAndPriceAndItsTakeDownGivesNoMoreBack()
+        {
+            int walk = PathCost(Fixture.Run("path 12 20 15 20"));
+            int stone = Fixture.Resources.GetResourceAmount("Stone");
+            Assert.StartsWith("DirtRoad blueprints at 12,20 13,20 14,20 15,20", Fixture.Run("road DirtRoad 12 20 15 20"));
+            Assert.StartsWith("no road 'Highway'", Fixture.Run("road Highway 12 22"));
+            Assert.StartsWith("no DirtRoad placed; refused: 10,10", Fixture.Run($"road DirtRoad {LogisticsGame.WarehouseX} {LogisticsGame.WarehouseY}"));
+            Assert.StartsWith("no road or road blueprint at 30,30", Fixture.Run("unroad 30 30"));
+
+            Assert.True(Fixture.RunUntil(() => Enumerable.Range(12, 4).All(x => Fixture.Tile(x, 20).Content.GetStructure().StructureType == EStructureType.Road), 4000));
+            // Each tile's Stone*1, brought by porters, and the price, Stone*1 from stock once every
+            // RoadTilesPerPrice (4) tiles.
+            Assert.Equal(stone - 5, Fixture.Resources.GetResourceAmount("Stone"));
+            Assert.True(PathCost(Fixture.Run("path 12 20 15 20")) < walk);
+
+            Assert.StartsWith("DirtRoad at 14,20: deconstructing", Fixture.Run("unroad 14 20"));
+            Assert.Equal(EStructureType.DeconstructionCommand, Fixture.Tile(14, 20).Content.GetStructure().StructureType);
+            foreach (int x in new[] { 12, 13, 15 })
+            {
+                Fixture.Run($"unroad {x} 20");
+            }
+            // Each tile gives back its Stone*1 × DemountFactor (rounded up) on a heap, and the price
+            // counter its price: the line's cost, no more.
+            Assert.True(Fixture.RunUntil(() => Enumerable.Range(12, 4).All(x => Fixture.Tile(x, 20).Content.GetStructure() == null), 4000));
+            Fixture.RunUntil(() => Fixture.Resources.GetResourceAmount("Stone") >= stone, 4000);
+            Fixture.Game.RunFrames(600);
+            Assert.Equal(stone, Fixture.Resources.GetResourceAmount("Stone"));
+        }
+
+        private static int PathCost(string output) => int.Parse(System.Text.RegularExpressions.Regex.Match(output, @"cost (\d+):").Groups[1].Value);
     }
 
     /// <summary>
