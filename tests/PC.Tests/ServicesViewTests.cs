@@ -33,7 +33,7 @@ namespace PC.Tests
             Fixture = fixture;
         }
 
-        private static string Line(string output, string start)
+        internal static string Line(string output, string start)
         {
             foreach (string line in output.Split('\n'))
             {
@@ -93,22 +93,36 @@ namespace PC.Tests
             // The water is clearest by day (3) and darkest by night (0.5).
             Assert.True(firstSeen[EDayPhase.Night].Shallow < 1.5f && firstSeen[EDayPhase.Day].Shallow > 1.5f);
         }
+    }
+
+    /// <summary>
+    /// The builders' construction in a game of its own: the rain test may run for days, in which the citizens, who have
+    /// no food, would starve.
+    /// </summary>
+    public class ServicesConstructionViewTests : IClassFixture<ServicesViewGame>
+    {
+        private readonly ServicesViewGame Fixture;
+
+        public ServicesConstructionViewTests(ServicesViewGame fixture)
+        {
+            Fixture = fixture;
+        }
 
         [Fact]
         public void BuildingViewFollowsTheConstruction()
         {
             Assert.Contains("BuildingBuildCommand", Fixture.Run("build Sawmill 20 10"));
-            Assert.Equal("building Sawmill at (102.5, 0, 52.5): 0%, under construction, shown:", Line(Fixture.Run("view"), "building Sawmill"));
+            Assert.Equal("building Sawmill at (102.5, 0, 52.5): 0%, under construction, shown:", ServicesViewTests.Line(Fixture.Run("view"), "building Sawmill"));
             PCConstructionProductionCycleCommand construction = (PCConstructionProductionCycleCommand)Fixture.Tile(20, 10).Content.GetStructure().GetStructureContent();
 
             // The builders build; a production tick reports the construction's progress, half of
             // it here: the view shows the stages up to half with their scaffolding.
             Assert.True(Fixture.RunUntil(() => construction.GetProductionProgress() > 0, 3000, 1));
             Assert.Equal("building Sawmill at (102.5, 0, 52.5): 50%, under construction, shown: Stage1 Scaffolding1 Stage2 Scaffolding2",
-                Line(Fixture.Run("view"), "building Sawmill"));
+                ServicesViewTests.Line(Fixture.Run("view"), "building Sawmill"));
 
             Assert.True(Fixture.RunUntil(() => Fixture.Tile(20, 10).Content.GetStructure().GetStructureType() == EStructureType.Building, 3000, 30));
-            Assert.Equal("building Sawmill at (102.5, 0, 52.5): 100%, built, shown: Stage1 Stage2 Stage3", Line(Fixture.Run("view"), "building Sawmill"));
+            Assert.Equal("building Sawmill at (102.5, 0, 52.5): 100%, built, shown: Stage1 Stage2 Stage3", ServicesViewTests.Line(Fixture.Run("view"), "building Sawmill"));
             Assert.Contains("Sawmill at 20,10: Building", Fixture.Run("building 20 10"));
         }
     }
