@@ -111,6 +111,8 @@ namespace PC.Tests
         [Fact]
         public void BuildingViewFollowsTheConstruction()
         {
+            // One warehouse worker, so one builder: two that arrive on the same tick finish the site in that tick.
+            Fixture.Run("workers 10 10 -1");
             Assert.Contains("BuildingBuildCommand", Fixture.Run("build Sawmill 20 10"));
             Assert.Equal("building Sawmill at (102.5, 0, 52.5): 0%, under construction, shown:", ServicesViewTests.Line(Fixture.Run("view"), "building Sawmill"));
             PCConstructionProductionCycleCommand construction = (PCConstructionProductionCycleCommand)Fixture.Tile(20, 10).Content.GetStructure().GetStructureContent();
