@@ -35,6 +35,8 @@ namespace PC.Tests
         public PCCitizenManager Citizens => Game.Container.Resolve<PCCitizenManager>();
 
         public PCCitizenTribe Tribe(string assetId) => Citizens.GetTribesByAssetIds(assetId).First();
+
+        public PCBuildingInstance BuildingAt(int x, int y) => (PCBuildingInstance)Tile(x, y).Content.GetStructure().GetStructureContent();
     }
 
     public class CitizensTests : IClassFixture<CitizensGame>
@@ -192,7 +194,7 @@ namespace PC.Tests
         public void LockedSlotsAndTheTribeFilterEvictResidents()
         {
             Fixture.Run("tick 60");
-            PCBuildingInstance tent = (PCBuildingInstance)PCTerrainGridController.Instance.GetTile(14, 10).Content.GetStructure().GetStructureContent();
+            PCBuildingInstance tent = Fixture.BuildingAt(14, 10);
             PCBuildingFunctionModuleCitizensHolder holder = ((IPCBuildingFunctionModuleCitizensHolderProvider)tent.ActiveFunction).CitizensHolderModule;
             Assert.Contains("2 of 4 slots open, 2 residents", Fixture.Run("lock 14 10 2"));
             Assert.Contains("not allowed", Fixture.Run("allow 14 10 Settlers"));
@@ -385,8 +387,7 @@ namespace PC.Tests
             Assert.Contains("MarchRequestPending: 4 Wanderers", Fixture.Run("radio 12 14 skip"));
             Assert.Contains("radio Searching", Fixture.Run("radio 12 14 decline"));
             Fixture.Run("radio 12 14 skip");
-            PCBuildingFunctionModuleImmigrationHandler radio = ((IPCBuildingFunctionModuleImmigrationHandlerProvider)((PCBuildingInstance)PCTerrainGridController.Instance
-                .GetTile(12, 14).Content.GetStructure().GetStructureContent()).ActiveFunction).GetImmigrationHandlerModule();
+            PCBuildingFunctionModuleImmigrationHandler radio = ((IPCBuildingFunctionModuleImmigrationHandlerProvider)Fixture.BuildingAt(12, 14).ActiveFunction).GetImmigrationHandlerModule();
             PCCitizenTribe tribe = radio.IncomingGroup.Tribe;
             int count = radio.IncomingGroup.CitizensCount;
             int before = tribe.Citizens.Count;
@@ -443,9 +444,6 @@ namespace PC.Tests
             Fixture = fixture;
         }
 
-        private PCBuildingInstance BuildingAt(int x, int y)
-            => (PCBuildingInstance)PCTerrainGridController.Instance.GetTile(x, y).Content.GetStructure().GetStructureContent();
-
         [Fact]
         public void TheCampfireWarmsTheTentsInItsRange()
         {
@@ -453,7 +451,7 @@ namespace PC.Tests
             Fixture.Run("res Firewood +50");
             Fixture.Run("workers 16 10 1");
             PCBuildingService warmth = Fixture.Resolve<PCBuildingManager>().GetState().BuildingServiceById["Warmth"];
-            PCBuildingServicesInfluenceCache tent = BuildingAt(14, 10).GetStructureInstance().FunctionsInfluencesCache;
+            PCBuildingServicesInfluenceCache tent = Fixture.BuildingAt(14, 10).GetStructureInstance().FunctionsInfluencesCache;
             for (int i = 0; i < 100 && !tent.IsInRangeOfService(warmth); i++)
             {
                 Fixture.Game.RunFrames(30);
@@ -472,16 +470,16 @@ namespace PC.Tests
             Fixture.Run("spawn Workshop 21 16");
             Fixture.Run("spawn Workshop 20 17");
             Fixture.Run("spawn Workshop 24 16");
-            PCBuildingFunctionModuleElectricityService generator = ((IPCBuildingFunctionModuleElectricityServiceProvider)BuildingAt(20, 16).ActiveFunction).ElectricityService;
+            PCBuildingFunctionModuleElectricityService generator = ((IPCBuildingFunctionModuleElectricityServiceProvider)Fixture.BuildingAt(20, 16).ActiveFunction).ElectricityService;
             for (int i = 0; i < 100 && (generator.ElectricityGrid == null || generator.ElectricityGrid.CountOfBuildingsWithDistributedEnergy == 0); i++)
             {
                 Fixture.Game.RunFrames(30);
             }
             PCElectricityGrid grid = generator.ElectricityGrid;
             Assert.NotNull(grid);
-            Assert.Equal(new[] { BuildingAt(21, 16), BuildingAt(20, 17) }.ToHashSet(), grid.EnergyDistribution);
-            Assert.True(BuildingAt(21, 16).ActiveFunction.IsNeededServiceProvided);
-            Assert.False(BuildingAt(24, 16).ActiveFunction.IsNeededServiceProvided);
+            Assert.Equal(new[] { Fixture.BuildingAt(21, 16), Fixture.BuildingAt(20, 17) }.ToHashSet(), grid.EnergyDistribution);
+            Assert.True(Fixture.BuildingAt(21, 16).ActiveFunction.IsNeededServiceProvided);
+            Assert.False(Fixture.BuildingAt(24, 16).ActiveFunction.IsNeededServiceProvided);
             Assert.Contains("needs Electricity: provided; uses 4 energy: powered by grid 1", Fixture.Run("services 21 16"));
             Assert.Contains("needs Electricity: not provided; uses 4 energy: not powered", Fixture.Run("services 24 16"));
         }
@@ -496,15 +494,12 @@ namespace PC.Tests
             Fixture = fixture;
         }
 
-        private PCBuildingInstance BuildingAt(int x, int y)
-            => (PCBuildingInstance)PCTerrainGridController.Instance.GetTile(x, y).Content.GetStructure().GetStructureContent();
-
         [Fact]
         public void PortersWhoDiedAwayFromTheWarehouseDoNotStopTheGeneratorsFuel()
         {
             // A porter away from the warehouse keeps his executor until he is back, so one who dies there stays free in
             // its queue, ahead of the porters who take over; they must still carry the generator its firewood.
-            var warehouse = ((PCBuildingFunctionResourceWarehouse)BuildingAt(10, 10).ActiveFunction).RequestHandler.GetLogisticRequestReceiver();
+            var warehouse = ((PCBuildingFunctionResourceWarehouse)Fixture.BuildingAt(10, 10).ActiveFunction).RequestHandler.GetLogisticRequestReceiver();
             Assert.True(Fixture.RunUntil(() => warehouse.GetExecutors().Count(e => e.IsInBase && warehouse.IsExecutorFree(e)) == 2, 3000));
             foreach (PCCitizen porter in warehouse.GetExecutors().Select(e => e.Citizen).ToList())
             {
@@ -514,7 +509,7 @@ namespace PC.Tests
             Fixture.Run("workers 10 10 +2");
             Fixture.Run("res Firewood +50");
             Fixture.Run("spawn Generator 20 16");
-            PCBuildingFunctionModuleElectricityService generator = ((IPCBuildingFunctionModuleElectricityServiceProvider)BuildingAt(20, 16).ActiveFunction).ElectricityService;
+            PCBuildingFunctionModuleElectricityService generator = ((IPCBuildingFunctionModuleElectricityServiceProvider)Fixture.BuildingAt(20, 16).ActiveFunction).ElectricityService;
             Assert.True(Fixture.RunUntil(() => generator.ProvidedEnergy > 0, 1500));
         }
     }
