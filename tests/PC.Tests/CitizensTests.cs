@@ -485,6 +485,47 @@ namespace PC.Tests
         }
     }
 
+    public class GeneratorRunTests : IClassFixture<DistrictGame>
+    {
+        private readonly DistrictGame Fixture;
+
+        public GeneratorRunTests(DistrictGame fixture)
+        {
+            Fixture = fixture;
+        }
+
+        [Fact]
+        public void TheWorkshopsArePoweredOnlyWhileTheGeneratorGivesEnergyAndItRestarts()
+        {
+            // The generator burns a Firewood a cycle; once its supply runs dry it gives no energy, and its workshops must
+            // lose the service, or they go on asking the porters for Wood ahead of its Firewood and it never restarts.
+            Fixture.Run("res Firewood +80");
+            Fixture.Run("spawn Generator 10 14");
+            Fixture.Run("spawn Workshop 11 14");
+            Fixture.Run("spawn Workshop 10 15");
+            PCBuildingFunctionModuleElectricityService generator = ((IPCBuildingFunctionModuleElectricityServiceProvider)Fixture.BuildingAt(10, 14).ActiveFunction).ElectricityService;
+            PCBuildingInstance[] workshops = { Fixture.BuildingAt(11, 14), Fixture.BuildingAt(10, 15) };
+            int stops = 0;
+            int restarts = 0;
+            bool gave = false;
+            while (restarts == 0 && Fixture.Resolve<PCTimeManager>().GetCurrentDay() < 8)
+            {
+                Fixture.Game.RunFrames(30);
+                bool gives = generator.ProvidedEnergy > 0;
+                stops += gave && !gives ? 1 : 0;
+                restarts += stops > 0 && !gave && gives ? 1 : 0;
+                gave = gives;
+                foreach (PCBuildingInstance workshop in workshops)
+                {
+                    Assert.True(gives == workshop.ActiveFunction.IsNeededServiceProvided,
+                        $"day {Fixture.Resolve<PCTimeManager>().GetCurrentDay()}: the generator gives {generator.ProvidedEnergy} energy and {Fixture.Run("services 11 14")}");
+                }
+            }
+            Assert.True(stops > 0, "the generator never ran out of Firewood");
+            Assert.True(restarts > 0, "the generator never started again");
+        }
+    }
+
     public class PorterDeathTests : IClassFixture<DistrictGame>
     {
         private readonly DistrictGame Fixture;
