@@ -345,10 +345,16 @@ namespace PC
             // means nothing happens. This keeps the repeated event triggers harmless.
             if (!Disposed && !DeconstructionCommand && !IsRunning())
             {
-                if (InstantResourceSupply || StructureInstance.GetSupplyManager().TryUseSupplies(GetMaterials(), true))
+                if (InstantResourceSupply || StructureInstance.GetSupplyManager().ContainsResources(GetMaterials()))
                 {
                     if (AdditionalRunCondition == null || AdditionalRunCondition())
                     {
+                        // The supply is used only once the condition (a road's price) is met, so a
+                        // refused start keeps the delivered materials for the next try.
+                        if (!InstantResourceSupply)
+                        {
+                            StructureInstance.GetSupplyManager().UseSupplies(GetMaterials(), true);
+                        }
                         if (MaterialsStateController)
                         {
                             MaterialsStateController.Dispose();
