@@ -119,7 +119,7 @@ namespace PC
             TokensController = GenericFactory.Create<PCTokensController>(this);
             
             Workforce = GenericFactory.Create<PCCitizenWorkforce>(this);
-            Workforce.Initialize(this, this, null, true, false);
+            Workforce.Initialize(this, this, null, true, false, true);
 
             CreateExpeditionBuildingMovingInstance();
         }

@@ -1,4 +1,5 @@
 using System.Linq;
+using PC.Citizens;
 using PC.TerrainGrid;
 using Xunit;
 
@@ -107,6 +108,28 @@ namespace PC.Tests
             Assert.Equal(food, Fixture.Food);
             Assert.Equal(citizens, Fixture.InDistrict);
             Assert.Contains("no expedition to cancel", Fixture.Run("expedition 14 10 cancel"));
+        }
+    }
+
+    public class ExpeditionPhaseTests : IClassFixture<ExpeditionGame>
+    {
+        private readonly ExpeditionGame Fixture;
+
+        public ExpeditionPhaseTests(ExpeditionGame fixture)
+        {
+            Fixture = fixture;
+        }
+
+        [Fact]
+        public void ExpeditionSetUpInTheLeisurePhaseSetsOutBeforeTheWorkPhase()
+        {
+            // Out of its district the crew can only work: it gathers at the radio whatever the phase.
+            PCCitizenScheduleManager schedule = Fixture.Resolve<PCCitizenScheduleManager>();
+            Assert.True(Fixture.RunUntil(() => schedule.Phase == "Phase_Leisure", 3000, 20));
+            Fixture.Run("expedition 14 10 44 10 Settlers:2 5");
+            Assert.True(Fixture.RunUntil(() => !Fixture.Slot.HasInitialData || schedule.Phase == "Phase_Work", 3000, 20));
+            Assert.NotEqual("Phase_Work", schedule.Phase);
+            Assert.Contains("ScavengerCamp moving", Fixture.Run("expedition 14 10"));
         }
     }
 }
