@@ -29,7 +29,7 @@ namespace Host
         /// <summary>
         /// expedition &lt;x&gt; &lt;y&gt; [&lt;tx&gt; &lt;ty&gt; &lt;tribe&gt;:&lt;n&gt;[,...] &lt;days&gt; | cancel [slot] | return [slot]]:
         /// the expedition slots of the radio at x y. A new expedition takes a free slot (CreateExpeditionInFreeSlot), gets its
-        /// destination from the move tool (SetExpeditionDestination) and its crew and rations (SetupExpeditionRequirements);
+        /// crew and rations (SetupExpeditionRequirements), then its destination from the move tool (SetExpeditionDestination);
         /// cancel and return are CancelExpedition and RequestExpeditionReturn. Without more it shows the slots.
         /// </summary>
         private void Expedition(string[] words)
@@ -83,7 +83,6 @@ namespace Host
                 int days = ParseCount(words[6]);
                 PCBuildingFunctionModuleExpeditionHandlerExpeditionSlot slot = handler.CreateExpeditionInFreeSlot()
                     ?? throw new ArgumentException($"no free expedition slot (the radio has {slots.Count})");
-                MoveTo(slot.SetExpeditionDestination, target);
                 // The game tells why it refuses the setup in a warning; the panel shows it, and closing it cancels the slot.
                 TextWriter errors = Console.Error;
                 StringWriter warning = new StringWriter();
@@ -101,6 +100,7 @@ namespace Host
                     slot.CancelExpedition();
                     throw new ArgumentException("expedition not sent: " + warning.ToString().Replace("Warning: ", "").Trim());
                 }
+                MoveTo(slot.SetExpeditionDestination, target);
                 slot.EventNonSerializedExpeditionReturned -= ExpeditionReturned(slot);
                 slot.EventNonSerializedExpeditionReturned += ExpeditionReturned(slot);
             }
