@@ -146,8 +146,8 @@ namespace PC
             // Total output of all generators, shared across the whole grid.
             int energyToDistribute = CalculateTotalEnergy;
             Dictionary<PCBuildingFunctionModuleElectricityService, List<PCBuildingInstance>> energyUsers = new Dictionary<PCBuildingFunctionModuleElectricityService, List<PCBuildingInstance>>();
-            // With no energy, the ranges drop every user and listeners are told the grid is empty,
-            // because the distribution set was just cleared.
+            // With no energy, listeners are told the grid is empty, because the distribution set
+            // was just cleared.
             if (energyToDistribute <= 0)
             {
                 RefreshGeneratorStructuresInRange();
