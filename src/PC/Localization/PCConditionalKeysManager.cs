@@ -59,7 +59,7 @@ namespace PC.Localization
                 if(refreshDataSetWithAssets)
                     Debug.Log("Refresh successful!!!");
             }
-            else if (!ConditionalKeysAssetSet)
+            else
             {
                 Debug.LogError("AssetSet is null");
             }
