@@ -98,7 +98,7 @@ namespace Host
             const string usage = "upgrade <x> <y> [building]";
             PCBuildingInstance building = BuildingAt(words, 1, usage);
             PCBuildingManager buildings = Game.Container.Resolve<PCBuildingManager>();
-            PCBuilding target = building.GetUpgradeBuilding() ?? buildings.GetAllBuildings().Values.FirstOrDefault(building.Building.IsNextLevelBuilding);
+            PCBuilding target = building.GetUpgradeBuilding() ?? building.Building.GetLockedNextLevelBuildings().FirstOrDefault();
             if (words.Length == 4 && !buildings.TryGetBuilding(words[3], out target))
             {
                 throw new ArgumentException($"no building '{words[3]}'");
