@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.IO;
 using System.Linq;
 using PC;
 using PC.Citizens;
@@ -102,7 +103,23 @@ namespace Host
                 {
                     throw new ArgumentException($"no effect {effect.Target}.{effect.EffectType}");
                 }
-                effect.Execute(context);
+                // The game refuses an effect (a wrong value count, a tribe not in the context) in an error log only.
+                TextWriter errors = Console.Error;
+                StringWriter log = new StringWriter();
+                Console.SetError(log);
+                try
+                {
+                    effect.Execute(context);
+                }
+                finally
+                {
+                    Console.SetError(errors);
+                }
+                if (log.ToString().Contains("Error: "))
+                {
+                    throw new ArgumentException(log.ToString().Trim());
+                }
+                errors.Write(log.ToString());
                 Console.WriteLine($"ran {effect.Target}.{effect.EffectType} {string.Join(" ", effect.Values)}; city flags: "
                     + string.Join(" ", Game.GameManager.FlagsController().GetCityFlags));
                 return;
