@@ -245,7 +245,8 @@ namespace PC.Tests
     /// <summary>
     /// A game of its own: builders carry the upgrade's materials (the higher level's cost less
     /// what the old level gives back) and the building is rebuilt as its higher level in place;
-    /// what the old level gives back beyond that cost goes onto heaps.
+    /// what the old level gives back beyond that cost, and the materials of a cycle the upgrade
+    /// stops, go onto heaps.
     /// </summary>
     public class BuildingsUpgradeTests : IClassFixture<BuildingsGame>
     {
@@ -259,20 +260,35 @@ namespace PC.Tests
         [Fact]
         public void FinishedUpgradeLeavesTheHigherLevel()
         {
-            Fixture.Run("spawn Sawmill 4 8");
+            // A canteen, so that the citizens outlive the upgrade and the demolition (day 4 or 5).
+            Fixture.Run("spawn Canteen 13 16");
             int stone = Fixture.Resources.GetResourceAmount("Stone");
-            Assert.Contains("materials Planks*20 Stone*5", Fixture.Run("upgrade 4 8"));
+            // The sawmill makes a plank of Wood*2: Wood + 2 × Planks stays, but for the upgrade's
+            // cost and what the old level and the demolition give back.
+            int wood = Fixture.Resources.GetResourceAmount("Wood") + 2 * Fixture.Resources.GetResourceAmount("Planks");
+            PCProductionCycle cycle = ((IPCBuildingFunctionModuleProductionProvider)Fixture.Building(16, 16).ActiveFunction).GetProductionSubmodule().ProductionCycle;
+            Assert.True(Fixture.RunUntil(() => cycle.IsRunning(), 4 * 720, 1));
+            // Without workers the cycle stays running until the upgrade is finished, which stops
+            // it: its Wood*2 goes back onto the heaps.
+            Fixture.Run($"workers 16 16 -{Fixture.Building(16, 16).GetPrimaryWorkforce().GetTotalWorkforceCount()}");
+            Assert.Contains("materials Planks*20 Stone*5", Fixture.Run("upgrade 16 16"));
 
-            Assert.True(Fixture.RunUntil(() => Fixture.Structure(4, 8).GetStructureType() == EStructureType.Building, 4 * 720, 1));
-            Assert.Equal("Sawmill2", Fixture.Building(4, 8).Building.GetAssetID());
-            Assert.Equal("Mode_Planks2", Fixture.Building(4, 8).ActiveFunction.Function.ID);
+            Assert.True(Fixture.RunUntil(() => Fixture.Structure(16, 16).GetStructureType() == EStructureType.Building, 4 * 720, 1));
+            Assert.Equal("Sawmill2", Fixture.Building(16, 16).Building.GetAssetID());
+            Assert.Equal("Mode_Planks2", Fixture.Building(16, 16).ActiveFunction.Function.ID);
             Assert.Equal(stone - 5, Fixture.Resources.GetResourceAmount("Stone"));
-            // The old level gives back Wood*10, which Sawmill2 does not cost: it lies on a heap
-            // there, less what Sawmill2's own Wood supply takes from it, until porters carry it in.
-            PCResourceHeapManager heaps = Fixture.Structure(4, 8).GetHeapManager();
-            PCResourceSupply supply = Fixture.Structure(4, 8).GetSupplyManager().GetSupplyByResource(Fixture.Resources.GetResource("Wood"));
-            Assert.Equal(10, heaps.GetHeapById("Wood").HeapAmount + (supply?.SupplyAmount ?? 0));
-            Fixture.RunUntil(() => (heaps.GetHeapById("Wood")?.HeapAmount ?? 0) == 0);
+            // Demolished before it makes a plank (Sawmill2 makes Planks*2 of Wood*2), so that its
+            // supply and heaps go back to the stock too: Planks*10 Stone*5.
+            PCStructureInstance structure = Fixture.Structure(16, 16);
+            Assert.Contains("refund Planks*10 Stone*5", Fixture.Run("demolish 16 16"));
+            Fixture.RunUntil(() => structure.WasDisposed());
+            // Planks*20 brought for the upgrade, Wood*10 from the old level, Planks*10 from the
+            // demolition; once porters have carried everything in, nothing more comes.
+            wood += -40 + 10 + 20;
+            Fixture.RunUntil(() => Fixture.Resources.GetResourceAmount("Wood") + 2 * Fixture.Resources.GetResourceAmount("Planks") >= wood, 4 * 720);
+            Fixture.Game.RunFrames(600);
+            Assert.Equal(stone, Fixture.Resources.GetResourceAmount("Stone"));
+            Assert.Equal(wood, Fixture.Resources.GetResourceAmount("Wood") + 2 * Fixture.Resources.GetResourceAmount("Planks"));
         }
     }
 
