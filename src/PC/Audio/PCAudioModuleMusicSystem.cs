@@ -489,9 +489,7 @@ namespace PC.Audio
                 UpdateController.UnregisterRuntimeUpdatable(this);
             }
 
-            FadeOut_ID = -1;
-            FadeIn_ID = -1;
-            LoweredVolumeFadeIn_ID = -1;
+            CancelAllFades();
         }
         #endregion
 
