@@ -248,6 +248,9 @@ namespace Host
         {
             if (SceneUsed)
             {
+                // A new game or a load from a running game: the game's screens mark the reload
+                // before the scene goes, so that its teardown sees it.
+                PCGameController.SetGameReloading(true);
                 LoadScene();
             }
         }

@@ -1,6 +1,7 @@
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
+using PC.TerrainGrid;
 using PC.WorldView;
 using Sirenix.OdinInspector;
 using UnityEngine;
@@ -76,6 +77,8 @@ namespace PC
 		
 		void Awake()
 		{
+			// The scene of the new or loaded game is up: the reload is over.
+			_GameReloading = false;
 			Instance = this;
 
 			GameManager.OnMainSceneInitialized();
@@ -170,6 +173,8 @@ namespace PC
 		{
 			// Set before other teardown so destroy handlers that run during quit see it.
 			_WasApplicationQuit = true;
+			// Running path searches end before the sections dispose their tiles.
+			PCAStar.WaitForRunningSearches();
 			GameManager.RemoveOnGameStartedListener(OnGameStarted);
 			LeanTween.reset();
 			GameManager.OnApplicationQuit();
@@ -198,6 +203,12 @@ namespace PC
 		public static void SetGameReloading(bool value)
 		{
 			_GameReloading = value;
+			// Path searches still running on pool threads see it at their next node and end; this
+			// waits for them, so that none reads the tiles and nodes that the teardown disposes.
+			if (value)
+			{
+				PCAStar.WaitForRunningSearches();
+			}
 		}
 
 		public static bool CanExecuteOnDestroyMethod(VMSerializableScriptableObject destroyedSerializableScriptableObject)

@@ -32,6 +32,8 @@ namespace VM.Pathfinding
             }
         }
 
+        private static int RunningSearches;
+
         private readonly LinkedList<Search> SearchesQueue = new LinkedList<Search>();
         private readonly Stack<int> FreeThreadSlots = new Stack<int>();
         private readonly int SynchronousSlot;
@@ -128,8 +130,17 @@ namespace VM.Pathfinding
                     slot = FreeThreadSlots.Pop();
                 }
 
+                Interlocked.Increment(ref RunningSearches);
                 ThreadPool.QueueUserWorkItem(state => RunSearch(search, slot));
             }
+        }
+
+        /// <summary>
+        /// Waits until the searches handed to pool threads have ended.
+        /// </summary>
+        public static void WaitForRunningSearches()
+        {
+            SpinWait.SpinUntil(() => Volatile.Read(ref RunningSearches) == 0);
         }
 
         public void ClearSearchesQueue()
@@ -188,6 +199,7 @@ namespace VM.Pathfinding
                 {
                     FreeThreadSlots.Push(slot);
                 }
+                Interlocked.Decrement(ref RunningSearches);
             }
         }
 
