@@ -233,6 +233,34 @@ namespace PC.Tests
     }
 
     /// <summary>
+    /// An area gathered in a district whose citizens eat: the warehouse's two workers share the
+    /// scavenging and the carrying by the roles' quotas.
+    /// </summary>
+    public class GatheringSupplyTests : IClassFixture<DistrictGame>
+    {
+        private readonly DistrictGame Fixture;
+
+        public GatheringSupplyTests(DistrictGame fixture)
+        {
+            Fixture = fixture;
+        }
+
+        [Fact]
+        public void CanteenKeepsGettingFoodWhileAnAreaIsGathered()
+        {
+            Fixture.Run("spawn StoneDeposit 8 16");
+            Fixture.Run("spawn TreeDeposit 10 17");
+            Fixture.Run("spawn StoneDeposit 12 18");
+            Fixture.Run("gather 7 15 13 19");
+            int food = Fixture.Resources.GetResourceAmount("Food");
+            // A load is 10 Food: a second load to the canteen means a porter still carries while
+            // the other worker scavenges.
+            Assert.True(Fixture.RunUntil(() => Fixture.Resources.GetResourceAmount("Food") < food - 10, 4320),
+                $"Food {Fixture.Resources.GetResourceAmount("Food")} of {food} after 6 days");
+        }
+    }
+
+    /// <summary>
     /// Derelicts in a game of their own, early, while the citizens are fed: one scavenged, one
     /// approached for its event and then scavenged.
     /// </summary>

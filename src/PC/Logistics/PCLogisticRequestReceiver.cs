@@ -483,6 +483,12 @@ namespace PC.Logistics
                         requestsExecutions[ConvertRequestTypeToConstrain(request)]++;
                     }
                 }
+                // A deposit scavenge completes its request on arrival; its executor stays busy on
+                // site until CollectResources releases it.
+                else if (requestExecutor.AnimationType == PCLogisticRequestExecutor.EAnimationType.ResourceScavenge && !IsExecutorFree(requestExecutor))
+                {
+                    requestsExecutions[ERequestConstrain.Scavenger]++;
+                }
             }
 
             // Determine which roles are "empty"
@@ -509,7 +515,7 @@ namespace PC.Logistics
                     var preferredTypes = ConvertConstrainToRequestTypes(execution.Key);
                 
                     preferredRequests = requests
-                        .Where(r => preferredTypes.Contains(r.GetType()))
+                        .Where(r => preferredTypes.Any(t => t.IsInstanceOfType(r)))
                         .ToList();
 
                     // A role under quota with no matching request does not block the others. The
