@@ -390,6 +390,13 @@ namespace PC
             // Citizens leave the cluster's manager here, once the whole crew is in the workforce;
             // CancelExpedition adds them back with AddCitizens.
             ExpeditionHandler.RootFunction.BuildingInstance.ClusterInfo.Cluster.ClusterCitizenManager.TransferCitizens(null, Workforce.WorkingCitizens, false);
+
+            // Out of the district the crew can only work, so each worker chooses its activity now
+            // instead of when its current one, or a failed search's retry, ends.
+            foreach (PCCitizen worker in Workforce.WorkingCitizens.ToList())
+            {
+                worker.NeedManager.FindNewActivityToExecute();
+            }
             
             // Locking happens after the transfer, so each worker's current activity is frozen once
             // it belongs to the expedition.

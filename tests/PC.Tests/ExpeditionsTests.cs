@@ -121,15 +121,23 @@ namespace PC.Tests
         }
 
         [Fact]
-        public void ExpeditionSetUpInTheLeisurePhaseSetsOutBeforeTheWorkPhase()
+        public void ExpeditionCrewGathersAtTheRadioInTheWorkAndInTheLeisurePhase()
         {
-            // Out of its district the crew can only work: it gathers at the radio whatever the phase.
+            // Citizens moved from their shacks into tents wait on a failed activity search's retry, a day long. Taken out
+            // of the district for a crew, they can only work: they gather at the radio at once, whatever the phase.
             PCCitizenScheduleManager schedule = Fixture.Resolve<PCCitizenScheduleManager>();
-            Assert.True(Fixture.RunUntil(() => schedule.Phase == "Phase_Leisure", 3000, 20));
+            Fixture.Run("spawn Tent 14 14");
+            Fixture.Run("spawn Tent 16 14");
+            Fixture.Run("spawn Gate 20 10");
+            Assert.Equal("Phase_Work", schedule.Phase);
             Fixture.Run("expedition 14 10 44 10 Settlers:2 5");
-            Assert.True(Fixture.RunUntil(() => !Fixture.Slot.HasInitialData || schedule.Phase == "Phase_Work", 3000, 20));
-            Assert.NotEqual("Phase_Work", schedule.Phase);
+            Assert.True(Fixture.RunUntil(() => !Fixture.Slot.HasInitialData || schedule.Phase != "Phase_Work", 3000, 20));
+            Assert.Equal("Phase_Work", schedule.Phase);
             Assert.Contains("ScavengerCamp moving", Fixture.Run("expedition 14 10"));
+            Assert.True(Fixture.RunUntil(() => schedule.Phase == "Phase_Leisure", 3000, 20));
+            Fixture.Run("expedition 20 10 44 14 Settlers:2 5");
+            Assert.True(Fixture.RunUntil(() => Fixture.Run("expedition 20 10").Contains("ScavengerCamp moving") || schedule.Phase != "Phase_Leisure", 3000, 20));
+            Assert.Equal("Phase_Leisure", schedule.Phase);
         }
     }
 }
