@@ -12,7 +12,8 @@ namespace IXRANEX
     /// through the serializer (and are written as references) like values. Entries with a null
     /// key are left out, and so are entries with a null value unless the dictionary is an
     /// IDictionaryWithNullValueAllowed, and entries whose key or value is a MonoBehaviour.
-    /// Reading fills the existing dictionary after clearing it.
+    /// Reading fills the existing dictionary after clearing it, or a new one (a Dictionary for a
+    /// member declared as a dictionary interface, IReadOnlyDictionary included).
     /// </summary>
     public class VMSerializationDictConverter : JsonConverter
     {
@@ -62,7 +63,7 @@ namespace IXRANEX
             }
 
             Type[] arguments = GetDictionaryInterface(objectType).GetGenericArguments();
-            object dictionary = existingValue ?? Activator.CreateInstance(objectType, true);
+            object dictionary = existingValue ?? Activator.CreateInstance(objectType.IsInterface ? typeof(Dictionary<,>).MakeGenericType(arguments) : objectType, true);
             Type collectionType = typeof(ICollection<>).MakeGenericType(typeof(KeyValuePair<,>).MakeGenericType(arguments));
             collectionType.GetMethod("Clear").Invoke(dictionary, null);
             System.Reflection.PropertyInfo indexer = GetDictionaryInterface(objectType).GetProperty("Item");
@@ -123,6 +124,12 @@ namespace IXRANEX
             if (type.IsGenericType && type.GetGenericTypeDefinition() == typeof(IDictionary<,>))
             {
                 return type;
+            }
+
+            // A member declared as a read-only dictionary holds a dictionary that the save wrote.
+            if (type.IsGenericType && type.GetGenericTypeDefinition() == typeof(IReadOnlyDictionary<,>))
+            {
+                return typeof(IDictionary<,>).MakeGenericType(type.GetGenericArguments());
             }
 
             foreach (Type implemented in type.GetInterfaces())
