@@ -237,7 +237,7 @@ namespace IXRANEX
                 {
                     defaultSerialization.Converter = SerializationDictConverter;
                 }
-                else if (objectType == typeof(Vector2Int))
+                else if (SerializationVector2IntConverter.CanConvert(objectType))
                 {
                     defaultSerialization.Converter = SerializationVector2IntConverter;
                 }
