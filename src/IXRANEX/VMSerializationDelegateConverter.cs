@@ -1,22 +1,71 @@
 using System;
+using System.Reflection;
 using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 
 namespace IXRANEX
 {
     /// <summary>
-    /// Delegates are not saved: they are written as null, and reading leaves the current value.
+    /// Writes a delegate as its listeners that are saved objects: for each, [the object's
+    /// reference, the declaring type of its method, the method's name]. Other listeners (closures,
+    /// static methods, scene components) are left out: they subscribe themselves. Reading adds the
+    /// listeners to the current value, each once.
     /// </summary>
     public class VMSerializationDelegateConverter : JsonConverter
     {
+        private const BindingFlags MethodFlags = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly;
+
         public override void WriteJson(JsonWriter writer, object value, JsonSerializer serializer)
         {
-            writer.WriteNull();
+            writer.WriteStartArray();
+            foreach (Delegate listener in ((Delegate)value).GetInvocationList())
+            {
+                if (listener.Target is VMScriptableObject target && target)
+                {
+                    writer.WriteStartArray();
+                    serializer.Serialize(writer, target);
+                    writer.WriteValue(listener.Method.DeclaringType.FullName);
+                    writer.WriteValue(listener.Method.Name);
+                    writer.WriteEndArray();
+                }
+            }
+
+            writer.WriteEndArray();
         }
 
         public override object ReadJson(JsonReader reader, Type objectType, object existingValue, JsonSerializer serializer)
         {
-            reader.Skip();
-            return existingValue;
+            Delegate value = (Delegate)existingValue;
+            JToken token = JToken.Load(reader);
+            if (!(token is JArray listeners))
+            {
+                return value;
+            }
+
+            foreach (JToken entry in listeners)
+            {
+                object target = entry[0].ToObject<object>(serializer);
+                if (target == null)
+                {
+                    continue;
+                }
+
+                foreach (MethodInfo method in Type.GetType((string)entry[1]).GetMethods(MethodFlags))
+                {
+                    Delegate listener = method.Name == (string)entry[2] ? Delegate.CreateDelegate(objectType, target, method, false) : null;
+                    if (listener != null)
+                    {
+                        if (value == null || Array.IndexOf(value.GetInvocationList(), listener) < 0)
+                        {
+                            value = Delegate.Combine(value, listener);
+                        }
+
+                        break;
+                    }
+                }
+            }
+
+            return value;
         }
 
         public override bool CanConvert(Type objectType)

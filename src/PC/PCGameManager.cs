@@ -498,18 +498,19 @@ namespace PC
 
             BuildingDerelictModulesDataManager.LateInitialize();
             BuildingModesManager.LateInitialize();
-            TraitsManager.LateInitialize();
+            // The trait conditions' time client and listeners are in the save: a load would add
+            // them twice.
+            if (!GameLoadingFromSave)
+            {
+                TraitsManager.LateInitialize();
+            }
             TechTreeManager.LateInitialize();
             BuildingManager.LateInitialize();
             CitizenManager.LateInitialize();
             // Districts late-initialize only in a new game: the districts it makes of the regions,
-            // their names and the first one's citizens are in the save, and a load would add an
-            // empty district each time; a load binds again only the events, which are not saved.
-            if (GameLoadingFromSave)
-            {
-                ClusterManager.RebindEvents();
-            }
-            else
+            // their names, the first one's citizens and the listeners it binds are in the save,
+            // and a load would add an empty district each time.
+            if (!GameLoadingFromSave)
             {
                 ClusterManager.LateInitialize();
             }
