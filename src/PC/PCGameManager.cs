@@ -761,6 +761,7 @@ namespace PC
             ScenarioManager.OnGameLoaded();
             BuildingManager.OnGameLoaded();
             CitizenManager.OnGameLoaded();
+            CitizenNeedsDataManager.GetState().OnGameLoaded();
             _ElectricityGridsManager.OnGameLoaded();
             // The phase tables and the rain plan are not saved: they are computed from the loaded tick.
             DayPhaseSettingsManager.Initialize();
