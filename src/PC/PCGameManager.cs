@@ -826,6 +826,11 @@ namespace PC
                 CitizenTribePresetDetailsManager.GetState(),
                 CitizenLeadersCommentsManager.GetState(),
                 CitizenManager.GetState(),
+                // The container hands these out to the objects that a load creates before the game
+                // runs: as roots, the load reads the saved ones into those.
+                CitizenManager.ScheduleManager,
+                CitizenManager.TribeRelationManager,
+                CitizenManager.InfluenceManager,
                 ClusterManager.GetState(),
                 TimeManager.GetState(),
                 LawManager.GetState(),
