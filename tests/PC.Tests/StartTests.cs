@@ -5,6 +5,7 @@ using System.Linq;
 using Host;
 using IXRANEX;
 using PC;
+using PC.Citizens;
 using PC.Logistics;
 using Xunit;
 
@@ -114,17 +115,31 @@ namespace PC.Tests
         }
 
         /// <summary>
-        /// A loaded game holds the districts that were saved, none more.
+        /// A save taken after a leader's comment was checked loads, with the districts that were saved, none more, and
+        /// the loaded game plays on: a demolished warehouse is no longer a receiver, a heap is carried in, a site is built.
         /// </summary>
         [Fact]
-        public void LoadHoldsTheSavedDistricts()
+        public void LoadedGamePlaysOn()
         {
             using TestGame test = new TestGame();
-            test.Run("spawn Warehouse 20 20");
-            int saved = test.Resolve<PCClusterManager>().GetClusters().Count();
-            test.Run("save districts");
-            test.Run("load districts");
-            Assert.Equal(saved, test.Resolve<PCClusterManager>().GetClusters().Count());
+            foreach (string line in new[] { "spawn Warehouse 10 10", "spawn Warehouse 40 20", "spawn Tent 14 10", "spawn Tent 14 12", "spawn Canteen 16 12", "res Firewood +30" })
+            {
+                test.Run(line);
+            }
+            Assert.True(test.RunUntil(() => test.Resolve<PCCitizenLeadersCommentsManager>().GetState().AllComments.Any(comment => comment.GetLastCheckResults() != null), 600));
+            int districts = test.Resolve<PCClusterManager>().GetClusters().Count();
+            test.Run("save playon");
+            Assert.Contains("loaded playon", test.Run("load playon"));
+            Assert.Equal(districts, test.Resolve<PCClusterManager>().GetClusters().Count());
+
+            PCLogisticRequestReceiver receiver = ((PCBuildingFunctionResourceWarehouse)((PCBuildingInstance)test.Tile(40, 20).Content.GetStructure()
+                .GetStructureContent()).ActiveFunction).RequestHandler.GetLogisticRequestReceiver();
+            test.Run("demolish 40 20");
+            Assert.DoesNotContain(receiver, test.Resolve<PCResourceRequestManager>().Receivers);
+            PCResourceHeapManager heaps = test.Tile(14, 10).Content.GetStructure().GetStructureResourceManager().HeapManager;
+            test.Run("heap 14 10 Wood 7");
+            test.Run("build Tent 20 14");
+            Assert.True(test.RunUntil(() => heaps.IsEmpty() && test.Run("building 20 14").StartsWith("Tent at 20,14: Building,"), 3000));
         }
     }
 }
