@@ -184,8 +184,11 @@ namespace PC.Citizens.Needs
             {
                 NeedsManager.LockLeisureFulfillment(PotentialExecutionData.FulfillmentInstance);
                 
-                Completed?.Invoke(PotentialExecutionData);
+                // Handed over before the event: a listener that starts a new search disposes this
+                // command, which would dispose the execution data it has just handed over.
+                PCCitizenNeedActivityExecutionData executionData = PotentialExecutionData;
                 PotentialExecutionData = null;
+                Completed?.Invoke(executionData);
             }
             else
             {
