@@ -554,4 +554,38 @@ namespace PC.Tests
             Assert.True(Fixture.RunUntil(() => generator.ProvidedEnergy > 0, 1500));
         }
     }
+
+    public class StuckWorkerTests : IClassFixture<CitizensGame>
+    {
+        private readonly CitizensGame Fixture;
+
+        public StuckWorkerTests(CitizensGame fixture)
+        {
+            Fixture = fixture;
+        }
+
+        [Fact]
+        public void WorkerWhoseWorkIsInterruptedAsItStartsChoosesAgain()
+        {
+            // A demolition, a heap and a site on one frame: a warehouse worker's new Work gets a request at once and is
+            // interrupted while it is handed over; the game reports a citizen who stays in one activity for two days.
+            foreach (string line in new[] { "spawn Warehouse 12 12", "spawn Warehouse 30 24", "spawn Tent 16 12", "spawn Tent 16 14",
+                "spawn Canteen 18 14", "tick 60", "demolish 30 24", "heap 16 12 Stone 7", "build Tent 22 16" })
+            {
+                Fixture.Run(line);
+            }
+            System.IO.TextWriter errors = Console.Error;
+            System.IO.StringWriter log = new System.IO.StringWriter();
+            Console.SetError(log);
+            try
+            {
+                Fixture.Game.RunFrames(3000);
+            }
+            finally
+            {
+                Console.SetError(errors);
+            }
+            Assert.DoesNotContain("is stuck for", log.ToString());
+        }
+    }
 }
