@@ -733,7 +733,6 @@ namespace PC
                 return;
             }
 
-            EventGameStarting?.Invoke();
             ModsManager.ActivateMods();
             PreInitializeManagers();
 
@@ -756,6 +755,8 @@ namespace PC
                 return;
             }
 
+            // The loaded objects' game-start hooks subscribe while the states are read.
+            EventGameStarting?.Invoke();
             TimeManager.PrepareToPlay();
             TilesDefinitionsManager.OnGameLoaded();
             ScenarioManager.OnGameLoaded();
