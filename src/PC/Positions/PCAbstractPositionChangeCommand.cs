@@ -565,11 +565,11 @@ namespace PC.Positions
             }
 
             // After a load a running command may have lost its path data; recalculating resumes it
-            // through OnPathCalculatedForPath.
+            // through OnPathCalculatedForPath, which the load restores on the path.
             if (!this.LogisticPath.ExistPathFindingData || this.LogisticPath.GetPathFindingData.PathState == VM.Pathfinding.EPathState.NotSimulated)
             {
                 this.LogisticPath.FixDestination();
-                this.LogisticPath.Calculate(this.OnPathCalculatedForPath);
+                this.LogisticPath.Calculate();
             }
         }
 
