@@ -425,8 +425,9 @@ namespace IXRANEX
 
             // The loop runs until nothing is queued and every taken object has been counted.
             // Worker threads increment the counter even for skipped or failed objects, so the loop
-            // can finish. The counter is read first: a worker queues what its object references
-            // before it counts the object, so once the counts agree the queue read after is complete.
+            // can finish.
+            // The counter is read first: a worker queues what its object references before it
+            // counts the object, so once the counts agree the queue read after is complete.
             while (Serialized.Count != SerializationCounter || ToSerialize.Count > 0)
             {
                 // A new batch is dispatched only once the queue is large enough, or once all

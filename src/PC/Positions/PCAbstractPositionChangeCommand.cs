@@ -565,7 +565,7 @@ namespace PC.Positions
             }
 
             // After a load a running command may have lost its path data; recalculating resumes it
-            // through OnPathCalculatedForPath, which the load restores on the path.
+            // through OnPathCalculatedForPath.
             if (!this.LogisticPath.ExistPathFindingData || this.LogisticPath.GetPathFindingData.PathState == VM.Pathfinding.EPathState.NotSimulated)
             {
                 this.LogisticPath.FixDestination();
