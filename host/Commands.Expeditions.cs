@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using PC;
 using PC.Buildings;
@@ -84,21 +83,11 @@ namespace Host
                 PCBuildingFunctionModuleExpeditionHandlerExpeditionSlot slot = handler.CreateExpeditionInFreeSlot()
                     ?? throw new ArgumentException($"no free expedition slot (the radio has {slots.Count})");
                 // The game tells why it refuses the setup in a warning; the panel shows it, and closing it cancels the slot.
-                TextWriter errors = Console.Error;
-                StringWriter warning = new StringWriter();
-                Console.SetError(warning);
-                try
-                {
-                    slot.SetupExpeditionRequirements(crew, days);
-                }
-                finally
-                {
-                    Console.SetError(errors);
-                }
+                string warning = EngineLogOf(() => slot.SetupExpeditionRequirements(crew, days));
                 if (slot.CanceledOnSetup)
                 {
                     slot.CancelExpedition();
-                    throw new ArgumentException("expedition not sent: " + warning.ToString().Replace("Warning: ", "").Trim());
+                    throw new ArgumentException("expedition not sent: " + warning.Replace("Warning: ", "").Trim());
                 }
                 MoveTo(slot.SetExpeditionDestination, target);
                 slot.EventNonSerializedExpeditionReturned -= ExpeditionReturned(slot);

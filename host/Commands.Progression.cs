@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
-using System.IO;
 using System.Linq;
 using PC;
 using PC.Citizens;
@@ -104,22 +103,12 @@ namespace Host
                     throw new ArgumentException($"no effect {effect.Target}.{effect.EffectType}");
                 }
                 // The game refuses an effect (a wrong value count, a tribe not in the context) in an error log only.
-                TextWriter errors = Console.Error;
-                StringWriter log = new StringWriter();
-                Console.SetError(log);
-                try
+                string log = EngineLogOf(() => effect.Execute(context));
+                if (log.Contains("Error: "))
                 {
-                    effect.Execute(context);
+                    throw new ArgumentException(log.Trim());
                 }
-                finally
-                {
-                    Console.SetError(errors);
-                }
-                if (log.ToString().Contains("Error: "))
-                {
-                    throw new ArgumentException(log.ToString().Trim());
-                }
-                errors.Write(log.ToString());
+                Console.Error.Write(log);
                 Console.WriteLine($"ran {effect.Target}.{effect.EffectType} {string.Join(" ", effect.Values)}; city flags: "
                     + string.Join(" ", Game.GameManager.FlagsController().GetCityFlags));
                 return;

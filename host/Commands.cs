@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.IO;
 using System.Linq;
 using PC.LevelGenerator;
 
@@ -87,6 +88,26 @@ namespace Host
                 Console.WriteLine(e.Message);
             }
             return true;
+        }
+
+        /// <summary>
+        /// Runs a game call and returns the warnings and errors that the engine logged meanwhile, instead of printing them:
+        /// where the game answers only in its log, the host prints that answer.
+        /// </summary>
+        private static string EngineLogOf(Action call)
+        {
+            TextWriter errors = Console.Error;
+            StringWriter log = new StringWriter();
+            Console.SetError(log);
+            try
+            {
+                call();
+            }
+            finally
+            {
+                Console.SetError(errors);
+            }
+            return log.ToString();
         }
 
         private static int ParseCount(string text)
