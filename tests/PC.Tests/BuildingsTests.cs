@@ -153,10 +153,7 @@ namespace PC.Tests
             Assert.Contains("BuildingBuildCommand", Fixture.Run("build Sawmill 20 10"));
             Assert.Equal(EStructureType.BuildingBuildCommand, Fixture.Structure(20, 10).GetStructureType());
 
-            for (int frames = 0; frames < 4 * FramesPerDay && Fixture.Structure(20, 10).GetStructureType() != EStructureType.Building; frames += 60)
-            {
-                Fixture.Game.RunFrames(60);
-            }
+            Fixture.RunUntil(() => Fixture.Structure(20, 10).GetStructureType() == EStructureType.Building);
 
             Assert.Equal(EStructureType.Building, Fixture.Structure(20, 10).GetStructureType());
             Assert.True(Fixture.Building(20, 10).IsInCluster());

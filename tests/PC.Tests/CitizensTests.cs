@@ -555,11 +555,22 @@ namespace PC.Tests
         }
     }
 
-    public class StuckWorkerTests : IClassFixture<CitizensGame>
+    /// <summary>
+    /// A game whose commands return the engine's errors too.
+    /// </summary>
+    public class StuckWorkerGame : CitizensGame
     {
-        private readonly CitizensGame Fixture;
+        public StuckWorkerGame()
+        {
+            RunShowsErrors = true;
+        }
+    }
 
-        public StuckWorkerTests(CitizensGame fixture)
+    public class StuckWorkerTests : IClassFixture<StuckWorkerGame>
+    {
+        private readonly StuckWorkerGame Fixture;
+
+        public StuckWorkerTests(StuckWorkerGame fixture)
         {
             Fixture = fixture;
         }
@@ -574,18 +585,7 @@ namespace PC.Tests
             {
                 Fixture.Run(line);
             }
-            System.IO.TextWriter errors = Console.Error;
-            System.IO.StringWriter log = new System.IO.StringWriter();
-            Console.SetError(log);
-            try
-            {
-                Fixture.Game.RunFrames(3000);
-            }
-            finally
-            {
-                Console.SetError(errors);
-            }
-            Assert.DoesNotContain("is stuck for", log.ToString());
+            Assert.DoesNotContain("is stuck for", Fixture.Run("tick 3000"));
         }
     }
 }
