@@ -77,8 +77,6 @@ namespace PC
 		
 		void Awake()
 		{
-			// The scene of the new or loaded game is up: the reload is over.
-			_GameReloading = false;
 			Instance = this;
 
 			GameManager.OnMainSceneInitialized();
