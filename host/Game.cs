@@ -252,6 +252,8 @@ namespace Host
                 // before the scene goes, so that its teardown sees it.
                 PCGameController.SetGameReloading(true);
                 LoadScene();
+                // The new scene is up: the reload is over.
+                PCGameController.SetGameReloading(false);
             }
         }
 
@@ -310,7 +312,7 @@ namespace Host
         {
             for (int i = 0; i < frames; i++)
             {
-                PlayerLoopRunner.RunFrame(FrameTime);
+                RunFrame();
             }
         }
 
@@ -318,8 +320,18 @@ namespace Host
         {
             for (int i = 0; i < MaxWaitFrames && !done(); i++)
             {
-                PlayerLoopRunner.RunFrame(FrameTime);
+                RunFrame();
             }
+        }
+
+        /// <summary>
+        /// One frame; in the engine a frame lasts long enough for the path searches that it
+        /// started on pool threads to end, so the next frame waits for them.
+        /// </summary>
+        private void RunFrame()
+        {
+            PlayerLoopRunner.RunFrame(FrameTime);
+            PC.TerrainGrid.PCAStar.WaitForRunningSearches();
         }
 
         public IReadOnlyList<PCLevelGeneratorLoader.SectionData> MapSquares()
