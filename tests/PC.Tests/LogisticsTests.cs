@@ -141,6 +141,42 @@ namespace PC.Tests
     }
 
     /// <summary>
+    /// A short road line whose price is not in stock, in a district whose citizens eat: the porters who
+    /// bring its materials don't wait on site for a start that the price refuses.
+    /// </summary>
+    public class RoadPriceTests : IClassFixture<DistrictGame>
+    {
+        private readonly DistrictGame Fixture;
+
+        public RoadPriceTests(DistrictGame fixture)
+        {
+            Fixture = fixture;
+        }
+
+        [Fact]
+        public void RoadLineWaitingForItsPriceLetsItsPortersGoAndIsBuiltOnceThePriceIsInStock()
+        {
+            int food = Fixture.Resources.GetResourceAmount("Food");
+            // Stone for the two tiles' materials (Stone*1 each) and none for the line's price (Stone*1).
+            Fixture.Run($"res Stone -{Fixture.Resources.GetResourceAmount("Stone") - 2}");
+            Assert.StartsWith("DirtRoad blueprints at 12,20 13,20", Fixture.Run("road DirtRoad 12 20 13 20"));
+            Assert.True(Fixture.RunUntil(() => Fixture.Run("building 12 20").Contains("delivered Stone*1") && Fixture.Run("building 13 20").Contains("delivered Stone*1"), 720));
+
+            // The warehouse's two workers brought them; the refused start sends them back, and they
+            // carry the canteen's Food the same day.
+            Assert.True(Fixture.RunUntil(() => Fixture.Resources.GetResourceAmount("Food") < food, 720),
+                $"Food {Fixture.Resources.GetResourceAmount("Food")} of {food}: no load reached the canteen");
+            Assert.Equal(EStructureType.RoadBuildCommand, Fixture.Tile(12, 20).Content.GetStructure().StructureType);
+            Assert.Equal(0, Fixture.Resources.GetResourceAmount("Stone"));
+
+            Fixture.Run("res Stone +10");
+            Assert.True(Fixture.RunUntil(() => Enumerable.Range(12, 2).All(x => Fixture.Tile(x, 20).Content.GetStructure().StructureType == EStructureType.Road), 1440));
+            // The delivered materials are kept, and the price is taken once.
+            Assert.Equal(9, Fixture.Resources.GetResourceAmount("Stone"));
+        }
+    }
+
+    /// <summary>
     /// Hauling in a game of its own: the warehouse's porters empty a heap into stock early in the game,
     /// before other jobs keep them busy.
     /// </summary>
