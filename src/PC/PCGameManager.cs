@@ -573,11 +573,6 @@ namespace PC
         /// </summary>
         private void DisposeGame()
         {
-            if (!GameInitialized && !GameStarted && GameRoot == null)
-            {
-                return;
-            }
-
             GameDisposing = true;
             PCGameController.SetIsDuringGame(false);
             if (TimeManager.GetState() != null)
