@@ -591,6 +591,12 @@ namespace PC.GameEvents
             this.CheckIfNullEvents();
             foreach (PCAbstractGameEventsSelectionController gameEventSelectionController in this.EventsSelectionControllers)
             {
+                var currentEvent = gameEventSelectionController.CurrentEvent;
+                if (currentEvent != null && currentEvent.Quest && currentEvent.Quest.GetStartingEvent() == currentEvent)
+                {
+                    // The offer is cleared: the quest goes back to Available so it can be offered again.
+                    currentEvent.Quest.SetState(Quests.PCQuest.EQuestState.Available);
+                }
                 gameEventSelectionController.DeactivateCurrentEvent();
             }
 
