@@ -69,7 +69,7 @@ namespace Host
                         Save(words.Length == 2 ? words[1] : throw new ArgumentException("usage: save <name>"));
                         break;
                     case "load":
-                        Load(words.Length == 2 ? words[1] : throw new ArgumentException("usage: load <name>"));
+                        Load(words.Length >= 2 ? string.Join(" ", words.Skip(1)) : throw new ArgumentException("usage: load <name>"));
                         break;
                     case "quit":
                         return false;
@@ -85,6 +85,11 @@ namespace Host
             }
             catch (ArgumentException e)
             {
+                Console.WriteLine(e.Message);
+            }
+            catch (FileLoadException e)
+            {
+                // The game refuses a save whose meta cannot be read.
                 Console.WriteLine(e.Message);
             }
             return true;
@@ -153,9 +158,14 @@ namespace Host
 
         private void Load(string name)
         {
+            Game.WaitWhileSaving();
             if (!Game.GameManager.IsSaveExist(name))
             {
                 throw new ArgumentException($"no save '{name}'");
+            }
+            if (!Game.GameManager.CanLoad())
+            {
+                throw new ArgumentException("cannot load now (a save is being written or a game is loading)");
             }
             Console.WriteLine(Game.LoadGame(name) ? $"loaded {name}" : $"could not load {name}");
         }
