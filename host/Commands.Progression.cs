@@ -103,7 +103,16 @@ namespace Host
                     throw new ArgumentException($"no effect {effect.Target}.{effect.EffectType}");
                 }
                 // The game refuses an effect (a wrong value count, a tribe not in the context) in an error log only.
-                string log = EngineLogOf(() => effect.Execute(context));
+                string log;
+                try
+                {
+                    log = EngineLogOf(() => effect.Execute(context));
+                }
+                catch (Exception e) when (!(e is ArgumentException))
+                {
+                    // A value that names nothing (a resource, a perk) throws in the effect.
+                    throw new ArgumentException($"{effect.Target}.{effect.EffectType} {string.Join(" ", effect.Values)} failed: {e.GetType().Name}: {e.Message}");
+                }
                 if (log.Contains("Error: "))
                 {
                     throw new ArgumentException(log.Trim());
