@@ -47,6 +47,7 @@ namespace Host
         /// </summary>
         private void Res(string[] words)
         {
+            RequireGame();
             if (words.Length < 2 || words.Length > 3)
             {
                 throw new ArgumentException("usage: res <resource> [<+n|-n>]");
