@@ -40,10 +40,7 @@ namespace Host
         /// </summary>
         private string CitizensReport()
         {
-            if (!Game.GameManager.IsGameReadyToPlay())
-            {
-                throw new ArgumentException("no game is running");
-            }
+            RequireGame();
             List<string> lines = new List<string>();
             PCCitizenManagerState state = CitizenManager.GetState();
             lines.Add($"citizens: {CitizenManager.GetTotalCitizenCount()}, idle {CitizenManager.GetIdleCitizenCount()}, "
