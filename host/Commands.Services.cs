@@ -383,14 +383,33 @@ namespace Host
             {
                 throw new ArgumentException($"no save '{name}'");
             }
+            VMSerializationSaveDataMeta meta = ReadMeta(name);
+            return $"meta {name}:\n" + string.Join("\n", meta.Meta.Select(pair => $"  {pair.Key} = {pair.Value}"));
+        }
+
+        /// <summary>
+        /// The save's meta, as the load screen reads it to list the save; a save without one is refused.
+        /// </summary>
+        private VMSerializationSaveDataMeta ReadMeta(string name)
+        {
             VMReadMetaCommand command = Resolve<VMSerializableScriptableObject.VMGenericFactory>().Create<VMReadMetaCommand>(Resolve<PCSaveSlotsManager>());
-            VMSerializationSaveDataMeta meta = command.Run(name);
+            VMSerializationSaveDataMeta meta;
+            try
+            {
+                meta = command.Run(name);
+            }
+            catch (Newtonsoft.Json.JsonException e)
+            {
+                // A meta block cut inside decompresses in part, and the game's read throws.
+                meta = null;
+                Console.WriteLine(e.Message);
+            }
             UnityEngine.Object.DestroyImmediate(command);
             if (meta?.Meta == null)
             {
                 throw new ArgumentException($"save '{name}' has no readable meta");
             }
-            return $"meta {name}:\n" + string.Join("\n", meta.Meta.Select(pair => $"  {pair.Key} = {pair.Value}"));
+            return meta;
         }
     
         private string Mods()

@@ -87,11 +87,6 @@ namespace Host
             {
                 Console.WriteLine(e.Message);
             }
-            catch (FileLoadException e)
-            {
-                // The game refuses a save whose meta cannot be read.
-                Console.WriteLine(e.Message);
-            }
             return true;
         }
 
@@ -167,6 +162,8 @@ namespace Host
             {
                 throw new ArgumentException("cannot load now (a save is being written or a game is loading)");
             }
+            // The load screen lists only the saves whose meta it reads.
+            ReadMeta(name);
             Console.WriteLine(Game.LoadGame(name) ? $"loaded {name}" : $"could not load {name}");
         }
     }
