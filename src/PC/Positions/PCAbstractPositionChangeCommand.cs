@@ -569,7 +569,7 @@ namespace PC.Positions
             if (!this.LogisticPath.ExistPathFindingData || this.LogisticPath.GetPathFindingData.PathState == VM.Pathfinding.EPathState.NotSimulated)
             {
                 this.LogisticPath.FixDestination();
-                this.LogisticPath.Calculate();
+                this.LogisticPath.Calculate(this.OnPathCalculatedForPath);
             }
         }
 

@@ -396,9 +396,6 @@ namespace PC.Positions
 
         public void OnGameLoaded()
         {
-            // One-shot: a citizen calls this before the game manager raises the event.
-            this.GameManager.EventGameLoaded -= this.OnGameLoaded;
-
             // RevealedTiles is JsonIgnore, so after a load it is empty and terrain is revealed
             // again from the last entered tile.
             if (this.LastEnteredTile != null && this.RevealTerrainRange > 0 && this.RevealedTiles.IsNullOrEmpty())
