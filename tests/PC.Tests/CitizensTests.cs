@@ -538,20 +538,18 @@ namespace PC.Tests
         [Fact]
         public void PortersWhoDiedAwayFromTheWarehouseDoNotStopTheGeneratorsFuel()
         {
-            // A porter away from the warehouse keeps his executor until he is back, so one who dies there stays free in
-            // its queue, ahead of the porters who take over; they must still carry the generator its firewood.
-            var warehouse = ((PCBuildingFunctionResourceWarehouse)Fixture.BuildingAt(10, 10).ActiveFunction).RequestHandler.GetLogisticRequestReceiver();
-            Assert.True(Fixture.RunUntil(() => warehouse.GetExecutors().Count(e => e.IsInBase && warehouse.IsExecutorFree(e)) == 2, 3000));
-            foreach (PCCitizen porter in warehouse.GetExecutors().Select(e => e.Citizen).ToList())
+            // The porter who carries the generator its firewood as the work phase ends is let go there, away from the
+            // warehouse, and keeps his executor until he is back; when he dies there it stays free in the warehouse's
+            // queue, ahead of the porters who take over, and they must still carry the generator its firewood.
+            foreach (string line in new[] { "tribe arrive 4", "spawn Generator 20 16", "res Firewood +80", "kill Settlers_0 8" })
             {
-                porter.PositionManager.SetNewTilePosition(new UnityEngine.Vector2Int(14, 11));
-                porter.Kill();
+                Fixture.Run(line);
             }
-            Fixture.Run("workers 10 10 +2");
-            Fixture.Run("res Firewood +50");
-            Fixture.Run("spawn Generator 20 16");
+            Assert.True(Fixture.RunUntil(() => Fixture.Resolve<PCCitizenScheduleManager>().Phase == "Phase_Leisure", 3000));
+            Fixture.Run("kill Settlers_0 2");
             PCBuildingFunctionModuleElectricityService generator = ((IPCBuildingFunctionModuleElectricityServiceProvider)Fixture.BuildingAt(20, 16).ActiveFunction).ElectricityService;
-            Assert.True(Fixture.RunUntil(() => generator.ProvidedEnergy > 0, 1500));
+            Assert.True(Fixture.RunUntil(() => Fixture.Resolve<PCTimeManager>().GetCurrentDay() == 3, 1500));
+            Assert.True(generator.ProvidedEnergy > 0, "the generator ran out of firewood");
         }
     }
 
