@@ -261,6 +261,40 @@ namespace PC.Tests
     }
 
     /// <summary>
+    /// A warehouse worker killed while he scavenges: his scavenge locks his activity, so he dies
+    /// when it ends.
+    /// </summary>
+    public class DeadScavengerTests : IClassFixture<DistrictGame>
+    {
+        private readonly DistrictGame Fixture;
+
+        public DeadScavengerTests(DistrictGame fixture)
+        {
+            Fixture = fixture;
+        }
+
+        [Fact]
+        public void WorkerKilledWhileHeScavengesDoesNotHoldTheCanteensFood()
+        {
+            Fixture.Run("spawn StoneDeposit 8 16");
+            Fixture.Run("spawn TreeDeposit 10 17");
+            Fixture.Run("spawn StoneDeposit 12 18");
+            Fixture.Run("gather 7 15 13 19");
+            PCLogisticRequestReceiver warehouse = ((PCBuildingFunctionResourceWarehouse)Fixture.BuildingAt(10, 10).ActiveFunction).RequestHandler.GetLogisticRequestReceiver();
+            PCLogisticRequestExecutor scavenger = null;
+            Assert.True(Fixture.RunUntil(() => (scavenger = warehouse.GetExecutors().FirstOrDefault(executor =>
+                executor.AnimationType == PCLogisticRequestExecutor.EAnimationType.ResourceScavenge && !executor.RequestExecuteCommand)) != null, 720, 10));
+            PC.Citizens.PCCitizen citizen = scavenger.Citizen;
+            citizen.Kill();
+            Assert.True(citizen.IsAlive());
+            int food = Fixture.Resources.GetResourceAmount("Food");
+            Assert.True(Fixture.RunUntil(() => Fixture.Resources.GetResourceAmount("Food") < food, 4320),
+                $"no Food for the canteen in 6 days, {Fixture.Citizens.GetTotalCitizenCount()} citizens left");
+            Assert.False(citizen.IsAlive());
+        }
+    }
+
+    /// <summary>
     /// Derelicts in a game of their own, early, while the citizens are fed: one scavenged, one
     /// approached for its event and then scavenged.
     /// </summary>

@@ -324,7 +324,10 @@ namespace PC.Logistics
                     : PCLogisticRequestResourceFromHeap.ESourceType.Scavenge;
                 // The executor is released before its base is asked to assign the next request.
                 Executor.Release();
-                Executor.ExecutorBase.TryToAssignRequest(requestToExecute, Executor);
+                // The release lets the citizen choose again, and a kill put off while he scavenged
+                // takes him then; only a live citizen gets the heap request.
+                if (Executor.Citizen && Executor.Citizen.IsAlive())
+                    Executor.ExecutorBase.TryToAssignRequest(requestToExecute, Executor);
             }
             else
             {
