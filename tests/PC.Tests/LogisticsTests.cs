@@ -252,11 +252,13 @@ namespace PC.Tests
             Fixture.Run("spawn TreeDeposit 10 17");
             Fixture.Run("spawn StoneDeposit 12 18");
             Fixture.Run("gather 7 15 13 19");
+            Fixture.Run("heap 14 14 Stone 10");
             int food = Fixture.Resources.GetResourceAmount("Food");
-            // A load is 10 Food: a second load to the canteen means a porter still carries while
-            // the other worker scavenges.
-            Assert.True(Fixture.RunUntil(() => Fixture.Resources.GetResourceAmount("Food") < food - 10, 4320),
-                $"Food {Fixture.Resources.GetResourceAmount("Food")} of {food} after 6 days");
+            // On day 1 one worker scavenges and the other carries the canteen's Food; back while the
+            // first is on the deposit, he still carries (the heap) rather than scavenge too.
+            Assert.True(Fixture.RunUntil(() => Fixture.Run("heap 14 14").Contains("none"), 720),
+                Fixture.Run("heap 14 14") + " after a day");
+            Assert.True(Fixture.Resources.GetResourceAmount("Food") < food, "no Food for the canteen on day 1");
         }
     }
 
