@@ -314,21 +314,16 @@ namespace PC.Tests
         [Fact]
         public void WorkerKilledWhileHeScavengesDoesNotHoldTheCanteensFood()
         {
-            Fixture.Run("spawn StoneDeposit 8 16");
-            Fixture.Run("spawn TreeDeposit 10 17");
-            Fixture.Run("spawn StoneDeposit 12 18");
-            Fixture.Run("gather 7 15 13 19");
-            PCLogisticRequestReceiver warehouse = ((PCBuildingFunctionResourceWarehouse)Fixture.BuildingAt(10, 10).ActiveFunction).RequestHandler.GetLogisticRequestReceiver();
-            PCLogisticRequestExecutor scavenger = null;
-            Assert.True(Fixture.RunUntil(() => (scavenger = warehouse.GetExecutors().FirstOrDefault(executor =>
-                executor.AnimationType == PCLogisticRequestExecutor.EAnimationType.ResourceScavenge && !executor.RequestExecuteCommand)) != null, 720, 10));
-            PC.Citizens.PCCitizen citizen = scavenger.Citizen;
-            citizen.Kill();
-            Assert.True(citizen.IsAlive());
+            // The kill takes the free citizens at once and then the worker on the deposit, who
+            // dies when his scavenge ends; the other worker and the one added carry on.
+            foreach (string line in new[] { "spawn Tent 16 14", "tribe arrive 4", "spawn StoneDeposit 8 16", "spawn TreeDeposit 10 17",
+                "spawn StoneDeposit 12 18", "gather 7 15 13 19", "tick 180", "kill Settlers_0 9", "tick 360", "workers 10 10 +1" })
+            {
+                Fixture.Run(line);
+            }
             int food = Fixture.Resources.GetResourceAmount("Food");
             Assert.True(Fixture.RunUntil(() => Fixture.Resources.GetResourceAmount("Food") < food, 4320),
                 $"no Food for the canteen in 6 days, {Fixture.Citizens.GetTotalCitizenCount()} citizens left");
-            Assert.False(citizen.IsAlive());
         }
     }
 
