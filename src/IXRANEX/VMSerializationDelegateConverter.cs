@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Reflection;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -8,8 +9,9 @@ namespace IXRANEX
     /// <summary>
     /// Writes a delegate as its listeners that are saved objects: for each, [the object's
     /// reference, the declaring type of its method, the method's name]. Other listeners (closures,
-    /// static methods, scene components) are left out: they subscribe themselves. Reading adds the
-    /// listeners to the current value, each once.
+    /// static methods, scene components) are left out: they subscribe themselves. Reading adds each
+    /// listener as many times as it was written, less the times the current value already holds it
+    /// (bound by the object's own code before the read).
     /// </summary>
     public class VMSerializationDelegateConverter : JsonConverter
     {
@@ -36,6 +38,7 @@ namespace IXRANEX
         public override object ReadJson(JsonReader reader, Type objectType, object existingValue, JsonSerializer serializer)
         {
             Delegate value = (Delegate)existingValue;
+            List<Delegate> bound = value == null ? new List<Delegate>() : new List<Delegate>(value.GetInvocationList());
             JToken token = JToken.Load(reader);
             if (!(token is JArray listeners))
             {
@@ -55,7 +58,7 @@ namespace IXRANEX
                     Delegate listener = method.Name == (string)entry[2] ? Delegate.CreateDelegate(objectType, target, method, false) : null;
                     if (listener != null)
                     {
-                        if (value == null || Array.IndexOf(value.GetInvocationList(), listener) < 0)
+                        if (!bound.Remove(listener))
                         {
                             value = Delegate.Combine(value, listener);
                         }

@@ -141,5 +141,21 @@ namespace PC.Tests
             test.Run("build Tent 20 14");
             Assert.True(test.RunUntil(() => heaps.IsEmpty() && test.Run("building 20 14").StartsWith("Tent at 20,14: Building,"), 3000));
         }
+
+        /// <summary>
+        /// A waiting heap request registered again on a heap change is listed twice by its provider and bound twice to
+        /// it; the loaded game binds it twice too, so its completion leaves neither entry and the porters play on.
+        /// </summary>
+        [Fact]
+        public void RequestListedTwiceLoadsAndPlaysOn()
+        {
+            using StuckWorkerGame test = new StuckWorkerGame();
+            foreach (string line in new[] { "spawn Warehouse 10 10", "spawn Tent 14 10", "heap 14 10 Wood 7", "heap 14 10 Wood 3", "save twice" })
+            {
+                test.Run(line);
+            }
+            Assert.Contains("loaded twice", test.Run("load twice"));
+            Assert.DoesNotContain("Exception", test.Run("tick 1500"));
+        }
     }
 }
