@@ -54,6 +54,18 @@ namespace IXRANEX
         }
 
         /// <summary>
+        /// Drops the object's id, so that the next request makes a new one: an object taken from a
+        /// pool is a new object of the game and must not share the id of one that is still saved.
+        /// </summary>
+        internal void ClearSerializationID()
+        {
+            lock (this)
+            {
+                SerializationID = null;
+            }
+        }
+
+        /// <summary>
         /// Destroys this object at once, as Object.DestroyImmediate(this) does.
         /// </summary>
         public void DestroyImmediate()

@@ -53,8 +53,8 @@ namespace IXRANEX
         }
 
         /// <summary>
-        /// Takes a pooled object kept under poolType when usePool is set and the pool has one;
-        /// otherwise the factory makes a new object of type.
+        /// Takes a pooled object kept under poolType when usePool is set and the pool has one, with a
+        /// fresh serialization id; otherwise the factory makes a new object of type.
         /// </summary>
         public VMSerializableScriptableObject Create(Type type, bool usePool, Type poolType, VMScriptableObject parent, string objectName = null)
         {
@@ -78,6 +78,7 @@ namespace IXRANEX
 
                 if (pooled != null)
                 {
+                    pooled.ClearSerializationID();
                     pooled.SetParent(parent, objectName);
                     return pooled;
                 }

@@ -157,5 +157,22 @@ namespace PC.Tests
             Assert.Contains("loaded twice", test.Run("load twice"));
             Assert.DoesNotContain("Exception", test.Run("tick 1500"));
         }
+
+        /// <summary>
+        /// A save taken after a load in the running game holds each object once, under an id of its own, and loads.
+        /// </summary>
+        [Fact]
+        public void SaveAfterALoadInTheRunningGameLoads()
+        {
+            using StuckWorkerGame test = new StuckWorkerGame();
+            foreach (string line in new[] { "spawn Warehouse 10 10", "spawn Tent 14 10", "spawn Tent 14 12", "spawn Canteen 16 12",
+                "spawn Campfire 16 10", "res Firewood +60", "tick 3000", "save north", "tick 3000", "load north", "tick 3000" })
+            {
+                test.Run(line);
+            }
+            Assert.DoesNotContain("same key", test.Run("save south"));
+            Assert.Contains("loaded south", test.Run("load south"));
+            Assert.DoesNotContain("Exception", test.Run("tick 1500"));
+        }
     }
 }
