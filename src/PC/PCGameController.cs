@@ -206,6 +206,8 @@ namespace PC
 			if (value)
 			{
 				PCAStar.WaitForRunningSearches();
+				// The old game's tweens and delayed calls end with it, as at quit.
+				LeanTween.reset();
 			}
 		}
 
