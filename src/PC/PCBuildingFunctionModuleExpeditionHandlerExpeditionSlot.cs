@@ -391,9 +391,10 @@ namespace PC
             // CancelExpedition adds them back with AddCitizens.
             ExpeditionHandler.RootFunction.BuildingInstance.ClusterInfo.Cluster.ClusterCitizenManager.TransferCitizens(null, Workforce.WorkingCitizens, false);
 
-            // Out of the district the crew can only work, so each worker chooses its activity now
-            // instead of when its current one, or a failed search's retry, ends.
-            foreach (PCCitizen worker in Workforce.WorkingCitizens.ToList())
+            // Out of the district the crew can only work, so each worker whose activity is not already
+            // at this workforce's slots chooses its activity now instead of when its current one, or a
+            // failed search's retry, ends.
+            foreach (PCCitizen worker in Workforce.WorkingCitizens.Where(c => c.NeedManager.CurrentExecutionCommand?.RelatedUsageSlots != Workforce.GetUsageSlots()).ToList())
             {
                 worker.NeedManager.FindNewActivityToExecute();
             }

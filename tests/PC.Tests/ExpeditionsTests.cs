@@ -6,7 +6,8 @@ using Xunit;
 namespace PC.Tests
 {
     /// <summary>
-    /// A new game with a warehouse (the district) and a gate next to it, whose radio sends expeditions.
+    /// A new game with a warehouse (the district) and a gate next to it, whose radio sends expeditions; its commands
+    /// return the engine's warnings and errors too.
     /// </summary>
     public class ExpeditionGame : CitizensGame
     {
@@ -15,6 +16,7 @@ namespace PC.Tests
             Run("spawn Warehouse 10 10");
             Run("spawn Gate 14 10");
             Game.RunFrames(60);
+            RunShowsErrors = true;
         }
 
         public PCBuildingFunctionModuleExpeditionHandlerExpeditionSlot Slot =>
@@ -123,17 +125,19 @@ namespace PC.Tests
         [Fact]
         public void ExpeditionCrewGathersAtTheRadioInTheWorkAndInTheLeisurePhase()
         {
-            // Citizens moved from their shacks into tents wait on a failed activity search's retry, a day long. Taken out
-            // of the district for a crew, they can only work: they gather at the radio at once, whatever the phase.
+            // A crew taken from the shacks keeps the Work it already walks to the radio with. Citizens moved from their
+            // shacks into tents wait on a failed activity search's retry, a day long. Taken out of the district for a
+            // crew, they can only work: they gather at the radio at once, whatever the phase.
             PCCitizenScheduleManager schedule = Fixture.Resolve<PCCitizenScheduleManager>();
-            Fixture.Run("spawn Tent 14 14");
-            Fixture.Run("spawn Tent 16 14");
             Fixture.Run("spawn Gate 20 10");
             Assert.Equal("Phase_Work", schedule.Phase);
             Fixture.Run("expedition 14 10 44 10 Settlers:2 5");
+            Assert.DoesNotContain("Position change command already started!", Fixture.Run("tick 60"));
             Assert.True(Fixture.RunUntil(() => !Fixture.Slot.HasInitialData || schedule.Phase != "Phase_Work", 3000, 20));
             Assert.Equal("Phase_Work", schedule.Phase);
             Assert.Contains("ScavengerCamp moving", Fixture.Run("expedition 14 10"));
+            Fixture.Run("spawn Tent 14 14");
+            Fixture.Run("spawn Tent 16 14");
             Assert.True(Fixture.RunUntil(() => schedule.Phase == "Phase_Leisure", 3000, 20));
             Fixture.Run("expedition 20 10 44 14 Settlers:2 5");
             Assert.True(Fixture.RunUntil(() => Fixture.Run("expedition 20 10").Contains("ScavengerCamp moving") || schedule.Phase != "Phase_Leisure", 3000, 20));
