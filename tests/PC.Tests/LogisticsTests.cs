@@ -295,6 +295,17 @@ namespace PC.Tests
             Assert.True(Fixture.RunUntil(() => Fixture.Run("heap 14 14").Contains("none"), 720),
                 Fixture.Run("heap 14 14") + " after a day");
             Assert.True(Fixture.Resources.GetResourceAmount("Food") < food, "no Food for the canteen on day 1");
+            // A worker done on the deposit carries his loot home before he chooses what to do next,
+            // so his walk to a meal or the campfire is not taken over by the carrying: both workers
+            // come to work each day.
+            for (int day = 2; day <= 4; day++)
+            {
+                Fixture.RunUntil(() => !Fixture.Run("citizens").Contains("schedule Phase_Work"), 720, 30);
+                Fixture.RunUntil(() => Fixture.Run("citizens").Contains("schedule Phase_Work"), 720, 30);
+                Fixture.Game.RunFrames(150);
+                string citizens = Fixture.Run("citizens");
+                Assert.True(citizens.Contains("Work=2"), $"day {day}: {citizens}");
+            }
         }
     }
 
