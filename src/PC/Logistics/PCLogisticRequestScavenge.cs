@@ -323,11 +323,8 @@ namespace PC.Logistics
                     ? PCLogisticRequestResourceFromHeap.ESourceType.ScavengeProduction
                     : PCLogisticRequestResourceFromHeap.ESourceType.Scavenge;
                 // The executor is released before its base is asked to assign the next request.
-                Executor.Release();
-                // The release lets the citizen choose again, and a kill put off while he scavenged
-                // takes him then; only a live citizen gets the heap request.
-                if (Executor.Citizen && Executor.Citizen.IsAlive())
-                    Executor.ExecutorBase.TryToAssignRequest(requestToExecute, Executor);
+                Executor.Release(false, false);
+                Executor.ExecutorBase.TryToAssignRequest(requestToExecute, Executor);
             }
             else
             {
