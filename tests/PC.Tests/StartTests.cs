@@ -174,5 +174,23 @@ namespace PC.Tests
             Assert.Contains("loaded south", test.Run("load south"));
             Assert.DoesNotContain("Exception", test.Run("tick 1500"));
         }
+
+        /// <summary>
+        /// A save taken right after a demolition, a heap and a site loads in the running game and plays on: the old
+        /// game's delayed calls (a receiver's redistribution) end with it and do not run inside the load.
+        /// </summary>
+        [Fact]
+        public void LoadRightAfterNewRequestsPlaysOn()
+        {
+            using StuckWorkerGame test = new StuckWorkerGame();
+            foreach (string line in new[] { "spawn Warehouse 10 10", "spawn Warehouse 40 20", "spawn Tent 14 10", "spawn Tent 14 12",
+                "spawn Canteen 16 12", "tick 60", "demolish 40 20", "heap 14 10 Wood 7", "build Tent 20 14", "save late" })
+            {
+                test.Run(line);
+            }
+            string loaded = test.Run("load late");
+            Assert.Contains("loaded late", loaded);
+            Assert.DoesNotContain("Object reference not set", loaded + test.Run("tick 600"));
+        }
     }
 }
