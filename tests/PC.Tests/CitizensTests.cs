@@ -541,10 +541,7 @@ namespace PC.Tests
             // The porter who carries the generator its firewood as the work phase ends is let go there, away from the
             // warehouse, and keeps his executor until he is back; when he dies there it stays free in the warehouse's
             // queue, ahead of the porters who take over, and they must still carry the generator its firewood.
-            foreach (string line in new[] { "tribe arrive 4", "spawn Generator 20 16", "res Firewood +80", "kill Settlers_0 8" })
-            {
-                Fixture.Run(line);
-            }
+            Fixture.RunAll("tribe arrive 4", "spawn Generator 20 16", "res Firewood +80", "kill Settlers_0 8");
             Assert.True(Fixture.RunUntil(() => Fixture.Resolve<PCCitizenScheduleManager>().Phase == "Phase_Leisure", 3000));
             Fixture.Run("kill Settlers_0 2");
             PCBuildingFunctionModuleElectricityService generator = ((IPCBuildingFunctionModuleElectricityServiceProvider)Fixture.BuildingAt(20, 16).ActiveFunction).ElectricityService;
@@ -578,11 +575,8 @@ namespace PC.Tests
         {
             // A demolition, a heap and a site on one frame: a warehouse worker's new Work gets a request at once and is
             // interrupted while it is handed over; the game reports a citizen who stays in one activity for two days.
-            foreach (string line in new[] { "spawn Warehouse 12 12", "spawn Warehouse 30 24", "spawn Tent 16 12", "spawn Tent 16 14",
-                "spawn Canteen 18 14", "tick 60", "demolish 30 24", "heap 16 12 Stone 7", "build Tent 22 16" })
-            {
-                Fixture.Run(line);
-            }
+            Fixture.RunAll("spawn Warehouse 12 12", "spawn Warehouse 30 24", "spawn Tent 16 12", "spawn Tent 16 14",
+                "spawn Canteen 18 14", "tick 60", "demolish 30 24", "heap 16 12 Stone 7", "build Tent 22 16");
             Assert.DoesNotContain("is stuck for", Fixture.Run("tick 3000"));
         }
     }

@@ -327,11 +327,8 @@ namespace PC.Tests
         {
             // The kill takes the free citizens at once and then the worker on the deposit, who
             // dies when his scavenge ends; the other worker and the one added carry on.
-            foreach (string line in new[] { "spawn Tent 16 14", "tribe arrive 4", "spawn StoneDeposit 8 16", "spawn TreeDeposit 10 17",
-                "spawn StoneDeposit 12 18", "gather 7 15 13 19", "tick 180", "kill Settlers_0 9", "tick 360", "workers 10 10 +1" })
-            {
-                Fixture.Run(line);
-            }
+            Fixture.RunAll("spawn Tent 16 14", "tribe arrive 4", "spawn StoneDeposit 8 16", "spawn TreeDeposit 10 17",
+                "spawn StoneDeposit 12 18", "gather 7 15 13 19", "tick 180", "kill Settlers_0 9", "tick 360", "workers 10 10 +1");
             int food = Fixture.Resources.GetResourceAmount("Food");
             Assert.True(Fixture.RunUntil(() => Fixture.Resources.GetResourceAmount("Food") < food, 4320),
                 $"no Food for the canteen in 6 days, {Fixture.Citizens.GetTotalCitizenCount()} citizens left");

@@ -122,10 +122,7 @@ namespace PC.Tests
         public void LoadedGamePlaysOn()
         {
             using TestGame test = new TestGame();
-            foreach (string line in new[] { "spawn Warehouse 10 10", "spawn Warehouse 40 20", "spawn Tent 14 10", "spawn Tent 14 12", "spawn Canteen 16 12", "res Firewood +30" })
-            {
-                test.Run(line);
-            }
+            test.RunAll("spawn Warehouse 10 10", "spawn Warehouse 40 20", "spawn Tent 14 10", "spawn Tent 14 12", "spawn Canteen 16 12", "res Firewood +30");
             Assert.True(test.RunUntil(() => test.Resolve<PCCitizenLeadersCommentsManager>().GetState().AllComments.Any(comment => comment.GetLastCheckResults() != null), 600));
             int districts = test.Resolve<PCClusterManager>().GetClusters().Count();
             test.Run("save playon");
@@ -150,10 +147,7 @@ namespace PC.Tests
         public void RequestListedTwiceLoadsAndPlaysOn()
         {
             using StuckWorkerGame test = new StuckWorkerGame();
-            foreach (string line in new[] { "spawn Warehouse 10 10", "spawn Tent 14 10", "heap 14 10 Wood 7", "heap 14 10 Wood 3", "save twice" })
-            {
-                test.Run(line);
-            }
+            test.RunAll("spawn Warehouse 10 10", "spawn Tent 14 10", "heap 14 10 Wood 7", "heap 14 10 Wood 3", "save twice");
             Assert.Contains("loaded twice", test.Run("load twice"));
             Assert.DoesNotContain("Exception", test.Run("tick 1500"));
         }
@@ -165,11 +159,8 @@ namespace PC.Tests
         public void SaveAfterALoadInTheRunningGameLoads()
         {
             using StuckWorkerGame test = new StuckWorkerGame();
-            foreach (string line in new[] { "spawn Warehouse 10 10", "spawn Tent 14 10", "spawn Tent 14 12", "spawn Canteen 16 12",
-                "spawn Campfire 16 10", "res Firewood +60", "tick 3000", "save north", "tick 3000", "load north", "tick 3000" })
-            {
-                test.Run(line);
-            }
+            test.RunAll("spawn Warehouse 10 10", "spawn Tent 14 10", "spawn Tent 14 12", "spawn Canteen 16 12",
+                "spawn Campfire 16 10", "res Firewood +60", "tick 3000", "save north", "tick 3000", "load north", "tick 3000");
             Assert.DoesNotContain("same key", test.Run("save south"));
             Assert.Contains("loaded south", test.Run("load south"));
             Assert.DoesNotContain("Exception", test.Run("tick 1500"));
@@ -183,11 +174,8 @@ namespace PC.Tests
         public void LoadRightAfterNewRequestsPlaysOn()
         {
             using StuckWorkerGame test = new StuckWorkerGame();
-            foreach (string line in new[] { "spawn Warehouse 10 10", "spawn Warehouse 40 20", "spawn Tent 14 10", "spawn Tent 14 12",
-                "spawn Canteen 16 12", "tick 60", "demolish 40 20", "heap 14 10 Wood 7", "build Tent 20 14", "save late" })
-            {
-                test.Run(line);
-            }
+            test.RunAll("spawn Warehouse 10 10", "spawn Warehouse 40 20", "spawn Tent 14 10", "spawn Tent 14 12",
+                "spawn Canteen 16 12", "tick 60", "demolish 40 20", "heap 14 10 Wood 7", "build Tent 20 14", "save late");
             string loaded = test.Run("load late");
             Assert.Contains("loaded late", loaded);
             Assert.DoesNotContain("Object reference not set", loaded + test.Run("tick 600"));

@@ -103,6 +103,17 @@ namespace PC.Tests
             return output.ToString();
         }
 
+        /// <summary>
+        /// Runs the commands one after another, as typed.
+        /// </summary>
+        public void RunAll(params string[] lines)
+        {
+            foreach (string line in lines)
+            {
+                Run(line);
+            }
+        }
+
         public virtual void Dispose()
         {
             // No Game.Quit(): the engine's quit message is once a process, and later games in this test run would stall.
