@@ -553,19 +553,19 @@ namespace PC.Tests
     /// <summary>
     /// A game whose commands return the engine's errors too.
     /// </summary>
-    public class StuckWorkerGame : CitizensGame
+    public class EngineErrorsGame : CitizensGame
     {
-        public StuckWorkerGame()
+        public EngineErrorsGame()
         {
             RunShowsErrors = true;
         }
     }
 
-    public class StuckWorkerTests : IClassFixture<StuckWorkerGame>
+    public class StuckWorkerTests : IClassFixture<EngineErrorsGame>
     {
-        private readonly StuckWorkerGame Fixture;
+        private readonly EngineErrorsGame Fixture;
 
-        public StuckWorkerTests(StuckWorkerGame fixture)
+        public StuckWorkerTests(EngineErrorsGame fixture)
         {
             Fixture = fixture;
         }

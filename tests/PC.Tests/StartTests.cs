@@ -146,7 +146,7 @@ namespace PC.Tests
         [Fact]
         public void RequestListedTwiceLoadsAndPlaysOn()
         {
-            using StuckWorkerGame test = new StuckWorkerGame();
+            using EngineErrorsGame test = new EngineErrorsGame();
             test.RunAll("spawn Warehouse 10 10", "spawn Tent 14 10", "heap 14 10 Wood 7", "heap 14 10 Wood 3", "save twice");
             Assert.Contains("loaded twice", test.Run("load twice"));
             Assert.DoesNotContain("Exception", test.Run("tick 1500"));
@@ -158,7 +158,7 @@ namespace PC.Tests
         [Fact]
         public void SaveAfterALoadInTheRunningGameLoads()
         {
-            using StuckWorkerGame test = new StuckWorkerGame();
+            using EngineErrorsGame test = new EngineErrorsGame();
             test.RunAll("spawn Warehouse 10 10", "spawn Tent 14 10", "spawn Tent 14 12", "spawn Canteen 16 12",
                 "spawn Campfire 16 10", "res Firewood +60", "tick 3000", "save north", "tick 3000", "load north", "tick 3000");
             Assert.DoesNotContain("same key", test.Run("save south"));
@@ -173,7 +173,7 @@ namespace PC.Tests
         [Fact]
         public void LoadRightAfterNewRequestsPlaysOn()
         {
-            using StuckWorkerGame test = new StuckWorkerGame();
+            using EngineErrorsGame test = new EngineErrorsGame();
             test.RunAll("spawn Warehouse 10 10", "spawn Warehouse 40 20", "spawn Tent 14 10", "spawn Tent 14 12",
                 "spawn Canteen 16 12", "tick 60", "demolish 40 20", "heap 14 10 Wood 7", "build Tent 20 14", "save late");
             string loaded = test.Run("load late");
