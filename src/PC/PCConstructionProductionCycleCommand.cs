@@ -364,6 +364,15 @@ namespace PC
                         ResourcesUsed = true;
                         StartProductionCycle();
                     }
+                    else
+                    {
+                        // Only a start takes the builders waiting on site out of the queue, so a
+                        // refused one sends them back to their base.
+                        while (WaitingExecutorsQueue.ExecutorsReadyToWork.Count > 0)
+                        {
+                            WaitingExecutorsQueue.TakeReadyExecutor().ReturnToBase();
+                        }
+                    }
                 }
             }
         }

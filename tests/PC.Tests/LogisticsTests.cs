@@ -169,6 +169,9 @@ namespace PC.Tests
             Assert.Equal(EStructureType.RoadBuildCommand, Fixture.Tile(12, 20).Content.GetStructure().StructureType);
             Assert.Equal(0, Fixture.Resources.GetResourceAmount("Stone"));
 
+            // The line's price check is kept through a save and a load.
+            Fixture.Run("save road");
+            Assert.Contains("loaded road", Fixture.Run("load road"));
             Fixture.Run("res Stone +10");
             Assert.True(Fixture.RunUntil(() => Enumerable.Range(12, 2).All(x => Fixture.Tile(x, 20).Content.GetStructure().StructureType == EStructureType.Road), 1440));
             // The delivered materials are kept, and the price is taken once.

@@ -260,7 +260,7 @@ namespace PC.Logistics
             PCConstructionProductionCycleCommand command = GenericFactory.Create<PCConstructionProductionCycleCommand>(this);
             // The job can run only if the materials can be taken. When resources are short,
             // UseConstructionMaterials returns false and nothing is consumed.
-            command.AdditionalRunCondition = () => UseConstructionMaterials(command);
+            command.AdditionalRunCondition = UseConstructionMaterials;
             command.Initialize(structureInstance, this);
             
             command.AfterProductionCycleCreatedEventListeners += structureInstance.OnAfterConstructionProductionCycleCreated;
@@ -292,7 +292,7 @@ namespace PC.Logistics
         /// The price counter goes up even for roads that use no materials. This must stay paired
         /// with ReturnConstructionMaterials.
         /// </summary>
-        private bool UseConstructionMaterials(PCConstructionProductionCycleCommand command)
+        private bool UseConstructionMaterials()
         {
             if (LogisticManager.GetState().ShouldRoadUseMaterials(this))
             {
@@ -300,12 +300,6 @@ namespace PC.Logistics
                     ResourceManager.TakeResources(GetConstructionMaterials(), new Tuple<string, string>(EResourceChangeSourceType.Consumption.ToString(), "Construction of " + ProvideRoad.GetAssetID()));
                 else
                 {
-                    // Only a start takes the builders waiting on site out of the queue, so a
-                    // refused one sends them back to their base.
-                    while (command.WaitingExecutorsQueue.ExecutorsReadyToWork.Count > 0)
-                    {
-                        command.WaitingExecutorsQueue.TakeReadyExecutor().ReturnToBase();
-                    }
                     return false;
                 }
             }
