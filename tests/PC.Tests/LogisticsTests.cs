@@ -212,6 +212,31 @@ namespace PC.Tests
     }
 
     /// <summary>
+    /// Two warehouses at the same straight distance from the canteen: when one is demolished, the
+    /// other still supplies it.
+    /// </summary>
+    public class EqualDistanceWarehouseTests : IClassFixture<TestGame>
+    {
+        private readonly TestGame Fixture;
+
+        public EqualDistanceWarehouseTests(TestGame fixture)
+        {
+            Fixture = fixture;
+        }
+
+        [Fact]
+        public void CanteenIsFedAfterOneOfTwoEquallyNearWarehousesIsDemolished()
+        {
+            // The canteen at 14,4 is at squared distance 52 from both 10,10 and 18,10.
+            Fixture.RunAll("spawn Warehouse 10 10", "spawn Warehouse 40 20", "spawn Tent 14 14", "spawn Tent 16 14", "spawn Tent 44 24",
+                "spawn Canteen 14 4", "spawn Warehouse 18 10", "tick 60", "demolish 18 10");
+            int food = Fixture.Resources.GetResourceAmount("Food");
+            Assert.True(Fixture.RunUntil(() => Fixture.Resources.GetResourceAmount("Food") < food, 1440),
+                $"Food {food}: no Food for the canteen in 2 days");
+        }
+    }
+
+    /// <summary>
     /// Gathering in a game of its own: a gatherers' building and a marked area empty deposits, by
     /// the warehouse's scavengers in the work phase.
     /// </summary>

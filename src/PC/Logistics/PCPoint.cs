@@ -19,9 +19,9 @@ namespace PC.Logistics
         {
             public int Compare(PCLogisticPath x, PCLogisticPath y)
             {
-                // Routes with the same straight cost compare as equal, and SortedList treats them
-                // as one key, so Add throws for the second route of the same cost.
-                return x.StraightCost.CompareTo(y.StraightCost);
+                // Routes of the same straight cost are told apart by their instance, so each stays a
+                // key of its own, and a route still finds itself for removal.
+                return (x.StraightCost, x.GetInstanceID()).CompareTo((y.StraightCost, y.GetInstanceID()));
             }
         }
 
