@@ -28,6 +28,7 @@ namespace Host
         /// </summary>
         private void ExploreFlag(string[] words)
         {
+            RequireGame();
             if (words.Length != 1 && words.Length != 3)
             {
                 throw new ArgumentException("usage: explore [<x> <y>]");
@@ -64,6 +65,7 @@ namespace Host
         private void PointsOfInterest(string[] words)
         {
             const string usage = "poi [<x> <y> [<resource>]]";
+            RequireGame();
             if (words.Length > 4 || words.Length == 2)
             {
                 throw new ArgumentException("usage: " + usage);

@@ -123,6 +123,7 @@ namespace Host
         /// </summary>
         private void Road(string[] words)
         {
+            RequireGame();
             if (words.Length != 4 && words.Length != 6)
             {
                 throw new ArgumentException("usage: road <road> <x1> <y1> [<x2> <y2>]");
@@ -190,13 +191,16 @@ namespace Host
             {
                 throw new ArgumentException($"no road or road blueprint at {words[1]},{words[2]}");
             }
-            bool built = structure.StructureType == EStructureType.Road;
-            if (!Grid.DemountObjectAtTile(tile))
+            EStructureType before = structure.StructureType;
+            // The call answers whether a cancelled blueprint went at once; one whose delivered materials wait on heaps
+            // for the porters goes too, its tile left empty: what the game did is read from the structure.
+            Grid.DemountObjectAtTile(tile);
+            if (!structure.WasDisposed() && structure.StructureType == before)
             {
                 throw new ArgumentException($"the road at {words[1]},{words[2]} cannot be removed now");
             }
             Console.WriteLine($"{road.GetAssetID()} at {words[1]},{words[2]}: "
-                + (built ? "deconstructing" : "blueprint cancelled"));
+                + (structure.IsDuringDeconstruction() ? "deconstructing" : "blueprint cancelled"));
         }
 
         /// <summary>
@@ -280,6 +284,7 @@ namespace Host
         /// </summary>
         private void Gather(string[] words)
         {
+            RequireGame();
             if (words.Length == 5)
             {
                 PCTerrainGridTile first = LogisticsTile(words[1], words[2]);
@@ -309,6 +314,7 @@ namespace Host
         /// </summary>
         private void GatherOff(string[] words)
         {
+            RequireGame();
             if (words.Length != 3)
             {
                 throw new ArgumentException("usage: gather-off <group> <resource>");
@@ -335,6 +341,7 @@ namespace Host
         /// </summary>
         private void Derelict(string[] words)
         {
+            RequireGame();
             if (words.Length == 4)
             {
                 PCBuildingManager buildings = Game.Container.Resolve<PCBuildingManager>();

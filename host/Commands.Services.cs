@@ -321,7 +321,7 @@ namespace Host
             List<string> lines = new List<string>();
             foreach (string save in command.ListSaves() ?? Enumerable.Empty<string>())
             {
-                VMSerializationSaveDataMeta meta = command.Run(save);
+                VMSerializationSaveDataMeta meta = RunMetaCommand(command, save);
                 string kind = meta?.Meta == null ? "unreadable"
                     : IsTrue(meta.Meta, command.Settings.MetaKeyQuicksave) ? "quicksave"
                     : IsTrue(meta.Meta, command.Settings.MetaKeyAutosave) ? "autosave" : "save";
@@ -393,23 +393,31 @@ namespace Host
         private VMSerializationSaveDataMeta ReadMeta(string name)
         {
             VMReadMetaCommand command = Resolve<VMSerializableScriptableObject.VMGenericFactory>().Create<VMReadMetaCommand>(Resolve<PCSaveSlotsManager>());
-            VMSerializationSaveDataMeta meta;
-            try
-            {
-                meta = command.Run(name);
-            }
-            catch (Newtonsoft.Json.JsonException e)
-            {
-                // A meta block cut inside decompresses in part, and the game's read throws.
-                meta = null;
-                Console.WriteLine(e.Message);
-            }
+            VMSerializationSaveDataMeta meta = RunMetaCommand(command, name);
             UnityEngine.Object.DestroyImmediate(command);
             if (meta?.Meta == null)
             {
                 throw new ArgumentException($"save '{name}' has no readable meta");
             }
             return meta;
+        }
+
+        /// <summary>
+        /// The game's read of a save's meta; where a cut save makes it throw, prints the game's reason and gives null.
+        /// </summary>
+        private static VMSerializationSaveDataMeta RunMetaCommand(VMReadMetaCommand command, string name)
+        {
+            try
+            {
+                return command.Run(name);
+            }
+            catch (Exception e) when (e is FormatException || e is Newtonsoft.Json.JsonException)
+            {
+                // Cut in its header, the save's meta length is no number (Int32.Parse); cut inside its meta, the
+                // meta block decompresses in part and its JSON ends early.
+                Console.WriteLine($"{name}: {e.Message}");
+                return null;
+            }
         }
     
         private string Mods()
