@@ -227,6 +227,7 @@ namespace Host
 
         private void Place(string[] words, bool instant)
         {
+            RequireGame();
             string usage = $"{words[0]} <building> <x> <y> [rotation 0-3]";
             if (words.Length < 4 || words.Length > 5)
             {

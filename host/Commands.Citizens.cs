@@ -110,6 +110,7 @@ namespace Host
         /// </summary>
         private void Kill(string[] words)
         {
+            RequireGame();
             if (words.Length != 3)
             {
                 throw new ArgumentException("usage: kill <tribe> <n>");
@@ -128,6 +129,7 @@ namespace Host
         private void Tribe(string[] words)
         {
             const string usage = "usage: tribe arrive <n> | tribe emerge | tribe <id> xp <n> | tribe <id> upgrade <skill> | tribe <id> leader <leader> | tribe <id> unrest <n>";
+            RequireGame();
             if (words.Length == 2 && words[1] == "emerge" || words.Length == 3 && words[1] == "arrive")
             {
                 PCCitizenManagerState state = CitizenManager.GetState();
@@ -200,6 +202,7 @@ namespace Host
         /// </summary>
         private void Sick(string[] words)
         {
+            RequireGame();
             if (words.Length != 3)
             {
                 throw new ArgumentException("usage: sick <district> <n>");
@@ -216,6 +219,7 @@ namespace Host
         /// </summary>
         private void Cure(string[] words)
         {
+            RequireGame();
             if (words.Length != 2)
             {
                 throw new ArgumentException("usage: cure <district>");
@@ -233,6 +237,7 @@ namespace Host
         /// </summary>
         private void MoveCitizens(string[] words)
         {
+            RequireGame();
             if (words.Length != 5)
             {
                 throw new ArgumentException("usage: move-citizens <from district> <to district> <tribe> <n>");
@@ -281,6 +286,7 @@ namespace Host
         /// </summary>
         private void AutoAssign(string[] words)
         {
+            RequireGame();
             if (words.Length != 3 || words[2] != "on" && words[2] != "off")
             {
                 throw new ArgumentException("usage: autoassign <district> on|off");
@@ -302,6 +308,7 @@ namespace Host
         /// </summary>
         private void Wall(string[] words)
         {
+            RequireGame();
             if (words.Length < 5 || words.Length % 2 == 0)
             {
                 throw new ArgumentException("usage: wall <x1> <y1> <x2> <y2> [<x> <y> ...]");

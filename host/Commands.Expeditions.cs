@@ -203,6 +203,7 @@ namespace Host
         private void Camp(string[] words)
         {
             const string usage = "usage: camp [<x> <y> <tx> <ty>]";
+            RequireGame();
             if (words.Length == 5)
             {
                 PCTerrainGridTile from = TileAt(words, 1, usage);
