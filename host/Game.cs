@@ -326,12 +326,14 @@ namespace Host
 
         /// <summary>
         /// One frame; in the engine a frame lasts long enough for the path searches that it
-        /// started on pool threads to end, so the next frame waits for them.
+        /// started on pool threads to end, and a save is written in a few frames, so the next
+        /// frame waits for them.
         /// </summary>
         private void RunFrame()
         {
             PlayerLoopRunner.RunFrame(FrameTime);
             PC.TerrainGrid.PCAStar.WaitForRunningSearches();
+            WaitWhileSaving();
         }
 
         public IReadOnlyList<PCLevelGeneratorLoader.SectionData> MapSquares()

@@ -198,17 +198,29 @@ namespace PC.Tests
         }
 
         /// <summary>
-        /// The timer's autosave, written while the saves are listed and read, keeps its own name.
+        /// The timer's autosave, written while the saves are listed and read (from the game's
+        /// EventAfterGameSaved, raised before the file is written), keeps its own name.
         /// </summary>
         [Fact]
         public void AutosaveDuringTheSavesListKeepsItsName()
         {
             Fixture.Run("save keepA");
             Fixture.Run("save keepB");
-            Assert.True(Fixture.RunUntil(() => Fixture.Game.GameManager.IsSaving(), 2 * 61 * 60, 1));
-            Fixture.Run("saves");
-            Fixture.Run("meta keepA");
-            Fixture.Game.WaitWhileSaving();
+            bool listed = false;
+            Action list = () =>
+            {
+                Fixture.RunAll("saves", "meta keepA");
+                listed = true;
+            };
+            Fixture.Game.GameManager.EventAfterGameSaved += list;
+            try
+            {
+                Assert.True(Fixture.RunUntil(() => listed, 2 * 61 * 60));
+            }
+            finally
+            {
+                Fixture.Game.GameManager.EventAfterGameSaved -= list;
+            }
             Assert.Contains("Autosave = False", Fixture.Run("meta keepA"));
             Assert.Contains("Autosave = False", Fixture.Run("meta keepB"));
         }
