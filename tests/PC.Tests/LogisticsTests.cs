@@ -295,23 +295,31 @@ namespace PC.Tests
             Assert.True(Fixture.RunUntil(() => Fixture.Run("heap 14 14").Contains("none"), 720),
                 Fixture.Run("heap 14 14") + " after a day");
             Assert.True(Fixture.Resources.GetResourceAmount("Food") < food, "no Food for the canteen on day 1");
-            // A worker done on the deposit carries his loot home before he chooses what to do next,
-            // so his walk to a meal or the campfire is not taken over by the carrying: both workers
-            // come to work each day.
+            // A worker whose scavenge ends outside the work phase is let go on the deposit, to eat or rest,
+            // and his loot waits on the heaps for the next shift's porters: in the Leisure phase only the
+            // workers still on a deposit are in Work, and each day a worker let go eats.
             for (int day = 2; day <= 4; day++)
             {
-                Fixture.RunUntil(() => !Fixture.Run("citizens").Contains("schedule Phase_Work"), 720, 30);
-                Fixture.RunUntil(() => Fixture.Run("citizens").Contains("schedule Phase_Work"), 720, 30);
-                Fixture.Game.RunFrames(150);
-                string citizens = Fixture.Run("citizens");
-                Assert.True(citizens.Contains("Work=2"), $"day {day}: {citizens}");
+                Fixture.RunUntil(() => Fixture.Run("status").Contains($", day {day},") && Fixture.Run("citizens").Contains("schedule Phase_Leisure"), 1440, 30);
+                bool ate = false;
+                for (string citizens = Fixture.Run("citizens"); citizens.Contains("schedule Phase_Leisure"); citizens = Fixture.Run("citizens"))
+                {
+                    int working = int.Parse("0" + System.Text.RegularExpressions.Regex.Match(citizens, @"activities [^,]*?Work=(\d+)").Groups[1].Value);
+                    int onDeposits = new[] { "building 8 16", "building 10 17", "building 12 18" }
+                        .Sum(line => int.Parse(System.Text.RegularExpressions.Regex.Match(Fixture.Run(line), @"workers (\d+)/").Groups[1].Value));
+                    Assert.True(working <= onDeposits, $"day {day}: {working} in Work, {onDeposits} on the deposits: {citizens}");
+                    ate |= Fixture.Citizens.GetState().Citizens.Any(citizen => citizen.Workplace != null
+                        && citizen.NeedManager.CurrentExecutionCommand?.ActivityInstance.Asset.Data.ID == "Eat");
+                    Fixture.Game.RunFrames(30);
+                }
+                Assert.True(ate, $"day {day}: no warehouse worker ate in the Leisure phase");
             }
         }
     }
 
     /// <summary>
-    /// A warehouse worker killed while he scavenges: his scavenge locks his activity, so he dies
-    /// when it ends.
+    /// A warehouse worker killed while he scavenges a derelict: his scavenge and the carry of its
+    /// loot lock his activity, so he dies once home.
     /// </summary>
     public class DeadScavengerTests : IClassFixture<DistrictGame>
     {
@@ -325,13 +333,16 @@ namespace PC.Tests
         [Fact]
         public void WorkerKilledWhileHeScavengesDoesNotHoldTheCanteensFood()
         {
-            // The kill takes the free citizens at once and then the worker on the deposit, who
-            // dies when his scavenge ends; the other worker and the one added carry on.
-            Fixture.RunAll("spawn Tent 16 14", "tribe arrive 4", "spawn StoneDeposit 8 16", "spawn TreeDeposit 10 17",
-                "spawn StoneDeposit 12 18", "gather 7 15 13 19", "tick 180", "kill Settlers_0 9", "tick 360", "workers 10 10 +1");
+            // The kill takes the free citizens at once and then a worker on the derelict, who dies
+            // after carrying his loot home (a derelict's loot is its scavenger's to carry, also
+            // outside the work phase); the other worker and the one added carry on.
+            int planks = Fixture.Resources.GetResourceAmount("Planks");
+            Fixture.RunAll("spawn Tent 16 14", "tribe arrive 4", "derelict Ruin 8 13", "scavenge 8 13", "tick 180", "kill Settlers_0 9",
+                "tick 360", "workers 10 10 +1");
             int food = Fixture.Resources.GetResourceAmount("Food");
             Assert.True(Fixture.RunUntil(() => Fixture.Resources.GetResourceAmount("Food") < food, 4320),
                 $"no Food for the canteen in 6 days, {Fixture.Citizens.GetTotalCitizenCount()} citizens left");
+            Assert.Equal(planks + 10, Fixture.Resources.GetResourceAmount("Planks"));
         }
     }
 

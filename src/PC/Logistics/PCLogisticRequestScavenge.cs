@@ -32,6 +32,7 @@ namespace PC.Logistics
         [Inject] private PCTechTreeManager    TechTreeManager;
         [Inject] private PCCitizenNeedsDataManager NeedsDataManager;
         [Inject] private PCResourceSet.Factory ResourceSetFactory;
+        [Inject] private PCCitizenScheduleManager SchedulerManager;
 
         [field: SerializeField] public PCResourceSet ResourcesToScavenge { get; private set; }
         [SerializeField] private PCResourceDepositInstance      DepositInstance;
@@ -314,7 +315,14 @@ namespace PC.Logistics
             PCLogisticRequest requestToExecute = heapManager.GetProvider().Requests.FirstOrDefault(request => request.State == ELogisticRequestState.Waiting && request.Executor == null && request is PCLogisticRequestResourceFromHeap 
                 && ((PCLogisticRequestResourceFromHeap) request).Resource == totalResource.ValueByResource.FirstOrDefault(r => r.Value > 0).Key);
 
-            if (requestToExecute)
+            // Outside the work shift he is released and the heap waits for the next shift's
+            // porters; a derelict's loot is still his to carry, as its tokens resolve on delivery.
+            if (requestToExecute && !ProviderDerelictModulesController && SchedulerManager.Phase != "Phase_Work"
+                && !Executor.ExecutorBase.RelatedWorkforce.IsEmergencyShiftActive && !Executor.ExecutorBase.RelatedWorkforce.IgnorePhases)
+            {
+                Executor.Release();
+            }
+            else if (requestToExecute)
             {
                 PCLogisticRequestResourceFromHeap request = requestToExecute as PCLogisticRequestResourceFromHeap;
                 
