@@ -23,6 +23,15 @@ namespace Host
         {
             JobCommands["expedition"] = Expedition;
             JobCommands["camp"] = Camp;
+            // A loaded game's slots are new ones: the host listens to each as it listens to a slot it sends.
+            Game.GameManager.EventGameStarting += () => Game.GameManager.EventGameReadyToPlay += () =>
+            {
+                foreach (PCBuildingFunctionModuleExpeditionHandlerExpeditionSlot slot in Game.Container.Resolve<PCBuildingManager>().GetState()
+                    .CreatedStructures.ExpeditionHandlersInstances.SelectMany(handler => handler.ExpeditionSlots))
+                {
+                    slot.EventNonSerializedExpeditionReturned += ExpeditionReturned(slot);
+                }
+            };
         }
 
         /// <summary>

@@ -144,4 +144,26 @@ namespace PC.Tests
             Assert.Equal("Phase_Leisure", schedule.Phase);
         }
     }
+
+    public class ExpeditionLoadTests : IClassFixture<ExpeditionGame>
+    {
+        private readonly ExpeditionGame Fixture;
+
+        public ExpeditionLoadTests(ExpeditionGame fixture)
+        {
+            Fixture = fixture;
+        }
+
+        [Fact]
+        public void ExpeditionSavedAndLoadedWhileAwayReportsItsReturn()
+        {
+            Fixture.Run("expedition 14 10 44 10 Settlers:2 5");
+            Assert.True(Fixture.RunUntil(() => Fixture.Run("expedition 14 10").Contains("camp at 44,10"), 2000, 20));
+            Fixture.Run("save away");
+            Assert.Contains("loaded away", Fixture.Run("load away"));
+            Assert.Contains("called back", Fixture.Run("expedition 14 10 return"));
+            Assert.True(Fixture.RunUntil(() => !Fixture.Slot.IsInUse, 1200, 20));
+            Assert.Contains("last return: 2 citizens back in", Fixture.Run("expedition 14 10"));
+        }
+    }
 }
