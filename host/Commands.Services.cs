@@ -45,6 +45,7 @@ namespace Host
             JobCommands["mod"] = words => Console.WriteLine(ActivateMod(words));
             JobCommands["autosave"] = words => Console.WriteLine(AutoSave());
             JobCommands["volume"] = words => Console.WriteLine(Volume(words));
+            JobCommands["bind"] = words => Console.WriteLine(Bind(words));
             JobCommands["resolution"] = words => Console.WriteLine(ScreenResolution(words));
             JobCommands["view"] = words => Console.WriteLine(View());
             JobCommands["telemetry"] = words => Console.WriteLine($"telemetry: {(Resolve<PCTelemetryManager>().HostIsInitialized ? "connected" : "not connected")}");
@@ -516,6 +517,42 @@ namespace Host
             return $"volume {category}: {volume.ToString("0.##", CultureInfo.InvariantCulture)}{(audio.GetMuteState(category) ? " (muted)" : "")}\n"
                 + $"playing: music {(music.CurrentSong ? music.CurrentSong.name : "none")} (mood {music.CurrentMusicMood}), ambient {audio.AudioModulePhaseAmbients.CurrentAmbientEmitter?.Cue?.name ?? "none"}"
                 + $" (pitch {Exposed(ambient.ExposedParameterPitchKey)}, pitch bend {Exposed(ambient.ExposedParameterPitchBendKey)})";
+        }
+
+        /// <summary>
+        /// bind [&lt;action&gt; &lt;KeyCode&gt; [secondary]|defaults]: the controls screen's key bindings of
+        /// the customizable actions; a key is rebound in every keyboard map that holds the action
+        /// and kept in the preferences. Prints each action's primary and secondary key as the game holds them.
+        /// </summary>
+        private string Bind(string[] words)
+        {
+            RequireGame();
+            PCInputManager input = Resolve<PCInputManager>();
+            List<PCInputActionBindingHelper> actions = input.CustomizableActionsAndMapCategories;
+            string Binding(PCInputActionBindingHelper action) => $"{action.ActionName}: {action.CurrentKeyCodePrimary}, secondary {action.CurrentKeyCodeSecondary}";
+            if (words.Length == 2 && words[1] == "defaults")
+            {
+                input.RestoreDefaultBindings();
+            }
+            else if (words.Length > 1)
+            {
+                // The action's name is all the words between bind and the key, the key the last word but a trailing secondary.
+                bool primary = words.Length < 4 || words[words.Length - 1] != "secondary";
+                int keyIndex = primary ? words.Length - 1 : words.Length - 2;
+                string name = string.Join(" ", words.Skip(1).Take(keyIndex - 1));
+                PCInputActionBindingHelper action = actions.Find(helper => helper.ActionName == name);
+                if (action == null)
+                {
+                    throw new ArgumentException($"usage: bind [<action> <KeyCode> [secondary]|defaults]; no customizable action '{name}' (known: {string.Join(", ", actions.Select(helper => helper.ActionName))})");
+                }
+                if (!Enum.IsDefined(typeof(KeyCode), words[keyIndex]))
+                {
+                    throw new ArgumentException($"'{words[keyIndex]}' is no key (known: {string.Join(", ", Enum.GetNames(typeof(KeyCode)))})");
+                }
+                input.ChangeInputBinding(name, (KeyCode)Enum.Parse(typeof(KeyCode), words[keyIndex]), primary);
+                return Binding(action);
+            }
+            return string.Join("\n", actions.Select(Binding));
         }
 
         /// <summary>

@@ -304,5 +304,25 @@ namespace PC.Tests
             errors.Wait();
             return output;
         }
+
+        [Fact]
+        public void KeyBindingIsKeptAcrossTwoStartsUntilDefaults()
+        {
+            string standInData = Path.Combine(Path.GetTempPath(), "pc-settings-tests-" + Guid.NewGuid().ToString("N"));
+            try
+            {
+                Assert.Contains("Pause Time: Z, secondary X", RunHost(standInData, "new Default 1234\nbind Pause Time Z\nbind Pause Time X secondary\nquit\n"));
+                string second = RunHost(standInData, "new Default 1234\nbind\nbind defaults\nquit\n");
+                Assert.Contains("Pause Time: Z, secondary X", second);
+                Assert.Contains("Pause Time: None, secondary None", second);
+            }
+            finally
+            {
+                if (Directory.Exists(standInData))
+                {
+                    Directory.Delete(standInData, true);
+                }
+            }
+        }
     }
 }
