@@ -180,6 +180,37 @@ namespace PC.Tests
     }
 
     /// <summary>
+    /// Road blueprints cancelled before their start, in a game of their own, so that the road's price
+    /// counter starts at 0.
+    /// </summary>
+    public class RoadBlueprintCancelTests : IClassFixture<DistrictGame>
+    {
+        private readonly DistrictGame Fixture;
+
+        public RoadBlueprintCancelTests(DistrictGame fixture)
+        {
+            Fixture = fixture;
+        }
+
+        [Fact]
+        public void BlueprintsCancelledBeforeTheirStartGiveNoPriceBackAndTheNextLinePaysIt()
+        {
+            int stone = Fixture.Resources.GetResourceAmount("Stone");
+            for (int i = 0; i < 4; i++)
+            {
+                Fixture.Run("road DirtRoad 12 20");
+                Assert.StartsWith("DirtRoad at 12,20: blueprint cancelled", Fixture.Run("unroad 12 20"));
+            }
+            Assert.Equal(stone, Fixture.Resources.GetResourceAmount("Stone"));
+
+            Fixture.Run("road DirtRoad 12 20 13 20");
+            Assert.True(Fixture.RunUntil(() => Enumerable.Range(12, 2).All(x => Fixture.Tile(x, 20).Content.GetStructure().StructureType == EStructureType.Road), 4000));
+            // Each tile's Stone*1 and the line's price, Stone*1.
+            Assert.Equal(stone - 3, Fixture.Resources.GetResourceAmount("Stone"));
+        }
+    }
+
+    /// <summary>
     /// Hauling in a game of its own: the warehouse's porters empty a heap into stock early in the game,
     /// before other jobs keep them busy.
     /// </summary>

@@ -546,7 +546,9 @@ namespace PC.Logistics
         {
             command.FinishCanceledConstructionCommand();
 
-            ReturnConstructionMaterials();
+            // Only a started command took the price; the start marks it for deconstruction.
+            if (command.NeedDeconstructionAfterCancel)
+                ReturnConstructionMaterials();
             LogisticManager.RecalculatePaths();
             LogisticManager.GetState().InvokeEventLogisticRoadConstructionCanceled(this, command);
         }
