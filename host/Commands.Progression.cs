@@ -410,7 +410,7 @@ namespace Host
         /// </summary>
         private void Tokens(string[] words)
         {
-            List<string> lines = Get<PCCitizenManager>().GetState().Citizens.Where(citizen => citizen.TokensController.GetTokens().Count > 0)
+            List<string> lines = Get<PCCitizenManager>().GetState().Citizens.Where(citizen => citizen.TokensController.GetTokens().Count > 0 || citizen.TokensController.TokenExecutionState.Count > 0)
                 .Select(citizen => $"citizen {citizen.ID} collected {string.Join(" ", citizen.TokensController.GetTokens().Select(token => token.GetId()))}; resolved: "
                     + string.Join(", ", citizen.TokensController.TokenExecutionState.Select(pair => $"{pair.Key.GetId()}={(pair.Value ? "executed" : "skipped")}"))).ToList();
             Console.WriteLine(lines.Count > 0 ? string.Join("\n", lines) : "no citizen has collected a token");

@@ -424,4 +424,38 @@ namespace PC.Tests
             Assert.Contains("modules OldRadio=Scavenged, left nothing", Fixture.Run("derelict 13 8"));
         }
     }
+
+    /// <summary>
+    /// A derelict's token in a game of its own, with one warehouse worker, who scavenges and then hauls.
+    /// </summary>
+    public class TokenLoadTests : IClassFixture<LogisticsGame>
+    {
+        private readonly LogisticsGame Fixture;
+
+        public TokenLoadTests(LogisticsGame fixture)
+        {
+            Fixture = fixture;
+        }
+
+        [Fact]
+        public void ResolvedTokenDoesNotRunAgainAfterALoad()
+        {
+            Fixture.Run("workers 10 10 -1");
+            int wood = Fixture.Resources.GetResourceAmount("Wood");
+            Fixture.Run("derelict Ruin 8 13");
+            Assert.Contains("scavenging yes", Fixture.Run("scavenge 8 13"));
+            // The crate's Wood*10 and Token_Scrap's Wood 5, resolved on his delivery.
+            Fixture.RunUntil(() => Fixture.Resources.GetResourceAmount("Wood") >= wood + 15 && Fixture.Run("derelict 8 13").Contains("scavenging no"));
+            Assert.Contains("Token_Scrap=executed", Fixture.Run("tokens"));
+
+            Fixture.Run("save token");
+            Assert.Contains("loaded token", Fixture.Run("load token"));
+            // His next delivery runs his tokens: none was collected since, so Wood stays.
+            int planks = Fixture.Resources.GetResourceAmount("Planks");
+            Fixture.Run("heap 10 10 Planks 8");
+            Fixture.RunUntil(() => Fixture.Resources.GetResourceAmount("Planks") >= planks + 8);
+            Assert.Equal(planks + 8, Fixture.Resources.GetResourceAmount("Planks"));
+            Assert.Equal(wood + 15, Fixture.Resources.GetResourceAmount("Wood"));
+        }
+    }
 }

@@ -92,6 +92,7 @@ namespace PC.Tokens
 
         public void ClearTokens()
         {
+            CollectedTokens.Clear();
         }
 
         public static void AssignDerelictTokens(PCLogisticRequestExecutor executor, PCBuildingDerelictModulesController derelictModulesController)
