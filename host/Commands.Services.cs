@@ -358,7 +358,6 @@ namespace Host
         /// </summary>
         private string QuickLoad()
         {
-            Game.WaitWhileSaving();
             string quickSave = Resolve<PCSaveSlotsManager>().GetQuickSaveID();
             if (quickSave == null)
             {
@@ -378,7 +377,6 @@ namespace Host
                 throw new ArgumentException("usage: meta <save name>");
             }
             string name = string.Join(" ", words.Skip(1));
-            Game.WaitWhileSaving();
             if (!Game.GameManager.IsSaveExist(name))
             {
                 throw new ArgumentException($"no save '{name}'");

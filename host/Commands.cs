@@ -83,8 +83,10 @@ namespace Host
                         break;
                 }
             }
-            catch (ArgumentException e)
+            catch (Exception e) when (e is ArgumentException || e is FormatException || e is Newtonsoft.Json.JsonException)
             {
+                // The last two are a cut save's, whose meta the game reads for quicksave, quickload and autosave
+                // as it lists every save (see RunMetaCommand): the game's reason is printed and the game goes on.
                 Console.WriteLine(e.Message);
             }
             return true;
@@ -153,7 +155,6 @@ namespace Host
 
         private void Load(string name)
         {
-            Game.WaitWhileSaving();
             if (!Game.GameManager.IsSaveExist(name))
             {
                 throw new ArgumentException($"no save '{name}'");

@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using Host;
 using I2.Loc;
+using IXRANEX;
 using PC.Extensions;
 using PC.Mods;
 using PC.Onboarding;
@@ -198,31 +199,21 @@ namespace PC.Tests
         }
 
         /// <summary>
-        /// The timer's autosave, written while the saves are listed and read (from the game's
-        /// EventAfterGameSaved, raised before the file is written), keeps its own name.
+        /// autosave lists the saves right after starting its save, whose file a worker thread writes under the
+        /// name that each meta read of the list sets: the list waits for it and shows the new autosave.
         /// </summary>
         [Fact]
         public void AutosaveDuringTheSavesListKeepsItsName()
         {
-            Fixture.Run("save keepA");
-            Fixture.Run("save keepB");
-            bool listed = false;
-            Action list = () =>
-            {
-                Fixture.RunAll("saves", "meta keepA");
-                listed = true;
-            };
-            Fixture.Game.GameManager.EventAfterGameSaved += list;
-            try
-            {
-                Assert.True(Fixture.RunUntil(() => listed, 2 * 61 * 60));
-            }
-            finally
-            {
-                Fixture.Game.GameManager.EventAfterGameSaved -= list;
-            }
-            Assert.Contains("Autosave = False", Fixture.Run("meta keepA"));
-            Assert.Contains("Autosave = False", Fixture.Run("meta keepB"));
+            // After the timer's autosave the next is a minute away and its cooldown over in 10 s: autosave saves.
+            bool saved = false;
+            Action onSaved = () => saved = true;
+            Fixture.Game.GameManager.EventAfterGameSaved += onSaved;
+            Fixture.RunUntil(() => saved, 2 * 61 * 60);
+            Fixture.Game.GameManager.EventAfterGameSaved -= onSaved;
+            Fixture.Game.RunFrames(61 * 10);
+            List<string> before = AutosaveEntries(Fixture.Run("saves"));
+            Assert.Single(AutosaveEntries(Fixture.Run("autosave")).Except(before));
         }
 
         private static List<string> AutosaveEntries(string saves)
@@ -256,6 +247,31 @@ namespace PC.Tests
 
             Assert.Contains("loaded plain", Fixture.Run("load plain"));
             Assert.DoesNotContain("Choice_Radio_Shipwrights", Fixture.Run("event Hub_Radio"));
+        }
+
+        [Fact]
+        public void CutQuickSaveIsReportedByQuickSaveQuickLoadAndAutosave()
+        {
+            Fixture.Run("quicksave");
+            string quickSave = Path.Combine(VMSaveLoadCommandAbstract.GetSaveDirectory(Fixture.Resolve<VMSaveLoadSettings>()), Fixture.Resolve<PCSaveSlotsManager>().GetQuickSaveID() + ".sav");
+            byte[] whole = File.ReadAllBytes(quickSave);
+            try
+            {
+                // Cut in its header, and inside its meta.
+                foreach ((int length, string reason) in new[] { (4, "was not in a correct format"), (300, "Path '") })
+                {
+                    File.WriteAllBytes(quickSave, whole.Take(length).ToArray());
+                    Fixture.Game.RunFrames(61 * 10);
+                    Assert.Contains(reason, Fixture.Run("quicksave"));
+                    Assert.Contains(reason, Fixture.Run("quickload"));
+                    Assert.Contains(reason, Fixture.Run("autosave"));
+                }
+            }
+            finally
+            {
+                File.Delete(quickSave);
+            }
+            Assert.Contains("time: tick", Fixture.Run("status"));
         }
     }
 

@@ -117,8 +117,6 @@ namespace PC.Tests
         public virtual void Dispose()
         {
             // No Game.Quit(): the engine's quit message is once a process, and later games in this test run would stall.
-            // An autosave may still be writing into the folder.
-            Game.WaitWhileSaving();
             Environment.SetEnvironmentVariable("UNITY_STANDIN_DATA", null);
             if (Directory.Exists(StandInData))
             {
