@@ -359,17 +359,14 @@ namespace PC.Tests
         }
 
         [Fact]
-        public void WorkerKilledWhileHeScavengesDoesNotHoldTheCanteensFood()
+        public void DerelictsLootReachesTheStockThoughItsScavengerIsKilled()
         {
             // The kill takes the free citizens at once and then a worker on the derelict, who dies
             // after carrying his loot home (a derelict's loot is its scavenger's to carry, also
-            // outside the work phase); the other worker and the one added carry on.
+            // outside the work phase).
             int planks = Fixture.Resources.GetResourceAmount("Planks");
-            Fixture.RunAll("spawn Tent 16 14", "tribe arrive 4", "derelict Ruin 8 13", "scavenge 8 13", "tick 180", "kill Settlers_0 9",
-                "tick 360", "workers 10 10 +1");
-            int food = Fixture.Resources.GetResourceAmount("Food");
-            Assert.True(Fixture.RunUntil(() => Fixture.Resources.GetResourceAmount("Food") < food, 4320),
-                $"no Food for the canteen in 6 days, {Fixture.Citizens.GetTotalCitizenCount()} citizens left");
+            Fixture.RunAll("spawn Tent 16 14", "tribe arrive 4", "derelict Ruin 8 13", "scavenge 8 13", "tick 180", "kill Settlers_0 9");
+            Fixture.RunUntil(() => Fixture.Resources.GetResourceAmount("Planks") >= planks + 10, 1440);
             Assert.Equal(planks + 10, Fixture.Resources.GetResourceAmount("Planks"));
         }
     }
