@@ -372,6 +372,35 @@ namespace PC.Tests
     }
 
     /// <summary>
+    /// A gathering area beside a warehouse whose Stone is 5 below its limit: loot left on the deposit's
+    /// heap outside the work shift keeps the room its scavenger reserved, so the stock never goes over its limit.
+    /// </summary>
+    public class GatheringLimitTests : IClassFixture<TestGame>
+    {
+        private readonly TestGame Fixture;
+
+        public GatheringLimitTests(TestGame fixture)
+        {
+            Fixture = fixture;
+        }
+
+        [Fact]
+        public void StoneStaysWithinItsLimitWhileAnAreaIsGathered()
+        {
+            Fixture.RunAll("new Default 77", "res Stone +25", "spawn Warehouse 20 18");
+            Assert.Contains("Stone=295 (limit 300)", Fixture.Run("res Stone +190"));
+            Fixture.RunAll("spawn StoneDeposit 24 22", "gather 24 22 24 22");
+            for (int i = 0; i < 36; i++)
+            {
+                Fixture.Run("tick 50");
+                string stone = Fixture.Run("res Stone");
+                Assert.True(Fixture.Resources.GetResourceAmount("Stone") <= 300, $"after {(i + 1) * 50} frames: {stone}");
+            }
+            Assert.Equal(300, Fixture.Resources.GetResourceAmount("Stone"));
+        }
+    }
+
+    /// <summary>
     /// Derelicts in a game of their own, early, while the citizens are fed: one scavenged, one
     /// approached for its event and then scavenged.
     /// </summary>

@@ -45,6 +45,9 @@ namespace PC.Logistics
         public PCLogisticRequestResourceFromHeap.ESourceType SourceType = PCLogisticRequestResourceFromHeap.ESourceType.Production;
 
         [SerializeField] private bool UsedAsIncoming;
+        // Room in stock held for the loot that a scavenger let go outside the work shift left on the heap.
+        [SerializeField] private IPCBuildingFunctionModuleResourceLimitHandlerProvider LootRoomHandler;
+        [SerializeField] private int LootRoom;
 
         public override ILogisticPoint Provider
         {
@@ -190,6 +193,8 @@ namespace PC.Logistics
 					// amount must not change in between.
 					this.Resource.IncomingValue += this.ExecutingAmount;
 				}
+				// The load now counts as incoming, so the room held for the loot is freed.
+				this.FreeRoomForLoot();
 
 				this.BalanceType = this.Heap.IsFromProductionActivity()
 					? EResourceChangeSourceType.ProductionSupply
@@ -327,9 +332,29 @@ namespace PC.Logistics
 	        }
         }
 
+        /// <summary>
+        /// Keeps room in stock for loot left on the heap until a pickup counts it as incoming.
+        /// </summary>
+        public void HoldRoomForLoot(IPCBuildingFunctionModuleResourceLimitHandlerProvider handler, int amount)
+        {
+            this.LootRoomHandler = handler;
+            this.LootRoom += amount;
+            handler.ResourceLimitHandler.ReserveResource(this.Resource, amount);
+        }
+
+        private void FreeRoomForLoot()
+        {
+            if (this.LootRoom > 0)
+            {
+                this.LootRoomHandler.ResourceLimitHandler.UnreserveResource(this.Resource, this.LootRoom);
+                this.LootRoom = 0;
+            }
+        }
+
         protected override void Canceled()
         {
             base.Canceled();
+            this.FreeRoomForLoot();
 
 			// Goods taken at start go back to the heap so nothing is lost on cancellation.
 			if (this.hasSupplies)
@@ -341,6 +366,7 @@ namespace PC.Logistics
 
 		public override void Dispose()
 		{
+			this.FreeRoomForLoot();
 			if (this.hasSupplies)
 			{
 				this.hasSupplies = false;

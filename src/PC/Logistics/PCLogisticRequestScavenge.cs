@@ -315,14 +315,7 @@ namespace PC.Logistics
             PCLogisticRequest requestToExecute = heapManager.GetProvider().Requests.FirstOrDefault(request => request.State == ELogisticRequestState.Waiting && request.Executor == null && request is PCLogisticRequestResourceFromHeap 
                 && ((PCLogisticRequestResourceFromHeap) request).Resource == totalResource.ValueByResource.FirstOrDefault(r => r.Value > 0).Key);
 
-            // Outside the work shift he is released and the heap waits for the next shift's
-            // porters; a derelict's loot is still his to carry, as its tokens resolve on delivery.
-            if (requestToExecute && !ProviderDerelictModulesController && SchedulerManager.Phase != "Phase_Work"
-                && !Executor.ExecutorBase.RelatedWorkforce.IsEmergencyShiftActive && !Executor.ExecutorBase.RelatedWorkforce.IgnorePhases)
-            {
-                Executor.Release();
-            }
-            else if (requestToExecute)
+            if (requestToExecute)
             {
                 PCLogisticRequestResourceFromHeap request = requestToExecute as PCLogisticRequestResourceFromHeap;
                 
@@ -330,6 +323,22 @@ namespace PC.Logistics
                                      && buildingInstance.Building.ContainsFunctionOfType(PCDataBuildingsModesTuple.EFunctionType.ResourceGathering)
                     ? PCLogisticRequestResourceFromHeap.ESourceType.ScavengeProduction
                     : PCLogisticRequestResourceFromHeap.ESourceType.Scavenge;
+            }
+            // Outside the work shift he is released and the heap, with room in stock held for his
+            // loot, waits for the next shift's porters; a derelict's loot is still his to carry, as
+            // its tokens resolve on delivery.
+            if (requestToExecute && !ProviderDerelictModulesController && SchedulerManager.Phase != "Phase_Work"
+                && !Executor.ExecutorBase.RelatedWorkforce.IsEmergencyShiftActive && !Executor.ExecutorBase.RelatedWorkforce.IgnorePhases)
+            {
+                Executor.Release();
+                if (RelatedResourceLimitHandler != null)
+                {
+                    PCLogisticRequestResourceFromHeap request = requestToExecute as PCLogisticRequestResourceFromHeap;
+                    request.HoldRoomForLoot(RelatedResourceLimitHandler, totalResource.ValueByResource[request.Resource]);
+                }
+            }
+            else if (requestToExecute)
+            {
                 // The executor is released before its base is asked to assign the next request.
                 Executor.Release(false, false);
                 Executor.ExecutorBase.TryToAssignRequest(requestToExecute, Executor);
