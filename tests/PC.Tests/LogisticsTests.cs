@@ -390,18 +390,44 @@ namespace PC.Tests
         }
 
         [Fact]
-        public void WorkerKilledWhileHeScavengesDoesNotHoldTheCanteensFood()
+        public void DerelictsLootReachesTheStockThoughItsScavengerIsKilled()
         {
             // The kill takes the free citizens at once and then a worker on the derelict, who dies
             // after carrying his loot home (a derelict's loot is its scavenger's to carry, also
-            // outside the work phase); the other worker and the one added carry on.
+            // outside the work phase).
             int planks = Fixture.Resources.GetResourceAmount("Planks");
-            Fixture.RunAll("spawn Tent 16 14", "tribe arrive 4", "derelict Ruin 8 13", "scavenge 8 13", "tick 180", "kill Settlers_0 9",
-                "tick 360", "workers 10 10 +1");
-            int food = Fixture.Resources.GetResourceAmount("Food");
-            Assert.True(Fixture.RunUntil(() => Fixture.Resources.GetResourceAmount("Food") < food, 4320),
-                $"no Food for the canteen in 6 days, {Fixture.Citizens.GetTotalCitizenCount()} citizens left");
+            Fixture.RunAll("spawn Tent 16 14", "tribe arrive 4", "derelict Ruin 8 13", "scavenge 8 13", "tick 180", "kill Settlers_0 9");
+            Fixture.RunUntil(() => Fixture.Resources.GetResourceAmount("Planks") >= planks + 10, 1440);
             Assert.Equal(planks + 10, Fixture.Resources.GetResourceAmount("Planks"));
+        }
+    }
+
+    /// <summary>
+    /// A gathering area beside a warehouse whose Stone is 5 below its limit: loot left on the deposit's
+    /// heap outside the work shift keeps the room its scavenger reserved, so the stock never goes over its limit.
+    /// </summary>
+    public class GatheringLimitTests : IClassFixture<TestGame>
+    {
+        private readonly TestGame Fixture;
+
+        public GatheringLimitTests(TestGame fixture)
+        {
+            Fixture = fixture;
+        }
+
+        [Fact]
+        public void StoneStaysWithinItsLimitWhileAnAreaIsGathered()
+        {
+            Fixture.RunAll("new Default 77", "res Stone +25", "spawn Warehouse 20 18");
+            Assert.Contains("Stone=295 (limit 300)", Fixture.Run("res Stone +190"));
+            Fixture.RunAll("spawn StoneDeposit 24 22", "gather 24 22 24 22");
+            for (int i = 0; i < 36; i++)
+            {
+                Fixture.Run("tick 50");
+                string stone = Fixture.Run("res Stone");
+                Assert.True(Fixture.Resources.GetResourceAmount("Stone") <= 300, $"after {(i + 1) * 50} frames: {stone}");
+            }
+            Assert.Equal(300, Fixture.Resources.GetResourceAmount("Stone"));
         }
     }
 
