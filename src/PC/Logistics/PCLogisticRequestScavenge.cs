@@ -323,25 +323,24 @@ namespace PC.Logistics
                                      && buildingInstance.Building.ContainsFunctionOfType(PCDataBuildingsModesTuple.EFunctionType.ResourceGathering)
                     ? PCLogisticRequestResourceFromHeap.ESourceType.ScavengeProduction
                     : PCLogisticRequestResourceFromHeap.ESourceType.Scavenge;
-            }
-            // Outside the work shift he is released and the heap, with room in stock held for his
-            // loot, waits for the next shift's porters; a derelict's loot is still his to carry, as
-            // its tokens resolve on delivery.
-            if (requestToExecute && !ProviderDerelictModulesController && SchedulerManager.Phase != "Phase_Work"
-                && !Executor.ExecutorBase.RelatedWorkforce.IsEmergencyShiftActive && !Executor.ExecutorBase.RelatedWorkforce.IgnorePhases)
-            {
-                Executor.Release();
-                if (RelatedResourceLimitHandler != null)
+                // Outside the work shift he is released and the heap, with room in stock held for his
+                // loot, waits for the next shift's porters; a derelict's loot is still his to carry, as
+                // its tokens resolve on delivery.
+                if (!ProviderDerelictModulesController && SchedulerManager.Phase != "Phase_Work"
+                    && !Executor.ExecutorBase.RelatedWorkforce.IsEmergencyShiftActive && !Executor.ExecutorBase.RelatedWorkforce.IgnorePhases)
                 {
-                    PCLogisticRequestResourceFromHeap request = requestToExecute as PCLogisticRequestResourceFromHeap;
-                    request.HoldRoomForLoot(RelatedResourceLimitHandler, totalResource.ValueByResource[request.Resource]);
+                    Executor.Release();
+                    if (RelatedResourceLimitHandler != null)
+                    {
+                        request.HoldRoomForLoot(RelatedResourceLimitHandler, totalResource.ValueByResource[request.Resource]);
+                    }
                 }
-            }
-            else if (requestToExecute)
-            {
-                // The executor is released before its base is asked to assign the next request.
-                Executor.Release(false, false);
-                Executor.ExecutorBase.TryToAssignRequest(requestToExecute, Executor);
+                else
+                {
+                    // The executor is released before its base is asked to assign the next request.
+                    Executor.Release(false, false);
+                    Executor.ExecutorBase.TryToAssignRequest(requestToExecute, Executor);
+                }
             }
             else
             {
