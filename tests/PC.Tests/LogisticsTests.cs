@@ -429,6 +429,21 @@ namespace PC.Tests
             }
             Assert.Equal(300, Fixture.Resources.GetResourceAmount("Stone"));
         }
+
+        [Fact]
+        public void RoomHeldForLootIsFreedWhenItsWarehouseIsDemolished()
+        {
+            Fixture.RunAll("new Default 77", "res Stone +25", "spawn Warehouse 20 18", "spawn Canteen 16 22", "spawn Warehouse 22 28", "res Stone +155",
+                "spawn StoneDeposit 24 22", "spawn StoneDeposit 27 24", "gather 23 21 28 25", "tick 650");
+            // In the Rest phase a worker of 20,18, let go outside the shift, has left his loot on the heap.
+            Assert.Contains("Stone=10", Fixture.Run("heap 24 22"));
+            Fixture.RunAll("demolish 20 18", "save loot");
+            Assert.Contains("loaded loot", Fixture.Run("load loot"));
+            Fixture.RunAll("tick 2400", "tick 1000");
+            Assert.Contains("none", Fixture.Run("heap 24 22"));
+            Fixture.Run("res Stone -50");
+            Assert.Contains("Stone=300 (limit 300)", Fixture.Run("res Stone +1000"));
+        }
     }
 
     /// <summary>

@@ -48,6 +48,7 @@ namespace PC.Logistics
         // Room in stock held for the loot that a scavenger let go outside the work shift left on the heap.
         [SerializeField] private IPCBuildingFunctionModuleResourceLimitHandlerProvider LootRoomHandler;
         [SerializeField] private int LootRoom;
+        [SerializeField] private bool LootRoomIsIncoming;
 
         public override ILogisticPoint Provider
         {
@@ -339,6 +340,7 @@ namespace PC.Logistics
         {
             this.LootRoomHandler = handler;
             this.LootRoom += amount;
+            this.LootRoomIsIncoming = handler is PCBuildingFunctionAbstract function && this.Resource.CheckGlobalAccessFromBuilding(function.BuildingInstance);
             handler.ResourceLimitHandler.ReserveResource(this.Resource, amount);
         }
 
@@ -346,7 +348,11 @@ namespace PC.Logistics
         {
             if (this.LootRoom > 0)
             {
-                this.LootRoomHandler.ResourceLimitHandler.UnreserveResource(this.Resource, this.LootRoom);
+                // A hold on the incoming value is undone there, as the handler's building may be gone.
+                if (this.LootRoomIsIncoming)
+                    this.Resource.IncomingValue -= this.LootRoom;
+                else
+                    this.LootRoomHandler.ResourceLimitHandler.UnreserveResource(this.Resource, this.LootRoom);
                 this.LootRoom = 0;
             }
         }
