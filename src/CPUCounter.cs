@@ -76,7 +76,7 @@ public class CPUCounter : MonoBehaviour
             // and not limited to this game.
             totalProcessorTime = Process.GetProcesses().Aggregate(totalProcessorTime,
                                                                    (current, process) =>
-                                                                       current + process.TotalProcessorTime);
+                                                                       current + GetProcessorTime(process));
             // On the first pass the previous total is zero, so the first sample covers all
             // processor time the processes used before this point.
             var cpuElapsedTime = totalProcessorTime - prevTotalProcessorTime;
@@ -91,6 +91,19 @@ public class CPUCounter : MonoBehaviour
             // Sleeps for updateInterval, converted from seconds to milliseconds, so each
             // difference spans about one interval.
             Thread.Sleep(Mathf.RoundToInt(updateInterval * 1000));
+        }
+    }
+
+    private static System.TimeSpan GetProcessorTime(Process process)
+    {
+        // Processes that deny access or have exited contribute no time.
+        try
+        {
+            return process.TotalProcessorTime;
+        }
+        catch (System.Exception)
+        {
+            return System.TimeSpan.Zero;
         }
     }
 }
