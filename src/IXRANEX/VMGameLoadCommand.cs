@@ -390,7 +390,7 @@ namespace IXRANEX
                         {
                             if (EventLoadingProgress != null)
                             {
-                                lock (EventLoadingProgress.Target)
+                                lock (EventLoadingProgress.Target ?? this)
                                 {
                                     EventLoadingProgress?.Invoke(current / initialToDeserializeCount);
                                 }
