@@ -392,7 +392,6 @@ namespace IXRANEX
                 return;
             }
 
-            Settings.LoadFile = saveName;
             Application.backgroundLoadingPriority = UnityEngine.ThreadPriority.High;
 
             lock (SerializationErrors)
@@ -407,6 +406,7 @@ namespace IXRANEX
                 return;
             }
 
+            Settings.LoadFile = saveName;
             ObjectToSerializeByThread.Clear();
             SerializationManager.Saving = true;
 
@@ -556,11 +556,15 @@ namespace IXRANEX
             SerializedData.MetaData = JsonConvert.SerializeObject(MetaData);
             SerializedData.SaveData = JsonConvert.SerializeObject(SaveData);
 
-            SaveFile(Settings, SerializedData, Settings.LoadFile, Settings.SaveFileExtension);
-
-            // Saving is cleared only after the file write. If SaveFile throws, it stays true and
-            // later Run calls are refused.
-            SerializationManager.Saving = false;
+            try
+            {
+                SaveFile(Settings, SerializedData, Settings.LoadFile, Settings.SaveFileExtension);
+            }
+            finally
+            {
+                // Saving is cleared only after the file write, also when SaveFile throws.
+                SerializationManager.Saving = false;
+            }
             Debug.Log("onSavedToFile: " + onSavedToFile?.ToDebugString());
             onSavedToFile?.Invoke();
 
