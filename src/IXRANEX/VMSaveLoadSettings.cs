@@ -128,7 +128,7 @@ namespace IXRANEX
 		{
 			LoadFile = fileName;
 
-			var saveData = VMGameSaveCommand.GetSerializedDataFromFile(this, fileName, false);
+			var saveData = VMGameSaveCommand.GetSerializedDataFromFile(this, LoadFile, false);
 
 			var previousValue = Compress;
 			// Compress is switched only for the duration of this save and then put back.
