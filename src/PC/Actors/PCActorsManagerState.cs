@@ -37,9 +37,9 @@ namespace PC.Actors
 					_IDToActorsInstancesHelper = new Dictionary<string, PCActorInstance>();
 					foreach (PCActorInstance element in AllActorsInstances)
 					{
-						// Indexer assignment, so a repeated asset id keeps the last instance
-						// instead of throwing.
-						_IDToActorsInstancesHelper[element.GetAssetId()] = element;
+						// A repeated asset id keeps the first instance instead of throwing.
+						if(!_IDToActorsInstancesHelper.ContainsKey(element.GetAssetId()))
+							_IDToActorsInstancesHelper.Add(element.GetAssetId(), element);
 					}
 				}
 				return _IDToActorsInstancesHelper;
