@@ -30,8 +30,8 @@ namespace PC.Audio
         /// </summary>
         private Dictionary<TwoEventsSoundCueBinding, JHSoundManager.AudioEmitter> CurrentLoopedEmitters = new ();
         /// <summary>
-        /// Keyed by event. A second binding that uses the same event throws on Add, and so does one
-        /// binding that uses the same event for both start and stop.
+        /// Keyed by event. Handlers of every binding that uses the same event, for start or stop,
+        /// are combined into one entry.
         /// </summary>
         private Dictionary<VMEventVoid, Action> BindedActions = new ();
         
@@ -55,7 +55,7 @@ namespace PC.Audio
                         CurrentLoopedEmitters[binding] = JHSoundManager.Play(binding.SoundCue);
                     };
                     startingEvent.Event += addedAction;
-                    BindedActions.Add(startingEvent, addedAction);
+                    BindedActions[startingEvent] = BindedActions.TryGetValue(startingEvent, out Action existingStart) ? existingStart + addedAction : addedAction;
                 }
 
                 if (binding.StoppingEvent is VMEventVoid stoppingEvent)
@@ -65,7 +65,7 @@ namespace PC.Audio
                         TryStopEmitterOfBinding(binding);
                     };
                     stoppingEvent.Event += addedAction;
-                    BindedActions.Add(stoppingEvent, addedAction);
+                    BindedActions[stoppingEvent] = BindedActions.TryGetValue(stoppingEvent, out Action existingStop) ? existingStop + addedAction : addedAction;
                 }
             }
         }
@@ -93,7 +93,10 @@ namespace PC.Audio
         {
             foreach (var bindedAction in BindedActions)
             {
-                bindedAction.Key.Event -= bindedAction.Value; 
+                foreach (Action singleAction in bindedAction.Value.GetInvocationList())
+                {
+                    bindedAction.Key.Event -= singleAction;
+                }
             }
             BindedActions.Clear();
             
