@@ -79,6 +79,7 @@ namespace PC.Audio
         private int FadeOut_ID = -1;
         private int FadeIn_ID = -1;
         private int LoweredVolumeFadeIn_ID = -1;
+        private bool IsLoadFadeActive = false;
 
         public EMusicMood CurrentMusicMood { get; private set; }
         public JHSoundCue CurrentSong { get; private set; }
@@ -128,6 +129,7 @@ namespace PC.Audio
             // state is reset. Otherwise the reset would cut it off abruptly.
             if (GameManager.IsGameLoadingFromSave() && CurrentMusicEmitter != null && CurrentMusicEmitter.IsPlaying)
             {
+                IsLoadFadeActive = true;
                 FadeOutMusic(1, FinalizeInitialization);
             }
             else
@@ -145,6 +147,7 @@ namespace PC.Audio
         {
             // Reset releases the emitter and unregisters the updatable, so RegisterUpdatable has
             // to come last.
+            IsLoadFadeActive = false;
             Reset();
             MusicLibrary.Initialize(this);
             CurrentMusicMood = GetCurrentSoundMood();
@@ -211,8 +214,8 @@ namespace PC.Audio
 
         private void PlayNextAmbientSong()
         {
-            // With no active story chapter, nothing is chosen.
-            if (StoryManager.GetState().CurrentChapter == null)
+            // With no active story chapter, or while the load fade runs, nothing is chosen.
+            if (IsLoadFadeActive || StoryManager.GetState().CurrentChapter == null)
             {
                 return;
             }
@@ -241,6 +244,11 @@ namespace PC.Audio
 
         private void PlayOneShotMusic(string id, bool playImmediately = false)
         {
+            if (IsLoadFadeActive)
+            {
+                return;
+            }
+
             if (id.IsNullOrEmpty())
             {
                 if (CurrentSong == null)
