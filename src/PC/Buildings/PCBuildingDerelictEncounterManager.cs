@@ -40,15 +40,16 @@ namespace PC.Buildings
             EventNonSerializedAfterDerelictListChanged?.Invoke();
         }
         /// <summary>
-        /// The change event fires before the entry is removed, so listeners still see the old
+        /// The change event fires after the entry is removed, so listeners see the new
         /// contents; it never fires for an unknown module.
         /// </summary>
         public bool RemoveDerelict(PCBuildingDerelictModule derelict)
         {
             if (_VisitedDerelicModules.ContainsKey(derelict))
             {
+                bool removed = _VisitedDerelicModules.Remove(derelict);
                 EventNonSerializedAfterDerelictListChanged?.Invoke();
-                return _VisitedDerelicModules.Remove(derelict);
+                return removed;
             }
             return false;
         }
