@@ -820,8 +820,9 @@ namespace PC.Buildings
             if (derelictModule.DataInstance.CitizensToFound == PCDataDerelictModulesTuple.ECitizensToFound.Tribe2nd)
             {
                 CitizenManager.GetState().TryPullOutEncounterTribe(out tribe, true);
-                // tribe is used here without a null check, even when the pull finds nothing.
-                QuestManager.GetState().FactoryTribeID = tribe.GetId();
+                // The factory tribe id is set only when the pull finds a tribe.
+                if (tribe)
+                    QuestManager.GetState().FactoryTribeID = tribe.GetId();
             }
             else
                 CitizenManager.GetState().TryPullOutEncounterTribe(out tribe, false);
