@@ -125,10 +125,10 @@ namespace PC.Buildings
         /// </summary>
         public void RegisterToBuildingInstancesWithActiveMode(PCBuildingInstance buildingInstance)
         {
-            _BuildingInstancesWithActiveMode.Add(buildingInstance);
-            // Registering a building that is already in the set leaves Count unchanged, so
+            bool added = _BuildingInstancesWithActiveMode.Add(buildingInstance);
+            // Registering a building that is already in the set adds nothing, so
             // activation is not repeated.
-            if (_BuildingInstancesWithActiveMode.Count == 1)
+            if (added && _BuildingInstancesWithActiveMode.Count == 1)
             {
                 if (ModeTraitsManager)
                 {
