@@ -404,8 +404,8 @@ namespace PC.Buildings
                 foreach (var productionResource in productionSet.ValueByResource.Keys)
                 {
                     // A module is refreshed at most once, because of the break, as soon as one of
-                    // its products is not in the list.
-                    if (!resources.Contains(productionResource))
+                    // its products is in the list.
+                    if (resources.Contains(productionResource))
                     {
                         RefreshProductionSubmoduleProductionPoints(resourceProductionSubmodule, true);
                         break;
