@@ -325,6 +325,16 @@ namespace PC.Tests
             Assert.StartsWith($"group {group}: nothing left to gather, group removed", Fixture.Run($"gather-off {group} Stone"));
             Assert.Equal(actions - 1, state.CurrentLogisticActions);
         }
+
+        [Fact]
+        public void AreaStartingOnABuildingsRightColumnFindsTheDepositBesideIt()
+        {
+            // The warehouse covers 9,9 to 10,10; the area starts on its right column.
+            Fixture.Run("spawn StoneDeposit 11 9");
+            Assert.Matches(@"\d+: area, 1 deposits 11,9\(Stone=50", Fixture.Run("gather 10 9 11 9"));
+            int group = Fixture.Resolve<PC.Buildings.PCDepositGroupManager>().Groups.Count - 1;
+            Assert.StartsWith($"group {group}: nothing left to gather, group removed", Fixture.Run($"gather-off {group} Stone"));
+        }
     }
 
     /// <summary>

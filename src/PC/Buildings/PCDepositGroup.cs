@@ -309,10 +309,15 @@ namespace PC.Buildings
             PCBuildingInstance existingBuilding = _SelectedBuildings.FirstOrDefault(b => b.GetStructureInstance().GetResourceDepositInstance() == deposit);
             if (existingBuilding)
             {
-                RemoveBuilding(existingBuilding, true, true);
+                RemoveBuilding(existingBuilding, false, true);
             }
 
             AddBuilding(createdBuilding, true);
+            if (existingBuilding && !_SelectedBuildings.Contains(createdBuilding))
+            {
+                RefreshResourceSet();
+                RefreshResources(true);
+            }
         }
 
         /// <summary>
@@ -470,6 +475,7 @@ namespace PC.Buildings
             buildingInstance.GetStructureInstance().StatesManager.StateRemoved -= OnDepositBuildingStateRemoved;
             RemoveStructureStatesFromGroup(buildingInstance.GetStructureInstance().StatesManager);
 
+            buildingInstance.GetStructureInstance().WorldObjectDisposedListeners -= OnStructureDisposed;
             _SelectedBuildings!.Remove(buildingInstance);
 
             // Another group can still cover the same building, so its controllers stay running in
@@ -605,8 +611,8 @@ namespace PC.Buildings
         /// <summary>
         /// Averages monthly production over the active resources that show any production. For
         /// example, with two active resources at 100 and 0 per month and one selected building, the
-        /// result is 100 / 1 = 100. The figure per resource is added once for each selected
-        /// building.
+        /// result is 100 / 1 = 100. The figure per resource is added once, and only when the
+        /// group has a selected building.
         /// </summary>
         public float GetAvargeProductionCount()
         {
@@ -625,6 +631,7 @@ namespace PC.Buildings
                         {
                             hasInMachines = true;
                         }
+                        break;
                     }
                     if (hasInMachines)
                     {
@@ -832,8 +839,9 @@ namespace PC.Buildings
             {
                 if (resourceList.All(a => a.Resource != resource))
                 {
-                    // Each new entry gets a snapshot copy of the deposit list taken at this call.
-                    resourceList.Add(new ResourceData(resource, deposits.ToList()));
+                    // Each new entry keeps a reference to the deposit collection passed in, so its
+                    // amounts follow that collection.
+                    resourceList.Add(new ResourceData(resource, deposits!));
                 }
             }
             // The loop runs backwards so removals do not shift entries it has not visited yet. An
@@ -991,7 +999,8 @@ namespace PC.Buildings
                             structure.LazyInitialization();
                             // When the structure is met at a tile other than its top-right tile,
                             // later tiles are marked to jump past its right edge. These are the
-                            // next tile in this row and its left column in the rows above, up to
+                            // next tile in this row, when it is still inside the structure, and
+                            // its left column in the rows above, up to
                             // its top edge. Both are clamped to the scan area.
                             if (structure.TopRightTile != tile)
                             {
@@ -1007,7 +1016,7 @@ namespace PC.Buildings
                                     localSkipY = areaHeight - 1;
                                 }
 
-                                if (localSkipX + 1 < areaWidth)
+                                if (localSkipX + 1 < areaWidth && structure.TopRightTile.GlobalIndex_X > startX + localSkipX)
                                 {
                                     tilesToSkip[localSkipX + 1][localY] = structure.TopRightTile.GlobalIndex_X + 1;
                                 }
@@ -1054,13 +1063,13 @@ namespace PC.Buildings
                                 resourceDepositInstance.ResourceDepositsCollection.EventResourceValueChanged -= OnResourceValueChanged;
                             }
                         }
+                    }
 
-                        foreach (PCResourceDepositInstance resourceDepositInstance in newResourceDepositInstances)
+                    foreach (PCResourceDepositInstance resourceDepositInstance in newResourceDepositInstances)
+                    {
+                        if (ResourceDepositInstances.Contains(resourceDepositInstance) == false)
                         {
-                            if (ResourceDepositInstances.Contains(resourceDepositInstance) == false)
-                            {
-                                resourceDepositInstance.ResourceDepositsCollection.EventResourceValueChanged += OnResourceValueChanged;
-                            }
+                            resourceDepositInstance.ResourceDepositsCollection.EventResourceValueChanged += OnResourceValueChanged;
                         }
                     }
 
