@@ -383,6 +383,10 @@ namespace PC.Buildings
                 {
                     RelatedExpeditionSlot.CancelExpeditionReturn();
                 }
+                if (PositionManager.PositionChangeCommand.IsRunning)
+                {
+                    ResourceManager.DecreaseResourcesLimit(Building.GetFunction().RelatedBuildingMode.Asset.Data.StorageTier);
+                }
                 CancelMoving();
                 startedUnpacking = true;
                 
@@ -998,6 +1002,7 @@ namespace PC.Buildings
             // stands; otherwise the check is made again on each phase change.
             if (ScheduleManager.Phase == "Phase_Work" && PositionManager.LastLogisticPointTile.TryGetStructure(out var structure))
             {
+                ScheduleManager.EventPhase -= TryToContinueMovement;
                 IsDuringStop = false;
 
                 PCBuildingInstance buildingInstance = structure.GetStructureContent() as PCBuildingInstance;
