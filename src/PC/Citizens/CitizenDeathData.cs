@@ -11,10 +11,10 @@ namespace PC.Citizens
         /// serializes fields rather than properties.
         /// </summary>
         [field: SerializeField]
-        public string DeathCauseId { get; }
+        public string DeathCauseId { get; private set; }
 
         [field: SerializeField]
-        public int DeathTimeInTicks { get; }
+        public int DeathTimeInTicks { get; private set; }
 
         /// <summary>
         /// Values are set only here.
