@@ -405,18 +405,21 @@ namespace PC.Citizens.Needs
                         var turnValue = Mathf.FloorToInt(tuple.Item3 / 1);
                         if (turnValue >= 1)
                         {
+                            var kvpKey = kvp.Key;
+                            // For this trait, the take goes to Food instead when there is no
+                            // GoodFood at all.
+                            if (modifyNeedResourceAmountTrait.ID == "TraitAscetic" && this.ResourceManager.GetResource("GoodFood").GetResourceValue() == 0)
+                            {
+                                kvpKey = "Food";
+                                resource = this.ResourceManager.GetResource(kvpKey);
+                            }
+
                             var resourceWantedPositiveChange = resource.ResourceLimit - resource.GetResourceValue();
                             var changeValue = Mathf.CeilToInt(tuple.Item1 * turnValue);
                             // A positive take is capped at unreserved stock. A negative take adds
                             // resources and is capped so stock does not go past ResourceLimit, or
                             // it is zero when stock is already over the limit.
                             changeValue = changeValue > 0 ? Mathf.Min(changeValue, resource.GetResourceValueWithoutReserved()) : Mathf.Max(changeValue, resourceWantedPositiveChange < 0 ? 0 : -resourceWantedPositiveChange);
-
-                            var kvpKey = kvp.Key;
-                            // For this trait, the take goes to Food instead when there is no
-                            // GoodFood at all.
-                            if (modifyNeedResourceAmountTrait.ID == "TraitAscetic" && this.ResourceManager.GetResource("GoodFood").GetResourceValue() == 0)
-                                kvpKey = "Food";
 
                             if (changeValue != 0)
                                 this.ResourceManager.TakeResources(kvpKey, changeValue);
