@@ -67,7 +67,7 @@ namespace PC.Citizens.Needs
 
                 _IsLocked = value;
 
-                if (IsCompleted == false && _RelatedUsageSlots.ContainsActiveUser(Executor))
+                if (IsCompleted == false && _RelatedUsageSlots != null && _RelatedUsageSlots.ContainsActiveUser(Executor))
                 {
                     IsInterrupted = true;
                 }
@@ -348,7 +348,7 @@ namespace PC.Citizens.Needs
                 return false;
             }
 
-            if (Executor.Residence != null && Executor.Residence.RootFunction is IPCBuildingFunctionModulePierHandlerProvider && !BuildingManager.GetState().CreatedStructures.PiersTransfers.Any(pierTransfer => pierTransfer.TransportInstance == null && pierTransfer.ContainsIncomingCitizen(Executor)))
+            if (Executor.Residence != null && Executor.Residence.RootFunction is IPCBuildingFunctionModulePierHandlerProvider && BuildingManager.GetState().CreatedStructures.PiersTransfers.Any(pierTransfer => pierTransfer.TransportInstance == null && pierTransfer.ContainsIncomingCitizen(Executor)))
             {
                 return false;
             }
