@@ -228,7 +228,7 @@ namespace PC.Citizens.Needs
 
             RefreshAffectedNeeds();
             ValueChanged?.Invoke(this);
-            _Owner.Tribe.InvokeNeedValueChanged(this);
+            if (_Owner.Tribe) _Owner.Tribe.InvokeNeedValueChanged(this);
         }
 
         private void RemoveCurrentStatus()
@@ -376,8 +376,8 @@ namespace PC.Citizens.Needs
                 changeValue = changeValue,
                 newValue = Value,
                 citizenId = Owner.ID,
-                tribeId = Owner.Tribe.GetAssetId(),
-                tribeName = Owner.Tribe.GetName()
+                tribeId = Owner.Tribe ? Owner.Tribe.GetAssetId() : default,
+                tribeName = Owner.Tribe ? Owner.Tribe.GetName() : default
             };
             TelemetryManager.TrySetEvent("citizen_need_changed", props);
         }
