@@ -192,6 +192,10 @@ namespace PC.Citizens.Needs
             }
             else
             {
+                if (PotentialExecutionData)
+                {
+                    PotentialExecutionData.Dispose();
+                }
                 PotentialExecutionData = null;
                 FindActivityToExecute();
             }
@@ -243,7 +247,7 @@ namespace PC.Citizens.Needs
                     {
                         // The target is assigned inside the call so the same structure is both
                         // checked and returned. It is reset to null when the conditions fail.
-                        if (fulfillment.CheckConditions(activity, targetStructure = NeedsManager.Owner.Residence?.RootFunction.BuildingInstance.GetStructureInstance(), NeedsManager.Owner, ref failureCause))
+                        if (fulfillment.CheckConditions(activity, targetStructure = NeedsManager.Owner.Residence?.RootFunction.BuildingInstance.GetStructureInstance(), NeedsManager.Owner, ref failureCause) && !CheckedFulfillmentsInStructures.Contains((targetStructure, fulfillment)))
                         {
                         }
                         else
@@ -263,7 +267,7 @@ namespace PC.Citizens.Needs
 
                     // Uses the structure at the workforce provider's logistic point, or null when
                     // there is no workplace or point.
-                    if (fulfillment.CheckConditions(activity, targetStructure = NeedsManager.Owner.Workplace?.GetWorkforceProvider().LogisticPoint?.StructureInstance, NeedsManager.Owner, ref failureCause))
+                    if (fulfillment.CheckConditions(activity, targetStructure = NeedsManager.Owner.Workplace?.GetWorkforceProvider().LogisticPoint?.StructureInstance, NeedsManager.Owner, ref failureCause) && !CheckedFulfillmentsInStructures.Contains((targetStructure, fulfillment)))
                     {
                         
                     }
