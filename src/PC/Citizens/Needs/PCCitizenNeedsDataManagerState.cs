@@ -212,7 +212,7 @@ namespace PC.Citizens.Needs
             foreach (var citizen in citizens) {
                 foreach (var citizenStatusInstance in citizen.StatusManager.ActiveStatusesFilteredByTiersAvailability) {
                     // Only statuses whose category matches the requested type are counted.
-                    if(citizenStatusInstance.CategoryAsset.Data.Type != type) continue;
+                    if(citizenStatusInstance.CategoryAsset == null || citizenStatusInstance.CategoryAsset.Data.Type != type) continue;
                     if (!statsByCategory.TryGetValue(citizenStatusInstance.CategoryAsset, out StatusesByCategory statsOfCategory))
                     {
                         statsOfCategory = new StatusesByCategory();
