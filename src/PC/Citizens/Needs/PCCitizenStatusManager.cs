@@ -193,8 +193,8 @@ namespace PC.Citizens.Needs
 
             // When this is false, the status stays only in the timeout dictionary and is hidden.
             // No event, effect, notification or telemetry fires now.
-            // AddAllHighStatusesAfterRemovingStatus later shows it again, but it doesn't fire
-            // these either.
+            // AddAllHighStatusesAfterRemovingStatus later shows it again and runs its effects,
+            // but fires none of the others.
             if (IsStatusTierAvailable(status))
             {
                 if (ActiveStatusesFilteredByTiersAvailability.Contains(status))
@@ -480,7 +480,7 @@ namespace PC.Citizens.Needs
 
                 status.CitizensWithStatus--;
 
-                _ActiveStatusesFilteredByTiersAvailability.Remove(status);
+                var wasVisible = _ActiveStatusesFilteredByTiersAvailability.Remove(status);
                 if (_StatusCategoryAssetToActiveStatusesFilteredByTiersAvailability.TryGetValue(status.CategoryAsset, out var set))
                 {
                     set.Remove(status);
@@ -492,12 +492,14 @@ namespace PC.Citizens.Needs
                 AddAllHighStatusesAfterRemovingStatus(status);
                 _ActiveStatusesTimeouts.Remove(status);
 
-                EventStatusRemoved?.Invoke(this, status);
+                if (wasVisible)
+                    EventStatusRemoved?.Invoke(this, status);
                 
                 CallCitizenStatusChangedEventInTelemetry(status, -1);
                 // This only reverses the Disease, Unrest and BlockActivity effects. A Death effect
                 // is not undone.
-                InvokeDeactivateStatusEffects(status, EffectsTriggeredOnDeactivation);
+                if (wasVisible)
+                    InvokeDeactivateStatusEffects(status, EffectsTriggeredOnDeactivation);
                 
                 if(status.CategoryAsset == NeedsDataManager.StatusCategoriesAssetSet.HealthCategory) 
                 {
@@ -550,6 +552,10 @@ namespace PC.Citizens.Needs
             if (!addedStatus.Data.Tier.Equals(PCDataCitizenStatusesTuple.ETier.Basic)) return;
             // The timeout entries are kept, so these statuses come back when the last Basic status
             // goes.
+            foreach (var high in _ActiveStatusesFilteredByTiersAvailability.Where(s => s.Data.Tier.Equals(PCDataCitizenStatusesTuple.ETier.High)).ToList())
+            {
+                InvokeDeactivateStatusEffects(high, EffectsTriggeredOnDeactivation);
+            }
             _ActiveStatusesFilteredByTiersAvailability.RemoveWhere(s => s.Data.Tier.Equals(PCDataCitizenStatusesTuple.ETier.High));
             _StatusCategoryAssetToActiveStatusesFilteredByTiersAvailability.Values.ForEach(v =>
             {
@@ -603,6 +609,7 @@ namespace PC.Citizens.Needs
             var highStatuses = ActiveStatusesTimeouts.Keys.Where(s => s.Data.Tier.Equals(PCDataCitizenStatusesTuple.ETier.High)).ToList();
             // The High-tier statuses are taken from all held statuses, so those already visible
             // are added again. The sets ignore the duplicates.
+            var newlyShown = highStatuses.Where(s => !_ActiveStatusesFilteredByTiersAvailability.Contains(s)).ToList();
             _ActiveStatusesFilteredByTiersAvailability.AddRange(highStatuses);
 
             foreach (var status in highStatuses)
@@ -616,6 +623,11 @@ namespace PC.Citizens.Needs
                     _StatusCategoryAssetToActiveStatusesFilteredByTiersAvailability
                         .Add(status.CategoryAsset, new HashSet<PCCitizenStatusInstance> { status });
                 }
+            }
+
+            foreach (var shown in newlyShown)
+            {
+                InvokeStatusEffects(shown, EffectsTriggeredOnActivation);
             }
         }
 
@@ -695,9 +707,8 @@ namespace PC.Citizens.Needs
 
         private void OnCitizenResidenceChanged()
         {
-            // Having no residence counts as not homeless, the same as having one that provides
-            // shelter.
-            if (!Citizen.Residence || Citizen.Residence.IsProvidingShelter)
+            // Only a residence that provides shelter counts as not homeless.
+            if (Citizen.Residence && Citizen.Residence.IsProvidingShelter)
             {
                 RemoveStatus(HomelessStatusID);
             }
