@@ -92,7 +92,7 @@ namespace PC.Citizens
 
         private void SetHealthNeedValueToFirstStatusThreshold()
         {
-            HealthNeed.ChangeValue(HealthNeed.FirstStatusThresholdValue);
+            HealthNeed.SetValue(HealthNeed.FirstStatusThresholdValue);
             HealthNeed.RefreshStatus();
         }
 
@@ -181,6 +181,10 @@ namespace PC.Citizens
             }
             
             PCCluster cluster = Owner.ClusterCitizenManager.Cluster;
+            if (!cluster)
+            {
+                return false;
+            }
             // Health falling means improving; a rising value means getting worse.
             bool isHealing = HealthNeed.Value < HealthNeed.LastValue;
             List<Tuple<int, float>> recoveryChances = cluster.ClusterDiseaseManager.Strength?.RecoveryChance;
