@@ -110,15 +110,14 @@ namespace PC.Citizens
         {
             // With no citizens, returning 1 for the maximum keeps the division in
             // GetLeisureFulfillmentPercentage from dividing by zero.
-            if (CitizenManager.GetTotalCitizenCount() <= 0) return calculateMaxValue ? 1 : 0;
+            if (CitizenManager.GetTotalCitizenCount() <= 0 || tribe.Citizens.Count <= 0) return calculateMaxValue ? 1 : 0;
 
             return tribe.Citizens.Sum(citizen => calculateMaxValue ? 100 : citizen.NeedManager.GetLeisureNeed().Value);
         }
 
         public float GetLeisureFulfillmentPercentage(PCCitizenTribe tribe)
         {
-            // Each citizen counts as 100 at most. If a tribe has no citizens while other tribes
-            // do, the divisor is 0.
+            // Each citizen counts as 100 at most. If a tribe has no citizens, the divisor is 1.
             return GetPartialLeisureNeedFromTribe(tribe) / GetPartialLeisureNeedFromTribe(tribe, true);
         }
 
