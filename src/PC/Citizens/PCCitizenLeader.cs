@@ -300,8 +300,9 @@ namespace PC.Citizens
                             !advice.Text.IsNullOrEmpty() && !@event.GivenCommentsData.Contains(advice.Text)).ToList();
                 }
                 
-                foreach (var advice in advices)
+                for (int i = 0; i < advices.Count; i++)
                 {
+                    var advice = advices[i];
                     advice.ReplaceContexts(@event);
                     // The second pass is required; a single ReplaceContexts leaves context words
                     // that the first pass only expanded, so removing it shows raw placeholders.
@@ -309,6 +310,7 @@ namespace PC.Citizens
                                                      //storing the context word with buildercharacter, then we have to
                                                      //execute a second iteration to allow us to replace the context
                                                      //correctly. 
+                    advices[i] = advice;
                 }
             }
             
@@ -476,12 +478,13 @@ namespace PC.Citizens
                    suggestion.Contains("*")))
                 return new Dictionary<string, int>();
             
-            // Every suggestion is split on '*' once any one contains it, so a suggestion without
-            // '*' makes pair[1] go out of range, a non-numeric value makes int.Parse throw, and a
-            // repeated skill name makes ToDictionary throw. "Education*3" gives key "Education"
+            // Only suggestions containing '*' are split; a non-numeric value makes int.Parse throw,
+            // and a repeated skill name keeps its first value. "Education*3" gives key "Education"
             // with value 3; "Target * 2" gives key "Target " with value 2.
-            return choiceSuggestions.Select(pair => pair.Split('*'))
-                .ToDictionary(pair => pair[0], pair => int.Parse(pair[1]));
+            return choiceSuggestions.Where(suggestion => suggestion.Contains("*"))
+                .Select(pair => pair.Split('*'))
+                .GroupBy(pair => pair[0])
+                .ToDictionary(group => group.Key, group => int.Parse(group.First()[1]));
         }
 
         public void ActivateEffects(bool onInitialization)
