@@ -124,10 +124,11 @@ namespace PC.Citizens
             var ideologies = GetState().IdeologyById;
             foreach (var ideology in ideologies.Values)
             {
-                // The result of the lookup is ignored; when the opposing id is not found,
-                // opposingIdeology is null and the ContainsKey check below will throw on a null
-                // key.
-                TryGetIdeologyById(ideology.GetOpposingIdeologyId(), out var opposingIdeology);
+                // An ideology whose opposing id is missing or not registered has no pair and is
+                // skipped.
+                var opposingIdeologyId = ideology.GetOpposingIdeologyId();
+                if (string.IsNullOrEmpty(opposingIdeologyId) || !TryGetIdeologyById(opposingIdeologyId, out var opposingIdeology))
+                    continue;
 
                 // Skips any ideology already used as a key or a value, so each opposing pair is
                 // entered once. With A opposing B and B opposing A, A adds A→B, and B is then
