@@ -802,6 +802,12 @@ namespace PC.Citizens
 				tribe = regularTribesToShowOrder.FirstOrDefault(); // show other tribes from lower brackets
 			}
 
+			if (tribe == null)
+			{
+				UnityEngine.Debug.LogError("Can't generate new Tribe.");
+				return false;
+			}
+
 			if (moveCitizensFromOtherTribes)
 			{
 				foreach (var activeTribe in CitizenManager.GetActiveTribesListCopy())
