@@ -193,7 +193,14 @@ namespace PC.Citizens
             private void AddCitizens(List<PCCitizen> citizens)
             {
                 foreach (PCCitizen citizen in citizens)
+                {
                     AddCitizen(citizen);
+
+                    citizen.StatusManager.EventStatusAdded -= OnStatusAdded;
+                    citizen.StatusManager.EventStatusAdded += OnStatusAdded;
+                    citizen.StatusManager.EventStatusRemoved -= OnStatusRemoved;
+                    citizen.StatusManager.EventStatusRemoved += OnStatusRemoved;
+                }
 
                 Tribe.TribeTraitsManager.UpdateTribeTraitsInCitizens(citizens, true);
 
@@ -393,7 +400,7 @@ namespace PC.Citizens
             if (citizensCountToMigrate > Citizens.Count)
                 citizensCountToMigrate = Citizens.Count - 1;
 
-            if (citizensCountToMigrate == 0)
+            if (citizensCountToMigrate <= 0)
                     return;
 
             // Migrants are taken from the front of the list, which holds the oldest entries.
@@ -402,6 +409,12 @@ namespace PC.Citizens
                 Citizens.RemoveRange(0, citizensCountToMigrate);
 
                 FreeCitizens.RemoveAll(c => migration.Contains(c));
+
+                foreach (PCCitizen citizen in migration)
+                {
+                    citizen.StatusManager.EventStatusAdded -= OnStatusAdded;
+                    citizen.StatusManager.EventStatusRemoved -= OnStatusRemoved;
+                }
 
                 // Traits of the old tribe are removed before the new tribe applies its own.
                 Tribe.TribeTraitsManager.UpdateTribeTraitsInCitizens(migration, false);
