@@ -70,9 +70,8 @@ namespace PC.Citizens
             if (count2 > tribe2.Citizens.Count * 2)
                 count2 = tribe2.Citizens.Count * 2;
 
-            // If the smaller tribe has no citizens, the denominator is 0 and the float division
-            // yields NaN.
-            Factor.Value = (float)(count1 + count2) / (tribe2.Citizens.Count * 4);
+            // If the smaller tribe has no citizens, nothing is shared and the factor is 0.
+            Factor.Value = tribe2.Citizens.Count == 0 ? 0f : (float)(count1 + count2) / (tribe2.Citizens.Count * 4);
         }
     }
 }
