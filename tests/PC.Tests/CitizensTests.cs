@@ -112,6 +112,14 @@ namespace PC.Tests
             Assert.Contains("Tribe_AlreadyEnoughTribes", Fixture.Run("tribe arrive 4"));
             Assert.Equal(active + 2, Fixture.Citizens.GetActiveTribes().Count);
         }
+
+        [Fact]
+        public void AnExperienceJumpPastSeveralThresholdsReadiesEachTier()
+        {
+            Assert.Contains("ready to upgrade", Fixture.Run("tribe Drifters xp 600"));
+            Fixture.Run("tribe Drifters upgrade Building");
+            Assert.Contains("level 2", Fixture.Run("tribe Drifters upgrade Building"));
+        }
     }
 
     public class CommentsTests : IClassFixture<DistrictGame>

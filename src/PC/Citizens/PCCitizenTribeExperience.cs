@@ -105,11 +105,10 @@ namespace PC.Citizens
 
         private void TryAchieveExperienceTier()
         {
-            // Picks the first unachieved tier whose threshold is at or below the value. Only one
-            // tier is achieved per call, so a jump past two thresholds achieves just the first of
-            // them.
+            // Picks the first unachieved tier whose threshold is at or below the value, repeating
+            // until none is left, so a jump past several thresholds achieves each of them in order.
             PCCitizenTribeExperienceTier nextTier = ExperienceTiers.Find(tier => !tier.IsAchieved && !(tier.Tier > ExperienceValue));
-            if (nextTier?.IsAchieved == false)
+            while (nextTier?.IsAchieved == false)
             {
                 nextTier.IsAchieved = true;
 
@@ -119,6 +118,8 @@ namespace PC.Citizens
                 CreateTribeReadyToUpgradeTask();
 
                 EventNonSerializedExperienceTierAchieved?.Invoke(nextTier);
+
+                nextTier = ExperienceTiers.Find(tier => !tier.IsAchieved && !(tier.Tier > ExperienceValue));
             }
         }
 
