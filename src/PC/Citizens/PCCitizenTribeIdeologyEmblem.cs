@@ -30,6 +30,9 @@ namespace PC.Citizens
             List<List<Sprite>> attributesSetsInUse)
         {
             Tribe = tribe;
+            // Reseeds Unity's shared random state from the current millisecond, which also affects
+            // other users of UnityEngine.Random.
+            Random.InitState(System.DateTime.Now.Millisecond);
             DrawAttributes(tribe, attributesSetsInUse);
         }
 
@@ -51,9 +54,6 @@ namespace PC.Citizens
         {
             Tribe = tribe;
             Attributes = new List<Sprite>();
-            // Reseeds Unity's shared random state from the current millisecond, which also affects
-            // other users of UnityEngine.Random.
-            Random.InitState(System.DateTime.Now.Millisecond);
             // Half the time the emblem uses a main-ideology decoration, otherwise a
             // secondary-ideology decoration.
             if (Random.Range(0, 2) == 0)
@@ -82,11 +82,11 @@ namespace PC.Citizens
                 return;
             }
 
-            // Redraws, recursively, while any set in use has a sprite not in this draw. Indices
+            // Redraws, recursively, while a set in use holds the same sprites as this draw. Indices
             // left from an earlier pass stay set, so a redraw can keep a decoration from both
             // branches.
             if (attributesSetsInUse.Count > 0 &&
-                attributesSetsInUse.Where(x => x.Except(Attributes).Any()).FirstOrDefault() != null)
+                attributesSetsInUse.Where(x => new HashSet<Sprite>(x).SetEquals(Attributes)).FirstOrDefault() != null)
             {
                 DrawAttributes(tribe, attributesSetsInUse);
             }
