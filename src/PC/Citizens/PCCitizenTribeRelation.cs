@@ -322,9 +322,9 @@ namespace PC.Citizens
             
             int citizensCount = Tribe1.Citizens.Count + Tribe2.Citizens.Count;
 
-            // Zero gap returns 0, so perfectly balanced meetings give no bonus, the same as no
+            // No citizens present in any social area returns 0, the same as no
             // meetings at all.
-            if (differenceInSocialArea == 0 || citizensCount == 0)
+            if (citizenInSocialAreaCount == 0 || citizensCount == 0)
             {
                 return 0;
             }
