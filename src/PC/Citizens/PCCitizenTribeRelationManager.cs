@@ -73,6 +73,7 @@ namespace PC.Citizens
         public override void OnDestroy()
         {
             base.OnDestroy();
+            TimeManager?.UnregisterClient(this);
             EventRelationsChanged = null;
             EventRelationsLevelChanged = null;
             EventRelationsCalculate = null;
