@@ -311,7 +311,7 @@ namespace PC.Conditions
 
 			// Splits on every copy of the operator text, so a second operator gives more than two
 			// parts and the values after it are dropped.
-			string[] conditionSplit = conditionString.Split(new[] { m.Value }, StringSplitOptions.None);
+			string[] conditionSplit = m.Success ? conditionString.Split(new[] { m.Value }, StringSplitOptions.None) : new[] { conditionString };
 			// The first word is the condition type; the empty entries left by repeated spaces are
 			// filtered out.
 			string[] conditionSplitBeforeOperator = conditionSplit[0].Split(' ');
@@ -348,7 +348,7 @@ namespace PC.Conditions
 			System.Globalization.NumberFormatInfo provider = new System.Globalization.NumberFormatInfo();
 			provider.NumberDecimalSeparator = ".";
 			
-			if (float.TryParse(stringValue, System.Globalization.NumberStyles.Float | System.Globalization.NumberStyles.AllowThousands, provider, out floatValue))
+			if (float.TryParse(stringValue, System.Globalization.NumberStyles.Float, provider, out floatValue))
 			{
 				canParseToFloat = true;
 			}
