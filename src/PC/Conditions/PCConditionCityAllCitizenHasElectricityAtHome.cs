@@ -39,8 +39,8 @@ namespace PC.Conditions
 
             foreach (PCCitizen citizen in CitizenManager.GetAllCitizens())
             {
-                // Travelers, citizens without a residence and citizens housed in traveler
-                // residences are never counted.
+                // Travelers are never counted. Citizens without a residence and citizens housed
+                // in traveler residences count only toward the radio shelter bonus.
                 if (citizen.IsTraveler)
                 {
                     continue;
@@ -48,6 +48,7 @@ namespace PC.Conditions
 
                 if (citizen.Residence == null || citizen.LiveInTravelerResidence)
                 {
+                    beggersCount++;
                     continue;
                 }
 
