@@ -118,9 +118,8 @@ namespace PC.Conditions
                     break;
             }
             
-            // Reports success only when the count was zero before any changes; a nonzero starting
-            // count returns false even after the status was adjusted.
-            return currentCount == 0;
+            // Reports success only when the changes above brought the missing count down to zero.
+            return missingValuesCount == 0;
         }
         
         protected override bool CheckCondition(PCConditionDescription conditionDescription, IConditionContext context)
