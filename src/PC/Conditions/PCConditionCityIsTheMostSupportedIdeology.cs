@@ -29,9 +29,8 @@ namespace PC.Conditions
 
             var isMostSupportedIdeology = GameEventsManager.GetState().ChoicesStatisticsManager.IsMostSupportedIdeology(ideologyType);
 
-            // The stored bool is compared again, so the result follows the match between
-            // expectation and the real state as CompareValues interprets it.
-            return PCCondition.CompareValues(expected == isMostSupportedIdeology, conditionDescription.ValuesAfterOperator[0]);
+            // The real state is compared with the stored bool as CompareValues interprets it.
+            return PCCondition.CompareValues(isMostSupportedIdeology, conditionDescription.ValuesAfterOperator[0]);
         }
 
         protected override string GetLogId(PCConditionDescription conditionDescription)
