@@ -204,6 +204,15 @@ namespace PC.Tests
             Assert.Contains("Leader_Settlers (None): This law serves my people well.", Fixture.Run("advice law Law_Community"));
             Assert.Contains("no law 'Nope'", Fixture.Run("advice law Nope"));
         }
+
+        [Theory]
+        [InlineData("is_the_most_supported_ideology OldWorld")]
+        [InlineData("is_the_most_supported_ideology_combination OldWorldLiberty")]
+        public void MostSupportedIdeologyExpectedFalseIsTheOppositeOfTrue(string condition)
+        {
+            bool expectedTrue = Fixture.Run($"rule check City.{condition} = true").Contains("-> True");
+            Assert.Equal(!expectedTrue, Fixture.Run($"rule check City.{condition} = false").Contains("-> True"));
+        }
     }
 
 

@@ -29,7 +29,7 @@ namespace PC.Conditions
 
             var isMostSupportedIdeologyCombination = GameEventsManager.GetState().ChoicesStatisticsManager.IsMostSupportedIdeologyCombination(ideologyCombinationType);
 
-            return PCCondition.CompareValues(expected == isMostSupportedIdeologyCombination, conditionDescription.ValuesAfterOperator[0]);
+            return PCCondition.CompareValues(isMostSupportedIdeologyCombination, conditionDescription.ValuesAfterOperator[0]);
         }
 
         protected override string GetLogId(PCConditionDescription conditionDescription)
