@@ -143,9 +143,8 @@ namespace PC.Conditions
 
         private string AddSpacesAroundOperators(string originalString, char previousSymbol)
         {
-            // The first and last characters are never examined, so no space is inserted before the
-            // last one.
-            for (int i = 1; i < originalString.Length - 1; i++)
+            // The first character is never examined.
+            for (int i = 1; i < originalString.Length; i++)
             {
                 if (originalString[i] != ' ' && previousSymbol != ' ') //Skip whitespaces
                 {
@@ -221,11 +220,8 @@ namespace PC.Conditions
                 return Condition.GetLog(this, context);
         }
 
-        /// <summary>
-        /// These members use Condition without a null check, unlike the ones above.
-        /// </summary>
         public bool AdditionalIdExist(PCCondition.ETarget target)
-            => Condition.AdditionalIdExist(target);
+            => Condition != null && Condition.AdditionalIdExist(target);
 
         public bool TryGetAdditionalId(PCCondition.ETarget target, out int id)
         {
@@ -240,9 +236,9 @@ namespace PC.Conditions
         }
 
         public (string, int) GetResourceCost(IConditionContext context)
-            => Condition.GetResourceCost(this, context);
+            => Condition != null ? Condition.GetResourceCost(this, context) : (null, 0);
 
         public int GetInfluenceCost(IConditionContext context)
-            => Condition.GetInfluenceCost(this, context);
+            => Condition != null ? Condition.GetInfluenceCost(this, context) : 0;
     }
 }
