@@ -231,7 +231,7 @@ namespace PC.Conditions
             }
 
             // Clears earlier assignments before the variant search writes new ones.
-            context.ClearConditionContext();
+            context?.ClearConditionContext();
             CalcEngine.CalcEngine calculator = GetClearCalcEngine();
 
             Dictionary<string, object> calculatorVariables = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
@@ -325,7 +325,7 @@ namespace PC.Conditions
                             // Recursion passes false for removeOptionalContextIfFalse, which keeps
                             // it to one extra level; useFastCheck falls back to its default.
                             var result = CheckConditionsAndSetContext(necessaryConditions, dependencies, context,
-                                out IReadOnlyDictionary<string, object> resultsValues, temporaryFullContext, false, addExtraQuestConditions);
+                                out IReadOnlyDictionary<string, object> resultsValues, temporaryFullContext, false, false);
                             // Copies the result of the necessary-only pass into the full context,
                             // then returns the pooled temporary.
                             EConditionContext.CopyContextFrom(fullContext.FullContext(), temporaryFullContext);
