@@ -20,9 +20,9 @@ namespace PC.Conditions
 
         protected override bool TryFullfillCondition(PCConditionDescription conditionDescription, IConditionContext context, PCCondition.EOperator eoperator)
         {
-            // Already satisfied when the flag state matches the operator: present for Equal,
-            // absent otherwise.
-            if (CheckCondition(conditionDescription, context) == (eoperator == PCCondition.EOperator.Equal))
+            // Already in the wanted state: satisfied when asked with the condition's own operator,
+            // unsatisfied when asked with its opposite (unfulfil).
+            if (CheckCondition(conditionDescription, context) == (eoperator == conditionDescription.Operator))
             {
                 return true;
             }
