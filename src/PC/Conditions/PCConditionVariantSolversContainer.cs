@@ -320,8 +320,11 @@ namespace PC.Conditions {
 
 
         public bool DidLeaderGetComment(PCCitizenLeader leader) {
-            // This call has no null guard, unlike the two methods below. A null
-            // SubjectOfLeadersComments throws here.
+            // Like the two methods below, this returns false when SubjectOfLeadersComments is
+            // null.
+            if (SubjectOfLeadersComments == null) {
+                return false;
+            }
             return SubjectOfLeadersComments.DidLeaderGetComment(leader);
         }
         public bool DoLeaderAgreeWith(PCCitizenLeader leader1, PCCitizenLeader leader2) {
