@@ -105,7 +105,7 @@ namespace PC.Effects
             // With a comma decimal separator, AllowThousands may read "1,000" differently than
             // with a dot.
             var numberFormat = new NumberFormatInfo {NumberDecimalSeparator = "."};
-            if (!float.TryParse(stringValue, NumberStyles.Float | NumberStyles.AllowThousands, numberFormat,
+            if (!float.TryParse(stringValue, NumberStyles.Float, numberFormat,
                 out floatValue))
             {
                 numberFormat.NumberDecimalSeparator = ",";
