@@ -18,6 +18,12 @@ namespace PC.Effects
 
         protected override void Execute(PCEffectDescription effectDescription, IConditionContext context, PCLogisticRequestExecutor scavenger)
         {
+            if (scavenger == null)
+            {
+                Debug.LogError($"{nameof(PCEffectScavengerSetStatus)}: no scavenger available, status {effectDescription.Values[0]} not set.");
+                return;
+            }
+
             // The queued path requires exactly two values and the second must parse as true.
             // Anything else activates the status.
             if (effectDescription.Values.Count == 2 && bool.TryParse(effectDescription.Values[1], out bool noOwnerExit) && noOwnerExit)
