@@ -267,7 +267,7 @@ namespace PC.GameEvents
 				}
 				// Else if we are in non priority group check
 				// Events left > 0 and enter new events amounts
-				if (eventsLeftToStart == 0 || !EnterReuseEventsState() )
+				if (eventsLeftToStart == 0 || !EnterReuseEventsState() || eventsToCheckList.Count == 0)
 				{
 					return;
 				}
