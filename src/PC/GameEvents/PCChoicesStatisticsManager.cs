@@ -91,11 +91,12 @@ namespace PC.GameEvents
         }
 
         /// <summary>
-        /// Sets the entry to 1 rather than adding to it, so repeated calls leave the count at 1.
+        /// Adds 1 to the entry, so repeated calls accumulate the count.
         /// </summary>
         public void RecordSuggestionIdeologyCombination(EIdeologyCombinationType ideologyCombination)
         {
-            _ChoiceCountVsIdeology[ideologyCombination] = 1;
+            _ChoiceCountVsIdeology.TryGetValue(ideologyCombination, out var count);
+            _ChoiceCountVsIdeology[ideologyCombination] = count + 1;
         }
 
         private void OnLawEstablished(PCLaw law)
