@@ -270,11 +270,12 @@ namespace PC.GameEvents
 
         public Dictionary<string, int> GetResourceAmountById(IConditionContext context)
         {
-            // ToDictionary throws if two conditions return costs with the same resource id.
+            // Costs from several conditions with the same resource id are summed into one entry.
             return ConditionDescriptions
                 .Select(conditionDescription => conditionDescription.GetResourceCost(context))
                 .Where(cost => cost != default)
-                .ToDictionary(cost => cost.Item1, cost => cost.Item2);
+                .GroupBy(cost => cost.Item1)
+                .ToDictionary(group => group.Key, group => group.Sum(cost => cost.Item2));
         }
 
         public int GetInfluenceAmountById(IConditionContext context)
