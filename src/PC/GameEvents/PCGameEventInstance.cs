@@ -335,13 +335,13 @@ namespace PC.GameEvents
 
         private bool CheckHubConditions(PCGameEventHubAsset hubAsset, IConditionContext conditionContext, out IReadOnlyDictionary<string, object> conditionsResultsValues, IConditionDefaultContext preSetContext = null, bool removeOptionalContextIfFalse = true, bool useFastCheck = true)
         {
-            // preSetContext is accepted but not passed on; null is sent in its place.
+            // preSetContext is passed on so the solve starts from its preset slots.
             return RuntimeEventManager.ConditionManager.CheckConditionsAndSetContextAndActor(
                 hubAsset.ConditionDescriptionsReadOnly,
                 hubAsset.Data.Dependencies, 
                 conditionContext,
                 out conditionsResultsValues,
-                null,
+                preSetContext,
                 removeOptionalContextIfFalse,
                 true,
                 useFastCheck
