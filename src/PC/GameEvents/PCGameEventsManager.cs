@@ -264,10 +264,10 @@ namespace PC.GameEvents
                 strResult = sourceDataString;
 
                 char previousChar = '\0';
-                // Scans only inner characters; a space is inserted wherever an operator character
+                // Scans from the second character on; a space is inserted wherever an operator character
                 // from "!<>=" meets a non-operator character, so "a>=5" becomes "a >= 5" while
-                // ">=" stays joined. The first and last characters are never checked.
-                for (int i = 1; i < strResult.Length - 1; i++)
+                // ">=" stays joined. The first character is never checked.
+                for (int i = 1; i < strResult.Length; i++)
                 {
                     if (strResult[i] != ' ' && previousChar != ' ')
                     {
