@@ -55,6 +55,7 @@ namespace PC.GameEvents
         /// crisis with ID "Flood" gives "CountdownToCrisis_Flood".
         /// </summary>
         private const string CountdownCrisisPrefix = "CountdownToCrisis_";
+        private static readonly System.Random PresenceRandom = new System.Random();
 
         public Dictionary<string, PCGameEventInstance> GetEventsByID()
         {
@@ -108,6 +109,19 @@ namespace PC.GameEvents
             // Any city flag change is routed to RefreshCrisisStatus, which ignores flags that do
             // not name a crisis.
             this.FlagsController.EventFlagChanged += this.RefreshCrisisStatus;
+            foreach (PCAbstractGameEventsSelectionController gameEventSelectionController in this.EventsSelectionControllers)
+            {
+                gameEventSelectionController.Initialize();
+            }
+            // EventsByID is created here, before the starting-event hookup, so a synchronous
+            // OnGameReadyToPlay finds the registered events.
+            this.EventsByID = new Dictionary<string, PCGameEventInstance>();
+            foreach (PCGameEventHubAsset hub in hubs)
+            {
+                this.AddHub(hub, ignoreEventsPresenceProbablility, false);
+            }
+            this.ChoicesStatisticsManager = this.GenericFactory.Create<PCChoicesStatisticsManager>(this);
+            this.ChoicesStatisticsManager.Initialize();
             if (!this.Defaults.Data.StartingEventID.IsNullOrEmpty())
             {
                 // If the game is not ready yet, the starting event is deferred to the ready
@@ -121,19 +135,6 @@ namespace PC.GameEvents
                     this.OnGameReadyToPlay();
                 }
             }
-            foreach (PCAbstractGameEventsSelectionController gameEventSelectionController in this.EventsSelectionControllers)
-            {
-                gameEventSelectionController.Initialize();
-            }
-            // EventsByID is created here, after the starting-event hookup, so a synchronous
-            // OnGameReadyToPlay would find no events registered yet.
-            this.EventsByID = new Dictionary<string, PCGameEventInstance>();
-            foreach (PCGameEventHubAsset hub in hubs)
-            {
-                this.AddHub(hub, ignoreEventsPresenceProbablility, false);
-            }
-            this.ChoicesStatisticsManager = this.GenericFactory.Create<PCChoicesStatisticsManager>(this);
-            this.ChoicesStatisticsManager.Initialize();
         }
 
         /// <summary>
@@ -171,12 +172,10 @@ namespace PC.GameEvents
             // A probability of 0.99 or higher counts as always present, and the roll is skipped.
             if (hub.Data.StartingEvent && hub.Data.PresenceProbablility < 0.99f && ignoreEventsPresenceProbablility == false)
             {
-                // Reseeds Unity's global random state from the clock, which also affects every
-                // other user of UnityEngine.Random.
-                UnityEngine.Random.InitState((int)DateTime.Now.Ticks);
+                // Rolls on a private random source, leaving Unity's global random state untouched.
                 // The hub is kept when the roll is at or below its probability, e.g. a probability
                 // of 0.3 keeps it about 30% of the time.
-                if (UnityEngine.Random.Range(0f, 1f) > hub.Data.PresenceProbablility)
+                if (PCGameEventsManagerState.PresenceRandom.NextDouble() > hub.Data.PresenceProbablility)
                 {
                     return;
                 }
@@ -233,7 +232,7 @@ namespace PC.GameEvents
         private void OnGameReadyToPlay()
         {
             // Removes this handler whether it was reached through the event or called directly.
-            this.GameManager.RemoveOnGameReadyToPlayListenerIfWasInvoked(this.OnGameReadyToPlay);
+            this.GameManager?.RemoveOnGameReadyToPlayListenerIfWasInvoked(this.OnGameReadyToPlay);
             this.ActivateStartingEvent();
         }
 
