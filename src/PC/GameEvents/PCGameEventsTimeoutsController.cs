@@ -130,8 +130,8 @@ namespace PC.GameEvents
 			}
 
 			// Tile targets and targets without a location need no camera move, so the event is
-			// handled immediately.
-			EventTimeoutHandler(timeTickBasedEvent);
+			// handled immediately, and the queue goes on as after a focus.
+			ContinueQueue(EventTimeoutHandler(timeTickBasedEvent));
 		}
 		
 		private void OnFocused()
@@ -144,7 +144,11 @@ namespace PC.GameEvents
 			var focusTarget = FocusTarget;
 			FocusTarget = null;
 			TimeManager.SetBeforePauseTime();
-			var eventTimeoutHandled = EventTimeoutHandler(focusTarget);
+			ContinueQueue(EventTimeoutHandler(focusTarget));
+		}
+
+		private void ContinueQueue(bool eventTimeoutHandled)
+		{
 			if (ReadyEvents.Count == 0)
 				return;
 			
