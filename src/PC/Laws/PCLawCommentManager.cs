@@ -99,9 +99,9 @@ namespace PC.Laws
             // an empty string.
             if(!commentingTribe.HasRadicalIdeologyCombination)
             {
-                return baseId;
+                return GetCommentByIdeologyId(baseId);
             }
-            return $"Radical{baseId}";
+            return GetCommentByIdeologyId($"Radical{baseId}");
         }
 
         public PCCitizenTribe TEST_GetTribeThatMeetsConditions()
