@@ -520,7 +520,7 @@ namespace PC.LevelGenerator
                 {
                     canTrim_Bottom = false;
                 }
-                else
+                else if (canTrim_Bottom)
                 {
                     // Trimming the bottom or the left shifts the remaining map by one square
                     // width. The caller uses this offset to realign saved positions.
@@ -531,7 +531,7 @@ namespace PC.LevelGenerator
                 {
                     canTrim_Left = false;
                 }
-                else
+                else if (canTrim_Left)
                 {
                     offsetAfterTrim.x -= (int)terrainWidth;
                 }
