@@ -101,7 +101,8 @@ namespace PC.Localization
                 // exception is caught below.
                 while (true)
                 {
-                    if (System.Enum.TryParse(splitConditions[0], true, out conditionDescriptionOperator))
+                    if (System.Enum.GetNames(typeof(PCCondition.EOperator)).Contains(splitConditions[0], System.StringComparer.OrdinalIgnoreCase)
+                        && System.Enum.TryParse(splitConditions[0], true, out conditionDescriptionOperator))
                     {
                         splitConditions.RemoveAt(0);
                         break;
