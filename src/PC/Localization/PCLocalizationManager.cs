@@ -42,7 +42,7 @@ namespace PC.Localization
                     { "Tribe",  agreeingLeaders[0].Tribe.GetName() },
                     { "Leader", agreeingLeaders[0].Tribe.TribeLeader.Name},
                 };
-                resultText = LocalizationManagerState.NextTranslationFromId(id, new List<string>() { AgreeingSuffix }, paramsDictionary);
+                resultText = LocalizationManagerState.NextTranslationFromId(id, new List<string>() { AgreeingSuffix }, MergeParameters(paramsDictionary, parameters));
             }
             else if(disagreeingLeaders.Count > 0)
             {
@@ -51,14 +51,32 @@ namespace PC.Localization
                     { "Tribe",  disagreeingLeaders[0].Tribe.GetName() },
                     { "Leader", disagreeingLeaders[0].Tribe.TribeLeader.Name},
                 };
-                resultText = LocalizationManagerState.NextTranslationFromId(id, new List<string>() { DisagreeingSuffix }, paramsDictionary);
+                resultText = LocalizationManagerState.NextTranslationFromId(id, new List<string>() { DisagreeingSuffix }, MergeParameters(paramsDictionary, parameters));
             }
             else
             {
-                resultText = LocalizationManagerState.NextTranslationFromId(id); 
+                resultText = parameters == null
+                    ? LocalizationManagerState.NextTranslationFromId(id)
+                    : LocalizationManagerState.NextTranslationFromId(id, new List<string>(), parameters);
             }
 
             return resultText;
+        }
+
+        private static Dictionary<string, string> MergeParameters(Dictionary<string, string> target, Dictionary<string, string> extra)
+        {
+            if (extra == null)
+            {
+                return target;
+            }
+            foreach (var pair in extra)
+            {
+                if (!target.ContainsKey(pair.Key))
+                {
+                    target[pair.Key] = pair.Value;
+                }
+            }
+            return target;
         }
     }
 }
