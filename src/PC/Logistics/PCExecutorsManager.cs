@@ -47,6 +47,17 @@ namespace PC.Logistics
             EventExecutorAdded = null;
             EventExecutorDisposed = null;
 
+            if (Executors != null)
+            {
+                foreach (var executor in Executors)
+                {
+                    if (executor == null) continue;
+                    executor.EventDisposed -= OnExecutorDisposed;
+                    executor.EventRequestStarted -= OnRequestStarted;
+                    executor.EventRequestCompleted -= OnRequestCompleted;
+                    executor.EventRequestCanceled -= OnRequestCanceled;
+                }
+            }
             Executors?.Clear();
             Executors = null;
             EventNonSerializedExecutorSet = null;
