@@ -419,7 +419,7 @@ namespace PC.Logistics {
 			}
 
 			if (bindTilesCount > 0) {
-				if (unbindTilesCount <= 0) {
+				if (unbindTilesCount <= 0 || !IsBindedToTiles) {
 					BindEventsToTiles(tilesToBind);
 				} else {
 					tilesToUnbind = LinqExtensions.ToHashSet(tilesToUnbind);
