@@ -326,7 +326,7 @@ namespace PC.Logistics
 		{
 			// A pending RemoveInBase only takes effect when the citizen actually stands on the
 			// base tile.
-			removeExecutor = removeExecutor || (RemoveInBase && IsInBase);
+			removeExecutor = removeExecutor || (RemoveInBase && !ExecutorBase.SafeIsUnityNull() && IsInBase);
 			if (unlockActivity)
 			{
 				Citizen.PositionManager.SetAllowedTerrain(PCDataTilesTuple.EType.ShallowWater |
