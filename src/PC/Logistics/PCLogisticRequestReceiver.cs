@@ -571,7 +571,7 @@ namespace PC.Logistics
 
             // An executor with an in-progress request is only disposed once that request completes
             // or is canceled.
-            if (executor.RequestExecuteCommand?.GetRequest().State == ELogisticRequestState.InProgress)
+            if (executor.RequestExecuteCommand?.GetRequest()?.State == ELogisticRequestState.InProgress)
             {
                 executor.EventRequestCompleted += DisposeExecutor;
                 executor.EventRequestCanceled += DisposeExecutor;
