@@ -286,7 +286,7 @@ namespace PC.Logistics
 
 			providerAmount = Mathf.Min(providerAmount, availableCapacity);
 
-			if (this.Resource.GetResourceValueWithoutReserved() < providerAmount)
+			if (providerAmount <= 0 || this.Resource.GetResourceValueWithoutReserved() < providerAmount)
 			{
 				return false;
 			}
