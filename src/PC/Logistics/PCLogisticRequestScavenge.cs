@@ -196,10 +196,18 @@ namespace PC.Logistics
         protected override void Canceled()
         {
             base.Canceled();
+            bool scavengeStarted = ScavengeProcess != null;
             ClearScavengeProcessEvent();
-            // Cancel and collect both decrement the deposit's request counter, while completion
+            if (IncidentActivationEvent != null)
+            {
+                IncidentActivationEvent.Unregister(RunIncident, true);
+                IncidentActivationEvent = null;
+            }
+            TimeManager.UnregisterClient(this);
+            // Cancel after completion and collect both decrement the deposit's request counter, while completion
             // increments it, so each completed request is counted down exactly once.
-            DepositInstance.DecrementScavengeRequestsCount();
+            if (scavengeStarted)
+                DepositInstance.DecrementScavengeRequestsCount();
             UnreserveResources();
             if (Executor && Executor.Citizen)
             {
@@ -418,7 +426,8 @@ namespace PC.Logistics
                 int weight = Defaults.Data.ScavengeBase;
                 // The priority is centered around the middle of the priority range; for example,
                 // with 5 priorities, priority 4 adds 4 minus 2, which is 2.
-                weight += (DepositInstance.GetStructureInstance().GetStructureContent() as PCBuildingInstance).LogisticPriority.GetPriority(true) - Mathf.FloorToInt(Defaults.WorkforcePrioritiesCount / 2f);
+                if (DepositInstance.GetStructureInstance().GetStructureContent() is PCBuildingInstance depositBuilding)
+                    weight += depositBuilding.LogisticPriority.GetPriority(true) - Mathf.FloorToInt(Defaults.WorkforcePrioritiesCount / 2f);
                 // Extra weight is added when primary needs lack these resources, and more when the
                 // warehouse does not hold them.
                 if (NeedsDataManager.GetState().HasPrimaryNeedsWithResourceDeficit(ResourcesToScavenge))
