@@ -158,8 +158,8 @@ namespace PC.Logistics
             PCDeconstructionProductionCycleCommand command = GenericFactory.Create<PCDeconstructionProductionCycleCommand>(StructureInstance);
             DeconstructionCommand = command;
             
-            // If Initialize fails, the command stays assigned, so IsDuringDeconstruction still
-            // reports true.
+            // If Initialize fails, the command is cleared, so IsDuringDeconstruction reports
+            // false again.
             if (command.Initialize(this))
             {
                 if (beforeRunAction != null)
@@ -167,6 +167,10 @@ namespace PC.Logistics
 				
                 command.InitializeContent(EStructureType.DeconstructionCommand, GetStructureInstance());
                 command.Run();
+            }
+            else
+            {
+                DeconstructionCommand = null;
             }
 
             return null;
