@@ -620,9 +620,10 @@ namespace PC.Mods
                     newAssets.Add(Instantiate((VMScriptableObject)asset));
                 }
 
-                // If a later mod re-caches a set, the entry is overwritten with the already-cloned
-                // assets, and the true originals are lost for this set.
-                CachedAssetSets[set] = originalAssets;
+                // Only the first cache of a set is kept, so a later mod never replaces the true
+                // originals with already-cloned assets.
+                if (!CachedAssetSets.ContainsKey(set))
+                    CachedAssetSets[set] = originalAssets;
 
                 set.SetAssetSet(newAssets);
             }
@@ -700,6 +701,8 @@ namespace PC.Mods
 
                 ((Texture2D)IconAtlasAsset.spriteSheet).SetPixels(areaToOverwrite[0], areaToOverwrite[1], areaToOverwrite[2], areaToOverwrite[3], colors);
             }
+
+            ((Texture2D)IconAtlasAsset.spriteSheet).Apply();
 
             Destroy(sprite);
         }
@@ -885,9 +888,10 @@ namespace PC.Mods
                 var allLinesFromFile = File.ReadAllLines(file);
 
                 // Only the first text read for a category is kept across every mod loaded in this
-                // activation. A second mod touching the same category overwrites the entry, and
-                // the restore then brings back the first mod's text.
-                CachedLocalisations[categoryName] = LocalizationManager.Sources[0].Export_CSV(categoryName, LocalizationExportColumnSeprarator, true);
+                // activation. A second mod touching the same category keeps that entry, so the
+                // restore brings back the default text.
+                if (!CachedLocalisations.ContainsKey(categoryName))
+                    CachedLocalisations[categoryName] = LocalizationManager.Sources[0].Export_CSV(categoryName, LocalizationExportColumnSeprarator, true);
 
                 HandleLocalizationFile(categoryName, allLinesFromFile);
             }
