@@ -180,8 +180,8 @@ namespace PC.Notifications {
 
         public PCNotificationLog TryGetStackedLogByStatusCategory(ENotificationType notificationType, PCCitizenStatusCategoryAsset statusCategory) {
             // Matches on the category data ID, so different asset instances with the same ID stack
-            // together; a log with no status category throws here.
-            return GetState().StackableLogs.FirstOrDefault(l => l.NotificationType == notificationType && l.SourceData.StatusCategory.Data.ID == statusCategory.Data.ID);
+            // together; a log with no status category never matches.
+            return GetState().StackableLogs.FirstOrDefault(l => l.NotificationType == notificationType && l.SourceData.StatusCategory != null && l.SourceData.StatusCategory.Data.ID == statusCategory.Data.ID);
         }
 
         public PCNotificationLog TryGetStackedLogByStructure(ENotificationType notificationType, PCStructureInstance structure) {
