@@ -179,7 +179,7 @@ namespace PC.Notifications {
             var taskType = task.NotificationType;
 
             if (task.IsStackable) {
-                if (StackableNotificationTasks.ContainsKey(taskType)) {
+                if (StackableNotificationTasks.ContainsKey(taskType) && StackableNotificationTasks[taskType] == task) {
                     // The key is kept with a null value rather than removed, so the slot can be
                     // filled again later without another Add.
                     _StackableNotificationTasks[taskType] = null;
