@@ -332,7 +332,9 @@ namespace PC
 					return;
 				}
 				
-				task.SetText(LocalizationStaticKeys.NOTIFICATIONS_StorageLimitReached_Notification, new Dictionary<string, string>
+				task.SetText(task.NotificationType == ENotificationType.StorageLimit
+					? LocalizationStaticKeys.NOTIFICATIONS_StorageLimitReached_Notification
+					: LocalizationStaticKeys.NOTIFICATIONS_StorageLimitAlmostReached_Notification, new Dictionary<string, string>
 				{
 					{"Resource", GetStorageLimitTaskText(task)}
 				});

@@ -171,6 +171,23 @@ namespace PC.Tests
             Fixture.Run("spawn Warehouse 22 16");
             Assert.Contains("Warehouse built (3): 6 workers (stacked 3)", Fixture.Run("notifications"));
         }
+
+        [Fact]
+        public void NearFullTaskKeepsItsTextWhenOneGoodLeavesIt()
+        {
+            int wood = Fixture.Resources.GetResourceAmount("Wood"), stone = Fixture.Resources.GetResourceAmount("Stone");
+            int woodLimit = Fixture.Resources.GetResource("Wood").ResourceLimit, stoneLimit = Fixture.Resources.GetResource("Stone").ResourceLimit;
+            Fixture.RunAll($"res Wood +{woodLimit - wood}", $"res Stone +{stoneLimit - stone}");
+            Fixture.Game.RunFrames(2);
+            Fixture.RunAll($"res Wood -{woodLimit / 10}", $"res Stone -{stoneLimit / 10}");
+            Fixture.Game.RunFrames(2);
+            Assert.Contains("task StorageLimitAlmostReached: Storage almost full: Wood, Stone (stacked 2)", Fixture.Run("notifications"));
+            // Wood leaves the near-full task; Stone's entry stays near full.
+            Fixture.Run($"res Wood -{woodLimit - woodLimit / 10 - wood}");
+            Fixture.Game.RunFrames(2);
+            Assert.Contains("task StorageLimitAlmostReached: Storage almost full: Stone (stacked 1)", Fixture.Run("notifications"));
+            Fixture.Run($"res Stone -{stoneLimit - stoneLimit / 10 - stone}");
+        }
     }
 
     /// <summary>
