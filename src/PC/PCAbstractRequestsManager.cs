@@ -87,11 +87,11 @@ namespace PC
         private bool CheckWorkShift(PCLogisticRequestReceiver receiver)
         {
             // Receivers without a workforce, or whose workforce follows phases, only accept work
-            // during "Phase_Work" or an emergency shift. With a null workforce the second check
-            // dereferences it, so outside the work phase such a receiver needs one.
+            // during "Phase_Work" or an emergency shift. A null workforce counts as having no
+            // emergency shift.
             if (receiver.RelatedWorkforce == null || !receiver.RelatedWorkforce.IgnorePhases)
             {
-                if (ScheduleManager.Phase != "Phase_Work" && !receiver.RelatedWorkforce.IsEmergencyShiftActive)
+                if (ScheduleManager.Phase != "Phase_Work" && (receiver.RelatedWorkforce == null || !receiver.RelatedWorkforce.IsEmergencyShiftActive))
                 {
                     return false;
                 }
