@@ -83,7 +83,7 @@ namespace PC
                 CitizenManager.TryGetLeaderById(record.LeaderId, out PCCitizenLeader leader);
                 
                 var newLogs = 
-                    $"  {TimeManager.GetDebugTimeString(record.TimeOfCommentInTicks)} [{record.LeaderId} {leader.Name}]: " +
+                    $"  {TimeManager.GetDebugTimeString(record.TimeOfCommentInTicks)} [{record.LeaderId} {leader?.Name}]: " +
                     $"{record.CommentText} ";
                 
                 logsText = $"{logsText}\n{newLogs}";
