@@ -131,7 +131,7 @@ namespace PC
                             // A free slot is preferred over evicting someone.
                             Penetrate(worker, i);
                         }
-                        else
+                        else if (closestShelter.CitizenTribeFilter.IsTribeAllowed(worker.Tribe))
                         {
                             var workerOnWorkplace = true;
                             //if No free slot, then find foreigner inside shelter
@@ -161,9 +161,23 @@ namespace PC
                         }
                     }
 
+                    // Workers left here belong to tribes this shelter does not allow, so this
+                    // shelter stops offering that workforce.
+                    if (closestWorkforce.Count != 0 &&
+                        closestWorkplacesToHolders.TryGetValue(closestShelter, out var candidates))
+                    {
+                        candidates.RemoveAll(c => c.citizen == closestWorkforce);
+                    }
+
                     // Only a fully placed workforce is removed from the shelters' candidate lists;
                     // a partly placed one stays so another shelter can take the rest.
                     RemoveWorkplace(closestWorkforce);
+                }
+                else
+                {
+                    // No shelter offers any workforce any more, e.g. all left are of tribes the
+                    // shelters do not allow, so nothing more can be placed.
+                    break;
                 }
 
                 var wfToRemove = allWorkplaces.Where(w => w.Value.Count == 0).ToArray();
