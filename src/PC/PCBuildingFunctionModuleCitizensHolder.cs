@@ -366,9 +366,9 @@ namespace PC
             int deltaAbsoluteValue = Mathf.Abs(deltaSlotsCount);
             for (int i = deltaAbsoluteValue; i > 0; i--)
             {
-                // The loop stops once the holder is empty, even if more slots were lost than there
-                // are residents.
-                if (AccommodatedCitizens.Count == 0)
+                // The loop stops once the residents fit within the unlocked slots, even if more
+                // slots were lost than there are residents.
+                if (SlotsInUse <= UnlockedSlots)
                     break;
                 RemoveCitizen();
             }
