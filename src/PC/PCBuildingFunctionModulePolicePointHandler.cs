@@ -93,9 +93,9 @@ namespace PC
             {
                 foreach (PCCitizen citizen in skillSlots.AssignedCitizens)
                 {
-                    // Each officer gets base capacity minus the slot's skill bonus, e.g. capacity
-                    // 10 and bonus 3 give 7.
-                    citizen.SetPoliceEfficiency(-skillSlots.GetCitizenSkillBonus(citizen) + BasePoliceEfficiency);
+                    // Each officer gets base capacity plus the slot's skill bonus, e.g. capacity
+                    // 10 and bonus 3 give 13.
+                    citizen.SetPoliceEfficiency(skillSlots.GetCitizenSkillBonus(citizen) + BasePoliceEfficiency);
 
                     sum += citizen.PolicemanEfficiency;
                 }
