@@ -347,11 +347,11 @@ namespace PC
 
         private void ReturnProductionMaterials()
         {
-            // When a cycle is stopped, the planned yield goes back into the range deposit it was
-            // taken from. Without a provider and without a deposit under the building, the cycle's
+            // When a running cycle is stopped, the planned yield goes back into the range deposit it
+            // was taken from. Without a provider and without a deposit under the building, the cycle's
             // materials are put back into the structure's heaps, but only while a cycle is
             // running.
-            if (CurrentRangeResourceProvider != null)
+            if (CurrentRangeResourceProvider != null && Production.ProductionCycle.IsRunning())
             {
                 CurrentRangeResourceProvider.ResourceDepositsCollection.AddFromAnother(CurrentProducedProducts);
             }
