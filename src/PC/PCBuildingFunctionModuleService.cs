@@ -51,6 +51,8 @@ namespace PC
                     createProductionCircleWithoutMaterials);
 
             // Range must already be assigned above, or these subscriptions throw.
+            Range.EventRegisteredNewStructureInActiveRange -= OnRegisteredStructureInActiveRange;
+            Range.EventUnregisteredStructureInActiveRange -= OnUnregisteredStructureInActiveRange;
             Range.EventRegisteredNewStructureInActiveRange += OnRegisteredStructureInActiveRange;
             Range.EventUnregisteredStructureInActiveRange += OnUnregisteredStructureInActiveRange;
 
@@ -112,7 +114,7 @@ namespace PC
         }
 
         /// <summary>
-        /// Only the workforce handler is removed here; the range and root function subscriptions
+        /// Only the workforce and range handlers are removed here; the root function subscriptions
         /// made in Initialize stay attached.
         /// </summary>
         protected override void OnDestroying()
@@ -122,6 +124,12 @@ namespace PC
             if (Workforce)
             {
                 Workforce.EventWorkforceValueChanged -= OnWorkforceChangedValue;
+            }
+
+            if (Range != null)
+            {
+                Range.EventRegisteredNewStructureInActiveRange -= OnRegisteredStructureInActiveRange;
+                Range.EventUnregisteredStructureInActiveRange -= OnUnregisteredStructureInActiveRange;
             }
             
             if (InternalDestroy)
