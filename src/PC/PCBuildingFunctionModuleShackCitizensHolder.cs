@@ -32,7 +32,7 @@ namespace PC
             base.OnCitizensRemoved(removedCitizens);
             DisableFiltersIfNoAccommodatedCitizens();
             
-            AccommodationDistributor?.TryToAccommodateCitizensInShack(removedCitizens);
+            AccommodationDistributor?.TryToAccommodateCitizensInShack(removedCitizens.Where(c => !CitizensDuringRelocation.Contains(c)).ToList());
         }
 
         /// <summary>
