@@ -85,7 +85,10 @@ namespace PC
             if (newCluster)
             {
                 AccommodationDistributor = newCluster.ClusterCitizenManager.AccommodationDistributor;
-                AccommodationDistributor.RegisterWarehouse(this);
+                if (!IsPaused())
+                {
+                    AccommodationDistributor.RegisterWarehouse(this);
+                }
             }
             // Base is called last, after the distributor is switched.
             base.SetCluster(newCluster, oldCluster);
