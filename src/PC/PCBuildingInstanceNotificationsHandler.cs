@@ -228,6 +228,7 @@ namespace PC
                 {
                     { "IdleBuildingsCount", $"{_IdleBuildingNotification.StackedEntitiesCount - 1}" }
                 });
+            _IdleBuildingNotification = null;
         }
 
         /// <summary>
