@@ -106,7 +106,7 @@ namespace PC
 
             // Bonuses are reapplied only to the deposits in the new full range, so each one keeps
             // exactly one bonus.
-            if (wasModifying)
+            if (wasModifying && RelatedFunction)
             {
                 ActivateReplenishModifiers();
             }
@@ -229,6 +229,7 @@ namespace PC
 
         public void Dispose()
         {
+            DeactivatedReplenishModifiers();
             // Clearing first fires the unregister events while the listeners are still attached.
             ClearStructuresInRange();
             
