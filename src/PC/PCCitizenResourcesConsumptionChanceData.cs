@@ -69,7 +69,14 @@ namespace PC
                 // impossible. Remove skips zero for the same reason.
                 if (chance > 0f)
                 {
-                    ChanceByResourceId[resourceId] *= chance;
+                    if (ChanceByResourceId[resourceId] == 0f)
+                    {
+                        ChanceByResourceId[resourceId] = chance;
+                    }
+                    else
+                    {
+                        ChanceByResourceId[resourceId] *= chance;
+                    }
                 }
             }
         }
