@@ -74,8 +74,8 @@ namespace PC
 
         public void RequestAutoAssigment()
         {
-            // The rebalance only runs while the auto assigner is disabled.
-            if (WorkforceAutoAssigner.Enabled) { return; }
+            // The rebalance only runs while the auto assigner is enabled.
+            if (!WorkforceAutoAssigner.Enabled) { return; }
 
             // Targets come only from tribes with a free citizen or a worker in an unskilled slot,
             // because only those can be moved into a skilled slot without emptying another skilled
