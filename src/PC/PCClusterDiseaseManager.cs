@@ -289,7 +289,7 @@ namespace PC
             float potentialCitizensToBeSick = Defaults.Data.BaseTicksPerCycle / GetDiseaseSpreadInterval() * ((Defaults.Data.DiseaseSpreadInfectionsRange.x + Defaults.Data.DiseaseSpreadInfectionsRange.y) / 2f) * Cluster.ClusterCitizenManager.Citizens.Count;
             int uninfectableCitizensCount = Cluster.ClusterCitizenManager.Citizens.Count(citizen => !citizen.CitizenDiseaseManager.CanGetSick);
             // The estimate is rounded to the nearest multiple of 5. For example, 23 becomes 25.
-            int estimatedCitizensCase = Mathf.RoundToInt(Mathf.Min(potentialCitizensToBeSick, uninfectableCitizensCount) / 5) * 5;
+            int estimatedCitizensCase = Mathf.RoundToInt(Mathf.Min(potentialCitizensToBeSick, Cluster.ClusterCitizenManager.Citizens.Count - uninfectableCitizensCount) / 5) * 5;
 
             int medicationsCurrent = ResourceManager.GetResourceAmount("Medications");
             // Capacity shown is capped by the Medications stock.
