@@ -239,6 +239,10 @@ namespace PC {
 		/// clone becomes the runtime component.
 		/// </summary>
 		private VolumeProfile CreateRuntimeVolumeProfile() {
+			if (!VolumeProfile) {
+				return null;
+			}
+
 			VolumeProfile newProfile = ScriptableObject.CreateInstance<VolumeProfile>();
 
 			newProfile.name = "runtime" + VolumeProfile.name;
