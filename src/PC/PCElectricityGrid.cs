@@ -68,7 +68,8 @@ namespace PC
             // The handler is always removed first, so a building is subscribed at most once even
             // when several generators cover it.
             structureBuildingInstance.EventFunctionActivated -= OnBuildingInstanceFunctionActivated;
-            if (assignToEvents)
+            // A building leaving one range stays subscribed while another generator still covers it.
+            if (assignToEvents || Generators.Any(g => g.GetRange().GetStructureInstancesInFullRange().Contains(structureInstance)))
                 structureBuildingInstance.EventFunctionActivated += OnBuildingInstanceFunctionActivated;
             
             // Makes sure ActiveFunction exists before its service need is read below.
