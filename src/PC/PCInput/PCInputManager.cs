@@ -587,6 +587,7 @@ namespace PC.PCInput
             if (controller.type == ControllerType.Joystick)
             {
                 IsTrailerJoystick = true;
+                AdaptToJoystick();
             }
             else if (controller.type == ControllerType.Mouse ||
                      controller.type == ControllerType.Keyboard)
@@ -732,10 +733,18 @@ namespace PC.PCInput
                 {
                     CurrentGameplayAxisHoldTime = 0.0f;
                 }
+                else
+                {
+                    CurrentGameplayAxisHoldTime = (float)Math.Max(Player.GetAxisTimeActive(GamepadHorizontalAxisName), Player.GetAxisTimeActive(GamepadVerticalAxisName));
+                }
 
                 if (Player.GetAxisTimeActive(SecondaryHorizontalName) <= 0.0d && Player.GetAxisTimeActive(SecondaryVerticalName) <= 0.0d)
                 {
                     CurrentSecondaryAxisHoldTime = 0.0f;
+                }
+                else
+                {
+                    CurrentSecondaryAxisHoldTime = (float)Math.Max(Player.GetAxisTimeActive(SecondaryHorizontalName), Player.GetAxisTimeActive(SecondaryVerticalName));
                 }
             }
         }
