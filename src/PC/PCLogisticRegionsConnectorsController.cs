@@ -379,8 +379,11 @@ namespace PC {
                         connectedRegionsData.ConnectedHighRegions.Add(highRegionID);
                         // The high region under the current connector's own tile is added too, so
                         // a connector standing on a high region links it with the neighbour's high
-                        // region. A connector tile with no high region adds 0 to the set.
-                        connectedRegionsData.ConnectedHighRegions.Add(GetHighRegionFromTile(currentConnector.CenterTile));
+                        // region. A connector tile with no high region adds nothing.
+                        var ownHighRegionID = GetHighRegionFromTile(currentConnector.CenterTile);
+                        if (ownHighRegionID > 0) {
+                            connectedRegionsData.ConnectedHighRegions.Add(ownHighRegionID);
+                        }
                     }
 
                     var neighborConnector = GetConnectorFromTile(tile);
