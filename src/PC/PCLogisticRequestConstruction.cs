@@ -126,7 +126,12 @@ namespace PC
             // the request instead of starting chunks.
             if (!hasConstructionWorkforceAssigned || ConstructionProvider == null || !ConstructionProvider.IsConstructionRunning)
             {
-                if (hasConstructionWorkforceAssigned)
+                if (ConstructionProvider != null)
+                {
+                    UnbindStartRequestedCallbacks();
+                }
+
+                if (ConstructionWorkforce != null && ConstructionWorkforce.WorkingCitizens.Contains(Executor.Citizen))
                 {
                     RemoveWorkerFromConstruction();
                 }
@@ -142,6 +147,7 @@ namespace PC
             }
             else
             {
+                UnbindStartRequestedCallbacks();
                 ConstructionWorkforce.GetUsageSlots().AssignCitizen(Executor.Citizen);
                 ConstructionProvider.EventConstructionFinished += OnConstructionFinished;
                 ConstructionProvider.EventConstructionCanceled += OnConstructionCanceled;
