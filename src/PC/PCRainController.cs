@@ -119,6 +119,7 @@ namespace PC
                     // No streak passed, so another break follows and NextPhaseRainStatus stays
                     // DuringBreak.
                     SetBreakBetweenRainStreaksLength();
+                    PCDayPhaseSettingsManager.Instance.RainDuringDayPhase[phaseAfter] = false;
                 }
             }
             else if (CurrentPhaseRainStatus == CurrentRainStatus.DuringRain)
