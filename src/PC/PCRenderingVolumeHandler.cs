@@ -305,7 +305,8 @@ namespace PC
             EventBlurFadeToggled.Event -= OnCameraBlurFadeToggled;
             // Without a fade this restores every phase's depth of field immediately, so the pause
             // blur cannot stay baked into the shared profiles.
-            DisablePauseMenuDepthOfField();
+            if (DayPhaseSettingsManager != null)
+                DisablePauseMenuDepthOfField();
             RevertContent();
         }
 
@@ -634,17 +635,17 @@ namespace PC
             
             // The 360 offset is added when the next phase is EDayPhase.First, so the rotation lerp
             // goes forward across the wrap instead of swinging back through the whole circle. For
-            // example, current 350 and next 10: the lerp runs from 710 to 10, and FixAngle brings
+            // example, current 350 and next 10: the lerp runs from 350 to 370, and FixAngle brings
             // the in-between values back into 0..360.
-            float currentRotation = FixAngle(Mathf.Lerp(CurrentHDRISkySettings.Rotation + offset,
-                NextHDRISkySettings.Rotation, currentFactor));
+            float currentRotation = FixAngle(Mathf.Lerp(CurrentHDRISkySettings.Rotation,
+                NextHDRISkySettings.Rotation + offset, currentFactor));
             // Both skies get the same rotation here, because currentFactor and nextFactor are both
             // set to the raw factor. As a result the two profiles stay lined up while
             // NextCameraVolume's weight blends them.
             CurrentHDRISkySettings.HDRISky.rotation.value = currentRotation;
 
-            float nextRotation = FixAngle(Mathf.Lerp(CurrentHDRISkySettings.Rotation + offset,
-                NextHDRISkySettings.Rotation, nextFactor));
+            float nextRotation = FixAngle(Mathf.Lerp(CurrentHDRISkySettings.Rotation,
+                NextHDRISkySettings.Rotation + offset, nextFactor));
             NextHDRISkySettings.HDRISky.rotation.value = nextRotation;
             
             // Scroll direction is lerped relative to each profile's rotation. The offset here has
@@ -656,8 +657,8 @@ namespace PC
             // TransitionToNextCurve therefore shapes only the volume weight and the cubemap blend.
             float scrollDirection =
                 FixAngle(Mathf.Lerp(
-                    CurrentHDRISkySettings.ScrollDirection - CurrentHDRISkySettings.Rotation + offset,
-                    NextHDRISkySettings.ScrollDirection - NextHDRISkySettings.Rotation,
+                    CurrentHDRISkySettings.ScrollDirection - CurrentHDRISkySettings.Rotation,
+                    NextHDRISkySettings.ScrollDirection - NextHDRISkySettings.Rotation + offset,
                     factor)
                 );
             
@@ -670,9 +671,9 @@ namespace PC
         {
             if (angle < 0f)
             {
-                // This wraps a negative angle. Note that for -30 the result is -30 + 0 = -30,
-                // because floor(30/360) is 0.
-                return angle + Mathf.Floor(-angle / 360f) * 360;
+                // This wraps a negative angle. Note that for -30 the result is -30 + 360 = 330,
+                // because ceil(30/360) is 1.
+                return angle + Mathf.CeilToInt(-angle / 360f) * 360;
             }
             else if (angle >= 360f)
             {
