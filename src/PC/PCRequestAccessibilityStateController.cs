@@ -98,6 +98,11 @@ namespace PC
                     RelatedWorkforce.EventCitizenAdded += OnWorkforceAdded;
                 }
             }
+            else
+            {
+                RelatedWorkforce.EventCitizenRemoved -= OnWorkforceRemoved;
+                RelatedWorkforce.EventCitizenRemoved += OnWorkforceRemoved;
+            }
         }
 
 
@@ -110,7 +115,7 @@ namespace PC
             
             TryUnregisterFromTimeManager();
             // Unregistering also clears the warning so it does not stay shown while no checks run.
-            RelatedStructureContent.GetStructureInstance().StatesManager.RemoveState(GetState().Value);
+            if (GetState() is StructureState state) RelatedStructureContent.GetStructureInstance().StatesManager.RemoveState(state);
         }
 
 
@@ -144,6 +149,7 @@ namespace PC
 
         private void OnWorkforceRemoved(PCCitizenWorkforce workforce, PCCitizen citizen)
         {
+            if (Paused) return;
             RegisterCheck();
         }
 
