@@ -265,6 +265,7 @@ namespace PC
 				return;
 			}
 
+			if (this.StructureInstance != null)
 			foreach (PCLogisticRequest logisticRequest in this.StructureInstance.GetStructureResourceManager().Requests)
 			{
 				if (logisticRequest)
@@ -409,6 +410,7 @@ namespace PC
 				}
 				else
 				{
+					StructureInstance.GetStructureResourceManager().HeapManager.EventHeapEmpty -= TryRemoveDeposit;
 					StructureInstance.GetStructureResourceManager().HeapManager.EventHeapEmpty += TryRemoveDeposit;
 				}
 			}
@@ -1010,7 +1012,7 @@ namespace PC
 
 		public virtual bool IsNaturalResource()
 		{
-			return !ResourceDeposit.IsNaturalResource();
+			return ResourceDeposit.IsNaturalResource();
 		}
 
 		private void InitializeResourceGatheringData()
@@ -1162,7 +1164,7 @@ namespace PC
 								scavengeValue -= requiredForModulesValue;
 							}
 							
-							if (scavengeValue != 0)
+							if (scavengeValue > 0)
 							{
 								ResourceDepositsCollection.AddResource(resource.Key, scavengeValue, -1f);
 								ResourceDepositsCollection.AddResource(humanResource, scavengeValue);
