@@ -61,9 +61,9 @@ namespace PC
             var currentResourceValue = RelatedDepositInstance.ResourceDepositsCollection.TryGetResourceValueById(resource.Asset.Data.ID);
             if (currentResourceValue > capacity)
             {
-                // The amount goes through AddResource, so whether stock falls depends on the sign
-                // of the configured count.
-                RelatedDepositInstance.ResourceDepositsCollection.AddResource(resource, Mathf.Min(count, currentResourceValue - capacity));
+                // The amount goes through AddResource negated, so stock falls for a positive
+                // configured count.
+                RelatedDepositInstance.ResourceDepositsCollection.AddResource(resource, -Mathf.Min(count, currentResourceValue - capacity));
             }
             // Events are one-shot, so the next run is scheduled every time, even when nothing was
             // above the floor.
