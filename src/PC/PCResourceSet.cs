@@ -405,7 +405,9 @@ namespace PC
 
         public int TryGetResourceValueById(string resourceId)
         {
-            return TryGetResourceValue(ResourceManager.GetResource(resourceId));
+            var resource = ResourceManager.GetResource(resourceId);
+            if (resource == null) return 0;
+            return TryGetResourceValue(resource);
         }
 
         public int TryGetResourceValue(PCResource resource)
