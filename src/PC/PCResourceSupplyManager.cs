@@ -368,9 +368,8 @@ namespace PC
 
 		public void CompleteSupplyRequests()
 		{
-			// Assumes every supply has a waiting request; a supply with no requests gives a null
-			// WaitingRequest.
-			Supplies.ForEach(a => a.WaitingRequest.ForceCompleteRequest());
+			// A supply with no requests gives a null WaitingRequest and is skipped.
+			Supplies.ForEach(a => { if (a.WaitingRequest != null) { a.WaitingRequest.ForceCompleteRequest(); } });
 		}
 
 		private void RemoveSupplyIfNotNeeded(PCResourceSupply supply)
