@@ -46,8 +46,9 @@ namespace PC
                 collection.AddNewStatusIfNotPresent(statusWithDefaultMessage);
             }
 
-            // Sending depends only on the collection's AutoRefresh flag.
-            if (collection.AutoRefresh)
+            // Sending happens when requested or when the collection's AutoRefresh flag is set; a
+            // collection made here has it set.
+            if (requestMessage || collection.AutoRefresh)
             {
                 RequestMessageWithStatusCollection(collection);
             }   
