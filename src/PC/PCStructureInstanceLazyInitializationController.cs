@@ -64,12 +64,13 @@ namespace PC {
 
 					bool isHidden = (structureInstance.Visibility == PC.TerrainGrid.PCTerrainGridTileVisibilityController.Visibility.Hidden);
 					// Fog-hidden buildings that are still hidden defer setup until first revealed;
-					// the handler only tries to show them and never calls LazyInitialization
-					// itself.
+					// the handler tries to show them and initializes them directly if not shown.
 					bool structureShouldBeInitializedAfterbeingReavealed = hiddenInFog && isHidden;
 					if (structureShouldBeInitializedAfterbeingReavealed) {
 						structureInstance.EventVisibilityFirstRevealed += () => {
-							TryShowLazyStructureInWorld(structureInstance);
+							if (!TryShowLazyStructureInWorld(structureInstance)) {
+								structureInstance.LazyInitialization();
+							}
 						};
 					}
 					else {
@@ -114,9 +115,11 @@ namespace PC {
 			while (StructureInstancesToInitialize.Count > 0) {
 				if (GameManager.IsGameLoadingFromSave() || GameManager.IsGameDisposing() || PCGameController.gameReloadingOrQuitting) {
 					Debug.LogWarning("Yeap, I'm not finished yet, but OK.");
-					// Stops the coroutine while the game is loading, disposing or quitting; the
-					// remaining queue is kept and the field stays set.
-					StopCoroutine(LazyInitizalizationCoroutine);
+					// Waits while the game is loading; stops the coroutine while disposing or
+					// quitting. The remaining queue is kept and the field stays set.
+					if (GameManager.IsGameDisposing() || PCGameController.gameReloadingOrQuitting) {
+						StopCoroutine(LazyInitizalizationCoroutine);
+					}
 					yield return null;
 				}
 				else {
