@@ -47,13 +47,16 @@ namespace PC
 		//Callbacks are set and also removed when init
 		private void UnregisterAllCallbacks()
 		{
-			BuildingInstance.EventPaused -= SetState;
-			BuildingInstance.EventUnpaused -= SetState;
-
-			var workforce = BuildingInstance.GetPrimaryWorkforce();
-			if (!workforce.SafeIsUnityNull())
+			if (!BuildingInstance.SafeIsUnityNull())
 			{
-				workforce.EventWorkforceValueChanged -= OnWorkforceValueChanged;
+				BuildingInstance.EventPaused -= SetState;
+				BuildingInstance.EventUnpaused -= SetState;
+
+				var workforce = BuildingInstance.GetPrimaryWorkforce();
+				if (!workforce.SafeIsUnityNull())
+				{
+					workforce.EventWorkforceValueChanged -= OnWorkforceValueChanged;
+				}
 			}
 
 			ScheduleManager.EventPhase -= OnPhaseChanged;
@@ -97,6 +100,10 @@ namespace PC
 			// The old timer must be unregistered before the new one is created below. Otherwise
 			// two refresh chains would run.
 			UnregisterAllCallbacks();
+			if (BuildingInstance.SafeIsUnityNull())
+			{
+				return;
+			}
 			BuildingInstance.EventPaused += SetState;
 			BuildingInstance.EventUnpaused += SetState;
 			ScheduleManager.EventPhase += OnPhaseChanged;
