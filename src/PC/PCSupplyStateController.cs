@@ -89,8 +89,8 @@ namespace PC
         }
 
         /// <summary>
-        /// IsBoundToEvents is set here and never cleared by Deactivate, so a deactivated controller
-        /// still rebinds its cycle after loading.
+        /// IsBoundToEvents is set here and cleared by Deactivate, so only an active controller
+        /// rebinds its cycle after loading.
         /// </summary>
         public void Activate()
         {
@@ -102,6 +102,7 @@ namespace PC
         public void Deactivate()
         {
             UnbindEvents();
+            IsBoundToEvents = false;
             RemoveStates();
         }
 
@@ -226,6 +227,7 @@ namespace PC
 
         public void Dispose()
         {
+            UnbindEvents();
             RemoveStates();
             // States are removed before destruction so the structure is not left with a warning no
             // controller will clear.
