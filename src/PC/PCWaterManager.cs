@@ -60,10 +60,10 @@ namespace PC {
 				if (waterMaterial) {
 					if (waterMaterial.HasProperty(ShaderPropertyIDs.ShorelineMapTilingOffset)) {
 						int materialUnitsPerTile = waterMaterial.GetInt(ShaderPropertyIDs.UnitsPerTile);
-						if (materialUnitsPerTile != unitsPerTile) {
+						if (materialUnitsPerTile != 0 && materialUnitsPerTile != unitsPerTile) {
 							// Rescales shoreline tiling to the new tile size: going from 4 to 8
 							// units per tile doubles the tiling and offset. A material storing 0
-							// units per tile gives an infinite factor.
+							// units per tile keeps its tiling unscaled.
 							float modifyTillingBy = (float)unitsPerTile / (float)materialUnitsPerTile;
 					
 							var tillingOffset = waterMaterial.GetVector(ShaderPropertyIDs.ShorelineMapTilingOffset);
