@@ -372,7 +372,7 @@ namespace PC
             
             // The last argument is true only when the centre tile holds a structure that is still
             // alive.
-            TerrainGridController.SetAreaForNewObject(null, VisualPosition, RotationIndex, ScaleBonus, CenterTile.Content.GetStructure() && !CenterTile.Content.GetStructure().WasDisposed());
+            TerrainGridController.SetAreaForNewObject(null, VisualPosition, RotationIndex, ScaleBonus, CenterTile != null && CenterTile.Content.GetStructure() && !CenterTile.Content.GetStructure().WasDisposed());
             
             // When there are no occupied tiles, the refresh falls back to the centre tile alone.
             if (!OccupiedTiles.IsNullOrEmpty())
