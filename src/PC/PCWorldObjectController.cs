@@ -574,6 +574,7 @@ namespace PC
                         else
                         {
                             Debug.LogError($"CreateNewStructure: some structure on tile {tile}! We shouldn't be here!");
+                            ReserveTilesForConstructionProcess(occupiedTiles, false);
                             return null;
                         }
                     }
@@ -623,7 +624,7 @@ namespace PC
                 else
                 {
                     //Construction cycle - in progress
-                    if (!roadArchetype)
+                    if (buildingArchetype)
                         structureContent = buildingArchetype.ConstructBuilding(tileIndex, tile, occupiedTiles, visualPosition, rotationIndex, scaleBonus, visualScaleBonus, beforeRunAction: null, checkRegionAvailability, autorunConstruction, useMaterials, relatedMovingBuilding);
                     else if (roadArchetype)
                         structureContent = roadArchetype.ConstructRoad(tileIndex, tile, occupiedTiles, visualPosition, rotationIndex, scaleBonus, visualScaleBonus, beforeRunAction: null);
@@ -632,7 +633,8 @@ namespace PC
 
                     // A construction with no production points ends inside Run and hands the
                     // structure on to the built content, which is what the callers get.
-                    structureContent = structureContent.GetStructureInstance().GetStructureContent();
+                    if (buildingArchetype || roadArchetype)
+                        structureContent = structureContent.GetStructureInstance().GetStructureContent();
                 }
 
                 // Releases the reservation made above so the tiles are now governed by the new
