@@ -342,11 +342,11 @@ namespace PC.Positions
             this.EventStarted?.Invoke(this);
             shouldStayRegisteredInTimeManager = true;
 
-            // A zero-length path completes immediately; no timer was registered yet, so Complete
-            // skips unregistering.
+            // A zero-length path completes immediately; Complete drops any timer registration
+            // left from an earlier run.
             if (this.LogisticDistance == 0)
             {
-                this.Complete(false);
+                this.Complete();
                 return;
             }
 
