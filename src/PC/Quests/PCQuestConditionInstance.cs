@@ -90,10 +90,10 @@ namespace PC.Quests
         }
 
         /// <summary>
-        /// A closed condition that was met stays met. One that was not met is still re-evaluated
+        /// A closed condition keeps whether it was met when closed. An open one is evaluated
         /// live.
         /// </summary>
-        public bool IsFulfilled() => (IsClosed && WasFullfileedWhenClosed) || ConditionDescription.CheckCondition(QuestInstance);
+        public bool IsFulfilled() => IsClosed ? WasFullfileedWhenClosed : ConditionDescription.CheckCondition(QuestInstance);
         public int GetProgress() => !IsClosed ? ConditionDescription.GetProgress(QuestInstance) : OnClosedValue;
         public int GetRequiredValue() => ConditionDescription.GetRequiredValue(QuestInstance);
 
