@@ -244,6 +244,15 @@ namespace PC.Tests
             Fixture.Run("rule run City.unlock_ui DistrictView");
             Assert.False(locks.IsLockTypeActive(PC.ContentLock.PCContentLockManagerState.EContentLockType.DistrictView));
         }
+
+        [Fact]
+        public void AQueuedQuestThatIsNotLoadedLetsTheOtherQuestsStart()
+        {
+            Fixture.Run("new Default 1234");
+            Fixture.Run("rule run City.start_quest Quest_Nope");
+            // The unknown quest is dropped; the stockpile quest is still offered on the first day.
+            Assert.True(Fixture.RunUntil(() => Fixture.Resolve<PCGameEventsManager>().GetState().GameEventsSelectionController.CurrentEvent?.HubAsset.Data.ID == "Hub_StockpileQuest", 3000));
+        }
     }
 
     /// <summary>

@@ -132,6 +132,7 @@ namespace PC.Quests
                 if (!GetState()._QuestsById.TryGetValue(GetState().QuestIDToStartASAP, out PCQuest quest))
                 {
                     Debug.LogError("No quest with id [" + GetState().QuestIDToStartASAP + "]");
+                    GetState().QuestIDToStartASAP = "";
                     return;
                 }
                 // If the normal start attempt fails, the quest is forced to start and still gets
