@@ -124,8 +124,8 @@ namespace PC.Quests
             }
         }
         /// <summary>
-        /// Every matching entry triggers the removal path, which itself removes all matches at
-        /// once; later iterations then raise the unregister event again for the same target.
+        /// The first matching entry triggers the removal path, which itself removes all matches at
+        /// once and raises the unregister event for the target.
         /// </summary>
         public void UnregisterLocation(PCQuest quest, PCConditionDescription conditionDescription, object target)
         {
@@ -142,6 +142,7 @@ namespace PC.Quests
                     continue;
 
                 UnregisterLocation(quest, qid, target, true);
+                break;
             }
         }
         private void UnregisterLocation(PCQuest quest, PCConditionDescription conditionDescription, object target, bool removeFromDictionary)
