@@ -212,10 +212,9 @@ namespace PC.Settings
             switch (settingsType)
             {
                 case SettingsType.Language:
-                    // CurrentLanguage holds the I2 name while GetOptions returns translated
-                    // display names, so this comparison only matches when the two strings are
-                    // equal.
-                    current = LocalizationManager.CurrentLanguage;
+                    // CurrentLanguage holds the I2 name, so it is turned into the same translated
+                    // display name that GetOptions returns before comparing.
+                    current = DisplayLanguageNameFromI2Name(LocalizationManager.CurrentLanguage);
                     break;
                 case SettingsType.LanguageCodes:
                     current = LocalizationManager.CurrentLanguageCode;
