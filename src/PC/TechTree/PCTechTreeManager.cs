@@ -219,7 +219,7 @@ namespace PC.TechTree
 		}
 
 		/// <summary>
-		/// Returns null for an unknown ID; callers such as ParentPerks may store that null.
+		/// Returns null for an unknown ID.
 		/// </summary>
 		public PCTechTreePerk GetPerkById(string perkID)
 		{

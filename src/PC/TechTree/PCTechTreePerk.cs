@@ -70,11 +70,10 @@ namespace PC.TechTree
         {
             get
             {
-                // The set refills only while empty, so an unresolved parent ID adds a null entry
-                // and keeps it.
+                // The set refills only while empty; an unresolved parent ID is skipped.
                 if (_ParentPerks.IsNullOrEmpty() && ParentPerkNeeded)
                 {
-                    GetParentPerksIDs().ForEach(parentPerkId => { _ParentPerks.Add(TechTreeManager.GetPerkById(parentPerkId)); });
+                    GetParentPerksIDs().ForEach(parentPerkId => { var parentPerk = TechTreeManager.GetPerkById(parentPerkId); if (parentPerk != null) { _ParentPerks.Add(parentPerk); } });
                 }
 
                 return _ParentPerks;
@@ -232,7 +231,7 @@ namespace PC.TechTree
             if (!ParentPerkNeeded) { return true; }
             // No resolvable parents counts as fulfilled.
             if (ParentPerks.IsNullOrEmpty()) { return true; }
-            // A null entry from an unknown parent ID would throw here.
+            // Unknown parent IDs are never stored, so every entry is a resolved perk.
             return ParentPerks.All(perk => !perk.IsLocked());
         }
 
