@@ -78,7 +78,11 @@ namespace PC.TechTree
 			{
 				// Any one unlocked structure is enough to unlock the whole perk without payment.
 				if (!structureLock.IsPerkLocked())
+				{
+					ClearCallbacks();
 					Unlock(true);
+					return;
+				}
 				else
 					structureLock.EventPerkLockUnlocked += OnStructureLockEvent;
 			}
