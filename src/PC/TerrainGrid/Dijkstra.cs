@@ -139,12 +139,12 @@ namespace PC.TerrainGrid
                     var previousY = tile.FixedIndex_Y - 1;
                     var nextY = tile.FixedIndex_Y + 1;
 
-                    // The strict comparison with 0 leaves out index 0, so tiles in the first row
-                    // and column are never added as neighbours.
-                    if (previousX > 0)
+                    // The comparison with 0 includes index 0, so tiles in the first row
+                    // and column are added as neighbours.
+                    if (previousX >= 0)
                     {
                         AddNeighbor(previousX, tile.FixedIndex_Y);
-                        if (previousY > 0)
+                        if (previousY >= 0)
                         {
                             AddNeighbor(previousX, previousY);
                         }
@@ -154,7 +154,7 @@ namespace PC.TerrainGrid
                         }
                     }
 
-                    if (previousY > 0)
+                    if (previousY >= 0)
                     {
                         AddNeighbor(tile.FixedIndex_X, previousY);
                     }
@@ -168,7 +168,7 @@ namespace PC.TerrainGrid
                     {
                         AddNeighbor(nextX, tile.FixedIndex_Y);
 
-                        if (previousY > 0)
+                        if (previousY >= 0)
                         {
                             AddNeighbor(nextX, previousY);
                         }
