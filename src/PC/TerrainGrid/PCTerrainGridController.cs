@@ -210,9 +210,9 @@ namespace PC.TerrainGrid
             }
 
             
-            // Both texture dimensions use TerrainSectionsCountX, so the texture is square on the X
-            // section count even when the Y count differs.
-            InteractionTexture = new Texture2D(TerrainSectionsCountX * terrainMapResolution, TerrainSectionsCountX * terrainMapResolution, TextureFormat.RGBAFloat, false);
+            // Texture width follows TerrainSectionsCountX and height follows TerrainSectionsCountY,
+            // so the texture covers the whole section grid.
+            InteractionTexture = new Texture2D(TerrainSectionsCountX * terrainMapResolution, TerrainSectionsCountY * terrainMapResolution, TextureFormat.RGBAFloat, false);
             InteractionTexture.name = "GlobalInteractionTex";
             InteractionTexture.filterMode = FilterMode.Point;
 
