@@ -156,10 +156,6 @@ namespace PC.TerrainGrid
 			int heightmapResolution = ThisTerrainData.heightmapResolution;
 			int alphamapLayers = ThisTerrainData.alphamapLayers;
 			
-			// Alphamaps are read at heightmap resolution minus one per side. That matches Unity,
-			// where a heightmap has one more sample than the area it covers.
-			int resolution = heightmapResolution - 1;
-
 			if (TerrainGridManager.CreateTerrainDataBufferWatch == null) {
 				TerrainGridManager.CreateTerrainDataBufferWatch = new Stopwatch();
 				TerrainGridManager.CreateTerrainDataBufferWatch.Start();
@@ -174,7 +170,9 @@ namespace PC.TerrainGrid
 				runtimeTerrainData.HeightMap = ThisTerrainData.GetHeights(0, 0, heightmapResolution, heightmapResolution);
 			}
 			if (TerrainGridManager.TerrainSplatMapModificationEnabled) {
-				runtimeTerrainData.SplatMaps = ThisTerrainData.GetAlphamaps(0, 0, resolution, resolution);
+				// Alphamaps are read at the terrain's own alphamap resolution, which Unity lets differ
+				// from the heightmap resolution.
+				runtimeTerrainData.SplatMaps = ThisTerrainData.GetAlphamaps(0, 0, ThisTerrainData.alphamapWidth, ThisTerrainData.alphamapHeight);
 			}
 
 			// The buffer's snapshot is stored as the default state. The dirty flags are then
@@ -540,7 +538,9 @@ namespace PC.TerrainGrid
 			int length1 = ThisTerrainData.alphamapHeight;
 			float fLength0 = length0;
 			float fLength1 = length1;
-			var splatmapData = ThisTerrainRuntimeData.SplatMaps ??= ThisTerrainData.GetAlphamaps(0, 0, length0, length1);
+			var splatmapData = ThisTerrainRuntimeData != null
+				? ThisTerrainRuntimeData.SplatMaps ??= ThisTerrainData.GetAlphamaps(0, 0, length0, length1)
+				: ThisTerrainData.GetAlphamaps(0, 0, length0, length1);
 			for (int x = 0; x < tilesCountPerTileSize; x++)
 			{
 				for (int y = 0; y < tilesCountPerTileSize; y++)
