@@ -84,6 +84,24 @@ namespace PC.TerrainGrid
                 return;
             }
             
+            // Selection cleared
+            if (coordinates == null)
+            {
+                state.LastSelectedGridCoords = null;
+                OnNewSelection?.Invoke();
+                return;
+            }
+
+            // Nothing stored after a clear: the state makes its own instance again and copies
+            // the caller's coordinates into it, never keeping the caller's instance.
+            if (lastSelectedGridCoords == null)
+            {
+                state.Initialize();
+                state.LastSelectedGridCoords.Setup(coordinates);
+                OnNewSelection?.Invoke();
+                return;
+            }
+            
             // Coordinate has been updated
             if (!coordinates.Equals(lastSelectedGridCoords))
             {
