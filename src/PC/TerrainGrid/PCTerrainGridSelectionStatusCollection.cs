@@ -37,7 +37,8 @@ namespace PC.TerrainGrid
         {
             // Checks if that description is already existing.
             var descriptionAlreadyExisting = _StatusList.Exists(elem =>
-                elem.Type == newElem.Type || elem.LocalisedDescription == newElem.LocalisedDescription);
+                elem.Type == newElem.Type || (!newElem.LocalisedDescription.IsNullOrEmpty() &&
+                                              elem.LocalisedDescription == newElem.LocalisedDescription));
             
             if (!descriptionAlreadyExisting)
             {
