@@ -105,9 +105,9 @@ namespace PC.TerrainGrid
             {
                 wasStopped = CheckPositions();
 
-                // Only full, unstopped scans are cached. A scan cut short by the stop function
-                // would store a partial shape.
-                if (!WasSomeTileOutOfBounds && wasStopped) 
+                // Only full, unstopped scans in normal mode are cached. A scan cut short by the stop
+                // function would store a partial shape, and an inverse scan would store reversed order.
+                if (!WasSomeTileOutOfBounds && wasStopped && !InverseMode) 
                     CachedResult(cacheKey);
             }
 
