@@ -381,9 +381,9 @@ namespace PC.TerrainGrid
 
             if (!_AvailableRegions.TryGetValue(regionID, out var thisIDList))
             {
-                // A new region starts with a copy of the source's links so it can reach everything
-                // the source already reaches.
-                thisIDList = new HashSet<int>(currentIDList);
+                // A new region starts empty and takes a copy of the source's links below, so it can
+                // reach everything the source already reaches.
+                thisIDList = new HashSet<int>();
                 _AvailableRegions.Add(regionID, thisIDList);
                 AddToAvailableRegionsHash(regionID);
             }
@@ -392,6 +392,7 @@ namespace PC.TerrainGrid
             if (thisIDList.Add(srcRegion))
             {
                 thisIDList.Add(regionID);
+                thisIDList.UnionWith(currentIDList);
 
                 var keys = currentIDList.ToArray();
                 foreach (int key in keys)
