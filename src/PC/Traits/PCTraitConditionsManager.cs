@@ -173,7 +173,10 @@ namespace PC.Traits
         {
             TimeManager.GetState().EventTimeStopped += OnTimeStopped;
 
-            GameEventsManager.GetState().FlagsController.EventFlagChanged += OnTargetFlagChanged;
+            if (GameEventsManager)
+            {
+                GameEventsManager.GetState().FlagsController.EventFlagChanged += OnTargetFlagChanged;
+            }
             CitizenTribeRelationManager.EventRelationsChanged += OnTribeRelationChanged;
             CitizenManager.GetState().EventTribeUnrestChanged += OnTribeUnrestChanged;
             CitizenManager.GetState().EventCitizenStatusChanged += OnTribeCitizenStatusChanged;
@@ -209,7 +212,10 @@ namespace PC.Traits
         private void ClearCallbacks()
         {
             TimeManager.GetState().EventTimeStopped -= OnTimeStopped;
-            GameEventsManager.GetState().FlagsController.EventFlagChanged -= OnTargetFlagChanged;
+            if (GameEventsManager)
+            {
+                GameEventsManager.GetState().FlagsController.EventFlagChanged -= OnTargetFlagChanged;
+            }
             CitizenTribeRelationManager.EventRelationsChanged -= OnTribeRelationChanged;
             CitizenManager.GetState().EventTribeUnrestChanged -= OnTribeUnrestChanged;
             CitizenManager.GetState().EventCitizenStatusChanged -= OnTribeCitizenStatusChanged;
