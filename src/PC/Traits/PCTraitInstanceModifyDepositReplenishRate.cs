@@ -35,6 +35,7 @@ namespace PC.Traits
             }
             // Pairs StringValues with IntValues by position, so IntValues needs at least as many
             // entries as StringValues.
+            _Modifiers.Clear();
             var index = 0;
             foreach (var id in StringValues)
             {
