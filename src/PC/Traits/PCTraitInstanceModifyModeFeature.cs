@@ -48,9 +48,9 @@ namespace PC.Traits
         protected override void TraitAction(bool activate)
         {
             base.TraitAction(activate);
-            // Every affected mode must have a traits manager here, including modes added by the
-            // add and remove traits.
-            AffectedModes.ForEach((mode) => mode.ModeTraitsManager.UpdateAffectingTraits(this, activate));
+            // Modes added by the add and remove traits may have no traits manager; those are
+            // skipped here.
+            AffectedModes.ForEach((mode) => { if (mode.ModeTraitsManager != null) { mode.ModeTraitsManager.UpdateAffectingTraits(this, activate); } });
         }
         protected override bool CanBeActivated()
         {
