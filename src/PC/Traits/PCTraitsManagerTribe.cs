@@ -152,9 +152,9 @@ namespace PC.Traits
                 {
                     if (status.IsTribeWide)
                     {
-                        // This returns from the whole method on the first tribe-wide status, which
-                        // also skips the terrain and consumption steps below.
-                        return;
+                        // Tribe-wide statuses are held by the tribe itself, so they are skipped
+                        // here.
+                        continue;
                     }
 
                     if (activation == true)
@@ -499,8 +499,13 @@ namespace PC.Traits
         {
             // Deactivating removes the trait from the list, but the cache below is still reduced
             // even when it was never listed.
-            if (activate && !ModifyNeedResourceAmountTraits.Contains(trait))
+            if (activate)
             {
+                // A trait already listed is already in the cache, so it is not counted twice.
+                if (ModifyNeedResourceAmountTraits.Contains(trait))
+                {
+                    return;
+                }
                 ModifyNeedResourceAmountTraits.Add(trait);
             }
             else
