@@ -42,6 +42,7 @@ namespace PC
 		public WallBetweenTwoTilesStruct(PCTerrainGridTile tileA, PCTerrainGridTile tileB,
 			PCClusterWall clusterWallHandle = null)
 		{
+			this = default;
 			ClusterWallHandle = clusterWallHandle;
 			WallEndsPositions = null;
 
