@@ -283,7 +283,7 @@ namespace PC.WorldView.Birds
             DOTweenPath descendingPathPattern = DescendingPathPatterns.GetRandomElement();
             PCAdditionalBirdPathInfo additionalBirdPathInfo = descendingPathPattern.GetComponent<PCAdditionalBirdPathInfo>();
 
-            SetProperAnimatorState(additionalBirdPathInfo.AdditionalAnimatorTriggerName);
+            SetProperAnimatorState(additionalBirdPathInfo != null ? additionalBirdPathInfo.AdditionalAnimatorTriggerName : null);
 
             // Read before StopCurrentPath clears CurrentlyPlayedPath; the descent reuses the
             // circling speed.
