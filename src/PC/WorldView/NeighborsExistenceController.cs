@@ -185,9 +185,9 @@ namespace PC.WorldView
 				else if (neighborsTableWidth > neighborsCellsHorizontalCount)
 				{
 					// When the runtime grid is smaller than the table, only the runtime grid's own
-					// cells are compared, and the table rows are read from the start.
-					neighborsTableWidth = 1;
-					neighborsTableHeight = 1;
+					// cells are compared, against the middle of the table.
+					widthCheckOffset = (neighborsTableWidth - neighborsCellsHorizontalCount) / 2;
+					heightCheckOffset = (neighborsTableHeight - neighborsCellsVerticalCount) / 2;
 
 					widthLimit = neighborsCellsHorizontalCount;
 					heightLimit = neighborsCellsHorizontalCount;
@@ -642,7 +642,7 @@ namespace PC.WorldView
 							nb.RevertToDefaults();
 							nb.RefreshDefaults();
 							
-							if (nb.FixHeight)
+							if (nb.FixHeight && fixedHeight > float.MinValue)
 							{
 								for (int i = 0; i < objListCount; i++)
 								{
