@@ -181,8 +181,7 @@ namespace PC.WorldView
             // Default resolution used only when there is no terrain; a terrain replaces it with
             // its heightmap resolution.
             int resoultion = 1024;
-            // The render target and texture stay one pixel smaller than 1024 even when a terrain
-            // has its own resolution.
+            // The render target and texture are one pixel smaller than the resolution in use.
             int resolutionMinusOne = resoultion - 1;
 
             float termRutionOriginalHeightMapPixelError = 1.0f;
@@ -200,6 +199,7 @@ namespace PC.WorldView
                 TerrainData terrainData = terrain.terrainData;
                 terrainBounds = terrainData.size;
                 resoultion = terrainData.heightmapResolution;
+                resolutionMinusOne = resoultion - 1;
 
                 offset.x = terrain.transform.position.x + terrainBounds.x / 2;
                 offset.y = terrain.transform.position.z + terrainBounds.z / 2;
