@@ -263,9 +263,9 @@ namespace PC.WorldView
         {
             FreeCachedMesh();
             
-            // With a renderer present the result is an empty mesh named "Mesh(Clone)" so
-            // FreeCachedMesh will destroy it; only the renderer-less branch clones the source.
-            if (Renderer != null || SourceMesh == null)
+            // Without a renderer or source the result is an empty mesh named "Mesh(Clone)" so
+            // FreeCachedMesh will destroy it; otherwise the source is cloned.
+            if (Renderer == null || SourceMesh == null)
             {
                 CachedMesh = new Mesh();
                 CachedMesh.name = "Mesh(Clone)";
