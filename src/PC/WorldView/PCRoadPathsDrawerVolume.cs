@@ -69,6 +69,12 @@ namespace PC.WorldView
             {
                 BindParentViewBuilding();
             }
+
+            // Without a parent building the road is drawn at full strength, as on a later enable.
+            if (!ParentViewBuilding)
+            {
+                OnEnable();
+            }
         }
 
         private void OnDisable()
