@@ -362,10 +362,10 @@ namespace PC.WorldView
             var shouldMixRainAndStandardSettings = this.CurrentLightSettings.IsThisRainSetting !=
                                                    this.TargetLightSettings.IsThisRainSetting;
 
-            var sunLightPitchAndYawCurve = this.CurrentLightSettings.IsThisRainSetting 
+            var sunLightPitchAndYawCurve = !this.CurrentLightSettings.IsThisRainSetting 
                                      ? DayPhaseSettingsManager.SunLight.PitchAndYawTransitionCurve
                                      : DayPhaseSettingsManager.RainSunLight.PitchAndYawTransitionCurve;
-            var moonLightPitchAndYawCurve = this.CurrentLightSettings.IsThisRainSetting 
+            var moonLightPitchAndYawCurve = !this.CurrentLightSettings.IsThisRainSetting 
                                      ? DayPhaseSettingsManager.MoonLight.PitchAndYawTransitionCurve
                                      : DayPhaseSettingsManager.RainMoonLight.PitchAndYawTransitionCurve;
             
