@@ -90,8 +90,9 @@ namespace PC.WorldView
                 int w_Splatmaps = TargetTerrainData.alphamapResolution;
                 int splatCount = TargetTerrainData.alphamapLayers;
 
-                // An empty stored list clears the live array instead of keeping stale data.
-                if (DefaultHeightMapArray.IsNullOrEmpty())
+                // An empty stored list, or one whose size no longer matches the terrain, clears the
+                // live array instead of keeping stale data.
+                if (DefaultHeightMapArray.IsNullOrEmpty() || DefaultHeightMapArray.Count != w_HeightMap * w_HeightMap)
                 {
                     HeightMap = null;
                 }
@@ -116,7 +117,7 @@ namespace PC.WorldView
                     }
                 }
 
-                if (DefaultSplatMapsArray.IsNullOrEmpty())
+                if (DefaultSplatMapsArray.IsNullOrEmpty() || DefaultSplatMapsArray.Count != w_Splatmaps * w_Splatmaps * splatCount)
                 {
                     SplatMaps = null;
                 }
