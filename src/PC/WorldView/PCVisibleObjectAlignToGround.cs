@@ -560,6 +560,11 @@ namespace PC.WorldView
             float interpolationMaxDistance = gridSizeWidth / Subdivides;
             foreach (var objectToFixPosition in ObjectsToFixPosition)
             {
+                if (objectToFixPosition == null)
+                {
+                    continue;
+                }
+
                 bool isRuntime = Application.isPlaying;
                 Vector3 pos = objectToFixPosition.transform.position;
                 // Parts outside the sampled footprint take the raw terrain height relative to this
