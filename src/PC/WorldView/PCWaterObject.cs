@@ -50,7 +50,7 @@ namespace PC.WorldView
                 GameManager.RemoveOnGameReadyToPlayListenerIfWasInvoked(OnGameReadyToPlay);
             }
 
-            if (SnapPositionToWaterLevel)
+            if (SnapPositionToWaterLevel && WaterManager != null)
             {
                 Vector3 pos = transform.position;
                 // Only the height changes; X and Z stay where they are.
