@@ -50,6 +50,7 @@ namespace PC.WorldView
                     else if (decorationsContainerGameObject.SafeIsUnityNull())
                     {
                         decorationsContainerGameObject = new GameObject("DecorationsContainer", typeof(PCWorldDecorationsContainer));
+                        decorationsContainerGameObject.transform.SetParent(transform, false);
                         _DecorationsContainer = decorationsContainerGameObject.GetComponent<PCWorldDecorationsContainer>();
                     }
                 }
