@@ -72,6 +72,9 @@ namespace PC.WorldView
                 return;
             }
 
+            BindToCenterTile();
+            BindNeighborStructures();
+
             InvokeToggledOrMoved(false);
         }
 
