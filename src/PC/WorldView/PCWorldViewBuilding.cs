@@ -270,9 +270,9 @@ namespace PC.WorldView
 				GameObject[] modules = buildingSegment.Modules;
 				foreach (GameObject gameObject2 in modules)
 				{
-					// ReferenceEquals skips only true nulls; a destroyed object still reaches
-					// TrySetActive here, unlike the Unity null checks used elsewhere.
-					if (!ReferenceEquals(gameObject2, null))
+					// The Unity null check skips both true nulls and destroyed objects, like the
+					// checks used elsewhere.
+					if (gameObject2 != null)
 					{
 						gameObject2.gameObject.TrySetActive(flag);
 					}
