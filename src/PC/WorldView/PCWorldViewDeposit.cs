@@ -154,6 +154,11 @@ namespace PC.WorldView
                 RelatedStructureInstance.EventVisibilityFirstRevealed -= RefreshPilesVisibility;
             }
 
+            if (DepositInstance != null)
+            {
+                DepositInstance.ResourceDepositsCollection.EventResourceValueChanged -= OnResourceChanged;
+            }
+
             ClearAllPiles();
             DepositInstance = depositInstance;
             RelatedStructureInstance = DepositInstance.GetStructureInstance();
