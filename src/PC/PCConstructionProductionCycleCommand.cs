@@ -100,7 +100,7 @@ namespace PC
 
             // Any queued executor still working on an in-progress request blocks the start. The
             // handler added below calls Run again once that request finishes.
-            bool hasExecutorThatCantStart = WaitingExecutorsQueue.ExecutorsReadyToWork.Any( e => e.IsExecutingRequest() && e.RequestExecuteCommand.GetRequest().State == ELogisticRequestState.InProgress);
+            bool hasExecutorThatCantStart = WaitingExecutorsQueue.ExecutorsReadyToWork.Any( e => e.IsExecutingRequest() && e.RequestExecuteCommand.GetRequest()?.State == ELogisticRequestState.InProgress);
             
             if (hasExecutorThatCantStart)
             {
