@@ -19,12 +19,13 @@ namespace PC.Conditions
 
         /// <summary>
         /// Toggles the flag when the current result differs from what the operator expects. The
-        /// expected result is true for Equal and false otherwise. This always reports success.
+        /// expected result is true for the condition's own operator and false for its opposite
+        /// (unfulfil). This always reports success.
         /// </summary>
         protected override bool TryFullfillCondition(PCConditionDescription conditionDescription, IConditionContext context, PCCondition.EOperator eoperator)
         {
             bool compare = CheckCondition(conditionDescription, context);
-            if (compare != (eoperator == PCCondition.EOperator.Equal))
+            if (compare != (eoperator == conditionDescription.Operator))
             {
                 string condition = conditionDescription.ValuesBeforeOperator[0];
                 if (!GameManager.FlagsController().HasCityFlag(condition))
