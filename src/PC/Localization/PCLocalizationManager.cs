@@ -55,9 +55,7 @@ namespace PC.Localization
             }
             else
             {
-                resultText = parameters == null
-                    ? LocalizationManagerState.NextTranslationFromId(id)
-                    : LocalizationManagerState.NextTranslationFromId(id, new List<string>(), parameters);
+                resultText = LocalizationManagerState.NextTranslationFromId(id, null, parameters);
             }
 
             return resultText;
@@ -71,10 +69,7 @@ namespace PC.Localization
             }
             foreach (var pair in extra)
             {
-                if (!target.ContainsKey(pair.Key))
-                {
-                    target[pair.Key] = pair.Value;
-                }
+                target.TryAdd(pair.Key, pair.Value);
             }
             return target;
         }
