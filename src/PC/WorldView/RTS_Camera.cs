@@ -1286,6 +1286,9 @@ namespace PC.WorldView
             _minZoomkeyboardMovementSpeed *= scaleMultiplier;
             _maxZoomkeyboardMovementSpeed *= scaleMultiplier;
 
+            _MinZoomGamepadMovementSpeed *= scaleMultiplier;
+            _MaxZoomGamepadMovementSpeed *= scaleMultiplier;
+
             minScreenEdgeMovementSpeed *= scaleMultiplier;
             maxScreenEdgeMovementSpeed *= scaleMultiplier;
 
@@ -1352,6 +1355,7 @@ namespace PC.WorldView
             }
 
             TargetFocusInputLock = false;
+            TargetCanBeOverwrite = true;
         }
 
         private bool TargetFocusInputLock;
