@@ -138,7 +138,7 @@ namespace PC.WorldView
                             // The current resource visual is replaced by a random prefab at the
                             // same pose. Its name is passed on so the created structure matches
                             // the chosen variant.
-                            DestroyImmediate(wvResIntegration);
+                            DestroyImmediate(wvResIntegration.gameObject);
                         }
 
                         var newPrefab = BuildingAsset.GetRandomPrefab();
