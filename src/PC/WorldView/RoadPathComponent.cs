@@ -1037,14 +1037,14 @@ namespace PC.WorldView {
 						int curSegmentLength = selectedSegment.GetLength();
 
 						// Overshoot check. On the last try the pick is swapped for a segment whose
-						// length equals the overshoot; on earlier tries the attempt is dropped.
+						// length equals the remaining length; on earlier tries the attempt is dropped.
 						// For example, with desired 5, already placed 3 and a pick of 3, the
-						// overshoot is 1, so a length-1 segment is looked up.
+						// remaining length is 2, so a length-2 segment is looked up.
 						var lengthDiff = sameSegmentsCount + curSegmentLength - desiredLength;
 						if (lengthDiff > 0) {
 							if (lastTry) {
 								List<RoadPathSegmentData> list2;
-								if (lengthToSegments.TryGetValue(lengthDiff, out list2) &&
+								if (lengthToSegments.TryGetValue(desiredLength - sameSegmentsCount, out list2) &&
 								    list2.Count > 0) {
 									selectedSegment = ExtensionMethods.GetRandomElement(list2);
 									curSegmentLength = selectedSegment.GetLength();
