@@ -455,14 +455,8 @@ namespace PC.WorldView
 
         private GameObject InstantiatePrefab(GameObject prefabGameObject)
         {
-            GameObject instantiatedGameObject = null;
-            // Outside play mode nothing is instantiated and null is returned.
-            if (Application.isPlaying)
-            {
-                instantiatedGameObject = GameObject.Instantiate(prefabGameObject);
-            }
-
-            return instantiatedGameObject;
+            // Edit mode rebuilds instantiate the prefab as play mode does, so they get an object too.
+            return GameObject.Instantiate(prefabGameObject);
         }
 
         public void FixObjectsRotation()
