@@ -163,7 +163,7 @@ namespace PC.WorldView
             {
                 spawnedObject = exactlyMatching;
                 spawnedObject.gameObject.TrySetActive(true);
-                segmentInstances.RemoveAt(exactlyMatchingIndex);
+                segmentInstances.Remove(spawnedObject);
             }
 
             // Empty lists are dropped so the dictionary holds only assets that still have pooled
