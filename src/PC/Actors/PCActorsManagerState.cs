@@ -38,8 +38,7 @@ namespace PC.Actors
 					foreach (PCActorInstance element in AllActorsInstances)
 					{
 						// A repeated asset id keeps the first instance instead of throwing.
-						if(!_IDToActorsInstancesHelper.ContainsKey(element.GetAssetId()))
-							_IDToActorsInstancesHelper.Add(element.GetAssetId(), element);
+						_IDToActorsInstancesHelper.TryAdd(element.GetAssetId(), element);
 					}
 				}
 				return _IDToActorsInstancesHelper;

@@ -622,8 +622,7 @@ namespace PC.Mods
 
                 // Only the first cache of a set is kept, so a later mod never replaces the true
                 // originals with already-cloned assets.
-                if (!CachedAssetSets.ContainsKey(set))
-                    CachedAssetSets[set] = originalAssets;
+                CachedAssetSets.TryAdd(set, originalAssets);
 
                 set.SetAssetSet(newAssets);
             }
