@@ -67,16 +67,16 @@ namespace PC.WorldView
                 }
 
                 var n = variants.GetLength(0);
-                var array = new ENeighborVariantType[n, n];
+                var variantTypes = new ENeighborVariantType[n, n];
                 for (var y = 0; y < n; y++)
                 for (var x = 0; x < n; x++)
                 {
                     // The flip maps y to n - 1 - y. With n = 3, output row 0 reads sampled row 2.
                     var neighborVariantInfo = variants[x, n - 1 - y];
-                    array[x, y] = neighborVariantInfo != null ? neighborVariantInfo.Type : ENeighborVariantType.Same;
+                    variantTypes[x, y] = neighborVariantInfo != null ? neighborVariantInfo.Type : ENeighborVariantType.Same;
                 }
 
-                return array;
+                return variantTypes;
             }
         }
 
@@ -223,58 +223,58 @@ namespace PC.WorldView
                 return false;
             }
 
-            var flag = false;
-            var flag2 = IsPlatformPrefab;
+            var anyNeighborFound = false;
+            var platformLevel = IsPlatformPrefab;
             var isOnTile = IsPlatformPrefab;
             // Platform prefabs sample 5x5 so the 3x3 variant window can be cut from the middle.
             // Other prefabs sample 3x3.
             var radius = isOnTile ? 5 : 3;
-            terrainGridController.GetNeighborsAtPosition(position, radius, false, ref CurrentNieghborData, flag2,
+            terrainGridController.GetNeighborsAtPosition(position, radius, false, ref CurrentNieghborData, platformLevel,
                 ignoreCenter, ignoreDiagonal, size);
             var nieghborDatas = CurrentNieghborData;
-            const int num = 3;
+            const int variantGridSize = 3;
             NeighborVariantInfo[,] neighborVariantInfos;
             // The 3x3 buffer is reused across calls to avoid a new allocation each update.
-            if (!(CurrentVariantsInfo == null) && CurrentVariantsInfo.GetLength(0) == num)
+            if (!(CurrentVariantsInfo == null) && CurrentVariantsInfo.GetLength(0) == variantGridSize)
             {
                 neighborVariantInfos = CurrentVariantsInfo;
             }
             else
             {
-                neighborVariantInfos = new NeighborVariantInfo[num, num];
+                neighborVariantInfos = new NeighborVariantInfo[variantGridSize, variantGridSize];
                 CurrentVariantsInfo = neighborVariantInfos;
             }
 
-            var num2 = 0;
+            var windowOffset = 0;
             if (isOnTile)
             {
                 // An offset of 1 drops the outer ring of the 5x5 sample so that its centre 3x3
                 // fills the variant grid.
-                num2 = 1;
+                windowOffset = 1;
             }
 
-            bool flag3 = checkIsNeighborMethod != null;
+            bool hasCheckIsNeighborMethod = checkIsNeighborMethod != null;
             // The half-width of the sample: radius 3 gives 1, radius 5 gives 2.
-            var num3 = Mathf.FloorToInt((radius - 0.999f) / 2f);
-            for (var i = -num3; i <= num3; i++)
+            var halfWidth = Mathf.FloorToInt((radius - 0.999f) / 2f);
+            for (var i = -halfWidth; i <= halfWidth; i++)
             {
-                for (var j = -num3; j <= num3; j++)
+                for (var j = -halfWidth; j <= halfWidth; j++)
                 {
-                    var nieghborData = nieghborDatas[j + num3, i + num3];
+                    var nieghborData = nieghborDatas[j + halfWidth, i + halfWidth];
                     var isCenter = j == 0 && i == 0;
                     // Platform prefabs take every cell. Otherwise the centre and diagonals are
                     // skipped when they are ignored, and skipped cells keep their previous variant
                     // entry.
                     if (isOnTile || (!(ignoreCenter & isCenter) && (!ignoreDiagonal || j * i == 0)))
                     {
-                        var flag4 = false;
+                        var neighborExists = false;
                         NeighborVariantInfo neighborVariantInfo = null;
                         var structureInstance = nieghborData.StructureInstance;
                         if (structureInstance != null && structureInstance.IsLogisticalStructure())
                         {
                             neighborVariantInfo = new NeighborVariantInfo(false, ENeighborVariantType.Unknown,
                                 nieghborData.Tile);
-                            flag4 = true;
+                            neighborExists = true;
                             neighborVariantInfo.Exist = true;
                             neighborVariantInfo.Type = ENeighborVariantType.SameType;
                             if (nieghborData.Tile.IsPlatformTile(false, true) == false)
@@ -296,12 +296,12 @@ namespace PC.WorldView
                                 structureInstance.UpdatePrefabModificators();
                             }
                         }
-                        else if (flag3)
+                        else if (hasCheckIsNeighborMethod)
                         {
                             neighborVariantInfo = checkIsNeighborMethod(j, i, nieghborData);
                             if (neighborVariantInfo.Exist)
                             {
-                                flag4 = true;
+                                neighborExists = true;
                             }
                         }
                         else
@@ -310,22 +310,22 @@ namespace PC.WorldView
                                 nieghborData.Tile);
                         }
 
-                        var num4 = j + num3 - num2;
+                        var variantX = j + halfWidth - windowOffset;
                         // Cells outside the 3x3 window are still sampled for existence but get no
                         // variant slot.
-                        if (num4 >= 0 && num4 < num)
+                        if (variantX >= 0 && variantX < variantGridSize)
                         {
-                            var num5 = i + num3 - num2;
-                            if (num5 >= 0 && num5 < num)
+                            var variantY = i + halfWidth - windowOffset;
+                            if (variantY >= 0 && variantY < variantGridSize)
                             {
-                                neighborVariantInfos[num4, num5] = neighborVariantInfo;
+                                neighborVariantInfos[variantX, variantY] = neighborVariantInfo;
                             }
                         }
 
-                        if (flag4)
+                        if (neighborExists)
                         {
                             nieghborData.Exist = true;
-                            flag = true;
+                            anyNeighborFound = true;
                         }
                     }
                 }
@@ -335,17 +335,17 @@ namespace PC.WorldView
 
             // Platform prefabs update even with no neighbour found. Other pieces need at least one
             // logistical or matched neighbour.
-            if (flag || flag2)
+            if (anyNeighborFound || platformLevel)
             {
                 // Seeds the random source from the position so the same spot always resolves to
                 // the same random rotation.
                 PCTerrainGridManager.SetRandomSeedForStructureRotation(position, 1);
-                int num6;
-                if (UpdateByNeighborsExistences(position, nieghborDatas, out num6, neighborVariantInfos))
+                int newRotationIndex;
+                if (UpdateByNeighborsExistences(position, nieghborDatas, out newRotationIndex, neighborVariantInfos))
                 {
-                    onChangeRotationAction?.Invoke(num6);
+                    onChangeRotationAction?.Invoke(newRotationIndex);
 
-                    rotationIndex = num6;
+                    rotationIndex = newRotationIndex;
 
                     return true;
                 }
@@ -361,17 +361,17 @@ namespace PC.WorldView
         public bool TryFixRotationByNeighborsExistences(Vector3 snappedPosition,
             bool ignoreCenter = true, bool ignoreDiagonal = true, int size = 1)
         {
-            int num;
-            if (CalculateRotationIndexByNeighborsExistences(snappedPosition, out num, null, ignoreCenter, ignoreDiagonal, size))
+            int newRotationIndex;
+            if (CalculateRotationIndexByNeighborsExistences(snappedPosition, out newRotationIndex, null, ignoreCenter, ignoreDiagonal, size))
             {
-                if (num >= 0)
+                if (newRotationIndex >= 0)
                 {
                     // The current rotation is rounded to the nearest quarter turn, so small drift
                     // does not force a rewrite.
-                    var num2 = Mathf.RoundToInt(transform.localRotation.eulerAngles.y / 90f);
-                    if (num2 != num)
+                    var currentRotationIndex = Mathf.RoundToInt(transform.localRotation.eulerAngles.y / 90f);
+                    if (currentRotationIndex != newRotationIndex)
                     {
-                        transform.localRotation = Quaternion.Euler(0f, num * 90, 0f);
+                        transform.localRotation = Quaternion.Euler(0f, newRotationIndex * 90, 0f);
                     }
                 }
 
@@ -402,12 +402,12 @@ namespace PC.WorldView
             // The object is hidden while sampling so the grid query does not count this piece as
             // its own neighbour. Its earlier active state is restored after.
             gameObject.TrySetActive(false);
-            var flag = IsPlatformPrefab;
+            var platformLevel = IsPlatformPrefab;
             var isOnTile = IsPlatformPrefab;
             var radius = isOnTile ? 5 : 3;
-            var num = Mathf.FloorToInt((radius - 0.999f) / 2f);
+            var halfWidth = Mathf.FloorToInt((radius - 0.999f) / 2f);
             if (pcterrainGridController.GetNeighborsAtPosition(snappedPosition, radius, true, ref CurrentNieghborData,
-                    flag, ignoreCenter, ignoreDiagonal, size))
+                    platformLevel, ignoreCenter, ignoreDiagonal, size))
             {
                 var nieghborDatas = CurrentNieghborData;
                 var checkIsNeighborStructureBlockComponent =
@@ -415,11 +415,11 @@ namespace PC.WorldView
                 // This grid is sized radius x radius and stays all-null here, so controllers see
                 // Unknown-free, empty variant data.
                 var variants = new NeighborVariantInfo[radius, radius];
-                for (var i = -num; i <= num; i++)
+                for (var i = -halfWidth; i <= halfWidth; i++)
                 {
-                    for (var j = -num; j <= num; j++)
+                    for (var j = -halfWidth; j <= halfWidth; j++)
                     {
-                        var nieghborData = nieghborDatas[j + num, i + num];
+                        var nieghborData = nieghborDatas[j + halfWidth, i + halfWidth];
                         if (!isOnTile && ignoreCenter && j == 0 && i == 0)
                         {
                             continue;
@@ -473,10 +473,10 @@ namespace PC.WorldView
                 }
 
                 PCTerrainGridManager.SetRandomSeedForStructureRotation(snappedPosition, 1);
-                int num2;
-                if (UpdateByNeighborsExistences(snappedPosition, nieghborDatas, out num2, variants))
+                int rotationIndex;
+                if (UpdateByNeighborsExistences(snappedPosition, nieghborDatas, out rotationIndex, variants))
                 {
-                    newRotationIndex = num2;
+                    newRotationIndex = rotationIndex;
                     result = true;
                 }
                 else
