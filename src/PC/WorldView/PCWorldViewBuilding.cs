@@ -243,15 +243,15 @@ namespace PC.WorldView
 			// Out-of-range requests are clamped to the first or last segment, so 0 segments gives
 			// Clamp(x, 0, -1) and the segments[segmentIndex] access below then throws.
 			segmentIndex = Mathf.Clamp(segmentIndex, 0, consSegments - 1);
-			bool flag = segmentIndex > currentActiveSegment;
+			bool movingForward = segmentIndex > currentActiveSegment;
 			// Only segments between the old and new index change. Moving forward from 1 to 3 turns
-			// on modules of segments 1..3; moving back from 3 to 1 turns off 2..3, because num is
+			// on modules of segments 1..3; moving back from 3 to 1 turns off 2..3, because firstChangedSegment is
 			// bumped past the one that stays visible.
-			int num = Math.Min(currentActiveSegment, segmentIndex);
-			int num2 = Math.Max(currentActiveSegment, segmentIndex);
-			if (!flag)
+			int firstChangedSegment = Math.Min(currentActiveSegment, segmentIndex);
+			int lastChangedSegment = Math.Max(currentActiveSegment, segmentIndex);
+			if (!movingForward)
 			{
-				num++;
+				firstChangedSegment++;
 			}
 			string segmentModulesNullIndexes = "";
 			string segmentScaffoldingsNullIndexes = "";
@@ -263,49 +263,49 @@ namespace PC.WorldView
 				}
 			}
 			segments[segmentIndex].EnableExclusiveModules(enable: true, gameObject);
-			for (int j = num; j <= num2; j++)
+			for (int j = firstChangedSegment; j <= lastChangedSegment; j++)
 			{
 				BuildingSegment buildingSegment = segments[j];
-				bool flag2 = false;
+				bool foundNull = false;
 				GameObject[] modules = buildingSegment.Modules;
-				foreach (GameObject gameObject2 in modules)
+				foreach (GameObject module in modules)
 				{
 					// The Unity null check skips both true nulls and destroyed objects, like the
 					// checks used elsewhere.
-					if (gameObject2 != null)
+					if (module != null)
 					{
-						gameObject2.gameObject.TrySetActive(flag);
+						module.gameObject.TrySetActive(movingForward);
 					}
 					else
 					{
-						flag2 = true;
+						foundNull = true;
 					}
 				}
 
-				if (flag2)
+				if (foundNull)
 				{
 					// Indexes are reported 1-based to match DevelopmentIndex and the segment names
 					// shown in the inspector.
 					segmentModulesNullIndexes = segmentModulesNullIndexes + (j + 1) + ",";
 				}
 
-				flag2 = false;
+				foundNull = false;
 				GameObject[] scaffoldings = buildingSegment.Scaffoldings;
-				foreach (GameObject gameObject3 in scaffoldings)
+				foreach (GameObject scaffolding in scaffoldings)
 				{
-					if (!ReferenceEquals(gameObject3, null))
+					if (!ReferenceEquals(scaffolding, null))
 					{
 						// Scaffolding shows only while building forward under construction;
 						// stepping backwards always hides it for the segments left behind.
-						gameObject3.gameObject.TrySetActive(flag && isUnderConstruction);
+						scaffolding.gameObject.TrySetActive(movingForward && isUnderConstruction);
 					}
 					else
 					{
-						flag2 = true;
+						foundNull = true;
 					}
 				}
 
-				if (flag2)
+				if (foundNull)
 				{
 					segmentScaffoldingsNullIndexes = segmentScaffoldingsNullIndexes + (j + 1) + ",";
 				}
@@ -375,7 +375,7 @@ namespace PC.WorldView
 			// Percent is on a 0..100 scale scaled by PercentLimit, so progress 0.5 with
 			// PercentLimit 0.8 stores 40.
 			SetPercentValue(progress * 100f * PercentLimit);
-			int num = 0;
+			int segmentIndex = 0;
 			// The last segment whose threshold is at or below Percent wins, which assumes segments
 			// are sorted by percent (see Reorder). The first segment always reports 0, so one is
 			// found whenever any segment exists.
@@ -386,10 +386,10 @@ namespace PC.WorldView
 			}
 			else
 			{
-				num = buildingSegment.DevelopmentIndex - 1;
+				segmentIndex = buildingSegment.DevelopmentIndex - 1;
 			}
 
-			SetSegment(num);
+			SetSegment(segmentIndex);
 			RefreshInspector();
 			// The finalized event fires on every call that reaches 1, not just the first.
 			if (progress >= 1f)
@@ -404,8 +404,8 @@ namespace PC.WorldView
 
 		public void SetMode(string modeID = "")
 		{
-			int num = 0;
-			bool flag = false;
+			int matchedModeIndex = 0;
+			bool modeFound = false;
 			for (int i = 0; i < ModesCount; i++)
 			{
 				BuildingMode buildingMode = modes[i];
@@ -413,8 +413,8 @@ namespace PC.WorldView
 				// empty string does the same unless some mode's ID is empty.
 				if (modeID != null && modeID.Equals(buildingMode.modeID))
 				{
-					num = i;
-					flag = true;
+					matchedModeIndex = i;
+					modeFound = true;
 					continue;
 				}
 
@@ -422,12 +422,12 @@ namespace PC.WorldView
 				buildingMode.EnableExclusiveObjectSets(enable: false, base.gameObject);
 			}
 
-			if (flag)
+			if (modeFound)
 			{
-				BuildingMode buildingMode2 = modes[num];
-				buildingMode2.EnableObjectSets(enable: true, base.gameObject);
-				buildingMode2.EnableExclusiveObjectSets(enable: true, base.gameObject);
-				GameObject[] objectSets = buildingMode2.ObjectSets;
+				BuildingMode matchedMode = modes[matchedModeIndex];
+				matchedMode.EnableObjectSets(enable: true, base.gameObject);
+				matchedMode.EnableExclusiveObjectSets(enable: true, base.gameObject);
+				GameObject[] objectSets = matchedMode.ObjectSets;
 				foreach (GameObject gameObject in objectSets)
 				{
 					if (gameObject != null)
@@ -453,8 +453,8 @@ namespace PC.WorldView
 		{
 			string consModulesNullIndexes = "";
 			string consScaffoldingsNullIndexes = "";
-			bool flag = false;
-			bool flag2 = false;
+			bool hasNullModule = false;
+			bool hasNullScaffolding = false;
 			GameObject[] modules = segments[0].Modules;
 			foreach (GameObject gameObject in modules)
 			{
@@ -464,67 +464,67 @@ namespace PC.WorldView
 				}
 				else
 				{
-					flag = true;
+					hasNullModule = true;
 				}
 			}
 
-			if (flag)
+			if (hasNullModule)
 			{
 				consModulesNullIndexes += "1,";
 			}
 
 			GameObject[] scaffoldings = segments[0].Scaffoldings;
-			foreach (GameObject gameObject2 in scaffoldings)
+			foreach (GameObject scaffolding in scaffoldings)
 			{
-				if ((bool)gameObject2)
+				if ((bool)scaffolding)
 				{
-					gameObject2.gameObject.SetActive(value: true);
+					scaffolding.gameObject.SetActive(value: true);
 				}
 				else
 				{
-					flag2 = true;
+					hasNullScaffolding = true;
 				}
 			}
 
-			// flag2 is not reset per segment, so once one segment has a null scaffolding every
+			// hasNullScaffolding is not reset per segment, so once one segment has a null scaffolding every
 			// later segment is listed too; segment 1 scaffolding nulls set it as well without
 			// adding 1.
 			for (int j = 1; j < segments.Count; j++)
 			{
-				flag = false;
-				GameObject[] modules2 = segments[j].Modules;
-				foreach (GameObject gameObject3 in modules2)
+				hasNullModule = false;
+				GameObject[] segmentModules = segments[j].Modules;
+				foreach (GameObject module in segmentModules)
 				{
-					if ((bool)gameObject3)
+					if ((bool)module)
 					{
-						gameObject3.gameObject.SetActive(value: false);
+						module.gameObject.SetActive(value: false);
 					}
 					else
 					{
-						flag = true;
+						hasNullModule = true;
 					}
 				}
 
 				segments[j].EnableExclusiveModules(enable: false, base.gameObject);
-				if (flag)
+				if (hasNullModule)
 				{
 					consModulesNullIndexes = consModulesNullIndexes + (j + 1) + ",";
 				}
 
-				GameObject[] scaffoldings2 = segments[j].Scaffoldings;
-				foreach (GameObject gameObject4 in scaffoldings2)
+				GameObject[] segmentScaffoldings = segments[j].Scaffoldings;
+				foreach (GameObject scaffolding in segmentScaffoldings)
 				{
-					if ((bool)gameObject4)
+					if ((bool)scaffolding)
 					{
-						gameObject4.gameObject.SetActive(value: false);
+						scaffolding.gameObject.SetActive(value: false);
 					}
 					else
 					{
-						flag2 = true;
+						hasNullScaffolding = true;
 					}
 				}
 
-				if (flag2)
+				if (hasNullScaffolding)
 				{
 					consScaffoldingsNullIndexes = consScaffoldingsNullIndexes + (j + 1) + ",";
 				}
@@ -631,13 +631,13 @@ namespace PC.WorldView
 
 		public void RedistributePercents()
 		{
-			int num = SegmentsCount;
+			int segmentCount = SegmentsCount;
 			// Evenly spaced thresholds: 4 segments get 0, 25, 50, 75. Divides by zero when there
 			// are no segments.
-			float num2 = 100f / (float)num;
-			for (int i = 0; i < num; i++)
+			float percentStep = 100f / (float)segmentCount;
+			for (int i = 0; i < segmentCount; i++)
 			{
-				segments[i].Percent = (float)i * num2;
+				segments[i].Percent = (float)i * percentStep;
 			}
 
 			RefreshInspector();
@@ -657,10 +657,10 @@ namespace PC.WorldView
 
 			List<ModeSelectionEntry> list = new List<ModeSelectionEntry>();
 			string[] productionModes = BuildingAsset.Data.ProductionModes;
-			foreach (string iD in productionModes)
+			foreach (string productionModeId in productionModes)
 			{
 				ModeSelectionEntry modeSelectionEntry = new ModeSelectionEntry();
-				modeSelectionEntry.Id = iD;
+				modeSelectionEntry.Id = productionModeId;
 				modeSelectionEntry.WorldViewBuilding = this;
 				list.Add(modeSelectionEntry);
 			}
@@ -715,10 +715,10 @@ namespace PC.WorldView
 			if (!disableAutomaticRefresh)
 			{
 				RefreshInspector();
-				int num = desiredActiveSegment;
+				int savedDesiredActiveSegment = desiredActiveSegment;
 				float percent = Percent;
 				Init();
-				desiredActiveSegment = num;
+				desiredActiveSegment = savedDesiredActiveSegment;
 				SetPercentValue(percent);
 			}
 		}
