@@ -561,9 +561,7 @@ namespace PC.WorldView
 			float minHeight = float.MinValue;
 			float maxHeight = float.MaxValue;
 
-			EHeightCheckType heightCheckType = HeightCheckType;
-
-			switch (heightCheckType)
+			switch (HeightCheckType)
 			{
 				case EHeightCheckType.None:
 					break;
