@@ -547,7 +547,7 @@ namespace PC.WorldView {
 			float halfUnitsPerTile =
 					0.5f * terrainGridController.TerrainGridManager.UnitsPerTile;
 
-			var segmentPositions2 = new HashSet<Vector3>();
+			var uniqueSegmentPositions = new HashSet<Vector3>();
 			var existingPoints = new HashSet<Vector2>();
 
 			int pointsCount = Points.Count;
@@ -573,10 +573,10 @@ namespace PC.WorldView {
 			bool segmentsOversized = false;
 
 			void TryAddSegmentPosition(Vector3 pos) {
-				var addedSome = segmentPositions2.Add(pos);
+				var addedSome = uniqueSegmentPositions.Add(pos);
 				// Only new positions count toward the limit, so revisiting a tile never triggers
 				// it.
-				if (addedSome && (segmentPositions2.Count > MAX_PATH_LENGTH)) {
+				if (addedSome && (uniqueSegmentPositions.Count > MAX_PATH_LENGTH)) {
 					segmentsOversized = true;
 					Debug.LogError("SpawnedSegments.Count > MAX_PATH_LENGTH");
 				}
@@ -642,14 +642,14 @@ namespace PC.WorldView {
 									prevSamplePoint.y + unitsPerTile * fixedSlotsY * yMult);
 							float y = prevPoint.y;
 
-							var nextSamplePoint3 = new Vector3(nextSamplePoint.x, y,
+							var nextSamplePoint3D = new Vector3(nextSamplePoint.x, y,
 									nextSamplePoint.y);
 
-							nextSamplePoint3 = terrainGridController.CalculateSnappedCenterPosition(
-									nextSamplePoint3, fixedSlotsX, fixedSlotsY, false, false, false);
+							nextSamplePoint3D = terrainGridController.CalculateSnappedCenterPosition(
+									nextSamplePoint3D, fixedSlotsX, fixedSlotsY, false, false, false);
 
-							nextSamplePoint.x = nextSamplePoint3.x;
-							nextSamplePoint.y = nextSamplePoint3.z;
+							nextSamplePoint.x = nextSamplePoint3D.x;
+							nextSamplePoint.y = nextSamplePoint3D.z;
 
 							var halfSize = new Vector2(
 									halfUnitsPerTile * fixedSlotsX + rectangleOffsetError,
@@ -673,7 +673,7 @@ namespace PC.WorldView {
 									if (distToStart <= length) {
 										var added = existingPoints.Add(nextSamplePoint);
 										if (added) {
-											TryAddSegmentPosition(nextSamplePoint3);
+											TryAddSegmentPosition(nextSamplePoint3D);
 										}
 
 										prevSamplePoint = nextSamplePoint;
@@ -711,7 +711,7 @@ namespace PC.WorldView {
 
 			// The set drops positions shared by consecutive legs, such as the corner tile where
 			// two legs meet.
-			NewSegmentPositionsListTMP = segmentPositions2.ToList();
+			NewSegmentPositionsListTMP = uniqueSegmentPositions.ToList();
 		}
 
 		private void PrepareSegmentsDataToSpawn() {
@@ -968,10 +968,10 @@ namespace PC.WorldView {
 			}
 
 			bool haveSomeSegmentWithNotMetRequest = false;
-			var counter2 = -1;
+			var sectionIndex = -1;
 			foreach (var sectionPosToLengthToSegmentsDictPair in
 					sectionsPosesToLengthToSegmentsDict) {
-				counter2++;
+				sectionIndex++;
 				var section = sectionPosToLengthToSegmentsDictPair.Key;
 				var lengthToSegments = sectionPosToLengthToSegmentsDictPair.Value;
 
@@ -1043,10 +1043,10 @@ namespace PC.WorldView {
 						var lengthDiff = sameSegmentsCount + curSegmentLength - desiredLength;
 						if (lengthDiff > 0) {
 							if (lastTry) {
-								List<RoadPathSegmentData> list2;
-								if (lengthToSegments.TryGetValue(desiredLength - sameSegmentsCount, out list2) &&
-								    list2.Count > 0) {
-									selectedSegment = ExtensionMethods.GetRandomElement(list2);
+								List<RoadPathSegmentData> fittingSegments;
+								if (lengthToSegments.TryGetValue(desiredLength - sameSegmentsCount, out fittingSegments) &&
+								    fittingSegments.Count > 0) {
+									selectedSegment = ExtensionMethods.GetRandomElement(fittingSegments);
 									curSegmentLength = selectedSegment.GetLength();
 								} else {
 									break;
@@ -1113,7 +1113,7 @@ namespace PC.WorldView {
 					foreach (var pos in section) {
 						// The seed varies by section and tile so neighbouring fallback tiles do
 						// not all get the same pick.
-						UnityEngine.Random.InitState(RandomSeed + counter2 + j);
+						UnityEngine.Random.InitState(RandomSeed + sectionIndex + j);
 						var segmentDataBase = ExtensionMethods.GetRandomElement(segmentsForCategory);
 
 						TryAddSegment(pos, segmentDataBase);
@@ -1441,7 +1441,7 @@ namespace PC.WorldView {
 						i + 1 < expandsCount ? SpawnedSegments[i + 1] : null;
 
 				foreach (var (fx, fz) in diagonals) {
-					bool is11 = fx == 0 && fz == 0;
+					bool isCenter = fx == 0 && fz == 0;
 
 					// This maps the offsets -1..1 onto the 3x3 location grid with z flipped, so fz
 					// = 1 is row 0. For example, fx -1, fz 1 gives (0,0).
@@ -1482,21 +1482,19 @@ namespace PC.WorldView {
 
 					toCenterNormalVector = rotation * toCenterNormalVector;
 
-					int rotationIndex2 = rotationIndex;
-					if (!is11) {
+					int expandRotationIndex = rotationIndex;
+					if (!isCenter) {
 						var forwardTMP = -toCenterNormalVector;
 
-						rotationIndex2 = Mathf.RoundToInt(Vector3.Angle(Vector3.forward, forwardTMP) / 90f);
-						if (rotationIndex2 == 1 &&
+						expandRotationIndex = Mathf.RoundToInt(Vector3.Angle(Vector3.forward, forwardTMP) / 90f);
+						if (expandRotationIndex == 1 &&
 						    forwardTMP.x.IsAlmostEqual(-1)) {
-							rotationIndex2 = 3;
+							expandRotationIndex = 3;
 						}
 					}
 
-					int length2 = length;
-					int maxPossibleExpandLength2 = maxPossibleExpandLength;
 					var expandData = new ExpandArea(connectionPosition, toCenterNormalVector,
-							locationKey, rotationIndex2, length2, maxPossibleExpandLength2, data);
+							locationKey, expandRotationIndex, length, maxPossibleExpandLength, data);
 
 					// A connection point with no location data, or one already produced by an
 					// earlier segment, is removed below together with every entry at the same x,z.
@@ -1513,10 +1511,10 @@ namespace PC.WorldView {
 				}
 			}
 
-			foreach (var connectionPositionToRemove2 in connectionPositionToRemove) {
+			foreach (var positionToRemove in connectionPositionToRemove) {
 				nextExpandConnectionToCenterPositions.RemoveAll(e =>
-						e.ConnectionPosition.x.IsAlmostEqual(connectionPositionToRemove2.x) &&
-						e.ConnectionPosition.z.IsAlmostEqual(connectionPositionToRemove2.z));
+						e.ConnectionPosition.x.IsAlmostEqual(positionToRemove.x) &&
+						e.ConnectionPosition.z.IsAlmostEqual(positionToRemove.z));
 			}
 
 			// Locations that no expand lists as preferred are dropped.
@@ -1749,22 +1747,22 @@ namespace PC.WorldView {
 
 						centerPositions.Clear();
 						int maxTry = maxPreferredWidth / 2;
-						var width2 = width / 2;
+						var halfWidth = width / 2;
 
-						int min = -maxTry + width2;
-						int max = +maxTry - width2;
+						int min = -maxTry + halfWidth;
+						int max = +maxTry - halfWidth;
 
 						int jumpStep = 1;
 
 						if (isRotatedByDiagonal) {
-							bool condition10 = toCenterNormalVector.x > 0f;
-							bool condition11 = toCenterNormalVector.z < 0f;
+							bool xCondition = toCenterNormalVector.x > 0f;
+							bool zCondition = toCenterNormalVector.z < 0f;
 							if (isEdge) {
-								condition10 = toCenterNormalVector.x < 0f;
-								condition11 = toCenterNormalVector.z < 0f;
+								xCondition = toCenterNormalVector.x < 0f;
+								zCondition = toCenterNormalVector.z < 0f;
 							}
 
-							var isNotEqual = condition10 != condition11;
+							var isNotEqual = xCondition != zCondition;
 
 							var crossVectorDiag = isNotEqual
 									? new Vector3(0, 0, -toCenterNormalVector.z)
@@ -1990,8 +1988,8 @@ namespace PC.WorldView {
 			}
 
 			center /= count;
-			var check1 = (false, false, false);
-			var check2 = (false, false, false);
+			var xAxisCheck = (false, false, false);
+			var zAxisCheck = (false, false, false);
 			for (int a = 0; a < count; a++) {
 				var vertexToCheck = verticesToCheck[a];
 
@@ -2024,19 +2022,19 @@ namespace PC.WorldView {
 				// The counter sums +1 and -1 against the four corners. Zero means the value lies
 				// between them on that axis; a vertex between on both axes is inside.
 				if (counter.Item1 == 0) {
-					check1.Item2 = true;
+					xAxisCheck.Item2 = true;
 				} else if (counter.Item1 < 0) {
-					check1.Item1 = true;
+					xAxisCheck.Item1 = true;
 				} else if (counter.Item1 > 0) {
-					check1.Item3 = true;
+					xAxisCheck.Item3 = true;
 				}
 
 				if (counter.Item2 == 0) {
-					check2.Item2 = true;
+					zAxisCheck.Item2 = true;
 				} else if (counter.Item2 < 0) {
-					check2.Item1 = true;
+					zAxisCheck.Item1 = true;
 				} else if (counter.Item2 > 0) {
-					check2.Item3 = true;
+					zAxisCheck.Item3 = true;
 				}
 
 				if (counter.Item1 == 0 && counter.Item2 == 0) {
@@ -2046,11 +2044,11 @@ namespace PC.WorldView {
 
 			// No single vertex is inside, but the shape straddles the rectangle: it is between on
 			// one axis and spans both sides on the other.
-			if (check1.Item2 && check2.Item1 && check2.Item3) {
+			if (xAxisCheck.Item2 && zAxisCheck.Item1 && zAxisCheck.Item3) {
 				return true;
 			}
 
-			if (check2.Item2 && check1.Item1 && check1.Item3) {
+			if (zAxisCheck.Item2 && xAxisCheck.Item1 && xAxisCheck.Item3) {
 				return true;
 			}
 
@@ -2100,9 +2098,9 @@ namespace PC.WorldView {
 			bool someIsDirty = false;
 			var getTriggeredCounter = 0;
 
-			var allSegments2 = new List<RoadPathSegmentComponent>(SpawnedSegments);
-			allSegments2.AddRange(SpawnedExpands);
-			foreach (var segmentComponent in allSegments2) {
+			var allSegments = new List<RoadPathSegmentComponent>(SpawnedSegments);
+			allSegments.AddRange(SpawnedExpands);
+			foreach (var segmentComponent in allSegments) {
 				foreach (var spawnedObject in segmentComponent.SpawnedObjects) {
 					PCVisibleObjectAlignToGround[] all =
 							spawnedObject
