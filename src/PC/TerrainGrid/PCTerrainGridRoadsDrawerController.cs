@@ -456,8 +456,8 @@ namespace PC.TerrainGrid
             foreach (var mat in RoadPathsDrawerMaterials)
             {
                 // A null tile sends the zero vector to the shader.
-                mat.SetVector(ShaderPropertyIDs.HighlightPosition, HighlightedTile != null ? (Vector3)HighlightedTile.CenterPosition : Vector3.zero);
-                mat.SetVector(ShaderPropertyIDs.SelectionPosition, SelectedTile != null ? (Vector3)SelectedTile.CenterPosition : Vector3.zero);
+                mat.SetVector(ShaderPropertyIDs.HighlightPosition, HighlightedTile != null ? HighlightedTile.CenterPosition : Vector3.zero);
+                mat.SetVector(ShaderPropertyIDs.SelectionPosition, SelectedTile != null ? SelectedTile.CenterPosition : Vector3.zero);
             }
         }
 

@@ -136,7 +136,7 @@ namespace PC.WorldView
                 newScale = newScale / transform.parent.localScale.x;
             }
 
-            transform.localScale = new Vector3((float)newScale, (float)newScale, (float)newScale);
+            transform.localScale = new Vector3(newScale, newScale, newScale);
         }
 
         public void ImmediateUpdateRenderersEmission(bool active, Color color, Color ignoredColor, List<PCResource> onlyResources)
