@@ -296,7 +296,7 @@ namespace PC.WorldView
                 IsCollideWithOther = true;
                 enabled = true;
                 Debug.LogError(
-                    $"ResourcesBlockComponent: Can't place {(object)Building.ResourceDeposit} on {Position} resourceDepositInstance == null");
+                    $"ResourcesBlockComponent: Can't place {Building.ResourceDeposit} on {Position} resourceDepositInstance == null");
                 return;
             }
 
@@ -549,10 +549,10 @@ namespace PC.WorldView
             return key;
         }
 
-        public void Setup(PC.TerrainGrid.PCTerrainGridController terrainGridController, Vector3 vector3)
+        public void Setup(PC.TerrainGrid.PCTerrainGridController terrainGridController, Vector3 position)
         {
             TerrainGridController = terrainGridController;
-            transform.position = vector3;
+            transform.position = position;
         }
 
         private Vector2Int GetPosition()
