@@ -2870,8 +2870,8 @@ namespace PC.TerrainGrid
                                                     float newHeight = newTerrainHeight;
 
                                                     Vector2 dist2EdgeVec;
-                                                    dist2EdgeVec.x = (1-Math.Abs((pxLX - globalPixelsX / 2f) / (float)(globalPixelsX / 2f))) / (float)(stepSize / (float)globalPixelsX) ;
-                                                    dist2EdgeVec.y = (1-Math.Abs((pxLY - globalPixelsY / 2f) / (float)(globalPixelsY / 2f))) / (float)(stepSize / (float)globalPixelsY) ;
+                                                    dist2EdgeVec.x = (1-Math.Abs((pxLX - globalPixelsX / 2f) / (globalPixelsX / 2f))) / (stepSize / (float)globalPixelsX) ;
+                                                    dist2EdgeVec.y = (1-Math.Abs((pxLY - globalPixelsY / 2f) / (globalPixelsY / 2f))) / (stepSize / (float)globalPixelsY) ;
                                                     
                                                     dist2EdgeVec.x = dist2EdgeVec.x < 0 ? 0 : dist2EdgeVec.x > 1 ? 1 : dist2EdgeVec.x;
                                                     dist2EdgeVec.y = dist2EdgeVec.y < 0 ? 0 : dist2EdgeVec.y > 1 ? 1 : dist2EdgeVec.y;
@@ -2917,8 +2917,8 @@ namespace PC.TerrainGrid
                                         }
 
                                         {
-                                            int heightMapResolutionTmp2 = heightMapResolution;
-                                            var terrainSection2 = terrainSection;
+                                            int capturedHeightMapResolution = heightMapResolution;
+                                            var capturedTerrainSection = terrainSection;
 
                                             // The undo restores the stored delta, skipping tiles
                                             // that now hold content. When undoing would cross the
@@ -2937,14 +2937,14 @@ namespace PC.TerrainGrid
                                                     {
                                                         int pX = fromPixelX + x;
                                                         {
-                                                            PCTerrainGridTile tile = terrainSection2.GetSafeTileByTexture(pX, pY, heightMapResolutionTmp2);
+                                                            PCTerrainGridTile tile = capturedTerrainSection.GetSafeTileByTexture(pX, pY, capturedHeightMapResolution);
                                                             if (tile != null && tile.Content.IsSomeContent())
                                                             {
                                                                 continue;
                                                             }
 
-                                                            float currentHeight = terrainSection2.ThisTerrainRuntimeData.HeightMap[pY, pX];
-                                                            float defaultHeight = terrainSection2.ThisTerrainRuntimeData.GetDefaultHeight(pY, pX);
+                                                            float currentHeight = capturedTerrainSection.ThisTerrainRuntimeData.HeightMap[pY, pX];
+                                                            float defaultHeight = capturedTerrainSection.ThisTerrainRuntimeData.GetDefaultHeight(pY, pX);
                                                             float diffHeight = currentHeight - heighMapChanges[y, x];
 
                                                             bool carefullyCheck = false;
@@ -2957,11 +2957,11 @@ namespace PC.TerrainGrid
                                                                 )
                                                                )
                                                             {
-                                                                terrainSection2.ThisTerrainRuntimeData.HeightMap[pY, pX] = defaultHeight;
+                                                                capturedTerrainSection.ThisTerrainRuntimeData.HeightMap[pY, pX] = defaultHeight;
                                                                 continue;
                                                             }
 
-                                                            terrainSection2.ThisTerrainRuntimeData.HeightMap[pY, pX] = diffHeight;
+                                                            capturedTerrainSection.ThisTerrainRuntimeData.HeightMap[pY, pX] = diffHeight;
                                                         }
                                                     }
                                                 }
