@@ -457,13 +457,13 @@ namespace PC.TerrainGrid
 			// The texture gets one pixel per index, 256 in all, so swatch keys must be in 0..255
 			// or the indexer throws. Indices without a swatch stay at default (0,0,0,0). SetPixels
 			// also requires the texture to hold exactly 256 pixels.
-			var array = new Color[256];
+			var swatchColors = new Color[256];
 			_SortedColorSwatches = null;
 			foreach (var pair in ColorSwatches)
 			{
-				array[pair.Key] = pair.Value.Color;
+				swatchColors[pair.Key] = pair.Value.Color;
 			}
-			ColorSwatchesTexture.SetPixels(array);
+			ColorSwatchesTexture.SetPixels(swatchColors);
 			ColorSwatchesTexture.Apply();
 			
 			UpdateOutlineSetsTexture();
@@ -472,13 +472,13 @@ namespace PC.TerrainGrid
 		private void UpdateOutlineSetsTexture()
 		{
 			// Same 256-entry layout as the swatch texture; outline style keys must be in 0..255.
-			var array = new Color[256];
+			var outlineColors = new Color[256];
 			
 			foreach (var pair in OutlineStyles)
 			{
-				array[pair.Key] = pair.Value.GetColorForShader();
+				outlineColors[pair.Key] = pair.Value.GetColorForShader();
 			}
-			OutlineSetsTexture.SetPixels(array);
+			OutlineSetsTexture.SetPixels(outlineColors);
 			OutlineSetsTexture.Apply();
 		}
 

@@ -245,10 +245,10 @@ namespace PC.TerrainGrid
                 if (!TryAddTileToRangeCollection(sumXPosition, sumYPositionRight))
                     return false;
 
-                var subtractYPosition2 = CenterRightBottomPosition_Y - y;
+                var subtractYPositionRight = CenterRightBottomPosition_Y - y;
                 
-                if (sumYPositionRight != subtractYPosition2)
-                    if (!TryAddTileToRangeCollection(CenterRightBottomPosition_X + x, subtractYPosition2))
+                if (sumYPositionRight != subtractYPositionRight)
+                    if (!TryAddTileToRangeCollection(CenterRightBottomPosition_X + x, subtractYPositionRight))
                         return false;
             }
 
