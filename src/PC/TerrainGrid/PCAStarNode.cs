@@ -236,8 +236,7 @@ namespace PC.TerrainGrid
                 tilesDefinitionsGroupInstance = buildingRoad.TileGroupForFindPath;
             }
             
-            var x = Tile.IsAvailableForNewContent(buildingRoad, false, false, false, false, false, false,false, tilesDefinitionsGroupInstance);
-            return x;
+            return Tile.IsAvailableForNewContent(buildingRoad, false, false, false, false, false, false,false, tilesDefinitionsGroupInstance);
         }
 
         /// <summary>

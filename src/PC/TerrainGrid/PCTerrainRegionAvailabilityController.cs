@@ -553,9 +553,7 @@ namespace PC.TerrainGrid
                  return true;
              }
 
-             var val= LogisticManager.IsHeightDifferenceAllowedToWalk(sourceTile, targetTile);
-             
-             return val;
+             return LogisticManager.IsHeightDifferenceAllowedToWalk(sourceTile, targetTile);
          }
 
          private void SetHighAvailability(Vector2Int position)
