@@ -2141,8 +2141,7 @@ namespace PC.WorldView {
 
 				var objectsThatWasRefreshed = new List<PCVisibleObjectAlignToGround>();
 				foreach (var align in allAlignToGround) {
-					bool value = align.UpdateCorners();
-					if (value) {
+					if (align.UpdateCorners()) {
 						objectsThatWasRefreshed.Add(align);
 					}
 				}
