@@ -456,11 +456,11 @@ namespace PC.WorldView
 			bool hasNullModule = false;
 			bool hasNullScaffolding = false;
 			GameObject[] modules = segments[0].Modules;
-			foreach (GameObject gameObject in modules)
+			foreach (GameObject module in modules)
 			{
-				if ((bool)gameObject)
+				if ((bool)module)
 				{
-					gameObject.gameObject.SetActive(value: true);
+					module.gameObject.SetActive(value: true);
 				}
 				else
 				{
