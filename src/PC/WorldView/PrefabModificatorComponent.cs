@@ -228,7 +228,7 @@ namespace PC.WorldView
             var isOnTile = IsPlatformPrefab;
             // Platform prefabs sample 5x5 so the 3x3 variant window can be cut from the middle.
             // Other prefabs sample 3x3.
-            var radius = isOnTile ? 5 : 3;
+            var radius = isOnTile ? NeighborsExistenceController.ExtendedNeighborsTableSize : NeighborsExistenceController.NeighborsTableSize;
             terrainGridController.GetNeighborsAtPosition(position, radius, false, ref CurrentNieghborData, platformLevel,
                 ignoreCenter, ignoreDiagonal, size);
             var nieghborDatas = CurrentNieghborData;
@@ -404,7 +404,7 @@ namespace PC.WorldView
             gameObject.TrySetActive(false);
             var platformLevel = IsPlatformPrefab;
             var isOnTile = IsPlatformPrefab;
-            var radius = isOnTile ? 5 : 3;
+            var radius = isOnTile ? NeighborsExistenceController.ExtendedNeighborsTableSize : NeighborsExistenceController.NeighborsTableSize;
             var halfWidth = Mathf.FloorToInt((radius - 0.999f) / 2f);
             if (pcterrainGridController.GetNeighborsAtPosition(snappedPosition, radius, true, ref CurrentNieghborData,
                     platformLevel, ignoreCenter, ignoreDiagonal, size))
