@@ -20,33 +20,33 @@ namespace PC.Traits
 			// Each target ID has the form "Kind,Id"; entries without exactly two parts are
 			// dropped.
 			TargetsEntries = GetParsedData(TargetIDs);
-			List<string> list = (from entry in TargetsEntries
+			List<string> buildingIds = (from entry in TargetsEntries
 				where entry[0] == "Building"
 				select entry[1]).ToList();
 			// An unlocker is created only for kinds that have at least one entry, so the getters
 			// can return null.
-			if (!list.IsNullOrEmpty())
+			if (!buildingIds.IsNullOrEmpty())
 			{
 				PCTraitBuildingContentUnlocker buildingUnlocker = GenericFactory.Create<PCTraitBuildingContentUnlocker>(this);
-				buildingUnlocker.Initialize(list);
+				buildingUnlocker.Initialize(buildingIds);
 				Unlockers.Add(buildingUnlocker);
 			}
-			List<string> list2 = (from entry in TargetsEntries
+			List<string> traitIds = (from entry in TargetsEntries
 				where entry[0] == "Trait"
 				select entry[1]).ToList();
-			if (!list2.IsNullOrEmpty())
+			if (!traitIds.IsNullOrEmpty())
 			{
 				PCTraitTraitContentUnlocker traitUnlocker = GenericFactory.Create<PCTraitTraitContentUnlocker>(this);
-				traitUnlocker.Initialize(list2, this);
+				traitUnlocker.Initialize(traitIds, this);
 				Unlockers.Add(traitUnlocker);
 			}
-			List<string> list3 = (from entry in TargetsEntries
+			List<string> lawIds = (from entry in TargetsEntries
 				where entry[0] == "Law"
 				select entry[1]).ToList();
-			if (!list3.IsNullOrEmpty())
+			if (!lawIds.IsNullOrEmpty())
 			{
 				PCTraitLawContentUnlocker lawUnlocker = GenericFactory.Create<PCTraitLawContentUnlocker>(this);
-				lawUnlocker.Initialize(list3);
+				lawUnlocker.Initialize(lawIds);
 				Unlockers.Add(lawUnlocker);
 			}
 		}
@@ -86,20 +86,19 @@ namespace PC.Traits
 
 		public static List<string[]> GetParsedData(string[] data)
 		{
-			List<string[]> list = new List<string[]>();
-			string[] array = data;
-			foreach (string text in array)
+			List<string[]> parsedEntries = new List<string[]>();
+			foreach (string text in data)
 			{
 				if (text != null)
 				{
-					string[] array2 = text.Split(',');
-					if (array2.Length == 2)
+					string[] parts = text.Split(',');
+					if (parts.Length == 2)
 					{
-						list.Add(array2);
+						parsedEntries.Add(parts);
 					}
 				}
 			}
-			return list;
+			return parsedEntries;
 		}
 	}
 }
