@@ -414,8 +414,8 @@ namespace PC.GameEvents
         {
             Dictionary<string, string> parameters = new Dictionary<string, string>();
             parameters.Add("CrisisID", crisis.Data.NameKey.GetTranslationFromId());
-            PCNotificationLog commuteLog = this.NotificationManager.CreateNotificationObject<PCNotificationLog>(LocalizationStaticKeys.NOTIFICATIONS_UpcomingCrisisNotification, ENotificationType.CountdownCrisis, parameters).AsAlarming();
-            this.NotificationManager.SendLog(commuteLog);
+            PCNotificationLog countdownLog = this.NotificationManager.CreateNotificationObject<PCNotificationLog>(LocalizationStaticKeys.NOTIFICATIONS_UpcomingCrisisNotification, ENotificationType.CountdownCrisis, parameters).AsAlarming();
+            this.NotificationManager.SendLog(countdownLog);
         }
 
         /// <summary>
@@ -556,8 +556,8 @@ namespace PC.GameEvents
 
         private void SendCrimeSurgeEndsLog()
         {
-            PCNotificationLog condition = this.NotificationManager.CreateNotificationObject<PCNotificationLog>(LocalizationStaticKeys.LOGS_Log_CrimeSurgeEnds, this.Defaults.CommonVisualDefinition.CrimeIcon, ENotificationType.CrimeSurgeEnds).AsLow();
-            this.NotificationManager.SendLog(condition);
+            PCNotificationLog crimeSurgeEndsLog = this.NotificationManager.CreateNotificationObject<PCNotificationLog>(LocalizationStaticKeys.LOGS_Log_CrimeSurgeEnds, this.Defaults.CommonVisualDefinition.CrimeIcon, ENotificationType.CrimeSurgeEnds).AsLow();
+            this.NotificationManager.SendLog(crimeSurgeEndsLog);
         }
 
         /// <summary>
@@ -567,8 +567,7 @@ namespace PC.GameEvents
         protected override void HandleDeserialization(System.Runtime.Serialization.StreamingContext context)
         {
             base.HandleDeserialization(context);
-            var theLock = GameManager;
-            lock (theLock)
+            lock (GameManager)
             {
                 this.GameManager.EventGameLoaded += this.OnGameLoaded;
             }
