@@ -1393,7 +1393,7 @@ namespace PC.Citizens
 
         public string GetQueuedSnippetsDebugString()
         {
-            string queuedCommentsDebugString = "";
+            string queuedSnippetsDebugString = "";
             if (QueuedSnippets.Count == 0)
             {
                 return "> \n";
@@ -1401,11 +1401,11 @@ namespace PC.Citizens
 
             for (int i = 0; i < QueuedSnippets.Count; i++)
             {
-                queuedCommentsDebugString += $">     {i}. {QueuedSnippets[i].Tribe.TribeLeader.Name}: {QueuedSnippets[i].Text}";
-                queuedCommentsDebugString += "\n";
+                queuedSnippetsDebugString += $">     {i}. {QueuedSnippets[i].Tribe.TribeLeader.Name}: {QueuedSnippets[i].Text}";
+                queuedSnippetsDebugString += "\n";
             }
 
-            return queuedCommentsDebugString;
+            return queuedSnippetsDebugString;
         }
 
         public string LastCommentDebugString()
