@@ -376,14 +376,14 @@ namespace PC.Citizens
                 // This reads the event advice cache and fills it when it is empty, so calling
                 // GetHighlightedChoices before GiveAdvicesAbout also records the advices in
                 // GivenCommentsData.
-                var tempAdvices = GiveAdvicesAbout(@event).FirstOrDefault();
+                var firstAdvice = GiveAdvicesAbout(@event).FirstOrDefault();
 
                 // Advice is a struct, so FirstOrDefault on an empty list yields default(Advice);
                 // comparing with default is how the empty case is detected, and only the first
                 // cached advice's SkillID narrows the highlighted choices.
-                var lowerSkillChoices = !tempAdvices.Equals(default(Advice)) && !tempAdvices.SkillID.IsNullOrEmpty()
+                var lowerSkillChoices = !firstAdvice.Equals(default(Advice)) && !firstAdvice.SkillID.IsNullOrEmpty()
                     ? highlightedChoices.Where(choice => ParseSkills(choice.Data.ChoicesSuggestions)
-                        .ContainsKey(tempAdvices.SkillID))
+                        .ContainsKey(firstAdvice.SkillID))
                     : new PCGameEventChoiceAsset[]{};
 
                 return new HashSet<PCGameEventChoiceAsset>(lowerSkillChoices);
@@ -710,7 +710,7 @@ namespace PC.Citizens
             private static string GetEventTargetText(PCCitizenTribe tribe, out PCConditionalKey selectedKey,
                 PCGameEventInstance eventInstance, int registeredTargetId, PCConditionalKeysManager localizationManager)
             {
-                var targetEventId = eventInstance.HubAsset.Data;
+                var hubData = eventInstance.HubAsset.Data;
                 
                 // Only target ids 1 to 5 have keys; any other id, including 0 for unregistered,
                 // returns null text.
@@ -718,31 +718,31 @@ namespace PC.Citizens
                 {
                      case 1:
                      {
-                         return localizationManager.NextTranslationForLeaderCommentFromId(targetEventId.EventTarget1Key,
+                         return localizationManager.NextTranslationForLeaderCommentFromId(hubData.EventTarget1Key,
                              out selectedKey, tribe.TribeLeader, eventInstance);
                      }
                      
                      case 2:
                      {
-                         return localizationManager.NextTranslationForLeaderCommentFromId(targetEventId.EventTarget2Key,
+                         return localizationManager.NextTranslationForLeaderCommentFromId(hubData.EventTarget2Key,
                              out selectedKey, tribe.TribeLeader, eventInstance);
                      }
                      
                      case 3:
                      {
-                         return localizationManager.NextTranslationForLeaderCommentFromId(targetEventId.EventTarget3Key,
+                         return localizationManager.NextTranslationForLeaderCommentFromId(hubData.EventTarget3Key,
                              out selectedKey, tribe.TribeLeader, eventInstance);
                      }
                      
                      case 4:
                      {
-                         return localizationManager.NextTranslationForLeaderCommentFromId(targetEventId.EventTarget4Key,
+                         return localizationManager.NextTranslationForLeaderCommentFromId(hubData.EventTarget4Key,
                              out selectedKey, tribe.TribeLeader, eventInstance);
                      }
                      
                      case 5:
                      {
-                         return localizationManager.NextTranslationForLeaderCommentFromId(targetEventId.EventTarget5Key,
+                         return localizationManager.NextTranslationForLeaderCommentFromId(hubData.EventTarget5Key,
                              out selectedKey, tribe.TribeLeader, eventInstance);
                      }
                 }
@@ -755,31 +755,31 @@ namespace PC.Citizens
                 out PCConditionalKey selectedKey, PCGameEventInstance eventInstance,
                 PCConditionalKeysManager localizationManager)
             {
-                var eventId = eventInstance.HubAsset.Data;
+                var hubData = eventInstance.HubAsset.Data;
                 
                 switch (tribe.GetIdeologyCombination())
                 {
                     case EIdeologyCombinationType.OldWorldAutocracy:
                     {
-                        return localizationManager.NextTranslationForLeaderCommentFromId(eventId.OldWorldAutocracyKey, 
+                        return localizationManager.NextTranslationForLeaderCommentFromId(hubData.OldWorldAutocracyKey, 
                             out selectedKey, tribe.TribeLeader, eventInstance);
                     }
                     
                     case EIdeologyCombinationType.OldWorldLiberty:
                     {
-                        return localizationManager.NextTranslationForLeaderCommentFromId(eventId.OldWorldLibertyKey, 
+                        return localizationManager.NextTranslationForLeaderCommentFromId(hubData.OldWorldLibertyKey, 
                             out selectedKey, tribe.TribeLeader, eventInstance);
                     }
                     
                     case EIdeologyCombinationType.NewWorldAutocracy:
                     {
-                        return localizationManager.NextTranslationForLeaderCommentFromId(eventId.NewWorldAutocracyKey, 
+                        return localizationManager.NextTranslationForLeaderCommentFromId(hubData.NewWorldAutocracyKey, 
                             out selectedKey, tribe.TribeLeader, eventInstance);
                     }
                     
                     case EIdeologyCombinationType.NewWorldLiberty:
                     {
-                        return localizationManager.NextTranslationForLeaderCommentFromId(eventId.NewWorldLibertyKey, 
+                        return localizationManager.NextTranslationForLeaderCommentFromId(hubData.NewWorldLibertyKey, 
                             out selectedKey, tribe.TribeLeader, eventInstance);
                     }
                     
@@ -847,7 +847,7 @@ namespace PC.Citizens
                 PCGameEventInstance eventInstance, string skillId, 
                 PCConditionalKeysManager localizationManager)
             {
-                var highEventId = eventInstance.HubAsset.Data;
+                var hubData = eventInstance.HubAsset.Data;
 
                 // Skill ids must match these exact strings; any other id returns an empty text,
                 // and the advice is filtered out.
@@ -856,31 +856,31 @@ namespace PC.Citizens
                     case "Discipline":
                     {
                         return localizationManager.NextTranslationForLeaderCommentFromId(
-                            highEventId.DisciplineHighKey, out selectedKey, tribe.TribeLeader, eventInstance);
+                            hubData.DisciplineHighKey, out selectedKey, tribe.TribeLeader, eventInstance);
                     }
 
                     case "Education":
                     {
                         return localizationManager.NextTranslationForLeaderCommentFromId(
-                            highEventId.EducationHighKey, out selectedKey, tribe.TribeLeader, eventInstance);
+                            hubData.EducationHighKey, out selectedKey, tribe.TribeLeader, eventInstance);
                     }
 
                     case "Expression":
                     {
                         return localizationManager.NextTranslationForLeaderCommentFromId(
-                            highEventId.ExpressionHighKey, out selectedKey, tribe.TribeLeader, eventInstance);
+                            hubData.ExpressionHighKey, out selectedKey, tribe.TribeLeader, eventInstance);
                     }
 
                     case "Fortitude":
                     {
                         return localizationManager.NextTranslationForLeaderCommentFromId(
-                            highEventId.FortitudeHighKey, out selectedKey, tribe.TribeLeader, eventInstance);
+                            hubData.FortitudeHighKey, out selectedKey, tribe.TribeLeader, eventInstance);
                     }
 
                     case "Precision":
                     {
                         return localizationManager.NextTranslationForLeaderCommentFromId(
-                            highEventId.PrecisionHighKey, out selectedKey, tribe.TribeLeader, eventInstance);
+                            hubData.PrecisionHighKey, out selectedKey, tribe.TribeLeader, eventInstance);
                     }
                 }
 
@@ -898,38 +898,38 @@ namespace PC.Citizens
             public static string GetLowSkillText(PCCitizenTribe tribe, out PCConditionalKey selectedKey, 
                 PCGameEventInstance eventInstance, string skillId, PCConditionalKeysManager localizationManager)
             {
-                var lowEventId = eventInstance.HubAsset.Data;
+                var hubData = eventInstance.HubAsset.Data;
                 
                 switch (skillId)
                 {
                     case "Discipline":
                     {
                         return localizationManager.NextTranslationForLeaderCommentFromId(
-                            lowEventId.DisciplineLowKey, out selectedKey, tribe.TribeLeader, eventInstance);
+                            hubData.DisciplineLowKey, out selectedKey, tribe.TribeLeader, eventInstance);
                     }
                     
                     case "Education":
                     {
                         return localizationManager.NextTranslationForLeaderCommentFromId(
-                            lowEventId.EducationLowKey, out selectedKey, tribe.TribeLeader, eventInstance);
+                            hubData.EducationLowKey, out selectedKey, tribe.TribeLeader, eventInstance);
                     }
                     
                     case "Expression":
                     {
                         return localizationManager.NextTranslationForLeaderCommentFromId(
-                            lowEventId.ExpressionLowKey, out selectedKey, tribe.TribeLeader, eventInstance);
+                            hubData.ExpressionLowKey, out selectedKey, tribe.TribeLeader, eventInstance);
                     }
                     
                     case "Fortitude":
                     {
                         return localizationManager.NextTranslationForLeaderCommentFromId(
-                            lowEventId.FortitudeLowKey, out selectedKey, tribe.TribeLeader, eventInstance);
+                            hubData.FortitudeLowKey, out selectedKey, tribe.TribeLeader, eventInstance);
                     }
                     
                     case "Precision":
                     {
                         return localizationManager.NextTranslationForLeaderCommentFromId(
-                            lowEventId.PrecisionLowKey, out selectedKey, tribe.TribeLeader, eventInstance);
+                            hubData.PrecisionLowKey, out selectedKey, tribe.TribeLeader, eventInstance);
                     }
                 }
 
