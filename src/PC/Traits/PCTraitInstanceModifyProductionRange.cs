@@ -35,12 +35,12 @@ namespace PC.Traits
 		protected override void TraitAction(bool activate)
 		{
 			base.TraitAction(activate);
-			int num = 0;
+			int index = 0;
 			// FloatValues is read by position and needs an entry per affected building.
 			foreach (PCBuilding affectedBuilding in AffectedBuildings)
 			{
-				affectedBuilding.BuildingTraitsManager.TraitModifyProductionRange(FloatValues[num], activate);
-				num++;
+				affectedBuilding.BuildingTraitsManager.TraitModifyProductionRange(FloatValues[index], activate);
+				index++;
 			}
 		}
 
@@ -51,12 +51,12 @@ namespace PC.Traits
 				return false;
 			}
 			// Every index where this building appears is applied with that index's float.
-			int[] array = AffectedBuildings.Select((PCBuilding b, int i) => (!(b == buildingInstance.Building)) ? (-1) : i)
+			int[] buildingIndices = AffectedBuildings.Select((PCBuilding b, int i) => (!(b == buildingInstance.Building)) ? (-1) : i)
 				.Where((int i) => i != -1)
 				.ToArray();
-			foreach (int i2 in array)
+			foreach (int index in buildingIndices)
 			{
-				buildingInstance.BuildingInstanceTraitsManager.TraitModifyProductionRange(FloatValues[i2], activate);
+				buildingInstance.BuildingInstanceTraitsManager.TraitModifyProductionRange(FloatValues[index], activate);
 			}
 			return true;
 		}
