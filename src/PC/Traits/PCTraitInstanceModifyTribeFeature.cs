@@ -100,13 +100,13 @@ namespace PC.Traits
 			{
 				return;
 			}
-			bool flag = AffectedTribes.IsNullOrEmpty();
+			bool hasNoAffectedTribes = AffectedTribes.IsNullOrEmpty();
 			switch (ActivatorType)
 			{
 			case ETraitActivatorType.Leader:
 				// A leader trait re-targets when its list is empty or, at individual scale, when
 				// the leader has moved to another tribe.
-				if (flag || (TraitScale == PCDataTraitsTuple.EScale.Individual && CitizenManager.TryGetLeaderById(ActivatorID, out var leader) && leader.Tribe != AffectedTribes[0]))
+				if (hasNoAffectedTribes || (TraitScale == PCDataTraitsTuple.EScale.Individual && CitizenManager.TryGetLeaderById(ActivatorID, out var leader) && leader.Tribe != AffectedTribes[0]))
 				{
 					AffectedTribes = GetAffectedTribesByTraitScale();
 				}
@@ -114,14 +114,14 @@ namespace PC.Traits
 			case ETraitActivatorType.Law:
 				// Per-tribe laws keep their targets empty here, since those tribes are set through
 				// ChangeAffectedTribes.
-				if (!IsOwnerLawPerTribe && flag)
+				if (!IsOwnerLawPerTribe && hasNoAffectedTribes)
 				{
 					AffectedTribes = GetAffectedTribesByTraitScale();
 				}
 				CanUpdateAffectedTribes = false;
 				break;
 			default:
-				if (flag)
+				if (hasNoAffectedTribes)
 				{
 					AffectedTribes = GetAffectedTribesByTraitScale();
 				}
