@@ -33,17 +33,16 @@ namespace PC.Traits
 			{
 				return;
 			}
-			int num = 0;
-			string[] targetIDs = TargetIDs;
-			foreach (string id in targetIDs)
+			int index = 0;
+			foreach (string id in TargetIDs)
 			{
 				// Unknown tile IDs are skipped, but the index still advances so later pairs stay
 				// aligned.
 				if (TilesDefinitionsManager.TryGetDefinitionInstanceById(id, out var definitionInstance))
 				{
-					TerrainModifiers.Add(definitionInstance, FloatValues[num]);
+					TerrainModifiers.Add(definitionInstance, FloatValues[index]);
 				}
-				num++;
+				index++;
 			}
 		}
 
