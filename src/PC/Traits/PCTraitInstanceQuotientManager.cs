@@ -67,10 +67,10 @@ namespace PC.Traits
 				// overwritten by noise.
 				if (!Mathf.Approximately(newValue, ConditionTargetQuotients[target].Item1))
 				{
-					float item = ConditionTargetQuotients[target].Item1;
+					float previousQuotient = ConditionTargetQuotients[target].Item1;
 					// The old current value becomes the previous one, e.g. (0.5, 1) updated with
 					// 0.8 gives (0.8, 0.5).
-					ConditionTargetQuotients[target] = (newValue, item);
+					ConditionTargetQuotients[target] = (newValue, previousQuotient);
 					return true;
 				}
 			}
