@@ -38,13 +38,13 @@ namespace PC.Traits
 		protected override void TraitAction(bool activate)
 		{
 			base.TraitAction(activate);
-			int num = 0;
+			int index = 0;
 			// IntValues is read by position, so it must hold at least one entry per affected
 			// building, in the same order.
 			foreach (PCBuilding affectedBuilding in AffectedBuildings)
 			{
-				affectedBuilding.BuildingTraitsManager.TraitModifyBuildingServiceCapacity(IntValues[num], activate);
-				num++;
+				affectedBuilding.BuildingTraitsManager.TraitModifyBuildingServiceCapacity(IntValues[index], activate);
+				index++;
 			}
 		}
 
@@ -56,12 +56,12 @@ namespace PC.Traits
 			}
 			// One building can appear several times in AffectedBuildings; every matching index is
 			// applied, each with its own IntValues entry.
-			int[] array = AffectedBuildings.Select((PCBuilding b, int i) => (!(b == buildingInstance.Building)) ? (-1) : i)
+			int[] buildingIndices = AffectedBuildings.Select((PCBuilding b, int i) => (!(b == buildingInstance.Building)) ? (-1) : i)
 				.Where((int i) => i != -1)
 				.ToArray();
-			foreach (int i2 in array)
+			foreach (int index in buildingIndices)
 			{
-				buildingInstance.BuildingInstanceTraitsManager.TraitModifyBuildingServiceCapacity(IntValues[i2], activate);
+				buildingInstance.BuildingInstanceTraitsManager.TraitModifyBuildingServiceCapacity(IntValues[index], activate);
 			}
 			return true;
 		}
