@@ -34,26 +34,25 @@ namespace PC.Traits
 		private void ModifyTribeSkillValue(bool activate, PCCitizenTribe tribe)
 		{
 			PCCitizenTribeSkillsManager tribeSkills = tribe.TribeSkills;
-			int num = 0;
-			string[] targetIDs = TargetIDs;
-			foreach (string text in targetIDs)
+			int index = 0;
+			foreach (string skillId in TargetIDs)
 			{
 				// Deactivation passes the negated level, reversing what activation added.
-				int levelChange = (activate ? IntValues[num] : (-IntValues[num]));
-				if (tribeSkills.HasUnlockedSkill(CitizenManager.GetState().SkillsById[text]))
+				int levelChange = (activate ? IntValues[index] : (-IntValues[index]));
+				if (tribeSkills.HasUnlockedSkill(CitizenManager.GetState().SkillsById[skillId]))
 				{
 					// A skill that is already unlocked is levelled; on deactivation this also
 					// removes levels from a skill that activation itself added.
-					tribe.GetSkill(text).ChangeLevel(levelChange);
+					tribe.GetSkill(skillId).ChangeLevel(levelChange);
 				}
-				else if (activate && !tribeSkills.HasUnlockedSkill(CitizenManager.GetState().SkillsById[text]))
+				else if (activate && !tribeSkills.HasUnlockedSkill(CitizenManager.GetState().SkillsById[skillId]))
 				{
 					// A missing skill is added only on activation, starting at the configured
 					// level.
-					PCCitizenSkill skill = CitizenManager.GetState().SkillsById[text];
+					PCCitizenSkill skill = CitizenManager.GetState().SkillsById[skillId];
 					tribeSkills.AddNewSkill(skill, levelChange);
 				}
-				num++;
+				index++;
 			}
 		}
 
