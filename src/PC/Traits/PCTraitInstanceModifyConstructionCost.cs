@@ -25,23 +25,23 @@ namespace PC.Traits
 			{
 				// Each StringValues entry is a comma-separated resource list for the building at
 				// the same index.
-				string[] array = StringValues[i].Split(',');
-				Resources.Add(PCResourceSet.GetParsedResources(array));
+				string[] resourceEntries = StringValues[i].Split(',');
+				Resources.Add(PCResourceSet.GetParsedResources(resourceEntries));
 			}
 		}
 
 		protected override void TraitAction(bool activate)
 		{
 			base.TraitAction(activate);
-			int num = 0;
+			int index = 0;
 			foreach (PCBuilding affectedBuilding in AffectedBuildings)
 			{
 				// Every resource in the parsed set is applied on its own to the matching building.
-				foreach (KeyValuePair<string, int> resource in Resources[num])
+				foreach (KeyValuePair<string, int> resource in Resources[index])
 				{
 					affectedBuilding.BuildingTraitsManager.TraitModifyBuildingConstructionCost(resource, activate);
 				}
-				num++;
+				index++;
 			}
 		}
 	}
