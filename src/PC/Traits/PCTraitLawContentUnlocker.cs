@@ -34,11 +34,11 @@ namespace PC.Traits
 			{
 				return;
 			}
-			foreach (string item in LawUnlocksByID)
+			foreach (string lawId in LawUnlocksByID)
 			{
 				// Laws that are missing, null or already established are skipped, and conditions
 				// are ignored when establishing.
-				if (LawManager.TryGetLawById(item, out var lawInstance) && (bool)lawInstance && !lawInstance.Established)
+				if (LawManager.TryGetLawById(lawId, out var lawInstance) && (bool)lawInstance && !lawInstance.Established)
 				{
 					lawInstance.TryToEstablish(null, ignoreBaseConditions: true);
 				}
