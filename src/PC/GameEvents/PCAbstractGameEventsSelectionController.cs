@@ -550,11 +550,11 @@ namespace PC.GameEvents
 			GameEventsManager.GetState().LastChoiceEffectLogs.Clear();
 			// Every available choice is selected, not just one; silent events skip the log
 			// notification but are still deactivated.
-			foreach (var keyboardChoice in CurrentEvent.ChoicesAvailability)
+			foreach (var choiceAvailability in CurrentEvent.ChoicesAvailability)
 			{
-				if (keyboardChoice.Value)
+				if (choiceAvailability.Value)
 				{
-					CurrentEvent.SelectChoice(keyboardChoice.Key, false, false);
+					CurrentEvent.SelectChoice(choiceAvailability.Key, false, false);
 				}
 			}
 			if (!CurrentEvent.HubAsset.Data.Silent)
