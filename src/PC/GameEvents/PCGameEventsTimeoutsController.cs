@@ -331,11 +331,11 @@ namespace PC.GameEvents
 					if (sendLog)
 						notificationLog.SetSource(cluster);
 					break;
-				case PCTerrainGridTile nullTile:
-					EventNonSerializedTileLocationTargetRegistered?.Invoke(gameEventInstance, nullTile);
-					tile = nullTile;
+				case PCTerrainGridTile targetTile:
+					EventNonSerializedTileLocationTargetRegistered?.Invoke(gameEventInstance, targetTile);
+					tile = targetTile;
 					if (sendLog)
-						notificationLog.SetSource(nullTile);
+						notificationLog.SetSource(targetTile);
 					break;
 			}
 
@@ -376,8 +376,8 @@ namespace PC.GameEvents
 				case PCCluster cluster:
 					EventNonSerializedClusterLocationTargetUnregistered?.Invoke(gameEventInstance, cluster);
 					break;
-				case PCTerrainGridTile nullTile:
-					EventNonSerializedTileLocationTargetUnregistered?.Invoke(gameEventInstance, nullTile);
+				case PCTerrainGridTile targetTile:
+					EventNonSerializedTileLocationTargetUnregistered?.Invoke(gameEventInstance, targetTile);
 					break;
 			}
 		}
