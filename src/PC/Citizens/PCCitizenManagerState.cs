@@ -430,12 +430,12 @@ namespace PC.Citizens
 			float howManyWillBeAssingToTribes = traveletsCount * (1f - Defaults.PercentageOfPlayerAssignedMigrantsVsAutoassign);
 
 			List<PCCitizenTribe> activeTribes = GetActiveTribes();
-			List<float> sumOfTribeCitizens = activeTribes.Select(tribe => (float)tribe.Citizens.Count()).ToList();
+			List<float> tribeCitizenCounts = activeTribes.Select(tribe => (float)tribe.Citizens.Count()).ToList();
 			List<float> tribeProbability = new List<float>();
 			for (int i = 0; i < activeTribes.Count(); i++)
 			{
 				// A tribe with no citizens gives an infinite weight here.
-				tribeProbability.Add(1f / sumOfTribeCitizens[i]);
+				tribeProbability.Add(1f / tribeCitizenCounts[i]);
 			}
 
 			float sumOfProbabilities = tribeProbability.Sum();
@@ -445,9 +445,9 @@ namespace PC.Citizens
 			{
 				// Convert.ToInt32 rounds half to even, so the per-tribe sums can differ from the
 				// target by a few. Mathf.Max below keeps the choice count from going negative.
-				var assignedToTribeIndex = Convert.ToInt32(howManyWillBeAssingToTribes * tribeProbability[i] / sumOfProbabilities);
-				tribesToAssigns[activeTribes[i].GetId()] = assignedToTribeIndex;
-				howManyWasAssigned += assignedToTribeIndex;
+				var assignedToTribeCount = Convert.ToInt32(howManyWillBeAssingToTribes * tribeProbability[i] / sumOfProbabilities);
+				tribesToAssigns[activeTribes[i].GetId()] = assignedToTribeCount;
+				howManyWasAssigned += assignedToTribeCount;
 			}
 
 			var howManyToTribeChoice = Mathf.Max(0, traveletsCount - howManyWasAssigned);
@@ -461,14 +461,14 @@ namespace PC.Citizens
 		/// All three must hold: the vanishing tribe is strictly smaller, both share an ideology
 		/// combination, and at least one combination is still missing among the active tribes.
 		/// </summary>
-		public bool CanAssimilateTribe(PCCitizenTribe tribeToVanishIndex, PCCitizenTribe destinationTribeIndex)
+		public bool CanAssimilateTribe(PCCitizenTribe tribeToVanish, PCCitizenTribe destinationTribe)
 		{
-			if(tribeToVanishIndex.Citizens.Count >= destinationTribeIndex.Citizens.Count)
+			if(tribeToVanish.Citizens.Count >= destinationTribe.Citizens.Count)
 			{
 				return false;
 			}
 
-			if(tribeToVanishIndex.TribeIdeologyManager.IdeologyCombination != destinationTribeIndex.TribeIdeologyManager.IdeologyCombination)
+			if(tribeToVanish.TribeIdeologyManager.IdeologyCombination != destinationTribe.TribeIdeologyManager.IdeologyCombination)
 			{
 				return false;
 			}
@@ -510,10 +510,10 @@ namespace PC.Citizens
 			{
 				if (citizen.Workplace)
 				{
-					var workplace = citizen.Workplace.GetSkillSlotsAssigment(citizen);
-					if (workplace.Skill && !citizen.Tribe.TribeSkills.HasSkill(workplace.Skill))
+					var assignedSlots = citizen.Workplace.GetSkillSlotsAssigment(citizen);
+					if (assignedSlots.Skill && !citizen.Tribe.TribeSkills.HasSkill(assignedSlots.Skill))
 					{
-						citizen.Workplace.RemoveWorker(citizen, true, workplace, true, true);
+						citizen.Workplace.RemoveWorker(citizen, true, assignedSlots, true, true);
 					}
 				}
 			}
@@ -852,17 +852,17 @@ namespace PC.Citizens
 
 		private PCCitizenTribe PullOutPresetTribe(EIdeologyCombinationType ideologyCombinationType)
 		{
-			var availIdeologies = AvailableTribePresets.FindAll(tribe => tribe.TribeIdeologyManager.IdeologyCombination == ideologyCombinationType)
+			var availablePresets = AvailableTribePresets.FindAll(tribe => tribe.TribeIdeologyManager.IdeologyCombination == ideologyCombinationType)
 													   .ToList();
 
-			if (availIdeologies.Count == 0)
+			if (availablePresets.Count == 0)
 			{
 				AvailableTribePresets.AddRange(TribePresets.FindAll(tribe => tribe.TribeIdeologyManager.IdeologyCombination == ideologyCombinationType));
 			}
 
-			var ideologiesList = TribePresets.FindAll(tribe => tribe.TribeIdeologyManager.IdeologyCombination == ideologyCombinationType)
+			var matchingPresets = TribePresets.FindAll(tribe => tribe.TribeIdeologyManager.IdeologyCombination == ideologyCombinationType)
 											 .ToList();
-			var tribe = ideologiesList.GetRandomElement();
+			var tribe = matchingPresets.GetRandomElement();
 
 			return PullOutPresetTribe(tribe);
 		}
