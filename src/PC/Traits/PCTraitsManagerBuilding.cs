@@ -70,7 +70,7 @@ namespace PC.Traits
             // The cost is rebuilt as default plus the net change, not added to the current value,
             // so repeated changes never stack on values already changed.
             Building.ClearConstructionMaterialsResourceValue(resource);
-            var newValue = (int)Building.DefaultConstructionMaterials.TryGetResourceValue(resource) +
+            var newValue = Building.DefaultConstructionMaterials.TryGetResourceValue(resource) +
                            ConstructionMaterialsTraitModificators[resourceKvp.Key];
 
             Building.AddResourceToConstructionMaterials(resource, newValue);
