@@ -123,9 +123,9 @@ namespace PC.Citizens
             if (structure.BuildingInstance.GetWorkforces() == null)
                 return false;
 
-            foreach (var item in structure.BuildingInstance.GetWorkforces())
+            foreach (var buildingWorkforce in structure.BuildingInstance.GetWorkforces())
             {
-                if (workforce == item)
+                if (workforce == buildingWorkforce)
                     return true;
             }
             return false;
