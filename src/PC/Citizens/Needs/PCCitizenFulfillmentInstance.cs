@@ -356,16 +356,16 @@ namespace PC.Citizens.Needs
 
         public void ExecuteNeedsChanges(PCCitizen target, int buildingBonus = 0)
         {
-            foreach (PCDataActivitiesFulfillmentsTuple.NeedsChangeTuple item in this.Data.NeedsChange)
+            foreach (PCDataActivitiesFulfillmentsTuple.NeedsChangeTuple needChange in this.Data.NeedsChange)
             {
-                if (!this.NeedsDataManager.GetState().NeedsAssetsByID.ContainsKey(item.Item1))
-                    Debug.LogWarning("Need with ID: " + item.Item1 + " is not defined!");
+                if (!this.NeedsDataManager.GetState().NeedsAssetsByID.ContainsKey(needChange.Item1))
+                    Debug.LogWarning("Need with ID: " + needChange.Item1 + " is not defined!");
 
-                if (target.NeedManager.TryGetNeedInstanceByID(item.Item1, out PCCitizenNeedInstance need))
+                if (target.NeedManager.TryGetNeedInstanceByID(needChange.Item1, out PCCitizenNeedInstance need))
                 {
                     // The building bonus always moves the need in its good direction: it is added
                     // for positive needs and subtracted for negative ones.
-                    var changeValue = target.Tribe.GetTribeFulfillmentNeedChangeValue(this.Data.ID, item.Item2) + (need.Data.IsPositive ? buildingBonus : -buildingBonus);
+                    var changeValue = target.Tribe.GetTribeFulfillmentNeedChangeValue(this.Data.ID, needChange.Item2) + (need.Data.IsPositive ? buildingBonus : -buildingBonus);
 
                     if (need.IsLeisureNeed)
                     {
@@ -381,7 +381,7 @@ namespace PC.Citizens.Needs
 
                     // Extra trait consumption runs once for each need actually changed, so a
                     // fulfillment touching two needs may trigger it twice.
-                    this.TryConsumeAdditionalResources(target, item.Item1);
+                    this.TryConsumeAdditionalResources(target, needChange.Item1);
                 }
             }
         }
