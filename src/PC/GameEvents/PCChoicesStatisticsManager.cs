@@ -165,9 +165,9 @@ namespace PC.GameEvents
         /// </summary>
         public int GetSupportValue(EIdeologyCombinationType ideologyCombination)
         {
-            _ChoiceCountVsIdeology.TryGetValue(ideologyCombination, out var value1);
-            _LawBakingVsIdeology.TryGetValue(ideologyCombination, out var value2);
-            return value1 + value2;
+            _ChoiceCountVsIdeology.TryGetValue(ideologyCombination, out var choiceSupport);
+            _LawBakingVsIdeology.TryGetValue(ideologyCombination, out var lawSupport);
+            return choiceSupport + lawSupport;
         }
 
         /// <summary>
