@@ -665,13 +665,11 @@ namespace PC.Citizens
         {
             // Example: a duration of 30 with modifier 1.25 gives RoundToInt(37.5) = 38, since
             // Unity rounds halves to even.
-            var scavengeSpeedDuration = Mathf.RoundToInt(Defaults.Data.ScavengingDuration * GetScavengeSpeedModifier());            
-            return scavengeSpeedDuration;
+            return Mathf.RoundToInt(Defaults.Data.ScavengingDuration * GetScavengeSpeedModifier());
         }
         public int GetDerelictScavengeSpeedDuration()
         {
-            var scavengeSpeedDuration = Mathf.RoundToInt(Defaults.Data.ScavengingDerelictDuration * GetScavengeSpeedModifier());            
-            return scavengeSpeedDuration;
+            return Mathf.RoundToInt(Defaults.Data.ScavengingDerelictDuration * GetScavengeSpeedModifier());
         }
         public float GetCarryingCapacityModifier()
         {
