@@ -127,8 +127,7 @@ namespace PC.Traits
                     return;
                 }
 
-                var existingTraitInstance = traits.Any(t => t.Trait.GetId() == traitId);
-                if (existingTraitInstance)
+                if (traits.Any(t => t.Trait.GetId() == traitId))
                 {
                     return;
                 }
