@@ -9,9 +9,9 @@ namespace PC.Traits
         {
             base.TraitAction(activate);
             var index = 0;
-            foreach (var item in AffectedModes)
+            foreach (var mode in AffectedModes)
             {
-                item.ModeTraitsManager.TraitModifyProducedResources(IntValues[index], activate);
+                mode.ModeTraitsManager.TraitModifyProducedResources(IntValues[index], activate);
                 index++;
             }
         }

@@ -33,9 +33,9 @@ namespace PC.Traits
             base.TraitAction(activate);
             var index = 0;
             // Modifiers are paired with AffectedModes by position, so their counts must match.
-            foreach (var item in AffectedModes)
+            foreach (var mode in AffectedModes)
             {
-                item.ModeTraitsManager.TraitModifyServiceSatisfactionSpeed(Modifiers[index], activate);
+                mode.ModeTraitsManager.TraitModifyServiceSatisfactionSpeed(Modifiers[index], activate);
                 index++;
             }
         }

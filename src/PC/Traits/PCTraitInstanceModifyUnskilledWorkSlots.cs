@@ -9,9 +9,9 @@ namespace PC.Traits
         {
             base.TraitAction(activate);
             var index = 0;
-            foreach (var item in AffectedModes)
+            foreach (var mode in AffectedModes)
             {
-                item.ModeTraitsManager.TraitModifyUnskilledWorkSlots(IntValues[index], activate);
+                mode.ModeTraitsManager.TraitModifyUnskilledWorkSlots(IntValues[index], activate);
                 index++;
             }
         }
