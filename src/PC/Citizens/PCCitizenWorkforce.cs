@@ -165,11 +165,11 @@ namespace PC.Citizens
             int totalSpecialSlots = 0;
 
             if (productionSlotsBySkills != null)
-                foreach (var item in productionSlotsBySkills)
+                foreach (var skillSlots in productionSlotsBySkills)
                 {
-                    totalSpecialSlots += item.Value;
+                    totalSpecialSlots += skillSlots.Value;
                     var slot = GenericFactory.Create<PCCitizenWorkforceSkillSlots>(this);
-                    slot.Initialize(item.Key, item.Value, this);
+                    slot.Initialize(skillSlots.Key, skillSlots.Value, this);
                     _WorkforceSkillsSlots.Add(slot);
                 }
 
