@@ -481,7 +481,7 @@ namespace PC.Traits
 
         public float GetRelationChangeModifier(float value, ECitizenTribeModifiers relationModifierType)
         {
-            float[] relationValues = FloatArrayModifiers.TryGetValue(relationModifierType, out var array) ? array : null;
+            float[] relationValues = FloatArrayModifiers.TryGetValue(relationModifierType, out var modifierValues) ? modifierValues : null;
             return Defaults.GetRelationChangeTraitModifier(value, relationModifierType, relationValues);
         }
 
