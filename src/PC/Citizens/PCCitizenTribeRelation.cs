@@ -239,11 +239,11 @@ namespace PC.Citizens
 
 
             int count = 0;
-            foreach (var dict in tribe1CitizenClusterDictionary)
+            foreach (var tribe1ClusterCount in tribe1CitizenClusterDictionary)
             {
-                if (tribe2CitizenClusterDictionary.TryGetValue(dict.Key, out int tribe2CitizenCount))
+                if (tribe2CitizenClusterDictionary.TryGetValue(tribe1ClusterCount.Key, out int tribe2CitizenCount))
                 {
-                    count += dict.Value + tribe2CitizenCount;
+                    count += tribe1ClusterCount.Value + tribe2CitizenCount;
                 }
             }
 
