@@ -285,20 +285,18 @@ namespace PC.GameEvents
         {
             // The choice's context must already exist in ChoicesContext (see InitChoiceContexts);
             // otherwise the indexer throws.
-            var result = RuntimeEventManager.ConditionManager.CheckConditions(
+            return RuntimeEventManager.ConditionManager.CheckConditions(
                 choiceAsset.ConditionDescriptionsReadOnly,
                 choiceAsset.Data.Dependencies,
                 ChoicesContext[choiceAsset]);
-            return result;
         }
 
         public bool CheckChoicePotentialCondition(PCGameEventChoiceAsset choiceAsset)
         {
-            var result = RuntimeEventManager.ConditionManager.CheckConditions(
+            return RuntimeEventManager.ConditionManager.CheckConditions(
                 choiceAsset.PotentialConditionDescriptionsReadOnly,
                 choiceAsset.Data.PotentialDependencies,
                 ChoicesContext[choiceAsset]);
-            return result;
         }
 
         // Used to check conditions for system processing and description rendering
