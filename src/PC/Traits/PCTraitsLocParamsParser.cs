@@ -111,12 +111,12 @@ namespace PC.Traits
                         // Scans every building asset per targeted mode; the hash sets collapse
                         // buildings shared by several modes, so two modes on one building give one
                         // name.
-                        foreach (var buildingTraitContentUnlocker in BuildingsAssetSet.GetAssets().Where(
+                        foreach (var building in BuildingsAssetSet.GetAssets().Where(
                                      buildingAsset =>
                                          buildingAsset.Data.ProductionModes.Contains(buildingModeAsset.Data.ID)))
                         {
-                            buildingNames.Add(buildingTraitContentUnlocker.Data.NameKey);
-                            buildingTypes.Add(buildingTraitContentUnlocker.BuildingCategoryLocDocParameter);
+                            buildingNames.Add(building.Data.NameKey);
+                            buildingTypes.Add(building.BuildingCategoryLocDocParameter);
                         }
                     }
                 }
@@ -160,19 +160,19 @@ namespace PC.Traits
             HashSet<string> buildingTypes = new HashSet<string>();
             // A deconstruction-cost trait with no targets applies to all buildings, so its
             // description lists every deconstructable building instead of none.
-            IEnumerable<PCBuildingAsset> buildingTraitContentUnlockers =
+            IEnumerable<PCBuildingAsset> buildings =
                 trait.Data.FunctionalType == PCDataTraitsTuple.EFunctionalType.ModifyDeconstructionCost &&
                 trait.Data.TargetIDs.IsNullOrEmpty() == true
                     ? BuildingsAssetSet.GetAssets().Where(a => a.Data.Deconstructable)
                     : trait.Data.TargetIDs.Select(id => BuildingsAssetSet.GetCategory(id));
 
 
-            foreach (PCBuildingAsset buildingTraitContentUnlocker in buildingTraitContentUnlockers)
+            foreach (PCBuildingAsset building in buildings)
             {
-                if (buildingTraitContentUnlocker)
+                if (building)
                 {
-                    buildingNames.Add(buildingTraitContentUnlocker.Data.NameKey);
-                    buildingTypes.Add(buildingTraitContentUnlocker.BuildingCategoryLocDocParameter);
+                    buildingNames.Add(building.Data.NameKey);
+                    buildingTypes.Add(building.BuildingCategoryLocDocParameter);
                 }
             }
 
