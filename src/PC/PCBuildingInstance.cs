@@ -741,18 +741,18 @@ namespace PC
             var deactivatedFunction = ActiveFunction;
             ActiveFunction = function;
 
-            if (deactivatedFunction is PCBuildingFunctionWithWorkforces deactivatedFunction1)
+            if (deactivatedFunction is PCBuildingFunctionWithWorkforces oldWorkforcesFunction)
             {
-                if (function is PCBuildingFunctionWithWorkforces function1)
+                if (function is PCBuildingFunctionWithWorkforces newWorkforcesFunction)
                 {
                     // Workforces are matched by index, so the new function must have at least as
                     // many workforces as the old one or the indexer throws. The emergency shift
                     // flag is copied before the transfer so the target starts in the same shift
                     // state.
-                    for (var i = 0; i < deactivatedFunction1.Workforces.Count; i++)
+                    for (var i = 0; i < oldWorkforcesFunction.Workforces.Count; i++)
                     {
-                        function1.Workforces[i].IsEmergencyShiftEnabled = deactivatedFunction1.Workforces[i].IsEmergencyShiftEnabled;
-                        deactivatedFunction1.Workforces[i].TransferWorkforce(function1.Workforces[i]);
+                        newWorkforcesFunction.Workforces[i].IsEmergencyShiftEnabled = oldWorkforcesFunction.Workforces[i].IsEmergencyShiftEnabled;
+                        oldWorkforcesFunction.Workforces[i].TransferWorkforce(newWorkforcesFunction.Workforces[i]);
                     }
                 }
             }
@@ -2038,9 +2038,9 @@ namespace PC
                 if (tribe.GetStructureInstanceToCitizensCache().TryGetValue(structureInstance,
                         out var citizensCurrentlyOccupiedOrGoingHere))
                 {
-                    for (int i2 = citizensCurrentlyOccupiedOrGoingHere.Count, j2 = 0; j2 < i2; j2++)
+                    for (int citizenCount = citizensCurrentlyOccupiedOrGoingHere.Count, i = 0; i < citizenCount; i++)
                     {
-                        var citizen = citizensCurrentlyOccupiedOrGoingHere[j2];
+                        var citizen = citizensCurrentlyOccupiedOrGoingHere[i];
                         _CitizensCurrentlyOccupiedOrGoingHere.Add(citizen);
                     }
                 }
@@ -2115,8 +2115,8 @@ namespace PC
                         return f.Workforces.Any(w => w.CanAssignWorkforceManually());
                     }
                 }
-                else if (ActiveFunction is PCBuildingFunctionWithSingleWorkforce f1 &&
-                         f1.Workforce.CanAssignWorkforceManually() && f1.Workforce.GetTotalWorkforceCount() <= 0)
+                else if (ActiveFunction is PCBuildingFunctionWithSingleWorkforce singleWorkforceFunction &&
+                         singleWorkforceFunction.Workforce.CanAssignWorkforceManually() && singleWorkforceFunction.Workforce.GetTotalWorkforceCount() <= 0)
                 {
                     return true;
                 }
