@@ -137,12 +137,12 @@ namespace PC
                             //if No free slot, then find foreigner inside shelter
                             for (var j = closestShelter.AccommodatedCitizens.Count - 1; j >= 0; j--)
                             {
-                                var worker2 = closestShelter.AccommodatedCitizens[j];
+                                var occupant = closestShelter.AccommodatedCitizens[j];
                                 // Only an occupant still in the workers set may be replaced, so
                                 // workers placed earlier in this pass stay put.
-                                if (workers.Contains(worker2))
+                                if (workers.Contains(occupant))
                                 {
-                                    closestShelter.RemoveCitizen(worker2);
+                                    closestShelter.RemoveCitizen(occupant);
                                     closestShelter.AddCitizen(worker);
                                     Penetrate(worker, i);
                                     workerOnWorkplace = false;
