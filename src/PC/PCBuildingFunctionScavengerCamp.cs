@@ -157,7 +157,7 @@ namespace PC
             CitizensHolderModule.AddCitizen(citizen);
         }
 
-        private void OnAccommodatedCitizensValueChanged(PCBuildingFunctionModuleCitizensHolder obj)
+        private void OnAccommodatedCitizensValueChanged(PCBuildingFunctionModuleCitizensHolder holder)
         {
             StockModule.RefreshRationsWarningStatus();
         }
