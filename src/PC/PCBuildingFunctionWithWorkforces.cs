@@ -46,14 +46,14 @@ namespace PC
             _Workforces = new List<PCCitizenWorkforce>(workforcesCount);
             for (int index = 0; index < workforcesCount; index++)
             {
-                PCCitizenWorkforce ne = GenericFactory.Create<PCCitizenWorkforce>(this);
+                PCCitizenWorkforce workforce = GenericFactory.Create<PCCitizenWorkforce>(this);
                 // Group-only buildings get one scavenging skill entry with count -1 in place of
                 // the mode's production slots.
-                var x = BuildingInstance.IsUsedOnlyByGroup() ?
+                var skillSlots = BuildingInstance.IsUsedOnlyByGroup() ?
                     new Dictionary<PCCitizenSkill, int>() { [CitizenManager.GetState().ScavengingSkill] = -1 } :
                     Function.RelatedBuildingMode.ProductionSlotsBySkills;
-                ne.Initialize(BuildingInstance, BuildingInstance, x, isMainWorkplaceAssigment, affectsOtherStructures, ignorePhases);
-                _Workforces.Add(ne);
+                workforce.Initialize(BuildingInstance, BuildingInstance, skillSlots, isMainWorkplaceAssigment, affectsOtherStructures, ignorePhases);
+                _Workforces.Add(workforce);
             }
 
             // Telemetry only ever watches the first workforce, and only when it has at least one
@@ -276,7 +276,7 @@ namespace PC
                     // building event.
                     lastWorkforceChange += keyValuePair.Value;
 
-                    var anonymousObject = new
+                    var eventData = new
                     {
                         telemetrytime_daytime = telemetrytime,
                         building = BuildingInstance.Building.GetId(),
@@ -288,7 +288,7 @@ namespace PC
                         building_worker_count_total = totalWorkforce
                     };
 
-                    TelemetryManager.TrySetEvent("building_tribe_workercount_changed", anonymousObject);
+                    TelemetryManager.TrySetEvent("building_tribe_workercount_changed", eventData);
                 }
                 // Recorded changes are cleared after each report so the next one only holds new
                 // changes.
@@ -297,7 +297,7 @@ namespace PC
 
             if (lastWorkforceChange != 0)
             {
-                var anonymousObject = new
+                var eventData = new
                 {
                     telemetrytime_daytime = telemetrytime,
                     building = BuildingInstance.Building.GetId(),
@@ -309,7 +309,7 @@ namespace PC
                     telemetry_current_tick = TelemetryManager.CurrentTick
                 };
 
-                TelemetryManager.TrySetEvent("building_workercount_changed", anonymousObject);
+                TelemetryManager.TrySetEvent("building_workercount_changed", eventData);
             }
         }
         private void ClearTelemetryMeasurmentEvent()
