@@ -243,20 +243,21 @@ namespace PC
             // PotentialProducts is rebuilt from the function's current resources. Heaps are then
             // resized to the new amount times ActivityHeapCapacityPerResourceMultiply, for example
             // 4 × 2.5 gives a heap of 10.
-            var result = RootFunction.Function.Resources;
+            var functionResources = RootFunction.Function.Resources;
 
-            // Keys are taken before ClearSet, and the indexer below looks them up in result. A
-            // resource that was dropped from result would throw there.
+            // Keys are taken before ClearSet, and the indexer below looks them up in
+            // functionResources. A resource that was dropped from functionResources would throw
+            // there.
             var potProductsResources = PotentialProducts.ValueByResource.Keys;
 
 
             PotentialProducts.ClearSet();
-            PotentialProducts.AddFromAnother(result);
+            PotentialProducts.AddFromAnother(functionResources);
 
             foreach (var res in potProductsResources)
             {
                 var resHeap = Production.HeapManager.GetHeapById(res.GetId());
-                int neededHeapCapacity = (int)(result.ValueByResource[res] * Defaults.ActivityHeapCapacityPerResourceMultiply);
+                int neededHeapCapacity = (int)(functionResources.ValueByResource[res] * Defaults.ActivityHeapCapacityPerResourceMultiply);
                 int capacityDiff = neededHeapCapacity - (resHeap ? resHeap.GetCapacity() : 0);
                 if (capacityDiff > 0)
                 {
@@ -491,8 +492,8 @@ namespace PC
 
         public static PCNotificationStackableEntity CreateEmptyRangeNotifications(PCNotificationTask task, PCStructureInstance structureInstance)
         {
-            var instance = PCNotificationManager.Instance;
-            var log = instance.GetLogs(ENotificationPriorityLevel.Critical, ENotificationType.RangeProductionEmpty).FirstOrDefault();
+            var notificationManager = PCNotificationManager.Instance;
+            var log = notificationManager.GetLogs(ENotificationPriorityLevel.Critical, ENotificationType.RangeProductionEmpty).FirstOrDefault();
             PCNotificationStackableEntity stackableEntity = null;
             if (log)
             {
@@ -503,18 +504,18 @@ namespace PC
             }
             else
             {
-                log = instance.CreateNotificationObject<PCNotificationLog>(LocalizationStaticKeys.NOTIFICATIONS_NoResourcesInRange_Notification, PCDefaults.Instance.CommonVisualDefinition.CriticalWarningIcon, ENotificationType.RangeProductionEmpty,
+                log = notificationManager.CreateNotificationObject<PCNotificationLog>(LocalizationStaticKeys.NOTIFICATIONS_NoResourcesInRange_Notification, PCDefaults.Instance.CommonVisualDefinition.CriticalWarningIcon, ENotificationType.RangeProductionEmpty,
                     new Dictionary<string, string>() { { "Value", "1"} }
                     ).AsCritical().Stack(out stackableEntity).SetSource(structureInstance, stackableEntity);
-                instance.SendLog(log);
+                notificationManager.SendLog(log);
             }
 
             // The first alert creates a task from the log. Later alerts stack onto the existing
             // task and return the task's entity instead of the log's.
             if (!task)
             {
-                task = instance.CreateTaskFromLog(log);
-                instance.SendTask(task);
+                task = notificationManager.CreateTaskFromLog(log);
+                notificationManager.SendTask(task);
             }
             else
             {
