@@ -1400,8 +1400,7 @@ namespace PC
             var function = Functions.First();
             var rangeFromData = Mathf.RoundToInt(GetRangeByFunction(function) * modifier);
 
-            var range = new PCBuildingRange.RangeData(rangeFromData, rangeFromData);
-            return range;
+            return new PCBuildingRange.RangeData(rangeFromData, rangeFromData);
         }
         #endregion
 

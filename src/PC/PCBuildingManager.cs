@@ -374,14 +374,12 @@ namespace PC
 
         public float GetDailyResourceProduction(string resourceId)
         {
-            float dailyProductionOutcome = BuildingsWithInstances.Sum(a => a.GetDailyProductionOutcomeForResource(resourceId));
-            return dailyProductionOutcome;
+            return BuildingsWithInstances.Sum(a => a.GetDailyProductionOutcomeForResource(resourceId));
         }
 
         public float GetDailyProductionDemandForResource(string resourceId)
         {
-            float totalProductionDemandForResource = BuildingsWithInstances.Sum(a => a.GetDailyProductionDemandForResource(resourceId));
-            return totalProductionDemandForResource;
+            return BuildingsWithInstances.Sum(a => a.GetDailyProductionDemandForResource(resourceId));
         }
 
         /// <summary>
@@ -389,8 +387,7 @@ namespace PC
         /// </summary>
         public int GetPredictedOverallBuildingResourceConsumption(PCResource resource, bool countWhatLeftInMilestone)
         {
-            int predictedProduction = BuildingsWithInstances.Sum(a => a.PredictedResourceProductionConsumptionAmount(resource.GetId(), countWhatLeftInMilestone));
-            return predictedProduction;
+            return BuildingsWithInstances.Sum(a => a.PredictedResourceProductionConsumptionAmount(resource.GetId(), countWhatLeftInMilestone));
         }
 
         public bool IsResourceProduced(string resourceID)
