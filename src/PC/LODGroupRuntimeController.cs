@@ -295,8 +295,7 @@ namespace PC
                             newMeshRenderer.sharedMaterials = meshRenderer.sharedMaterials;
                             // The last generated tier never casts shadows.
                             newMeshRenderer.shadowCastingMode = isItLastIndex ? ShadowCastingMode.Off : meshRenderer.shadowCastingMode;
-                            Mesh meshToAssign = newMesh;
-                            lodFilter.sharedMesh = meshToAssign;
+                            lodFilter.sharedMesh = newMesh;
                             
                             newMeshRenderers.Add(newMeshRenderer);
                             break;

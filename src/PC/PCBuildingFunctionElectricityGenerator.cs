@@ -55,10 +55,7 @@ namespace PC
         
         public float GetDailyEfficiency(int buildingWorkingTicksPerCycle, int baseTicksPerProductionTick)
         {
-            int oldProductivity        = GetCalculatedProductionPoints();
-            int oldBuildingTicksPhases = buildingWorkingTicksPerCycle;
-                    
-            return GetDailyEfficiencyBasedOnProductionPointsAndWorkPhaseLength(oldProductivity, oldBuildingTicksPhases, baseTicksPerProductionTick);
+            return GetDailyEfficiencyBasedOnProductionPointsAndWorkPhaseLength(GetCalculatedProductionPoints(), buildingWorkingTicksPerCycle, baseTicksPerProductionTick);
         }
         
         public float GetDailyEfficiencyBasedOnProductionPointsAndWorkPhaseLength(int productivity, int workPhaseLength, int baseTicksPerProductionTick)
