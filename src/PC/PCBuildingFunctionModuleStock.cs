@@ -99,13 +99,13 @@ public class PCBuildingFunctionModuleStock : PCBuildingFunctionModuleAbstract, I
 		if(stocksToUse != null){
 			// Takes from the fullest stocks first so the request touches as few stocks as
 			// possible.
-			IOrderedEnumerable<IPCBuildingFunctionModuleStockProvider> orderedEnumerable = stocksToUse.OrderByDescending(s => s.StockModule.SupplyManager.GetSupplyAmount(resource));
+			IOrderedEnumerable<IPCBuildingFunctionModuleStockProvider> stocksByAmount = stocksToUse.OrderByDescending(s => s.StockModule.SupplyManager.GetSupplyAmount(resource));
 			int remainingCount = count;
-			foreach(IPCBuildingFunctionModuleStockProvider stocksToUseItem in orderedEnumerable){
-				int amount = Mathf.Min(remainingCount, stocksToUseItem.StockModule.SupplyManager.GetSupplyAmount(resource));
+			foreach(IPCBuildingFunctionModuleStockProvider stock in stocksByAmount){
+				int amount = Mathf.Min(remainingCount, stock.StockModule.SupplyManager.GetSupplyAmount(resource));
 				// Forced, because the source's own decrease check would otherwise require a
 				// warehouse in the cluster.
-				stocksToUseItem.StockModule.DecreaseResource(resource, amount, true);
+				stock.StockModule.DecreaseResource(resource, amount, true);
 				remainingCount -= amount;
 				if(remainingCount <= 0)
 					break;
