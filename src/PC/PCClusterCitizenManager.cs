@@ -102,12 +102,12 @@ namespace PC
 
       // The counts before the rebuild must be read before the Clear calls below, or every refresh
       // would report a zero change.
-      int num = IdleCitizens.Count;
+      int idleCountBefore = IdleCitizens.Count;
       IdleCitizens.Clear();
       // IdleCitizens was just cleared, so the Contains check always passes here; the set is
       // rebuilt only from living, idle residents.
       IdleCitizens.AddRange(Citizens.Where(c => !IdleCitizens.Contains(c) && c.IsIdle() && c.IsAlive()));
-      int num3 = HomelessCitizens.Count;
+      int homelessCountBefore = HomelessCitizens.Count;
       HomelessCitizens.Clear();
       HomelessCitizens.AddRange(Citizens.Where(c => c.IsHomeless() && c.IsAlive()));
       // Tribes holds each tribe that has at least one living resident, once, so
@@ -119,10 +119,10 @@ namespace PC
       // The delta is taken against the count from before the rebuild, so a refresh that only
       // reorders the list reports nothing; a change in the homeless count alone still raises the
       // event, with an idle delta that may be zero, which the telemetry call then drops.
-      int num5 = IdleCitizens.Count - num;
-      if (num5 != 0 || num3 != HomelessCitizens.Count)
+      int idleCountChange = IdleCitizens.Count - idleCountBefore;
+      if (idleCountChange != 0 || homelessCountBefore != HomelessCitizens.Count)
       {
-        CallClusterIdleCountChangeEventInTelemetry(num5);
+        CallClusterIdleCountChangeEventInTelemetry(idleCountChange);
         EventIdleCitizenCountChanged?.Invoke();
       }
 
@@ -157,13 +157,13 @@ namespace PC
     /// </summary>
     public float GetPopulationShelteredWithElectricity()
     {
-      int num = Citizens.Count;
+      int residentCount = Citizens.Count;
       List<PCBuildingFunctionModuleCitizensHolder> list = (from shelter in AccommodationDistributor.GetRegisteredShelters
         where shelter.HasElectricityProvided()
         select shelter).ToList<PCBuildingFunctionModuleCitizensHolder>();
       int count =
         list.IsNullOrEmpty<PCBuildingFunctionModuleCitizensHolder>() ? 0 : list.Sum(s => s.AccommodatedCitizens.Count<PCCitizen>());
-      return num <= 0 ? 0.0f : count / (float)num;
+      return residentCount <= 0 ? 0.0f : count / (float)residentCount;
     }
 
     /// <summary>
@@ -246,8 +246,8 @@ namespace PC
     /// </summary>
     public void AddCitizens(IEnumerable<PCCitizen> citizens, string sourceName = "", List<PCBuildingInstance> buildingsNearby = null)
     {
-      List<PCCitizen> oldCitizens = citizens.Except(Citizens).Where(c => c.IsAlive()).ToList();
-      Citizens.AddRange(oldCitizens);
+      List<PCCitizen> newCitizens = citizens.Except(Citizens).Where(c => c.IsAlive()).ToList();
+      Citizens.AddRange(newCitizens);
       // Refresh must precede accommodation, since the homeless set it fills is what the shelter
       // search reads.
       RefreshCitizens();
@@ -258,7 +258,7 @@ namespace PC
         AccommodationDistributor.TryToAccommodateCitizenInShack(citizen, buildingsNearby);
       }
 
-      SetCitizensCountChangeTelemetryEvent(oldCitizens, true, sourceName);
+      SetCitizensCountChangeTelemetryEvent(newCitizens, true, sourceName);
       RefreshTraitsInCitizens(citizens.ToList(), true);
     }
 
@@ -292,41 +292,41 @@ namespace PC
       {
         // Removing chosen idle people at once keeps a tribe listed twice from picking the same
         // person again.
-        List<PCCitizen> list2 = IdleCitizens
+        List<PCCitizen> healthyIdleOfTribe = IdleCitizens
           .Where(c => c.Tribe == tribeToCount.Item1 && !c.CitizenDiseaseManager.IsSick()).ToList();
-        if (tribeToCount.Item2 <= list2.Count())
+        if (tribeToCount.Item2 <= healthyIdleOfTribe.Count())
         {
-          IEnumerable<PCCitizen> source = list2.Take(tribeToCount.Item2);
+          IEnumerable<PCCitizen> source = healthyIdleOfTribe.Take(tribeToCount.Item2);
           AddRangeAndRemoveFromIdleCitizens(source, citizensToTransfer);
           continue;
         }
 
-        AddRangeAndRemoveFromIdleCitizens(list2, citizensToTransfer);
-        int num = tribeToCount.Item2 - list2.Count();
+        AddRangeAndRemoveFromIdleCitizens(healthyIdleOfTribe, citizensToTransfer);
+        int missingCount = tribeToCount.Item2 - healthyIdleOfTribe.Count();
         // Grouped by the policeman flag so non-police workers are taken before police.
-        IEnumerable<IGrouping<bool, PCCitizen>> source2 = (from c in Citizens
+        IEnumerable<IGrouping<bool, PCCitizen>> healthyWorkersByPoliceman = (from c in Citizens
           where c.Tribe == tribeToCount.Item1 && !c.IsIdle() && !c.CitizenDiseaseManager.IsSick()
           select c).GroupBy(c => c.IsPoliceman());
-        List<PCCitizen> source3 = source2.Where(g => !g.Key).SelectMany(g => g).ToList();
-        if (num <= source3.Count)
+        List<PCCitizen> nonPoliceWorkers = healthyWorkersByPoliceman.Where(g => !g.Key).SelectMany(g => g).ToList();
+        if (missingCount <= nonPoliceWorkers.Count)
         {
-          source3 = source3.Take(num).ToList();
+          nonPoliceWorkers = nonPoliceWorkers.Take(missingCount).ToList();
         }
         else
         {
-          // Takes every non-police worker; num is then what police must make up. Example: asking
+          // Takes every non-police worker; missingCount is then what police must make up. Example: asking
           // for 10 with 3 idle and 4 workers leaves 3 to take from police.
-          source3 = source3.Take(source3.Count).ToList();
-          num -= source3.Count;
-          List<PCCitizen> list4 = source2.Where(g => g.Key).SelectMany(g => g).Take(num)
+          nonPoliceWorkers = nonPoliceWorkers.Take(nonPoliceWorkers.Count).ToList();
+          missingCount -= nonPoliceWorkers.Count;
+          List<PCCitizen> policemen = healthyWorkersByPoliceman.Where(g => g.Key).SelectMany(g => g).Take(missingCount)
             .ToList();
-          if (!list4.IsNullOrEmpty())
+          if (!policemen.IsNullOrEmpty())
           {
-            citizensToTransfer.AddRange(list4);
+            citizensToTransfer.AddRange(policemen);
           }
         }
 
-        citizensToTransfer.AddRange(source3);
+        citizensToTransfer.AddRange(nonPoliceWorkers);
       }
 
       TransferCitizens(transferToCluster, citizensToTransfer);
@@ -351,16 +351,16 @@ namespace PC
       }
 
       RefreshTraitsInCitizens(citizensToTransfer, false);
-      foreach (PCCitizen citizen2 in citizensToTransfer)
+      foreach (PCCitizen citizen in citizensToTransfer)
       {
-        if (citizen2.HasResidence())
+        if (citizen.HasResidence())
         {
-          citizen2.Residence.RemoveCitizen(citizen2);
+          citizen.Residence.RemoveCitizen(citizen);
         }
 
-        if (unregisterFromWorkplaces && !citizen2.IsIdle())
+        if (unregisterFromWorkplaces && !citizen.IsIdle())
         {
-          citizen2.UnregisterFromAllWorkplaces(true);
+          citizen.UnregisterFromAllWorkplaces(true);
         }
       }
 
@@ -531,14 +531,14 @@ namespace PC
           break;
         }
 
-        var list3 = ((forTribes != null ? cluster.ClusterCitizenManager.GetIdleCitizenOfTribes(forTribes) : cluster.ClusterCitizenManager.IdleCitizens)
+        var skilledIdleCitizens = ((forTribes != null ? cluster.ClusterCitizenManager.GetIdleCitizenOfTribes(forTribes) : cluster.ClusterCitizenManager.IdleCitizens)
             .Where(c => skill == null || c.Tribe.TribeSkills.HasSkill(skill))).ToList();
-        if (list3.Any<PCCitizen>())
+        if (skilledIdleCitizens.Any<PCCitizen>())
         {
-          int num = Mathf.Min(list3.Count<PCCitizen>(), citizensCount);
-          cluster.ClusterCitizenManager.TransferCitizens(Cluster, list3.GetRange(0, num),
+          int transferCount = Mathf.Min(skilledIdleCitizens.Count<PCCitizen>(), citizensCount);
+          cluster.ClusterCitizenManager.TransferCitizens(Cluster, skilledIdleCitizens.GetRange(0, transferCount),
             true, isInitialization);
-          citizensCount -= num;
+          citizensCount -= transferCount;
         }
       }
     }
@@ -828,23 +828,23 @@ namespace PC
     /// </summary>
     public void CacheTransferData(PCCluster targetClaster, PCCitizenTribe citizenTribe)
     {
-      LinkedList<PCCitizen> list1;
-      if (!TransferCache.TryGetValue(citizenTribe, out list1) || list1.Count == 0)
+      LinkedList<PCCitizen> sourceQueue;
+      if (!TransferCache.TryGetValue(citizenTribe, out sourceQueue) || sourceQueue.Count == 0)
       {
         Debug.LogError("There is no citizen in tribe: " + citizenTribe.name + " to transfer!");
         return;
       }
 
-      LinkedList<PCCitizen> list2;
-      if (!targetClaster.ClusterCitizenManager.TransferCache.TryGetValue(citizenTribe, out list2))
+      LinkedList<PCCitizen> targetQueue;
+      if (!targetClaster.ClusterCitizenManager.TransferCache.TryGetValue(citizenTribe, out targetQueue))
       {
-        list2 = new LinkedList<PCCitizen>();
-        targetClaster.ClusterCitizenManager.TransferCache.Add(citizenTribe, list2);
+        targetQueue = new LinkedList<PCCitizen>();
+        targetClaster.ClusterCitizenManager.TransferCache.Add(citizenTribe, targetQueue);
       }
 
       // Putting arrivals at the front means a transfer back returns the same person first.
-      list2.AddFirst(list1.First.Value);
-      list1.RemoveFirst();
+      targetQueue.AddFirst(sourceQueue.First.Value);
+      sourceQueue.RemoveFirst();
       // The false, true arguments are passed so crime is recomputed for the simulated population.
       Cluster.ClusterCitizenManager.ClusterCrimeManager.RefreshCrime(false, true);
       targetClaster.ClusterCitizenManager.ClusterCrimeManager.RefreshCrime(false, true);
