@@ -296,8 +296,7 @@ namespace PC
           .Where(c => c.Tribe == tribeToCount.Item1 && !c.CitizenDiseaseManager.IsSick()).ToList();
         if (tribeToCount.Item2 <= healthyIdleOfTribe.Count())
         {
-          IEnumerable<PCCitizen> source = healthyIdleOfTribe.Take(tribeToCount.Item2);
-          AddRangeAndRemoveFromIdleCitizens(source, citizensToTransfer);
+          AddRangeAndRemoveFromIdleCitizens(healthyIdleOfTribe.Take(tribeToCount.Item2), citizensToTransfer);
           continue;
         }
 
