@@ -228,13 +228,13 @@ namespace PC
                             while (!path.IsNullOrEmpty() && path.Count > 1 && AnyFullPathTilesExceptProposedTile())
                             {
                                 bool neighborFound = false;
-                                int t1 = previousNode.NeighborsCount;
+                                int neighborsCount = previousNode.NeighborsCount;
                                 // neighborIndex is declared outside the while loop, so each
                                 // neighbour of the first node is tried at most once across all
                                 // retries. The loop always ends, either when no unit-weight
                                 // wall-capable neighbour is left or when the path stops
                                 // overlapping.
-                                for (; neighborIndex < t1; neighborIndex++)
+                                for (; neighborIndex < neighborsCount; neighborIndex++)
                                 {
                                     PCAStarNode neighborNode = previousNode.Neighbors[neighborIndex];
                                     if (previousNode.NeighborsWeightMultipliers[neighborIndex].IsAlmostEqual(1f) 
@@ -704,7 +704,7 @@ namespace PC
 
         public void SetInvalidClusterTiles(HashSet<PCTerrainGridTile> invalidTiles)
         {
-            bool arg = false;
+            bool tilesChanged = false;
             
             if (invalidTiles != null && invalidTiles.Count > 0)
             {
@@ -714,16 +714,16 @@ namespace PC
                 }
                 InvalidCluster.Setup(invalidTiles);
 
-                arg = true;
+                tilesChanged = true;
             }
             else if (InvalidCluster != null && InvalidCluster.Tiles.IsNullOrEmpty() == false)
             {
                 InvalidCluster.Setup(null);
-                arg = true;
+                tilesChanged = true;
             }
 
             // The event fires only when tiles were set, or when a non-empty set was emptied.
-            if (arg)
+            if (tilesChanged)
             {
                 this.EventInvalidClustersTilesChanged?.Invoke(this);
             }
