@@ -80,9 +80,9 @@ namespace PC
             }
             RefreshLock = false;
 
-            foreach (PCBuildingFunctionModuleElectricityService generator1 in streched)
+            foreach (PCBuildingFunctionModuleElectricityService generatorToRegroup in streched)
             {
-                RefreshGridForGenerator(generator1);
+                RefreshGridForGenerator(generatorToRegroup);
             }
         }
 
