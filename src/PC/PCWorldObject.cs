@@ -220,12 +220,12 @@ namespace PC
                     // for rotated objects, so the snap matches the real footprint.
                     Vector2Int slotsSize = new Vector2Int(GetSlotsXInWorld(), GetSlotsYInWorld());
                     
-                    TerrainGridController.GetFixedCursorPositionByObjectSize(visualPosition, slotsSize, out var roundedPosition1, out Vector3 fixedPosition, out Vector2 flatPosition);
+                    TerrainGridController.GetFixedCursorPositionByObjectSize(visualPosition, slotsSize, out var roundedPosition, out Vector3 fixedPosition, out Vector2 flatPosition);
 
                     // The offset is measured in world units from the old position to the snapped
                     // position. For example, with UnitsPerTile of 2 and an offset of (4, 0, -2),
                     // the object moves by (2, -1) tiles.
-                    var offset = roundedPosition1 - visualPosition;
+                    var offset = roundedPosition - visualPosition;
                     structure.VisualPosition += offset;// Setting visual position for real. (Structure).
 
                     offset /= TerrainGridController.UnitsPerTile;
@@ -241,9 +241,9 @@ namespace PC
                     
                     // This only logs when the new area is blocked. The structure stays at the
                     // moved position and is still registered on those tiles below.
-                    if (!TerrainGridController.IsAvailableAreaForNewObject(structure.GetBuildableArchetype(), roundedPosition1, ShouldSwapSlotSizeBecauseOfRotation(), false, 0, RotationIndex, false, true, true, false, null))
+                    if (!TerrainGridController.IsAvailableAreaForNewObject(structure.GetBuildableArchetype(), roundedPosition, ShouldSwapSlotSizeBecauseOfRotation(), false, 0, RotationIndex, false, true, true, false, null))
                     {
-                        Debug.LogError("Cant place at " + roundedPosition1);
+                        Debug.LogError("Cant place at " + roundedPosition);
                     }
                     else
                     {
