@@ -272,7 +272,7 @@ namespace PC
 			}
 		}
 
-		private void OnAnyRequestUpdatedForResourceSupply(int i, int i1)
+		private void OnAnyRequestUpdatedForResourceSupply(int traveledDistance, int distance)
 		{
 			EventNonSerializedAnyRequestProgress?.Invoke();
 		}
