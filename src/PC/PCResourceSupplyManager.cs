@@ -353,12 +353,12 @@ namespace PC
 
 		public bool TryGetSupplyByResource(PCResource resource, out PCResourceSupply supply)
 		{
-			for (int i = Supplies.Count, index = 0; index < i; index++)
+			for (int count = Supplies.Count, index = 0; index < count; index++)
 			{
-				PCResourceSupply supply01 = Supplies[index];
-				if (supply01.Resource == resource)
+				PCResourceSupply candidate = Supplies[index];
+				if (candidate.Resource == resource)
 				{
-					supply = supply01;
+					supply = candidate;
 					return true;
 				}
 			}
