@@ -389,9 +389,9 @@ public class PCResourceManager : PCManagerWithState<PCResourceManagerState>, IMo
     public List<PCResourceAsset> GetAllResourceAssetsByIds(params PCResource[] resources) {
         var resourceAssets = new List<PCResourceAsset>();
         foreach (var res in resources) {
-            var a = GetResourceAssetById(res.GetId());
-            if (a) {
-                resourceAssets.Add(a);
+            var resourceAsset = GetResourceAssetById(res.GetId());
+            if (resourceAsset) {
+                resourceAssets.Add(resourceAsset);
             }
         }
         return resourceAssets;
