@@ -70,23 +70,23 @@ namespace PC
                     // Match custom val properties via reflection.
                     foreach (Match item in Matches(formula, @"(?<!\w)CustomValue\w+"))
                     {
-                        var val = formulaData.GetType().GetProperty(item.Value, bindingFlags);
+                        var property = formulaData.GetType().GetProperty(item.Value, bindingFlags);
 
-                        if (val != null)
+                        if (property != null)
                         {
                             // A property with a null value would throw here on ToString.
-                            formula = formula.Replace(item.Value, val.GetValue(formulaData).ToString());
+                            formula = formula.Replace(item.Value, property.GetValue(formulaData).ToString());
                         }
                     }
 
                     // Match default val properties via reflection.
                     foreach (Match item in Matches(formula, @"(?<!\w)DefaultVal\w+"))
                     {
-                        var val = formulaData.GetType().GetProperty(item.Value, bindingFlags);
+                        var property = formulaData.GetType().GetProperty(item.Value, bindingFlags);
 
-                        if (val != null)
+                        if (property != null)
                         {
-                            formula = formula.Replace(item.Value, val.GetValue(formulaData).ToString());
+                            formula = formula.Replace(item.Value, property.GetValue(formulaData).ToString());
                         }
                     }
 
