@@ -94,7 +94,7 @@ namespace PC
             ConditionManager.RemoveAllHash = true;
         }
 
-        private void Telemetry_ClusterCountChangedEvent(PCCluster cluster, int v)
+        private void Telemetry_ClusterCountChangedEvent(PCCluster cluster, int changeValue)
         {
             if (!TelemetryManager.HostIsInitialized) return;
 
@@ -103,7 +103,7 @@ namespace PC
                 daytime = TelemetryManager.Telemetry_Daytime,
                 cluster_name = cluster.GetClusterNameKeyId(),
                 chunks_info = cluster.GetChunksInfoString(),
-                change_value = v,
+                change_value = changeValue,
                 cluster_count = Clusters.Count,
                 tick = TelemetryManager.CurrentTick
             };
