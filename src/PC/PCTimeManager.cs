@@ -845,7 +845,7 @@ namespace PC
                 return;
             object properties = new
             {
-                daytime = (decimal)TelemetryManager.Telemetry_Daytime,
+                daytime = TelemetryManager.Telemetry_Daytime,
                 timescale = GetNameForTimeScale(),
                 newscale = Time.timeScale,
                 gametick = CurrentTick
@@ -881,7 +881,7 @@ namespace PC
                     timescale = GetNameForTimeScale(),
                     newscale = Time.timeScale,
                     gametick = CurrentTick,
-                    daytime = (decimal)TelemetryManager.Telemetry_Daytime
+                    daytime = TelemetryManager.Telemetry_Daytime
                 };
                 TelemetryManager.TrySetEvent("playtime_tick", properties);
             }
