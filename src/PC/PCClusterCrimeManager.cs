@@ -182,7 +182,7 @@ namespace PC
 		{
 			// The per-bracket rate times the trait modifier is clamped to 0..1, rounded to two
 			// decimals, then scaled by the pool size.
-			this.MurdersFrequency = (float)Math.Round(Mathf.Clamp01(this.Defaults.CrimeMurders[(int)this.CurrentCrimeBracketIndex] * this.ClusterCitizenManager.Cluster.ClusterTraitsManager.GetFloatModifier(EClusterModifiers.MurdersRate)), 2) * poolCount;
+			this.MurdersFrequency = (float)Math.Round(Mathf.Clamp01(this.Defaults.CrimeMurders[this.CurrentCrimeBracketIndex] * this.ClusterCitizenManager.Cluster.ClusterTraitsManager.GetFloatModifier(EClusterModifiers.MurdersRate)), 2) * poolCount;
 			// Interval in ticks between injuries is ticks per cycle divided by expected injuries
 			// per cycle; 100 ticks at frequency 4 gives 25. Fewer than 3 citizens or zero
 			// frequency gives -1, which disables injuries.
