@@ -564,8 +564,7 @@ namespace PC
         {
             public override PCResourceSet Create()
             {
-                PCResourceSet result = base.Create();
-                return result;
+                return base.Create();
             }
 
             /// <summary>
