@@ -33,8 +33,8 @@ namespace PC.Effects
                 return;
             }
 
-            var tribe2 = context.GetTribe(tribeId);
-            if (tribe2 == null)
+            var destinationTribe = context.GetTribe(tribeId);
+            if (destinationTribe == null)
             {
                 Debug.LogError($"Could not get tribe with id: {tribeId}");
                 return;
@@ -48,9 +48,9 @@ namespace PC.Effects
                 // everyone. For example, 7 citizens × 0.5 gives 3.5, which becomes 3.
                 var migrateCount = Mathf.Clamp((int)(citizens.Count * citizensCountPercentage), 0, citizens.Count);
                 
-                tribe.TribeCitizensManager.Migrate(tribe2, migrateCount);
+                tribe.TribeCitizensManager.Migrate(destinationTribe, migrateCount);
                 // The log names the destination tribe, not the source.
-                AddLog(tribe2, migrateCount);
+                AddLog(destinationTribe, migrateCount);
             }
         }
 
