@@ -100,8 +100,8 @@ namespace PC.Logistics
             if (this.Provider.LogisticPoint.StructureInstance.GetStructureContent() is PCBuildingInstance)
             {
                 PCLogisticRequestProvider provider = this.GetProvider();
-                List<IGrouping<PCResource, PCLogisticRequest>> list = provider.Requests.Where((PCLogisticRequest r) => r.Direction == ELogisticRequestDirection.ToProvider && r is PCLogisticRequestResource).GroupBy((PCLogisticRequest r) => (r as PCLogisticRequestResource).Resource).Where((IGrouping<PCResource, PCLogisticRequest> g) => !g.Any((PCLogisticRequest gr) => gr.State == ELogisticRequestState.InProgress)).ToList();
-                if (list.Count > 0 && provider.Requests.Count((PCLogisticRequest r) => r.Direction == ELogisticRequestDirection.ToProvider && r.State == ELogisticRequestState.InProgress) >= list.Count)
+                List<IGrouping<PCResource, PCLogisticRequest>> idleResourceGroups = provider.Requests.Where((PCLogisticRequest r) => r.Direction == ELogisticRequestDirection.ToProvider && r is PCLogisticRequestResource).GroupBy((PCLogisticRequest r) => (r as PCLogisticRequestResource).Resource).Where((IGrouping<PCResource, PCLogisticRequest> g) => !g.Any((PCLogisticRequest gr) => gr.State == ELogisticRequestState.InProgress)).ToList();
+                if (idleResourceGroups.Count > 0 && provider.Requests.Count((PCLogisticRequest r) => r.Direction == ELogisticRequestDirection.ToProvider && r.State == ELogisticRequestState.InProgress) >= idleResourceGroups.Count)
                     return false;
             }
 
@@ -263,7 +263,7 @@ namespace PC.Logistics
 					return;
 				}
 			}
-			else if (this.ResourceManager.IsHumanResource(this.Resource, out PCCitizenTribe tribe2))
+			else if (this.ResourceManager.IsHumanResource(this.Resource, out PCCitizenTribe rescuedTribe))
 			{
 				// Rescued people join the cluster in range of the executor's tile; if none, they
 				// are dropped.
@@ -271,7 +271,7 @@ namespace PC.Logistics
 
 				if (cluster)
 				{
-					cluster.ClusterCitizenManager.AddCitizens(tribe2.TribeCitizensManager.AddCitizens(this.ExecutingAmount), "Rescued");
+					cluster.ClusterCitizenManager.AddCitizens(rescuedTribe.TribeCitizensManager.AddCitizens(this.ExecutingAmount), "Rescued");
 				}
 
 				return;
