@@ -126,20 +126,20 @@ namespace PC.Logistics
                 // The building is looked up first through the executor base's workforce provider,
                 // then through its logistic point structure, including a building still held by a
                 // construction command.
-                if (Executor.ExecutorBase.RelatedWorkforce.GetWorkforceProvider() is PCBuildingInstance buildingInstance1)
+                if (Executor.ExecutorBase.RelatedWorkforce.GetWorkforceProvider() is PCBuildingInstance workforceBuilding)
                 {
-                    buildingInstance = buildingInstance1;
+                    buildingInstance = workforceBuilding;
                 }
                 else if (Executor.ExecutorBase.LogisticPoint.StructureInstance != null)
                 {
-                    if (Executor.ExecutorBase.LogisticPoint.StructureInstance.GetStructureContent() is PCBuildingInstance buildingInstance2)
+                    if (Executor.ExecutorBase.LogisticPoint.StructureInstance.GetStructureContent() is PCBuildingInstance pointBuilding)
                     {
-                        buildingInstance = buildingInstance2;
+                        buildingInstance = pointBuilding;
                     }
                     else if (Executor.ExecutorBase.LogisticPoint.StructureInstance.GetStructureContent() is PCConstructionCommand constructionCommand
-                             && constructionCommand.ExistitngInstance is PCBuildingInstance buildingInstance3)
+                             && constructionCommand.ExistitngInstance is PCBuildingInstance constructedBuilding)
                     {
-                        buildingInstance = buildingInstance3;
+                        buildingInstance = constructedBuilding;
                     }
                 }
                 
