@@ -140,33 +140,33 @@ namespace IXRANEX
 			    // Find an action list for this action...
 			    Delegate[] dlgs = thisAction.GetInvocationList();
 
-			    int num = dlgs.Length;
+			    int subscriberCount = dlgs.Length;
 			    // With one subscriber or none there is nothing to compare against, so the result
 			    // is false.
-			    if (num > 1)
+			    if (subscriberCount > 1)
 			    {
 				    // b. Find duplicates...
-				    bool[] ignore = new bool[num];
+				    bool[] ignore = new bool[subscriberCount];
 				    
-				    for (int dk = 0; dk < num; dk++)
+				    for (int dk = 0; dk < subscriberCount; dk++)
 				    {
 					    ignore[dk] = false;
 				    }
 
 
-				    for (int dk = 0; dk < num; dk++)
+				    for (int dk = 0; dk < subscriberCount; dk++)
 				    {
 					    // Skipping entries already counted means three copies of one handler are
 					    // reported once, with a count of 2.
 					    if (!ignore[dk])
 					    {
 						    int dk2 = dk + 1;
-						    if (dk2 < num)
+						    if (dk2 < subscriberCount)
 						    {
 							    // Start counting...
 							    int duplicatesCount = 0;
 							    Delegate current = dlgs[dk];
-							    for (; dk2 < num; dk2++)
+							    for (; dk2 < subscriberCount; dk2++)
 							    {
 								    // Compare with the following ones only!
 								    // Because the previous ones has been compared with this...
