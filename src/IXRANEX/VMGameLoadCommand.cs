@@ -415,7 +415,7 @@ namespace IXRANEX
         /// </summary>
         private VMSerializableScriptableObject CreateReferencedObject(string reference, Type type)
         {
-            VMSerializableScriptableObject obj;
+            VMSerializableScriptableObject createdObject;
             lock (this.Id2Deserialized)
             {
                 if (this.Id2Deserialized.TryGetValue(reference, out var existsingDeserializedObject))
@@ -424,17 +424,17 @@ namespace IXRANEX
                 }
             }
 
-            obj = base.PoolingManager.Create(type, false, type, null);
+            createdObject = base.PoolingManager.Create(type, false, type, null);
             lock (this.Id2Deserialized)
             {
-                this.Id2Deserialized.Add(reference, obj);
+                this.Id2Deserialized.Add(reference, createdObject);
             }
 
             // Not locked. This is called only from the main thread, during root population or the
             // coroutine loop.
-            this.ToDeserialize.Add(reference, obj);
+            this.ToDeserialize.Add(reference, createdObject);
 
-            return obj;
+            return createdObject;
         }
 
         private void DeserializeObjects(List<KeyValuePair<string, VMSerializableScriptableObject>> objectsToDeserialize, JsonSerializerSettings settings)
