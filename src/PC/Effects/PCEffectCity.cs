@@ -54,7 +54,7 @@ namespace PC.Effects
 
             if (buildingManager.GetState().CreatedStructures.EncampmentInstance)
             {
-                warehouseInstances.Add((PCBuildingInstance)buildingManager.GetState().CreatedStructures.EncampmentInstance);
+                warehouseInstances.Add(buildingManager.GetState().CreatedStructures.EncampmentInstance);
             }
 
             if (warehouseInstances.Count == 0)
