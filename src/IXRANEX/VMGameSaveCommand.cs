@@ -607,9 +607,9 @@ namespace IXRANEX
                         {
                             lock (SerializationErrors)
                             {
-                                var message1 = objectToSerialize.GameObjectName + " (" +objectToSerialize.GetType().FullName + ")";
-                                var message2 = ""; 
-                                SerializationErrors.Add(message1 + " will be serialized without Parent!" + message2);
+                                var objectDescription = objectToSerialize.GameObjectName + " (" +objectToSerialize.GetType().FullName + ")";
+                                var details = ""; 
+                                SerializationErrors.Add(objectDescription + " will be serialized without Parent!" + details);
                             }
                         }
                     }
@@ -620,22 +620,22 @@ namespace IXRANEX
                     IncrementSerializationCounter();
                     lock (SerializationErrors)
                     {
-                        var message1 = e.GetType().Name;
-                        var message2 = e.Message;
-                        var message3 = "";
+                        var exceptionTypeName = e.GetType().Name;
+                        var exceptionMessage = e.Message;
+                        var details = "";
 
                         if (objectToSerialize != null)
                         {
-                            message3 += " in " + objectToSerialize.GetType().FullName + ".";
+                            details += " in " + objectToSerialize.GetType().FullName + ".";
                         }
 
                         if (e.InnerException != null)
                         {
-                            message3 += " " + e.InnerException.Message;
+                            details += " " + e.InnerException.Message;
                         }
 
-                        var message4 = e.StackTrace;
-                        SerializationErrors.Add(message1 + ": " + message2 + message3 + " (" + message4 + ")");
+                        var stackTrace = e.StackTrace;
+                        SerializationErrors.Add(exceptionTypeName + ": " + exceptionMessage + details + " (" + stackTrace + ")");
                     }
                 }
             }
