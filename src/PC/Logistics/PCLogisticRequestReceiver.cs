@@ -674,7 +674,7 @@ namespace PC.Logistics
         }
 
         /// <summary>
-        /// Gets current amount of request's weight that has to be completed based on new tuning (TD-49589).
+        /// Gets current amount of request's weight that has to be completed based on new tuning.
         /// </summary>
         public float GetWorkloadFactor(int interruptMaxValue = 0)
         {
