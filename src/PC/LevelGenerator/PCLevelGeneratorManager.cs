@@ -101,8 +101,7 @@ namespace PC.LevelGenerator
         public string GenerateMapSquaresSaveData(VMGameSaveCommand saveCommand)
         {
             var settings = saveCommand.CreateSettings();
-            var data = JsonConvert.SerializeObject(LevelGeneratorLoader.TerrainSections, settings);
-            return data;
+            return JsonConvert.SerializeObject(LevelGeneratorLoader.TerrainSections, settings);
         }
 
         public void IncreaseBaseSeed()

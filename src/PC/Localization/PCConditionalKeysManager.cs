@@ -55,8 +55,7 @@ namespace PC.Localization
         {
             if (ConditionalKeysAssetSet && ShouldRefreshAssetSet(fileNamesWithIsAdditive, ConditionalKeysAssetSet.Data.WorksheetName, out var isAdditive))
             {
-                var refreshDataSetWithAssets = ConditionalKeysAssetSet.RefreshDataSetWithAssets(null, null, isAdditive);
-                if(refreshDataSetWithAssets)
+                if(ConditionalKeysAssetSet.RefreshDataSetWithAssets(null, null, isAdditive))
                     Debug.Log("Refresh successful!!!");
             }
             else
