@@ -83,18 +83,18 @@ namespace PC.Logistics
             executor.EventRequestCanceled += OnRequestCanceled;
         }
 
-        void OnRequestCompleted(PCLogisticRequestExecutor obj)
+        void OnRequestCompleted(PCLogisticRequestExecutor executor)
         {
-            EventExecutorRequestCompleted?.Invoke(obj);
+            EventExecutorRequestCompleted?.Invoke(executor);
         }
-        void OnRequestCanceled(PCLogisticRequestExecutor obj)
+        void OnRequestCanceled(PCLogisticRequestExecutor executor)
         {
-            EventExecutorRequestCanceled?.Invoke(obj);
+            EventExecutorRequestCanceled?.Invoke(executor);
         }
 
-        void OnRequestStarted(PCLogisticRequestExecutor obj)
+        void OnRequestStarted(PCLogisticRequestExecutor executor)
         {
-            EventExecutorRequestStarted?.Invoke(obj);
+            EventExecutorRequestStarted?.Invoke(executor);
         }
 
         void OnExecutorDisposed(PCLogisticRequestExecutor executor)
