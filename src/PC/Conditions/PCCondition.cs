@@ -21,9 +21,9 @@ namespace PC.Conditions
 		/// Gives the logical negation used to make a condition fail, e.g. Lesser becomes
 		/// GreaterOrEqual, not Greater.
 		/// </summary>
-		public static PCCondition.EOperator Opposite(this PCCondition.EOperator s1)
+		public static PCCondition.EOperator Opposite(this PCCondition.EOperator operatorType)
 		{
-			switch (s1)
+			switch (operatorType)
 			{
 				case PCCondition.EOperator.Equal:
 					return PCCondition.EOperator.Unequal;
@@ -45,7 +45,7 @@ namespace PC.Conditions
 
 				// Undefined falls through here and maps to Unequal with a warning.
 				default:
-					Debug.LogWarning($"missing implementation of Opposite for EOperator [{s1}]");
+					Debug.LogWarning($"missing implementation of Opposite for EOperator [{operatorType}]");
 					return PCCondition.EOperator.Unequal;
 			}
 		}
