@@ -13,7 +13,7 @@ namespace UnityEngine
 
         internal static GameObject CloneHierarchy(GameObject source, Transform parent, bool worldSpace, Vector3? position, Quaternion? rotation, out Dictionary<Object, Object> map)
         {
-            map = new Dictionary<Object, Object>(ReferenceComparer.Instance);
+            map = new Dictionary<Object, Object>(ReferenceEqualityComparer.Instance);
             GameObject clone = CreateShells(source, map, true);
             foreach (KeyValuePair<Object, Object> pair in map)
             {
@@ -87,7 +87,7 @@ namespace UnityEngine
             if (original is ScriptableObject)
             {
                 ScriptableObject copy = (ScriptableObject)Activator.CreateInstance(original.GetType(), true);
-                CopySerializedFields(original, copy, new Dictionary<Object, Object>(ReferenceComparer.Instance));
+                CopySerializedFields(original, copy, new Dictionary<Object, Object>(ReferenceEqualityComparer.Instance));
                 copy.name = original.name + "(Clone)";
                 Lifecycle.AwakeScriptableObject(copy);
                 return copy;
@@ -206,21 +206,6 @@ namespace UnityEngine
                 return copy;
             }
             return value;
-        }
-
-        private sealed class ReferenceComparer : IEqualityComparer<Object>
-        {
-            internal static readonly ReferenceComparer Instance = new ReferenceComparer();
-
-            public bool Equals(Object x, Object y)
-            {
-                return ReferenceEquals(x, y);
-            }
-
-            public int GetHashCode(Object obj)
-            {
-                return RuntimeHelpers.GetHashCode(obj);
-            }
         }
     }
 }
