@@ -498,7 +498,6 @@ namespace PC.Tests
             Fixture.RunUntil(() => events.GameEventsSelectionController.CurrentEvent?.HubAsset.Data.ID == "Hub_Wreck");
             Assert.Equal("Hub_Wreck", events.GameEventsSelectionController.CurrentEvent?.HubAsset.Data.ID);
 
-            int wood = Fixture.Resources.GetResourceAmount("Wood");
             Assert.StartsWith("chose Choice_Wreck_Salvage", Fixture.Run("choose Choice_Wreck_Salvage"));
             // The event's end lets the scavengers in at once.
             Assert.Contains("scavenging yes, approaching no", Fixture.Run("derelict 13 8"));
