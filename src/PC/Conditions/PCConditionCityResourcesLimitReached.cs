@@ -18,7 +18,6 @@ namespace PC.Conditions
             // True as soon as any single resource can take no more; the amount given back is
             // ignored.
             var limitReached = ResourceManager.GetState().ResourceById.Values.Any(r => {
-                var _ = 0;
                 return !ResourceManager.CanGatherMoreResource(r, out _);
             });
             return PCCondition.CompareValues(limitReached, conditionDescription.ValuesAfterOperator[0]);
