@@ -188,10 +188,10 @@ namespace PC
 
         public void Reset()
         {
-            UnregisterWaitingClients();
-
             if (RuntimeState)
             {
+                UnregisterWaitingClients();
+
                 // AfterReset is called on the destroyed object after DestroyImmediate, so it must
                 // not rely on Unity members of that object.
                 VMScriptableObject.DestroyImmediate(RuntimeState);
