@@ -1267,12 +1267,11 @@ namespace PC.TerrainGrid
 
 				for (int i = allRangesPixelsOnTextureCount - 1; i >= 0; i--)
 				{
-					// Both this loop and its count come from the lists named here.
-					// InteractionTexturePixelsForSelection is indexed using the count of
-					// InteractionTexturePixelsForRanges.
-					InteractionTexturePixelsForSelection[i].ClearInteractionPixel();
+					var pixel = InteractionTexturePixelsForRanges[i];
+					InteractionTextureArrayCache[pixel.y * TilesCountX + pixel.x] = emptyPixel;
 				}
 
+				SetPixelsFromCacheToTextureBeforeApply();
 				OnInteractionTextureChanged();
 				InteractionTexturePixelsForRanges.Clear();
 			}
