@@ -367,9 +367,9 @@ namespace PC.WorldView
         {
             if (VisualData.VisualPrefabInstanceName == null) return; 
 
-            // This stays null in this method, so any inEditor=true path that reads it throws. Only
-            // the !inEditor short-circuits keep the play-mode call from Refresh from reaching it.
-            PCTerrainGridControllerInEditMode ChosenTerrainGridController = null;
+            // Only the editor path takes the scene's edit-mode controller; in play mode it stays
+            // null and the !inEditor short-circuits keep the call from Refresh from reading it.
+            PCTerrainGridControllerInEditMode ChosenTerrainGridController = inEditor ? FindObjectOfType<PCTerrainGridControllerInEditMode>() : null;
 
             var thisTransform = transform;
 
