@@ -43,13 +43,17 @@ namespace PC.TerrainGrid
                     // added.
                     var newCost = first.CostSoFar + neighbor.Cost;
 
-                    // Costs are set only on first discovery; a cheaper route found later to a
-                    // frontier node is not recorded.
-                    if (!neighbor.IsVisited && !frontier.Contains(neighbor))
+                    // Costs are set on first discovery and again when a cheaper route reaches a
+                    // frontier node; the sort below then moves it forward.
+                    var inFrontier = frontier.Contains(neighbor);
+                    if (!neighbor.IsVisited && (!inFrontier || newCost < neighbor.CostSoFar))
                     {
                         neighbor.CostSoFar = newCost;
                         neighbor.Before = first;
-                        frontier.Add(neighbor);
+                        if (!inFrontier)
+                        {
+                            frontier.Add(neighbor);
+                        }
                     }
                 }
 
