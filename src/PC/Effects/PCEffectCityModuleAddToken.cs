@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using PC.Buildings;
 using PC.Conditions;
 using PC.GameEvents;
@@ -42,7 +43,7 @@ namespace PC.Effects
             // The assignment goes through the controller of the module's structure building, with
             // the initiating executor.
             PCTokensController.AssignDerelictTokens(relatedExecutor,
-                module.RelatedStructureInstance.ProvideBuildingInstance.DerelictModulesController);
+                module.RelatedStructureInstance.ProvideBuildingInstance.DerelictModulesController, new List<PCToken> { token });
             relatedBuilding.DerelictModulesController.CompleteEvent();
         }
     }

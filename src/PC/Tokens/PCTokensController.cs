@@ -95,9 +95,9 @@ namespace PC.Tokens
             CollectedTokens.Clear();
         }
 
-        public static void AssignDerelictTokens(PCLogisticRequestExecutor executor, PCBuildingDerelictModulesController derelictModulesController)
+        public static void AssignDerelictTokens(PCLogisticRequestExecutor executor, PCBuildingDerelictModulesController derelictModulesController, List<PCToken> tokens = null)
         {
-            var pulledModules = derelictModulesController.PullAvailableScavengeTokens();
+            var pulledModules = tokens ?? derelictModulesController.PullAvailableScavengeTokens();
 
             // Nothing pulled means no notifications and no tokens are given.
             if (pulledModules == null || pulledModules.Count == 0) return;
