@@ -383,8 +383,7 @@ namespace PC.Mods
             {
                 var allLines = CachedLocalisations[fullCategory.Key].Split(LocalizationLineSeprarator, StringSplitOptions.None).ToList();
 
-                // Header line and trailing "" are always added in the export. Have to skip that.
-                allLines.RemoveAt(1);
+                // The export's header line stays as line 0, where HandleLocalizationFile reads it.
                 // Trailing "" left by the final "\n" is dropped so no empty row is imported. An
                 // Export_CSV result without that trailing newline keeps its last line.
                 if (allLines.Last() == "")

@@ -73,8 +73,7 @@ namespace I2.Loc
         /// <summary>
         /// Writes the terms of one category, keys without the category, as rows joined by "\n"
         /// with the separator between cells: the header (Key, Type, Desc, then each language as
-        /// "Name [code]"), an empty line, then one line per term, each ending in "\n". The empty
-        /// second line is the one the game's mod loader drops before reading the text back in.
+        /// "Name [code]") ending in "\n", then one line per term, each ending in "\n".
         /// </summary>
         public string Export_CSV(string Category, char Separator, bool specializationsAsRows)
         {
@@ -84,7 +83,7 @@ namespace I2.Loc
             {
                 builder.Append(Separator).Append(string.IsNullOrEmpty(language.Code) ? language.Name : language.Name + " [" + language.Code + "]");
             }
-            builder.Append('\n').Append('\n');
+            builder.Append('\n');
 
             string prefix = string.IsNullOrEmpty(Category) ? "" : Category + "/";
             foreach (string termName in TermNames)
