@@ -132,6 +132,14 @@ namespace PC.Tests
             Assert.True(curfew.IsSuspended);
             Assert.Contains("its restore cooldown is on", Fixture.Run("law restore Law_Curfew"));
             Assert.Contains("not suspendable", Fixture.Run("law suspend Law_Community"));
+
+            // Once the cooldown ends, the law is restored with no tribe named.
+            PCLaw retrieved = null;
+            laws.GetState().EventLawRetrieval += law => retrieved = law;
+            Assert.True(Fixture.RunUntil(() => !curfew.RetrieveCooldownOn, 6000));
+            Fixture.Run("law restore Law_Curfew");
+            Assert.False(curfew.IsSuspended);
+            Assert.Same(curfew, retrieved);
         }
 
         [Fact]

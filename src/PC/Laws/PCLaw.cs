@@ -831,7 +831,7 @@ namespace PC.Laws {
             // only the difference. For example, suspended with {A, B} and retrieved with {B, C}
             // gives {A, C}. The set is cleared afterwards.
             if (IsPerTribe) {
-                foreach (PCCitizenTribe tribe in chosenTribes) {
+                foreach (PCCitizenTribe tribe in chosenTribes ?? Enumerable.Empty<PCCitizenTribe>()) {
                     if (AlteredTribesDuringLawRetrieve.Contains(tribe)) {
                         AlteredTribesDuringLawRetrieve.Remove(tribe);
                     } else {
