@@ -126,10 +126,10 @@ namespace PC
 			if(lastPVal != this.OverallPoliceEfficiency)
 				this.EventOverallPoliceEfficiencyChanged?.Invoke(this.OverallPoliceEfficiency);
 			
-			// Crime is the average of unrest plus police efficiency per citizen, clamped to
-			// 0..100; integer division truncates first, so unrest 250 plus police 0 over 4
+			// Crime is the average of unrest minus police efficiency per citizen, clamped to
+			// 0..100; integer division truncates first, so unrest 250 minus police 0 over 4
 			// citizens gives 62.
-			this.CurrentCrimeValue = pool.Count > 0 ? Mathf.Clamp(((this.TotalUnrestValue + this.OverallPoliceEfficiency) / pool.Count), 0, 100) : 0;
+			this.CurrentCrimeValue = pool.Count > 0 ? Mathf.Clamp(((this.TotalUnrestValue - this.OverallPoliceEfficiency) / pool.Count), 0, 100) : 0;
 			
 			bool crimeValueChanged = lastCrimeValue != this.CurrentCrimeValue || onInitialization;
 
