@@ -23,8 +23,7 @@ namespace PC.Citizens
         {
             Tier = tier;
             TierIndex = tierIndex;
-            // The highNeedIds argument is ignored; HighNeedIds is always an empty array.
-            HighNeedIds = Array.Empty<string>();
+            HighNeedIds = highNeedIds ?? Array.Empty<string>();
             TraitIds = traitIds;
         }
 
