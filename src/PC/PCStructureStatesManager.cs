@@ -331,7 +331,7 @@ namespace PC
 
         public int GetDeathCasesInTribeOnlyByCauseForNotification(PCCitizenTribe tribe, string causeStatusInstance)
         {
-            return GetDeathCasesInTribeOnlyByCauseForNotification(tribe, causeStatusInstance);
+            return GetAllDeathCasesesInTribeForNotification(tribe)?.Where(c => c.Key.GetId() == causeStatusInstance).Sum(c => c.Value) ?? 0;
         }
 
         /// <summary>
