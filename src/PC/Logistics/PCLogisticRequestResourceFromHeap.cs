@@ -190,8 +190,8 @@ namespace PC.Logistics
 
 				if (this.UsedAsIncoming)
 				{
-					// Must be undone in CompletedRequest with the same ExecutingAmount, so that
-					// amount must not change in between.
+					// Must be undone in CompletedRequest, Canceled or Dispose with the same
+					// ExecutingAmount, so that amount must not change in between.
 					this.Resource.IncomingValue += this.ExecutingAmount;
 				}
 				// The load now counts as incoming, so the room held for the loot is freed.
@@ -366,6 +366,8 @@ namespace PC.Logistics
 			if (this.hasSupplies)
 			{
 				this.hasSupplies = false;
+				if (this.UsedAsIncoming)
+					this.Resource.IncomingValue -= this.ExecutingAmount;
 				this.Heap.AddResource(this.ExecutingAmount, true);
 			}
         }
@@ -376,6 +378,8 @@ namespace PC.Logistics
 			if (this.hasSupplies)
 			{
 				this.hasSupplies = false;
+				if (this.UsedAsIncoming)
+					this.Resource.IncomingValue -= this.ExecutingAmount;
 				this.Heap.AddResource(this.ExecutingAmount, true);
 			}
 
