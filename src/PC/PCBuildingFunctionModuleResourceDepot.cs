@@ -27,8 +27,8 @@ namespace PC
         }
 
         /// <summary>
-        /// Rebuilds capacity so each listed resource holds exactly the change, e.g. change 3 gives
-        /// 3 of every listed resource, then shrinks or extends the supplies by the absolute change.
+        /// Changes the capacity of each listed resource by the change, e.g. change 3 adds 3 to every
+        /// listed resource, then shrinks or extends the supplies by the absolute change.
         /// </summary>
         public void ChangeResourcesCapacityBasedOnUSlotsChange(int change)
         {
@@ -41,9 +41,7 @@ namespace PC
                 return;
             }
 
-            // Clearing and cancelling first keeps stale amounts and pending requests from
-            // surviving the rebuild.
-            ResourcesCapacity.ClearSet();
+            // Cancelling first keeps pending requests from surviving the change.
             SupplyManager.CancelAllSuplliesRequests();
 
             foreach (var resourceNameToCount in PCResourceSet.GetParsedResources(RootFunction.Function.AccessPointResourcesList))
